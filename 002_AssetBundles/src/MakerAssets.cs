@@ -1,0 +1,1158 @@
+using OnePF;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using UnityEngine;
+
+public class MakerAssets : MonoBehaviour
+  {
+    public List<DesignInfo> defaultDesigns = new List<DesignInfo>();
+    public static MakerAssets Instance;
+    private GameObject loadItemInfoPopup;
+    private FileInputType currentInputType;
+    [HideInInspector]
+    private string fileName;
+    [HideInInspector]
+    public bool isLoadingLocalDesigns;
+    [HideInInspector]
+    public bool isLoadingLocalMeshes;
+    public bool imageShared;
+    public string currentPurchaseId = string.Empty;
+    public static string PATH_MESHES;
+    public static string PATH_VIDEOS;
+    public static string PATH_TEXTURES;
+    public static string PATH_DESIGNS;
+    public static string PATH_EXPORT;
+    public static string PATH_IMPORT;
+    public static string PATH_TEMP_IMAGES;
+    public static string PATH_UI_TEXTURES;
+    public static string PATH_CARDS;
+    public static long ticksAtStart;
+    public static bool showTimeStamps;
+    public static int hiResMinSize = 2048;
+    public bool lastFileBrowserWasSuccessful;
+    public Purchase lastPurchase;
+    private static AndroidJavaObject _activity;
+    private const string MediaStoreImagesMediaClass = "android.provider.MediaStore$Images$Media";
+
+    public delegate void TextureDelegate(Texture2D texture);
+
+    public delegate void TextureFailedDelegate(string error);
+
+    private void Awake()
+    {
+      MakerAssets.ticksAtStart = DateTime.Now.Ticks;
+      MakerAssets.showTimeStamps = false;
+      MakerAssets.Instance = this;
+      string[] strArray = SocialManager.Instance.m_sApplicationServerAddress.Split('.');
+      string[] separator = new string[1]{ ":/" };
+      MakerAssets.PATH_MESHES = Application.persistentDataPath + strArray[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Meshes/";
+      MakerAssets.PATH_VIDEOS = Application.persistentDataPath + strArray[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Videos/";
+      MakerAssets.PATH_TEXTURES = Application.persistentDataPath + strArray[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Textures/";
+      MakerAssets.PATH_DESIGNS = Application.persistentDataPath + strArray[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Designs/";
+      MakerAssets.PATH_EXPORT = Application.persistentDataPath + strArray[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Export/";
+      MakerAssets.PATH_IMPORT = Application.persistentDataPath + strArray[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Import/";
+      MakerAssets.PATH_TEMP_IMAGES = Application.persistentDataPath + strArray[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/TempImages/";
+      MakerAssets.PATH_UI_TEXTURES = Application.persistentDataPath + strArray[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/UITextures/";
+      MakerAssets.PATH_CARDS = Application.persistentDataPath + strArray[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Cards/";
+      Debug.Log((object) ("Local asset path (designs): " + MakerAssets.PATH_DESIGNS + " Screen resolution " + ((object) Screen.width) + "," + (object) Screen.height));
+    }
+
+    private void Start()
+    {
+      DirectoryInfo directoryInfo1 = new DirectoryInfo(MakerAssets.PATH_TEMP_IMAGES);
+      if (!directoryInfo1.Exists)
+        directoryInfo1.Create();
+      DirectoryInfo directoryInfo2 = new DirectoryInfo(MakerAssets.PATH_UI_TEXTURES);
+      if (!directoryInfo2.Exists)
+        directoryInfo2.Create();
+      DirectoryInfo directoryInfo3 = new DirectoryInfo(MakerAssets.PATH_MESHES);
+      if (!directoryInfo3.Exists)
+        directoryInfo3.Create();
+      DirectoryInfo directoryInfo4 = new DirectoryInfo(MakerAssets.PATH_VIDEOS);
+      if (!directoryInfo4.Exists)
+        directoryInfo4.Create();
+      DirectoryInfo directoryInfo5 = new DirectoryInfo(MakerAssets.PATH_TEXTURES);
+      if (!directoryInfo5.Exists)
+        directoryInfo5.Create();
+      DirectoryInfo directoryInfo6 = new DirectoryInfo(MakerAssets.PATH_DESIGNS);
+      if (!directoryInfo6.Exists)
+        directoryInfo6.Create();
+      DirectoryInfo directoryInfo7 = new DirectoryInfo(MakerAssets.PATH_EXPORT);
+      if (!directoryInfo7.Exists)
+        directoryInfo7.Create();
+      DirectoryInfo directoryInfo8 = new DirectoryInfo(MakerAssets.PATH_IMPORT);
+      if (!directoryInfo8.Exists)
+        directoryInfo8.Create();
+      DirectoryInfo directoryInfo9 = new DirectoryInfo(MakerAssets.PATH_CARDS);
+      if (!directoryInfo9.Exists)
+        directoryInfo9.Create();
+      MakerAssets.SetRunSettings();
+      this.LoadDefaultAssets();
+    }
+
+    public void LoadDefaultAssets()
+    {
+      TextAsset[] all1 = Resources.LoadAll<TextAsset>("DefaultAssets/Meshes");
+      if (SocialManager.Instance.application == EnuApplication.Maker3D)
+      {
+        DataModelMesh dataModelMesh1 = new DataModelMesh();
+        dataModelMesh1.isOnServer = false;
+        dataModelMesh1.uniqueID = "103e94ee-75aa-464b-9b7e-d8bf9ea92ce1";
+        dataModelMesh1.meshName = "involutegear";
+        dataModelMesh1.isPublic = true;
+        dataModelMesh1.meshType = DataModel.MeshType.Gear;
+        dataModelMesh1.unlocked = true;
+        DataModel.DataModelTag dataModelTag1 = new DataModel.DataModelTag();
+        dataModelTag1.text = "gears";
+        dataModelTag1.userID = SocialManager.Instance.m_nUserID;
+        dataModelTag1.languageCode = SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode;
+        dataModelMesh1.tagDatas.Add(dataModelTag1);
+        dataModelMesh1.isInDrawer = false;
+        dataModelMesh1.isInToyDesignerDrawer = false;
+        dataModelMesh1.isBaseDataLoaded = true;
+        dataModelMesh1.ownerID = -1;
+        MeshManager.Instance.defaultGearMeshes.Add(dataModelMesh1);
+        DataModelMesh dataModelMesh2 = new DataModelMesh();
+        dataModelMesh2.isOnServer = false;
+        dataModelMesh2.uniqueID = "37d5f3a3-35ff-4368-a723-e77ac90311d3";
+        dataModelMesh2.meshName = "customgear";
+        dataModelMesh2.isPublic = true;
+        dataModelMesh2.meshType = DataModel.MeshType.Gear;
+        dataModelMesh2.unlocked = true;
+        DataModel.DataModelTag dataModelTag2 = new DataModel.DataModelTag();
+        dataModelTag2.text = "gears";
+        dataModelTag2.userID = SocialManager.Instance.m_nUserID;
+        dataModelTag2.languageCode = SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode;
+        dataModelMesh2.tagDatas.Add(dataModelTag2);
+        dataModelMesh2.isInDrawer = false;
+        dataModelMesh2.isInToyDesignerDrawer = false;
+        dataModelMesh2.isBaseDataLoaded = true;
+        dataModelMesh2.ownerID = -1;
+        MeshManager.Instance.defaultGearMeshes.Add(dataModelMesh2);
+      }
+      long ticks = DateTime.Now.Ticks;
+      for (int index = 0; index < all1.Length; ++index)
+      {
+        DataModelMesh data = new DataModelMesh();
+        try
+        {
+          data.DoDeserializeMetadata(all1[index].bytes);
+        }
+        catch (Exception ex)
+        {
+          Debug.Log((object) ("Mesh failed to load: " + all1[index].name + " ex " + ex.Message));
+        }
+        MeshManager.Instance.defaultMeshes.Add(data);
+      }
+      Debug.Log((object) ("Deserialising default meshes took " + new TimeSpan(DateTime.Now.Ticks - ticks).TotalSeconds.ToString("N2")));
+      MeshManager.Instance.RemoveNonDefaultMeshes();
+      if (SocialManager.Instance.application == EnuApplication.Maker3D)
+      {
+        foreach (TextAsset all2 in Resources.LoadAll<TextAsset>("DefaultAssets/Designs"))
+        {
+          DesignInfo designInfo = new DesignInfo();
+          designInfo.Deserialize(all2.bytes);
+          if (!(SocialManager.Instance.application != EnuApplication.Maker3D && designInfo.designType != EnuDesignType.Shaper && designInfo.designType != default(EnuDesignType)))
+            this.defaultDesigns.Add(designInfo);
+        }
+      }
+      Resources.UnloadUnusedAssets();
+    }
+
+    public void LoadLocalContent()
+    {
+      this.isLoadingLocalDesigns = true;
+      this.isLoadingLocalMeshes = true;
+      if ((UnityEngine.Object) ReferenceManagerStart.Instance != (UnityEngine.Object) null)
+      {
+        if (MakerAssets.showTimeStamps)
+          Debug.LogWarning((object) ("Timestamp: " + new TimeSpan(DateTime.Now.Ticks - MakerAssets.ticksAtStart).TotalSeconds.ToString("N2") + " - MakerAssets->LoadLocalContent load local designs"));
+        this.StartCoroutine(DesignManager.Instance.LoadLocalDesigns());
+        if (MakerAssets.showTimeStamps)
+          Debug.LogWarning((object) ("Timestamp: " + new TimeSpan(DateTime.Now.Ticks - MakerAssets.ticksAtStart).TotalSeconds.ToString("N2") + " - MakerAssets->LoadLocalContent load local meshes"));
+        this.StartCoroutine(MeshManager.Instance.LoadLocalMeshes());
+      }
+    }
+
+    public static void SetRunSettings()
+    {
+      if (!PlayerPrefs.HasKey("AutoLogin"))
+        PlayerPrefs.SetInt("AutoLogin", 1);
+      if (!PlayerPrefs.HasKey("DefaultUserPassword"))
+      {
+        MD5CryptoServiceProvider md5CryptoServiceProvider = new MD5CryptoServiceProvider();
+        string deviceUniqueIdentifier = SystemInfo.deviceUniqueIdentifier;
+        for (int startIndex = deviceUniqueIdentifier.Length; startIndex >= 0; startIndex -= 3)
+          deviceUniqueIdentifier = deviceUniqueIdentifier.Insert(startIndex, startIndex.ToString());
+        byte[] bytes = Encoding.ASCII.GetBytes(deviceUniqueIdentifier);
+        byte[] hash = (md5CryptoServiceProvider.ComputeHash(bytes));
+        StringBuilder stringBuilder = new StringBuilder();
+        for (int index = 0; index < hash.Length; ++index)
+          stringBuilder.Append(hash[index].ToString("x2"));
+        PlayerPrefs.SetString("DefaultUserPassword", stringBuilder.ToString());
+      }
+      PlayerPrefs.Save();
+    }
+
+    public void OpenBrowserWindow(string sURL)
+    {
+      Application.OpenURL(sURL);
+    }
+
+    public IEnumerator ShowFileInput(FileInputType inputType, int objectType = 0)
+    {
+      this.currentInputType = inputType;
+      this.fileName = inputType == FileInputType.Screenshot ? GetSnapShot.Instance.snapShotTexture.name : (inputType == FileInputType.Stl ? DesignManager.Instance.GetDesign(NotificationsManager.Instance.currentlyDisplayedInAppNotification.target_uid).title : string.Empty);
+      this.loadItemInfoPopup = PopupManager.CreateLoadingIndicator(ReferenceManagerSplash.Instance.popupsCamera.gameObject);
+      this.loadItemInfoPopup.GetComponent<LoadingIndicator>().SetSize(new Vector3((float) Screen.width, (float) Screen.height, 1f));
+      yield return (object) new WaitForEndOfFrame();
+      yield return (object) new WaitForEndOfFrame();
+      if (this.currentInputType == FileInputType.Mesh)
+      {
+        string[] extensions = new string[2]{ "stl", "STL" };
+        UniFileBrowser.use.SetFileExtensions(extensions);
+        UniFileBrowser.use.SendWindowCloseMessage(this.FileCanceledCallback);
+        UniFileBrowser.use.OpenFileWindow(this.FileSelectedCallback, SmartLocalization.LanguageManager.Instance.GetTextValue("PopupTitleOpenFile"), SmartLocalization.LanguageManager.Instance.GetTextValue("ButtonOpen"));
+      }
+      else if (this.currentInputType != FileInputType.Video)
+        this.OpenGallery();
+      yield return (object) null;
+    }
+
+    private void FileSelectedCallback(string path)
+    {
+      if (path.Length < 4)
+        this.PickerCancelled();
+      else if (this.currentInputType == FileInputType.Video)
+      {
+        if (path.ToUpper().EndsWith(".MP4"))
+          return;
+        this.PickerCancelled();
+        SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
+        PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle46"), instance.GetTextValue("PopupContent33"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+      }
+      else if (this.currentInputType == FileInputType.Mesh)
+      {
+        if (path.ToUpper().EndsWith(".SVG") || path.ToUpper().EndsWith(".STL"))
+        {
+          SocialManager.Instance.LogAnalyticsEvent("Shapes manager", "Chose mesh to import", Path.GetExtension(path));
+          if (path.ToUpper().EndsWith(".STL"))
+          {
+            MeshImporter.Instance.StartSTLUpload(path);
+          }
+          else
+          {
+            FileInfo fileInfo = new FileInfo(path);
+            if (fileInfo.Exists)
+            {
+              if (fileInfo.Length > 20000000L)
+              {
+                SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
+                PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle45"), instance.GetTextValue("PopupContentFileSizeError"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+                return;
+              }
+              FileStream fileStream = fileInfo.OpenRead();
+              byte[] data = new byte[fileInfo.Length];
+              int num = fileStream.Read(data, 0, data.Length);
+              fileStream.Close();
+              this.fileName = Path.GetFileNameWithoutExtension(path);
+              if (string.IsNullOrEmpty(this.fileName))
+                this.fileName = DateTime.Now.ToShortTimeString();
+              this.SvgToMesh(ref data, new string[1]{ "shaper" }, true);
+            }
+          }
+        }
+        else
+        {
+          this.PickerCancelled();
+          if (SocialManager.Instance.application == EnuApplication.Maker3D)
+          {
+            SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
+            PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle50"), instance.GetTextValue("PopupContent35"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+            return;
+          }
+          PopupManager.Instance.ShowInfoPopup("Load Shape Error", "File is not a valid shape.", "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+        }
+      }
+      else if (this.currentInputType == FileInputType.Pattern || this.currentInputType == FileInputType.Photo)
+      {
+        string upper = Path.GetExtension(path).ToUpper();
+        if (upper != ".PNG" && upper != ".JPG" && upper != ".JPEG")
+        {
+          this.PickerCancelled();
+          if (SocialManager.Instance.application == EnuApplication.Maker3D)
+          {
+            SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
+            PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? instance.GetTextValue("PopupTitle47") : instance.GetTextValue("PopupTitle49"), instance.GetTextValue("PopupContent34"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+          }
+          else
+            PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? "Load Pattern Error" : "Load Photo Error", "File is not a valid texture.", "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+        }
+        else
+          this.ImagePickerChoseImage(path);
+      }
+      else if (this.currentInputType == FileInputType.Screenshot)
+      {
+        string extension = Path.GetExtension(path);
+        if (extension == null || extension == string.Empty)
+        {
+          extension = ".png";
+          path += extension;
+        }
+        string upper = extension.ToUpper();
+        if (upper != ".PNG" && upper != ".JPG" && upper != ".JPEG")
+        {
+          this.PickerCancelled();
+        }
+        else
+        {
+          FileInfo fileInfo = new FileInfo(path);
+          FileStream fileStream = fileInfo.OpenWrite();
+          byte[] bytes = GetSnapShot.Instance.snapShotTexture.EncodeToPNG();
+          fileStream.SetLength(0L);
+          fileStream.Flush();
+          fileStream.Write(bytes, 0, bytes.Length);
+          fileStream.Close();
+          this.lastFileBrowserWasSuccessful = true;
+        }
+      }
+      else if (this.currentInputType == FileInputType.Stl)
+      {
+        string extension = Path.GetExtension(path);
+        if (extension == null || extension == string.Empty)
+        {
+          extension = ".stl";
+          path += extension;
+        }
+        if (extension.ToUpper() != ".STL")
+        {
+          this.PickerCancelled();
+        }
+        else
+        {
+          File.Move(NotificationsManager.Instance.currentlyDisplayedInAppNotification.location, path);
+          this.lastFileBrowserWasSuccessful = true;
+        }
+      }
+      else
+      {
+        if (this.currentInputType != FileInputType.MovieCapture)
+          return;
+        if (Path.GetExtension(path).ToUpper() != ".MP4")
+        {
+          this.PickerCancelled();
+        }
+        else
+        {
+          if (File.Exists(path))
+            File.Delete(path);
+          File.Move(HelpManager.Instance._currentMovie.path, path);
+          HelpManager.Instance._currentMovie.path = path;
+          CompleteStepsHandler.Instance.ResetToStandardPanel(false);
+          this.lastFileBrowserWasSuccessful = true;
+        }
+      }
+    }
+
+    private void FileCanceledCallback()
+    {
+      this.HideLoadingIndicator();
+      this.PickerCancelled();
+    }
+
+    public void ShowLoadingIndicator(bool showSpinner = true)
+    {
+      this.loadItemInfoPopup = PopupManager.CreateLoadingIndicator(ReferenceManagerSplash.Instance.popupsCamera.gameObject);
+      this.loadItemInfoPopup.GetComponent<LoadingIndicator>().SetSize(new Vector3((float) Screen.width, (float) Screen.height, 1f));
+      if (showSpinner)
+        return;
+      this.loadItemInfoPopup.GetComponent<LoadingIndicator>().spinner.gameObject.SetActive(false);
+    }
+
+    public void HideLoadingIndicator()
+    {
+      if (!((UnityEngine.Object) this.loadItemInfoPopup != (UnityEngine.Object) null))
+        return;
+      UnityEngine.Object.Destroy((UnityEngine.Object) this.loadItemInfoPopup);
+      this.loadItemInfoPopup = (GameObject) null;
+    }
+
+    public void HideFileInput()
+    {
+    }
+
+    private void PickerCancelled()
+    {
+      this.lastFileBrowserWasSuccessful = false;
+      this.HideLoadingIndicator();
+    }
+
+    private void ImagePickerChoseImage(string imagePath)
+    {
+      this.lastFileBrowserWasSuccessful = true;
+      this.fileName = Path.GetFileNameWithoutExtension(imagePath);
+      if (string.IsNullOrEmpty(this.fileName))
+        this.fileName = DateTime.Now.ToShortTimeString();
+      this.StartCoroutine(this.TextureFromFileAtPath("file://" + imagePath, new MakerAssets.TextureDelegate(this.TextureLoaded), new MakerAssets.TextureFailedDelegate(this.TextureLoadFailed)));
+    }
+
+    public void MeshPickerChoseMesh(string shapePath, bool placeOnZPlane, string[] aTags, bool bIsInDrawer, bool bIsInToyDesignerDrawer)
+    {
+      this.fileName = Path.GetFileNameWithoutExtension(shapePath);
+      if (string.IsNullOrEmpty(this.fileName))
+        this.fileName = DateTime.Now.ToShortTimeString();
+      FileInfo fileInfo = new FileInfo(shapePath);
+      if (!fileInfo.Exists)
+      {
+        this.LoadMeshFromFile(string.Empty, "File does not exist");
+      }
+      else
+      {
+        this.HideLoadingIndicator();
+        FileStream fileStream = fileInfo.OpenRead();
+        byte[] data = new byte[fileStream.Length];
+        int num = fileStream.Read(data, 0, data.Length);
+        fileStream.Close();
+        if (shapePath.ToUpper().EndsWith("SVG"))
+          this.SvgToMesh(ref data, aTags, bIsInDrawer);
+        else
+          this.StlToMesh(shapePath, ref data, placeOnZPlane, aTags, bIsInDrawer, bIsInToyDesignerDrawer, -1, -1, false);
+      }
+    }
+
+    private IEnumerator TextureFromFileAtPath(string filePath, MakerAssets.TextureDelegate del, MakerAssets.TextureFailedDelegate errorDel)
+    {
+      using (WWW www = new WWW(filePath))
+      {
+        yield return (object) www;
+        if (www.error != null)
+        {
+          if (errorDel != null)
+            errorDel(www.error);
+        }
+        else
+        {
+          Texture2D texture2D = www.texture;
+          if ((UnityEngine.Object) texture2D != (UnityEngine.Object) null)
+          {
+            texture2D.name = filePath;
+            del(texture2D);
+          }
+          else
+            errorDel("null texture");
+        }
+      }
+    }
+
+    public IEnumerator SaveImageForSharing(string title)
+    {
+      ShapeManager.Instance.showLogo = true;
+      yield return (object) this.StartCoroutine(ShapeManager.Instance.GetSnapshotAndSave(false, false, true, true));
+      ShapeManager.Instance.showLogo = false;
+      if (title == string.Empty)
+        title = string.Format("{0:yyyy-MM-dd_hh-mm-ss-tt}", (object) DateTime.Now);
+      string str1 = title + ".png";
+      string str2 = MakerAssets.PATH_TEXTURES + str1;
+      FileInfo fi = new FileInfo(str2);
+      FileStream fs = fi.OpenWrite();
+      byte[] bytes = GetSnapShot.Instance.snapShotTexture.EncodeToPNG();
+      fs.SetLength(0L);
+      fs.Flush();
+      fs.Write(bytes, 0, bytes.Length);
+      fs.Close();
+      Debug.Log((object) ("Saved file to " + str2));
+      yield return (object) null;
+      using (AndroidJavaObject call = new AndroidJavaClass("android.os.Environment").CallStatic<AndroidJavaObject>("getExternalStoragePublicDirectory", new object[1]{ (object) "DCIM" }))
+      {
+        string path = call.Call<string>("getPath");
+        if (File.Exists(str2) && Directory.Exists(path))
+        {
+          path += "/CyneRa";
+          Directory.CreateDirectory(path);
+          string destFileName = path + "/" + str1;
+          File.Move(str2, destFileName);
+          Debug.Log((object) ("Image moved to " + path));
+          AndroidJavaClass androidJavaClass = new AndroidJavaClass("android.content.Intent");
+          AndroidJavaObject androidJavaObject = new AndroidJavaObject("android.content.Intent", new object[0]);
+          androidJavaObject.Call<AndroidJavaObject>("setAction", new object[1]{ (object) androidJavaClass.GetStatic<string>("ACTION_MEDIA_SCANNER_SCAN_FILE") });
+          AndroidJavaObject fileObject = new AndroidJavaObject("java.io.File", new object[1]{ (object) destFileName });
+          AndroidJavaObject data = new AndroidJavaClass("android.net.Uri").CallStatic<AndroidJavaObject>("fromFile", new object[1]{ (object) fileObject });
+          androidJavaObject.Call<AndroidJavaObject>("setData", new object[1]{ (object) data });
+          MakerAssets.Activity.Call("sendBroadcast", (object) androidJavaObject);
+          CompleteStepsHandler.Instance.AdvanceCompleteStep();
+        }
+      }
+    }
+
+    public void TextureLoaded(Texture2D texture)
+    {
+      this.HideLoadingIndicator();
+      DesignInfo design = ShapeManager.Instance.GetDesign();
+      if (SocialManager.Instance.application == EnuApplication.Maker3D && design != null && (design.designType == EnuDesignType.Voxel && (UnityEngine.Object) Singleton<World>.Instance != (UnityEngine.Object) null))
+        Singleton<World>.Instance.CreateBlockerImage(texture);
+      else
+        this.FinishLoadingTexture(texture);
+    }
+
+    public void TextureLoadFailed(string error)
+    {
+      this.LoadTextureFromFile(string.Empty, error);
+    }
+
+    private void LoadTextureFromFile(string stringData)
+    {
+      this.LoadTextureFromFile(stringData, string.Empty);
+    }
+
+    private void LoadTextureFromFile(string stringData, string error = "")
+    {
+      this.HideLoadingIndicator();
+      if (stringData == string.Empty)
+      {
+        if (SocialManager.Instance.application == EnuApplication.Maker3D)
+        {
+          SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
+          PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? instance.GetTextValue("PopupTitle47") : instance.GetTextValue("PopupTitle49"), instance.GetTextValue("PopupContent34"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+        }
+        else
+          PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? "Load Pattern Error" : "Load Photo Error", string.IsNullOrEmpty(error) ? "File is not a valid texture." : error, "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+      }
+      else
+      {
+        string[] strArray = stringData.Split(new string[1]{ "?<picto>?" }, StringSplitOptions.None);
+        this.fileName = strArray[0];
+        if (strArray.Length > 1)
+        {
+          if (string.IsNullOrEmpty(this.fileName))
+          {
+            this.fileName = DateTime.Now.ToShortTimeString();
+          }
+          else
+          {
+            int length = this.fileName.LastIndexOf('.');
+            if (length > 0)
+              this.fileName = this.fileName.Substring(0, length);
+          }
+          string[] separator = strArray[1].Split(',');
+          char[] charArray = separator[1].ToCharArray();
+          byte[] bytes = Convert.FromBase64CharArray(charArray, 0, charArray.Length);
+          this.LoadTextureFromByteArray(bytes);
+        }
+        else
+        {
+          Texture2D texture = new Texture2D(0, 0);
+          WWW www = new WWW("file:///" + this.fileName);
+          www.LoadImageIntoTexture(texture);
+          if ((bool) ((UnityEngine.Object) texture) && texture.width > 8 && texture.height > 8)
+          {
+            texture.name = "LoadTextureFromFile " + this.fileName + " size: " + (object) texture.width + "x" + (object) texture.height;
+            if (this.currentInputType == FileInputType.Photo)
+            {
+              DesignInfo selectedDesign = DesignManager.Instance.selectedDesign;
+              if (selectedDesign != null)
+              {
+                int size = Math.Min(texture.width, texture.height);
+                Color[] pixels = texture.GetPixels((int) ((float) (texture.width - size) * 0.5f), (int) ((float) (texture.height - size) * 0.5f), size, size);
+                UnityEngine.Object.Destroy((UnityEngine.Object) texture);
+                texture = new Texture2D(size, size, TextureFormat.RGB24, false);
+                texture.SetPixels(pixels);
+                selectedDesign.currentPhotoTexture = texture;
+                SocialManager.Instance.AddDesignPhoto(selectedDesign.globalUID, texture.EncodeToJPG(), null, HandleSocialEvents.Instance.gameObject);
+              }
+            }
+          }
+          else if (SocialManager.Instance.application == EnuApplication.Maker3D)
+          {
+            SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
+            PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? instance.GetTextValue("PopupTitle47") : instance.GetTextValue("PopupTitle49"), instance.GetTextValue("PopupContent11"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+          }
+          else
+            PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? "Load Pattern Error" : "Load Photo Error", "Unknown error has occurred.", "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+        }
+      }
+    }
+
+    private void LoadTextureFromByteArray(byte[] bytes)
+    {
+      try
+      {
+        Texture2D texture = new Texture2D(0, 0);
+        if (texture.LoadImage(bytes) && texture.width > 8 && texture.height > 8)
+        {
+          this.FinishLoadingTexture(texture);
+        }
+        else if (SocialManager.Instance.application == EnuApplication.Maker3D)
+        {
+          SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
+          PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? instance.GetTextValue("PopupTitle47") : instance.GetTextValue("PopupTitle49"), instance.GetTextValue("PopupContent34"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+        }
+        else
+          PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? "Load Pattern Error" : "Load Photo Error", "File is not a valid texture.", "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+      }
+      catch (Exception)
+      {
+        if (SocialManager.Instance.application == EnuApplication.Maker3D)
+        {
+          SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
+          PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? instance.GetTextValue("PopupTitle47") : instance.GetTextValue("PopupTitle49"), instance.GetTextValue("PopupContent11"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+        }
+        else
+          PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? "Load Pattern Error" : "Load Photo Error", "Unknown error has occurred.", "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+      }
+    }
+
+    private void FinishLoadingTexture(Texture2D tex)
+    {
+      if (this.currentInputType != FileInputType.Photo)
+        return;
+      PopupManager.Instance.ShowImageEditor();
+      if ((UnityEngine.Object) ImageEditor.Instance != (UnityEngine.Object) null)
+        ImageEditor.Instance.SetTexture(tex);
+      tex.name = "DesignPhoto " + this.fileName + " size: " + (object) tex.width + "x" + (object) tex.height;
+    }
+
+    private void LoadMeshFromFile(string stringData)
+    {
+      this.LoadMeshFromFile(stringData, string.Empty);
+    }
+
+    private void LoadMeshFromFile(string stringData, string error = "")
+    {
+      this.HideLoadingIndicator();
+      if (stringData == string.Empty)
+      {
+        if (SocialManager.Instance.application == EnuApplication.Maker3D)
+        {
+          SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
+          PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle50"), string.IsNullOrEmpty(error) ? instance.GetTextValue("PopupContent35") : error, instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+        }
+        else
+          PopupManager.Instance.ShowInfoPopup("Load Shape Error", string.IsNullOrEmpty(error) ? "File is not a valid shape." : error, "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+      }
+      else
+      {
+        string[] strArray = stringData.Split(new string[1]{ "?<picto>?" }, StringSplitOptions.None);
+        this.fileName = strArray[0];
+        if (string.IsNullOrEmpty(this.fileName))
+        {
+          this.fileName = DateTime.Now.ToShortTimeString();
+        }
+        else
+        {
+          int length = this.fileName.LastIndexOf('.');
+          if (length > 0)
+            this.fileName = this.fileName.Substring(0, length);
+        }
+        string[] separator = strArray[1].Split(',');
+        char[] charArray = separator[1].ToCharArray();
+        byte[] bytes = Convert.FromBase64CharArray(charArray, 0, charArray.Length);
+        this.SvgToMesh(ref bytes, (string[]) null, true);
+      }
+    }
+
+    public void StlToMesh(string path, ref byte[] data, bool placeOnZPlane, string[] aTags, bool bIsInDrawer, bool bIsInToyDesignerDrawer, int userId = -1, int meshesToImportId = -1, bool beenScaled = false)
+    {
+      this.fileName = Path.GetFileNameWithoutExtension(path);
+      Mesh[] meshArray = STL.ImportMeshesFromData(data);
+      Mesh mesh = (Mesh) null;
+      foreach (Mesh mesh1 in meshArray)
+      {
+        if ((UnityEngine.Object) mesh == (UnityEngine.Object) null)
+        {
+          mesh = mesh1;
+          break;
+        }
+      }
+      this.MeshToMesh(path, mesh, placeOnZPlane, aTags, bIsInDrawer, bIsInToyDesignerDrawer, userId, meshesToImportId, beenScaled);
+    }
+
+    private void MeshToMesh(string path, Mesh mesh, bool placeOnZPlane, string[] aTags, bool bIsInDrawer, bool bIsInToyDesignerDrawer, int userId = -1, int meshesToImportId = -1, bool beenScaled = false)
+    {
+      DataModelMesh dataModelMesh = new DataModelMesh();
+      dataModelMesh.isOnServer = false;
+      dataModelMesh.uniqueID = SocialManager.Instance.GenerateGUID();
+      dataModelMesh.meshName = this.fileName;
+      dataModelMesh.localisedName = this.fileName;
+      dataModelMesh.isPublic = true;
+      dataModelMesh.meshType = DataModel.MeshType.STL;
+      foreach (string aTag in aTags)
+      {
+        DataModel.DataModelTag dataModelTag = new DataModel.DataModelTag();
+        dataModelTag.text = aTag;
+        dataModelTag.userID = SocialManager.Instance.m_nUserID;
+        dataModelTag.languageCode = SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode;
+        dataModelMesh.tagDatas.Add(dataModelTag);
+      }
+      dataModelMesh.isInDrawer = bIsInDrawer;
+      dataModelMesh.isInToyDesignerDrawer = bIsInToyDesignerDrawer;
+      dataModelMesh.attachmentPoints = new Vector3[0];
+      dataModelMesh.attachmentRotations = new Vector3[0];
+      Quaternion quaternion = Quaternion.Euler(0.0f, 0.0f, 0.0f);
+      dataModelMesh.uv = mesh.uv;
+      dataModelMesh.triangles = mesh.triangles;
+      dataModelMesh.vertices = mesh.vertices;
+      dataModelMesh.isBaseDataLoaded = true;
+      string str = path.Substring(path.LastIndexOf("."));
+      Texture2D tex = (Texture2D) null;
+      Texture2D texture2D1 = (Texture2D) null;
+      if (meshesToImportId != -1)
+      {
+        ProductCreator.waitingOnAddMesh = true;
+        DesignInfo canvasInfo = new DesignInfo();
+        canvasInfo.globalUID = dataModelMesh.uniqueID;
+        canvasInfo.designType = EnuDesignType.Shaper;
+        DataModelShape dataModelShape = DataModelShape.CreateShape(dataModelMesh.uniqueID, string.Empty, Vector3.zero, Vector3.one, -1);
+        dataModelShape.SetColor(new Color(0.4196079f, 0.3725490f, 0.3254902f, 1f), "_Color", 0.0f);
+        canvasInfo.shapeList.Add(dataModelShape);
+        MeshManager.Instance.AddMeshData(dataModelMesh);
+        DesignManager.Instance.ConfigureEditor(canvasInfo.designType, false);
+        ProductCreator.Instance.LoadDesign(canvasInfo.GetAnimationLength(), canvasInfo);
+      }
+      else
+      {
+        string path1 = path.Replace(str, "_smll.png");
+        FileInfo fileInfo1 = new FileInfo(path1);
+        if (fileInfo1.Exists)
+        {
+          FileStream fileStream = fileInfo1.OpenRead();
+          byte[] data = new byte[fileStream.Length];
+          int num1 = fileStream.Read(data, 0, data.Length);
+          fileStream.Close();
+          tex = new Texture2D(2, 2);
+          tex.LoadImage(data);
+        }
+        string path2 = path.Replace(str, "_lrg.png");
+        FileInfo fileInfo2 = new FileInfo(path2);
+        if (fileInfo2.Exists)
+        {
+          FileStream fileStream = fileInfo2.OpenRead();
+          byte[] data = new byte[fileStream.Length];
+          int num2 = fileStream.Read(data, 0, data.Length);
+          fileStream.Close();
+          texture2D1 = new Texture2D(2, 2);
+          texture2D1.LoadImage(data);
+        }
+      }
+      List<string> stringList = new List<string>();
+      using (List<DataModel.DataModelTag>.Enumerator enumerator = dataModelMesh.tagDatas.GetEnumerator())
+      {
+        while (enumerator.MoveNext())
+          stringList.Add(enumerator.Current.text);
+      }
+      SocialManager.Instance.AddMesh(dataModelMesh.uniqueID, dataModelMesh.meshName, dataModelMesh.localisedDescription, dataModelMesh.cost, dataModelMesh.isPublic, dataModelMesh.isInDrawer, dataModelMesh.isInToyDesignerDrawer, dataModelMesh.isInVoxelDrawer, dataModelMesh.meshType, string.Join(",", stringList.ToArray()), dataModelMesh.DoSerializeBase(), (UnityEngine.Object) tex != (UnityEngine.Object) null ? tex.EncodeToJPG() : (byte[]) null, (UnityEngine.Object) texture2D1 != (UnityEngine.Object) null ? texture2D1.EncodeToJPG() : (byte[]) null, false, userId, beenScaled, meshesToImportId, SocialManager.Instance.gameObject);
+    }
+
+    private void SvgToMesh(ref byte[] data, string[] aTags, bool bIsInDrawer)
+    {
+      GameObject GO = new GameObject(this.fileName);
+      GO.transform.localScale = Vector3.one;
+      RageSvgIn rageSvgIn = GO.AddComponent<RageSvgIn>();
+      rageSvgIn.AntialiasWidth = 0.0f;
+      string str = Encoding.Default.GetString(data);
+      if (rageSvgIn.ImportData(ref str))
+      {
+        PopupManager.SetLayer(GO, 1);
+        RageSpline[] componentsInChildren = GO.GetComponentsInChildren<RageSpline>();
+        if (componentsInChildren.Length > 0)
+        {
+          if (componentsInChildren.Length == 1)
+          {
+            DataModelMesh dataModelMesh = new DataModelMesh();
+            dataModelMesh.isOnServer = false;
+            dataModelMesh.isInDrawer = bIsInDrawer;
+            dataModelMesh.uniqueID = SocialManager.Instance.GenerateGUID();
+            dataModelMesh.meshName = this.fileName;
+            dataModelMesh.isBaseDataLoaded = true;
+            dataModelMesh.modificationDate = DateTime.Now;
+            foreach (string aTag in aTags ?? new string[0])
+            {
+              DataModel.DataModelTag dataModelTag = new DataModel.DataModelTag();
+              dataModelTag.text = aTag;
+              dataModelTag.userID = SocialManager.Instance.m_nUserID;
+              dataModelTag.languageCode = SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode;
+              dataModelMesh.tagDatas.Add(dataModelTag);
+            }
+            MeshManager.Instance.AddMeshData(dataModelMesh);
+            RageSpline rageSpline = componentsInChildren[0];
+            dataModelMesh.isFilled = rageSpline.GetFill() != RageSpline.Fill.none;
+            dataModelMesh.vertexCount = rageSpline.GetVertexCount();
+            dataModelMesh.vertices = new Vector3[rageSpline.rageMeshVerts.Length];
+            for (int index = 0; index < rageSpline.rageMeshVerts.Length; ++index)
+              dataModelMesh.vertices[index] = rageSpline.transform.TransformPoint(rageSpline.rageMeshVerts[index]);
+            dataModelMesh.uv = new Vector2[dataModelMesh.vertices.Length];
+            dataModelMesh.triangles = new int[rageSpline.rageMeshTris.Length];
+            for (int index = 0; index < rageSpline.rageMeshTris.Length; ++index)
+              dataModelMesh.triangles[index] = rageSpline.rageMeshTris[index];
+            RageSplinePoint[] points1 = rageSpline.spline.points;
+            dataModelMesh.points = new Vector3[points1.Length];
+            dataModelMesh.controls = new Vector3[points1.Length * 2];
+            dataModelMesh.natural = new bool[points1.Length];
+            for (int index = 0; index < points1.Length; ++index)
+            {
+              RageSplinePoint rageSplinePoint = points1[index];
+              dataModelMesh.points[index] = rageSplinePoint.point;
+              dataModelMesh.controls[index * 2] = rageSplinePoint.inCtrl;
+              dataModelMesh.controls[index * 2 + 1] = rageSplinePoint.outCtrl;
+              dataModelMesh.natural[index] = rageSplinePoint.natural;
+            }
+            RuntimeEditor.UVGeneratingAndMeshShrink(ref dataModelMesh.vertices, ref dataModelMesh.uv, (double) rageSpline.extrudeDepth > 0.0, false);
+            dataModelMesh.ExtractOutlinePoints();
+            dataModelMesh.Save(true, true, false, false);
+            if (bIsInDrawer)
+              PopulateAssets.Instance.AddNewShape(dataModelMesh.uniqueID, string.Empty);
+            ShapeManager.Instance.AddAndSelectShape(Vector3.zero, dataModelMesh.uniqueID, true, false);
+            ShapeExplorer.Instance.Close();
+            if (SocialManager.Instance.application == EnuApplication.Maker3D)
+            {
+              SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
+              PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle52"), instance.GetTextValue("PopupContent37"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+            }
+            else
+              PopupManager.Instance.ShowInfoPopup("Import New Shape", "New shape has been added to your drawer.", "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+          }
+          else
+          {
+            List<RageSpline> rageSplineList = new List<RageSpline>((IEnumerable<RageSpline>) componentsInChildren);
+            rageSplineList.Sort((Comparison<RageSpline>) ((g1, g2) => g2.transform.position.z.CompareTo(g1.transform.position.z)));
+            ShapeManager.Instance.selectedShapes.Clear();
+            List<GameObject> gameObjectList = new List<GameObject>();
+            Bounds[] bounds = new Bounds[componentsInChildren.Length];
+            Vector3 defaultPos = new Vector3(100f, 100f, 0.0f);
+            for (int index = 0; index < rageSplineList.Count; ++index)
+            {
+              DataModelMesh dataModelMesh = new DataModelMesh();
+              dataModelMesh.isOnServer = false;
+              dataModelMesh.uniqueID = SocialManager.Instance.GenerateGUID();
+              dataModelMesh.meshName = this.fileName + (object) index;
+              dataModelMesh.isBaseDataLoaded = true;
+              dataModelMesh.modificationDate = DateTime.Now;
+              MeshManager.Instance.AddMeshData(dataModelMesh);
+              RageSpline rageSpline = rageSplineList[index];
+              dataModelMesh.isFilled = rageSpline.GetFill() != RageSpline.Fill.none;
+              dataModelMesh.vertexCount = rageSpline.GetVertexCount();
+              dataModelMesh.vertices = new Vector3[rageSpline.rageMeshVerts.Length];
+              for (int vertexIndex = 0; vertexIndex < rageSpline.rageMeshVerts.Length; ++vertexIndex)
+                dataModelMesh.vertices[vertexIndex] = rageSpline.transform.TransformPoint(rageSpline.rageMeshVerts[vertexIndex]);
+              dataModelMesh.uv = new Vector2[dataModelMesh.vertices.Length];
+              dataModelMesh.triangles = new int[rageSpline.rageMeshTris.Length];
+              for (int index1 = 0; index1 < rageSpline.rageMeshTris.Length; ++index1)
+                dataModelMesh.triangles[index1] = rageSpline.rageMeshTris[index1];
+              RageSplinePoint[] points2 = rageSpline.spline.points;
+              dataModelMesh.points = new Vector3[points2.Length];
+              dataModelMesh.controls = new Vector3[points2.Length * 2];
+              dataModelMesh.natural = new bool[points2.Length];
+              for (int index2 = 0; index2 < points2.Length; ++index2)
+              {
+                RageSplinePoint rageSplinePoint = points2[index2];
+                dataModelMesh.points[index2] = rageSplinePoint.point;
+                dataModelMesh.controls[index2 * 2] = rageSplinePoint.inCtrl;
+                dataModelMesh.controls[index2 * 2 + 1] = rageSplinePoint.outCtrl;
+                dataModelMesh.natural[index2] = rageSplinePoint.natural;
+              }
+              Bounds bounds1 = RuntimeEditor.UVGeneratingAndMeshShrink(ref dataModelMesh.vertices, ref dataModelMesh.uv, (double) rageSpline.extrudeDepth > 0.0, true);
+              bounds[index] = bounds1;
+              dataModelMesh.ExtractOutlinePoints();
+              dataModelMesh.Save(true, true, false, false);
+              PopulateAssets.Instance.AddNewShape(dataModelMesh.uniqueID, string.Empty);
+              ShapeManager.Instance.AddAndSelectShape(defaultPos, dataModelMesh.uniqueID, true, false);
+              GameObject gameObject = ShapeManager.Instance.selectedShapes[0];
+              gameObjectList.Add(gameObject);
+              if (dataModelMesh.isFilled)
+              {
+                if (rageSpline.GetFill() == RageSpline.Fill.solid)
+                  gameObject.GetComponent<ViewShape>().SetColor("_Color", rageSpline.GetFillColor1(), 0.0f, true);
+                else
+                {
+                  gameObject.GetComponent<ViewShape>().SetColor("_Color", rageSpline.GetFillColor1(), 0.0f, true);
+                  gameObject.GetComponent<ViewShape>().SetColor("_Color2", rageSpline.GetFillColor2(), 0.0f, true);
+                }
+              }
+              else
+                gameObject.GetComponent<ViewShape>().SetColor("_Color", rageSpline.GetOutlineColor1(), 0.0f, true);
+              ShapeManager.Instance.selectedShapes.Add(gameObject);
+            }
+            Bounds bounds2 = bounds[0];
+            for (int index = 1; index < bounds.Length; ++index)
+              bounds2.Encapsulate(bounds[index]);
+            float num1 = Mathf.Max(bounds2.size.x, bounds2.size.y);
+            for (int index = 0; index < gameObjectList.Count; ++index)
+            {
+              Bounds bounds3 = bounds[index];
+              float num2 = Mathf.Max(bounds3.size.x, bounds3.size.y);
+              float num3 = num2 / num1;
+              float x = 20f * ((bounds3.center.x - bounds2.center.x) / num1);
+              float y = 20f * (bounds3.center.y - bounds2.center.y) / num1;
+              ViewShape component = gameObjectList[index].GetComponent<ViewShape>();
+              if (!float.IsNaN(num3))
+              {
+                component.Scale(defaultPos, new Vector3(num3, num3, 1f), true, ShapeManager.Instance.CurrentTime);
+                component.Move(new Vector3(x, y, 0.0f) - defaultPos, ShapeManager.Instance.CurrentTime, true, true);
+              }
+              ShapeManager.Instance.selectedShapes.Clear();
+              ShapeManager.Instance.selectedShapes.Add(gameObjectList[index]);
+              ShapeManager.Instance.ResetRaise(true);
+            }
+            ShapeExplorer.Instance.Close();
+            if (SocialManager.Instance.application == EnuApplication.Maker3D)
+            {
+              SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
+              PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle52"), instance.GetTextValue("PopupContent37"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+            }
+            else
+              PopupManager.Instance.ShowInfoPopup("Import New Shape", "New shape has been added to your drawer.", "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+          }
+        }
+      }
+      else if (SocialManager.Instance.application == EnuApplication.Maker3D)
+      {
+        SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
+        PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle50"), instance.GetTextValue("PopupContent39"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+      }
+      else
+        PopupManager.Instance.ShowInfoPopup("Load Shape Error", "Could not load the shape data.", "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+      UnityEngine.Object.Destroy((UnityEngine.Object) GO);
+    }
+
+    public IEnumerator LoadLocalDesigns()
+    {
+      List<DesignInfo> canvasSaveInfo = new List<DesignInfo>();
+      DirectoryInfo dirInfo = new DirectoryInfo(MakerAssets.PATH_DESIGNS);
+      FileInfo[] files = dirInfo.GetFiles("*.psv");
+      long startTime = DateTime.Now.Ticks;
+      foreach (FileInfo fileInfo in files)
+      {
+        byte[] data = (byte[]) null;
+        try
+        {
+          FileStream fileStream = fileInfo.OpenRead();
+          data = new byte[fileInfo.Length];
+          int num = fileStream.Read(data, 0, data.Length);
+          fileStream.Close();
+        }
+        catch (Exception ex)
+        {
+          Debug.Log((object) ("Error reading file " + fileInfo.FullName + " exception " + ex.ToString()));
+        }
+        if (data != null)
+        {
+          DesignInfo designInfo = new DesignInfo();
+          designInfo.Deserialize(data);
+          designInfo.fileName = fileInfo.FullName;
+          if (designInfo.isDataLoaded && designInfo.shapeList.Count == 0 && (designInfo.doodleData == null && designInfo.otherData == string.Empty) && designInfo.heroData == null)
+            designInfo.isDataLoaded = false;
+          if (designInfo.authorID == SocialManager.Instance.m_nUserID || designInfo.authorID == 0 || (designInfo.authorID == SocialManager.Instance.m_nDefaultUserID || designInfo.authorID == -1))
+            canvasSaveInfo.Add(designInfo);
+          else if (SocialManager.Instance.m_nUserID > 0 && SocialManager.Instance.m_nUserID != SocialManager.Instance.m_nDefaultUserID)
+            this.DeleteCanvas(designInfo);
+          if (DateTime.Now.Ticks - startTime > 200000L)
+          {
+            yield return (object) null;
+            startTime = DateTime.Now.Ticks;
+          }
+        }
+      }
+      DesignManager.Instance.localDesignList = canvasSaveInfo;
+    }
+
+    public void GetListOfLocalMeshesToImport(DataModel.MeshType meshType, out string[] fileNames)
+    {
+      List<DataModelMesh> dataModelMeshList = new List<DataModelMesh>();
+      DirectoryInfo directoryInfo = new DirectoryInfo(Application.persistentDataPath);
+      FileInfo[] fileInfoArray = meshType != DataModel.MeshType.SVG ? directoryInfo.GetFiles("*.stl") : directoryInfo.GetFiles("*.svg");
+      fileNames = new string[fileInfoArray.Length];
+      for (int index = 0; index < fileInfoArray.Length; ++index)
+        fileNames[index] = fileInfoArray[index].Name;
+    }
+
+    public IEnumerator LoadLocalMeshes()
+    {
+      List<DataModelMesh> savedMeshList = new List<DataModelMesh>();
+      FileInfo[] metadataFiles = new DirectoryInfo(MakerAssets.PATH_MESHES).GetFiles("*.mshmeta");
+      if (metadataFiles.Length == 0)
+        PlayerPrefs.SetString("LastMeshInfoUpdateForCurrentUser", string.Empty);
+      long startTime = DateTime.Now.Ticks;
+      foreach (FileInfo f in metadataFiles)
+      {
+        FileStream reader = f.OpenRead();
+        DataModelMesh mesh = new DataModelMesh();
+        byte[] data = new byte[f.Length];
+        int num = reader.Read(data, 0, data.Length);
+        reader.Close();
+        mesh.DoDeserializeMetadata(data);
+        savedMeshList.Add(mesh);
+        if (DateTime.Now.Ticks - startTime > 200000L)
+        {
+          yield return (object) null;
+          startTime = DateTime.Now.Ticks;
+        }
+      }
+      MeshManager.Instance.localMeshList = savedMeshList;
+    }
+
+    public void DeleteCanvas(DesignInfo canvasInfo)
+    {
+      if (SocialManager.Instance.isImageMaker)
+        return;
+      FileInfo fileInfo1 = new FileInfo(MakerAssets.PATH_DESIGNS + canvasInfo.globalUID + "_thumb.png");
+      if (fileInfo1.Exists)
+        fileInfo1.Delete();
+      FileInfo fileInfo2 = new FileInfo(MakerAssets.PATH_DESIGNS + canvasInfo.globalUID + "_thumb.jpg");
+      if (fileInfo2.Exists)
+        fileInfo2.Delete();
+      FileInfo fileInfo3 = new FileInfo(MakerAssets.PATH_DESIGNS + canvasInfo.globalUID + ".png");
+      if (fileInfo3.Exists)
+        fileInfo3.Delete();
+      FileInfo fileInfo4 = new FileInfo(MakerAssets.PATH_DESIGNS + canvasInfo.globalUID + ".jpg");
+      if (fileInfo4.Exists)
+        fileInfo4.Delete();
+      FileInfo fileInfo5 = new FileInfo(!string.IsNullOrEmpty(canvasInfo.fileName) ? canvasInfo.fileName : MakerAssets.PATH_DESIGNS + canvasInfo.globalUID + ".psv");
+      if (!fileInfo5.Exists)
+        return;
+      fileInfo5.Delete();
+    }
+
+    public static AndroidJavaObject Activity
+    {
+      get
+      {
+        try
+        {
+          if (MakerAssets._activity == null)
+            MakerAssets._activity = new AndroidJavaClass("com.unity3d.player.UnityPlayer").GetStatic<AndroidJavaObject>("currentActivity");
+        }
+        catch (Exception ex)
+        {
+          Debug.LogWarning((object) ex.Message);
+        }
+        return MakerAssets._activity;
+      }
+    }
+
+    private void OpenGallery()
+    {
+      MakerAssets.CallActivityFunction("Launch");
+    }
+
+    public static string GetStaticFieldFromAndroid(string fieldName, string fieldSignature)
+    {
+      IntPtr num1 = AndroidJNI.FindClass("com.cynera.cynera.CyneRaActivity");
+      IntPtr num2 = AndroidJNI.GetStaticFieldID(num1, fieldName, fieldSignature);
+      string staticStringField = AndroidJNI.GetStaticStringField(num1, num2);
+      Debug.Log((object) ("class " + (object) num1 + " field id =" + (object) num2 + " uriData" + staticStringField));
+      return staticStringField;
+    }
+
+    public static void CallActivityFunction(string methodName, params object[] args)
+    {
+      if (Application.platform != RuntimePlatform.Android || MakerAssets.Activity == null)
+        return;
+      MakerAssets.Activity.Call("runOnUiThread", (object) new AndroidJavaRunnable((() => MakerAssets.Activity.Call(methodName, args))));
+    }
+
+    public static AndroidJavaObject Texture2DToAndroidBitmap(Texture2D texture2D)
+    {
+      byte[] bytes = texture2D.EncodeToPNG();
+      using (AndroidJavaClass bitmapFactory = new AndroidJavaClass("android.graphics.BitmapFactory"))
+        return bitmapFactory.CallStatic<AndroidJavaObject>("decodeByteArray", (object) bytes, (object) 0, (object) bytes.Length);
+    }
+
+    public void ReceiveImagePath(string path)
+    {
+      if (path == string.Empty)
+        this.PickerCancelled();
+      else
+        this.ImagePickerChoseImage(path);
+    }
+
+    public void ConfirmSTLPurchasePopup(string sButton)
+    {
+      if (sButton == "center")
+      {
+        if (InAppPurchaseManager.Instance.initialized)
+        {
+          OpenIABEventManager.queryInventorySucceededEvent -= new Action<OnePF.Inventory>(this.OnQueryInventorySucceeded);
+          OpenIABEventManager.queryInventoryFailedEvent -= new Action<string>(this.OnQueryInventoryFailed);
+          OpenIABEventManager.purchaseSucceededEvent -= new Action<Purchase>(this.OnPurchaseSucceded);
+          OpenIABEventManager.purchaseFailedEvent -= new Action<int, string>(this.OnPurchaseFailed);
+          OpenIABEventManager.queryInventorySucceededEvent += new Action<OnePF.Inventory>(this.OnQueryInventorySucceeded);
+          OpenIABEventManager.queryInventoryFailedEvent += new Action<string>(this.OnQueryInventoryFailed);
+          OpenIABEventManager.purchaseSucceededEvent += new Action<Purchase>(this.OnPurchaseSucceded);
+          OpenIABEventManager.purchaseFailedEvent += new Action<int, string>(this.OnPurchaseFailed);
+          OpenIAB.queryInventory();
+        }
+        else
+          PopupManager.Instance.ShowInfoPopup("Not found", "Sorry, but there was a problem with your purchase. Please email info@support.example for help.", "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+      }
+      else
+      {
+        if (!(sButton == "left"))
+          return;
+        if (InAppPurchaseManager.Instance.initialized)
+        {
+          OpenIABEventManager.queryInventorySucceededEvent -= new Action<OnePF.Inventory>(this.OnQueryInventorySucceeded);
+          OpenIABEventManager.queryInventoryFailedEvent -= new Action<string>(this.OnQueryInventoryFailed);
+          OpenIABEventManager.purchaseSucceededEvent -= new Action<Purchase>(this.OnPurchaseSucceded);
+          OpenIABEventManager.purchaseFailedEvent -= new Action<int, string>(this.OnPurchaseFailed);
+          OpenIABEventManager.queryInventorySucceededEvent += new Action<OnePF.Inventory>(this.OnQueryInventorySucceeded);
+          OpenIABEventManager.queryInventoryFailedEvent += new Action<string>(this.OnQueryInventoryFailed);
+          OpenIABEventManager.purchaseSucceededEvent += new Action<Purchase>(this.OnPurchaseSucceded);
+          OpenIABEventManager.purchaseFailedEvent += new Action<int, string>(this.OnPurchaseFailed);
+          OpenIAB.purchaseProduct(PopupManager.Instance.currentPopupData, "Payload");
+        }
+        else
+          PopupManager.Instance.ShowInfoPopup("Not found", "Sorry, but there was a problem with your purchase. Please email info@support.example for help.", "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+      }
+    }
+
+    private void OnQueryInventorySucceeded(OnePF.Inventory inventory)
+    {
+      if (PopupManager.Instance.currentPopupData != string.Empty)
+      {
+        if (SocialManager.Instance.application == EnuApplication.Maker3D)
+        {
+          SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
+          PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle55"), instance.GetTextValue("PopupContent41"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+        }
+        else
+          PopupManager.Instance.ShowInfoPopup("Not found", "Sorry, but your purchase for this module wasn't found. Please email info@support.example for help if there has been an error.", "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+      }
+    }
+
+    private void OnQueryInventoryFailed(string error)
+    {
+    }
+
+    private void OnPurchaseSucceded(Purchase purchase)
+    {
+      this.SetSTLExportFlags(purchase.Sku);
+    }
+
+    private void OnPurchaseFailed(int num, string error)
+    {
+    }
+
+    public void SetSTLExportFlags(string productID)
+    {
+      if (productID == "STLKeychain" || productID == "stl.keychain")
+        SocialManager.Instance.m_bCanExportKeychain = true;
+      else if (productID == "STLAvatar" || productID == "stl.avatar")
+        SocialManager.Instance.m_bCanExportAvatar = true;
+      else if (productID == "STLDoodler" || productID == "stl.doodler")
+        SocialManager.Instance.m_bCanExportDoodler = true;
+      else if (productID == "STLVoxel" || productID == "stl.voxel")
+        SocialManager.Instance.m_bCanExportBlocker = true;
+      else if (productID == "STLToyDesigner" || productID == "stl.toydesigner")
+        SocialManager.Instance.m_bCanExportToyDesigner = true;
+      else if (productID == "STLGears" || productID == "stl.gears")
+        SocialManager.Instance.m_bCanExportGears = true;
+      SocialManager.Instance.SetExportFlags(SocialManager.Instance.m_bCanExportKeychain, SocialManager.Instance.m_bCanExportDoodler, SocialManager.Instance.m_bCanExportAvatar, SocialManager.Instance.m_bCanExportBlocker, SocialManager.Instance.m_bCanExportToyDesigner, SocialManager.Instance.m_bCanExportGears, HandleSocialEvents.Instance.gameObject);
+      if (PopupManager.Instance.currentPopupData == null || !PopupManager.Instance.currentPopupData.Contains(productID))
+        return;
+      PopupManager.Instance.ShowTextInputPopup(EnuTextInputPopupType.SendSTLEmail, PopupType.enter_email);
+      PopupManager.Instance.currentPopupData = string.Empty;
+    }
+  }

@@ -1,0 +1,8 @@
+public class MeshToImport
+{
+    public int id;
+    public string filename;
+    public int userId;
+    public string path;
+
+}
