@@ -11,7 +11,8 @@ namespace DataModel
 		[ProtoEnum]
 		Vertical	=	0,
 		[ProtoEnum]
-		Horizontal	=	1
+		Horizontal	=	1,
+		GO_HORIZONTAL	=	Horizontal
 	}
 	
 }

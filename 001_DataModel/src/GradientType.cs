@@ -13,6 +13,9 @@ namespace DataModel
 		[ProtoEnum]
 		Linear			    =	1,
 		[ProtoEnum]
-		Radial			    =	2
+		Radial			    =	2,
+		GT_NO_COLOR			=	None,
+		GT_2_COLOR_GRADIENT	=	Linear,
+		GT_RADIAL			=	Radial
 	}	
 }

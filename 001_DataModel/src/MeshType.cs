@@ -3,8 +3,7 @@ using ProtoBuf;
 namespace DataModel
 {
 	/// <summary>
-	/// Stored by number, so never change an existing value. Hero part types start at 100; 4–99 are
-	/// unused here.
+	/// Stored by number, so never change an existing value. Hero part types start at 100.
 	/// </summary>
 	[ProtoContract]
 	public enum MeshType
@@ -44,7 +43,42 @@ namespace DataModel
 		[ProtoEnum]
 		HeroPose			= 112,
 		[ProtoEnum]
-		HeroSkin            = 113
+		HeroSkin            = 113,
+
+		// Names the code uses for the types above, and the types it adds.
+		BezierClosed		= Spline,
+		PolyClosed			= Polygon,
+		METASHAPE_GEAR		= Gear,
+		Gears				= Gear,
+		GearCustom			= Gear,
+		T_3D_VOXEL			= Voxel,
+		VoxelMesh			= Voxel,
+		Capture				= Voxel,
+		HeroHand			= HeroRightHand,
+		HeroBackground		= HeroCostume,
+		[ProtoEnum]
+		Cube				= 4,
+		T_2D_SHAPE			= Cube,
+		Shape				= Cube,
+		[ProtoEnum]
+		Model				= 5,
+		ThreeDimensional	= Model,
+		T_3D_WALL			= Model,
+		STL					= Model,
+		Custom				= Model,
+		[ProtoEnum]
+		TwoDimensional		= 6,
+		Plane				= TwoDimensional,
+		[ProtoEnum]
+		SVG					= 7,
+		[ProtoEnum]
+		Doodle				= 8,
+		[ProtoEnum]
+		Tone				= 9,
+		[ProtoEnum]
+		Text				= 10,
+		[ProtoEnum]
+		Hero				= 99
 	}
 	
 }

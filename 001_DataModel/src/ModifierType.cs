@@ -25,7 +25,16 @@ namespace DataModel
 		[ProtoEnum]
 		Melt = 7,
 		[ProtoEnum]
-		SubtractOthers = 8
+		SubtractOthers = 8,
+
+		// Names the code uses for the boolean (CSG) modifiers above.
+		MT_NONE = None,
+		Additive = None,
+		MT_RING = Intersect,
+		CSGIntersect = Intersect,
+		MT_SPHERIFY = Subtract,
+		CSGSubtract = Subtract,
+		Subtractive = Subtract
 	}
 	
 }

@@ -550,6 +550,72 @@ public partial class DataModelShape
     }
 
     /// <summary>
+    /// The keyframe pair that governs fTime and the blend factor between them, as GetPosition
+    /// works it out. Outside the keyframe range both are the clamped keyframe and the factor is 0.
+    /// </summary>
+    void GetBlendKeyframes(float fTime, out DataKeyframe from, out DataKeyframe to, out float fLerpFactor)
+    {
+        int nKeyframeIndex;
+        bool bEnclosed;
+        GetKeyframeIndex(fTime, false, out nKeyframeIndex, out bEnclosed);
+        to = modelBase.keyframes[nKeyframeIndex];
+        from = to;
+        fLerpFactor = 0f;
+        if (bEnclosed)
+        {
+            from = modelBase.keyframes[nKeyframeIndex - 1];
+            fLerpFactor = (fTime - from.time) / (to.time - from.time);
+        }
+    }
+
+    /// <summary>
+    /// Position, rotation and scale at fTime, plus the shear as the matrix that is applied to the
+    /// mesh vertices before the scale.
+    /// </summary>
+    public void GetTransformComponents(float fTime, out Vector3 vPosition, out float fRotation, out Vector3 vScale, out Matrix4x4 shearMatrix)
+    {
+        vPosition = GetPosition(fTime);
+        fRotation = GetRotation(fTime);
+        vScale = GetScale(fTime);
+        shearMatrix = GetShearMatrix(GetShear(fTime));
+    }
+
+    /// <summary>
+    /// Every animated value of the shape at fTime, blended between the keyframes around it. The
+    /// snap rotation comes back as Euler angles.
+    /// </summary>
+    public void GetComponents(float fTime, out Vector3 vPosition, out float fRotation, out Vector3 vScale, out Matrix4x4 shearMatrix,
+        out Color colorMain, out Color colorSecondary, out Color colorOutline, out Color colorGradient, out Color colorTexGradient,
+        out float fTexScaleX, out float fTexScaleY, out float fTexOffsetX, out float fTexOffsetY, out float fGradBound, out float fGradTexBound,
+        out float fOutlineWidth, out Vector3 vSnapRotation, out float fMetallic, out float fSmoothness, out float fNormalStrength)
+    {
+        GetTransformComponents(fTime, out vPosition, out fRotation, out vScale, out shearMatrix);
+        vSnapRotation = GetSnapRotation(fTime).eulerAngles;
+
+        DataKeyframe from;
+        DataKeyframe to;
+        float t;
+        GetBlendKeyframes(fTime, out from, out to, out t);
+
+        colorMain = SerializableColorToColor32(LerpColor(from.colorPrimary, to.colorPrimary, t));
+        colorSecondary = SerializableColorToColor32(LerpColor(from.colorSecondary, to.colorSecondary, t));
+        colorOutline = SerializableColorToColor32(LerpColor(from.colorOutline, to.colorOutline, t));
+        colorGradient = SerializableColorToColor32(LerpColor(from.colorGradient, to.colorGradient, t));
+        colorTexGradient = SerializableColorToColor32(LerpColor(from.colorTexGradient, to.colorTexGradient, t));
+
+        fTexScaleX = Mathf.Lerp(from.texScaleX, to.texScaleX, t);
+        fTexScaleY = Mathf.Lerp(from.texScaleY, to.texScaleY, t);
+        fTexOffsetX = Mathf.Lerp(from.texOffsetX, to.texOffsetX, t);
+        fTexOffsetY = Mathf.Lerp(from.texOffsetY, to.texOffsetY, t);
+        fGradBound = Mathf.Lerp(from.gradRamp, to.gradRamp, t);
+        fGradTexBound = Mathf.Lerp(from.gradTexRamp, to.gradTexRamp, t);
+        fOutlineWidth = Mathf.Lerp(from.outlineWidth, to.outlineWidth, t);
+        fMetallic = Mathf.Lerp(from.metallic, to.metallic, t);
+        fSmoothness = Mathf.Lerp(from.smoothness, to.smoothness, t);
+        fNormalStrength = Mathf.Lerp(from.normalStrength, to.normalStrength, t);
+    }
+
+    /// <summary>
     /// Builds the shape matrix as translate, rotate, scale, then shear. Shear is applied first to
     /// the mesh. Outside Maker3D the depth is flattened, with Z position set to 0 and Z scale set
     /// to 1.
@@ -765,7 +831,7 @@ public partial class DataModelShape
         modelBase.keyframes[nKeyframeIndex].shearY = vShear.y;        
     }
 
-    public void SetColor(Color color, string colorName, float fTime)
+    public void SetColor(Color color, string colorName, float fTime = 0)
     {
         int nKeyframeIndex;
         bool bEnclosed;

@@ -4,7 +4,7 @@ using System.IO;
 using ProtoBuf;
 using DataModel;
 using Shapes;
-using Comment;
+using static Comment;
 using System.Linq;
 using System;
 using Character;

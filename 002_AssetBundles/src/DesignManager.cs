@@ -2275,7 +2275,7 @@ public class DesignManager : MonoBehaviour
     /// panels are shown only to the design owner and never in a competition. Voxel is the only type
     /// that shows base-bounds bars and keeps the out-of-bounds marker.
     /// </summary>
-    public void ConfigureEditor(EnuDesignType designType, bool isDesignOwner)
+    public void ConfigureEditor(EnuDesignType designType, bool isDesignOwner = true)
     {
         ownerOfCurrentDesign = isDesignOwner;
         
@@ -2499,7 +2499,7 @@ public class DesignManager : MonoBehaviour
         }
     }
         
-    public void StartGoToEditor(string action, GameObject button, bool showChallengeDescription = false)
+    public void StartGoToEditor(string action, GameObject button = null, bool showChallengeDescription = false)
     {
         StartCoroutine(GoToEditor(action, button, showChallengeDescription));
     }

@@ -369,11 +369,11 @@ public class HandleSocialEvents : MonoBehaviour
                     if (SocialManager.Instance.application == EnuApplication.Maker3D)
                     {
                         LanguageManager lm = LanguageManager.Instance;
-                        PopupManager.Instance.ShowYesNoPopup(lm.GetTextValue("DialogTitle17"), lm.GetTextValue("DialogContent29"), lm.GetTextValue("ButtonGoOffline"), lm.GetTextValue("ButtonWait"), gameObject, "CancelDataRetrieval", PopupType.message, 10.0f, false);
+                        PopupManager.Instance.ShowYesNoPopup(lm.GetTextValue("DialogTitle17"), lm.GetTextValue("DialogContent29"), lm.GetTextValue("ButtonGoOffline"), lm.GetTextValue("ButtonWait"), gameObject, "CancelDataRetrieval", PopupType.message, 10, false);
                     }
                     else
                     {
-                        PopupManager.Instance.ShowYesNoPopup("Slow Connection", "It is taking a while to retrieve your data. Do you want to keep waiting, or proceed in offline mode?", "Go Offline", "Wait", gameObject, "CancelDataRetrieval", PopupType.message, 10.0f, false);
+                        PopupManager.Instance.ShowYesNoPopup("Slow Connection", "It is taking a while to retrieve your data. Do you want to keep waiting, or proceed in offline mode?", "Go Offline", "Wait", gameObject, "CancelDataRetrieval", PopupType.message, 10, false);
                     }
                     LoginRegistationManagerNew.Instance.HideLoadingIndicator();
                     PopupManager.Instance.currentPopupData = "SlowConnectionOnLogin";
@@ -3793,7 +3793,7 @@ public class HandleSocialEvents : MonoBehaviour
 
 
     //--------------------------------------------------
-    public void SaveChanges(DesignInfo canvasInfo, bool bIsAutoSave, float fSnapshotTime)
+    public void SaveChanges(DesignInfo canvasInfo, bool bIsAutoSave, float fSnapshotTime = 0)
     {
         if (!DesignManager.Instance.ListContainsDesign(DesignManager.Instance.ownedDesigns, canvasInfo.globalUID))
         {

@@ -215,7 +215,7 @@ public class MaskedMakers : MonoBehaviour
 	/// The character must be exactly "boy" or "girl"; any other value only hides bubbles, and only
 	/// when clearExisting is set.
 	/// </summary>
-	public void SaySomething(string character, string text, bool clearExisting)
+	public void SaySomething(string character, string text, bool clearExisting = true)
 	{
 		// Set default speech bubble info 
 		//

@@ -492,7 +492,7 @@ public class MeshManager : MonoBehaviour {
     CheckMeshSyncRequired(serverOwnedMeshesHash, false);
   }
 
-  public void CheckMeshSyncRequired(string ownedMeshesHash, bool fromServer)
+  public void CheckMeshSyncRequired(string ownedMeshesHash, bool fromServer = true)
   {
     if (fromServer)
     {

@@ -191,16 +191,16 @@ public class NotificationsManager : MonoBehaviour {
 	                                               	string type, 
 	                                               	string icon_url, 
 													string text, 
-	                                               	string text_argument, 
-													string target_design_uid,
+	                                               	string text_argument = "", 
+													string target_design_uid = "",
 
-													string message,
-													string message_argument,
-													string message_argument_2,
+													string message = "",
+													string message_argument = "",
+													string message_argument_2 = "",
 
-													int tokens,
+													int tokens = 0,
 
-													bool isLocalized,
+													bool isLocalized = false,
 
 	                                               	string location = "") {
 

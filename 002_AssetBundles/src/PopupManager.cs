@@ -203,7 +203,7 @@ public class PopupManager : MonoBehaviour
 		}
 	}
 
-	public GameObject ShowInfoPopup(string sTitle, string sMessage, string sButtonLabel, GameObject responseReceiver, string sResponseMessage, bool withLicense = false, PopupType pType = PopupType.message, string messageLanguage = "", string url = "")
+	public GameObject ShowInfoPopup(string sTitle, string sMessage, string sButtonLabel, GameObject responseReceiver = null, string sResponseMessage = "", bool withLicense = false, PopupType pType = PopupType.message, string messageLanguage = "", string url = "")
 	{
 		// No info popups are shown in image maker mode; callers get null back.
 		if (SocialManager.Instance.isImageMaker)
@@ -255,7 +255,7 @@ public class PopupManager : MonoBehaviour
 		return objNewPopup;
 	}
 	
-	public void ShowModuleSelectionPopup(GameObject responseReceiver, string sResponseMessage)
+	public void ShowModuleSelectionPopup(GameObject responseReceiver = null, string sResponseMessage = "")
 	{
         //return if the module selection popup is already active.
         if ((currentMenuPopup != null && currentMenuPopup.name == "ModuleSelection") || SocialManager.Instance.isImageMaker)

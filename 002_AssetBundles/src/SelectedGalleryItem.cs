@@ -71,7 +71,9 @@ public class SelectedGalleryItem : MonoBehaviour
 	{
 		DesignLike,
 		DesignComment,
-		Parent
+		Parent,
+		None,
+		Comments = DesignComment
 	}
 	
 	public UISprite winnerRibbon;

@@ -530,7 +530,7 @@ public class ShapeEditor : MonoBehaviour {
 		ShapePanelManager.Instance.OnDrawButtonClicked (null);//disable edit mode on shape drawer back
 	}
 
-	public void CreateOrEditShape(bool bIsNew)
+	public void CreateOrEditShape(bool bIsNew = true)
 	{
 		bCreatingNewShape = bIsNew;
 

@@ -125,7 +125,7 @@ public partial class ShapeManager : MonoBehaviour
         }
     }
 
-    public void ZoomIn(bool zoomAtTouchPosition)
+    public void ZoomIn(bool zoomAtTouchPosition = false)
     {
         OnPinchOccurred(-zoomInStep, 1.0f, zoomAtTouchPosition);
     }
@@ -285,7 +285,7 @@ public partial class ShapeManager : MonoBehaviour
             // With nothing selected, a voxel design shows controls around the brush instead.
             if (editCanvasSaveInfo != null && editCanvasSaveInfo.designType == EnuDesignType.Voxel)
             {
-                Bounds	baseBounds = VoxelPersistance.BrushSourceBounds;	
+                PicaVoxel.PicaVoxelBox baseBounds = VoxelPersistance.BrushSourceBounds;
                 CreateVoxelManipulationControls(baseBounds, VoxelPersistance.BrushRotationQuantised, true);
             }
         }
@@ -421,7 +421,7 @@ public partial class ShapeManager : MonoBehaviour
         return obj;
     }
 
-    public GameObject AddShape(DataModelShape dataShape, GameObject parentObject, bool addLayerButton, bool addUndoAction, bool duplicated = false)
+    public GameObject AddShape(DataModelShape dataShape, GameObject parentObject, bool addLayerButton, bool addUndoAction = false, bool duplicated = false)
     {
 
         // This overload refuses to add over the gear limit without telling the user.
@@ -432,9 +432,9 @@ public partial class ShapeManager : MonoBehaviour
 
         //do not add duplicated shapes
         if(!duplicated)
-        foreach (var shape in shapes)
+        foreach (var existingShape in shapes)
         {
-            var viewShapeComponent = shape.GetComponent<ViewShape>();
+            var viewShapeComponent = existingShape.GetComponent<ViewShape>();
             // Two shapes count as duplicates only when mesh, position, rotation, snap rotation and
             // scale all match exactly at the current time; vectors and quaternions compare with
             // Unity's approximate equality, so near-identical copies are also rejected.
@@ -829,6 +829,189 @@ public partial class ShapeManager : MonoBehaviour
     void resetLayout()
     {
         shapes.Clear();
+    }
+
+    /// <summary>
+    /// Deletes the shapes in selectedShapes. The undo step is a DeleteType holding a snapshot of
+    /// each shape, which UnDoDeletedObjects rebuilds from. Deleting every shape of a remix also
+    /// drops its parent link, and the parent is kept in the undo step so undo can put it back.
+    /// OnSelectionChanged swaps in the unselected empty text layers to remove them, so the
+    /// selection refresh only runs when selected shapes were deleted.
+    /// </summary>
+    public void DeleteShape(bool addToUndo = true, bool clearingCanvas = false)
+    {
+        if (selectedShapes.Count == 0)
+        {
+            return;
+        }
+
+        List<GameObject> shapesToDelete = new List<GameObject>(selectedShapes);
+        bool deletingSelection = clearingCanvas || shapesToDelete.Exists(go => go.GetComponent<ViewShape>().isSelected);
+
+        if (deletingSelection && !clearingCanvas && TutorialManager.Instance != null && TutorialManager.Instance.awaitingDelete)
+        {
+            TutorialManager.Instance.ProgressTutorial();
+        }
+
+        string removedParentUID = string.Empty;
+        if (shapesToDelete.Count == shapes.Count && editCanvasSaveInfo.parentUID != string.Empty)
+        {
+            removedParentUID = editCanvasSaveInfo.parentUID;
+        }
+
+        if (addToUndo)
+        {
+            AddToUndo(shapesToDelete, EnuUndoRedoType.DeleteType, removedParentUID);
+        }
+        else
+        {
+            editCanvasSaveInfo.lastChange = DateTime.Now.Ticks;
+        }
+
+        bool wasTextSelected = isTextSelected;
+        RemoveShapes(shapesToDelete);
+
+        if (removedParentUID != string.Empty)
+        {
+            // Without a parent_id the server removes the design's parent.
+            if (!editCanvasSaveInfo.neverSaved)
+            {
+                SocialManager.Instance.ChangeParentId(editCanvasSaveInfo.globalUID, string.Empty, HandleSocialEvents.Instance.gameObject);
+            }
+            editCanvasSaveInfo.parentUID = string.Empty;
+        }
+
+        if (deletingSelection)
+        {
+            if (_bendCenter != null)
+            {
+                ToggleBendMode();
+            }
+            if (wasTextSelected)
+            {
+                FindAndSelectTextLayer();
+            }
+            OnSelectionChanged();
+            ActionComplete();
+        }
+    }
+
+    /// <summary>
+    /// Clear all: every shape is deleted as one undo step.
+    /// </summary>
+    public void DeleteAllShapes(bool addToUndo)
+    {
+        if (shapes.Count == 0)
+        {
+            return;
+        }
+
+        selectedShapes = new List<GameObject>(shapes);
+        DeleteShape(addToUndo, true);
+    }
+
+    /// <summary>
+    /// Takes shapes off the canvas: gear bookkeeping, the shape lists, the text panel and the layer
+    /// buttons, then destroys them. Undo records are the caller's job.
+    /// </summary>
+    void RemoveShapes(List<GameObject> shapesToRemove)
+    {
+        bool isGearsDesign = editCanvasSaveInfo.designType == EnuDesignType.Gears;
+
+        foreach (GameObject go in shapesToRemove)
+        {
+            ViewShape viewShape = go.GetComponent<ViewShape>();
+            if (isGearsDesign || viewShape.IsGear)
+            {
+                GearsManager.Instance.ShapeDeleted(viewShape);
+            }
+
+            dataShapes.Remove(viewShape.dataModelShape);
+            shapes.Remove(go);
+            selectedShapes.Remove(go);
+            unselectedObjectsMoving.Remove(go);
+
+            if (isTextSelected && go == selectedText)
+            {
+                TextPanelState.Instance.OnLayerSelect(null, false);
+            }
+
+            RemoveLayerButton(viewShape);
+            Destroy(go);
+        }
+
+        RefreshLayerPositions();
+    }
+
+    /// <summary>
+    /// Long press on the canvas: the shape (or gear rod) under the pointer is deleted when it is
+    /// one that ElectrifyShape was sparking, that is a selected shape or a connecting rod.
+    /// </summary>
+    public void DeleteShapeAtMousePosition(Vector2 mousePos)
+    {
+        StopParticle();
+
+        if (!DesignManager.Instance.ownerOfCurrentDesign)
+        {
+            return;
+        }
+
+        Transform canvasItem;
+        Vector3 mousePosOnCanvas;
+        if (!IsMouseOverCanvas(mousePos, out canvasItem, out mousePosOnCanvas) || canvasItem == null || canvasItem.GetComponent<Collider>() == null)
+        {
+            return;
+        }
+
+        GameObject go = canvasItem.GetComponent<Collider>().gameObject;
+        ConnectingRod rod = go.GetComponentInParent<ConnectingRod>();
+        if (rod != null)
+        {
+            StartCoroutine(rod.DeleteRod());
+        }
+        else if (go.GetComponent<ViewShape>() != null && selectedShapes.Contains(go))
+        {
+            currentShapeAction = ShapeActionType.None;
+            anyActionMade = true;
+            DeleteShape(true, false);
+        }
+    }
+
+    /// <summary>
+    /// Sparks at the held point while the pointer is held still on a selected shape; the bolts join
+    /// in for the second half of the 1.5 s hold that ends in DeleteShapeAtMousePosition.
+    /// </summary>
+    public void ElectrifyShape(Vector3 position, float heldTime)
+    {
+        if (groundParticle != null)
+        {
+            groundParticle.transform.position = position;
+            if (!groundParticle.isPlaying)
+            {
+                groundParticle.Play();
+            }
+        }
+
+        if (boltParticle != null && heldTime > 0.75f)
+        {
+            boltParticle.transform.position = position;
+            if (!boltParticle.isPlaying)
+            {
+                boltParticle.Play();
+            }
+        }
+    }
+
+    public void StopParticle()
+    {
+        if (groundParticle != null && groundParticle.isPlaying)
+        {
+            groundParticle.Stop();
+        }
+        if (boltParticle != null && boltParticle.isPlaying)
+        {
+            boltParticle.Stop();
+        }
     }
 
     public void ShowSaveIcon()

@@ -519,5 +519,194 @@ public partial class ShapeManager : MonoBehaviour
 		CalculateBounds();
 		EvaluateMode();
 	}
+
+	/// <summary>
+	/// Undo run over the redo stack: each step first records the live state as a new undo step
+	/// and then applies the stored one. An undone addition comes back as a DeleteType step and
+	/// an undone deletion as a NewType step, as Undo records them.
+	/// </summary>
+	public void Redo() {
+
+		if(ShapeEditor.IsShapeEditorEnabled) {
+			ShapeEditor.Instance.UndoRedo(false);
+			return;
+		}
+
+		if(redoStates.Count==0) {
+			return;
+		}
+
+		DesignEditorState redoAction = redoStates[redoStates.Count-1];
+
+		List<GameObject> currentStates = new List<GameObject>();
+		foreach(UndoRedoState state in redoAction.shapeStatesList) {
+			currentStates.Add(state.UnDoObject);
+		}
+
+		if(redoAction.actionType==EnuUndoRedoType.Move || redoAction.actionType==EnuUndoRedoType.Scale || redoAction.actionType==EnuUndoRedoType.Rotate || redoAction.actionType==EnuUndoRedoType.ColorChange || redoAction.actionType==EnuUndoRedoType.TextureChange || redoAction.actionType==EnuUndoRedoType.OutlineThickness || redoAction.actionType==EnuUndoRedoType.BooleanChange || redoAction.actionType==EnuUndoRedoType.ZChange) {
+			undoStates.Add(new DesignEditorState(currentStates,redoAction.actionType,editCanvasSaveInfo.lastChange));
+
+			foreach(UndoRedoState state in redoAction.shapeStatesList) {
+				state.ExtractInformation(redoAction.actionType == EnuUndoRedoType.BooleanChange);
+			}
+
+			if(redoAction.actionType == EnuUndoRedoType.BooleanChange) {
+				ActionComplete();
+			}
+			else if(redoAction.actionType == EnuUndoRedoType.ZChange) {
+				shapes.Sort(
+					delegate(GameObject g1, GameObject g2)
+					{
+						return g2.transform.localPosition.z.CompareTo(g1.transform.localPosition.z);
+					}
+				);
+				RepostionLayers();
+			}
+		} else if(redoAction.actionType == EnuUndoRedoType.ShapeChange) {
+			undoStates.Add(new DesignEditorState(currentStates,EnuUndoRedoType.ShapeChange,editCanvasSaveInfo.lastChange));
+
+			foreach(UndoRedoState state in redoAction.shapeStatesList) {
+				// The stored snapshot holds the mesh the shape had before the undo.
+				DataModelMesh dataMesh = MeshManager.Instance.GetMeshData(state.GetDataModelShape().modelBase.meshUID);
+				ViewShape viewShape = state.UnDoObject.GetComponent<ViewShape>();
+				viewShape.dataModelShape.modelBase.meshUID = dataMesh.uniqueID;
+				viewShape.SetMeshInfo(dataMesh);
+				state.ExtractInformation(false);
+				if(viewShape.layerButton) {
+					viewShape.layerButton.SetMeshInfo(dataMesh);
+				}
+			}
+		} else if(redoAction.actionType == EnuUndoRedoType.TextChange) {
+			undoStates.Add(new DesignEditorState(currentStates,redoAction.actionType,editCanvasSaveInfo.lastChange));
+
+			foreach(UndoRedoState state in redoAction.shapeStatesList) {
+				DataModelShape dataModelShape = state.GetDataModelShape();
+				state.ExtractInformation(false);
+
+				TTFText textComponent = Text3d.GetComponent<TTFText>();
+				textComponent.FontId = dataModelShape.modelBase.fontName;
+				textComponent.Text = dataModelShape.modelBase.text;
+				textComponent.RebuildMesh();
+
+				DataModelMesh meshData = MeshManager.Instance.Meshes[dataModelShape.modelBase.meshUID];
+				Mesh newMesh = Text3d.GetComponent<MeshFilter>().mesh;
+				newMesh.name = "Text3d "+dataModelShape.modelBase.text;
+
+				meshData.isBaseDataLoaded = true;
+				meshData.vertices = (Vector3[]) newMesh.vertices.Clone();
+				meshData.uv = (Vector2[]) newMesh.uv.Clone();
+				meshData.triangles = (int[]) newMesh.triangles.Clone();
+
+				meshData.ExtractOutlinePoints();
+				meshData.OnMeshChanged();
+			}
+			if(isTextSelected) {
+				TextPanelState.Instance.OnLayerSelect(selectedText,true);
+			}
+		} else if(redoAction.actionType == EnuUndoRedoType.DeleteType) {
+			// An undone addition: the shapes are rebuilt from their snapshots.
+			List<GameObject> newObjects = new List<GameObject>();
+			foreach(UndoRedoState state in redoAction.shapeStatesList) {
+				ViewShape addedObject = UnDoDeletedObjects(state);
+				newObjects.Add(addedObject.gameObject);
+				addedObject.layerButton = AddLayerButton(addedObject.gameObject, false, null);
+			}
+			RefreshLayerPositions();
+
+			undoStates.Add(new DesignEditorState(newObjects,EnuUndoRedoType.NewType,editCanvasSaveInfo.lastChange));
+		} else if(redoAction.actionType == EnuUndoRedoType.NewType) {
+			// An undone deletion: the same shapes are deleted again, with the parent link the
+			// deletion had removed.
+			undoStates.Add(new DesignEditorState(currentStates,EnuUndoRedoType.DeleteType,editCanvasSaveInfo.lastChange,redoAction.parentUID));
+
+			bool wasTextSelected = isTextSelected;
+			RemoveShapes(currentStates);
+
+			if(redoAction.parentUID != string.Empty) {
+				if(!editCanvasSaveInfo.neverSaved) {
+					SocialManager.Instance.ChangeParentId(editCanvasSaveInfo.globalUID, string.Empty, HandleSocialEvents.Instance.gameObject);
+				}
+				editCanvasSaveInfo.parentUID = string.Empty;
+			}
+
+			if(wasTextSelected) {
+				FindAndSelectTextLayer();
+			}
+			OnSelectionChanged();
+		} else if(redoAction.actionType == EnuUndoRedoType.ChangeHeroPart) {
+			HeroEditor.Instance.SelectPart(redoAction.meshType, redoAction.removedPartName, null, true);
+			undoStates.Add(new DesignEditorState(redoAction.meshType, redoAction.removedPartName, redoAction.addedPartName, editCanvasSaveInfo.lastChange));
+		} else if(redoAction.actionType == EnuUndoRedoType.ChangeHeroPresetColour) {
+			HeroPart part = HeroEditor.Instance.GetPartInSlot(redoAction.meshType);
+
+			Color[] currentCrepTargets = new Color[part.crep.Length];
+			Color[] currentHueTargets = new Color[part.hueTargets.Length];
+			for(int i = 0; i < part.crep.Length; i++) {
+				currentCrepTargets[i] = part.crep[i].targetColor;
+				part.crep[i].targetColor = redoAction.crepTargets[i];
+			}
+			for(int i = 0; i < part.hueTargets.Length; i++) {
+				currentHueTargets[i] = part.hueTargets[i];
+				part.hueTargets[i] = redoAction.hueTargets[i];
+			}
+			part.UpdateColours();
+
+			undoStates.Add(new DesignEditorState(redoAction.meshType, currentCrepTargets, currentHueTargets, editCanvasSaveInfo.lastChange));
+		} else if(redoAction.actionType == EnuUndoRedoType.ChangeHeroSkinColour) {
+			undoStates.Add(new DesignEditorState(redoAction.meshType, HeroEditor.Instance.skinColour, editCanvasSaveInfo.lastChange));
+			HeroEditor.Instance.SetSkinColour(redoAction.singleColour, true);
+		} else if(redoAction.actionType == EnuUndoRedoType.ChangeHeroHairColour) {
+			undoStates.Add(new DesignEditorState(redoAction.meshType, HeroEditor.Instance.hairColour, editCanvasSaveInfo.lastChange));
+			HeroEditor.Instance.SetHairColour(redoAction.singleColour);
+		} else if(redoAction.actionType == EnuUndoRedoType.CompleteHeroChange) {
+			undoStates.Add(new DesignEditorState(redoAction.dataModelHero, editCanvasSaveInfo.lastChange));
+			HeroEditor.Instance.LoadHeroFromData(redoAction.dataModelHero, false, true);
+		}
+
+		// The redo step holds the timestamp of the state it brings back.
+		editCanvasSaveInfo.lastChange = redoAction.modificationTime;
+		redoStates.Remove(redoAction);
+		RefreshUndoRedoButtons();
+
+		CalculateBounds();
+		EvaluateMode();
+	}
+
+	public void RefreshUndoRedoButtons() {
+		if(undoButton != null) {
+			undoButton.isEnabled = undoStates.Count > 0;
+		}
+		if(redoButton != null) {
+			redoButton.isEnabled = redoStates.Count > 0;
+		}
+	}
+
+	/// <summary>
+	/// Rebuilds a deleted shape from its undo snapshot and returns its view. The new object keeps
+	/// the old uniqueId and layer depth, and every undo or redo step that pointed at the destroyed
+	/// object is pointed at the new one, so older steps still reach the shape.
+	/// </summary>
+	public ViewShape UnDoDeletedObjects(UndoRedoState undoState) {
+		GameObject oldObject = undoState.UnDoObject;
+		GameObject newObject = AddShape(undoState.GetDataModelShape(), null, false, false, true);
+		ViewShape viewShape = newObject.GetComponent<ViewShape>();
+
+		dataShapes.Add(viewShape.dataModelShape);
+		viewShape.uniqueId = undoState.uniqueID;
+		viewShape.zValue = undoState.zValue;
+
+		foreach(List<DesignEditorState> stack in new List<DesignEditorState>[] { undoStates, redoStates }) {
+			foreach(DesignEditorState state in stack) {
+				foreach(UndoRedoState shapeState in state.shapeStatesList) {
+					if(object.ReferenceEquals(shapeState.UnDoObject, oldObject)) {
+						shapeState.UnDoObject = newObject;
+					}
+				}
+			}
+		}
+		undoState.UnDoObject = newObject;
+
+		return viewShape;
+	}
 	#endregion
 }

@@ -2,7 +2,7 @@ using Maker3DDataModel.Actions;
 using Maker3DDataModel.Blueprint;
 using Common.Persistence.Models;
 using Common.Persistence.Models.Input;
-using BooleanRT;
+using static BooleanRT;
 using Common.Persistence;
 using System;
 using System.Collections.Generic;
@@ -114,6 +114,160 @@ public partial class ShapeManager : MonoBehaviour
 			}
 		}
 		return false;
+	}
+
+	/// <summary>
+	/// The design open in the editor, or null once ClearCanvas has run.
+	/// </summary>
+	public DesignInfo GetDesign()
+	{
+		return editCanvasSaveInfo;
+	}
+
+	/// <summary>
+	/// Makes a design the one being edited: a new one of designType when design is null, a copy
+	/// with the original as parent when createCopy is set (customising), otherwise the design
+	/// itself. Meshes its shapes use that are not on this device are requested first; the method
+	/// then returns false and the reply finishes the load through FinishLoadingDesign. Otherwise the
+	/// canvas is filled now and it returns true, or, with callerFinishesLoading, the caller is sent
+	/// FinishLoadingDesign to fill it itself (blocker designs send that from World.LoadData).
+	/// </summary>
+	public bool LoadDesign(DesignInfo design, GameObject caller, GameObject parentObject, EnuDesignType designType, bool createCopy, bool callerFinishesLoading = false)
+	{
+		// A design set earlier without the editor (the hero made at login) stops autosaving here.
+		if (IsInvoking("AutoSaveDesign"))
+		{
+			CancelInvoke("AutoSaveDesign");
+		}
+		undoStates.Clear();
+		redoStates.Clear();
+
+		isLoading = design != null;
+
+		if (design == null)
+		{
+			design = new DesignInfo();
+			design.globalUID = SocialManager.Instance.GenerateGUID();
+			design.designType = designType;
+			design.authorID = SocialManager.Instance.m_nUserID;
+			design.authorName = SocialManager.Instance.m_sUsername;
+			design.creationDate = DateTime.Now;
+			design.modificationDate = design.creationDate;
+			design.neverSaved = true;
+			if (designType == EnuDesignType.Hero)
+			{
+				design.heroData = new DataModel.DataModelHero();
+			}
+		}
+		else if (createCopy)
+		{
+			// The copy gets its own shapes, so editing it leaves the original design untouched.
+			DesignInfo copy = new DesignInfo();
+			copy.globalUID = SocialManager.Instance.GenerateGUID();
+			copy.parentUID = design.globalUID;
+			copy.parentTitle = design.title;
+			copy.parentAuthorID = design.authorID;
+			copy.parentAuthorName = design.authorName;
+			copy.designType = design.designType;
+			copy.title = design.title;
+			copy.description = design.description;
+			copy.authorID = SocialManager.Instance.m_nUserID;
+			copy.authorName = SocialManager.Instance.m_sUsername;
+			copy.creationDate = DateTime.Now;
+			copy.modificationDate = copy.creationDate;
+			copy.neverSaved = true;
+			copy.otherData = design.otherData;
+			copy.doodleData = design.doodleData;
+			copy.characterBoneData = design.characterBoneData;
+			copy.heroData = design.heroData;
+			copy.bgColor = design.bgColor;
+			copy.cameraPosition = design.cameraPosition;
+			copy.cameraRotation = design.cameraRotation;
+			copy.cameraFOV = design.cameraFOV;
+			foreach (DataModelShape shape in design.shapeList)
+			{
+				DataModelShape shapeCopy = new DataModelShape();
+				shapeCopy.DoDeserialize(shape.DoSerialize());
+				copy.shapeList.Add(shapeCopy);
+			}
+			design = copy;
+		}
+
+		editCanvasSaveInfo = design;
+		dataShapes = new List<DataModelShape>(design.shapeList);
+		lastChangeSaveTime = design.lastChange;
+		needsASnapshot = false;
+		viewRotatedSinceSave = false;
+
+		if (!SocialManager.Instance.isImageMaker)
+		{
+			// The hero is not a design to resume.
+			if (design.designType != EnuDesignType.Hero)
+			{
+				lastEditedDesignId = design.globalUID;
+			}
+
+			// A design keeps the view it was saved with; one without a saved view starts from the
+			// module's normal view.
+			if (parentObject == null)
+			{
+				if (isLoading && design.cameraPosition != DesignInfo.defaultCameraPosition)
+				{
+					Camera editorCamera = ReferenceManagerSplash.Instance.editorShapesCamera;
+					editorCamera.transform.localPosition = design.cameraPosition;
+					editorCamera.transform.localEulerAngles = design.cameraRotation;
+					editorCamera.fieldOfView = design.cameraFOV;
+					editorCamera.GetComponent<CameraOrbit>().UpdateInternalValues();
+				}
+				else
+				{
+					ZoomCanvasToNormal();
+				}
+			}
+		}
+
+		if (SocialManager.Instance.application == EnuApplication.Pictodeck)
+		{
+			wheelsColorPicker.SetCurrentDesign(design);
+			trucksColorPicker.SetCurrentDesign(design);
+		}
+
+		if (design.designType == EnuDesignType.Voxel)
+		{
+			// Loading the blocks reports a data change; the loaded design is not an edit.
+			long lastChange = design.lastChange;
+			Singleton<World>.Instance.LoadData(design.otherData);
+			design.lastChange = lastChange;
+		}
+
+		// Gear meshes are generated, every other shape needs its mesh data on this device.
+		missingMeshes.Clear();
+		foreach (DataModelShape dataShape in dataShapes)
+		{
+			string meshUID = dataShape.modelBase.meshUID;
+			DataModelMesh mesh = MeshManager.Instance.GetMeshData(meshUID);
+			bool hasMeshData = mesh != null && (mesh.meshType == DataModel.MeshType.Gear || mesh.isBaseDataLoaded || mesh.GetBaseData());
+			if (!hasMeshData && !missingMeshes.Contains(meshUID))
+			{
+				missingMeshes.Add(meshUID);
+			}
+		}
+
+		if (RequestContentIfRequired(caller))
+		{
+			return false;
+		}
+
+		if (!callerFinishesLoading)
+		{
+			StartFillCanvas(parentObject);
+		}
+		else if (design.designType != EnuDesignType.Voxel)
+		{
+			caller.SendMessage("FinishLoadingDesign");
+		}
+
+		return true;
 	}
 
 	public void StartFillCanvas(GameObject parentObject = null)
@@ -335,6 +489,134 @@ public partial class ShapeManager : MonoBehaviour
 		if (!SocialManager.Instance.isImageMaker && DesignManager.Instance != null)
 			DesignManager.Instance.HideLoadingIndicator();
     }
+
+	// LeaveEditor's choice of next screen, kept for the LeaveEditor call that follows the save.
+	private bool leaveEditorFromNotification;
+
+	/// <summary>
+	/// Writes the canvas into the design: the shapes' data models in layer order and the editor
+	/// camera. Blocker designs keep their blocks in otherData, which ModifyTerrain updates on
+	/// every change.
+	/// </summary>
+	public void PrepareCanvasToSave()
+	{
+		DesignInfo design = editCanvasSaveInfo;
+		if (design == null)
+		{
+			return;
+		}
+
+		// Undo can swap a shape's data model for a new object, so the list is rebuilt from the
+		// shapes on the canvas rather than from dataShapes.
+		design.shapeList.Clear();
+		foreach (GameObject shape in shapes)
+		{
+			design.shapeList.Add(shape.GetComponent<ViewShape>().dataModelShape);
+		}
+		dataShapes = new List<DataModelShape>(design.shapeList);
+
+		Camera editorCamera = ReferenceManagerSplash.Instance.editorShapesCamera;
+		design.cameraPosition = editorCamera.transform.localPosition;
+		design.cameraRotation = editorCamera.transform.localEulerAngles;
+		design.cameraFOV = editorCamera.fieldOfView;
+		design.isDataLoaded = true;
+	}
+
+	/// <summary>
+	/// Saves the design through HandleSocialEvents.SaveChanges (locally, then to the server when
+	/// online). A snapshot is taken first when asked to, or when the design changed, the view turned
+	/// or it has no thumbnail yet; autosaves skip it and leave needsASnapshot set instead. With
+	/// bSnapshotOnly only the screenshot is taken, into GetSnapShot.snapShotTexture. With
+	/// bLeaveEditor the editor is left once the save is done.
+	/// </summary>
+	public IEnumerator GetSnapshotAndSave(bool bIsAutoSave, bool bLeaveEditor, bool bForceSnapshot, bool bSnapshotOnly)
+	{
+		DesignInfo design = editCanvasSaveInfo;
+		if (design == null)
+		{
+			yield break;
+		}
+
+		bool changed = design.lastChange != lastChangeSaveTime;
+		bool takeSnapshot = bForceSnapshot || (!bIsAutoSave && (changed || needsASnapshot || viewRotatedSinceSave || design.snapshotThumbnail == null));
+
+		if (takeSnapshot)
+		{
+			// The handles are kept out of the picture and put back afterwards.
+			HideManipulationControls();
+			yield return StartCoroutine(GetSnapShot.Instance.TakeScreenshot(false));
+			if (selectedShapes.Count > 0)
+			{
+				CalculateBounds();
+			}
+
+			if (!bSnapshotOnly)
+			{
+				design.DestroyTextures();
+				design.snapshotTexture = GetSnapShot.Instance.snapShotTexture;
+				design.CreateThumbnailSnapshot(design.designType == EnuDesignType.Hero);
+				needsASnapshot = false;
+				viewRotatedSinceSave = false;
+			}
+		}
+		else if (bIsAutoSave && changed)
+		{
+			needsASnapshot = true;
+		}
+
+		if (bSnapshotOnly)
+		{
+			yield break;
+		}
+
+		if (changed)
+		{
+			design.modificationDate = DateTime.Now;
+		}
+		lastChangeSaveTime = design.lastChange;
+
+		HandleSocialEvents.Instance.SaveChanges(design, bIsAutoSave, currentTime);
+
+		if (bLeaveEditor)
+		{
+			DesignManager.Instance.LeaveEditor(leaveEditorFromNotification);
+		}
+	}
+
+	/// <summary>
+	/// Save on leaving the editor: LeaveEditor returns after calling this and is called again
+	/// once the save is done, which then finds nothing left to save.
+	/// </summary>
+	public void SaveCanvas(bool leaveEditorAfterSave, bool fromNotification)
+	{
+		leaveEditorFromNotification = fromNotification;
+		PrepareCanvasToSave();
+		StartCoroutine(GetSnapshotAndSave(false, leaveEditorAfterSave, false, false));
+	}
+
+	/// <summary>
+	/// Runs every 30 s while a design is open (FillCanvas starts it, ClearCanvas stops it). Only an
+	/// owned, non-empty design with changes since the last save is saved, and never in the middle
+	/// of a drag or while the shape editor is open.
+	/// </summary>
+	void AutoSaveDesign()
+	{
+		if (editCanvasSaveInfo == null || !isEditorEnabled || SocialManager.Instance.isImageMaker || !DesignManager.Instance.ownerOfCurrentDesign)
+		{
+			return;
+		}
+		if (currentShapeAction != ShapeActionType.None || ShapeEditor.IsShapeEditorEnabled)
+		{
+			return;
+		}
+		if (editCanvasSaveInfo.lastChange == lastChangeSaveTime || DesignManager.Instance.DesignIsEmpty(editCanvasSaveInfo))
+		{
+			return;
+		}
+
+		PrepareCanvasToSave();
+		StartCoroutine(GetSnapshotAndSave(true, false, false, false));
+	}
 
 	
 	/// <summary>

@@ -1,5 +1,5 @@
 using DataModel;
-using DataModelSerializer;
+using static DataModelSerializer;
 using System;
 using System.Linq;
 using UnityEngine;

@@ -47,7 +47,9 @@ public partial class ShapeManager : MonoBehaviour
 		Both,
 		Normal,
 		ThirdDimension,
-		Attachment
+		Attachment,
+		NotSet,
+		Off
 	}
 	
 	private enum EnuDragType

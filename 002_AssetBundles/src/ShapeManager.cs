@@ -510,7 +510,7 @@ public partial class ShapeManager : MonoBehaviour
     /// Sets the camera of all current vectorlines. Can optionally destroy this camera after we've found it, as we've probably just made it.
     /// </summary>
     /// <param name="cam"></param>
-    public static void SetVectorLineCamera(Camera cam, bool destroy)
+    public static void SetVectorLineCamera(Camera cam, bool destroy = false)
     {
         VectorLine.SetCamera(cam);
         if (destroy)
@@ -667,6 +667,76 @@ public partial class ShapeManager : MonoBehaviour
         // We need to do it this way to allow for undo 
         // which assumes everything obeys data model if they want full undo support
         SetupBendModifier(viewShape);
+    }
+
+    /// <summary>
+    /// Applies the bend stored in the data model (angle, then the x and y offset of the bend
+    /// centre) to the MegaBend of the shape and of its children, so an undo that restores the
+    /// data model also restores the bend.
+    /// </summary>
+    public void SetupBendModifier(ViewShape viewShape)
+    {
+        var bendParams = viewShape.GetModifierParams(DataModel.ModifierType.Bend);
+        Vector3 offset = new Vector3(bendParams[1], bendParams[2], 0f);
+
+        MegaBend bendComp = viewShape.GetComponent<MegaBend>();
+        if (bendComp != null)
+        {
+            bendComp.angle = bendParams[0];
+            bendComp.Offset = offset;
+        }
+
+        foreach (Transform child in viewShape.transform)
+        {
+            MegaBend childBend = child.gameObject.GetComponent<MegaBend>();
+            if (childBend != null)
+            {
+                childBend.angle = bendParams[0];
+                childBend.Offset = offset;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Drags the bend centre widget by the pointer movement. The centre sits at the shape position
+    /// minus bendCenterOffset minus the MegaBend offset, so moving it by the delta takes the delta
+    /// off the offset; only x and y are kept, as parameters 1 and 2 of the bend modifier.
+    /// </summary>
+    public void AdjustBendCenter(Vector3 currentMousePos, Vector3 previousMousePos)
+    {
+        if (selectedShapes.Count == 0 || _bendCenter == null)
+        {
+            return;
+        }
+
+        MegaBend bendComp = selectedShapes[0].GetComponent<MegaBend>();
+        if (bendComp == null)
+        {
+            return;
+        }
+
+        Vector3 delta = currentMousePos - previousMousePos;
+        bendComp.Offset = new Vector3(bendComp.Offset.x - delta.x, bendComp.Offset.y - delta.y, 0f);
+
+        foreach (Transform child in selectedShapes[0].transform)
+        {
+            MegaBend childBend = child.gameObject.GetComponent<MegaBend>();
+            if (childBend != null)
+            {
+                childBend.Offset = bendComp.Offset;
+            }
+        }
+
+        ViewShape viewShape = selectedShapes[0].GetComponent<ViewShape>();
+        var mParams = viewShape.GetModifierParams(DataModel.ModifierType.Bend);
+        mParams[1] = bendComp.Offset.x;
+        mParams[2] = bendComp.Offset.y;
+        viewShape.SetModifierParams(DataModel.ModifierType.Bend, mParams);
+
+        _bendCenter.transform.position = selectedShapes[0].transform.position - bendCenterOffset - bendComp.Offset;
+
+        CalculateBounds();
+        anyActionMade = true;
     }
 
     /// <summary>

@@ -287,7 +287,7 @@ public partial class SocialManager : MonoBehaviour {
         }
     }
 
-	IEnumerator PerformQuery(string sUrl, WWWForm sQuery, string sMethod, GameObject pReceiver, float wwwTimeout = 20, int retries = 3, string clientData = null, Dictionary<string, string> headers = null) {
+	IEnumerator PerformQuery(string sUrl, WWWForm sQuery, string sMethod, GameObject pReceiver = null, float wwwTimeout = 20, int retries = 3, string clientData = null, Dictionary<string, string> headers = null) {
 
         if (sUrl.Contains("cynera.com")) {
             sUrl += "?" + appVersion + "-" + m_nUserID + "-" + sMethod;

@@ -204,7 +204,7 @@ public partial class SocialManager : MonoBehaviour
 	}
 	
 	
-	public void AddNotificationForUser(string notificationType, int userId, string notificationText, string notificationTextArgument, string targetId, string icon_url, string message, string message_argument, bool isLocalized, GameObject pReceiver)
+	public void AddNotificationForUser(string notificationType, int userId, string notificationText, string notificationTextArgument, string targetId, string icon_url, string message, string message_argument, bool isLocalized, GameObject pReceiver = null)
 	{
 		WWWForm form = new WWWForm();
 		
@@ -267,7 +267,7 @@ public partial class SocialManager : MonoBehaviour
 	
 	
 	
-	public void LogoutUser(GameObject pReceiver)
+	public void LogoutUser(GameObject pReceiver = null)
 	{
 		//Get the token
 		string sToken = GetToken(false);
@@ -339,7 +339,7 @@ public partial class SocialManager : MonoBehaviour
 	}
 	
 	
-	public void EmailUserQuestion(string question, string deviceInfo, string encodedLogFile, bool isFeedback, GameObject pReceiver)
+	public void EmailUserQuestion(string question, string deviceInfo, string encodedLogFile, bool isFeedback = false, GameObject pReceiver = null)
 	{
 		
 		string sToken = GetToken(false);
@@ -689,7 +689,7 @@ public partial class SocialManager : MonoBehaviour
 	}
 	
 	
-	public void AwardPoints(string completionName, GameObject pReceiver, bool silent = false, int pointsValue = -1)
+	public void AwardPoints(string completionName, GameObject pReceiver = null, bool silent = false, int pointsValue = -1)
 	{
 		//Get the token
 		string sToken = GetToken(false);
@@ -767,7 +767,7 @@ public partial class SocialManager : MonoBehaviour
 		StartCoroutine(PerformQuery(m_sServiceUrl, form, "UserCompletedTutorial", pReceiver, 20.0f, 3));
 	}
 	
-	public void UserCreatedFirstDesign(GameObject pReceiver)
+	public void UserCreatedFirstDesign(GameObject pReceiver = null)
 	{
 		//Get the token
 		string sToken = GetToken(false);

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Security.Cryptography;
 using DataModel;
-using DataModelSerializer;
+using static DataModelSerializer;
 using WelriNo;
 using SmartLocalization;
 using UI;
@@ -469,7 +469,7 @@ public partial class SocialManager : MonoBehaviour
 			byte[] aThumbnailData,
 			byte[] aPVRData,
 			byte[] aPVRThumbnailData,
-			GameObject pReceiver)
+			GameObject pReceiver = null)
 	{
 		if (!this.isImageMaker)
 		{
@@ -677,7 +677,7 @@ public partial class SocialManager : MonoBehaviour
         // joined to the session token rather than the raw session token. The token therefore has
         // to be fetched before the hash is built, and the two must be concatenated in this order
         // (token first) to give the same digest.
-        string sTokenPass = SocialManager.GetMd5Hash(sToken + m_sSessionToken);
+        string sTokenPass = GetMd5Hash(sToken + m_sSessionToken);
 
         WWWForm formRequest = new WWWForm();
         formRequest.AddField("username", m_sUsername);
@@ -1028,7 +1028,7 @@ public partial class SocialManager : MonoBehaviour
     /// <param name="designId"> Design involved in the challenge </param>
     /// <param name="status"> New challenge status </param>
     /// <param name="challengeId"> Challenge being updated </param>
-    public void UpdateUserChallenge(string designId, string status, int challengeId, GameObject pReceiver)
+    public void UpdateUserChallenge(string designId, string status, int challengeId, GameObject pReceiver = null)
     {
         string sToken = GetToken(false);
         string sTokenPass = m_sSessionToken;

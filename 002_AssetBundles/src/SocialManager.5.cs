@@ -1,4 +1,4 @@
-using DataModelSerializer;
+using static DataModelSerializer;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -106,7 +106,7 @@ public partial class SocialManager : MonoBehaviour
 		StartCoroutine(LoadTextureWWW(sLocation, sTextureId, sDesignId, bIsLoadPanelTexture, bIsThumbnailTexture, bIsPhoto, pReceiver, filePath)); 
 	}
 	
-	public	IEnumerator LoadTextureWWW(string sLocation, string sTextureId, string sDesignId, bool bIsLoadPanelTexture, bool bIsThumbnailTexture, bool bIsPhoto, GameObject pReceiver, string filePath = "")
+	public	IEnumerator LoadTextureWWW(string sLocation, string sTextureId, string sDesignId, bool bIsLoadPanelTexture, bool bIsThumbnailTexture, bool bIsPhoto, GameObject pReceiver = null, string filePath = "")
 	{
 		// Runs to completion before reading the dictionary, so the key is present even on failure
 		// (holding null).
@@ -361,7 +361,7 @@ public partial class SocialManager : MonoBehaviour
 		}
 	}
 	
-	public IEnumerator GetUserPicture(string sPictureUrl, Material targetMat, UITexture targetTex, bool isComment = false, GameObject loadingIndicator = null)
+	public IEnumerator GetUserPicture(string sPictureUrl, Material targetMat, UITexture targetTex = null, bool isComment = false, GameObject loadingIndicator = null)
 	{
 		// For comment avatars, several comments can share one URL; the set prevents duplicate
 		// downloads. The URL is only removed on a successful load with targetTex set, so a failed

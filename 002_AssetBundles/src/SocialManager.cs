@@ -13,7 +13,7 @@ using ArabicSupport;
 using BabylonExport.Entities;
 using Ionic.Zip;
 using DataModel;
-using DataModelSerializer;
+using static DataModelSerializer;
 using ICSharpCode.SharpZipLib.Zip;
 using Ionic.Zlib;
 
@@ -439,7 +439,7 @@ public partial class SocialManager : MonoBehaviour
 		}
 	}
 	
-	public void LogAnalyticsEvent( string category, string action, string label )
+	public void LogAnalyticsEvent( string category, string action, string label = "" )
 	{
 		// Unlike LogAnalyticsScreen, events are also skipped while offline.
 		if( isImageMaker || !m_bIsConnectedToInternet )

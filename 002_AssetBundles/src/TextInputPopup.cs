@@ -15,7 +15,15 @@ public enum EnuTextInputPopupType
     SendSTLEmailGears,
     SetProxyCredentials,
     Feedback,
-    SchoolDetails
+    SchoolDetails,
+    // Names the callers use for the modes above.
+    ExportStl = SendSTLEmail,
+    ExportToStl = SendSTLEmail,
+    ModelArchive = SendSTLEmail,
+    ExportGears = SendSTLEmailGears,
+    ExportToStlGear = SendSTLEmailGears,
+    Gears = SendSTLEmailGears,
+    ReportDesign = ReportAbuse
 }
 
 /// <summary>

@@ -935,6 +935,13 @@ public class TutorialManager : MonoBehaviour
         }
     }
 
+    public enum EnuShapeSelectionTutorialProgressType { Colour }
+
+    public void ProgressTutorial(EnuShapeSelectionTutorialProgressType progressType)
+    {
+        ProgressTutorial();
+    }
+
     public void ProgressTutorial(int forceSkip = 0)
     {
         // Progress is refused while a camera-movement step is still pending, unless the stage is

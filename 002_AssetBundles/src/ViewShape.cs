@@ -619,7 +619,7 @@ public class ViewShape : MonoBehaviour
         EvaluateShape(fTime);
     }
 
-    public void Scale(Vector3 vCenter, Vector3 vScale, bool bLocalScale, float fTime)
+    public void Scale(Vector3 vCenter, Vector3 vScale, bool bLocalScale = false, float fTime = 0)
     {
         if (dataModelMesh.meshType == MeshType.Gear)
         {
@@ -1756,7 +1756,7 @@ public class ViewShape : MonoBehaviour
         EvaluateShape(fTime);
     }
 
-    public Bounds GetBound(bool recalculateMeshBounds)
+    public Bounds GetBound(bool recalculateMeshBounds = false)
     {
         if (recalculateMeshBounds)
         {

@@ -1,0 +1,9 @@
+namespace Common.Persistence.Models
+{
+	/// <summary>
+	/// Named by an alias in ShapeManager.4.cs; nothing in this tree uses it.
+	/// </summary>
+	public class Maker3DBytes
+	{
+	}
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// What a list of tags belongs to.
+/// </summary>
+public enum EnuItemType
+{
+	Design
+}

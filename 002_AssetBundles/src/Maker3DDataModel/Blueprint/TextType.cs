@@ -1,0 +1,9 @@
+namespace Maker3DDataModel.Blueprint
+{
+	/// <summary>
+	/// Named by an alias (CatText) in ShapeManager.4.cs; nothing in this tree uses it.
+	/// </summary>
+	public class TextType
+	{
+	}
+}

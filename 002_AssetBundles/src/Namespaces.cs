@@ -1,0 +1,19 @@
+// Namespaces imported by the sources whose types are not part of this tree: one empty marker each so the usings resolve.
+namespace ActionMan { internal static class ImportedNamespaceMarker { } }
+namespace Character { internal static class ImportedNamespaceMarker { } }
+namespace Common.Persistence.Models.Configs { internal static class ImportedNamespaceMarker { } }
+namespace Common.Persistence.Models.Input { internal static class ImportedNamespaceMarker { } }
+namespace DesignerEntities { internal static class ImportedNamespaceMarker { } }
+namespace DesignerEntitiesExtensions { internal static class ImportedNamespaceMarker { } }
+namespace Image2Stl { internal static class ImportedNamespaceMarker { } }
+namespace Language { internal static class ImportedNamespaceMarker { } }
+namespace Maker3D.Catalogue.API { internal static class ImportedNamespaceMarker { } }
+namespace Maker3D.Catalogue.Manager { internal static class ImportedNamespaceMarker { } }
+namespace Maker3D.Catalogue.ScriptableObjects { internal static class ImportedNamespaceMarker { } }
+namespace Maker3DDataModel.Actions { internal static class ImportedNamespaceMarker { } }
+namespace ModularFramework.Helpers { internal static class ImportedNamespaceMarker { } }
+namespace RollerAsset { internal static class ImportedNamespaceMarker { } }
+namespace Shapes { internal static class ImportedNamespaceMarker { } }
+namespace SocialPlatforms { internal static class ImportedNamespaceMarker { } }
+namespace UI { internal static class ImportedNamespaceMarker { } }
+namespace WelriNo { internal static class ImportedNamespaceMarker { } }

@@ -1,0 +1,48 @@
+using PicaVoxel;
+using UnityEngine;
+
+/// <summary>
+/// Voxel editor state kept between frames and tools: the paint colour and the brush, which is a
+/// copy of a selected block of voxels (Brush, BrushSize voxels long in x, y and z, indexed
+/// x + X * (y + Y * z)) taken from BrushSourceBounds, with the rotation, scale and drag applied to it.
+/// </summary>
+public static class VoxelPersistance
+{
+	public enum AnchorX
+	{
+		Left,
+		Center,
+		Right
+	}
+
+	public enum AnchorY
+	{
+		Bottom,
+		Center,
+		Top
+	}
+
+	public enum AnchorZ
+	{
+		Front,
+		Center,
+		Back
+	}
+
+	// Palette index painted with; 0 is the empty voxel.
+	public static int SelectedColor = 1;
+
+	public static Voxel[] Brush;
+	public static PicaVoxelPoint BrushSize;
+	public static PicaVoxelBox BrushSourceBounds;
+
+	public static AnchorX BrushAnchorX = AnchorX.Left;
+	public static AnchorY BrushAnchorY = AnchorY.Bottom;
+	public static AnchorZ BrushAnchorZ = AnchorZ.Front;
+
+	public static Vector3 BrushRotation = Vector3.zero;
+	public static Vector3 BrushRotationQuantised = Vector3.zero;
+	public static Vector3 BrushRotationCentre = Vector3.zero;
+	public static Vector3 BrushScale = Vector3.one;
+	public static Vector3 BrushDragOffset = Vector3.zero;
+}
