@@ -47,6 +47,7 @@ namespace DataModel
 
 		// Names the code uses for the types above, and the types it adds.
 		BezierClosed		= Spline,
+		T_2D_SHAPE			= Spline,
 		PolyClosed			= Polygon,
 		METASHAPE_GEAR		= Gear,
 		Gears				= Gear,
@@ -58,7 +59,6 @@ namespace DataModel
 		HeroBackground		= HeroCostume,
 		[ProtoEnum]
 		Cube				= 4,
-		T_2D_SHAPE			= Cube,
 		Shape				= Cube,
 		[ProtoEnum]
 		Model				= 5,

@@ -83,11 +83,6 @@ public class ConnectingRod : MonoBehaviour
 		return (viewOne == a && viewTwo == b) || (viewOne == b && viewTwo == a);
 	}
 
-	public ViewShape Other(ViewShape v)
-	{
-		return (viewOne == v) ? viewTwo : viewOne;
-	}
-
 	public IEnumerator DeleteRod()
 	{
 		yield return null;
@@ -195,7 +190,7 @@ public class ConnectingRod : MonoBehaviour
 		}
 	}
 
-	public Vector3 EndPoint(ViewShape view, GameObject pin)
+	private Vector3 EndPoint(ViewShape view, GameObject pin)
 	{
 		if (pin != null)
 		{

@@ -293,8 +293,7 @@ public class GearsManager : MonoBehaviour
 
 	/// <summary>
 	/// Brings a gear into the machine after it was added, duplicated, scaled or aligned: its
-	/// meshing with every other gear. With refreshRods the
-	/// rods at the shape are placed again.
+	/// meshing with every other gear. With refreshRods the rods at the shape are placed again.
 	/// </summary>
 	public void ProcessViewShapeUpdates(ViewShape view, bool updateConnections, bool refreshRods = false)
 	{
@@ -479,7 +478,10 @@ public class GearsManager : MonoBehaviour
 		{
 			ConnectingRod.ConnectionType type = (one.IsGear && two.IsGear) ? ConnectingRod.ConnectionType.joiningRod : ConnectingRod.ConnectionType.hingedRod;
 			SetShapesConnectedState(true, one, two, true, type, pinStart, pinEnd);
-			ShapeManager.Instance.GetDesign().lastChange = System.DateTime.Now.Ticks;
+			if (ShapeManager.Instance.GetDesign() != null)
+			{
+				ShapeManager.Instance.GetDesign().lastChange = System.DateTime.Now.Ticks;
+			}
 		}
 		else if (rod != null)
 		{
@@ -875,8 +877,8 @@ public class GearsManager : MonoBehaviour
 	#region Export
 
 	/// <summary>
-	/// Puts the printable parts in place for the STL export: gears flat on the plate in a row with
-	/// their machine turn undone, one pin per gear beside it, the rods where they are. The lists
+	/// Puts the printable parts in place for the STL export: gears flat on the plate in a row, one
+	/// pin per gear beside it, the rods where they are. The lists
 	/// are filled in the order EventManager.SaveToDisk writes the part folders.
 	/// </summary>
 	public void LayoutDesignPartsForExport()
@@ -899,7 +901,8 @@ public class GearsManager : MonoBehaviour
 		{
 			if (view.IsGear)
 			{
-				view.EvaluateShape(ShapeManager.Instance.CurrentTime);
+				// Flat on the plate, face down, whatever the machine turned it to.
+				view.transform.rotation = Quaternion.identity;
 				float radius = Mathf.Max(view.dataModelShape.modelBase.gearRadius, minimumGearRadius);
 				float thickness = view.dataModelShape.modelBase.gearThickness;
 				x += radius;

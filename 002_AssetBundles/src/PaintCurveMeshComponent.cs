@@ -279,7 +279,7 @@ public class PaintCurveMeshComponent : MonoBehaviour
 			Select(-1);
 			return;
 		}
-		if (hit.transform.IsChildOf(CurvesRoot))
+		if (IsUnder(hit.transform, CurvesRoot))
 		{
 			Select(curveObjects.IndexOf(hit.transform.gameObject));
 			return;
@@ -370,13 +370,25 @@ public class PaintCurveMeshComponent : MonoBehaviour
 		Camera rayCamera = (cam != null) ? cam : ReferenceManagerSplash.Instance.editorShapesCamera;
 		foreach (RaycastHit hit in Physics.RaycastAll(rayCamera.ScreenPointToRay(screenPosition)))
 		{
-			if (hit.transform.IsChildOf(ModelRoot) || (!modelOnly && hit.transform.IsChildOf(CurvesRoot)))
+			if (IsUnder(hit.transform, ModelRoot) || (!modelOnly && IsUnder(hit.transform, CurvesRoot)))
 			{
 				result = hit;
 				return true;
 			}
 		}
 		result = default(RaycastHit);
+		return false;
+	}
+
+	private static bool IsUnder(Transform t, Transform root)
+	{
+		for (; t != null; t = t.parent)
+		{
+			if (t == root)
+			{
+				return true;
+			}
+		}
 		return false;
 	}
 

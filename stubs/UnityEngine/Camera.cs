@@ -18,12 +18,8 @@ namespace UnityEngine
 		public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
 		public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
 		public int cullingMask { get; set; } = -1;
-		public int eventMask { get; set; } = -1;
 		public float depth { get; set; }
 		public RenderTexture targetTexture { get; set; }
-		public bool useOcclusionCulling { get; set; } = true;
-		public bool allowHDR { get; set; }
-		public bool hdr { get; set; }
 
 		internal override void OnAttach() => cameras.Add(this);
 		internal override void OnDetach() => cameras.Remove(this);
@@ -43,10 +39,6 @@ namespace UnityEngine
 			}
 		}
 
-		public static Camera current => main;
-
-		public static Camera[] allCameras => cameras.FindAll(Live).ToArray();
-		public static int allCamerasCount => allCameras.Length;
 
 		public Rect pixelRect
 		{
@@ -58,9 +50,6 @@ namespace UnityEngine
 			set => rect = new Rect(value.x / Screen.width, value.y / Screen.height, value.width / Screen.width, value.height / Screen.height);
 		}
 
-		public int pixelWidth => (int)pixelRect.width;
-		public int pixelHeight => (int)pixelRect.height;
-
 		public float aspect
 		{
 			get
@@ -71,8 +60,6 @@ namespace UnityEngine
 			}
 			set => aspectOverride = value;
 		}
-
-		public void ResetAspect() => aspectOverride = null;
 
 		public void Render() { }
 
@@ -117,7 +104,7 @@ namespace UnityEngine
 
 		public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
 
-		public Ray ViewportPointToRay(Vector3 position)
+		Ray ViewportPointToRay(Vector3 position)
 		{
 			Vector3 near = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
 			return orthographic ? new Ray(near, transform.forward) : new Ray(near, near - transform.position);

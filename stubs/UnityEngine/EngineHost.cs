@@ -88,7 +88,6 @@ namespace UnityEngine
 			LoadedScenes.Add(name);
 			try { scenes[i].build?.Invoke(); }
 			catch (Exception e) { Engine.LogException(e); }
-			if (!additive) Engine.Broadcast("OnLevelWasLoaded", i);
 		}
 
 		internal static AsyncOperation LoadSceneAsync(string name, bool additive)
@@ -174,6 +173,8 @@ namespace UnityEngine
 		public static void ReleaseMouse(int button = 0) => ReleaseKey(KeyCode.Mouse0 + button);
 		public static void ClickMouse(int button = 0) => TapKey(KeyCode.Mouse0 + button);
 		public static void Scroll(float delta) => Input.Queue(Input.Kind.Scroll, KeyCode.None, delta);
+		/// <summary>Characters typed in the next frame (Input.inputString).</summary>
+		public static void TypeText(string text) => Input.Queue(Input.Kind.Text, KeyCode.None, 0f, text);
 		public static void SetTouches(params Touch[] touches) => Input.touchList = touches ?? new Touch[0];
 
 		// ---------- application ----------
@@ -208,7 +209,7 @@ namespace UnityEngine
 
 		/// <summary>
 		/// Does what a loaded scene does for c: every public or [SerializeField] field still null gets a blank child GameObject named
-		/// after the field (carrying the field's component type); arrays of objects get empty arrays, lists empty lists. Components
+		/// after the field (carrying the field's component type); arrays get empty arrays, lists empty lists, strings "". Components
 		/// created whose type is not an engine type are filled the same way, down to depth levels.
 		/// </summary>
 		public static void FillSceneReferences(Component c, int depth = 2)
@@ -231,8 +232,8 @@ namespace UnityEngine
 						value = added;
 						if (added != null && ft.Assembly != typeof(Object).Assembly) created.Add(added);
 					}
-					else if (ft.IsArray && (ft.GetElementType() == typeof(GameObject) || typeof(Component).IsAssignableFrom(ft.GetElementType())))
-						value = Array.CreateInstance(ft.GetElementType(), 0);
+					else if (ft.IsArray) value = Array.CreateInstance(ft.GetElementType(), 0);
+					else if (ft == typeof(string)) value = "";
 					else if (ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>)) value = Activator.CreateInstance(ft);
 					if (value != null) f.SetValue(c, value);
 				}

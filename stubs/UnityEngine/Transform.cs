@@ -164,6 +164,20 @@ namespace UnityEngine
 			return t;
 		}
 
+		public bool IsChildOf(Transform p)
+		{
+			for (Transform t = this; t != null; t = t.parentTransform)
+				if (t == p) return true;
+			return false;
+		}
+
+		public void SetAsFirstSibling()
+		{
+			if (parentTransform == null) return;
+			parentTransform.children.Remove(this);
+			parentTransform.children.Insert(0, this);
+		}
+
 		public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 	}
 
