@@ -44,7 +44,7 @@ namespace AppServer
 				if (name != "" && password != "")
 				{
 					User user = S.FindUser(name);
-					if (user == null || user.Session == null || (password != user.Session && password != Store.Md5(r["token"] + user.Session)))
+					if (user == null || SessionOf(user, r) == null)
 						return Expired();
 					r.User = user;
 				}
@@ -66,6 +66,12 @@ namespace AppServer
 			grant.Approved = true;
 			grant.Account = query["account"] ?? grant.Account;
 			return Encoding.UTF8.GetBytes("<html><body>Signed in as " + grant.Account + ". You can return to the app.</body></html>");
+		}
+
+		/// <summary>The user's session the request's password names, either as is or as MD5(token + session).</summary>
+		static string SessionOf(User user, Req r)
+		{
+			return user.Sessions.FirstOrDefault(s => r["password"] == s || r["password"] == Store.Md5(r["token"] + s));
 		}
 
 		static Reply Ok() { return new Reply { ["result"] = 1 }; }

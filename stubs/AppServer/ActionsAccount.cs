@@ -78,9 +78,10 @@ namespace AppServer
 			OnAnonymous("LogoutUser", r =>
 			{
 				User u = S.FindUser(r["username"]);
-				if (u == null || u.Session == null || r["password"] != Store.Md5(r["token"] + u.Session))
+				string session = u == null ? null : u.Sessions.FirstOrDefault(x => r["password"] == Store.Md5(r["token"] + x));
+				if (session == null)
 					return Fail("Not logged in");
-				u.Session = null;
+				u.Sessions.Remove(session);
 				return Ok();
 			});
 			OnAnonymous("SendForgetPasswordLink", r =>
@@ -343,14 +344,17 @@ namespace AppServer
 		/// <summary>Starts a session and answers every field the client reads after a login or an account creation.</summary>
 		Reply LoginFields(User u, Req r)
 		{
-			u.Session = Guid.NewGuid().ToString("N");
+			string session = Guid.NewGuid().ToString("N");
+			u.Sessions.Add(session);
+			if (u.Sessions.Count > 5)
+				u.Sessions.RemoveAt(0);
 			if (r["version"] != "")
 				u.AppVersion = r["version"];
 			Reply o = Ok();
 			o["UserUID"] = Str(u.Id);
 			o["UserName"] = u.Name;
 			o["Email"] = u.Email;
-			o["SessionToken"] = u.Session;
+			o["SessionToken"] = session;
 			o["PictureUrl"] = UserPicture(u);
 			o["Description"] = u.Description;
 			o["Location"] = u.Location;

@@ -36,6 +36,7 @@ namespace AppServer
 				d.MeshesUsed = r["MeshesUsed"];
 				d.IsShared = r.Flag("IsShared");
 				d.IsCustomisable = r.Flag("IsCustomisable");
+				d.SharingPolicy = r.Int("SharingPolicy", -1);
 				if (r.Has("Data"))
 					d.Data = r["Data"];
 				if (r.Has("CameraData"))
@@ -150,7 +151,7 @@ namespace AppServer
 				{
 					Id = Guid.NewGuid().ToString(), OwnerId = u.Id, Title = d.Title, Description = d.Description, Type = d.Type,
 					OtherData = d.OtherData, Data = d.Data, CameraData = d.CameraData, AppVersion = d.AppVersion, ParentId = d.Id,
-					IsCustomisable = d.IsCustomisable, MeshesUsed = d.MeshesUsed, Language = d.Language, HasCover = d.HasCover,
+					IsCustomisable = d.IsCustomisable, MeshesUsed = d.MeshesUsed, SharingPolicy = r.Int("SharingPolicy", -1), Language = d.Language, HasCover = d.HasCover,
 					Tags = d.Tags.Select(t => new Tag { Text = t.Text, UserId = u.Id, Language = t.Language }).GroupBy(t => t.Text).Select(g => g.First()).ToList()
 				};
 				foreach (string suffix in new[] { ".jpg", "_thumb.jpg" })
@@ -199,11 +200,11 @@ namespace AppServer
 			User owner = S.FindUser(d.OwnerId);
 			if (owner == null || (viewer != null && viewer.Id == owner.Id))
 				return true;
-			int sharing = Math.Min(Policies(owner).Sharing, 3);
+			int sharing = Math.Min(d.SharingPolicy >= 0 ? d.SharingPolicy : Policies(owner).Sharing, 3);
 			bool sameCode = viewer != null && owner.CodeId != 0 && owner.CodeId == viewer.CodeId;
 			bool sameClass = sameCode && owner.CategoryId == viewer.CategoryId;
 			int level = Math.Min(sharing, scope);
-			return level >= 2 || (level == 1 && sameCode) || (level == 0 && sameClass);
+			return level >= 3 || (level == 2 && viewer != null && viewer.CodeId != 0) || (level == 1 && sameCode) || (level == 0 && sameClass);
 		}
 
 		Reply GetMatchingLevels(Req r)

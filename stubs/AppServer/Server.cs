@@ -36,6 +36,8 @@ namespace AppServer
 		public Store Store { get; private set; }
 		public int Port { get; private set; }
 		public string BaseUrl { get { return "http://127.0.0.1:" + Port + "/"; } }
+		/// <summary>Writes one line per gateway call to standard error (on when APP_SERVER_LOG is set).</summary>
+		public bool Log = !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("APP_SERVER_LOG"));
 
 		/// <summary>A server over the data in seed.json beside the program (or an empty store if it is missing).</summary>
 		public Server() : this(LoadSeed()) { }
@@ -102,6 +104,8 @@ namespace AppServer
 					Reply reply;
 					lock (Store)
 						reply = actions.Handle(req);
+					if (Log)
+						Console.Error.WriteLine("AppServer: " + req["method"] + " (" + req["username"] + ") -> " + reply["result"] + (reply.TryGetValue("msg", out object msg) ? " " + msg : ""));
 					Send(context.Response, 200, "application/json", Encoding.UTF8.GetBytes(ToJson(reply)));
 				}
 				else if (request.HttpMethod == "GET")

@@ -30,7 +30,8 @@ namespace AppServer
 		public string QrCode = "";
 		public string Group = "", ClassName = "";
 		public HashSet<int> Following = new HashSet<int>();
-		public string Session;
+		/// <summary>Open session tokens, newest last (a few devices may be logged in at once).</summary>
+		public List<string> Sessions = new List<string>();
 		public string CurrentDrawer, CurrentDrawerVoxel;
 		public List<string> Tutorials = new List<string>();
 		public HashSet<string> UnlockedMeshes = new HashSet<string>();
@@ -43,7 +44,7 @@ namespace AppServer
 	public class Design
 	{
 		public string Id;
-		public int OwnerId, Type, Cost, Views, ChallengeId;
+		public int OwnerId, Type, Cost, Views, ChallengeId, SharingPolicy = -1;
 		public string Title = "", Description = "", OtherData = "", Data, CameraData, AppVersion = "", ParentId = "", MeshesUsed = "";
 		public string Language = "en-GB", WinnerStatus = "";
 		public bool IsShared, IsCustomisable, HasCover, Deleted;
@@ -118,6 +119,7 @@ namespace AppServer
 		public string Id, Kind, DesignId, Email = "", FileName = "", MeshId = "";
 		public int UserId, Attempts;
 		public string State = "pending";
+		public DateTime ClaimedAt;
 	}
 
 	/// <summary>What the server would have e-mailed or filed (questions, reports, password links, exports).</summary>
