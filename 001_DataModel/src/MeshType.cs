@@ -57,11 +57,9 @@ namespace DataModel
 		Capture				= Voxel,
 		HeroHand			= HeroRightHand,
 		HeroBackground		= HeroCostume,
-		[ProtoEnum]
-		Cube				= 4,
+		Cube				= Spline,
 		Shape				= Cube,
-		[ProtoEnum]
-		Model				= 5,
+		Model				= Polygon,
 		ThreeDimensional	= Model,
 		T_3D_WALL			= Model,
 		STL					= Model,

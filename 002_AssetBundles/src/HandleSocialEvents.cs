@@ -1751,7 +1751,7 @@ public class HandleSocialEvents : MonoBehaviour
             designInfo.SaveMetadata();
 
             // Update title of design in picture competition
-            if (Competition.Instance.currentUserSubmission != null
+            if (Competition.Instance.currentUserSubmission != null && Competition.Instance.currentUserSubmission.designInfo != null
                 && Competition.Instance.currentUserSubmission.designInfo.globalUID == designUid
             &&  aData.ContainsKey("title"))
             {

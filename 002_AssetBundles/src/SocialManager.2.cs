@@ -386,7 +386,7 @@ public partial class SocialManager : MonoBehaviour {
 					    aborted = true;
 				        id = GenerateGUID();
 						ReplyToProcess reply = new ReplyToProcess(id, sMethod, responseData, pReceiver, clientData, www == null, www.error != null);
-						_repliesPending.Add(reply);
+						lock (_repliesPending) _repliesPending.Add(reply);
 					}
 					
 				} else {
@@ -394,7 +394,7 @@ public partial class SocialManager : MonoBehaviour {
 					
 					id = GenerateGUID();
 					ReplyToProcess reply = new ReplyToProcess(id, sMethod, responseData, pReceiver, clientData, www == null, www.error != null);
-					_repliesPending.Add(reply);
+					lock (_repliesPending) _repliesPending.Add(reply);
 
 					Thread response 
 						= new Thread(new ThreadStart(() => {	PrepareReply(id);	}));
@@ -406,7 +406,7 @@ public partial class SocialManager : MonoBehaviour {
 				if (id == string.Empty) {
 					id = GenerateGUID();
 					ReplyToProcess reply = new ReplyToProcess(id, sMethod, null, pReceiver, clientData, true, true);
-					_repliesPending.Add(reply);
+					lock (_repliesPending) _repliesPending.Add(reply);
 				}
 				PrepareReply(id);
 			} 
@@ -418,7 +418,8 @@ public partial class SocialManager : MonoBehaviour {
 		Dictionary<string, object> aData = new Dictionary<string, object>();
 		ReplyToProcess reply = null;
 		
-		foreach (ReplyToProcess rtp in _repliesPending) {
+		// Runs on a worker thread while the main thread adds and removes replies.
+		lock (_repliesPending) foreach (ReplyToProcess rtp in _repliesPending) {
 			if (rtp != null && rtp.id == id) {
 				reply = rtp;
 				break;

@@ -489,7 +489,7 @@ public partial class SocialManager : MonoBehaviour {
 		{
 			if (_repliesPending[i].id == linkedReplyId)
 			{
-                _repliesPending.RemoveAt(i);
+                lock (_repliesPending) _repliesPending.RemoveAt(i);
                 break;
 			}
 		}

@@ -281,7 +281,7 @@ namespace AppServer
 			m.Description = r["Description"];
 			m.Cost = Math.Max(0, r.Int("cost"));
 			m.IsPublic = r.Flag("IsPublic");
-			m.Type = r.Int("MeshType", 5);
+			m.Type = r.Int("MeshType", 1);
 			m.Scaled = r.Has("has_been_scaled");
 			m.Language = owner.Language;
 			m.Modified = DateTime.UtcNow;

@@ -67,7 +67,7 @@ namespace AppServer
 	public class Mesh
 	{
 		public string Id, Name = "", Description = "", Category = "", SourceLink = "", Language = "en-GB", Rarity = "Common";
-		public int OwnerId = -1, Type = 5, Cost, ImportId;
+		public int OwnerId = -1, Type = 1, Cost, ImportId;
 		public bool IsPublic, Scaled;
 		public List<Tag> Tags = new List<Tag>();
 		public DateTime Modified = DateTime.UtcNow;

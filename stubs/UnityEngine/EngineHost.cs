@@ -210,11 +210,15 @@ namespace UnityEngine
 		/// <summary>
 		/// Does what a loaded scene does for c: every public or [SerializeField] field still null gets a blank child GameObject named
 		/// after the field (carrying the field's component type); arrays get empty arrays, lists empty lists, strings "". Components
-		/// created whose type is not an engine type are filled the same way, down to depth levels.
+		/// created whose type is not an engine type are filled the same way, down to depth levels; a field of the type of a component
+		/// being filled above it (e.g. a picker's main picker) points back at that component.
 		/// </summary>
-		public static void FillSceneReferences(Component c, int depth = 2)
+		public static void FillSceneReferences(Component c, int depth = 2) => Fill(c, depth, new List<Component>());
+
+		static void Fill(Component c, int depth, List<Component> chain)
 		{
 			if (c == null || depth <= 0) return;
+			chain.Add(c);
 			List<Component> created = new List<Component>();
 			for (Type t = c.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != null; t = t.BaseType)
 			{
@@ -225,6 +229,7 @@ namespace UnityEngine
 					Type ft = f.FieldType;
 					object value = null;
 					if (ft == typeof(GameObject)) value = NewChild(c, f.Name);
+					else if (chain.Find(a => ft.IsInstanceOfType(a) && ft.Assembly != typeof(Object).Assembly) is Component up) value = up;
 					else if (typeof(Component).IsAssignableFrom(ft) && !ft.IsAbstract)
 					{
 						GameObject go = NewChild(c, f.Name);
@@ -238,7 +243,8 @@ namespace UnityEngine
 					if (value != null) f.SetValue(c, value);
 				}
 			}
-			foreach (Component n in created) FillSceneReferences(n, depth - 1);
+			foreach (Component n in created) Fill(n, depth - 1, chain);
+			chain.Remove(c);
 		}
 
 		static GameObject NewChild(Component c, string name)

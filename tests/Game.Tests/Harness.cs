@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using Player;
+using UnityEngine;
+using Xunit;
+
+// The engine stand-in is one static world: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Game.Tests
+{
+	/// <summary>
+	/// The game as the player starts it: the app server stand-in in-process (seed it before Launch), a fresh data folder
+	/// and PlayerPrefs, the player's scene builders registered; Launch loads the first scene up to the login screen.
+	/// </summary>
+	public sealed class Game : IDisposable
+	{
+		public readonly AppServer.Server Server = new AppServer.Server();
+		public readonly string DataPath = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
+
+		public Game()
+		{
+			EngineHost.Reset();
+			EngineHost.PersistentDataPath = DataPath;
+			Server.Start();
+			Scenes.Register("127.0.0.1:" + Server.Port);
+		}
+
+		public AppServer.Store Store => Server.Store;
+
+		public void Launch() => Assert.True(Scenes.Launch(), "the login screen did not show");
+
+		/// <summary>Types the name and password into the login screen and clicks log in; true once logged in and the editor scene is loaded.</summary>
+		public bool LogIn(string user, string password)
+		{
+			Type("existingUsernameInputStep1", user);
+			Type("passwordStep1Input", password);
+			Click("loginButtonStep1");
+			return RunUntil(() => SocialManager.IsLoggedIn && ReferenceManagerEditor.Instance != null && ReferenceManagerEditor.Instance.hasStarted);
+		}
+
+		/// <summary>A click type of EventManager (optionally the button's name and objectToUse) or an object's name/path (list#n for an item).</summary>
+		public GameObject Click(string target, string name = null, string use = null) => Commands.Click(target, name, use);
+
+		public void Type(string input, string text) => Commands.Type(input, text);
+
+		public bool RunUntil(Func<bool> condition, float seconds = 10f) => EngineHost.RunUntil(condition, seconds);
+
+		/// <summary>What the player's show command prints.</summary>
+		public string Show()
+		{
+			StringWriter w = new StringWriter();
+			Commands.Show(w);
+			return w.ToString();
+		}
+
+		public void Dispose()
+		{
+			EngineHost.Reset();
+			Server.Stop();
+			try { Directory.Delete(DataPath, true); } catch (IOException) { }
+		}
+	}
+}
