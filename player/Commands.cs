@@ -13,7 +13,7 @@ namespace Player
 	{
 		public const string Help =
 			"click <ClickType> [name=<button>] [use=<object>] | click <object> | type <input> <text> | select <popup list> <item>\n" +
-			"key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)";
+			"mouse <point> [press|release|click] | drag <point> <point> (x,y pixels or an object the editor shows, +dx,dy) | key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)";
 
 		/// <summary>Runs one command line; false when the player should stop.</summary>
 		public static bool Run(string line, TextWriter output)
@@ -42,6 +42,12 @@ namespace Player
 					case "key":
 						EngineHost.TapKey((KeyCode)Enum.Parse(typeof(KeyCode), rest, true));
 						EngineHost.RunFrames(2);
+						return true;
+					case "mouse":
+						Mouse(words.Skip(1).ToList());
+						return true;
+					case "drag":
+						Drag(Need(words, 1), Need(words, 2));
 						return true;
 					case "click":
 						List<string> args = words.Skip(1).ToList();
@@ -88,6 +94,47 @@ namespace Player
 			}
 			Tap(button);
 			return button;
+		}
+
+		/// <summary>mouse &lt;point&gt; [press|release|click]: moves the pointer there, then presses, releases or clicks the left button.</summary>
+		static void Mouse(List<string> args)
+		{
+			EngineHost.MoveMouse(Point(Need(args, 0)));
+			string act = args.Count > 1 ? args[1].ToLowerInvariant() : "";
+			if (act == "press" || act == "click") EngineHost.PressMouse();
+			EngineHost.Frame();
+			if (act == "release" || act == "click") EngineHost.ReleaseMouse();
+			EngineHost.RunFrames(2);
+		}
+
+		/// <summary>drag &lt;point&gt; &lt;point&gt;: presses the left button at the first, moves in ten steps to the second and releases there.</summary>
+		static void Drag(string from, string to)
+		{
+			Vector2 a = Point(from), b = Point(to);
+			EngineHost.MoveMouse(a);
+			EngineHost.PressMouse();
+			EngineHost.Frame();
+			for (int i = 1; i <= 10; i++)
+			{
+				EngineHost.MoveMouse(Vector2.Lerp(a, b, i / 10f));
+				EngineHost.Frame();
+			}
+			EngineHost.ReleaseMouse();
+			EngineHost.RunFrames(2);
+		}
+
+		/// <summary>A screen pixel "x,y" (0,0 bottom left), or where the editor's camera shows an object (the middle of its collider), "+dx,dy" moved.</summary>
+		public static Vector2 Point(string where)
+		{
+			int plus = where.IndexOf('+', 1);
+			Vector2 offset = plus > 0 ? Point(where.Substring(plus + 1)) : Vector2.zero;
+			if (plus > 0) where = where.Substring(0, plus);
+			string[] xy = where.Split(',');
+			if (xy.Length == 2 && float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x) && float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
+				return new Vector2(x, y) + offset;
+			GameObject go = Find(where) ?? throw new ArgumentException("no object " + where);
+			Vector3 centre = go.GetComponent<Collider>() is Collider c ? c.bounds.center : go.transform.position;
+			return (Vector2)ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(centre) + offset;
 		}
 
 		/// <summary>A click as NGUI delivers it: press, release, click.</summary>
@@ -149,7 +196,7 @@ namespace Player
 			List<GameObject> live = EngineHost.AllObjects.Where(Shown).ToList();
 			output.WriteLine("scenes: " + string.Join(", ", EngineHost.LoadedScenes) + (SocialManager.Instance != null && SocialManager.IsLoggedIn ? "   (logged in as " + SocialManager.Instance.m_sUsername + ")" : ""));
 			if (ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign() is DesignInfo design)
-				output.WriteLine("editor: " + design.designType + " design " + Quote(design.title) + ", " + ShapeManager.Instance.dataShapes.Count + " shapes");
+				output.WriteLine("editor: " + design.designType + " design " + Quote(design.title) + ", " + ShapeManager.Instance.dataShapes.Count + " shapes" + Blocks(design));
 			HashSet<GameObject> inPopups = new HashSet<GameObject>();
 			// Open popups: made at run time, so not inside a manager's object.
 			foreach (GameObject go in live.Where(g => g.GetComponents<MonoBehaviour>().Any(c => c.GetType().Name.EndsWith("Popup"))))
@@ -178,6 +225,14 @@ namespace Player
 				else if (go.GetComponent<UILabel>() is UILabel label && !string.IsNullOrEmpty(label.text) && go.GetComponentInParent<UIInput>() == null)
 					output.WriteLine("label " + PathOf(go) + ": " + Quote(label.text));
 			}
+		}
+
+		/// <summary>A blocker design's blocks: how many, and how many are selected.</summary>
+		static string Blocks(DesignInfo design)
+		{
+			if (design.designType != EnuDesignType.Voxel) return "";
+			ModifyTerrain terrain = Singleton<World>.Instance.modifyTerrain;
+			return ", " + terrain.voxelObject.GetCurrentFrame().Voxels.Count(v => v.Active) + " blocks (" + terrain._selectedPoints.Count + " selected)";
 		}
 
 		static bool Shown(GameObject go)

@@ -86,6 +86,10 @@ namespace Player
 			foreach (Type t in new[] { typeof(CameraOrbit), typeof(UIViewport), typeof(UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration),
 				typeof(UnityStandardAssets.ImageEffects.BloomOptimized), typeof(UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion) })
 				rs.editorShapesCamera.gameObject.AddComponent(t);
+			// The editor camera's saved views are in the units of a rig scaled 1/400: the default views look at the origin from ~114 units.
+			Transform rig = Child<Transform>(rs.gameObject, "editorCameraRig");
+			rig.localScale = Vector3.one * 0.0025f;
+			rs.editorShapesCamera.transform.SetParent(rig, false);
 			UserSettings us = s.Get<UserSettings>();
 			us.internalCategories = new[] { "_drawn", "_imported" };
 			us.internalCategoriesVoxel = new[] { "_mine", "_community" };
@@ -163,6 +167,16 @@ namespace Player
 				if (grid != sp.categoryButton) grid.AddComponent<UIGrid>();
 			}
 			sp.categoryButtonGrid.transform.SetParent(sp.categoryRootPanel.transform, false);
+			// The blocker's tools: one group of buttons on its panel (picking one lets go of the others); "add" is picked at first.
+			Transform tools = Child<Transform>(dm.UIPanelVoxel, "blockerTools").transform;
+			foreach (UIButtonSelectable b in new[] { rm.selectableCamera, rm.selectableAdd, rm.selectableBoxAdd, rm.selectableFace, rm.selectableBrushAdd,
+				rm.selectableFillPaint, rm.selectableSubtract, rm.selectableBoxPaint, rm.selectablePaint, rm.selectableBoxSubtract })
+			{
+				b.transform.SetParent(tools, false);
+				b.selectableButtonRoot = tools;
+				EventDelegate.Add(b.onClickWhenSelecting, () => rm.SelectedBlockerMode(b));
+			}
+			rm.selectableAdd.isSelected = true;
 			Hide(rm.zonePanel, rm.entryPanel, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
 				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<HelpManager>().currentMoviePanel,
 				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler);
@@ -182,9 +196,29 @@ namespace Player
 				Child<UISprite>(icon, "Icon");
 				f.SetValue(sm, icon);
 			}
+			// The blocker's particle bursts (a removed block; a miss, with its ground shards) and the magnifier held under the pointer.
+			ModifyTerrain mt = s.Get<ModifyTerrain>();
+			mt.destroyParticlePrefab = Prefab("Prefabs/destroyParticle", typeof(ParticleSystem));
+			mt.subtractMissParticlePrefab = Prefab("Prefabs/subtractMissParticle", typeof(ParticleSystem));
+			Child<ParticleSystem>(mt.subtractMissParticlePrefab, "ShatteredGround");
+			mt.magnifyPreviewObj = Prefab("Prefabs/magnifyPreview");
+			Child<MeshRenderer>(mt.magnifyPreviewObj, "preview");
 			s.Fill();
 			s.Drop<ShapeManager>(typeof(ShapeManager).GetFields().Where(f => f.Name.StartsWith("_") && f.FieldType == typeof(GameObject)).Select(f => f.Name).ToArray()); // made at run time
 			s.Get<ReferenceManagerEditor>().baseObject.AddComponent<MeshRenderer>();
+			sm.panelManipulationControl.layer = LayerMask.NameToLayer("ManipulationControls"); // the handles, hit before the shapes
+			// The blocks' volume (40 a side) and its wireframe sit centred on the origin inside the editor's voxel object, in the
+			// box that clicks on the blocks hit ("Hitbox", on the shapes layer).
+			ReferenceManagerEditor re = s.Get<ReferenceManagerEditor>();
+			foreach (PicaVoxel.Volume v in new[] { s.Get<ModifyTerrain>().voxelObject, s.Get<ModifyTerrain>().wireframeVoxelObject })
+			{
+				v.transform.SetParent(re.voxelObject.transform, false);
+				v.transform.localPosition = new Vector3(-20f, -20f, -20f);
+			}
+			re.hitboxCollider.transform.SetParent(re.voxelObject.transform, false);
+			re.hitboxCollider.name = "Hitbox";
+			re.hitboxCollider.gameObject.layer = LayerMask.NameToLayer("Shapes");
+			re.hitboxCollider.size = new Vector3(40f, 40f, 40f);
 			s.Get<ModifyTerrain>().blockSizeIconSizes = new[] { new Vector2(16, 16), new Vector2(24, 24), new Vector2(32, 32), new Vector2(40, 40), new Vector2(48, 48) };
 			s.Wake();
 		}

@@ -38,7 +38,8 @@ public static class VoxelPersistance
 
 	public static AnchorX BrushAnchorX = AnchorX.Left;
 	public static AnchorY BrushAnchorY = AnchorY.Bottom;
-	public static AnchorZ BrushAnchorZ = AnchorZ.Front;
+	// The volume's z runs downwards (its floor is the last layer), so a held brush rests on the cell it is over.
+	public static AnchorZ BrushAnchorZ = AnchorZ.Back;
 
 	public static Vector3 BrushRotation = Vector3.zero;
 	public static Vector3 BrushRotationQuantised = Vector3.zero;
