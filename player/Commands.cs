@@ -13,7 +13,8 @@ namespace Player
 	{
 		public const string Help =
 			"click <ClickType> [name=<button>] [use=<object>] | click <object> | type <input> <text> | select <popup list> <item>\n" +
-			"mouse <point> [press|release|click] | drag <point> <point> (x,y pixels or an object the editor shows, +dx,dy) | key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)";
+			"key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)\n" +
+			"mouse <x> <y>|<object> | press [<KeyCode>] | release [<KeyCode>] | tap <x> <y>|<object> | drag <x> <y>|<object> <dx> <dy>   (screen pixels; an object, or shape#n as show lists it, is at its point on the editor's canvas)";
 
 		/// <summary>Runs one command line; false when the player should stop.</summary>
 		public static bool Run(string line, TextWriter output)
@@ -44,10 +45,19 @@ namespace Player
 						EngineHost.RunFrames(2);
 						return true;
 					case "mouse":
-						Mouse(words.Skip(1).ToList());
+						EngineHost.MoveMouse(Point(words, out _));
+						EngineHost.RunFrames(2);
 						return true;
+					case "press":
+					case "release":
+						KeyCode held = words.Count > 1 ? (KeyCode)Enum.Parse(typeof(KeyCode), words[1], true) : KeyCode.Mouse0;
+						if (words[0] == "press") EngineHost.PressKey(held);
+						else EngineHost.ReleaseKey(held);
+						EngineHost.RunFrames(2);
+						return true;
+					case "tap":
 					case "drag":
-						Drag(Need(words, 1), Need(words, 2));
+						Drag(Point(words, out int next), words[0] == "tap" ? Vector2.zero : new Vector2(Number(words, next), Number(words, next + 1)));
 						return true;
 					case "click":
 						List<string> args = words.Skip(1).ToList();
@@ -96,46 +106,40 @@ namespace Player
 			return button;
 		}
 
-		/// <summary>mouse &lt;point&gt; [press|release|click]: moves the pointer there, then presses, releases or clicks the left button.</summary>
-		static void Mouse(List<string> args)
+		/// <summary>The mouse pressed at from, moved by delta in steps, released; then a third of a second runs (a second press sooner is a double click).</summary>
+		public static void Drag(Vector2 from, Vector2 delta)
 		{
-			EngineHost.MoveMouse(Point(Need(args, 0)));
-			string act = args.Count > 1 ? args[1].ToLowerInvariant() : "";
-			if (act == "press" || act == "click") EngineHost.PressMouse();
+			EngineHost.MoveMouse(from);
 			EngineHost.Frame();
-			if (act == "release" || act == "click") EngineHost.ReleaseMouse();
-			EngineHost.RunFrames(2);
-		}
-
-		/// <summary>drag &lt;point&gt; &lt;point&gt;: presses the left button at the first, moves in ten steps to the second and releases there.</summary>
-		static void Drag(string from, string to)
-		{
-			Vector2 a = Point(from), b = Point(to);
-			EngineHost.MoveMouse(a);
 			EngineHost.PressMouse();
-			EngineHost.Frame();
-			for (int i = 1; i <= 10; i++)
+			EngineHost.RunFrames(2);
+			int steps = delta == Vector2.zero ? 0 : 10;
+			for (int i = 1; i <= steps; i++)
 			{
-				EngineHost.MoveMouse(Vector2.Lerp(a, b, i / 10f));
+				EngineHost.MoveMouse(from + delta * (i / (float)steps));
 				EngineHost.Frame();
 			}
 			EngineHost.ReleaseMouse();
-			EngineHost.RunFrames(2);
+			EngineHost.RunSeconds(0.35f);
 		}
 
-		/// <summary>A screen pixel "x,y" (0,0 bottom left), or where the editor's camera shows an object (the middle of its collider), "+dx,dy" moved.</summary>
-		public static Vector2 Point(string where)
+		/// <summary>Words from 1: "x y" in screen pixels, or an object at the screen point of its collider (else its position) seen by the editor's camera.</summary>
+		public static Vector2 Point(List<string> words, out int next)
 		{
-			int plus = where.IndexOf('+', 1);
-			Vector2 offset = plus > 0 ? Point(where.Substring(plus + 1)) : Vector2.zero;
-			if (plus > 0) where = where.Substring(0, plus);
-			string[] xy = where.Split(',');
-			if (xy.Length == 2 && float.TryParse(xy[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x) && float.TryParse(xy[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
-				return new Vector2(x, y) + offset;
-			GameObject go = Find(where) ?? throw new ArgumentException("no object " + where);
-			Vector3 centre = go.GetComponent<Collider>() is Collider c ? c.bounds.center : go.transform.position;
-			return (Vector2)ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(centre) + offset;
+			if (float.TryParse(Need(words, 1), NumberStyles.Float, CultureInfo.InvariantCulture, out float x))
+			{
+				next = 3;
+				return new Vector2(x, Number(words, 2));
+			}
+			next = 2;
+			GameObject go = words[1].StartsWith("shape#") ? ShapeManager.Instance?.shapes.ElementAtOrDefault(int.Parse(words[1].Substring(6)) - 1) : Find(words[1]);
+			if (go == null) throw new ArgumentException("no object " + words[1]);
+			if (!go.activeInHierarchy) throw new ArgumentException(go.name + " is not shown");
+			Vector3 at = go.GetComponent<Collider>() is Collider c ? c.bounds.center : go.transform.position;
+			return ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(at);
 		}
+
+		static float Number(List<string> words, int i) => float.Parse(Need(words, i), CultureInfo.InvariantCulture);
 
 		/// <summary>A click as NGUI delivers it: press, release, click.</summary>
 		static void Tap(GameObject go)
