@@ -175,6 +175,8 @@ namespace Player
 				EventDelegate.Add(b.onClickWhenSelecting, () => rm.SelectedBlockerMode(b));
 			}
 			rm.selectableAdd.isSelected = true;
+			ShapeCapture sc = s.Get<ShapeCapture>();
+			EventDelegate.Add(Child<UIButton>(sc.rootPanel, "captureButton").onClick, sc.Capture); // takes the captured mesh's picture
 			foreach (UILabel link in new[] { sg.authorLabel, sg.parentTitleLabel, sg.parentAuthorLabel }) link.gameObject.AddComponent<BoxCollider>(); // clickable
 			// The editors' panels (seen by the editor's UI camera) hold their drawers (grids of shapes); the shaper's has the category button.
 			foreach (GameObject panel in new[] { dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler }) panel.transform.SetParent(rm.otherUICamera.transform, false);
