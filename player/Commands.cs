@@ -200,7 +200,7 @@ namespace Player
 			List<GameObject> live = EngineHost.AllObjects.Where(Shown).ToList();
 			output.WriteLine("scenes: " + string.Join(", ", EngineHost.LoadedScenes) + (SocialManager.Instance != null && SocialManager.IsLoggedIn ? "   (logged in as " + SocialManager.Instance.m_sUsername + ")" : ""));
 			if (ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign() is DesignInfo design)
-				output.WriteLine("editor: " + design.designType + " design " + Quote(design.title) + ", " + ShapeManager.Instance.dataShapes.Count + " shapes" + Blocks(design));
+				output.WriteLine("editor: " + design.designType + " design " + Quote(design.title) + ", " + ShapeManager.Instance.dataShapes.Count + " shapes" + Content(design));
 			HashSet<GameObject> inPopups = new HashSet<GameObject>();
 			// Open popups: made at run time, so not inside a manager's object.
 			foreach (GameObject go in live.Where(g => g.GetComponents<MonoBehaviour>().Any(c => c.GetType().Name.EndsWith("Popup"))))
@@ -231,9 +231,11 @@ namespace Player
 			}
 		}
 
-		/// <summary>A blocker design's blocks: how many, and how many are selected.</summary>
-		static string Blocks(DesignInfo design)
+		/// <summary>What a blocker design (its blocks, how many selected) or a doodle (its model and curves) holds.</summary>
+		static string Content(DesignInfo design)
 		{
+			if (design.designType == EnuDesignType.Doodler)
+				return ", model " + Quote(Singleton<DoodlerIO>.Instance.painter.Doodle.scene) + ", " + Singleton<DoodlerIO>.Instance.painter.Doodle.curves.Count + " curves";
 			if (design.designType != EnuDesignType.Voxel) return "";
 			ModifyTerrain terrain = Singleton<World>.Instance.modifyTerrain;
 			return ", " + terrain.voxelObject.GetCurrentFrame().Voxels.Count(v => v.Active) + " blocks (" + terrain._selectedPoints.Count + " selected)";

@@ -94,6 +94,8 @@ namespace Player
 			foreach (Type t in new[] { typeof(CameraOrbit), typeof(UIViewport), typeof(UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration),
 				typeof(UnityStandardAssets.ImageEffects.BloomOptimized), typeof(UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion) })
 				rs.editorShapesCamera.gameObject.AddComponent(t);
+			rs.editorShapesCamera.transform.rotation = Quaternion.Euler(330f, 0f, 0f); // the shaper's view: tilted 60 degrees down onto the base (CameraOrbit reads x - 270)
+			rs.editorShapesCamera.GetComponent<CameraOrbit>().distance = 150f; // within its zoom range (85-200 mm)
 			// The editor camera's saved views are in the units of a rig scaled 1/400: the default views look at the origin from ~114 units.
 			Transform rig = Child<Transform>(rs.gameObject, "editorCameraRig");
 			rig.localScale = Vector3.one * 0.0025f;
@@ -175,6 +177,13 @@ namespace Player
 				EventDelegate.Add(b.onClickWhenSelecting, () => rm.SelectedBlockerMode(b));
 			}
 			rm.selectableAdd.isSelected = true;
+			foreach (string model in new[] { "plaque_icon", "keyring_icon", "badge_icon" }) // the doodler's base models (their icon names the model)
+			{
+				EventManager swap = Child<EventManager>(rm.doodlerShapeGrid, model);
+				swap.clicktype = EventManager.enuClickType.SwapDoodlerModels;
+				swap.objectToUse = swap.gameObject;
+				Child<UISprite>(swap.gameObject, "Icon").spriteName = model;
+			}
 			ShapeCapture sc = s.Get<ShapeCapture>();
 			EventDelegate.Add(Child<UIButton>(sc.rootPanel, "captureButton").onClick, sc.Capture); // takes the captured mesh's picture
 			foreach (UILabel link in new[] { sg.authorLabel, sg.parentTitleLabel, sg.parentAuthorLabel }) link.gameObject.AddComponent<BoxCollider>(); // clickable
@@ -218,9 +227,13 @@ namespace Player
 			s.Drop<ShapeManager>(typeof(ShapeManager).GetFields().Where(f => f.Name.StartsWith("_") && f.FieldType == typeof(GameObject)).Select(f => f.Name).ToArray()); // made at run time
 			s.Get<ReferenceManagerEditor>().baseObject.AddComponent<MeshRenderer>();
 			sm.panelManipulationControl.layer = LayerMask.NameToLayer("ManipulationControls"); // the handles, hit before the shapes
+			// The doodler's painter (one, under the doodler's object) draws on its model; its panel's model buttons swap the model.
+			ReferenceManagerEditor re = s.Get<ReferenceManagerEditor>();
+			s.Drop<ReferenceManagerEditor>("paintCurveMeshComponent");
+			re.paintCurveMeshComponent = re.doodlerPainter;
+			re.doodlerPainter.transform.SetParent(re.doodlerObject.transform, false);
 			// The blocks' volume (40 a side) and its wireframe sit centred on the origin inside the editor's voxel object, in the
 			// box that clicks on the blocks hit ("Hitbox", on the shapes layer).
-			ReferenceManagerEditor re = s.Get<ReferenceManagerEditor>();
 			foreach (PicaVoxel.Volume v in new[] { s.Get<ModifyTerrain>().voxelObject, s.Get<ModifyTerrain>().wireframeVoxelObject })
 			{
 				v.transform.SetParent(re.voxelObject.transform, false);
@@ -316,7 +329,11 @@ namespace Player
 		{
 			MonoBehaviour popup = go.GetComponents<MonoBehaviour>().First(c => c.GetType().Name.EndsWith("Popup"));
 			EngineHost.FillSceneReferences(popup);
-			if (popup is SimplePopup sp) sp.borderTransform.gameObject.AddComponent<UISprite>();
+			if (popup is SimplePopup sp)
+			{
+				sp.borderTransform.gameObject.AddComponent<UISprite>();
+				sp.toggle.gameObject.SetActive(false); // shown by popups that ask to tick it
+			}
 			foreach (FieldInfo f in popup.GetType().GetFields().Where(f => f.FieldType == typeof(UIButtonSelectable) && f.Name.StartsWith("button")))
 			{
 				GameObject button = ((UIButtonSelectable)f.GetValue(popup)).gameObject;

@@ -239,6 +239,11 @@ public partial class ShapeManager : MonoBehaviour
 			Singleton<World>.Instance.LoadData(design.otherData);
 			design.lastChange = lastChange;
 		}
+		else if (design.designType == EnuDesignType.Doodler && isLoading)
+		{
+			// A saved doodle brings its model, so FillCanvas adds no default one.
+			Singleton<DoodlerIO>.Instance.painter.LoadDoodle(design.doodleData);
+		}
 
 		// Gear meshes are generated, every other shape needs its mesh data on this device.
 		missingMeshes.Clear();
@@ -494,9 +499,9 @@ public partial class ShapeManager : MonoBehaviour
 	private bool leaveEditorFromNotification;
 
 	/// <summary>
-	/// Writes the canvas into the design: the shapes' data models in layer order and the editor
-	/// camera. Blocker designs keep their blocks in otherData, which ModifyTerrain updates on
-	/// every change.
+	/// Writes the canvas into the design: the shapes' data models in layer order, a doodle's curves
+	/// and model, and the editor camera. Blocker designs keep their blocks in otherData, which
+	/// ModifyTerrain updates on every change.
 	/// </summary>
 	public void PrepareCanvasToSave()
 	{
@@ -514,6 +519,10 @@ public partial class ShapeManager : MonoBehaviour
 			design.shapeList.Add(shape.GetComponent<ViewShape>().dataModelShape);
 		}
 		dataShapes = new List<DataModelShape>(design.shapeList);
+		if (design.designType == EnuDesignType.Doodler)
+		{
+			design.doodleData = Singleton<DoodlerIO>.Instance.painter.ToDataModel();
+		}
 
 		Camera editorCamera = ReferenceManagerSplash.Instance.editorShapesCamera;
 		design.cameraPosition = editorCamera.transform.localPosition;
