@@ -184,6 +184,17 @@ namespace Player
 				swap.objectToUse = swap.gameObject;
 				Child<UISprite>(swap.gameObject, "Icon").spriteName = model;
 			}
+			// The character editor's buttons: gender, modes and play/pause (SetAvatarMode reads the button's name), the sliders' body parts.
+			foreach ((GameObject panel, string[] names, EventManager.enuClickType type) in new[] { (rm.avatarGenderPanel, new[] { "ButtonMale", "ButtonFemale" }, EventManager.enuClickType.SetAvatarMode),
+				(rm.avatarModePanel, new[] { "ButtonSliders", "ButtonPose", "ButtonAnimation" }, EventManager.enuClickType.SetAvatarMode),
+				(rm.avatarPlayPausePanel, new[] { "ButtonPlay", "ButtonPause" }, EventManager.enuClickType.SetAvatarMode),
+				(rm.avatarSilhouettePanel, new[] { "overview", "head", "torso", "arms", "legs" }, EventManager.enuClickType.SetAvatarSliders) })
+				foreach (string name in names)
+				{
+					EventManager button = Child<EventManager>(panel, name);
+					button.clicktype = type;
+					button.objectToUse = button.gameObject;
+				}
 			ShapeCapture sc = s.Get<ShapeCapture>();
 			EventDelegate.Add(Child<UIButton>(sc.rootPanel, "captureButton").onClick, sc.Capture); // takes the captured mesh's picture
 			foreach (UILabel link in new[] { sg.authorLabel, sg.parentTitleLabel, sg.parentAuthorLabel }) link.gameObject.AddComponent<BoxCollider>(); // clickable
