@@ -231,13 +231,15 @@ namespace Player
 			}
 		}
 
-		/// <summary>What a blocker design (its blocks, how many selected), a doodle (its model and curves) or a character holds.</summary>
+		/// <summary>What a blocker design (its blocks, how many selected), a doodle (its model and curves), a character or a hero holds.</summary>
 		static string Content(DesignInfo design)
 		{
 			if (design.designType == EnuDesignType.Doodler)
 				return ", model " + Quote(Singleton<DoodlerIO>.Instance.painter.Doodle.scene) + ", " + Singleton<DoodlerIO>.Instance.painter.Doodle.curves.Count + " curves";
 			if (design.designType == EnuDesignType.Avatar)
 				return ", " + (Controller.Instance.isFemale ? "female" : "male") + " figure, " + Controller.Instance.currentMode + " mode" + (Controller.Instance.currentMode == "sliders" ? " (" + Controller.Instance.currentSliders + ")" : "");
+			if (design.designType == EnuDesignType.Hero && design.heroData?.parts != null)
+				return ", parts: " + string.Join(", ", design.heroData.parts.Select(p => MeshManager.Instance.GetMeshData(p.meshUID)?.meshName ?? p.meshUID));
 			if (design.designType != EnuDesignType.Voxel) return "";
 			ModifyTerrain terrain = Singleton<World>.Instance.modifyTerrain;
 			return ", " + terrain.voxelObject.GetCurrentFrame().Voxels.Count(v => v.Active) + " blocks (" + terrain._selectedPoints.Count + " selected)";

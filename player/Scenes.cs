@@ -107,6 +107,7 @@ namespace Player
 			us.qualityPopupList.items.AddRange(new[] { "Fastest", "Simple", "Good", "Great", "Beautiful", "Fantastic", "Perfection" });
 			us.connectionIndicatorLabel.gameObject.AddComponent<TweenColor>();
 			EventDelegate.Add(us.buttonMyDesigns.onClickWhenSelecting, () => us.OnShowMyDesignsClicked());
+			EventDelegate.Add(us.buttonHero.onClickWhenSelecting, us.OnShowHeroClicked);
 			us.buttonProfilePointsSliderTop.foregroundWidget = Child<UISprite>(us.buttonProfilePointsSliderTop.gameObject, "foreground");
 			us.heroPictureRenderer.gameObject.AddComponent<MakeGrayscale>();
 			s.Wake();
@@ -132,6 +133,22 @@ namespace Player
 				return p;
 			}).ToArray();
 			rm.categoryButtonPrefab = Prefab("Prefabs/CategoryButton", typeof(CategoryButton));
+			// The hero editor's hero (a body, the places of its parts) and part button (lock and clash marks); hair colours. The parts
+			// are prefabs named by their slot and name; their key colours (blue only) take the colours of presets, skin or hair.
+			HeroEditor he = s.Get<HeroEditor>();
+			he.editorHeroPrefab = Prefab("Prefabs/EditorHero", typeof(Hero));
+			Child<MeshRenderer>(he.editorHeroPrefab, "body").transform.SetAsFirstSibling();
+			he.partButtonPrefab = Prefab("Prefabs/HeroPartButton", typeof(UIButton));
+			foreach (string mark in new[] { "lock", "incompatible" }) Child<Transform>(he.partButtonPrefab, mark);
+			he.hairColours = new[] { new Color(0.61f, 0.37f, 0.05f), Color.black, new Color(0.95f, 0.8f, 0.3f), new Color(0.7f, 0.2f, 0.1f), Color.grey };
+			EngineHost.RegisterResource("background/cape", new Texture2D(4, 4)); // the costume slot's parts are textures on the body
+			foreach ((string part, float key) in new[] { ("hair/spiky", 0.93f), ("eye/round", 0.5f), ("head/crown", 0.5f) })
+			{
+				HeroPart heroPart = Prefab(part, typeof(MeshRenderer), typeof(HeroPart)).GetComponent<HeroPart>();
+				heroPart.crep = new[] { new VacuumShaders.TextureAdjustments.Adjust_ColorReplace(true) { keyColor = new Color(0f, 0f, key) } };
+				heroPart.presets = new List<ColorPreset> { new ColorPreset { primary = Color.red, secondary = Color.white, replacements = new[] { Color.red } },
+					new ColorPreset { primary = Color.green, secondary = Color.white, replacements = new[] { Color.green } } };
+			}
 			ShapePanelManager sp = s.Get<ShapePanelManager>();
 			sp.categoryButton = Child<UIButton>(sp.gameObject, "categoryButton").gameObject; // opens the shaper drawer's categories
 			EventDelegate.Add(sp.categoryButton.GetComponent<UIButton>().onClick, sp.CategoryButtonPressed);
@@ -195,6 +212,36 @@ namespace Player
 					button.clicktype = type;
 					button.objectToUse = button.gameObject;
 				}
+			// Its panel: slot buttons (skin, then the hero mesh types in order), the parts' grid and colour presets, skin colours, reset, finish.
+			s.Drop<HeroEditor>("editorHero", "heroPanel"); // made from the prefab; the start scene's
+			he.heroPanel = rm.heroPanel;
+			he.buyButtonObject.AddComponent<UISprite>();
+			foreach (Transform t in new[] { he.sortButtonParent, he.skinPanel.transform, he.partPanel.transform }) t.SetParent(rm.heroPanel.transform, false);
+			he.partGrid.transform.SetParent(he.partPanel.transform, false);
+			foreach (string slot in new[] { "Skin", "Hair", "Eye", "Nose", "Mouth", "Ear", "Beard", "Head", "Costume", "Back", "Hand", "Base", "Aura" })
+			{
+				UIButtonSelectable b = Child<UIButtonSelectable>(he.sortButtonParent.gameObject, slot);
+				b.selectableButtonRoot = he.sortButtonParent;
+				EventDelegate.Add(b.onClickWhenSelecting, () => he.SlotSelected(slot));
+			}
+			rm.heroColorPresets = new UISprite[10];
+			for (int i = 0; i < 5; i++)
+			{
+				UIButton preset = Child<UISprite>(he.partPanel, "Preset (" + i + ")").gameObject.AddComponent<UIButton>();
+				preset.gameObject.AddComponent<UIButtonScale>();
+				Transform swatches = Child<Transform>(preset.gameObject, "swatches");
+				rm.heroColorPresets[i * 2] = Child<UISprite>(swatches.gameObject, "primary");
+				rm.heroColorPresets[i * 2 + 1] = Child<UISprite>(swatches.gameObject, "secondary");
+				EventDelegate.Add(preset.onClick, () => he.SetColourPreset(preset.gameObject));
+			}
+			foreach ((string name, Color colour) in new[] { ("Skin (light)", new Color(1f, 0.87f, 0.77f)), ("Skin (tan)", new Color(0.87f, 0.67f, 0.5f)), ("Skin (dark)", new Color(0.55f, 0.38f, 0.26f)) })
+			{
+				UISprite skin = Child<UISprite>(he.skinPanel, name);
+				skin.color = colour;
+				EventDelegate.Add(skin.gameObject.AddComponent<UIButton>().onClick, () => he.SetSkinColourButtonPressed(skin));
+			}
+			EventDelegate.Add(Child<UIButton>(rm.heroPanel, "resetButton").onClick, he.ResetHero);
+			EventDelegate.Add(Child<UIButton>(rm.heroPanel, "finishButton").onClick, he.FinishButtonPressed);
 			ShapeCapture sc = s.Get<ShapeCapture>();
 			EventDelegate.Add(Child<UIButton>(sc.rootPanel, "captureButton").onClick, sc.Capture); // takes the captured mesh's picture
 			foreach (UILabel link in new[] { sg.authorLabel, sg.parentTitleLabel, sg.parentAuthorLabel }) link.gameObject.AddComponent<BoxCollider>(); // clickable

@@ -42,11 +42,13 @@ public class AssetBundleLoader : MonoBehaviour
 			part.transform.localScale = Vector3.one;
 			heroEditor.displayedParts[slot] = part;
 
+			// The key colours and presets are the part asset's (they are not copied with the part).
 			HeroPart heroPart = part.GetComponentInChildren<HeroPart>();
+			HeroPart asset = prefab.GetComponentInChildren<HeroPart>(true);
 			if (heroPart != null)
 			{
 				heroPart.meshUid = heroEditor.GetPartMeshUID(meshType, partName);
-				heroPart.UpdateTexture(KeyColours(heroPart), heroPart.presets, assetKey, existingPart);
+				heroPart.UpdateTexture(KeyColours(asset), asset.presets, assetKey, existingPart);
 			}
 		}
 

@@ -642,6 +642,8 @@ public class HeroEditor : MonoBehaviour
 	    // displayedParts has 14 entries, so types must lie in 100..113.
 	    int slot = (int)meshType - 100;
         string partToRemove = string.Empty;
+        // The hero's body is looked up with inactive objects included: the hero is built at login,
+        // while it is hidden until the profile or its editor shows it.
 
         if (partName == "clear")
         {
@@ -654,7 +656,7 @@ public class HeroEditor : MonoBehaviour
                 // Replace the hero background skin with a blue dye
                 if (_heroMat.mainTexture != null)
                 {
-                    partToRemove = editorHero.GetComponentInChildren<Renderer>().gameObject.name;
+                    partToRemove = editorHero.GetComponentInChildren<Renderer>(true).gameObject.name;
                     RemoveFromDataModel(DataModel.MeshType.HeroBackground);
                 }
                 else
@@ -664,7 +666,7 @@ public class HeroEditor : MonoBehaviour
 
                 _heroMat.mainTexture = null; // just setting it back to a white texture in case we put a mesh there
 
-                var renderer = editorHero.GetComponentInChildren<Renderer>();
+                var renderer = editorHero.GetComponentInChildren<Renderer>(true);
                 var heroPart = renderer.gameObject.GetComponent<HeroPart>();
                 // The body renderer may not carry a HeroPart yet, so one is added before its
                 // texture is updated.
@@ -696,7 +698,7 @@ public class HeroEditor : MonoBehaviour
             {
                 if (_heroMat.mainTexture != null)
                 {
-                    partToRemove = editorHero.GetComponentInChildren<Renderer>().gameObject.name;
+                    partToRemove = editorHero.GetComponentInChildren<Renderer>(true).gameObject.name;
                     RemoveFromDataModel(DataModel.MeshType.HeroBackground);
                 }
                 else
@@ -706,7 +708,7 @@ public class HeroEditor : MonoBehaviour
 
                 // hack since going into sub folders
                 AssetBundleManager.SetSourceAssetBundleDirectoryBase();
-                StartCoroutine(assetBundleLoader.LoadTextureAsync(assetKey, partName, editorHero.GetComponentInChildren<Renderer>(), existingPart)); 
+                StartCoroutine(assetBundleLoader.LoadTextureAsync(assetKey, partName, editorHero.GetComponentInChildren<Renderer>(true), existingPart)); 
             }
             else
             {
@@ -766,7 +768,7 @@ public class HeroEditor : MonoBehaviour
 		if (meshType == DataModel.MeshType.HeroHand) { return editorHero.rightHandTransform; }
 		if (meshType == DataModel.MeshType.HeroAura) { return editorHero.auraTransform; }
 		if (meshType == DataModel.MeshType.HeroBase) { return editorHero.baseTransform; }
-		if (meshType == DataModel.MeshType.HeroBackground) { return editorHero.GetComponentInChildren<Renderer>().transform; }
+		if (meshType == DataModel.MeshType.HeroBackground) { return editorHero.GetComponentInChildren<Renderer>(true).transform; }
 
 		if (meshType == DataModel.MeshType.HeroHead) { return editorHero.headTransform; }
 		if (meshType == DataModel.MeshType.HeroHair) { return editorHero.hairTransform; }

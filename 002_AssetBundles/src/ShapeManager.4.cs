@@ -244,6 +244,18 @@ public partial class ShapeManager : MonoBehaviour
 			// A saved doodle brings its model, so FillCanvas adds no default one.
 			Singleton<DoodlerIO>.Instance.painter.LoadDoodle(design.doodleData);
 		}
+		else if (design.designType == EnuDesignType.Hero && HeroEditor.Instance.editorHero == null)
+		{
+			// The hero is made once: from its saved parts, or with the default look when new.
+			if (isLoading && design.heroData != null)
+			{
+				HeroEditor.Instance.LoadHeroFromData(design.heroData);
+			}
+			else
+			{
+				HeroEditor.Instance.CreateEditorHero(false);
+			}
+		}
 
 		// Gear meshes are generated, every other shape needs its mesh data on this device.
 		missingMeshes.Clear();
