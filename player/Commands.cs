@@ -12,7 +12,7 @@ namespace Player
 	public static class Commands
 	{
 		public const string Help =
-			"click <ClickType> [name=<button>] [use=<object>] | click <object> | type <input> <text> | select <popup list> <item>\n" +
+			"click <ClickType> [name=<button>] [use=<object>] | click <object> | type <input> <text> | select <popup list> <item> | select <slider> <0..1>\n" +
 			"key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)\n" +
 			"mouse <x> <y>|<object> | press [<KeyCode>] | release [<KeyCode>] | tap <x> <y>|<object> | drag <x> <y>|<object> <dx> <dy>   (screen pixels; an object, or shape#n as show lists it, is at its point on the editor's canvas)";
 
@@ -164,7 +164,8 @@ namespace Player
 			GameObject go = Find(listName) ?? throw new ArgumentException("no popup list " + listName);
 			if (go.GetComponent<UIPopupList>() is UIPopupList list) list.value = item;
 			else if (go.GetComponent<UIPopupListEx>() is UIPopupListEx ex) ex.value = item;
-			else throw new ArgumentException(listName + " is not a popup list");
+			else if (go.GetComponent<UISlider>() is UISlider slider) slider.value = float.Parse(item, CultureInfo.InvariantCulture);
+			else throw new ArgumentException(listName + " is not a popup list or slider");
 		}
 
 		/// <summary>The object of that name or parent/child path, an active one first, the newest of equals; "path#n" is its n-th shown child.</summary>
@@ -231,7 +232,7 @@ namespace Player
 			}
 		}
 
-		/// <summary>What a blocker design (its blocks, how many selected), a doodle (its model and curves), a character or a hero holds.</summary>
+		/// <summary>What a blocker design (its blocks, how many selected), a doodle (its model and curves), a character, a hero or a gears machine holds.</summary>
 		static string Content(DesignInfo design)
 		{
 			if (design.designType == EnuDesignType.Doodler)
@@ -240,6 +241,9 @@ namespace Player
 				return ", " + (Controller.Instance.isFemale ? "female" : "male") + " figure, " + Controller.Instance.currentMode + " mode" + (Controller.Instance.currentMode == "sliders" ? " (" + Controller.Instance.currentSliders + ")" : "");
 			if (design.designType == EnuDesignType.Hero && design.heroData?.parts != null)
 				return ", parts: " + string.Join(", ", design.heroData.parts.Select(p => MeshManager.Instance.GetMeshData(p.meshUID)?.meshName ?? p.meshUID));
+			if (design.designType == EnuDesignType.Gears)
+				return ", gears: " + string.Join(", ", ShapeManager.Instance.shapes.Select(g => g.GetComponent<ViewShape>()).Where(v => v.IsGear)
+					.Select(v => v.dataModelShape.modelBase.toothCount + " teeth" + (v.dataModelShape.modelBase.hasPower ? " (powered)" : "")));
 			if (design.designType != EnuDesignType.Voxel) return "";
 			ModifyTerrain terrain = Singleton<World>.Instance.modifyTerrain;
 			return ", " + terrain.voxelObject.GetCurrentFrame().Voxels.Count(v => v.Active) + " blocks (" + terrain._selectedPoints.Count + " selected)";

@@ -242,6 +242,16 @@ namespace Player
 			}
 			EventDelegate.Add(Child<UIButton>(rm.heroPanel, "resetButton").onClick, he.ResetHero);
 			EventDelegate.Add(Child<UIButton>(rm.heroPanel, "finishButton").onClick, he.FinishButtonPressed);
+			// The gears panel (inside the shapes' panel, which gears designs show): the machine's start and stop buttons; the gear settings panel's sliders (a gear reads them by name).
+			foreach (string name in new[] { "ButtonStart", "ButtonStop" }) Child<EventManager>(dm.UIPanelGears, name).clicktype = EventManager.enuClickType.ToggleGearMachine;
+			foreach ((UISlider slider, string name) in new[] { (rm.gearToothAngleSlider, "Angle"), (rm.gearToothWidthSlider, "Width"), (rm.gearToothCountSlider, "Count"), (rm.gearToothLengthSlider, "Length"),
+				(rm.gearToothSkewSlider, "Skew"), (rm.gearToothValleySlider, "Valley"), (rm.gearToothValleyAngleSlider, "ValleyAngle"), (rm.gearToothTwistSlider, "Twist") })
+			{
+				slider.name = "Slider (" + name + ")";
+				slider.transform.SetParent(rm.gearVariablesPanel.transform, false);
+			}
+			Child<UILabel>(rm.gearToothCountSlider.gameObject, "value_label");
+			Hide(rm.gearVariablesPanel); // shown for the selected gear
 			ShapeCapture sc = s.Get<ShapeCapture>();
 			EventDelegate.Add(Child<UIButton>(sc.rootPanel, "captureButton").onClick, sc.Capture); // takes the captured mesh's picture
 			foreach (UILabel link in new[] { sg.authorLabel, sg.parentTitleLabel, sg.parentAuthorLabel }) link.gameObject.AddComponent<BoxCollider>(); // clickable
@@ -258,6 +268,8 @@ namespace Player
 			Hide(rm.zonePanel, rm.entryPanel, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
 				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<HelpManager>().currentMoviePanel,
 				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, s.Get<LevelUpStinger>().rootObject, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler);
+			dm.UIPanelGears.transform.SetParent(dm.UIPanel3D.transform, false);
+			dm.UIPanelGears.SetActive(true);
 			s.Wake();
 		}
 
@@ -270,6 +282,7 @@ namespace Player
 			foreach (FieldInfo f in typeof(ShapeManager).GetFields().Where(f => f.Name.EndsWith("Icon") && f.Name != "saveIcon" && f.FieldType == typeof(GameObject)))
 			{
 				GameObject icon = Prefab("Prefabs/" + f.Name, typeof(UIButtonSelectable), typeof(BoxCollider));
+				icon.GetComponent<BoxCollider>().size = new Vector3(45f, 45f, 1f);
 				Child<UISprite>(icon, "Background");
 				Child<UISprite>(icon, "Icon");
 				f.SetValue(sm, icon);
@@ -284,7 +297,11 @@ namespace Player
 			s.Fill();
 			s.Drop<ShapeManager>(typeof(ShapeManager).GetFields().Where(f => f.Name.StartsWith("_") && f.FieldType == typeof(GameObject)).Select(f => f.Name).ToArray()); // made at run time
 			s.Get<ReferenceManagerEditor>().baseObject.AddComponent<MeshRenderer>();
-			sm.panelManipulationControl.layer = LayerMask.NameToLayer("ManipulationControls"); // the handles, hit before the shapes
+			s.Drop<ShapeManager>("layersGrid"); // the other variant's layer list
+			// The handles' panel: raycast by the editor on its layer; its scale makes a 45-unit icon 6.75 units on the canvas (ShapeManager sizes them so).
+			sm.panelManipulationControl.layer = LayerMask.NameToLayer("ManipulationControls");
+			sm.panelManipulationControl.transform.localScale = Vector3.one * 0.15f;
+			s.Drop<GearsManager>("poweredGear", "pinStart", "pinEnd", "inProgressRod"); // set while the machine is built
 			// The doodler's painter (one, under the doodler's object) draws on its model; its panel's model buttons swap the model.
 			ReferenceManagerEditor re = s.Get<ReferenceManagerEditor>();
 			s.Drop<ReferenceManagerEditor>("paintCurveMeshComponent");

@@ -814,6 +814,8 @@ public class DesktopInputManager : MonoBehaviour
                     else if (canvasItem && canvasItem.name == "ShearIcon" && ShapeManager.Instance.selectedShapes[0].GetComponent<GFGear>() != null)
                     {
                         GearsManager.Instance.UpdateGearPanel(!GearsManager.Instance.gearSettingsShowing);
+                        // A tap on the gear settings icon is a UI action: the gear stays selected.
+                        ShapeManager.Instance.uiActionMade = true;
                     }
                     else if (canvasItem && canvasItem.name == "BendIcon")
                     {

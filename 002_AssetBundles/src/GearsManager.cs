@@ -725,7 +725,7 @@ public class GearsManager : MonoBehaviour
 
 	/// <summary>
 	/// Removes a shape from the machine: its rods, its connections and, for the powered gear, the
-	/// power, which passes to the next gear.
+	/// power (the next gear added takes it).
 	/// </summary>
 	public void ShapeDeleted(ViewShape view)
 	{
@@ -750,9 +750,11 @@ public class GearsManager : MonoBehaviour
 			{
 				DeselectGears();
 			}
+			// The power is not handed to another gear: clearing the canvas deletes every gear of the
+			// saved design, and a handover would mark one of them powered in the design's data.
 			if (poweredGear == gear)
 			{
-				poweredGear = (currentGearList.Count > 0) ? currentGearList[0] : null;
+				poweredGear = null;
 			}
 		}
 		UpdatePowerFlow(false, false);

@@ -91,7 +91,7 @@ namespace UnityEngine
 			set
 			{
 				if (!CheckIndices(value)) return;
-				m_SubMeshes = new List<int[]> { (int[])value.Clone() };
+				m_SubMeshes = new List<int[]> { (int[])(value ?? new int[0]).Clone() };
 				RecalculateBounds();
 			}
 		}
