@@ -108,6 +108,10 @@ namespace Player
 			us.connectionIndicatorLabel.gameObject.AddComponent<TweenColor>();
 			EventDelegate.Add(us.buttonMyDesigns.onClickWhenSelecting, () => us.OnShowMyDesignsClicked());
 			EventDelegate.Add(us.buttonHero.onClickWhenSelecting, us.OnShowHeroClicked);
+			// The blocker settings (a click on the toggle tells them): grid lines on the blocks, the large editing area (its two pictures).
+			EventDelegate.Add(us.blockerGridToggle.gameObject.AddComponent<UIButton>().onClick, () => us.OnBlockerLinesToggled());
+			UISprite areaNormal = Child<UISprite>(us.blockerEditingAreaToggle.gameObject, "normal"), areaLarge = Child<UISprite>(us.blockerEditingAreaToggle.gameObject, "large");
+			EventDelegate.Add(us.blockerEditingAreaToggle.gameObject.AddComponent<UIButton>().onClick, () => us.OnBlockerEditAreaToggled(areaNormal, areaLarge));
 			us.buttonProfilePointsSliderTop.foregroundWidget = Child<UISprite>(us.buttonProfilePointsSliderTop.gameObject, "foreground");
 			us.heroPictureRenderer.gameObject.AddComponent<MakeGrayscale>();
 			s.Wake();
@@ -194,6 +198,7 @@ namespace Player
 				EventDelegate.Add(b.onClickWhenSelecting, () => rm.SelectedBlockerMode(b));
 			}
 			rm.selectableAdd.isSelected = true;
+			EventDelegate.Add(rm.blockSizeSlider.onChange, rm.SetBlockSize); // the block size: 1, 2, 3, 4 or 5 a side
 			foreach (string model in new[] { "plaque_icon", "keyring_icon", "badge_icon" }) // the doodler's base models (their icon names the model)
 			{
 				EventManager swap = Child<EventManager>(rm.doodlerShapeGrid, model);
