@@ -1,0 +1,350 @@
+using System;
+using System.IO;
+using System.Linq;
+using DataModel;
+using PicaVoxel;
+using Player;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+	/// <summary>The Blocker, Doodler, Character, Hero and Gears editors, driven by the player's commands.</summary>
+	public class ModulesTests
+	{
+		// Where the editor's camera shows the middle of the blocks' floor.
+		const string Floor = "600 228";
+
+		/// <summary>Runs player command lines; a command the player refuses fails the test.</summary>
+		static void Do(params string[] lines)
+		{
+			foreach (string line in lines)
+			{
+				StringWriter output = new StringWriter();
+				Commands.Run(line, output);
+				Assert.DoesNotContain("error:", output.ToString());
+			}
+		}
+
+		/// <summary>Logs demo in and opens a new design of the module the module selection names.</summary>
+		static Game Editor(string module, EnuDesignType type)
+		{
+			Game game = new Game();
+			game.Launch();
+			Assert.True(game.LogIn("demo", "demo123"));
+			Do("click " + module);
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign()?.designType == type), game.Show());
+			Do("frames 10");
+			return game;
+		}
+
+		/// <summary>Leaves the editor (the design is saved) and gives the server's copy of it.</summary>
+		static AppServer.Design LeaveAndSave(Game game, string id)
+		{
+			Do("key Escape", "key Escape");
+			Assert.True(game.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && game.Store.Designs.Any(d => d.Id == id)), game.Show());
+			Do("wait 1");
+			return game.Store.Designs.Single(d => d.Id == id);
+		}
+
+		/// <summary>Opens the user's first design in the gallery again.</summary>
+		static void Reopen(Game game, EnuDesignType type)
+		{
+			if (game.Show().Contains("PopupInfo")) Do("click PopupInfo/buttonCenter");
+			Do("key Escape", "wait 1", "click wrapContent#1", "wait 1", "click SwitchToEditor name=\"Button (Edit)\"");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign()?.designType == type), game.Show());
+			Do("frames 10");
+		}
+
+		static ModifyTerrain Terrain => Singleton<World>.Instance.modifyTerrain;
+
+		static Voxel[] Blocks => Terrain.voxelObject.GetCurrentFrame().Voxels;
+
+		static int BlockCount => Blocks.Count(v => v.Active);
+
+		[Fact]
+		public void BlocksArePlacedEditedAndSavedAsMEv1DataThatReadsBackTheSame()
+		{
+			using Game game = Editor("Blocker", EnuDesignType.Voxel);
+			string id = ShapeManager.Instance.GetDesign().globalUID;
+			Do("click selectableAdd", "tap " + Floor, "tap " + Floor);
+			Assert.Equal(16, BlockCount);                               // two 2x2x2 blocks, one on the other
+			Do("click selectableCamera", "tap " + Floor);
+			Assert.Equal(16, Terrain._selectedPoints.Count);            // the connected blocks
+			Do("drag " + Floor + " 20 0");                              // moved along the floor
+			Assert.Equal(16, BlockCount);
+			Assert.NotEqual(20, Terrain._selectedPoints.Min(p => p.X));
+			Do("tap MenuIcon", "tap DuplicateIcon");
+			Assert.Equal(32, BlockCount);
+			Do("tap MenuIcon", "tap DeleteIcon");
+			Assert.Equal(16, BlockCount);
+			Do("click Maker3DChangeColor use=paletteColour2", "click selectablePaint", "tap " + Floor);
+			int painted = VoxelPersistance.SelectedColor;
+			Assert.Contains(Blocks, v => v.data == painted);
+			Do("click selectableSubtract", "tap " + Floor);
+			Assert.Equal(12, BlockCount);
+			Do("click ClearAll");
+			Assert.Equal(0, BlockCount);
+			Do("click Undo");
+			Assert.Equal(12, BlockCount);
+			Voxel[] made = (Voxel[])Blocks.Clone();
+
+			AppServer.Design saved = LeaveAndSave(game, id);
+			Assert.Equal((int)EnuDesignType.Voxel, saved.Type);
+			Assert.StartsWith("MEv1", saved.OtherData);
+			Reopen(game, EnuDesignType.Voxel);
+			Assert.Equal(made.Select(v => v.data), Blocks.Select(v => v.data));
+			Assert.Contains("12 blocks", game.Show());
+		}
+
+		[Theory]
+		[InlineData(0f, 1)]      // the slider's first step: blocks of 1
+		[InlineData(0.5f, 27)]   // the middle: 3 a side
+		[InlineData(1f, 125)]    // the last: 5 a side
+		public void TheBlockSizeSliderSetsHowManyBlocksAClickPlaces(float slider, int blocks)
+		{
+			using Game game = Editor("Blocker", EnuDesignType.Voxel);
+			Do("select ReferenceManagerStart/blockSizeSlider " + slider.ToString(System.Globalization.CultureInfo.InvariantCulture), "click selectableAdd", "tap " + Floor);
+			Assert.Equal(blocks, BlockCount);
+		}
+
+		[Fact]
+		public void TheLargeEditingAreaAndGridLinesSettingsShapeTheNextBlockerDesign()
+		{
+			using Game game = new Game();
+			game.Launch();
+			Assert.True(game.LogIn("demo", "demo123"));
+			Do("click UserSettings/blockerEditingAreaToggle", "click UserSettings/blockerGridToggle", "click Blocker");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
+			Assert.Equal(80, Terrain.voxelObject.XSize);
+			// Each palette colour is a tile of the colour texture; with lines on, its rim is grey.
+			Texture2D colours = Singleton<World>.Instance.coloursTexture;
+			Assert.Equal(Color.grey, colours.GetPixel(4, 0));
+			Assert.Equal((Color)Volume.PaletteColors[1], colours.GetPixel(5, 1));
+		}
+
+		[Fact]
+		public void AnOldBlockerDesignOfBlockRecordsIsReadIntoTheVolume()
+		{
+			using Game game = new Game();
+			// Before "MEv1": records of x, y, z (stored flipped against 79) and type; byte 3's top bits give the block size (index 2: size 2).
+			byte[] records = { 10, 4, 79, 2 | (2 << 5), 12, 4, 79, 3 };
+			game.Store.Designs.Add(new AppServer.Design { Id = "old-blocks", OwnerId = game.Store.FindUser("demo").Id, Title = "Old", Type = (int)EnuDesignType.Voxel,
+				OtherData = Convert.ToBase64String(records) });
+			game.Launch();
+			Assert.True(game.LogIn("demo", "demo123"));
+			Do("click UserSettings/buttonMyDesigns", "wait 1", "click wrapContent#1", "wait 1", "click SwitchToEditor name=\"Button (Edit)\"");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign()?.designType == EnuDesignType.Voxel), game.Show());
+			Assert.Equal(40, Terrain.voxelObject.XSize);   // size 2 halves the coordinates into a 40 volume
+			Assert.True(BlockCount > 0);
+		}
+
+		[Fact]
+		public void APictureBecomesBlocksWhoseHeightFollowsItsBrightness()
+		{
+			using Game game = Editor("Blocker", EnuDesignType.Voxel);
+			// Left half black, right half white.
+			Texture2D picture = new Texture2D(2, 1);
+			picture.SetPixels(new[] { Color.black, Color.white });
+			picture.Apply();
+			string file = Path.Combine(game.DataPath, "picture.png");
+			File.WriteAllBytes(file, picture.EncodeToPNG());
+			Do("click ShowImageFileBrowser", "image " + file, "wait 1");
+			Assert.True(game.RunUntil(() => BlockCount > 0));
+
+			Frame frame = Terrain.voxelObject.GetCurrentFrame();
+			int Height(int x, int y) => Enumerable.Range(0, frame.ZSize).Count(z => frame.Voxels[x + frame.XSize * (y + frame.YSize * z)].Active);
+			Assert.Equal(1, Height(0, 0));     // black leaves one block
+			Assert.Equal(11, Height(39, 0));   // white: 10 + 1
+			Assert.All(Enumerable.Range(0, 40), x => Assert.InRange(Height(x, 19), 1, 11));   // 40 x 20 pixels, each a column
+			Assert.Equal(0, Height(0, 20));
+		}
+
+		[Fact]
+		public void CapturedBlocksGoIntoTheDrawerAndAreInsertedFromIt()
+		{
+			using Game game = Editor("Blocker", EnuDesignType.Voxel);
+			string id = ShapeManager.Instance.GetDesign().globalUID;
+			Do("click selectableAdd", "tap " + Floor, "click selectableCamera", "tap " + Floor, "tap MenuIcon", "tap CaptureIcon", "click captureButton", "wait 1");
+			Assert.Contains("shape3DInVoxelGrid: #1 shape \"Capture\"", game.Show());
+			Do("click shape3DInVoxelGrid#1", "wait 1");
+			Assert.Equal(16, BlockCount);
+			string mesh = Singleton<World>.Instance.meshesUsed.Single();
+			Assert.True(game.RunUntil(() => game.Store.FindMesh(mesh) != null));   // sent with AddMesh
+
+			Assert.Equal(mesh, LeaveAndSave(game, id).MeshesUsed);
+		}
+
+		static PaintCurveMeshComponent Painter => Singleton<DoodlerIO>.Instance.painter;
+
+		[Fact]
+		public void DoodlesAreDrawnOnTheModelEditedAndSavedWithIt()
+		{
+			using Game game = Editor("Doodler", EnuDesignType.Doodler);
+			string id = ShapeManager.Instance.GetDesign().globalUID;
+			Assert.Equal("plaque_icon", Painter.Doodle.scene);
+			Do("drag 610 340 60 40", "drag 610 400 50 -30");
+			Assert.Equal(2, Painter.Doodle.curves.Count);
+			Do("click UndoDoodle");
+			Assert.Single(Painter.Doodle.curves);
+			Do("tap 640 360", "click DeleteDoodle");                    // picks the curve, deletes it
+			Assert.Empty(Painter.Doodle.curves);
+			Do("drag 610 340 60 40", "click ClearAll", "click PopupYesNo/buttonLeft");
+			Assert.Empty(Painter.Doodle.curves);
+			Do("click keyring_icon", "click PopupYesNo/buttonLeft", "drag 610 340 60 40");
+			Assert.Contains("model \"keyring_icon\", 1 curves", game.Show());
+
+			AppServer.Design saved = LeaveAndSave(game, id);
+			DesignInfo read = new DesignInfo();
+			read.DoodleFromByteArray(Convert.FromBase64String(saved.Data));
+			Assert.Equal("keyring_icon", read.doodleData.scene);
+			Assert.Single(read.doodleData.curves);
+			Reopen(game, EnuDesignType.Doodler);
+			Assert.Contains("model \"keyring_icon\", 1 curves", game.Show());
+		}
+
+		[Theory]
+		[InlineData("keyring_icon")]   // swapping the model
+		[InlineData("ClearAll")]       // clearing the curves
+		public void ADoodleKeepsItsCurvesWhenTheQuestionIsAnsweredNo(string button)
+		{
+			using Game game = Editor("Doodler", EnuDesignType.Doodler);
+			Do("drag 610 340 60 40", "click " + button, "click PopupYesNo/buttonRight");
+			Assert.Single(Painter.Doodle.curves);
+			Assert.Equal("plaque_icon", Painter.Doodle.scene);
+		}
+
+		[Fact]
+		public void AStrokeOffTheModelDrawsNothing()
+		{
+			using Game game = Editor("Doodler", EnuDesignType.Doodler);
+			Do("drag 100 100 60 40");
+			Assert.Empty(Painter.Doodle.curves);
+		}
+
+		[Fact]
+		public void ACharacterIsBuiltSavedAsBoneDataAndReopensTheSame()
+		{
+			using Game game = Editor("Character", EnuDesignType.Avatar);
+			string id = ShapeManager.Instance.GetDesign().globalUID;
+			Assert.True(game.RunUntil(() => Controller.Instance.GetAvatar() != null));
+			Do("click ButtonFemale", "click ButtonPose");
+			Assert.Equal("bones", Controller.Instance.currentMode);
+			Do("click ButtonSliders", "click legs");
+			Assert.Contains("female figure, sliders mode (legs)", game.Show());
+
+			AppServer.Design saved = LeaveAndSave(game, id);
+			DesignInfo read = new DesignInfo();
+			read.BoneInfoFromByteArray(Convert.FromBase64String(saved.Data));
+			Assert.Equal(Controller.BoneNames.Length, read.characterBoneData.bonePositions.Length);
+			Assert.Equal(Controller.RestPositions(true)[Controller.BoneIndex("LeftUpLeg")].x, read.characterBoneData.bonePositions[Controller.BoneIndex("LeftUpLeg")].x, 3);
+			Reopen(game, EnuDesignType.Avatar);
+			Assert.True(game.RunUntil(() => !Controller.Instance.loading));
+			Assert.True(Controller.Instance.isFemale);
+		}
+
+		static DataModelHero HeroData => DesignManager.Instance.GetUserHero().heroData;
+
+		static string[] HeroParts => HeroData.parts.Select(p => MeshManager.Instance.GetMeshData(p.meshUID).meshName).ToArray();
+
+		/// <summary>Opens the logged-in user's hero in its editor.</summary>
+		static void OpenHero(Game game)
+		{
+			Assert.True(game.RunUntil(() => DesignManager.Instance.GetUserHero() != null));
+			Do("click UserSettings/buttonHero");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign()?.designType == EnuDesignType.Hero), game.Show());
+		}
+
+		[Fact]
+		public void TheHeroGetsPartsAndColoursAndIsSavedWhenFinished()
+		{
+			using Game game = new Game();
+			game.Launch();
+			Assert.True(game.LogIn("demo", "demo123"));
+			OpenHero(game);
+			Do("click Hair", "click partGrid#2", "wait 1", "click \"Preset (1)\"");
+			Assert.Equal(new[] { "spiky" }, HeroParts);
+			Assert.Equal(HeroEditor.Instance.hairColours[1], (Color)DataModelShape.SerializableColorToColor32(HeroData.hairColor));
+			Do("click Costume", "click partGrid#2", "wait 1", "click Skin", "click \"Skin (dark)\"");
+			Assert.Equal(new[] { "spiky", "cape" }, HeroParts);
+			Do("click finishButton", "wait 2");
+			Assert.False(ShapeManager.Instance.isEditorEnabled);
+
+			AppServer.Design saved = game.Store.Designs.Single(d => d.Type == (int)EnuDesignType.Hero);
+			DesignInfo read = new DesignInfo();
+			read.HeroDataFromByteArray(Convert.FromBase64String(saved.Data));
+			Assert.Equal(2, read.heroData.parts.Count);
+			Assert.Equal(140, read.heroData.skinColor.r);   // the dark skin
+		}
+
+		[Fact]
+		public void ALockedPartIsNotPutOnAndResetTakesThePartsOff()
+		{
+			using Game game = new Game();
+			game.Launch();
+			Assert.True(game.LogIn("demo", "demo123"));
+			OpenHero(game);
+			Do("click Head", "click partGrid#2", "wait 1");   // the crown: 5 tokens, not bought
+			Assert.True(HeroData.parts == null || HeroData.parts.Count == 0);
+			Do("click Hair", "click partGrid#2", "wait 1", "click resetButton", "wait 1");
+			Assert.Empty(HeroData.parts);
+		}
+
+		[Fact]
+		public void ASavedHeroIsShownAtLogin()
+		{
+			using Game game = new Game();
+			DesignInfo hero = new DesignInfo { designType = EnuDesignType.Hero, heroData = new DataModelHero() };
+			hero.heroData.parts = new System.Collections.Generic.List<DataHeroPartSetup> { new DataHeroPartSetup { meshUID = "4e20000a-0000-4000-8000-000000000001" } };
+			game.Store.Designs.Add(new AppServer.Design { Id = "hero-1", OwnerId = game.Store.FindUser("demo").Id, Type = (int)EnuDesignType.Hero,
+				Data = Convert.ToBase64String(hero.HeroDataToByteArray()) });
+			game.Launch();
+			Assert.True(game.LogIn("demo", "demo123"));
+			Assert.True(game.RunUntil(() => HeroEditor.Instance.displayedParts[0] != null), game.Show());
+			Assert.Equal("spiky", HeroEditor.Instance.displayedParts[0].name);
+		}
+
+		static ViewShape[] Gears => ShapeManager.Instance.shapes.Select(g => g.GetComponent<ViewShape>()).ToArray();
+
+		[Fact]
+		public void TheGearMachineTurnsAndAGearsTeethAreSetAndSaved()
+		{
+			using Game game = Editor("Gears", EnuDesignType.Gears);
+			string id = ShapeManager.Instance.GetDesign().globalUID;
+			ViewShape first = Assert.Single(Gears);                    // a new machine has its powered gear
+			Assert.True(first.dataModelShape.modelBase.hasPower);
+			Do("click ButtonStart", "wait 0.5");
+			Assert.NotEqual(0f, first.transform.localEulerAngles.z);
+			Do("click ButtonStop");
+			float stopped = first.transform.localEulerAngles.z;
+			Do("wait 0.3");
+			Assert.Equal(stopped, first.transform.localEulerAngles.z);
+
+			Do("click shape3DInGearsGrid#2", "wait 1", "tap ShearIcon");   // the custom gear, its settings
+			ViewShape second = Gears[1];
+			int vertices = second.GetComponent<MeshFilter>().sharedMesh.vertexCount;
+			Do("select \"Slider (Count)\" 1");
+			Assert.Equal(40, second.dataModelShape.modelBase.toothCount);
+			Assert.True(second.GetComponent<MeshFilter>().sharedMesh.vertexCount > vertices);   // the teeth are rebuilt
+
+			var read = new System.Collections.Generic.List<DataModelShape>();
+			DesignInfo.ShapesFromByteArray(Convert.FromBase64String(LeaveAndSave(game, id).Data), read);
+			Assert.Equal(new[] { true, false }, read.Select(s => s.modelBase.hasPower));
+			Assert.Equal(40, read[1].modelBase.toothCount);
+			Reopen(game, EnuDesignType.Gears);
+			Assert.Contains("gears: 10 teeth (powered), 40 teeth", game.Show());
+		}
+
+		[Theory]
+		[InlineData(0f, 6)]
+		[InlineData(0.5f, 23)]
+		[InlineData(1f, 40)]
+		public void TheTeethSliderRunsFromTheFewestToTheMostTeeth(float slider, int teeth)
+		{
+			using Game game = Editor("Gears", EnuDesignType.Gears);
+			Do("click shape3DInGearsGrid#2", "wait 1", "tap ShearIcon", "select \"Slider (Count)\" " + slider.ToString(System.Globalization.CultureInfo.InvariantCulture));
+			Assert.Equal(teeth, Gears[1].dataModelShape.modelBase.toothCount);
+			Assert.Equal(teeth.ToString(), GameObject.Find("value_label").GetComponent<UILabel>().text);
+		}
+	}
+}
