@@ -13,7 +13,8 @@ namespace Player
 	{
 		public const string Help =
 			"click <ClickType> [name=<button>] [use=<object>] | click <object> | type <input> <text> | select <popup list> <item>\n" +
-			"key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)";
+			"key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)\n" +
+			"mouse <x> <y>|<object> | press [<KeyCode>] | release [<KeyCode>] | tap <x> <y>|<object> | drag <x> <y>|<object> <dx> <dy>   (screen pixels; an object, or shape#n as show lists it, is at its point on the editor's canvas)";
 
 		/// <summary>Runs one command line; false when the player should stop.</summary>
 		public static bool Run(string line, TextWriter output)
@@ -42,6 +43,21 @@ namespace Player
 					case "key":
 						EngineHost.TapKey((KeyCode)Enum.Parse(typeof(KeyCode), rest, true));
 						EngineHost.RunFrames(2);
+						return true;
+					case "mouse":
+						EngineHost.MoveMouse(Point(words, out _));
+						EngineHost.RunFrames(2);
+						return true;
+					case "press":
+					case "release":
+						KeyCode held = words.Count > 1 ? (KeyCode)Enum.Parse(typeof(KeyCode), words[1], true) : KeyCode.Mouse0;
+						if (words[0] == "press") EngineHost.PressKey(held);
+						else EngineHost.ReleaseKey(held);
+						EngineHost.RunFrames(2);
+						return true;
+					case "tap":
+					case "drag":
+						Drag(Point(words, out int next), words[0] == "tap" ? Vector2.zero : new Vector2(Number(words, next), Number(words, next + 1)));
 						return true;
 					case "click":
 						List<string> args = words.Skip(1).ToList();
@@ -89,6 +105,41 @@ namespace Player
 			Tap(button);
 			return button;
 		}
+
+		/// <summary>The mouse pressed at from, moved by delta in steps, released; then a third of a second runs (a second press sooner is a double click).</summary>
+		public static void Drag(Vector2 from, Vector2 delta)
+		{
+			EngineHost.MoveMouse(from);
+			EngineHost.Frame();
+			EngineHost.PressMouse();
+			EngineHost.RunFrames(2);
+			int steps = delta == Vector2.zero ? 0 : 10;
+			for (int i = 1; i <= steps; i++)
+			{
+				EngineHost.MoveMouse(from + delta * (i / (float)steps));
+				EngineHost.Frame();
+			}
+			EngineHost.ReleaseMouse();
+			EngineHost.RunSeconds(0.35f);
+		}
+
+		/// <summary>Words from 1: "x y" in screen pixels, or an object at the screen point of its collider (else its position) seen by the editor's camera.</summary>
+		public static Vector2 Point(List<string> words, out int next)
+		{
+			if (float.TryParse(Need(words, 1), NumberStyles.Float, CultureInfo.InvariantCulture, out float x))
+			{
+				next = 3;
+				return new Vector2(x, Number(words, 2));
+			}
+			next = 2;
+			GameObject go = words[1].StartsWith("shape#") ? ShapeManager.Instance?.shapes.ElementAtOrDefault(int.Parse(words[1].Substring(6)) - 1) : Find(words[1]);
+			if (go == null) throw new ArgumentException("no object " + words[1]);
+			if (!go.activeInHierarchy) throw new ArgumentException(go.name + " is not shown");
+			Vector3 at = go.GetComponent<Collider>() is Collider c ? c.bounds.center : go.transform.position;
+			return ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(at);
+		}
+
+		static float Number(List<string> words, int i) => float.Parse(Need(words, i), CultureInfo.InvariantCulture);
 
 		/// <summary>A click as NGUI delivers it: press, release, click.</summary>
 		static void Tap(GameObject go)
@@ -149,7 +200,8 @@ namespace Player
 			List<GameObject> live = EngineHost.AllObjects.Where(Shown).ToList();
 			output.WriteLine("scenes: " + string.Join(", ", EngineHost.LoadedScenes) + (SocialManager.Instance != null && SocialManager.IsLoggedIn ? "   (logged in as " + SocialManager.Instance.m_sUsername + ")" : ""));
 			if (ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign() is DesignInfo design)
-				output.WriteLine("editor: " + design.designType + " design " + Quote(design.title) + ", " + ShapeManager.Instance.dataShapes.Count + " shapes");
+				output.WriteLine("editor: " + design.designType + " design " + Quote(design.title) + ", " + ShapeManager.Instance.shapes.Count + " shapes");
+			if (ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled) Canvas(output, live);
 			HashSet<GameObject> inPopups = new HashSet<GameObject>();
 			// Open popups: made at run time, so not inside a manager's object.
 			foreach (GameObject go in live.Where(g => g.GetComponents<MonoBehaviour>().Any(c => c.GetType().Name.EndsWith("Popup"))))
@@ -178,6 +230,30 @@ namespace Player
 				else if (go.GetComponent<UILabel>() is UILabel label && !string.IsNullOrEmpty(label.text) && go.GetComponentInParent<UIInput>() == null)
 					output.WriteLine("label " + PathOf(go) + ": " + Quote(label.text));
 			}
+		}
+
+		/// <summary>The editor's shapes (where they show on screen and how they stand) and its shown handles.</summary>
+		static void Canvas(TextWriter output, List<GameObject> live)
+		{
+			Camera cam = ReferenceManagerSplash.Instance.editorShapesCamera;
+			string P(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "({0:0.##}, {1:0.##}, {2:0.##})", v.x, v.y, v.z);
+			string At(Vector3 world) { Vector3 p = cam.WorldToScreenPoint(world); return string.Format(CultureInfo.InvariantCulture, "({0:0}, {1:0})", p.x, p.y); }
+			List<GameObject> shapes = ShapeManager.Instance.shapes;
+			for (int i = 0; i < shapes.Count; i++)
+			{
+				GameObject go = shapes[i];
+				ViewShape v = go.GetComponent<ViewShape>();
+				DataModel.DataModelShapeBase m = v.dataModelShape.modelBase;
+				Transform t = go.transform;
+				Mesh mesh = go.GetComponent<MeshFilter>()?.sharedMesh;
+				output.WriteLine("shape #" + (i + 1) + " " + Quote(m.isText ? m.text : v.dataModelMesh?.meshName ?? go.name) + " at " + At(t.position) + ": position " + P(t.localPosition)
+					+ " scale " + P(v.currentScale) + " rotation " + P(t.localEulerAngles) + " colour #" + ColorUtility.ToHtmlStringRGB(go.GetComponent<Renderer>().sharedMaterial.color)
+					+ (mesh != null ? " size " + P(mesh.bounds.size) + " vertices " + mesh.vertexCount : "") + (v.meshTransformMatrix[0, 1] != 0f ? " shear " + v.meshTransformMatrix[0, 1].ToString("0.##", CultureInfo.InvariantCulture) : "") + (m.isText ? " font " + Quote(m.fontName) : "") + (m.modifiers != null && m.modifiers.Count > 0 ? " " + string.Join(" ", m.modifiers) : "")
+					+ (m.isFlipped ? " flipped" : "") + (m.isSnapping ? " snapping" : "") + (m.groupUID != "" ? " group " + m.groupUID.Substring(0, Math.Min(8, m.groupUID.Length)) : "")
+					+ (ShapeManager.Instance.selectedShapes.Contains(go) ? " selected" : ""));
+			}
+			List<string> controls = live.Where(g => g.tag == "ManipulationControls" && g.GetComponent<Collider>() != null).Select(g => g.name + " at " + At(g.GetComponent<Collider>().bounds.center)).ToList();
+			if (controls.Count > 0) output.WriteLine("controls: " + string.Join(" | ", controls));
 		}
 
 		static bool Shown(GameObject go)

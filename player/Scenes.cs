@@ -86,6 +86,8 @@ namespace Player
 			foreach (Type t in new[] { typeof(CameraOrbit), typeof(UIViewport), typeof(UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration),
 				typeof(UnityStandardAssets.ImageEffects.BloomOptimized), typeof(UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion) })
 				rs.editorShapesCamera.gameObject.AddComponent(t);
+			rs.editorShapesCamera.transform.rotation = Quaternion.Euler(330f, 0f, 0f); // the shaper's view: tilted 60 degrees down onto the base (CameraOrbit reads x - 270)
+			rs.editorShapesCamera.GetComponent<CameraOrbit>().distance = 150f; // within its zoom range (85-200 mm)
 			UserSettings us = s.Get<UserSettings>();
 			us.internalCategories = new[] { "_drawn", "_imported" };
 			us.internalCategoriesVoxel = new[] { "_mine", "_community" };
@@ -105,7 +107,7 @@ namespace Player
 			Scene s = new Scene(typeof(ReferenceManagerStart), typeof(DesignManager), typeof(SelectedGalleryItem), typeof(Search),
 				typeof(DesktopInputManager), typeof(MeshImporter), typeof(ShapeCapture), typeof(GetSnapShot), typeof(LevelUpStinger), typeof(ShapeExplorer), typeof(ChallengeManager), typeof(ShapeEditor),
 				typeof(PopulateAssets), typeof(ShapePanelManager), typeof(VoxelPanelManager), typeof(TextPanelState),
-				typeof(HelpManager), typeof(HeroEditor));
+				typeof(HelpManager), typeof(HeroEditor), typeof(CompleteStepsHandler));
 			ReferenceManagerStart rm = s.Get<ReferenceManagerStart>();
 			Color[] colours = { Color.red, new Color(1f, 0.5f, 0f), Color.yellow, Color.green, Color.cyan, Color.blue, Color.magenta, Color.white };
 			GameObject palette = Child<Transform>(rm.gameObject, "palette").gameObject;
@@ -149,6 +151,7 @@ namespace Player
 			se.blockerInternalPackDatas = Packs("_mine", "_community");
 			se.heroInternalPackDatas = Packs("_hero");
 			s.Fill();
+			EventDelegate.Add(dm.endGroupButton.onClick, dm.EndGrouping); // shown while grouping
 			s.Drop<ReferenceManagerStart>("currentColor"); // set when a palette colour is picked
 			s.Drop<DesignManager>("selectedGalleryItem"); // set when a design card is picked
 			s.Drop<SelectedGalleryItem>("dynamicCommentObj"); // set while a comment is written
@@ -165,19 +168,21 @@ namespace Player
 			sp.categoryButtonGrid.transform.SetParent(sp.categoryRootPanel.transform, false);
 			Hide(rm.zonePanel, rm.entryPanel, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
 				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<HelpManager>().currentMoviePanel,
-				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler);
+				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler,
+				s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, s.Get<LevelUpStinger>().rootObject, dm.endGroupButton.gameObject);
 			s.Wake();
 		}
 
 		static void BuildEditor()
 		{
-			Scene s = new Scene(typeof(ShapeManager), typeof(ReferenceManagerEditor), typeof(World), typeof(PerfManager), typeof(ProductCreator), typeof(GearsManager));
+			Scene s = new Scene(typeof(ShapeManager), typeof(ReferenceManagerEditor), typeof(World), typeof(PerfManager), typeof(ProductCreator), typeof(GearsManager), typeof(Controller), typeof(DimensionsManager));
 			s.Add<World>(typeof(ModifyTerrain));
 			// The selected shape's manipulation buttons are made from icon prefabs: a button with a background and an icon.
 			ShapeManager sm = s.Get<ShapeManager>();
 			foreach (FieldInfo f in typeof(ShapeManager).GetFields().Where(f => f.Name.EndsWith("Icon") && f.Name != "saveIcon" && f.FieldType == typeof(GameObject)))
 			{
 				GameObject icon = Prefab("Prefabs/" + f.Name, typeof(UIButtonSelectable), typeof(BoxCollider));
+				icon.GetComponent<BoxCollider>().size = new Vector3(45f, 45f, 1f);
 				Child<UISprite>(icon, "Background");
 				Child<UISprite>(icon, "Icon");
 				f.SetValue(sm, icon);
@@ -185,6 +190,16 @@ namespace Player
 			s.Fill();
 			s.Drop<ShapeManager>(typeof(ShapeManager).GetFields().Where(f => f.Name.StartsWith("_") && f.FieldType == typeof(GameObject)).Select(f => f.Name).ToArray()); // made at run time
 			s.Get<ReferenceManagerEditor>().baseObject.AddComponent<MeshRenderer>();
+			sm.layersGrid.AddComponent<UIGrid>(); // the layer list (its buttons are the other variant's)
+			// The canvas's background: the plane z = 0 that shapes stand on, picked on the shapes' layer.
+			BoxCollider ground = Child<BoxCollider>(s.Get<ReferenceManagerEditor>().gameObject, "background");
+			ground.gameObject.layer = LayerMask.NameToLayer("Shapes");
+			ground.gameObject.tag = "BackGround";
+			ground.center = new Vector3(0f, 0f, 0.5f);
+			ground.size = new Vector3(2000f, 2000f, 1f);
+			// The handles' panel: raycast by the editor on its layer; its scale makes a 45-unit icon 6.75 units on the canvas (ShapeManager sizes them so).
+			sm.panelManipulationControl.layer = LayerMask.NameToLayer("ManipulationControls");
+			sm.panelManipulationControl.transform.localScale = Vector3.one * 0.15f;
 			s.Get<ModifyTerrain>().blockSizeIconSizes = new[] { new Vector2(16, 16), new Vector2(24, 24), new Vector2(32, 32), new Vector2(40, 40), new Vector2(48, 48) };
 			s.Wake();
 		}

@@ -95,6 +95,13 @@ public partial class ShapeManager : MonoBehaviour
 				_snapping = CreateManipulationControl (snappingIcon, "SnappingIcon", _menuItemParent.transform);
 			}
 
+			// The group button (read back as "GroupIcon" on release) starts grouping; it sits in the
+			// menu column below duplicate.
+			if (_group == null)
+			{
+				_group = CreateManipulationControl(groupIcon, "GroupIcon", _menuItemParent.transform);
+			}
+
 			if (_menuBoolean == null)
 			{
 				_menuBoolean = CreateManipulationControl (menuBooleanIcon, "MenuBooleanIcon", _menuItemParent.transform);
@@ -346,6 +353,9 @@ public partial class ShapeManager : MonoBehaviour
 					bounds.center + corner);
                 _duplicate.transform.rotation = rotation;
 				_duplicate.transform.localScale = currentControlScaler * Vector3.one;
+				_group.transform.position = selectedShape.transform.localToWorldMatrix.MultiplyPoint(bounds.center + corner - new Vector3(0, _group.transform.lossyScale.y * 45 * 1.2f, 0));
+				_group.transform.rotation = rotation;
+				_group.transform.localScale = currentControlScaler * Vector3.one;
 				#endregion
 
 				#region Create Extrude Other Corner Control.

@@ -68,17 +68,11 @@ namespace UnityEngine
 				if (tNear > tFar || tFar < 0f) return false;
 			}
 			float t = tNear;
+			// As in the engine, a ray that starts inside a collider does not hit it.
+			if (t < 0f || axis < 0) return false;
 			Vector3 n = Vector3.zero;
-			if (t < 0f || axis < 0)
-			{
-				t = 0f;
-				n = -ray.direction;
-			}
-			else
-			{
-				n[axis] = sign;
-				n = toLocal.transpose.MultiplyVector(n).normalized;
-			}
+			n[axis] = sign;
+			n = toLocal.transpose.MultiplyVector(n).normalized;
 			hit.hitCollider = this;
 			hit.distance = t;
 			hit.point = ray.origin + ray.direction * t;

@@ -120,12 +120,13 @@ internal class IT_GesturePump : MonoBehaviour
 			}
 			if (Input.GetMouseButtonUp(button))
 			{
+				// The button's up comes before the drag's end: a release handler still sees the drag.
+				IT_Gesture.Button(button, false, pos);
 				if (isDragging[i])
 				{
 					isDragging[i] = false;
 					IT_Gesture.DragEnd(multi, new DragInfo(pos, pos - lastPos[i], button, multi ? 2 : 1));
 				}
-				IT_Gesture.Button(button, false, pos);
 			}
 		}
 
