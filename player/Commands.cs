@@ -12,7 +12,7 @@ namespace Player
 	public static class Commands
 	{
 		public const string Help =
-			"click <ClickType> [name=<button>] [use=<object>] | click <object> | type <input> <text> | select <popup list> <item>\n" +
+			"click <ClickType> [name=<button>] [use=<object>] | click <object> | type <input> <text> | select <popup list> <item> | slide <slider> <0-1>\n" +
 			"key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)\n" +
 			"mouse <x> <y>|<object> | press [<KeyCode>] | release [<KeyCode>] | tap <x> <y>|<object> | drag <x> <y>|<object> <dx> <dy>   (screen pixels; an object, or shape#n as show lists it, is at its point on the editor's canvas)";
 
@@ -66,6 +66,9 @@ namespace Player
 						break;
 					case "type":
 						Type(Need(words, 1), string.Join(" ", words.Skip(2)));
+						break;
+					case "slide":
+						Slide(Need(words, 1), Number(words, 2));
 						break;
 					case "select":
 						Select(Need(words, 1), string.Join(" ", words.Skip(2)));
@@ -167,6 +170,15 @@ namespace Player
 			else throw new ArgumentException(listName + " is not a popup list");
 		}
 
+		/// <summary>Drags a slider (or progress bar) to a value from 0 to 1.</summary>
+		public static void Slide(string name, float value)
+		{
+			UIProgressBar bar = Find(name)?.GetComponent<UIProgressBar>() ?? throw new ArgumentException("no slider " + name);
+			UICamera.Notify(bar.gameObject, "OnPress", true);
+			bar.value = value;
+			UICamera.Notify(bar.gameObject, "OnPress", false);
+		}
+
 		/// <summary>The object of that name or parent/child path, an active one first, the newest of equals; "path#n" is its n-th shown child.</summary>
 		public static GameObject Find(string path)
 		{
@@ -248,9 +260,9 @@ namespace Player
 				Mesh mesh = go.GetComponent<MeshFilter>()?.sharedMesh;
 				output.WriteLine("shape #" + (i + 1) + " " + Quote(m.isText ? m.text : v.dataModelMesh?.meshName ?? go.name) + " at " + At(t.position) + ": position " + P(t.localPosition)
 					+ " scale " + P(v.currentScale) + " rotation " + P(t.localEulerAngles) + " colour #" + ColorUtility.ToHtmlStringRGB(go.GetComponent<Renderer>().sharedMaterial.color)
-					+ (mesh != null ? " size " + P(mesh.bounds.size) + " vertices " + mesh.vertexCount : "") + (v.meshTransformMatrix[0, 1] != 0f ? " shear " + v.meshTransformMatrix[0, 1].ToString("0.##", CultureInfo.InvariantCulture) : "") + (m.isText ? " font " + Quote(m.fontName) : "") + (m.modifiers != null && m.modifiers.Count > 0 ? " " + string.Join(" ", m.modifiers) : "")
+					+ (mesh != null ? " size " + P(mesh.bounds.size) + " triangles " + mesh.triangles.Length / 3 : "") + (v.meshTransformMatrix[0, 1] != 0f ? " shear " + v.meshTransformMatrix[0, 1].ToString("0.##", CultureInfo.InvariantCulture) : "") + (m.isText ? " font " + Quote(m.fontName) : "") + (m.modifiers != null && m.modifiers.Count > 0 ? " " + string.Join(" ", m.modifiers) : "")
 					+ (m.isFlipped ? " flipped" : "") + (m.isSnapping ? " snapping" : "") + (m.groupUID != "" ? " group " + m.groupUID.Substring(0, Math.Min(8, m.groupUID.Length)) : "")
-					+ (ShapeManager.Instance.selectedShapes.Contains(go) ? " selected" : ""));
+					+ (go.GetComponent<Renderer>().enabled ? "" : " hidden") + (ShapeManager.Instance.selectedShapes.Contains(go) ? " selected" : ""));
 			}
 			List<string> controls = live.Where(g => g.tag == "ManipulationControls" && g.GetComponent<Collider>() != null).Select(g => g.name + " at " + At(g.GetComponent<Collider>().bounds.center)).ToList();
 			if (controls.Count > 0) output.WriteLine("controls: " + string.Join(" | ", controls));

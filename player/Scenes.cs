@@ -152,6 +152,7 @@ namespace Player
 			se.heroInternalPackDatas = Packs("_hero");
 			s.Fill();
 			EventDelegate.Add(dm.endGroupButton.onClick, dm.EndGrouping); // shown while grouping
+			Child<UISlider>(rm.bendShapePanel, "bendAmountSlider"); // the bend panel's angle
 			s.Drop<ReferenceManagerStart>("currentColor"); // set when a palette colour is picked
 			s.Drop<DesignManager>("selectedGalleryItem"); // set when a design card is picked
 			s.Drop<SelectedGalleryItem>("dynamicCommentObj"); // set while a comment is written
@@ -169,7 +170,7 @@ namespace Player
 			Hide(rm.zonePanel, rm.entryPanel, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
 				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<HelpManager>().currentMoviePanel,
 				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler,
-				s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, s.Get<LevelUpStinger>().rootObject, dm.endGroupButton.gameObject);
+				s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, s.Get<LevelUpStinger>().rootObject, dm.endGroupButton.gameObject, rm.bendShapePanel);
 			s.Wake();
 		}
 

@@ -95,11 +95,16 @@ public partial class ShapeManager : MonoBehaviour
 				_snapping = CreateManipulationControl (snappingIcon, "SnappingIcon", _menuItemParent.transform);
 			}
 
-			// The group button (read back as "GroupIcon" on release) starts grouping; it sits in the
-			// menu column below duplicate.
+			// The group and bend buttons (read back as "GroupIcon" and "BendIcon" on release) start
+			// grouping and bending; they sit in the menu column below duplicate.
 			if (_group == null)
 			{
 				_group = CreateManipulationControl(groupIcon, "GroupIcon", _menuItemParent.transform);
+			}
+
+			if (_bend == null)
+			{
+				_bend = CreateManipulationControl(bendIcon, "BendIcon", _menuItemParent.transform);
 			}
 
 			if (_menuBoolean == null)
@@ -356,6 +361,9 @@ public partial class ShapeManager : MonoBehaviour
 				_group.transform.position = selectedShape.transform.localToWorldMatrix.MultiplyPoint(bounds.center + corner - new Vector3(0, _group.transform.lossyScale.y * 45 * 1.2f, 0));
 				_group.transform.rotation = rotation;
 				_group.transform.localScale = currentControlScaler * Vector3.one;
+				_bend.transform.position = selectedShape.transform.localToWorldMatrix.MultiplyPoint(bounds.center + corner - new Vector3(0, _bend.transform.lossyScale.y * 45 * 2.4f, 0));
+				_bend.transform.rotation = rotation;
+				_bend.transform.localScale = currentControlScaler * Vector3.one;
 				#endregion
 
 				#region Create Extrude Other Corner Control.

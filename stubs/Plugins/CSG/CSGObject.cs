@@ -1,4 +1,4 @@
-// Stand-in for the CSG plugin: combines the meshes of the given objects into this object's mesh (see MeshBoolean).
+// Stand-in for the CSG plugin: combines the meshes of the given objects (this one first) into this object's mesh (see MeshBoolean.Combine).
 using System;
 using System.Collections;
 using UnityEngine;
@@ -13,7 +13,7 @@ public class CSGObject : MonoBehaviour
 		{
 			MeshBoolean.Op op = operation == CsgOperation.ECsgOperation.ECO_Subtraction ? MeshBoolean.Op.Subtract
 				: operation == CsgOperation.ECsgOperation.ECO_Intersection ? MeshBoolean.Op.Intersect : MeshBoolean.Op.Union;
-			MeshBoolean.Apply(gameObject, objects ?? new GameObject[0], op);
+			MeshBoolean.Combine(gameObject, objects ?? new GameObject[0], op);
 			if (progress != null)
 			{
 				progress(1f);

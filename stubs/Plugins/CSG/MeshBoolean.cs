@@ -1,4 +1,4 @@
-// Stand-in for the CSG and BooleanRT plugins (shared part): plain mesh booleans (union joins meshes, subtraction and intersection keep the first mesh's triangles by where their centres lie against the others' bounds).
+// Stand-in for the CSG and BooleanRT plugins (shared part): plain mesh booleans (union joins meshes, subtraction and intersection keep triangles by where their centres lie against the others' bounds).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -10,6 +10,51 @@ internal static class MeshBoolean
 	{
 		MeshFilter filter = go != null ? go.GetComponent<MeshFilter>() : null;
 		return filter != null ? filter.sharedMesh : null;
+	}
+
+	private static bool Inside(GameObject go, Vector3 worldPoint) => MeshOf(go).bounds.Contains(go.transform.InverseTransformPoint(worldPoint));
+
+	// What the CSG library makes into target from target (objects[0]) and the rest, in target's local space: for a subtraction the
+	// rest less target (its triangles outside target, and target's inside them as the cut's walls), for an intersection each one's
+	// triangles inside all the others, for a union all of them.
+	internal static void Combine(GameObject target, IList<GameObject> objects, Op op)
+	{
+		List<GameObject> parts = new List<GameObject> { target };
+		foreach (GameObject go in objects)
+		{
+			if (go != null && MeshOf(go) != null && !parts.Contains(go)) parts.Add(go);
+		}
+		if (MeshOf(target) == null) return;
+		Transform t = target.transform;
+		List<Vector3> verts = new List<Vector3>();
+		List<int> tris = new List<int>();
+		foreach (GameObject part in parts)
+		{
+			Mesh mesh = MeshOf(part);
+			Vector3[] pv = mesh.vertices;
+			int[] pt = mesh.triangles;
+			for (int i = 0; i + 2 < pt.Length; i += 3)
+			{
+				Vector3 centre = part.transform.TransformPoint((pv[pt[i]] + pv[pt[i + 1]] + pv[pt[i + 2]]) / 3f);
+				bool keep = op == Op.Union
+					|| (op == Op.Subtract ? (part == target ? parts.Exists(o => o != target && Inside(o, centre)) : !Inside(target, centre))
+					: parts.TrueForAll(o => o == part || Inside(o, centre)));
+				if (!keep) continue;
+				for (int k = 0; k < 3; k++)
+				{
+					tris.Add(verts.Count);
+					verts.Add(t.InverseTransformPoint(part.transform.TransformPoint(pv[pt[i + k]])));
+				}
+			}
+		}
+		Mesh result = new Mesh();
+		result.name = MeshOf(target).name;
+		result.vertices = verts.ToArray();
+		result.uv = new Vector2[verts.Count];
+		result.triangles = tris.ToArray();
+		result.RecalculateNormals();
+		result.RecalculateBounds();
+		target.GetComponent<MeshFilter>().sharedMesh = result;
 	}
 
 	// Writes the result into target's MeshFilter, in target's local space.
