@@ -114,6 +114,9 @@ namespace Player
 		{
 			EngineHost.MoveMouse(from);
 			EngineHost.Frame();
+			// What NGUI's camera on the canvas hits under the pointer becomes its hovered object and last hit.
+			if (Physics.Raycast(ReferenceManagerSplash.Instance.editorShapesCamera.ScreenPointToRay(from), out RaycastHit hit))
+				UICamera.Notify(hit.collider.gameObject, "OnHover", true);
 			EngineHost.PressMouse();
 			EngineHost.RunFrames(2);
 			int steps = delta == Vector2.zero ? 0 : 10;

@@ -153,6 +153,10 @@ namespace Player
 			s.Fill();
 			EventDelegate.Add(dm.endGroupButton.onClick, dm.EndGrouping); // shown while grouping
 			Child<UISlider>(rm.bendShapePanel, "bendAmountSlider"); // the bend panel's angle
+			rm.colorPicker.tag = "ColorPicker"; // the shaper's main picker (the eye dropper's); its material sliders:
+			EventDelegate.Add(rm.sliderMetallic.onChange, rm.colorPicker.OnMetallicChange);
+			EventDelegate.Add(rm.sliderSmoothness.onChange, rm.colorPicker.OnSmoothnessChange);
+			EventDelegate.Add(rm.sliderNormalStrength.onChange, rm.colorPicker.OnNormalStrengthChange);
 			s.Drop<ReferenceManagerStart>("currentColor"); // set when a palette colour is picked
 			s.Drop<DesignManager>("selectedGalleryItem"); // set when a design card is picked
 			s.Drop<SelectedGalleryItem>("dynamicCommentObj"); // set while a comment is written
@@ -191,6 +195,7 @@ namespace Player
 			s.Fill();
 			s.Drop<ShapeManager>(typeof(ShapeManager).GetFields().Where(f => f.Name.StartsWith("_") && f.FieldType == typeof(GameObject)).Select(f => f.Name).ToArray()); // made at run time
 			s.Get<ReferenceManagerEditor>().baseObject.AddComponent<MeshRenderer>();
+			s.Drop<ShapeManager>("wheelsColorPicker", "trucksColorPicker"); // the deck variant's (the first scene's, set on Awake)
 			sm.layersGrid.AddComponent<UIGrid>(); // the layer list (its buttons are the other variant's)
 			// The canvas's background: the plane z = 0 that shapes stand on, picked on the shapes' layer.
 			BoxCollider ground = Child<BoxCollider>(s.Get<ReferenceManagerEditor>().gameObject, "background");
