@@ -159,6 +159,12 @@ namespace Player
 		/// <summary>Types text into the named UIInput and submits it.</summary>
 		public static void Type(string inputName, string text)
 		{
+			if (Find(inputName)?.GetComponent<UnityEngine.UI.InputField>() is UnityEngine.UI.InputField field)
+			{
+				field.Select();
+				field.text = text;
+				return;
+			}
 			UIInput input = Find(inputName)?.GetComponent<UIInput>() ?? throw new ArgumentException("no input " + inputName);
 			UICamera.selectedObject = input.gameObject;
 			input.value = text;

@@ -26,7 +26,16 @@ namespace Player
 			EngineHost.RegisterScene(Start, BuildStart);
 			EngineHost.RegisterScene(Editor, BuildEditor);
 			// The 3D text tool's font store, loaded from an asset bundle.
-			foreach (string name in new[] { "TTFTextFontStore", "TTFTextFontStoreChinese" }) EngineHost.RegisterScene(name, () => new Scene(typeof(TTFTextFontStore)).Wake());
+			foreach (string name in new[] { "TTFTextFontStore", "TTFTextFontStoreChinese" }) EngineHost.RegisterScene(name, () => FontStore(name));
+		}
+
+		/// <summary>The font store scene: its fonts are the ones its bundle (shipped under StreamingAssets) names, one a line.</summary>
+		static void FontStore(string name)
+		{
+			Scene s = new Scene(typeof(TTFTextFontStore));
+			string bundle = Path.Combine(Application.streamingAssetsPath, "AssetBundles", name == "TTFTextFontStore" ? "scene_font_store" : "scene_font_store_chinese");
+			if (File.Exists(bundle)) s.Get<TTFTextFontStore>().embeddedFonts.AddRange(File.ReadAllLines(bundle).Select(f => new TTFTextFontStoreFont { fontid = f }));
+			s.Wake();
 		}
 
 		/// <summary>Loads the first scene and runs frames until the login screen shows (or an auto-login is done).</summary>
@@ -120,6 +129,12 @@ namespace Player
 				return p;
 			}).ToArray();
 			rm.categoryButtonPrefab = Prefab("Prefabs/CategoryButton", typeof(CategoryButton));
+			// The text tool: its panel (first child, shown while a text is selected), the 3D text maker, the input the text is typed in.
+			TextPanelState tp = s.Get<TextPanelState>();
+			GameObject textPanel = Child<UIPanel>(tp.gameObject, "textPanel").gameObject;
+			tp.text3d = Child<TTFText>(tp.gameObject, "text3d").gameObject;
+			tp.inputField = Child<UnityEngine.UI.InputField>(textPanel, "inputField");
+			tp.gameObject.AddComponent<TextChanged>();
 			ShapePanelManager sp = s.Get<ShapePanelManager>();
 			sp.categoryButton = Child<UIButton>(sp.gameObject, "categoryButton").gameObject; // opens the shaper drawer's categories
 			EventDelegate.Add(sp.categoryButton.GetComponent<UIButton>().onClick, sp.CategoryButtonPressed);
@@ -153,6 +168,8 @@ namespace Player
 			s.Fill();
 			EventDelegate.Add(dm.endGroupButton.onClick, dm.EndGrouping); // shown while grouping
 			Child<UISlider>(rm.bendShapePanel, "bendAmountSlider"); // the bend panel's angle
+			EventDelegate.Add(tp.fontPopupEx.onChange, tp.OnFontChange);
+			EventDelegate.Add(Child<UIButton>(dm.UIPanel3D, "textButton").onClick, tp.StartWritingNewText); // the shaper's "add text" button
 			rm.colorPicker.tag = "ColorPicker"; // the shaper's main picker (the eye dropper's); its material sliders:
 			EventDelegate.Add(rm.sliderMetallic.onChange, rm.colorPicker.OnMetallicChange);
 			EventDelegate.Add(rm.sliderSmoothness.onChange, rm.colorPicker.OnSmoothnessChange);
@@ -334,6 +351,20 @@ namespace Player
 			public string message;
 
 			void OnClick() => SendMessageUpwards(message, SendMessageOptions.DontRequireReceiver);
+		}
+
+		/// <summary>What the text panel's input field is wired to in the scene: a changed text goes to OnTextChanged.</summary>
+		public sealed class TextChanged : MonoBehaviour
+		{
+			string last = "";
+
+			void Update()
+			{
+				TextPanelState tp = GetComponent<TextPanelState>();
+				if (tp.inputField.text == last) return;
+				last = tp.inputField.text;
+				tp.OnTextChanged();
+			}
 		}
 
 		/// <summary>A colour-picker image: a spread of colours.</summary>

@@ -28,5 +28,11 @@ namespace UnityEngine.UI
 		public override void Select() => ActivateInputField();
 
 		public void ActivateInputField() => isFocused = true;
+
+		// A mouse press elsewhere ends the editing (the event system deselects the field).
+		void Update()
+		{
+			if (isFocused && Input.GetMouseButtonDown(0)) isFocused = false;
+		}
 	}
 }
