@@ -273,6 +273,13 @@ namespace Player
 					+ (m.isFlipped ? " flipped" : "") + (m.isSnapping ? " snapping" : "") + (m.groupUID != "" ? " group " + m.groupUID.Substring(0, Math.Min(8, m.groupUID.Length)) : "")
 					+ (go.GetComponent<Renderer>().enabled ? "" : " hidden") + (ShapeManager.Instance.selectedShapes.Contains(go) ? " selected" : ""));
 			}
+			if (ShapeEditor.IsShapeEditorEnabled)
+			{
+				RuntimeEditor r = RuntimeEditor.Instance;
+				Transform rt = r.transform;
+				output.WriteLine("shape editor: drawing area " + At(rt.TransformPoint(new Vector3(-r.areaSize, -r.areaSize, 0f))) + " to " + At(rt.TransformPoint(new Vector3(r.areaSize, r.areaSize, 0f)))
+					+ ", " + r.GetPointCount() + " points" + string.Concat(Enumerable.Range(0, r.GetPointCount()).Select(i => " " + At(rt.TransformPoint(r.GetRageCurve().points[i].point)))));
+			}
 			List<string> controls = live.Where(g => g.tag == "ManipulationControls" && g.GetComponent<Collider>() != null).Select(g => g.name + " at " + At(g.GetComponent<Collider>().bounds.center)).ToList();
 			if (controls.Count > 0) output.WriteLine("controls: " + string.Join(" | ", controls));
 		}

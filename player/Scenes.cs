@@ -66,6 +66,7 @@ namespace Player
 			rs.loginScreenCamera = Child<Camera>(rs.gameObject, "loginScreenCamera");
 			rs.meshCreator = Child<Transform>(rs.gameObject, "meshCreator").gameObject; // the 2D shape drawer, shown by the shape editor
 			rs.meshCreator.SetActive(false);
+			rs.meshCreator.transform.localScale = Vector3.one * 5f; // its drawing area spans the canvas's middle
 			EngineHost.FillSceneReferences(Child<RuntimeEditor>(rs.meshCreator, "runtimeEditor"));
 			lr.loginStep1 = new GameObject("loginStep1");
 			lr.loginStep1.transform.SetParent(rs.loginScreenCamera.transform, false);
@@ -168,6 +169,9 @@ namespace Player
 			s.Fill();
 			EventDelegate.Add(dm.endGroupButton.onClick, dm.EndGrouping); // shown while grouping
 			Child<UISlider>(rm.bendShapePanel, "bendAmountSlider"); // the bend panel's angle
+			ShapeCapture sc = s.Get<ShapeCapture>();
+			EventDelegate.Add(Child<UIButton>(sc.rootPanel, "captureButton").onClick, sc.Capture); // the capture step's buttons
+			EventDelegate.Add(Child<UIButton>(sc.rootPanel, "skipCaptureButton").onClick, () => sc.Cancel(true));
 			EventDelegate.Add(tp.fontPopupEx.onChange, tp.OnFontChange);
 			EventDelegate.Add(Child<UIButton>(dm.UIPanel3D, "textButton").onClick, tp.StartWritingNewText); // the shaper's "add text" button
 			rm.colorPicker.tag = "ColorPicker"; // the shaper's main picker (the eye dropper's); its material sliders:
