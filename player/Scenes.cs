@@ -64,18 +64,24 @@ namespace Player
 			lr.existingUsernameInputStep1 = Child<UIInput>(lr.loginStep1, "existingUsernameInputStep1");
 			lr.passwordStep1Input = Child<UIInput>(lr.loginStep1, "passwordStep1Input");
 			lr.loginButtonStep1 = Child<UIButton>(lr.loginStep1, "loginButtonStep1").gameObject;
+			// While empty, the name inputs show "Username" on their label (the code refuses that name).
+			lr.existingUsernameStep1 = InputLabel(lr.existingUsernameInputStep1, "Username");
+			lr.newUsernameStep1 = Child<UIInput>(lr.gameObject, "newUsernameStep1");
+			lr.newUserInputLabel = InputLabel(lr.newUsernameStep1, "Username");
 			PopupManager pm = s.Get<PopupManager>();
 			foreach (string f in new[] { "popupInfoPrefab", "popupInfoLicensePrefab", "popupInfo2RowPrefab", "replaceSubmissionPopupPrefab", "popupEditMeshInfoPrefab" })
 				Set(pm, f, Popup(Prefab(PopupName(f), typeof(UIPanel), typeof(SimplePopup))));
 			foreach (string f in new[] { "sendSTLPrefab", "sendSTLGearsPrefab", "reportDesignPrefab", "proxyDetailsPopupPrefab", "popupSchoolDetailsPrefab", "popupFeedbackPrefab" })
 				Set(pm, f, Popup(Prefab(PopupName(f), typeof(UIPanel), typeof(TextInputPopup))));
 			pm.moduleSelectionPrefab = Prefab("Popups/ModuleSelection"); // its popup sits on a child
-			Popup(Child<SimplePopup>(pm.moduleSelectionPrefab, "ModuleSelection").gameObject);
+			Child<UniflowGallery>(Popup(Child<SimplePopup>(pm.moduleSelectionPrefab, "ModuleSelection").gameObject), "uniflowGallery"); // the modules' thumbnails
 			pm.loadingIndicatorPrefab = Prefab("Popups/LoadingIndicator", typeof(UIPanel), typeof(LoadingIndicator));
 			pm.uploadProgressBarPrefab = Prefab("Popups/UploadProgressBar", typeof(UIPanel), typeof(UploadProgressBar));
 			pm.imageEditorPrefab = Prefab("Popups/ImageEditor", typeof(UIPanel), typeof(ImageEditor));
 			s.Fill();
 			lr.autoLoginCubeLoadingParent.SetActive(false);
+			LoginSteps(lr, rs.loginScreenCamera.gameObject);
+			foreach (UILabel l in new[] { s.Get<MaskedMakers>().boySpeechLabel, s.Get<MaskedMakers>().girlSpeechLabel }) l.gameObject.AddComponent<TypewriterEffect>();
 			lr.usernameListStep1.items.Add("New User"); // the first entry; known users follow
 			s.Drop<ReferenceManagerSplash>("wheelsColorPicker", "trucksColorPicker"); // the deck variant's
 			rs.micInput.enabled = false; // no microphone here
@@ -95,7 +101,67 @@ namespace Player
 			EventDelegate.Add(us.buttonMyDesigns.onClickWhenSelecting, () => us.OnShowMyDesignsClicked());
 			us.buttonProfilePointsSliderTop.foregroundWidget = Child<UISprite>(us.buttonProfilePointsSliderTop.gameObject, "foreground");
 			us.heroPictureRenderer.gameObject.AddComponent<MakeGrayscale>();
+			us.unlockCodeInput.gameObject.AddComponent<BoxCollider>(); // locked once a licence is applied
 			s.Wake();
+		}
+
+		/// <summary>The login screen's other steps: panels of the login camera holding their inputs and buttons; the buttons' handlers.</summary>
+		static void LoginSteps(LoginRegistationManagerNew lr, GameObject screen)
+		{
+			Into(lr.loginStep1, lr.switch_createPanel, lr.schoologyButton, lr.labelOrLoginWith);
+			Button(lr.switch_createPanel, lr.OnCreateNewUserButtonPressed);
+			Button(lr.schoologyButton, lr.LoginWithOAuth);
+			Button(Child<UIButton>(lr.loginStep1, "googleButton").gameObject, lr.LoginWithGoogle);
+			Button(Child<UIButton>(lr.loginStep1, "qrButton").gameObject, lr.LoginWithQR);
+			Into(lr.createNewUserPanel, lr.newUsernameStep1, lr.okButtonStep1);
+			EventDelegate.Add(lr.newUsernameStep1.onSubmit, lr.OnInputUsernameStep1Submit);
+			Button(lr.okButtonStep1, lr.OnInputUsernameStep1Submit);
+			Into(lr.loginStep1_5, lr.inputUsernameStep1_5, lr.okButtonStep1_5, lr.messageLabelStep1_5);
+			Into(lr.schoolQuestionPanel, lr.messageLabelStep2, lr.inputLicenceStep2, lr.iconLicenceTick, lr.skipLicenceButtonStep2);
+			Into(lr.categorySectionStep3a, lr.labelLicenceDescriptionStep3a, lr.categoryListStep3a);
+			Into(lr.loginStep3a, lr.categorySectionStep3a, lr.inputFullNameStep3a, lr.inputPasswordStep3a, lr.okButtonStep3a);
+			Into(lr.loginStep3b1, lr.okButtonStep3b1, lr.skipButtonStep3b1);
+			Into(lr.loginStep3b2, lr.inputPasswordStep3b2, lr.inputEmailStep3b2, lr.schoolNameInputStep3b2, lr.okButtonStep3b2);
+			foreach (UIInput input in new[] { lr.inputPasswordStep3a, lr.inputPasswordStep3b2, lr.inputEmailStep3b2 }) Child<UISprite>(input.gameObject, "flash_background");
+			// The class login: the class list (it tells its label of a change), the students' grid in a scroll view, a button to add one.
+			GameObject scroll = Child<UIScrollView>(lr.massLoginScreen, "studentsScrollView").gameObject;
+			Into(scroll, lr.studentsGrid);
+			Into(lr.massLoginScreen, lr.classesPopup, lr.classNameLabel, lr.numStudentsLabel);
+			EventDelegate.Add(lr.classesPopup.onChange, lr.classNameLabel.MarkAsChanged);
+			Button(Child<UIButton>(lr.massLoginScreen, "createStudentButton").gameObject, lr.OnCreateStudentUserButtonPressed);
+			GameObject student = Prefab("Prefabs/StudentDetails", typeof(UIButton));
+			StudentDetails details = student.AddComponent<StudentDetails>();
+			details.labelName = Child<UILabel>(student, "LabelName");
+			EngineHost.FillSceneReferences(details);
+			details.labelNumDesigns.gameObject.AddComponent<SL_NGUILabel>();
+			lr.studentDetailsPrefab = student;
+			lr.qrPefab = Prefab("Prefabs/QRScanner", typeof(QRCodeDecodeController)); // the camera's scanner
+			lr.createStudentPopupPrefab = Prefab("Popups/PopupCreateStudent", typeof(UIPanel), typeof(PopupCreateAccount));
+			PopupCreateAccount create = lr.createStudentPopupPrefab.GetComponent<PopupCreateAccount>();
+			foreach (UIInput input in new[] { create.usernameUIInput, create.nicknameUIInput, create.passwordUIInput }) Child<UISprite>(input.gameObject, "border");
+			create.submitButton.AddComponent<PopupButton>().message = "OnSubmitCreateStudent";
+			foreach (GameObject panel in new[] { lr.loginStep0, lr.loginUserPanel, lr.createNewUserPanel, lr.loginStep1_5, lr.schoolQuestionPanel, lr.loginStep2,
+				lr.loginStep2b, lr.loginStep3a, lr.loginStep3b1, lr.loginStep3b2, lr.massLoginScreen, lr.qrUIPanel })
+			{
+				panel.transform.SetParent(screen.transform, false);
+				panel.SetActive(false);
+			}
+		}
+
+		/// <summary>Puts the items (components or objects) into the panel.</summary>
+		static void Into(GameObject panel, params object[] items)
+		{
+			foreach (object item in items) (item is GameObject go ? go.transform : ((Component)item).transform).SetParent(panel.transform, false);
+		}
+
+		static void Button(GameObject go, EventDelegate.Callback onClick) => EventDelegate.Add((go.GetComponent<UIButton>() ?? go.AddComponent<UIButton>()).onClick, onClick);
+
+		/// <summary>The input's label, showing the default text while the input is empty.</summary>
+		static UILabel InputLabel(UIInput input, string defaultText)
+		{
+			input.label = Child<UILabel>(input.gameObject, "Label");
+			input.label.text = defaultText;
+			return input.label;
 		}
 
 		// The start scene also holds the editors' UI: ShapeEditor (ReferenceManagerStart.shapeEditor names it), MeshImporter and
