@@ -117,6 +117,7 @@ namespace Player
 			EventDelegate.Add(lr.newUsernameStep1.onSubmit, lr.OnInputUsernameStep1Submit);
 			Button(lr.okButtonStep1, lr.OnInputUsernameStep1Submit);
 			Into(lr.loginStep1_5, lr.inputUsernameStep1_5, lr.okButtonStep1_5, lr.messageLabelStep1_5);
+			EventDelegate.Add(lr.inputUsernameStep1_5.onSubmit, lr.OnInputUsernameStep1_5Submit);
 			Into(lr.schoolQuestionPanel, lr.messageLabelStep2, lr.inputLicenceStep2, lr.iconLicenceTick, lr.skipLicenceButtonStep2);
 			Into(lr.categorySectionStep3a, lr.labelLicenceDescriptionStep3a, lr.categoryListStep3a);
 			Into(lr.loginStep3a, lr.categorySectionStep3a, lr.inputFullNameStep3a, lr.inputPasswordStep3a, lr.okButtonStep3a);

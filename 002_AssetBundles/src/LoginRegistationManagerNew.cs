@@ -1401,7 +1401,7 @@ public class LoginRegistationManagerNew : MonoBehaviour {
             if (aData.ContainsKey("request_token"))
             {
                 SocialManager.Instance.m_sOauthToken = (string)aData["request_token"];
-                string oauth_callback_url = SocialManager.Instance.m_sApplicationServerAddress + "soauth.php" + "&oauth_token=" +
+                string oauth_callback_url = SocialManager.Instance.m_sApplicationServerAddress + "soauth.php" + "?oauth_token=" +
                     aData["request_token"];
                 oauth_callback_url = oauth_callback_url.Replace("http:", "https:");
                 string schoolIdParam = aData.ContainsKey("school_id") ? "school=" + (string)aData["school_id"] + "&" : string.Empty;

@@ -53,8 +53,8 @@ public class SampleWebView : MonoBehaviour
         {
             UserSettings.Instance.HideWebLoadingIndicator();
             // This is a substring test on the loaded URL, so any loaded page whose URL contains
-            // this path and token query counts as an approved sign-in.
-            if (msg.Contains("cynera.com/soauth.php?oauth_token="))
+            // this path and token query (on whichever app server is in use) counts as an approved sign-in.
+            if (msg.Contains("/soauth.php?oauth_token="))
             {
                 LoginRegistationManagerNew.Instance.SchoologyTokenApproved();
             }

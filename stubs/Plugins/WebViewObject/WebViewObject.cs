@@ -1,6 +1,7 @@
-// Stand-in for the unity-webview plugin: shows no page; records the URL and lets the host deliver the page's messages.
+// Stand-in for the unity-webview plugin: shows no page; loads it (the sign-in's approval) and lets the host deliver the page's messages.
 using System;
 using System.Collections.Generic;
+using System.Net.Http;
 using UnityEngine;
 
 public class WebViewObject : MonoBehaviour
@@ -17,6 +18,9 @@ public class WebViewObject : MonoBehaviour
 	public int MarginBottom { get; private set; }
 	public readonly List<string> EvaluatedScripts = new List<string>();
 
+	static readonly HttpClient client = new HttpClient();
+	string pending;
+
 	public void Init(Action<string> cb = null, bool transparent = false, string ua = "", Action<string> err = null, Action<string> ld = null, bool enableWKWebView = false, bool separated = false)
 	{
 		onJS = cb;
@@ -26,7 +30,35 @@ public class WebViewObject : MonoBehaviour
 
 	public void LoadURL(string url)
 	{
-		Url = url;
+		Url = pending = url;
+	}
+
+	// The page loads in the next frame. A provider's sign-in page is out of reach here: its user is taken to approve at once,
+	// so it sends the browser on to its oauth_callback. A page of this machine is fetched as a browser would (over http: no
+	// TLS here); the load callback then gets its address.
+	void Update()
+	{
+		if (pending == null)
+			return;
+		string url = pending;
+		pending = null;
+		string decoded = Uri.UnescapeDataString(url);
+		int callback = decoded.IndexOf("oauth_callback=", StringComparison.Ordinal);
+		if (callback >= 0)
+			url = decoded.Substring(callback + "oauth_callback=".Length);
+		if (Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && uri.IsLoopback)
+		{
+			try
+			{
+				client.GetAsync(new UriBuilder(uri) { Scheme = "http" }.Uri).GetAwaiter().GetResult().EnsureSuccessStatusCode();
+			}
+			catch (HttpRequestException e)
+			{
+				PageError(e.Message);
+				return;
+			}
+		}
+		PageLoaded(url);
 	}
 
 	public void EvaluateJS(string js)
