@@ -13,7 +13,7 @@ namespace Player
 	{
 		public const string Help =
 			"click <ClickType> [name=<button>] [use=<object>] | click <object> | type <input> <text> | select <popup list> <item>\n" +
-			"key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)";
+			"scan <QR code text or picture file> | key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)";
 
 		/// <summary>Runs one command line; false when the player should stop.</summary>
 		public static bool Run(string line, TextWriter output)
@@ -53,6 +53,9 @@ namespace Player
 						break;
 					case "select":
 						Select(Need(words, 1), string.Join(" ", words.Skip(2)));
+						break;
+					case "scan":
+						Scan(rest);
 						break;
 					default:
 						output.WriteLine("unknown command; " + Help);
@@ -106,6 +109,15 @@ namespace Player
 			UICamera.selectedObject = input.gameObject;
 			input.value = text;
 			input.Submit();
+		}
+
+		/// <summary>What the open QR scanner's camera sees: a picture file, else a code holding the text.</summary>
+		public static void Scan(string code)
+		{
+			QRCodeDecodeController scanner = EngineHost.AllObjects.Where(g => g.activeInHierarchy).Select(g => g.GetComponent<QRCodeDecodeController>())
+				.LastOrDefault(c => c != null) ?? throw new ArgumentException("no QR scanner is open");
+			if (!File.Exists(code)) scanner.Scanned(code);
+			else if (scanner.DecodeImageFile(code) == null) throw new ArgumentException("no QR code in " + code);
 		}
 
 		public static void Select(string listName, string item)

@@ -15,6 +15,13 @@ public class QRCodeDecodeController : MonoBehaviour
 		working = false;
 	}
 
+	// Host hook: the camera saw a QR code holding text; raises onQRScanFinished as a decoded picture does.
+	public void Scanned(string text)
+	{
+		if (working && onQRScanFinished != null)
+			onQRScanFinished(text);
+	}
+
 	// Host hook: decodes the QR code in a PNG/JPG file; raises onQRScanFinished and returns the text, or null.
 	public string DecodeImageFile(string path)
 	{
