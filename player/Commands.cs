@@ -79,7 +79,7 @@ namespace Player
 				Tap(go);
 				return go;
 			}
-			GameObject used = use == null ? null : Find(use) ?? throw new ArgumentException("no object " + use);
+			GameObject used = use == null ? null : Find(use) ?? Resources.Load(use) as GameObject ?? throw new ArgumentException("no object or prefab " + use);
 			GameObject button = EngineHost.AllObjects.Where(g => g.activeInHierarchy && (name == null || g.name == name))
 				.FirstOrDefault(g => g.GetComponents<EventManager>().Any(e => e.clicktype == type && (used == null || e.objectToUse == used)));
 			if (button == null)

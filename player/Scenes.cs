@@ -78,16 +78,23 @@ namespace Player
 			pm.loadingIndicatorPrefab = Prefab("Popups/LoadingIndicator", typeof(UIPanel), typeof(LoadingIndicator));
 			pm.uploadProgressBarPrefab = Prefab("Popups/UploadProgressBar", typeof(UIPanel), typeof(UploadProgressBar));
 			pm.imageEditorPrefab = Prefab("Popups/ImageEditor", typeof(UIPanel), typeof(ImageEditor));
+			PopupUserPassword password = Prefab("Popups/PopupChangePassword", typeof(UIPanel), typeof(PopupUserPassword)).GetComponent<PopupUserPassword>();
+			password.popupType = PopupUserPassword.PopupType.CHANGE;
+			password.passwordSubmitButton.AddComponent<PopupButton>().message = "SubmitPassword";
+			s.Get<UserSettings>().popupChangePasswordPrefab = password.gameObject;
 			s.Fill();
 			lr.autoLoginCubeLoadingParent.SetActive(false);
 			LoginSteps(lr, rs.loginScreenCamera.gameObject);
-			foreach (UILabel l in new[] { s.Get<MaskedMakers>().boySpeechLabel, s.Get<MaskedMakers>().girlSpeechLabel }) l.gameObject.AddComponent<TypewriterEffect>();
+			MaskedMakers mm = s.Get<MaskedMakers>(); // the speech bubbles hold their labels
+			Into(mm.boySpeechBubble, mm.boySpeechLabel.gameObject.AddComponent<TypewriterEffect>());
+			Into(mm.girlSpeechBubble, mm.girlSpeechLabel.gameObject.AddComponent<TypewriterEffect>());
 			lr.usernameListStep1.items.Add("New User"); // the first entry; known users follow
 			s.Drop<ReferenceManagerSplash>("wheelsColorPicker", "trucksColorPicker"); // the deck variant's
 			rs.micInput.enabled = false; // no microphone here
 			s.Drop<PopupManager>("currentMenuPopup", "currentTextPopup"); // set while a popup is open
 			s.Drop<LoginRegistationManagerNew>("makersLogoTweener", "mainPanelTweener"); // the logo animation
 			s.Drop<LoginRegistationManagerNew>("popupCreateStudent", "popupPasswordAsk"); // set while open
+			s.Drop<UserSettings>("popupPassword"); // set while open
 			Hide(s.Get<Competition>().zonePanel);
 			foreach (Type t in new[] { typeof(CameraOrbit), typeof(UIViewport), typeof(UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration),
 				typeof(UnityStandardAssets.ImageEffects.BloomOptimized), typeof(UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion) })
@@ -102,13 +109,25 @@ namespace Player
 			us.buttonProfilePointsSliderTop.foregroundWidget = Child<UISprite>(us.buttonProfilePointsSliderTop.gameObject, "foreground");
 			us.heroPictureRenderer.gameObject.AddComponent<MakeGrayscale>();
 			us.unlockCodeInput.gameObject.AddComponent<BoxCollider>(); // locked once a licence is applied
+			// The connection settings: a click on the online or proxy toggle tells the settings; the proxy toggle's parts.
+			foreach ((UIToggle toggle, string handler) in new[] { (us.onlineToggle, "OnGoOfflineToggled"), (us.proxyEnabledToggle, "SetEnabledStateOfProxyElements") })
+			{
+				EventDelegate click = new EventDelegate(us, handler);
+				click.parameters[0].value = toggle;
+				EventDelegate.Add(toggle.gameObject.AddComponent<UIButton>().onClick, click);
+			}
+			us.onlineToggle.startsActive = true;
+			us.proxyEnabledToggle.gameObject.AddComponent<BoxCollider>();
+			Child<UILabel>(us.proxyEnabledToggle.gameObject, "Label");
+			foreach (string part in new[] { "Background", "Checkmark" }) Child<UISprite>(us.proxyEnabledToggle.gameObject, part);
+			us.proxyOverrideLabel.gameObject.AddComponent<SL_NGUILabel>();
 			s.Wake();
 		}
 
 		/// <summary>The login screen's other steps: panels of the login camera holding their inputs and buttons; the buttons' handlers.</summary>
 		static void LoginSteps(LoginRegistationManagerNew lr, GameObject screen)
 		{
-			Into(lr.loginStep1, lr.switch_createPanel, lr.schoologyButton, lr.labelOrLoginWith);
+			Into(lr.loginStep1, lr.switch_createPanel, lr.schoologyButton, lr.labelOrLoginWith, lr.loginUserPanel, lr.createNewUserPanel);
 			Button(lr.switch_createPanel, lr.OnCreateNewUserButtonPressed);
 			Button(lr.schoologyButton, lr.LoginWithOAuth);
 			Button(Child<UIButton>(lr.loginStep1, "googleButton").gameObject, lr.LoginWithGoogle);
@@ -141,7 +160,7 @@ namespace Player
 			PopupCreateAccount create = lr.createStudentPopupPrefab.GetComponent<PopupCreateAccount>();
 			foreach (UIInput input in new[] { create.usernameUIInput, create.nicknameUIInput, create.passwordUIInput }) Child<UISprite>(input.gameObject, "border");
 			create.submitButton.AddComponent<PopupButton>().message = "OnSubmitCreateStudent";
-			foreach (GameObject panel in new[] { lr.loginStep0, lr.loginUserPanel, lr.createNewUserPanel, lr.loginStep1_5, lr.schoolQuestionPanel, lr.loginStep2,
+			foreach (GameObject panel in new[] { lr.loginStep0, lr.loginStep1_5, lr.schoolQuestionPanel, lr.loginStep2,
 				lr.loginStep2b, lr.loginStep3a, lr.loginStep3b1, lr.loginStep3b2, lr.massLoginScreen, lr.qrUIPanel })
 			{
 				panel.transform.SetParent(screen.transform, false);
