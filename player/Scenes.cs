@@ -106,7 +106,7 @@ namespace Player
 			s.Drop<LoginRegistationManagerNew>("popupCreateStudent", "popupPasswordAsk"); // set while open
 			s.Drop<UserSettings>("popupPassword"); // set while open
 			Hide(s.Get<Competition>().zonePanel);
-			foreach (Type t in new[] { typeof(CameraOrbit), typeof(UIViewport), typeof(UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration),
+			foreach (Type t in new[] { typeof(CameraOrbit), typeof(TweenTransform), typeof(UIViewport), typeof(UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration),
 				typeof(UnityStandardAssets.ImageEffects.BloomOptimized), typeof(UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion) })
 				rs.editorShapesCamera.gameObject.AddComponent(t);
 			rs.editorShapesCamera.transform.rotation = Quaternion.Euler(330f, 0f, 0f); // the shaper's view: tilted 60 degrees down onto the base (CameraOrbit reads x - 270)
@@ -399,7 +399,11 @@ namespace Player
 		{
 			MonoBehaviour popup = go.GetComponents<MonoBehaviour>().First(c => c.GetType().Name.EndsWith("Popup"));
 			EngineHost.FillSceneReferences(popup);
-			if (popup is SimplePopup sp) sp.borderTransform.gameObject.AddComponent<UISprite>();
+			if (popup is SimplePopup sp)
+			{
+				sp.borderTransform.gameObject.AddComponent<UISprite>();
+				sp.toggle.gameObject.SetActive(false); // shown by the popups that ask for it
+			}
 			foreach (FieldInfo f in popup.GetType().GetFields().Where(f => f.FieldType == typeof(UIButtonSelectable) && f.Name.StartsWith("button")))
 			{
 				GameObject button = ((UIButtonSelectable)f.GetValue(popup)).gameObject;
