@@ -57,6 +57,11 @@ public static class IT_Gesture
 	{
 		if (pump == null)
 		{
+			// No pump: a new engine world (the old one, with its listeners, was torn down).
+			dragging = draggingEnd = mfDragging = mfDraggingEnd = null;
+			mouse1Down = mouse1Up = mouse3Down = mouse3Up = null;
+			touchDown = touchUp = null;
+			pinch = null;
 			GameObject go = new GameObject("IT_Gesture");
 			Object.DontDestroyOnLoad(go);
 			pump = go.AddComponent<IT_GesturePump>();
