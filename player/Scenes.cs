@@ -42,6 +42,7 @@ namespace Player
 			Scene s = new Scene(typeof(ReferenceManagerSplash), typeof(LoginRegistationManagerNew), typeof(SocialManager), typeof(MakerAssets),
 				typeof(PopupManager), typeof(HandleSocialEvents), typeof(UserSettings), typeof(MeshManager), typeof(MaskedMakers), typeof(TutorialManager),
 				typeof(Competition), typeof(NotificationsManager));
+			s.Add<MakerAssets>(typeof(InAppPurchaseManager)); // the billing connection
 			SocialManager sm = s.Get<SocialManager>();
 			sm.protocol = "http://";
 			sm.appServerAddressLive = sm.appServerAddressDebug = sm.appServerAddressFallback = ServerAddress;
@@ -71,6 +72,16 @@ namespace Player
 				Set(pm, f, Popup(Prefab(PopupName(f), typeof(UIPanel), typeof(TextInputPopup))));
 			pm.moduleSelectionPrefab = Prefab("Popups/ModuleSelection"); // its popup sits on a child
 			Popup(Child<SimplePopup>(pm.moduleSelectionPrefab, "ModuleSelection").gameObject);
+			// Each module's button has an export add-on badge, hidden once the module's export is unlocked.
+			foreach ((string module, EnuDesignType type) in new[] { ("Shaper", EnuDesignType.Shaper), ("Character", EnuDesignType.Avatar), ("Blocker", EnuDesignType.Voxel),
+				("Doodler", EnuDesignType.Doodler), ("Toy Designer", EnuDesignType.ToyDesigner), ("Gears", EnuDesignType.Gears) })
+			{
+				EventManager buy = Child<EventManager>(Child<Transform>(pm.moduleSelectionPrefab.transform.GetChild(0).gameObject, module).gameObject, "buyExport");
+				buy.clicktype = EventManager.enuClickType.ShowModulePurchase;
+				HideIfUnlocked badge = buy.gameObject.AddComponent<HideIfUnlocked>();
+				badge.type = type;
+				badge.toHide = Child<UISprite>(buy.gameObject, "badge").gameObject;
+			}
 			pm.loadingIndicatorPrefab = Prefab("Popups/LoadingIndicator", typeof(UIPanel), typeof(LoadingIndicator));
 			pm.uploadProgressBarPrefab = Prefab("Popups/UploadProgressBar", typeof(UIPanel), typeof(UploadProgressBar));
 			pm.imageEditorPrefab = Prefab("Popups/ImageEditor", typeof(UIPanel), typeof(ImageEditor));
@@ -80,6 +91,7 @@ namespace Player
 			s.Drop<ReferenceManagerSplash>("wheelsColorPicker", "trucksColorPicker"); // the deck variant's
 			rs.micInput.enabled = false; // no microphone here
 			s.Drop<PopupManager>("currentMenuPopup", "currentTextPopup"); // set while a popup is open
+			s.Drop<UserSettings>("licenceInputLoadingIndicator"); // set while a licence code is checked
 			s.Drop<LoginRegistationManagerNew>("makersLogoTweener", "mainPanelTweener"); // the logo animation
 			s.Drop<LoginRegistationManagerNew>("popupCreateStudent", "popupPasswordAsk"); // set while open
 			Hide(s.Get<Competition>().zonePanel);
@@ -126,6 +138,7 @@ namespace Player
 			sg.titleTextbox = Child<UIInput>(sg.gameObject, "titleTextbox").gameObject;
 			// The gallery: a scroll view of 4 x 4 recycled design cards.
 			DesignManager dm = s.Get<DesignManager>();
+			EventDelegate.Add(Child<UIButton>(sg.gameObject, "buttonDownloadStl").onClick, () => dm.SelectStlDownloadMethod(true)); // the card's "get STL in the app"
 			rm.homePageCamera = Child<Camera>(rm.gameObject, "homePageCamera");
 			dm.galleryRoot = Child<Transform>(rm.homePageCamera.gameObject, "galleryRoot").gameObject;
 			dm.gridPanel = Child<UIScrollView>(dm.galleryRoot, "gridPanel").gameObject;
@@ -193,7 +206,7 @@ namespace Player
 		static readonly (Type, Type)[] Companions =
 		{
 			(typeof(Camera), typeof(UICamera)), (typeof(UIButton), typeof(BoxCollider)), (typeof(UIButton), typeof(UISprite)), (typeof(UIButtonSelectable), typeof(BoxCollider)),
-			(typeof(ColorPicker), typeof(BoxCollider)), (typeof(ViewShape), typeof(MeshFilter)), (typeof(UIInput), typeof(SL_NGUIInput)),
+			(typeof(ColorPicker), typeof(BoxCollider)), (typeof(ViewShape), typeof(MeshFilter)), (typeof(UIInput), typeof(SL_NGUIInput)), (typeof(UIInput), typeof(BoxCollider)),
 		};
 
 		/// <summary>
@@ -271,7 +284,11 @@ namespace Player
 		{
 			MonoBehaviour popup = go.GetComponents<MonoBehaviour>().First(c => c.GetType().Name.EndsWith("Popup"));
 			EngineHost.FillSceneReferences(popup);
-			if (popup is SimplePopup sp) sp.borderTransform.gameObject.AddComponent<UISprite>();
+			if (popup is SimplePopup sp)
+			{
+				sp.borderTransform.gameObject.AddComponent<UISprite>();
+				sp.toggle.gameObject.SetActive(false); // shown when a popup asks for it
+			}
 			foreach (FieldInfo f in popup.GetType().GetFields().Where(f => f.FieldType == typeof(UIButtonSelectable) && f.Name.StartsWith("button")))
 			{
 				GameObject button = ((UIButtonSelectable)f.GetValue(popup)).gameObject;

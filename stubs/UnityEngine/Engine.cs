@@ -464,8 +464,10 @@ namespace UnityEngine
 
 		internal static void Reset()
 		{
-			foreach (GameObject go in gameObjects.ToArray())
-				if (!go.destroyed && go.transformComponent.parentTransform == null) DestroyNow(go);
+			// Passes again for objects made while tearing down (an OnDisable asking for a lazy singleton).
+			for (int pass = 0; pass < 3; pass++)
+				foreach (GameObject go in gameObjects.ToArray())
+					if (!go.destroyed && go.transformComponent.parentTransform == null) DestroyNow(go);
 			gameObjects.Clear();
 			behaviours.Clear();
 			coroutines.Clear();

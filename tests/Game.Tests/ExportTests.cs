@@ -1,0 +1,205 @@
+using System.IO;
+using System.Linq;
+using OnePF;
+using Player;
+using SmartLocalization;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+	/// <summary>Jobs 50-52: export for 3D printing, the export add-on (purchase or school), school licence codes.</summary>
+	public class ExportTests
+	{
+		/// <summary>Logs in with a design of the user's in the store and opens its card from "my designs".</summary>
+		static Game OpenOwnDesign(string user, string password, EnuDesignType type = EnuDesignType.Shaper)
+		{
+			Game game = new Game();
+			AppServer.User u = game.Store.FindUser(user);
+			game.Store.Designs.Add(new AppServer.Design { Id = "boat-" + u.Id, OwnerId = u.Id, Title = "Boat", Type = (int)type });
+			game.Launch();
+			Assert.True(game.LogIn(user, password));
+			Assert.True(game.RunUntil(() => DesignManager.Instance.ownedDesigns.Any(d => d.title == "Boat")));
+			game.Click("UserSettings/buttonMyDesigns");
+			Assert.True(game.RunUntil(() => game.Show().Contains("\"Boat\"")), game.Show());
+			game.Click("wrapContent#1");
+			Assert.True(game.RunUntil(() => DesignManager.Instance.selectedDesign?.globalUID == "boat-" + u.Id));
+			return game;
+		}
+
+		static bool Shown(string popup) => Commands.Find("Popups/" + popup) is GameObject go && go.activeInHierarchy;
+
+		static string Text(string key) => LanguageManager.Instance.GetTextValue(key);
+
+		static bool CanExportAny()
+		{
+			SocialManager sm = SocialManager.Instance;
+			return sm.m_bCanExportKeychain || sm.m_bCanExportDoodler || sm.m_bCanExportAvatar || sm.m_bCanExportBlocker || sm.m_bCanExportToyDesigner || sm.m_bCanExportGears;
+		}
+
+		[Fact]
+		public void AnAllowedUserExportsADesignByEmail()
+		{
+			using Game game = OpenOwnDesign("maker", "maker123");
+			game.Click("SaveToDisk");
+			Assert.True(Shown("SendSTLEmailPopup"), game.Show());
+			game.Type("SendSTLEmailPopup/emailInput", "print@shop.org");
+			game.Click("SendSTLEmailPopup/buttonLeft");
+			Assert.True(game.RunUntil(() => game.Show().Contains(Text("PopupContent18"))), game.Show());
+			AppServer.WorkItem work = Assert.Single(game.Store.Queue, w => w.Kind == "export");
+			Assert.Equal(("boat-3", "print@shop.org"), (work.DesignId, work.Email));
+		}
+
+		[Fact]
+		public void WithoutTheEntitlementExportOffersTheAddOnInstead()
+		{
+			using Game game = OpenOwnDesign("demo", "demo123");
+			game.Click("SaveToDisk");
+			Assert.True(Shown("PopupYesNo"), game.Show());
+			Assert.False(Shown("SendSTLEmailPopup"));
+			Assert.Empty(game.Store.Queue.Where(w => w.Kind == "export"));
+		}
+
+		[Theory]
+		[InlineData("", "PopupContent66")]
+		[InlineData("print@shop", "PopupContent59")]
+		public void AnEmptyOrMalformedAddressIsRefused(string email, string message)
+		{
+			using Game game = OpenOwnDesign("maker", "maker123");
+			game.Click("SaveToDisk");
+			game.Type("SendSTLEmailPopup/emailInput", email);
+			game.Click("SendSTLEmailPopup/buttonLeft");
+			game.RunUntil(() => false, 0.5f);
+			Assert.Contains(Text(message), game.Show());
+			Assert.True(Shown("SendSTLEmailPopup"));
+			Assert.Empty(game.Store.Queue.Where(w => w.Kind == "export"));
+		}
+
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void GettingTheStlInTheAppWritesTheServersFile(bool madeByServer)
+		{
+			using Game game = OpenOwnDesign("maker", "maker123");
+			byte[] stl = { 1, 2, 3, 4, 5 };
+			if (madeByServer)
+				game.Store.Files[AppServer.Store.StlPath("boat-3")] = stl;
+			game.Click("SelectedGalleryItem/buttonDownloadStl");
+			string file = MakerAssets.PATH_DESIGNS + "boat-3.stl";
+			Assert.Equal(madeByServer, game.RunUntil(() => File.Exists(file), madeByServer ? 10f : 1f));
+			if (madeByServer)
+				Assert.Equal(stl, File.ReadAllBytes(file));
+		}
+
+		[Fact]
+		public void AskingForASchoolLicenceSendsTheSchoolDetails()
+		{
+			using Game game = new Game();
+			game.Launch();
+			Assert.True(game.LogIn("demo", "demo123"));
+			game.Click("Shaper/buyExport");
+			game.Click("PopupYesNo/buttonLeft");
+			Assert.True(Shown("SchoolDetailsPopup"), game.Show());
+			game.Type("SchoolDetailsPopup/thirdInput", "Ann Smith");
+			game.Type("SchoolDetailsPopup/textInput", "Hill School");
+			game.Type("SchoolDetailsPopup/emailInput", "ann@hill");
+			game.Click("SchoolDetailsPopup/buttonLeft");
+			Assert.True(Commands.Find("SchoolDetailsPopup/incorrectEmailError").activeSelf);
+			Assert.Empty(game.Store.Outbox);
+
+			game.Type("SchoolDetailsPopup/emailInput", "ann@hill.org");
+			game.Click("SchoolDetailsPopup/buttonLeft");
+			Assert.True(game.RunUntil(() => game.Store.Outbox.Any()));
+			AppServer.Message sent = Assert.Single(game.Store.Outbox);
+			Assert.Equal(("school_details", "ann@hill.org", "Ann Smith / Hill School"), (sent.Kind, sent.To, sent.Text));
+			Assert.False(CanExportAny());
+		}
+
+		[Theory]
+		[InlineData("demo", "demo123", true)]
+		[InlineData("maker", "maker123", false)]
+		public void TheAddOnBadgeShowsUntilTheModuleIsUnlocked(string user, string password, bool shown)
+		{
+			using Game game = new Game();
+			game.Launch();
+			Assert.True(game.LogIn(user, password));
+			game.RunUntil(() => false, 0.2f);
+			Assert.Equal(shown, Commands.Find("Shaper/buyExport/badge").activeSelf);
+		}
+
+		[Theory]
+		[InlineData("buttonLeft")]
+		[InlineData("buttonCenter")]
+		public void BuyingOrRestoringTheAddOnUnlocksNothingWhileBillingIsUnpaid(string button)
+		{
+			using Game game = OpenOwnDesign("demo", "demo123");
+			game.Click("SaveToDisk");
+			game.Click("PopupYesNo/buttonRight");
+			Assert.True(Shown("ThreeButtonsPopup"), game.Show());
+			game.Click("ThreeButtonsPopup/" + button);
+			game.RunUntil(() => false, 0.5f);
+			Assert.Equal(button == "buttonCenter", game.Show().Contains(Text("PopupContent41")));
+			Assert.False(CanExportAny());
+			Assert.Empty(game.Store.FindUser("demo").Exports);
+			game.Click("SaveToDisk");
+			Assert.False(Shown("SendSTLEmailPopup"));
+		}
+
+		[Fact]
+		public void APurchaseTheServerCannotVerifyExportsNothing()
+		{
+			using Game game = OpenOwnDesign("demo", "demo123", EnuDesignType.Voxel);
+			game.Click("SaveToDisk");
+			game.Click("PopupYesNo/buttonRight");
+			game.Click("ThreeButtonsPopup/buttonLeft");
+			OpenIAB.SimulatePurchaseForTest("stl.voxel");
+			Assert.True(SocialManager.Instance.m_bCanExportBlocker);
+			Assert.True(game.RunUntil(() => game.Show().Contains(Text("PopupTitle56"))), game.Show());
+			Assert.Empty(game.Store.FindUser("demo").Exports);
+
+			Assert.True(Shown("SendSTLEmailPopup"), game.Show());
+			game.Type("SendSTLEmailPopup/emailInput", "print@shop.org");
+			game.Click("SendSTLEmailPopup/buttonLeft");
+			Assert.True(game.RunUntil(() => game.Show().Contains("STL export is not unlocked for this module")), game.Show());
+			Assert.Empty(game.Store.Queue.Where(w => w.Kind == "export"));
+		}
+
+		[Fact]
+		public void ASchoolCodeUnlocksExportAndTheClassCanBeChosen()
+		{
+			using Game game = OpenOwnDesign("demo", "demo123");
+			AppServer.User demo = game.Store.FindUser("demo");
+			game.Click("ShowUserSettings");
+			game.Type("unlockCodeInput", "SCHOOL01");
+			Assert.True(game.RunUntil(() => demo.CodeId == 1 && CanExportAny()));
+			Assert.True(game.RunUntil(() => game.Show().Contains("label UserSettings/unlockedFor: \"Example School\"")), game.Show());
+			Assert.Equal("Class A", UserSettings.Instance.categoryList.value);
+
+			Commands.Select("categoryList", "Class B");
+			Assert.True(game.RunUntil(() => demo.CategoryId == 2));
+			Commands.Select("categoryList", "Class Z");
+			Assert.True(game.RunUntil(() => game.Show().Contains(Text("PopupContent11"))), game.Show());
+			Assert.Equal(2, demo.CategoryId);
+
+			game.Click("SaveToDisk");
+			Assert.True(Shown("SendSTLEmailPopup"), game.Show());
+		}
+
+		[Theory]
+		[InlineData("SCHOOL1")]
+		[InlineData("SCHOOL012")]
+		[InlineData("WRONG123")]
+		public void OnlyAVerifiedEightCharacterCodeUnlocks(string code)
+		{
+			using Game game = new Game();
+			game.Launch();
+			Assert.True(game.LogIn("demo", "demo123"));
+			game.Click("ShowUserSettings");
+			game.Type("unlockCodeInput", code);
+			game.RunUntil(() => false, 1f);
+			Assert.Equal(code.Length == 8 ? "MAK_LicenseCross" : null, UserSettings.Instance.iconLicenceTick.enabled ? UserSettings.Instance.iconLicenceTick.spriteName : null);
+			Assert.False(CanExportAny());
+			Assert.Equal(0, game.Store.FindUser("demo").CodeId);
+		}
+	}
+}
