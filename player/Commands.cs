@@ -12,8 +12,8 @@ namespace Player
 	public static class Commands
 	{
 		public const string Help =
-			"click <ClickType> [name=<button>] [use=<object>] | click <object> | type <input> <text> | select <popup list> <item>\n" +
-			"key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)";
+			"click <ClickType> [name=<button>] [use=<object>] | click <object> | type <input> <text> | select <popup list> <item> | select <slider> <0..1>\n" +
+			"file <path> | key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)";
 
 		/// <summary>Runs one command line; false when the player should stop.</summary>
 		public static bool Run(string line, TextWriter output)
@@ -50,6 +50,10 @@ namespace Player
 						break;
 					case "type":
 						Type(Need(words, 1), string.Join(" ", words.Skip(2)));
+						break;
+					case "file": // the host's file picker: answers the open window, else the next one opened
+						if (UniFileBrowser.use.IsPicking) UniFileBrowser.use.CompletePick(rest);
+						else UniFileBrowser.NextPath = rest;
 						break;
 					case "select":
 						Select(Need(words, 1), string.Join(" ", words.Skip(2)));
@@ -113,7 +117,8 @@ namespace Player
 			GameObject go = Find(listName) ?? throw new ArgumentException("no popup list " + listName);
 			if (go.GetComponent<UIPopupList>() is UIPopupList list) list.value = item;
 			else if (go.GetComponent<UIPopupListEx>() is UIPopupListEx ex) ex.value = item;
-			else throw new ArgumentException(listName + " is not a popup list");
+			else if (go.GetComponent<UISlider>() is UISlider slider) slider.value = float.Parse(item, CultureInfo.InvariantCulture);
+			else throw new ArgumentException(listName + " is not a popup list or slider");
 		}
 
 		/// <summary>The object of that name or parent/child path, an active one first, the newest of equals; "path#n" is its n-th shown child.</summary>
@@ -199,6 +204,7 @@ namespace Player
 		{
 			List<string> texts = item.GetComponentsInChildren<UILabel>().Where(l => !string.IsNullOrEmpty(l.text)).Select(l => Quote(l.text)).ToList();
 			if (item.GetComponent<CategoryButton>() is CategoryButton cb) texts.Add("category " + cb.category);
+			if (item.GetComponent<Card>() is Card card && card.dataModelMesh != null && !card.dataModelMesh.unlocked) texts.Add("locked");
 			if (item.GetComponentInChildren<OnDragShape>() is OnDragShape shape && shape.GetMesh != null) texts.Add("shape " + Quote(shape.GetMesh.meshName));
 			return texts.Count > 0 ? string.Join(" ", texts) : null;
 		}

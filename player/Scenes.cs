@@ -69,6 +69,7 @@ namespace Player
 				Set(pm, f, Popup(Prefab(PopupName(f), typeof(UIPanel), typeof(SimplePopup))));
 			foreach (string f in new[] { "sendSTLPrefab", "sendSTLGearsPrefab", "reportDesignPrefab", "proxyDetailsPopupPrefab", "popupSchoolDetailsPrefab", "popupFeedbackPrefab" })
 				Set(pm, f, Popup(Prefab(PopupName(f), typeof(UIPanel), typeof(TextInputPopup))));
+			pm.popupEditMeshInfoPrefab.GetComponent<SimplePopup>().buttonCenter.gameObject.SetActive(false); // save and cancel only
 			pm.moduleSelectionPrefab = Prefab("Popups/ModuleSelection"); // its popup sits on a child
 			Popup(Child<SimplePopup>(pm.moduleSelectionPrefab, "ModuleSelection").gameObject);
 			pm.loadingIndicatorPrefab = Prefab("Popups/LoadingIndicator", typeof(UIPanel), typeof(LoadingIndicator));
@@ -83,6 +84,14 @@ namespace Player
 			s.Drop<LoginRegistationManagerNew>("makersLogoTweener", "mainPanelTweener"); // the logo animation
 			s.Drop<LoginRegistationManagerNew>("popupCreateStudent", "popupPasswordAsk"); // set while open
 			Hide(s.Get<Competition>().zonePanel);
+			// The in-app notification banner: it tweens open and shut, and a click on it opens what it tells of.
+			NotificationsManager nm = s.Get<NotificationsManager>();
+			nm.inAppNotificationObject.AddComponent<TweenScale>();
+			nm.inAppNotificationIcon.gameObject.AddComponent<TweenScale>();
+			Button(nm.inAppNotificationObject, nm.OnInAppNotificationClicked);
+			Hide(nm.inAppNotificationObject);
+			nm.notificationTypes = new[] { "competition", "liked", "liked_multiple", "comment", "comment_multiple", "featured", "mesh_uploaded", "mesh_ready", "message", "direct_message",
+				"graphics_change", "tokens", "set_password", "in_school_prompt", "teacher_challenge", "prompt_to_review", "design_stl_ready" }.Select(t => new NotificationType { typeName = t }).ToArray();
 			foreach (Type t in new[] { typeof(CameraOrbit), typeof(UIViewport), typeof(UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration),
 				typeof(UnityStandardAssets.ImageEffects.BloomOptimized), typeof(UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion) })
 				rs.editorShapesCamera.gameObject.AddComponent(t);
@@ -105,7 +114,7 @@ namespace Player
 			Scene s = new Scene(typeof(ReferenceManagerStart), typeof(DesignManager), typeof(SelectedGalleryItem), typeof(Search),
 				typeof(DesktopInputManager), typeof(MeshImporter), typeof(ShapeCapture), typeof(GetSnapShot), typeof(LevelUpStinger), typeof(ShapeExplorer), typeof(ChallengeManager), typeof(ShapeEditor),
 				typeof(PopulateAssets), typeof(ShapePanelManager), typeof(VoxelPanelManager), typeof(TextPanelState),
-				typeof(HelpManager), typeof(HeroEditor));
+				typeof(HelpManager), typeof(HeroEditor), typeof(CompleteStepsHandler));
 			ReferenceManagerStart rm = s.Get<ReferenceManagerStart>();
 			Color[] colours = { Color.red, new Color(1f, 0.5f, 0f), Color.yellow, Color.green, Color.cyan, Color.blue, Color.magenta, Color.white };
 			GameObject palette = Child<Transform>(rm.gameObject, "palette").gameObject;
@@ -148,11 +157,17 @@ namespace Player
 			se.shaperInternalPackDatas = Packs("_drawn", "_imported");
 			se.blockerInternalPackDatas = Packs("_mine", "_community");
 			se.heroInternalPackDatas = Packs("_hero");
+			se.cardPrefab = Prefab("Prefabs/Card", typeof(Card), typeof(ShopCard));
+			Child<UITexture>(se.cardPrefab, "picture");
+			se.dummyCardPrefab = Prefab("Prefabs/DummyCard", typeof(MeshRenderer));
 			s.Fill();
 			s.Drop<ReferenceManagerStart>("currentColor"); // set when a palette colour is picked
 			s.Drop<DesignManager>("selectedGalleryItem"); // set when a design card is picked
 			s.Drop<SelectedGalleryItem>("dynamicCommentObj"); // set while a comment is written
 			s.Drop<ShapeEditor>("meshCreator"); // the first scene's
+			Shop(se, dm.UIPanel3D);
+			Importer(s.Get<MeshImporter>());
+			Hide(s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, s.Get<LevelUpStinger>().rootObject); // shown when a step is finished, a level reached
 			foreach (UILabel link in new[] { sg.authorLabel, sg.parentTitleLabel, sg.parentAuthorLabel }) link.gameObject.AddComponent<BoxCollider>(); // clickable
 			// The editors' panels (seen by the editor's UI camera) hold their drawers (grids of shapes); the shaper's has the category button.
 			foreach (GameObject panel in new[] { dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler }) panel.transform.SetParent(rm.otherUICamera.transform, false);
@@ -263,6 +278,86 @@ namespace Player
 			}
 		}
 
+		/// <summary>The shape explorer ("shop"): its panels in its root panel, a shown card's info under the card, its buttons wired; the shaper panel opens it.</summary>
+		static void Shop(ShapeExplorer se, GameObject shaperPanel)
+		{
+			foreach (Transform t in se.transform.Cast<Transform>().Where(t => t.gameObject != se.rootObject).ToList()) t.SetParent(se.rootObject.transform, false);
+			Under(Child<Transform>(se.rootObject, "sortButtons").gameObject, se.shaperButton.gameObject, se.blockerButton.gameObject, se.heroButton.gameObject, se.luckyDipButton.gameObject);
+			Under(se.packsPanel, se.packsGrid.gameObject, se.packsLoadingIndicator);
+			Under(se.cardsPanel, se.cardsGrid.gameObject, se.selectedPackObject, se.packInfoPanelObject, se.displayCardPanel, se.cardsLoadingIndicator, se.searchResultsLabel.gameObject, se.noResultsLabelObject);
+			Under(se.displayCardPanel, se.displayCard.gameObject, se.buyCardButton, se.addToDesignButton, se.shapeInfoPanelObject);
+			Under(se.shapeInfoPanelObject, se.shapeInfoCard.gameObject, se.shapeInfoUnlockButton, se.shapeInfoEditObject, se.rightPanelTitle.gameObject, se.attributionLabel.gameObject);
+			Under(se.packInfoPanelObject, se.packInfoTitleLabel.gameObject, se.packInfoDescription.gameObject, se.packInfoCostLabel.gameObject, se.packInfoUnlockButton);
+			Under(se.luckyDipPanel, se.luckyDipMachine, se.outOfOrderSign, se.luckyDipRewardPanel);
+			Under(se.luckyDipRewardPanel, se.luckyDipRewardCard.gameObject);
+			foreach (UIButtonSelectable b in new[] { se.shaperButton, se.blockerButton, se.heroButton, se.luckyDipButton })
+			{
+				b.selectableButtonRoot = b.transform.parent;
+				EventDelegate.Add(b.onClickWhenSelecting, () => se.SortButtonSelected(b));
+			}
+			Button(se.buyCardButton, se.UnlockCard);
+			Button(se.shapeInfoUnlockButton, se.UnlockShapeOrPack);
+			Button(se.packInfoUnlockButton, se.UnlockShapeOrPack);
+			Button(se.addToDesignButton, se.AddToDesignButtonPressed);
+			Button(se.luckyDipMachine, se.UseLuckyDip);
+			Button(se.shapeInfoEditObject, se.EditMeshInfo);
+			Button(se.attributionLabel.gameObject, se.AttributionLinkClicked);
+			Button(Child<Transform>(se.luckyDipRewardPanel, "collectButton").gameObject, se.CollectReward);
+			Button(Child<Transform>(se.displayCardPanel, "closeCardButton").gameObject, se.HideDisplayCard);
+			Button(Child<Transform>(se.rootObject, "closeButton").gameObject, se.CloseButtonPressed);
+			Button(Child<Transform>(se.rootObject, "importButton").gameObject, se.ImportStlButtonPressed);
+			Button(Child<Transform>(shaperPanel, "shopButton").gameObject, () => se.OpenButtonClicked());
+			EventDelegate.Add(se.searchInput.onSubmit, () => se.SearchForShapes(se.searchInput.value));
+			EventDelegate.Add(se.rightPanelTitle.onSubmit, se.UpdateMeshInfo);
+			Hide(se.cardsPanel, se.displayCardPanel, se.luckyDipPanel, se.luckyDipRewardPanel, se.outOfOrderSign, se.flashInsufficientTokensObject,
+				se.packsLoadingIndicator, se.cardsLoadingIndicator, se.noResultsLabelObject, se.searchResultsLabel.gameObject);
+		}
+
+		/// <summary>The mesh importer's wizard: five tabs (scale, rotate, title, cost, licence) with their panels, its buttons and sliders wired.</summary>
+		static void Importer(MeshImporter mi)
+		{
+			string[] stages = { "Scale", "Rotate", "Details", "Cost", "Licence" };
+			GameObject tabs = Child<Transform>(mi.panel, "tabs").gameObject;
+			mi.tabButtons = stages.Select(n => Child<UIButtonSelectable>(tabs, "tab" + n)).ToArray();
+			Array.ForEach(mi.tabButtons, b => b.selectableButtonRoot = tabs.transform);
+			mi.stagePanels = stages.Select(n => Child<Transform>(mi.panel, "stage" + n).gameObject).ToArray();
+			Under(mi.panel, mi.okayButtonObject, mi.loadingProgressObject, mi.platform);
+			Under(mi.stagePanels[0], mi.scaleSlider.gameObject, mi.hasBeenScaledLabelObject);
+			Under(mi.stagePanels[1], mi.snapRotationLabel.gameObject);
+			Under(mi.stagePanels[2], mi.meshTitleInput.gameObject, mi.descriptionInput.gameObject, mi.authorLabel.gameObject);
+			Under(mi.stagePanels[3], mi.costSlider.gameObject, mi.selectedTokenCostLabel.gameObject);
+			Under(mi.stagePanels[4], mi.licensePanelQuestion, mi.licensePanelMine, mi.licensePanelNotMine);
+			Under(mi.licensePanelMine, mi.licenseToggle.gameObject, mi.licenseErrorObject);
+			Under(mi.licensePanelNotMine, mi.licenseUrlInput.gameObject, mi.urlErrorObject);
+			Button(mi.okayButtonObject, mi.NextButtonPressed);
+			Button(Child<Transform>(mi.licensePanelQuestion, "yesButton").gameObject, () => mi.OnYesOrNoLicenseButtonPressed("yes"));
+			Button(Child<Transform>(mi.licensePanelQuestion, "noButton").gameObject, () => mi.OnYesOrNoLicenseButtonPressed("no"));
+			Button(Child<Transform>(mi.stagePanels[1], "resetRotationButton").gameObject, mi.ResetRotation);
+			Button(Child<Transform>(mi.stagePanels[1], "snapButton").gameObject, mi.SnapToPlatform);
+			Button(Child<Transform>(mi.panel, "closeButton").gameObject, mi.CloseMeshImporter);
+			Button(Child<Transform>(mi.uploadProgressObject, "cancelButton").gameObject, mi.CancelSTLUpload);
+			EventDelegate.Add(mi.scaleSlider.onChange, () => mi.ScaleSliderMoved(mi.scaleSlider));
+			EventDelegate.Add(mi.costSlider.onChange, () => mi.CostSliderMoved(mi.costSlider));
+			mi.modelCamera.gameObject.AddComponent<UIViewport>();
+			mi.shadowCamera.gameObject.AddComponent<UnityStandardAssets.ImageEffects.Blur>();
+			foreach (GameObject error in new[] { mi.licenseErrorObject, mi.urlErrorObject })
+			{
+				error.AddComponent<UISprite>();
+				error.AddComponent<TweenColor>();
+			}
+			Hide(mi.uploadProgressObject, mi.loadingProgressObject, mi.licenseErrorObject, mi.urlErrorObject, mi.snapRotationLabel.gameObject);
+		}
+
+		/// <summary>A shop card: a click shows it large with its info.</summary>
+		public sealed class ShopCard : MonoBehaviour
+		{
+			void OnClick() => ShapeExplorer.Instance.SelectShape(null, GetComponent<Card>().dataModelMesh.uniqueID);
+		}
+
+		static void Under(GameObject parent, params GameObject[] children) => Array.ForEach(children, c => c.transform.SetParent(parent.transform, false));
+
+		static void Button(GameObject go, EventDelegate.Callback call) => EventDelegate.Add((go.GetComponent<UIButton>() ?? go.AddComponent<UIButton>()).onClick, call);
+
 		static ShapeExplorer.ShapePackData[] Packs(params string[] categories) =>
 			categories.Select(c => new ShapeExplorer.ShapePackData { packName = c, packCategory = c }).ToArray();
 
@@ -271,7 +366,11 @@ namespace Player
 		{
 			MonoBehaviour popup = go.GetComponents<MonoBehaviour>().First(c => c.GetType().Name.EndsWith("Popup"));
 			EngineHost.FillSceneReferences(popup);
-			if (popup is SimplePopup sp) sp.borderTransform.gameObject.AddComponent<UISprite>();
+			if (popup is SimplePopup sp)
+			{
+				sp.borderTransform.gameObject.AddComponent<UISprite>();
+				sp.toggle.gameObject.SetActive(false); // shown only by a popup that asks for it
+			}
 			foreach (FieldInfo f in popup.GetType().GetFields().Where(f => f.FieldType == typeof(UIButtonSelectable) && f.Name.StartsWith("button")))
 			{
 				GameObject button = ((UIButtonSelectable)f.GetValue(popup)).gameObject;

@@ -554,6 +554,7 @@ public class ShapeExplorer : MonoBehaviour
             var packData = packObject.GetComponent<CategoryButton>();
             packData.packId = shapePackData.packId;
             packData.shopPack = true;
+            UIEventListener.Get(packObject).onClick += SelectPack;
             StartCoroutine(LoadPackImage(packData, shapePackData.updatedAt));
         }
         StartCoroutine(RepositionPackGrid());
