@@ -180,7 +180,7 @@ namespace Player
 			sp.categoryButtonGrid.transform.SetParent(sp.categoryRootPanel.transform, false);
 			Hide(rm.zonePanel, rm.entryPanel, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
 				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<HelpManager>().currentMoviePanel,
-				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler);
+				sp.categoryRootPanel, sp.plusOne, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler);
 			s.Wake();
 		}
 
@@ -286,6 +286,7 @@ namespace Player
 			Under(se.packsPanel, se.packsGrid.gameObject, se.packsLoadingIndicator);
 			Under(se.cardsPanel, se.cardsGrid.gameObject, se.selectedPackObject, se.packInfoPanelObject, se.displayCardPanel, se.cardsLoadingIndicator, se.searchResultsLabel.gameObject, se.noResultsLabelObject);
 			Under(se.displayCardPanel, se.displayCard.gameObject, se.buyCardButton, se.addToDesignButton, se.shapeInfoPanelObject);
+			se.shapeInfoPanelObject.SetActive(false); // a shown card's info takes the pack's place until the card is closed
 			Under(se.shapeInfoPanelObject, se.shapeInfoCard.gameObject, se.shapeInfoUnlockButton, se.shapeInfoEditObject, se.rightPanelTitle.gameObject, se.attributionLabel.gameObject);
 			Under(se.packInfoPanelObject, se.packInfoTitleLabel.gameObject, se.packInfoDescription.gameObject, se.packInfoCostLabel.gameObject, se.packInfoUnlockButton);
 			Under(se.luckyDipPanel, se.luckyDipMachine, se.outOfOrderSign, se.luckyDipRewardPanel);
@@ -303,7 +304,7 @@ namespace Player
 			Button(se.shapeInfoEditObject, se.EditMeshInfo);
 			Button(se.attributionLabel.gameObject, se.AttributionLinkClicked);
 			Button(Child<Transform>(se.luckyDipRewardPanel, "collectButton").gameObject, se.CollectReward);
-			Button(Child<Transform>(se.displayCardPanel, "closeCardButton").gameObject, se.HideDisplayCard);
+			Button(Child<Transform>(se.displayCardPanel, "closeCardButton").gameObject, () => { se.HideDisplayCard(); ShopCard.ShowInfo(false); });
 			Button(Child<Transform>(se.rootObject, "closeButton").gameObject, se.CloseButtonPressed);
 			Button(Child<Transform>(se.rootObject, "importButton").gameObject, se.ImportStlButtonPressed);
 			Button(Child<Transform>(shaperPanel, "shopButton").gameObject, () => se.OpenButtonClicked());
@@ -321,6 +322,7 @@ namespace Player
 			mi.tabButtons = stages.Select(n => Child<UIButtonSelectable>(tabs, "tab" + n)).ToArray();
 			Array.ForEach(mi.tabButtons, b => b.selectableButtonRoot = tabs.transform);
 			mi.stagePanels = stages.Select(n => Child<Transform>(mi.panel, "stage" + n).gameObject).ToArray();
+			for (int i = 0; i < stages.Length; i++) Child<UILabel>(mi.stagePanels[i], "title").text = stages[i]; // each stage's heading
 			Under(mi.panel, mi.okayButtonObject, mi.loadingProgressObject, mi.platform);
 			Under(mi.stagePanels[0], mi.scaleSlider.gameObject, mi.hasBeenScaledLabelObject);
 			Under(mi.stagePanels[1], mi.snapRotationLabel.gameObject);
@@ -348,10 +350,20 @@ namespace Player
 			Hide(mi.uploadProgressObject, mi.loadingProgressObject, mi.licenseErrorObject, mi.urlErrorObject, mi.snapRotationLabel.gameObject);
 		}
 
-		/// <summary>A shop card: a click shows it large with its info.</summary>
+		/// <summary>A shop card: a click shows it large with its info in place of the pack's.</summary>
 		public sealed class ShopCard : MonoBehaviour
 		{
-			void OnClick() => ShapeExplorer.Instance.SelectShape(null, GetComponent<Card>().dataModelMesh.uniqueID);
+			void OnClick()
+			{
+				ShapeExplorer.Instance.SelectShape(null, GetComponent<Card>().dataModelMesh.uniqueID);
+				ShowInfo(true);
+			}
+
+			public static void ShowInfo(bool shape)
+			{
+				ShapeExplorer.Instance.shapeInfoPanelObject.SetActive(shape);
+				ShapeExplorer.Instance.packInfoPanelObject.SetActive(!shape);
+			}
 		}
 
 		static void Under(GameObject parent, params GameObject[] children) => Array.ForEach(children, c => c.transform.SetParent(parent.transform, false));

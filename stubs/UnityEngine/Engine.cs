@@ -464,8 +464,14 @@ namespace UnityEngine
 
 		internal static void Reset()
 		{
-			foreach (GameObject go in gameObjects.ToArray())
-				if (!go.destroyed && go.transformComponent.parentTransform == null) DestroyNow(go);
+			// Objects made while others are torn down (a singleton read in OnDisable) are torn down too.
+			for (int done = 0; done < gameObjects.Count;)
+			{
+				GameObject[] roots = gameObjects.GetRange(done, gameObjects.Count - done).ToArray();
+				done = gameObjects.Count;
+				foreach (GameObject go in roots)
+					if (!go.destroyed && go.transformComponent.parentTransform == null) DestroyNow(go);
+			}
 			gameObjects.Clear();
 			behaviours.Clear();
 			coroutines.Clear();
