@@ -42,6 +42,7 @@ namespace Player
 			Scene s = new Scene(typeof(ReferenceManagerSplash), typeof(LoginRegistationManagerNew), typeof(SocialManager), typeof(MakerAssets),
 				typeof(PopupManager), typeof(HandleSocialEvents), typeof(UserSettings), typeof(MeshManager), typeof(MaskedMakers), typeof(TutorialManager),
 				typeof(Competition), typeof(NotificationsManager));
+			s.Add<MakerAssets>(typeof(InAppPurchaseManager)); // the billing connection
 			SocialManager sm = s.Get<SocialManager>();
 			sm.protocol = "http://";
 			sm.appServerAddressLive = sm.appServerAddressDebug = sm.appServerAddressFallback = ServerAddress;
@@ -64,6 +65,10 @@ namespace Player
 			lr.existingUsernameInputStep1 = Child<UIInput>(lr.loginStep1, "existingUsernameInputStep1");
 			lr.passwordStep1Input = Child<UIInput>(lr.loginStep1, "passwordStep1Input");
 			lr.loginButtonStep1 = Child<UIButton>(lr.loginStep1, "loginButtonStep1").gameObject;
+			// While empty, the name inputs show "Username" on their label (the code refuses that name).
+			lr.existingUsernameStep1 = InputLabel(lr.existingUsernameInputStep1, "Username");
+			lr.newUsernameStep1 = Child<UIInput>(lr.gameObject, "newUsernameStep1");
+			lr.newUserInputLabel = InputLabel(lr.newUsernameStep1, "Username");
 			PopupManager pm = s.Get<PopupManager>();
 			foreach (string f in new[] { "popupInfoPrefab", "popupInfoLicensePrefab", "popupInfo2RowPrefab", "replaceSubmissionPopupPrefab", "popupEditMeshInfoPrefab" })
 				Set(pm, f, Popup(Prefab(PopupName(f), typeof(UIPanel), typeof(SimplePopup))));
@@ -71,18 +76,38 @@ namespace Player
 				Set(pm, f, Popup(Prefab(PopupName(f), typeof(UIPanel), typeof(TextInputPopup))));
 			pm.popupEditMeshInfoPrefab.GetComponent<SimplePopup>().buttonCenter.gameObject.SetActive(false); // save and cancel only
 			pm.moduleSelectionPrefab = Prefab("Popups/ModuleSelection"); // its popup sits on a child
-			Popup(Child<SimplePopup>(pm.moduleSelectionPrefab, "ModuleSelection").gameObject);
+			Child<UniflowGallery>(Popup(Child<SimplePopup>(pm.moduleSelectionPrefab, "ModuleSelection").gameObject), "uniflowGallery"); // the modules' thumbnails
+			// Each module's button has an export add-on badge, hidden once the module's export is unlocked.
+			foreach ((string module, EnuDesignType type) in new[] { ("Shaper", EnuDesignType.Shaper), ("Character", EnuDesignType.Avatar), ("Blocker", EnuDesignType.Voxel),
+				("Doodler", EnuDesignType.Doodler), ("Toy Designer", EnuDesignType.ToyDesigner), ("Gears", EnuDesignType.Gears) })
+			{
+				EventManager buy = Child<EventManager>(Child<Transform>(pm.moduleSelectionPrefab.transform.GetChild(0).gameObject, module).gameObject, "buyExport");
+				buy.clicktype = EventManager.enuClickType.ShowModulePurchase;
+				HideIfUnlocked badge = buy.gameObject.AddComponent<HideIfUnlocked>();
+				badge.type = type;
+				badge.toHide = Child<UISprite>(buy.gameObject, "badge").gameObject;
+			}
 			pm.loadingIndicatorPrefab = Prefab("Popups/LoadingIndicator", typeof(UIPanel), typeof(LoadingIndicator));
 			pm.uploadProgressBarPrefab = Prefab("Popups/UploadProgressBar", typeof(UIPanel), typeof(UploadProgressBar));
 			pm.imageEditorPrefab = Prefab("Popups/ImageEditor", typeof(UIPanel), typeof(ImageEditor));
+			PopupUserPassword password = Prefab("Popups/PopupChangePassword", typeof(UIPanel), typeof(PopupUserPassword)).GetComponent<PopupUserPassword>();
+			password.popupType = PopupUserPassword.PopupType.CHANGE;
+			password.passwordSubmitButton.AddComponent<PopupButton>().message = "SubmitPassword";
+			s.Get<UserSettings>().popupChangePasswordPrefab = password.gameObject;
 			s.Fill();
 			lr.autoLoginCubeLoadingParent.SetActive(false);
+			LoginSteps(lr, rs.loginScreenCamera.gameObject);
+			MaskedMakers mm = s.Get<MaskedMakers>(); // the speech bubbles hold their labels
+			Into(mm.boySpeechBubble, mm.boySpeechLabel.gameObject.AddComponent<TypewriterEffect>());
+			Into(mm.girlSpeechBubble, mm.girlSpeechLabel.gameObject.AddComponent<TypewriterEffect>());
 			lr.usernameListStep1.items.Add("New User"); // the first entry; known users follow
 			s.Drop<ReferenceManagerSplash>("wheelsColorPicker", "trucksColorPicker"); // the deck variant's
 			rs.micInput.enabled = false; // no microphone here
 			s.Drop<PopupManager>("currentMenuPopup", "currentTextPopup"); // set while a popup is open
+			s.Drop<UserSettings>("licenceInputLoadingIndicator"); // set while a licence code is checked
 			s.Drop<LoginRegistationManagerNew>("makersLogoTweener", "mainPanelTweener"); // the logo animation
 			s.Drop<LoginRegistationManagerNew>("popupCreateStudent", "popupPasswordAsk"); // set while open
+			s.Drop<UserSettings>("popupPassword"); // set while open
 			Hide(s.Get<Competition>().zonePanel);
 			// The in-app notification banner: it tweens open and shut, and a click on it opens what it tells of.
 			NotificationsManager nm = s.Get<NotificationsManager>();
@@ -104,7 +129,80 @@ namespace Player
 			EventDelegate.Add(us.buttonMyDesigns.onClickWhenSelecting, () => us.OnShowMyDesignsClicked());
 			us.buttonProfilePointsSliderTop.foregroundWidget = Child<UISprite>(us.buttonProfilePointsSliderTop.gameObject, "foreground");
 			us.heroPictureRenderer.gameObject.AddComponent<MakeGrayscale>();
+			us.unlockCodeInput.gameObject.AddComponent<BoxCollider>(); // locked once a licence is applied
+			// The connection settings: a click on the online or proxy toggle tells the settings; the proxy toggle's parts.
+			foreach ((UIToggle toggle, string handler) in new[] { (us.onlineToggle, "OnGoOfflineToggled"), (us.proxyEnabledToggle, "SetEnabledStateOfProxyElements") })
+			{
+				EventDelegate click = new EventDelegate(us, handler);
+				click.parameters[0].value = toggle;
+				EventDelegate.Add(toggle.gameObject.AddComponent<UIButton>().onClick, click);
+			}
+			us.onlineToggle.startsActive = true;
+			us.proxyEnabledToggle.gameObject.AddComponent<BoxCollider>();
+			Child<UILabel>(us.proxyEnabledToggle.gameObject, "Label");
+			foreach (string part in new[] { "Background", "Checkmark" }) Child<UISprite>(us.proxyEnabledToggle.gameObject, part);
+			us.proxyOverrideLabel.gameObject.AddComponent<SL_NGUILabel>();
 			s.Wake();
+		}
+
+		/// <summary>The login screen's other steps: panels of the login camera holding their inputs and buttons; the buttons' handlers.</summary>
+		static void LoginSteps(LoginRegistationManagerNew lr, GameObject screen)
+		{
+			Into(lr.loginStep1, lr.switch_createPanel, lr.schoologyButton, lr.labelOrLoginWith, lr.loginUserPanel, lr.createNewUserPanel);
+			Button(lr.switch_createPanel, lr.OnCreateNewUserButtonPressed);
+			Button(lr.schoologyButton, lr.LoginWithOAuth);
+			Button(Child<UIButton>(lr.loginStep1, "googleButton").gameObject, lr.LoginWithGoogle);
+			Button(Child<UIButton>(lr.loginStep1, "qrButton").gameObject, lr.LoginWithQR);
+			Into(lr.createNewUserPanel, lr.newUsernameStep1, lr.okButtonStep1);
+			EventDelegate.Add(lr.newUsernameStep1.onSubmit, lr.OnInputUsernameStep1Submit);
+			Button(lr.okButtonStep1, lr.OnInputUsernameStep1Submit);
+			Into(lr.loginStep1_5, lr.inputUsernameStep1_5, lr.okButtonStep1_5, lr.messageLabelStep1_5);
+			EventDelegate.Add(lr.inputUsernameStep1_5.onSubmit, lr.OnInputUsernameStep1_5Submit);
+			Into(lr.schoolQuestionPanel, lr.messageLabelStep2, lr.inputLicenceStep2, lr.iconLicenceTick, lr.skipLicenceButtonStep2);
+			Into(lr.categorySectionStep3a, lr.labelLicenceDescriptionStep3a, lr.categoryListStep3a);
+			Into(lr.loginStep3a, lr.categorySectionStep3a, lr.inputFullNameStep3a, lr.inputPasswordStep3a, lr.okButtonStep3a);
+			Into(lr.loginStep3b1, lr.okButtonStep3b1, lr.skipButtonStep3b1);
+			Into(lr.loginStep3b2, lr.inputPasswordStep3b2, lr.inputEmailStep3b2, lr.schoolNameInputStep3b2, lr.okButtonStep3b2);
+			foreach (UIInput input in new[] { lr.inputPasswordStep3a, lr.inputPasswordStep3b2, lr.inputEmailStep3b2 }) Child<UISprite>(input.gameObject, "flash_background");
+			// The class login: the class list (it tells its label of a change), the students' grid in a scroll view, a button to add one.
+			GameObject scroll = Child<UIScrollView>(lr.massLoginScreen, "studentsScrollView").gameObject;
+			Into(scroll, lr.studentsGrid);
+			Into(lr.massLoginScreen, lr.classesPopup, lr.classNameLabel, lr.numStudentsLabel);
+			EventDelegate.Add(lr.classesPopup.onChange, lr.classNameLabel.MarkAsChanged);
+			Button(Child<UIButton>(lr.massLoginScreen, "createStudentButton").gameObject, lr.OnCreateStudentUserButtonPressed);
+			GameObject student = Prefab("Prefabs/StudentDetails", typeof(UIButton));
+			StudentDetails details = student.AddComponent<StudentDetails>();
+			details.labelName = Child<UILabel>(student, "LabelName");
+			EngineHost.FillSceneReferences(details);
+			details.labelNumDesigns.gameObject.AddComponent<SL_NGUILabel>();
+			lr.studentDetailsPrefab = student;
+			lr.qrPefab = Prefab("Prefabs/QRScanner", typeof(QRCodeDecodeController)); // the camera's scanner
+			lr.createStudentPopupPrefab = Prefab("Popups/PopupCreateStudent", typeof(UIPanel), typeof(PopupCreateAccount));
+			PopupCreateAccount create = lr.createStudentPopupPrefab.GetComponent<PopupCreateAccount>();
+			foreach (UIInput input in new[] { create.usernameUIInput, create.nicknameUIInput, create.passwordUIInput }) Child<UISprite>(input.gameObject, "border");
+			create.submitButton.AddComponent<PopupButton>().message = "OnSubmitCreateStudent";
+			foreach (GameObject panel in new[] { lr.loginStep0, lr.loginStep1_5, lr.schoolQuestionPanel, lr.loginStep2,
+				lr.loginStep2b, lr.loginStep3a, lr.loginStep3b1, lr.loginStep3b2, lr.massLoginScreen, lr.qrUIPanel })
+			{
+				panel.transform.SetParent(screen.transform, false);
+				panel.SetActive(false);
+			}
+		}
+
+		/// <summary>Puts the items (components or objects) into the panel.</summary>
+		static void Into(GameObject panel, params object[] items)
+		{
+			foreach (object item in items) (item is GameObject go ? go.transform : ((Component)item).transform).SetParent(panel.transform, false);
+		}
+
+		static void Button(GameObject go, EventDelegate.Callback onClick) => EventDelegate.Add((go.GetComponent<UIButton>() ?? go.AddComponent<UIButton>()).onClick, onClick);
+
+		/// <summary>The input's label, showing the default text while the input is empty.</summary>
+		static UILabel InputLabel(UIInput input, string defaultText)
+		{
+			input.label = Child<UILabel>(input.gameObject, "Label");
+			input.label.text = defaultText;
+			return input.label;
 		}
 
 		// The start scene also holds the editors' UI: ShapeEditor (ReferenceManagerStart.shapeEditor names it), MeshImporter and
@@ -135,6 +233,7 @@ namespace Player
 			sg.titleTextbox = Child<UIInput>(sg.gameObject, "titleTextbox").gameObject;
 			// The gallery: a scroll view of 4 x 4 recycled design cards.
 			DesignManager dm = s.Get<DesignManager>();
+			EventDelegate.Add(Child<UIButton>(sg.gameObject, "buttonDownloadStl").onClick, () => dm.SelectStlDownloadMethod(true)); // the card's "get STL in the app"
 			rm.homePageCamera = Child<Camera>(rm.gameObject, "homePageCamera");
 			dm.galleryRoot = Child<Transform>(rm.homePageCamera.gameObject, "galleryRoot").gameObject;
 			dm.gridPanel = Child<UIScrollView>(dm.galleryRoot, "gridPanel").gameObject;
@@ -208,7 +307,7 @@ namespace Player
 		static readonly (Type, Type)[] Companions =
 		{
 			(typeof(Camera), typeof(UICamera)), (typeof(UIButton), typeof(BoxCollider)), (typeof(UIButton), typeof(UISprite)), (typeof(UIButtonSelectable), typeof(BoxCollider)),
-			(typeof(ColorPicker), typeof(BoxCollider)), (typeof(ViewShape), typeof(MeshFilter)), (typeof(UIInput), typeof(SL_NGUIInput)),
+			(typeof(ColorPicker), typeof(BoxCollider)), (typeof(ViewShape), typeof(MeshFilter)), (typeof(UIInput), typeof(SL_NGUIInput)), (typeof(UIInput), typeof(BoxCollider)),
 		};
 
 		/// <summary>
@@ -368,8 +467,6 @@ namespace Player
 
 		static void Under(GameObject parent, params GameObject[] children) => Array.ForEach(children, c => c.transform.SetParent(parent.transform, false));
 
-		static void Button(GameObject go, EventDelegate.Callback call) => EventDelegate.Add((go.GetComponent<UIButton>() ?? go.AddComponent<UIButton>()).onClick, call);
-
 		static ShapeExplorer.ShapePackData[] Packs(params string[] categories) =>
 			categories.Select(c => new ShapeExplorer.ShapePackData { packName = c, packCategory = c }).ToArray();
 
@@ -381,7 +478,7 @@ namespace Player
 			if (popup is SimplePopup sp)
 			{
 				sp.borderTransform.gameObject.AddComponent<UISprite>();
-				sp.toggle.gameObject.SetActive(false); // shown only by a popup that asks for it
+				sp.toggle.gameObject.SetActive(false); // shown when a popup asks for it
 			}
 			foreach (FieldInfo f in popup.GetType().GetFields().Where(f => f.FieldType == typeof(UIButtonSelectable) && f.Name.StartsWith("button")))
 			{

@@ -464,14 +464,9 @@ namespace UnityEngine
 
 		internal static void Reset()
 		{
-			// Objects made while others are torn down (a singleton read in OnDisable) are torn down too.
-			for (int done = 0; done < gameObjects.Count;)
-			{
-				GameObject[] roots = gameObjects.GetRange(done, gameObjects.Count - done).ToArray();
-				done = gameObjects.Count;
-				foreach (GameObject go in roots)
-					if (!go.destroyed && go.transformComponent.parentTransform == null) DestroyNow(go);
-			}
+			// Objects made while tearing down (an OnDestroy reaching a lazy singleton) go too.
+			for (List<GameObject> roots; (roots = gameObjects.FindAll(go => !go.destroyed && go.transformComponent.parentTransform == null)).Count > 0;)
+				foreach (GameObject go in roots) DestroyNow(go);
 			gameObjects.Clear();
 			behaviours.Clear();
 			coroutines.Clear();
