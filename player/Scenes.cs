@@ -423,6 +423,7 @@ namespace Player
 			mi.stagePanels = stages.Select(n => Child<Transform>(mi.panel, "stage" + n).gameObject).ToArray();
 			for (int i = 0; i < stages.Length; i++) Child<UILabel>(mi.stagePanels[i], "title").text = stages[i]; // each stage's heading
 			Under(mi.panel, mi.okayButtonObject, mi.loadingProgressObject, mi.platform);
+			Under(mi.uploadProgressObject, mi.uploadProgressLabel.gameObject, mi.uploadProgressBar.gameObject);
 			Under(mi.stagePanels[0], mi.scaleSlider.gameObject, mi.hasBeenScaledLabelObject);
 			Under(mi.stagePanels[1], mi.snapRotationLabel.gameObject);
 			Under(mi.stagePanels[2], mi.meshTitleInput.gameObject, mi.descriptionInput.gameObject, mi.authorLabel.gameObject);
