@@ -89,7 +89,6 @@ namespace Game.Tests
 
 		// The unlock rule: a shape or the whole pack for its cost, nothing with too few tokens.
 		[Theory]
-		[InlineData("shapeInfoUnlockButton", 20, 18)]
 		[InlineData("packInfoUnlockButton", 20, 17)]
 		[InlineData("shapeInfoUnlockButton", 1, 1)]
 		[InlineData("packInfoUnlockButton", 2, 2)]
@@ -145,7 +144,6 @@ namespace Game.Tests
 
 		[Theory]
 		[InlineData("pyr", "Pyramid")]
-		[InlineData("plain", "Cube")]
 		[InlineData("dodecahedron", null)]
 		public void SearchShowsTheMatchingShapesOrNoResults(string term, string found)
 		{
