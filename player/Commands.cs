@@ -13,7 +13,7 @@ namespace Player
 	{
 		public const string Help =
 			"click <ClickType> [name=<button>] [use=<object>] | click <object> | type <input> <text> | select <popup list> <item> | slide <slider> <0-1>\n" +
-			"scan <QR code text or picture file> | key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)\n" +
+			"file <path> | scan <QR code text or picture file> | key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)\n" +
 			"mouse <x> <y>|<object> | press [<KeyCode>] | release [<KeyCode>] | tap <x> <y>|<object> | drag <x> <y>|<object> <dx> <dy>   (screen pixels; an object, or shape#n as show lists it, is at its point on the editor's canvas)";
 
 		/// <summary>Runs one command line; false when the player should stop.</summary>
@@ -69,6 +69,10 @@ namespace Player
 						break;
 					case "slide":
 						Slide(Need(words, 1), Number(words, 2));
+						break;
+					case "file": // the host's file picker: answers the open window, else the next one opened
+						if (UniFileBrowser.use.IsPicking) UniFileBrowser.use.CompletePick(rest);
+						else UniFileBrowser.NextPath = rest;
 						break;
 					case "select":
 						Select(Need(words, 1), string.Join(" ", words.Skip(2)));
@@ -188,7 +192,8 @@ namespace Player
 			GameObject go = Find(listName) ?? throw new ArgumentException("no popup list " + listName);
 			if (go.GetComponent<UIPopupList>() is UIPopupList list) list.value = item;
 			else if (go.GetComponent<UIPopupListEx>() is UIPopupListEx ex) ex.value = item;
-			else throw new ArgumentException(listName + " is not a popup list");
+			else if (go.GetComponent<UISlider>() is UISlider slider) slider.value = float.Parse(item, CultureInfo.InvariantCulture);
+			else throw new ArgumentException(listName + " is not a popup list or slider");
 		}
 
 		/// <summary>Drags a slider (or progress bar) to a value from 0 to 1.</summary>
@@ -315,6 +320,7 @@ namespace Player
 		{
 			List<string> texts = item.GetComponentsInChildren<UILabel>().Where(l => !string.IsNullOrEmpty(l.text)).Select(l => Quote(l.text)).ToList();
 			if (item.GetComponent<CategoryButton>() is CategoryButton cb) texts.Add("category " + cb.category);
+			if (item.GetComponent<Card>() is Card card && card.dataModelMesh != null && !card.dataModelMesh.unlocked) texts.Add("locked");
 			if (item.GetComponentInChildren<OnDragShape>() is OnDragShape shape && shape.GetMesh != null) texts.Add("shape " + Quote(shape.GetMesh.meshName));
 			return texts.Count > 0 ? string.Join(" ", texts) : null;
 		}
