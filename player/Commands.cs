@@ -12,8 +12,8 @@ namespace Player
 	public static class Commands
 	{
 		public const string Help =
-			"click <ClickType> [name=<button>] [use=<object>] | click <object> | type <input> <text> | select <popup list> <item> | select <slider> <0..1>\n" +
-			"key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)\n" +
+			"click <ClickType> [name=<button>] [use=<object>] | click <object> | type <input> <text> | select <popup list> <item> | slide <slider> <0-1>\n" +
+			"file <path> | image <picture file> | scan <QR code text or picture file> | key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)\n" +
 			"mouse <x> <y>|<object> | press [<KeyCode>] | release [<KeyCode>] | tap <x> <y>|<object> | drag <x> <y>|<object> <dx> <dy>   (screen pixels; an object, or shape#n as show lists it, is at its point on the editor's canvas)";
 
 		/// <summary>Runs one command line; false when the player should stop.</summary>
@@ -67,8 +67,21 @@ namespace Player
 					case "type":
 						Type(Need(words, 1), string.Join(" ", words.Skip(2)));
 						break;
+					case "slide":
+						Slide(Need(words, 1), Number(words, 2));
+						break;
+					case "file": // the host's file picker: answers the open window, else the next one opened
+						if (UniFileBrowser.use.IsPicking) UniFileBrowser.use.CompletePick(rest);
+						else UniFileBrowser.NextPath = rest;
+						break;
+					case "image": // the device's image picker answers with this file (as its activity does, by message)
+						MakerAssets.Instance.ReceiveImagePath(Path.GetFullPath(rest));
+						break;
 					case "select":
 						Select(Need(words, 1), string.Join(" ", words.Skip(2)));
+						break;
+					case "scan":
+						Scan(rest);
 						break;
 					default:
 						output.WriteLine("unknown command; " + Help);
@@ -92,7 +105,7 @@ namespace Player
 				Tap(go);
 				return go;
 			}
-			GameObject used = use == null ? null : Find(use) ?? throw new ArgumentException("no object " + use);
+			GameObject used = use == null ? null : Find(use) ?? Resources.Load(use) as GameObject ?? throw new ArgumentException("no object or prefab " + use);
 			GameObject button = EngineHost.AllObjects.Where(g => g.activeInHierarchy && (name == null || g.name == name))
 				.FirstOrDefault(g => g.GetComponents<EventManager>().Any(e => e.clicktype == type && (used == null || e.objectToUse == used)));
 			if (button == null)
@@ -111,6 +124,9 @@ namespace Player
 		{
 			EngineHost.MoveMouse(from);
 			EngineHost.Frame();
+			// What NGUI's camera on the canvas hits under the pointer becomes its hovered object and last hit.
+			if (Physics.Raycast(ReferenceManagerSplash.Instance.editorShapesCamera.ScreenPointToRay(from), out RaycastHit hit))
+				UICamera.Notify(hit.collider.gameObject, "OnHover", true);
 			EngineHost.PressMouse();
 			EngineHost.RunFrames(2);
 			int steps = delta == Vector2.zero ? 0 : 10;
@@ -153,10 +169,25 @@ namespace Player
 		/// <summary>Types text into the named UIInput and submits it.</summary>
 		public static void Type(string inputName, string text)
 		{
+			if (Find(inputName)?.GetComponent<UnityEngine.UI.InputField>() is UnityEngine.UI.InputField field)
+			{
+				field.Select();
+				field.text = text;
+				return;
+			}
 			UIInput input = Find(inputName)?.GetComponent<UIInput>() ?? throw new ArgumentException("no input " + inputName);
 			UICamera.selectedObject = input.gameObject;
 			input.value = text;
 			input.Submit();
+		}
+
+		/// <summary>What the open QR scanner's camera sees: a picture file, else a code holding the text.</summary>
+		public static void Scan(string code)
+		{
+			QRCodeDecodeController scanner = EngineHost.AllObjects.Where(g => g.activeInHierarchy).Select(g => g.GetComponent<QRCodeDecodeController>())
+				.LastOrDefault(c => c != null) ?? throw new ArgumentException("no QR scanner is open");
+			if (!File.Exists(code)) scanner.Scanned(code);
+			else if (scanner.DecodeImageFile(code) == null) throw new ArgumentException("no QR code in " + code);
 		}
 
 		public static void Select(string listName, string item)
@@ -166,6 +197,15 @@ namespace Player
 			else if (go.GetComponent<UIPopupListEx>() is UIPopupListEx ex) ex.value = item;
 			else if (go.GetComponent<UISlider>() is UISlider slider) slider.value = float.Parse(item, CultureInfo.InvariantCulture);
 			else throw new ArgumentException(listName + " is not a popup list or slider");
+		}
+
+		/// <summary>Drags a slider (or progress bar) to a value from 0 to 1.</summary>
+		public static void Slide(string name, float value)
+		{
+			UIProgressBar bar = Find(name)?.GetComponent<UIProgressBar>() ?? throw new ArgumentException("no slider " + name);
+			UICamera.Notify(bar.gameObject, "OnPress", true);
+			bar.value = value;
+			UICamera.Notify(bar.gameObject, "OnPress", false);
 		}
 
 		/// <summary>The object of that name or parent/child path, an active one first, the newest of equals; "path#n" is its n-th shown child.</summary>
@@ -201,7 +241,8 @@ namespace Player
 			List<GameObject> live = EngineHost.AllObjects.Where(Shown).ToList();
 			output.WriteLine("scenes: " + string.Join(", ", EngineHost.LoadedScenes) + (SocialManager.Instance != null && SocialManager.IsLoggedIn ? "   (logged in as " + SocialManager.Instance.m_sUsername + ")" : ""));
 			if (ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign() is DesignInfo design)
-				output.WriteLine("editor: " + design.designType + " design " + Quote(design.title) + ", " + ShapeManager.Instance.dataShapes.Count + " shapes" + Content(design));
+				output.WriteLine("editor: " + design.designType + " design " + Quote(design.title) + ", " + ShapeManager.Instance.shapes.Count + " shapes" + Content(design));
+			if (ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled) Canvas(output, live);
 			HashSet<GameObject> inPopups = new HashSet<GameObject>();
 			// Open popups: made at run time, so not inside a manager's object.
 			foreach (GameObject go in live.Where(g => g.GetComponents<MonoBehaviour>().Any(c => c.GetType().Name.EndsWith("Popup"))))
@@ -249,6 +290,37 @@ namespace Player
 			return ", " + terrain.voxelObject.GetCurrentFrame().Voxels.Count(v => v.Active) + " blocks (" + terrain._selectedPoints.Count + " selected)";
 		}
 
+		/// <summary>The editor's shapes (where they show on screen and how they stand) and its shown handles.</summary>
+		static void Canvas(TextWriter output, List<GameObject> live)
+		{
+			Camera cam = ReferenceManagerSplash.Instance.editorShapesCamera;
+			string P(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "({0:0.##}, {1:0.##}, {2:0.##})", v.x, v.y, v.z);
+			string At(Vector3 world) { Vector3 p = cam.WorldToScreenPoint(world); return string.Format(CultureInfo.InvariantCulture, "({0:0}, {1:0})", p.x, p.y); }
+			List<GameObject> shapes = ShapeManager.Instance.shapes;
+			for (int i = 0; i < shapes.Count; i++)
+			{
+				GameObject go = shapes[i];
+				ViewShape v = go.GetComponent<ViewShape>();
+				DataModel.DataModelShapeBase m = v.dataModelShape.modelBase;
+				Transform t = go.transform;
+				Mesh mesh = go.GetComponent<MeshFilter>()?.sharedMesh;
+				output.WriteLine("shape #" + (i + 1) + " " + Quote(m.isText ? m.text : v.dataModelMesh?.meshName ?? go.name) + " at " + At(t.position) + ": position " + P(t.localPosition)
+					+ " scale " + P(v.currentScale) + " rotation " + P(t.localEulerAngles) + " colour #" + ColorUtility.ToHtmlStringRGB(go.GetComponent<Renderer>().sharedMaterial.color)
+					+ (mesh != null ? " size " + P(mesh.bounds.size) + " triangles " + mesh.triangles.Length / 3 : "") + (v.meshTransformMatrix[0, 1] != 0f ? " shear " + v.meshTransformMatrix[0, 1].ToString("0.##", CultureInfo.InvariantCulture) : "") + (m.isText ? " font " + Quote(m.fontName) : "") + (m.modifiers != null && m.modifiers.Count > 0 ? " " + string.Join(" ", m.modifiers) : "")
+					+ (m.isFlipped ? " flipped" : "") + (m.isSnapping ? " snapping" : "") + (m.groupUID != "" ? " group " + m.groupUID.Substring(0, Math.Min(8, m.groupUID.Length)) : "")
+					+ (go.GetComponent<Renderer>().enabled ? "" : " hidden") + (ShapeManager.Instance.selectedShapes.Contains(go) ? " selected" : ""));
+			}
+			if (ShapeEditor.IsShapeEditorEnabled)
+			{
+				RuntimeEditor r = RuntimeEditor.Instance;
+				Transform rt = r.transform;
+				output.WriteLine("shape editor: drawing area " + At(rt.TransformPoint(new Vector3(-r.areaSize, -r.areaSize, 0f))) + " to " + At(rt.TransformPoint(new Vector3(r.areaSize, r.areaSize, 0f)))
+					+ ", " + r.GetPointCount() + " points" + string.Concat(Enumerable.Range(0, r.GetPointCount()).Select(i => " " + At(rt.TransformPoint(r.GetRageCurve().points[i].point)))));
+			}
+			List<string> controls = live.Where(g => g.tag == "ManipulationControls" && g.GetComponent<Collider>() != null).Select(g => g.name + " at " + At(g.GetComponent<Collider>().bounds.center)).ToList();
+			if (controls.Count > 0) output.WriteLine("controls: " + string.Join(" | ", controls));
+		}
+
 		static bool Shown(GameObject go)
 		{
 			if (!go.activeInHierarchy) return false;
@@ -268,6 +340,7 @@ namespace Player
 		{
 			List<string> texts = item.GetComponentsInChildren<UILabel>().Where(l => !string.IsNullOrEmpty(l.text)).Select(l => Quote(l.text)).ToList();
 			if (item.GetComponent<CategoryButton>() is CategoryButton cb) texts.Add("category " + cb.category);
+			if (item.GetComponent<Card>() is Card card && card.dataModelMesh != null && !card.dataModelMesh.unlocked) texts.Add("locked");
 			if (item.GetComponentInChildren<OnDragShape>() is OnDragShape shape && shape.GetMesh != null) texts.Add("shape " + Quote(shape.GetMesh.meshName));
 			return texts.Count > 0 ? string.Join(" ", texts) : null;
 		}

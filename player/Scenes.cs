@@ -26,7 +26,16 @@ namespace Player
 			EngineHost.RegisterScene(Start, BuildStart);
 			EngineHost.RegisterScene(Editor, BuildEditor);
 			// The 3D text tool's font store, loaded from an asset bundle.
-			foreach (string name in new[] { "TTFTextFontStore", "TTFTextFontStoreChinese" }) EngineHost.RegisterScene(name, () => new Scene(typeof(TTFTextFontStore)).Wake());
+			foreach (string name in new[] { "TTFTextFontStore", "TTFTextFontStoreChinese" }) EngineHost.RegisterScene(name, () => FontStore(name));
+		}
+
+		/// <summary>The font store scene: its fonts are the ones its bundle (shipped under StreamingAssets) names, one a line.</summary>
+		static void FontStore(string name)
+		{
+			Scene s = new Scene(typeof(TTFTextFontStore));
+			string bundle = Path.Combine(Application.streamingAssetsPath, "AssetBundles", name == "TTFTextFontStore" ? "scene_font_store" : "scene_font_store_chinese");
+			if (File.Exists(bundle)) s.Get<TTFTextFontStore>().embeddedFonts.AddRange(File.ReadAllLines(bundle).Select(f => new TTFTextFontStoreFont { fontid = f }));
+			s.Wake();
 		}
 
 		/// <summary>Loads the first scene and runs frames until the login screen shows (or an auto-login is done).</summary>
@@ -42,6 +51,7 @@ namespace Player
 			Scene s = new Scene(typeof(ReferenceManagerSplash), typeof(LoginRegistationManagerNew), typeof(SocialManager), typeof(MakerAssets),
 				typeof(PopupManager), typeof(HandleSocialEvents), typeof(UserSettings), typeof(MeshManager), typeof(MaskedMakers), typeof(TutorialManager),
 				typeof(Competition), typeof(NotificationsManager));
+			s.Add<MakerAssets>(typeof(InAppPurchaseManager)); // the billing connection
 			SocialManager sm = s.Get<SocialManager>();
 			sm.protocol = "http://";
 			sm.appServerAddressLive = sm.appServerAddressDebug = sm.appServerAddressFallback = ServerAddress;
@@ -57,6 +67,7 @@ namespace Player
 			rs.loginScreenCamera = Child<Camera>(rs.gameObject, "loginScreenCamera");
 			rs.meshCreator = Child<Transform>(rs.gameObject, "meshCreator").gameObject; // the 2D shape drawer, shown by the shape editor
 			rs.meshCreator.SetActive(false);
+			rs.meshCreator.transform.localScale = Vector3.one * 5f; // its drawing area spans the canvas's middle
 			EngineHost.FillSceneReferences(Child<RuntimeEditor>(rs.meshCreator, "runtimeEditor"));
 			lr.loginStep1 = new GameObject("loginStep1");
 			lr.loginStep1.transform.SetParent(rs.loginScreenCamera.transform, false);
@@ -64,34 +75,62 @@ namespace Player
 			lr.existingUsernameInputStep1 = Child<UIInput>(lr.loginStep1, "existingUsernameInputStep1");
 			lr.passwordStep1Input = Child<UIInput>(lr.loginStep1, "passwordStep1Input");
 			lr.loginButtonStep1 = Child<UIButton>(lr.loginStep1, "loginButtonStep1").gameObject;
+			// While empty, the name inputs show "Username" on their label (the code refuses that name).
+			lr.existingUsernameStep1 = InputLabel(lr.existingUsernameInputStep1, "Username");
+			lr.newUsernameStep1 = Child<UIInput>(lr.gameObject, "newUsernameStep1");
+			lr.newUserInputLabel = InputLabel(lr.newUsernameStep1, "Username");
 			PopupManager pm = s.Get<PopupManager>();
 			foreach (string f in new[] { "popupInfoPrefab", "popupInfoLicensePrefab", "popupInfo2RowPrefab", "replaceSubmissionPopupPrefab", "popupEditMeshInfoPrefab" })
 				Set(pm, f, Popup(Prefab(PopupName(f), typeof(UIPanel), typeof(SimplePopup))));
 			foreach (string f in new[] { "sendSTLPrefab", "sendSTLGearsPrefab", "reportDesignPrefab", "proxyDetailsPopupPrefab", "popupSchoolDetailsPrefab", "popupFeedbackPrefab" })
 				Set(pm, f, Popup(Prefab(PopupName(f), typeof(UIPanel), typeof(TextInputPopup))));
+			pm.popupEditMeshInfoPrefab.GetComponent<SimplePopup>().buttonCenter.gameObject.SetActive(false); // save and cancel only
 			pm.moduleSelectionPrefab = Prefab("Popups/ModuleSelection"); // its popup sits on a child
-			GameObject modules = Child<UniflowGallery>(Popup(Child<SimplePopup>(pm.moduleSelectionPrefab, "ModuleSelection").gameObject), "modules").gameObject;
-			foreach ((string name, EnuDesignType type) in new[] { ("Shaper", EnuDesignType.Shaper), ("Blocker", EnuDesignType.Voxel), ("Doodler", EnuDesignType.Doodler),
-				("Character", EnuDesignType.Avatar), ("Toy Designer", EnuDesignType.ToyDesigner), ("Gears", EnuDesignType.Gears) })
+			Child<UniflowGallery>(Popup(Child<SimplePopup>(pm.moduleSelectionPrefab, "ModuleSelection").gameObject), "uniflowGallery"); // the modules' thumbnails
+			// Each module's button has an export add-on badge, hidden once the module's export is unlocked.
+			foreach ((string module, EnuDesignType type) in new[] { ("Shaper", EnuDesignType.Shaper), ("Character", EnuDesignType.Avatar), ("Blocker", EnuDesignType.Voxel),
+				("Doodler", EnuDesignType.Doodler), ("Toy Designer", EnuDesignType.ToyDesigner), ("Gears", EnuDesignType.Gears) })
 			{
-				ModuleButton button = Child<ModuleButton>(modules, name);
-				button.module = type;
-				Child<UILabel>(button.gameObject, "Label").text = name;
+				EventManager buy = Child<EventManager>(Child<Transform>(pm.moduleSelectionPrefab.transform.GetChild(0).gameObject, module).gameObject, "buyExport");
+				buy.clicktype = EventManager.enuClickType.ShowModulePurchase;
+				HideIfUnlocked badge = buy.gameObject.AddComponent<HideIfUnlocked>();
+				badge.type = type;
+				badge.toHide = Child<UISprite>(buy.gameObject, "badge").gameObject;
+				buy.transform.parent.gameObject.AddComponent<ModuleButton>().module = type; // a click on the module starts a design in it
+				Child<UILabel>(buy.transform.parent.gameObject, "Label").text = module;
 			}
 			pm.loadingIndicatorPrefab = Prefab("Popups/LoadingIndicator", typeof(UIPanel), typeof(LoadingIndicator));
 			pm.uploadProgressBarPrefab = Prefab("Popups/UploadProgressBar", typeof(UIPanel), typeof(UploadProgressBar));
 			pm.imageEditorPrefab = Prefab("Popups/ImageEditor", typeof(UIPanel), typeof(ImageEditor));
+			PopupUserPassword password = Prefab("Popups/PopupChangePassword", typeof(UIPanel), typeof(PopupUserPassword)).GetComponent<PopupUserPassword>();
+			password.popupType = PopupUserPassword.PopupType.CHANGE;
+			password.passwordSubmitButton.AddComponent<PopupButton>().message = "SubmitPassword";
+			s.Get<UserSettings>().popupChangePasswordPrefab = password.gameObject;
 			s.Fill();
 			lr.autoLoginCubeLoadingParent.SetActive(false);
 			EventDelegate.Add(lr.backButton.AddComponent<UIButton>().onClick, () => lr.OnBackButtonClicked()); // the top bar's back button
+			LoginSteps(lr, rs.loginScreenCamera.gameObject);
+			MaskedMakers mm = s.Get<MaskedMakers>(); // the speech bubbles hold their labels
+			Into(mm.boySpeechBubble, mm.boySpeechLabel.gameObject.AddComponent<TypewriterEffect>());
+			Into(mm.girlSpeechBubble, mm.girlSpeechLabel.gameObject.AddComponent<TypewriterEffect>());
 			lr.usernameListStep1.items.Add("New User"); // the first entry; known users follow
 			s.Drop<ReferenceManagerSplash>("wheelsColorPicker", "trucksColorPicker"); // the deck variant's
 			rs.micInput.enabled = false; // no microphone here
 			s.Drop<PopupManager>("currentMenuPopup", "currentTextPopup"); // set while a popup is open
+			s.Drop<UserSettings>("licenceInputLoadingIndicator"); // set while a licence code is checked
 			s.Drop<LoginRegistationManagerNew>("makersLogoTweener", "mainPanelTweener"); // the logo animation
 			s.Drop<LoginRegistationManagerNew>("popupCreateStudent", "popupPasswordAsk"); // set while open
-			Hide(s.Get<Competition>().zonePanel, rs.infoPanel, lr.loginStep1_5, lr.loginStep2, lr.loginStep3a, lr.loginStep3b1, lr.loginStep3b2, s.Get<UserSettings>().profileMasterPanel);
-			foreach (Type t in new[] { typeof(CameraOrbit), typeof(UIViewport), typeof(UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration),
+			s.Drop<UserSettings>("popupPassword"); // set while open
+			Hide(s.Get<Competition>().zonePanel);
+			// The in-app notification banner: it tweens open and shut, and a click on it opens what it tells of.
+			NotificationsManager nm = s.Get<NotificationsManager>();
+			nm.inAppNotificationObject.AddComponent<TweenScale>();
+			nm.inAppNotificationIcon.gameObject.AddComponent<TweenScale>();
+			Button(nm.inAppNotificationObject, nm.OnInAppNotificationClicked);
+			Hide(nm.inAppNotificationObject);
+			nm.notificationTypes = new[] { "competition", "liked", "liked_multiple", "comment", "comment_multiple", "featured", "mesh_uploaded", "mesh_ready", "message", "direct_message",
+				"graphics_change", "tokens", "set_password", "in_school_prompt", "teacher_challenge", "prompt_to_review", "design_stl_ready" }.Select(t => new NotificationType { typeName = t }).ToArray();
+			foreach (Type t in new[] { typeof(CameraOrbit), typeof(TweenTransform), typeof(UIViewport), typeof(UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration),
 				typeof(UnityStandardAssets.ImageEffects.BloomOptimized), typeof(UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion) })
 				rs.editorShapesCamera.gameObject.AddComponent(t);
 			rs.editorShapesCamera.transform.rotation = Quaternion.Euler(330f, 0f, 0f); // the shaper's view: tilted 60 degrees down onto the base (CameraOrbit reads x - 270)
@@ -114,7 +153,80 @@ namespace Player
 			EventDelegate.Add(us.blockerEditingAreaToggle.gameObject.AddComponent<UIButton>().onClick, () => us.OnBlockerEditAreaToggled(areaNormal, areaLarge));
 			us.buttonProfilePointsSliderTop.foregroundWidget = Child<UISprite>(us.buttonProfilePointsSliderTop.gameObject, "foreground");
 			us.heroPictureRenderer.gameObject.AddComponent<MakeGrayscale>();
+			us.unlockCodeInput.gameObject.AddComponent<BoxCollider>(); // locked once a licence is applied
+			// The connection settings: a click on the online or proxy toggle tells the settings; the proxy toggle's parts.
+			foreach ((UIToggle toggle, string handler) in new[] { (us.onlineToggle, "OnGoOfflineToggled"), (us.proxyEnabledToggle, "SetEnabledStateOfProxyElements") })
+			{
+				EventDelegate click = new EventDelegate(us, handler);
+				click.parameters[0].value = toggle;
+				EventDelegate.Add(toggle.gameObject.AddComponent<UIButton>().onClick, click);
+			}
+			us.onlineToggle.startsActive = true;
+			us.proxyEnabledToggle.gameObject.AddComponent<BoxCollider>();
+			Child<UILabel>(us.proxyEnabledToggle.gameObject, "Label");
+			foreach (string part in new[] { "Background", "Checkmark" }) Child<UISprite>(us.proxyEnabledToggle.gameObject, part);
+			us.proxyOverrideLabel.gameObject.AddComponent<SL_NGUILabel>();
 			s.Wake();
+		}
+
+		/// <summary>The login screen's other steps: panels of the login camera holding their inputs and buttons; the buttons' handlers.</summary>
+		static void LoginSteps(LoginRegistationManagerNew lr, GameObject screen)
+		{
+			Into(lr.loginStep1, lr.switch_createPanel, lr.schoologyButton, lr.labelOrLoginWith, lr.loginUserPanel, lr.createNewUserPanel);
+			Button(lr.switch_createPanel, lr.OnCreateNewUserButtonPressed);
+			Button(lr.schoologyButton, lr.LoginWithOAuth);
+			Button(Child<UIButton>(lr.loginStep1, "googleButton").gameObject, lr.LoginWithGoogle);
+			Button(Child<UIButton>(lr.loginStep1, "qrButton").gameObject, lr.LoginWithQR);
+			Into(lr.createNewUserPanel, lr.newUsernameStep1, lr.okButtonStep1);
+			EventDelegate.Add(lr.newUsernameStep1.onSubmit, lr.OnInputUsernameStep1Submit);
+			Button(lr.okButtonStep1, lr.OnInputUsernameStep1Submit);
+			Into(lr.loginStep1_5, lr.inputUsernameStep1_5, lr.okButtonStep1_5, lr.messageLabelStep1_5);
+			EventDelegate.Add(lr.inputUsernameStep1_5.onSubmit, lr.OnInputUsernameStep1_5Submit);
+			Into(lr.schoolQuestionPanel, lr.messageLabelStep2, lr.inputLicenceStep2, lr.iconLicenceTick, lr.skipLicenceButtonStep2);
+			Into(lr.categorySectionStep3a, lr.labelLicenceDescriptionStep3a, lr.categoryListStep3a);
+			Into(lr.loginStep3a, lr.categorySectionStep3a, lr.inputFullNameStep3a, lr.inputPasswordStep3a, lr.okButtonStep3a);
+			Into(lr.loginStep3b1, lr.okButtonStep3b1, lr.skipButtonStep3b1);
+			Into(lr.loginStep3b2, lr.inputPasswordStep3b2, lr.inputEmailStep3b2, lr.schoolNameInputStep3b2, lr.okButtonStep3b2);
+			foreach (UIInput input in new[] { lr.inputPasswordStep3a, lr.inputPasswordStep3b2, lr.inputEmailStep3b2 }) Child<UISprite>(input.gameObject, "flash_background");
+			// The class login: the class list (it tells its label of a change), the students' grid in a scroll view, a button to add one.
+			GameObject scroll = Child<UIScrollView>(lr.massLoginScreen, "studentsScrollView").gameObject;
+			Into(scroll, lr.studentsGrid);
+			Into(lr.massLoginScreen, lr.classesPopup, lr.classNameLabel, lr.numStudentsLabel);
+			EventDelegate.Add(lr.classesPopup.onChange, lr.classNameLabel.MarkAsChanged);
+			Button(Child<UIButton>(lr.massLoginScreen, "createStudentButton").gameObject, lr.OnCreateStudentUserButtonPressed);
+			GameObject student = Prefab("Prefabs/StudentDetails", typeof(UIButton));
+			StudentDetails details = student.AddComponent<StudentDetails>();
+			details.labelName = Child<UILabel>(student, "LabelName");
+			EngineHost.FillSceneReferences(details);
+			details.labelNumDesigns.gameObject.AddComponent<SL_NGUILabel>();
+			lr.studentDetailsPrefab = student;
+			lr.qrPefab = Prefab("Prefabs/QRScanner", typeof(QRCodeDecodeController)); // the camera's scanner
+			lr.createStudentPopupPrefab = Prefab("Popups/PopupCreateStudent", typeof(UIPanel), typeof(PopupCreateAccount));
+			PopupCreateAccount create = lr.createStudentPopupPrefab.GetComponent<PopupCreateAccount>();
+			foreach (UIInput input in new[] { create.usernameUIInput, create.nicknameUIInput, create.passwordUIInput }) Child<UISprite>(input.gameObject, "border");
+			create.submitButton.AddComponent<PopupButton>().message = "OnSubmitCreateStudent";
+			foreach (GameObject panel in new[] { lr.loginStep0, lr.loginStep1_5, lr.schoolQuestionPanel, lr.loginStep2,
+				lr.loginStep2b, lr.loginStep3a, lr.loginStep3b1, lr.loginStep3b2, lr.massLoginScreen, lr.qrUIPanel })
+			{
+				panel.transform.SetParent(screen.transform, false);
+				panel.SetActive(false);
+			}
+		}
+
+		/// <summary>Puts the items (components or objects) into the panel.</summary>
+		static void Into(GameObject panel, params object[] items)
+		{
+			foreach (object item in items) (item is GameObject go ? go.transform : ((Component)item).transform).SetParent(panel.transform, false);
+		}
+
+		static void Button(GameObject go, EventDelegate.Callback onClick) => EventDelegate.Add((go.GetComponent<UIButton>() ?? go.AddComponent<UIButton>()).onClick, onClick);
+
+		/// <summary>The input's label, showing the default text while the input is empty.</summary>
+		static UILabel InputLabel(UIInput input, string defaultText)
+		{
+			input.label = Child<UILabel>(input.gameObject, "Label");
+			input.label.text = defaultText;
+			return input.label;
 		}
 
 		// The start scene also holds the editors' UI: ShapeEditor (ReferenceManagerStart.shapeEditor names it), MeshImporter and
@@ -153,6 +265,12 @@ namespace Player
 				heroPart.presets = new List<ColorPreset> { new ColorPreset { primary = Color.red, secondary = Color.white, replacements = new[] { Color.red } },
 					new ColorPreset { primary = Color.green, secondary = Color.white, replacements = new[] { Color.green } } };
 			}
+			// The text tool: its panel (first child, shown while a text is selected), the 3D text maker, the input the text is typed in.
+			TextPanelState tp = s.Get<TextPanelState>();
+			GameObject textPanel = Child<UIPanel>(tp.gameObject, "textPanel").gameObject;
+			tp.text3d = Child<TTFText>(tp.gameObject, "text3d").gameObject;
+			tp.inputField = Child<UnityEngine.UI.InputField>(textPanel, "inputField");
+			tp.gameObject.AddComponent<TextChanged>();
 			ShapePanelManager sp = s.Get<ShapePanelManager>();
 			sp.categoryButton = Child<UIButton>(sp.gameObject, "categoryButton").gameObject; // opens the shaper drawer's categories
 			EventDelegate.Add(sp.categoryButton.GetComponent<UIButton>().onClick, sp.CategoryButtonPressed);
@@ -161,6 +279,7 @@ namespace Player
 			sg.titleTextbox = Child<UIInput>(sg.gameObject, "titleTextbox").gameObject;
 			// The gallery: a scroll view of 4 x 4 recycled design cards.
 			DesignManager dm = s.Get<DesignManager>();
+			EventDelegate.Add(Child<UIButton>(sg.gameObject, "buttonDownloadStl").onClick, () => dm.SelectStlDownloadMethod(true)); // the card's "get STL in the app"
 			rm.homePageCamera = Child<Camera>(rm.gameObject, "homePageCamera");
 			dm.galleryRoot = Child<Transform>(rm.homePageCamera.gameObject, "galleryRoot").gameObject;
 			dm.gridPanel = Child<UIScrollView>(dm.galleryRoot, "gridPanel").gameObject;
@@ -183,7 +302,21 @@ namespace Player
 			se.shaperInternalPackDatas = Packs("_drawn", "_imported");
 			se.blockerInternalPackDatas = Packs("_mine", "_community");
 			se.heroInternalPackDatas = Packs("_hero");
+			se.cardPrefab = Prefab("Prefabs/Card", typeof(Card), typeof(ShopCard));
+			Child<UITexture>(se.cardPrefab, "picture");
+			se.dummyCardPrefab = Prefab("Prefabs/DummyCard", typeof(MeshRenderer));
 			s.Fill();
+			EventDelegate.Add(dm.endGroupButton.onClick, dm.EndGrouping); // shown while grouping
+			Child<UISlider>(rm.bendShapePanel, "bendAmountSlider"); // the bend panel's angle
+			ShapeCapture sc = s.Get<ShapeCapture>();
+			EventDelegate.Add(Child<UIButton>(sc.rootPanel, "captureButton").onClick, sc.Capture); // the capture step's buttons
+			EventDelegate.Add(Child<UIButton>(sc.rootPanel, "skipCaptureButton").onClick, () => sc.Cancel(true));
+			EventDelegate.Add(tp.fontPopupEx.onChange, tp.OnFontChange);
+			EventDelegate.Add(Child<UIButton>(dm.UIPanel3D, "textButton").onClick, tp.StartWritingNewText); // the shaper's "add text" button
+			rm.colorPicker.tag = "ColorPicker"; // the shaper's main picker (the eye dropper's); its material sliders:
+			EventDelegate.Add(rm.sliderMetallic.onChange, rm.colorPicker.OnMetallicChange);
+			EventDelegate.Add(rm.sliderSmoothness.onChange, rm.colorPicker.OnSmoothnessChange);
+			EventDelegate.Add(rm.sliderNormalStrength.onChange, rm.colorPicker.OnNormalStrengthChange);
 			s.Drop<ReferenceManagerStart>("currentColor"); // set when a palette colour is picked
 			s.Drop<DesignManager>("selectedGalleryItem"); // set when a design card is picked
 			s.Drop<SelectedGalleryItem>("dynamicCommentObj"); // set while a comment is written
@@ -257,8 +390,9 @@ namespace Player
 			}
 			Child<UILabel>(rm.gearToothCountSlider.gameObject, "value_label");
 			Hide(rm.gearVariablesPanel); // shown for the selected gear
-			ShapeCapture sc = s.Get<ShapeCapture>();
-			EventDelegate.Add(Child<UIButton>(sc.rootPanel, "captureButton").onClick, sc.Capture); // takes the captured mesh's picture
+			Shop(se, dm.UIPanel3D);
+			Importer(s.Get<MeshImporter>());
+			Hide(s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, s.Get<LevelUpStinger>().rootObject); // shown when a step is finished, a level reached
 			foreach (UILabel link in new[] { sg.authorLabel, sg.parentTitleLabel, sg.parentAuthorLabel }) link.gameObject.AddComponent<BoxCollider>(); // clickable
 			// The editors' panels (seen by the editor's UI camera) hold their drawers (grids of shapes); the shaper's has the category button.
 			foreach (GameObject panel in new[] { dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler }) panel.transform.SetParent(rm.otherUICamera.transform, false);
@@ -272,7 +406,8 @@ namespace Player
 			Hide(cm.challengeDescriptionObject, cm.largeChallengeDescriptionObject); // the editor's challenge card, opened from its button
 			Hide(rm.zonePanel, rm.entryPanel, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
 				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<HelpManager>().currentMoviePanel,
-				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, s.Get<LevelUpStinger>().rootObject, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler);
+				sp.categoryRootPanel, sp.plusOne, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler,
+				s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, s.Get<LevelUpStinger>().rootObject, dm.endGroupButton.gameObject, rm.bendShapePanel);
 			dm.UIPanelGears.transform.SetParent(dm.UIPanel3D.transform, false);
 			dm.UIPanelGears.SetActive(true);
 			s.Wake();
@@ -280,7 +415,7 @@ namespace Player
 
 		static void BuildEditor()
 		{
-			Scene s = new Scene(typeof(ShapeManager), typeof(ReferenceManagerEditor), typeof(World), typeof(PerfManager), typeof(ProductCreator), typeof(GearsManager), typeof(DimensionsManager), typeof(Controller));
+			Scene s = new Scene(typeof(ShapeManager), typeof(ReferenceManagerEditor), typeof(World), typeof(PerfManager), typeof(ProductCreator), typeof(GearsManager), typeof(Controller), typeof(DimensionsManager));
 			s.Add<World>(typeof(ModifyTerrain));
 			// The selected shape's manipulation buttons are made from icon prefabs: a button with a background and an icon.
 			ShapeManager sm = s.Get<ShapeManager>();
@@ -302,7 +437,14 @@ namespace Player
 			s.Fill();
 			s.Drop<ShapeManager>(typeof(ShapeManager).GetFields().Where(f => f.Name.StartsWith("_") && f.FieldType == typeof(GameObject)).Select(f => f.Name).ToArray()); // made at run time
 			s.Get<ReferenceManagerEditor>().baseObject.AddComponent<MeshRenderer>();
-			s.Drop<ShapeManager>("layersGrid"); // the other variant's layer list
+			s.Drop<ShapeManager>("wheelsColorPicker", "trucksColorPicker"); // the deck variant's (the first scene's, set on Awake)
+			sm.layersGrid.AddComponent<UIGrid>(); // the layer list (its buttons are the other variant's)
+			// The canvas's background: the plane z = 0 that shapes stand on, picked on the shapes' layer.
+			BoxCollider ground = Child<BoxCollider>(s.Get<ReferenceManagerEditor>().gameObject, "background");
+			ground.gameObject.layer = LayerMask.NameToLayer("Shapes");
+			ground.gameObject.tag = "BackGround";
+			ground.center = new Vector3(0f, 0f, 0.5f);
+			ground.size = new Vector3(2000f, 2000f, 1f);
 			// The handles' panel: raycast by the editor on its layer; its scale makes a 45-unit icon 6.75 units on the canvas (ShapeManager sizes them so).
 			sm.panelManipulationControl.layer = LayerMask.NameToLayer("ManipulationControls");
 			sm.panelManipulationControl.transform.localScale = Vector3.one * 0.15f;
@@ -331,7 +473,7 @@ namespace Player
 		static readonly (Type, Type)[] Companions =
 		{
 			(typeof(Camera), typeof(UICamera)), (typeof(UIButton), typeof(BoxCollider)), (typeof(UIButton), typeof(UISprite)), (typeof(UIButtonSelectable), typeof(BoxCollider)),
-			(typeof(ColorPicker), typeof(BoxCollider)), (typeof(ViewShape), typeof(MeshFilter)), (typeof(UIInput), typeof(SL_NGUIInput)),
+			(typeof(ColorPicker), typeof(BoxCollider)), (typeof(ViewShape), typeof(MeshFilter)), (typeof(UIInput), typeof(SL_NGUIInput)), (typeof(UIInput), typeof(BoxCollider)),
 		};
 
 		/// <summary>
@@ -401,6 +543,97 @@ namespace Player
 			}
 		}
 
+		/// <summary>The shape explorer ("shop"): its panels in its root panel, a shown card's info under the card, its buttons wired; the shaper panel opens it.</summary>
+		static void Shop(ShapeExplorer se, GameObject shaperPanel)
+		{
+			foreach (Transform t in se.transform.Cast<Transform>().Where(t => t.gameObject != se.rootObject).ToList()) t.SetParent(se.rootObject.transform, false);
+			Under(Child<Transform>(se.rootObject, "sortButtons").gameObject, se.shaperButton.gameObject, se.blockerButton.gameObject, se.heroButton.gameObject, se.luckyDipButton.gameObject);
+			Under(se.packsPanel, se.packsGrid.gameObject, se.packsLoadingIndicator);
+			Under(se.cardsPanel, se.cardsGrid.gameObject, se.selectedPackObject, se.packInfoPanelObject, se.displayCardPanel, se.cardsLoadingIndicator, se.searchResultsLabel.gameObject, se.noResultsLabelObject);
+			Under(se.displayCardPanel, se.displayCard.gameObject, se.buyCardButton, se.addToDesignButton, se.shapeInfoPanelObject);
+			se.shapeInfoPanelObject.SetActive(false); // a shown card's info takes the pack's place until the card is closed
+			Under(se.shapeInfoPanelObject, se.shapeInfoCard.gameObject, se.shapeInfoUnlockButton, se.shapeInfoEditObject, se.rightPanelTitle.gameObject, se.attributionLabel.gameObject);
+			Under(se.packInfoPanelObject, se.packInfoTitleLabel.gameObject, se.packInfoDescription.gameObject, se.packInfoCostLabel.gameObject, se.packInfoUnlockButton);
+			Under(se.luckyDipPanel, se.luckyDipMachine, se.outOfOrderSign, se.luckyDipRewardPanel);
+			Under(se.luckyDipRewardPanel, se.luckyDipRewardCard.gameObject);
+			foreach (UIButtonSelectable b in new[] { se.shaperButton, se.blockerButton, se.heroButton, se.luckyDipButton })
+			{
+				b.selectableButtonRoot = b.transform.parent;
+				EventDelegate.Add(b.onClickWhenSelecting, () => se.SortButtonSelected(b));
+			}
+			Button(se.buyCardButton, se.UnlockCard);
+			Button(se.shapeInfoUnlockButton, se.UnlockShapeOrPack);
+			Button(se.packInfoUnlockButton, se.UnlockShapeOrPack);
+			Button(se.addToDesignButton, se.AddToDesignButtonPressed);
+			Button(se.luckyDipMachine, se.UseLuckyDip);
+			Button(se.shapeInfoEditObject, se.EditMeshInfo);
+			Button(se.attributionLabel.gameObject, se.AttributionLinkClicked);
+			Button(Child<Transform>(se.luckyDipRewardPanel, "collectButton").gameObject, se.CollectReward);
+			Button(Child<Transform>(se.displayCardPanel, "closeCardButton").gameObject, () => { se.HideDisplayCard(); ShopCard.ShowInfo(false); });
+			Button(Child<Transform>(se.rootObject, "closeButton").gameObject, se.CloseButtonPressed);
+			Button(Child<Transform>(se.rootObject, "importButton").gameObject, se.ImportStlButtonPressed);
+			Button(Child<Transform>(shaperPanel, "shopButton").gameObject, () => se.OpenButtonClicked());
+			EventDelegate.Add(se.searchInput.onSubmit, () => se.SearchForShapes(se.searchInput.value));
+			EventDelegate.Add(se.rightPanelTitle.onSubmit, se.UpdateMeshInfo);
+			Hide(se.cardsPanel, se.displayCardPanel, se.luckyDipPanel, se.luckyDipRewardPanel, se.outOfOrderSign, se.flashInsufficientTokensObject,
+				se.packsLoadingIndicator, se.cardsLoadingIndicator, se.noResultsLabelObject, se.searchResultsLabel.gameObject);
+		}
+
+		/// <summary>The mesh importer's wizard: five tabs (scale, rotate, title, cost, licence) with their panels, its buttons and sliders wired.</summary>
+		static void Importer(MeshImporter mi)
+		{
+			string[] stages = { "Scale", "Rotate", "Details", "Cost", "Licence" };
+			GameObject tabs = Child<Transform>(mi.panel, "tabs").gameObject;
+			mi.tabButtons = stages.Select(n => Child<UIButtonSelectable>(tabs, "tab" + n)).ToArray();
+			Array.ForEach(mi.tabButtons, b => b.selectableButtonRoot = tabs.transform);
+			mi.stagePanels = stages.Select(n => Child<Transform>(mi.panel, "stage" + n).gameObject).ToArray();
+			for (int i = 0; i < stages.Length; i++) Child<UILabel>(mi.stagePanels[i], "title").text = stages[i]; // each stage's heading
+			Under(mi.panel, mi.okayButtonObject, mi.loadingProgressObject, mi.platform);
+			Under(mi.uploadProgressObject, mi.uploadProgressLabel.gameObject, mi.uploadProgressBar.gameObject);
+			Under(mi.stagePanels[0], mi.scaleSlider.gameObject, mi.hasBeenScaledLabelObject);
+			Under(mi.stagePanels[1], mi.snapRotationLabel.gameObject);
+			Under(mi.stagePanels[2], mi.meshTitleInput.gameObject, mi.descriptionInput.gameObject, mi.authorLabel.gameObject);
+			Under(mi.stagePanels[3], mi.costSlider.gameObject, mi.selectedTokenCostLabel.gameObject);
+			Under(mi.stagePanels[4], mi.licensePanelQuestion, mi.licensePanelMine, mi.licensePanelNotMine);
+			Under(mi.licensePanelMine, mi.licenseToggle.gameObject, mi.licenseErrorObject);
+			Under(mi.licensePanelNotMine, mi.licenseUrlInput.gameObject, mi.urlErrorObject);
+			Button(mi.okayButtonObject, mi.NextButtonPressed);
+			Button(Child<Transform>(mi.licensePanelQuestion, "yesButton").gameObject, () => mi.OnYesOrNoLicenseButtonPressed("yes"));
+			Button(Child<Transform>(mi.licensePanelQuestion, "noButton").gameObject, () => mi.OnYesOrNoLicenseButtonPressed("no"));
+			Button(Child<Transform>(mi.stagePanels[1], "resetRotationButton").gameObject, mi.ResetRotation);
+			Button(Child<Transform>(mi.stagePanels[1], "snapButton").gameObject, mi.SnapToPlatform);
+			Button(Child<Transform>(mi.panel, "closeButton").gameObject, mi.CloseMeshImporter);
+			Button(Child<Transform>(mi.uploadProgressObject, "cancelButton").gameObject, mi.CancelSTLUpload);
+			EventDelegate.Add(mi.scaleSlider.onChange, () => mi.ScaleSliderMoved(mi.scaleSlider));
+			EventDelegate.Add(mi.costSlider.onChange, () => mi.CostSliderMoved(mi.costSlider));
+			mi.modelCamera.gameObject.AddComponent<UIViewport>();
+			mi.shadowCamera.gameObject.AddComponent<UnityStandardAssets.ImageEffects.Blur>();
+			foreach (GameObject error in new[] { mi.licenseErrorObject, mi.urlErrorObject })
+			{
+				error.AddComponent<UISprite>();
+				error.AddComponent<TweenColor>();
+			}
+			Hide(mi.uploadProgressObject, mi.loadingProgressObject, mi.licenseErrorObject, mi.urlErrorObject, mi.snapRotationLabel.gameObject);
+		}
+
+		/// <summary>A shop card: a click shows it large with its info in place of the pack's.</summary>
+		public sealed class ShopCard : MonoBehaviour
+		{
+			void OnClick()
+			{
+				ShapeExplorer.Instance.SelectShape(null, GetComponent<Card>().dataModelMesh.uniqueID);
+				ShowInfo(true);
+			}
+
+			public static void ShowInfo(bool shape)
+			{
+				ShapeExplorer.Instance.shapeInfoPanelObject.SetActive(shape);
+				ShapeExplorer.Instance.packInfoPanelObject.SetActive(!shape);
+			}
+		}
+
+		static void Under(GameObject parent, params GameObject[] children) => Array.ForEach(children, c => c.transform.SetParent(parent.transform, false));
+
 		static ShapeExplorer.ShapePackData[] Packs(params string[] categories) =>
 			categories.Select(c => new ShapeExplorer.ShapePackData { packName = c, packCategory = c }).ToArray();
 
@@ -412,7 +645,7 @@ namespace Player
 			if (popup is SimplePopup sp)
 			{
 				sp.borderTransform.gameObject.AddComponent<UISprite>();
-				sp.toggle.gameObject.SetActive(false); // shown by popups that ask to tick it
+				sp.toggle.gameObject.SetActive(false); // shown when a popup asks for it
 			}
 			foreach (FieldInfo f in popup.GetType().GetFields().Where(f => f.FieldType == typeof(UIButtonSelectable) && f.Name.StartsWith("button")))
 			{
@@ -463,6 +696,20 @@ namespace Player
 			public EnuDesignType module;
 
 			void OnClick() => GetComponentInParent<SimplePopup>().SelectModule(module);
+		}
+
+		/// <summary>What the text panel's input field is wired to in the scene: a changed text goes to OnTextChanged.</summary>
+		public sealed class TextChanged : MonoBehaviour
+		{
+			string last = "";
+
+			void Update()
+			{
+				TextPanelState tp = GetComponent<TextPanelState>();
+				if (tp.inputField.text == last) return;
+				last = tp.inputField.text;
+				tp.OnTextChanged();
+			}
 		}
 
 		/// <summary>A colour-picker image: a spread of colours.</summary>

@@ -57,6 +57,11 @@ public static class IT_Gesture
 	{
 		if (pump == null)
 		{
+			// No pump: a new engine world (the old one, with its listeners, was torn down).
+			dragging = draggingEnd = mfDragging = mfDraggingEnd = null;
+			mouse1Down = mouse1Up = mouse3Down = mouse3Up = null;
+			touchDown = touchUp = null;
+			pinch = null;
 			GameObject go = new GameObject("IT_Gesture");
 			Object.DontDestroyOnLoad(go);
 			pump = go.AddComponent<IT_GesturePump>();
@@ -120,12 +125,13 @@ internal class IT_GesturePump : MonoBehaviour
 			}
 			if (Input.GetMouseButtonUp(button))
 			{
+				// The button's up comes before the drag's end: a release handler still sees the drag.
+				IT_Gesture.Button(button, false, pos);
 				if (isDragging[i])
 				{
 					isDragging[i] = false;
 					IT_Gesture.DragEnd(multi, new DragInfo(pos, pos - lastPos[i], button, multi ? 2 : 1));
 				}
-				IT_Gesture.Button(button, false, pos);
 			}
 		}
 
