@@ -147,6 +147,7 @@ namespace Player
 			us.connectionIndicatorLabel.gameObject.AddComponent<TweenColor>();
 			EventDelegate.Add(us.buttonMyDesigns.onClickWhenSelecting, () => us.OnShowMyDesignsClicked());
 			EventDelegate.Add(us.buttonHero.onClickWhenSelecting, us.OnShowHeroClicked);
+			Hide(rs.infoPanel); // the info page, shown by its button
 			// The blocker settings (a click on the toggle tells them): grid lines on the blocks, the large editing area (its two pictures).
 			EventDelegate.Add(us.blockerGridToggle.gameObject.AddComponent<UIButton>().onClick, () => us.OnBlockerLinesToggled());
 			UISprite areaNormal = Child<UISprite>(us.blockerEditingAreaToggle.gameObject, "normal"), areaLarge = Child<UISprite>(us.blockerEditingAreaToggle.gameObject, "large");

@@ -170,6 +170,9 @@ public class World : Singleton<World>
 
     public void ClearAllData()
     {
+        // The selection goes with the blocks: its bounds are kept in VoxelPersistance, which
+        // outlives the design, and the next design would show handles around them.
+        modifyTerrain.ClearSelection();
         modifyTerrain.voxelObject.GetCurrentFrame().ClearData();
         modifyTerrain.wireframeVoxelObject.GetCurrentFrame().ClearData();
         meshesUsed.Clear();

@@ -353,6 +353,7 @@ namespace Game.Tests
 			Assert.True(game.RunUntil(() => Player.Commands.Find("shape3DInShapePanelGrid#1") != null));
 			game.Click("shape3DInShapePanelGrid#1");
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.dataShapes.Count == 1));
+			string id = ShapeManager.Instance.GetDesign().globalUID; // (the user's new hero, made at login, is saved too)
 			game.Click("onlineToggle");
 			Assert.True(SocialManager.Instance.forcedOfflineMode);
 			Shows(game, Text("ConnectionStatusNotConnected"));
@@ -362,12 +363,11 @@ namespace Game.Tests
 				game.RunUntil(() => false, 0.2f);
 			}
 			string designs = Path.Combine(Application.persistentDataPath, "127", "Designs");
-			Assert.True(game.RunUntil(() => Directory.Exists(designs) && Directory.GetFiles(designs, "*.psv").Length == 1));
+			Assert.True(game.RunUntil(() => File.Exists(Path.Combine(designs, id + ".psv"))));
 			game.RunUntil(() => false, 1f);
-			Assert.DoesNotContain(game.Store.Designs, d => d.OwnerId == 1);
+			Assert.DoesNotContain(game.Store.Designs, d => d.Id == id);
 			game.Click("onlineToggle");
-			Assert.True(game.RunUntil(() => game.Store.Designs.Any(d => d.OwnerId == 1), 15f));
-			Assert.Equal(Path.GetFileNameWithoutExtension(Directory.GetFiles(designs, "*.psv")[0]), game.Store.Designs.Single(d => d.OwnerId == 1).Id);
+			Assert.True(game.RunUntil(() => game.Store.Designs.Any(d => d.Id == id), 15f));
 		}
 
 		[Fact]

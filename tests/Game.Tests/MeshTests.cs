@@ -246,7 +246,7 @@ namespace Game.Tests
 			Import(game, path);
 			Assert.True(game.RunUntil(() => game.Show().Contains("\"" + message + "\"")), game.Show());
 			game.RunUntil(() => false, 0.5f);
-			Assert.Empty(game.Store.Queue);
+			Assert.DoesNotContain(game.Store.Queue, w => w.Kind == "import"); // (the new hero made at login is queued for its picture)
 			Assert.Empty(ShapeManager.Instance.dataShapes);
 		}
 

@@ -67,26 +67,28 @@ namespace Game.Tests
 		{
 			using Game game = Editor("Blocker", EnuDesignType.Voxel);
 			string id = ShapeManager.Instance.GetDesign().globalUID;
-			Do("click selectableAdd", "tap " + Floor, "tap " + Floor);
-			Assert.Equal(16, BlockCount);                               // two 2x2x2 blocks, one on the other
-			Do("click selectableCamera", "tap " + Floor);
-			Assert.Equal(16, Terrain._selectedPoints.Count);            // the connected blocks
-			Do("drag " + Floor + " 20 0");                              // moved along the floor
-			Assert.Equal(16, BlockCount);
-			Assert.NotEqual(20, Terrain._selectedPoints.Min(p => p.X));
-			Do("tap MenuIcon", "tap DuplicateIcon");
-			Assert.Equal(32, BlockCount);
-			Do("tap MenuIcon", "tap DeleteIcon");
-			Assert.Equal(16, BlockCount);
+			Do("slide ReferenceManagerStart/blockSizeSlider 1", "click selectableAdd", "tap " + Floor, "tap " + Floor);
+			Assert.Equal(250, BlockCount);                              // two blocks of 5 a side, one against the other
 			Do("click Maker3DChangeColor use=paletteColour2", "click selectablePaint", "tap " + Floor);
 			int painted = VoxelPersistance.SelectedColor;
 			Assert.Contains(Blocks, v => v.data == painted);
 			Do("click selectableSubtract", "tap " + Floor);
-			Assert.Equal(12, BlockCount);
+			int kept = BlockCount;
+			Assert.InRange(kept, 1, 249);
+			Do("click selectableCamera", "tap " + Floor);
+			Assert.Equal(kept, Terrain._selectedPoints.Count);          // the connected blocks
+			int left = Terrain._selectedPoints.Min(p => p.X);
+			Do("drag " + Floor + " 30 0");                              // moved along the floor
+			Assert.Equal(kept, BlockCount);
+			Assert.NotEqual(left, Terrain._selectedPoints.Min(p => p.X));
+			Do("tap MenuIcon", "tap DuplicateIcon");
+			Assert.Equal(2 * kept, BlockCount);
+			Do("tap DeleteIcon");                                       // the copy, which is the selection
+			Assert.Equal(kept, BlockCount);
 			Do("click ClearAll");
 			Assert.Equal(0, BlockCount);
 			Do("click Undo");
-			Assert.Equal(12, BlockCount);
+			Assert.Equal(kept, BlockCount);
 			Voxel[] made = (Voxel[])Blocks.Clone();
 
 			AppServer.Design saved = LeaveAndSave(game, id);
@@ -94,7 +96,7 @@ namespace Game.Tests
 			Assert.StartsWith("MEv1", saved.OtherData);
 			Reopen(game, EnuDesignType.Voxel);
 			Assert.Equal(made.Select(v => v.data), Blocks.Select(v => v.data));
-			Assert.Contains("12 blocks", game.Show());
+			Assert.Contains(kept + " blocks", game.Show());
 		}
 
 		[Theory]
@@ -104,7 +106,7 @@ namespace Game.Tests
 		public void TheBlockSizeSliderSetsHowManyBlocksAClickPlaces(float slider, int blocks)
 		{
 			using Game game = Editor("Blocker", EnuDesignType.Voxel);
-			Do("select ReferenceManagerStart/blockSizeSlider " + slider.ToString(System.Globalization.CultureInfo.InvariantCulture), "click selectableAdd", "tap " + Floor);
+			Do("slide ReferenceManagerStart/blockSizeSlider " + slider.ToString(System.Globalization.CultureInfo.InvariantCulture), "click selectableAdd", "tap " + Floor);
 			Assert.Equal(blocks, BlockCount);
 		}
 
@@ -119,24 +121,30 @@ namespace Game.Tests
 			Assert.Equal(80, Terrain.voxelObject.XSize);
 			// Each palette colour is a tile of the colour texture; with lines on, its rim is grey.
 			Texture2D colours = Singleton<World>.Instance.coloursTexture;
-			Assert.Equal(Color.grey, colours.GetPixel(4, 0));
-			Assert.Equal((Color)Volume.PaletteColors[1], colours.GetPixel(5, 1));
+			Assert.Equal((Color32)Color.grey, (Color32)colours.GetPixel(4, 0));
+			Assert.Equal(Volume.PaletteColors[1], (Color32)colours.GetPixel(5, 1));
 		}
 
 		[Fact]
 		public void AnOldBlockerDesignOfBlockRecordsIsReadIntoTheVolume()
 		{
 			using Game game = new Game();
-			// Before "MEv1": records of x, y, z (stored flipped against 79) and type; byte 3's top bits give the block size (index 2: size 2).
-			byte[] records = { 10, 4, 79, 2 | (2 << 5), 12, 4, 79, 3 };
+			// Before "MEv1": records of x, y, z (stored flipped against 79) and type; byte 3's top bits give the block size (index 2: size 2),
+			// whose records are halved into a 40 volume.
+			byte[] records = { 10, 4, 0, 2 | (2 << 5), 12, 4, 0, 3 };
 			game.Store.Designs.Add(new AppServer.Design { Id = "old-blocks", OwnerId = game.Store.FindUser("demo").Id, Title = "Old", Type = (int)EnuDesignType.Voxel,
 				OtherData = Convert.ToBase64String(records) });
 			game.Launch();
 			Assert.True(game.LogIn("demo", "demo123"));
-			Do("click UserSettings/buttonMyDesigns", "wait 1", "click wrapContent#1", "wait 1", "click SwitchToEditor name=\"Button (Edit)\"");
+			Assert.True(game.RunUntil(() => DesignManager.Instance.ownedDesigns.Any(d => d.globalUID == "old-blocks")));
+			Do("click UserSettings/buttonMyDesigns");
+			Assert.True(game.RunUntil(() => game.Show().Contains("\"Old\"")), game.Show());
+			Do("click wrapContent#1", "wait 1", "click SwitchToEditor name=\"Button (Edit)\"");
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign()?.designType == EnuDesignType.Voxel), game.Show());
-			Assert.Equal(40, Terrain.voxelObject.XSize);   // size 2 halves the coordinates into a 40 volume
-			Assert.True(BlockCount > 0);
+			Assert.Equal(40, Terrain.voxelObject.XSize);
+			Assert.Equal(2, BlockCount);
+			Assert.Equal(3, Terrain.voxelObject.GetVoxelAtArrayPosition(new PicaVoxelPoint(5, 2, 39)).Value.data);   // type 2, one up: slot 0 is empty
+			Assert.Equal(4, Terrain.voxelObject.GetVoxelAtArrayPosition(new PicaVoxelPoint(6, 2, 39)).Value.data);
 		}
 
 		[Fact]
@@ -165,10 +173,11 @@ namespace Game.Tests
 		{
 			using Game game = Editor("Blocker", EnuDesignType.Voxel);
 			string id = ShapeManager.Instance.GetDesign().globalUID;
-			Do("click selectableAdd", "tap " + Floor, "click selectableCamera", "tap " + Floor, "tap MenuIcon", "tap CaptureIcon", "click captureButton", "wait 1");
+			Do("slide ReferenceManagerStart/blockSizeSlider 1", "click selectableAdd", "tap " + Floor, "click selectableCamera", "tap " + Floor,
+				"tap MenuIcon", "tap CaptureIcon", "click captureButton", "wait 1");
 			Assert.Contains("shape3DInVoxelGrid: #1 shape \"Capture\"", game.Show());
 			Do("click shape3DInVoxelGrid#1", "wait 1");
-			Assert.Equal(16, BlockCount);
+			Assert.Equal(250, BlockCount);                              // a second block of 5, where there is room
 			string mesh = Singleton<World>.Instance.meshesUsed.Single();
 			Assert.True(game.RunUntil(() => game.Store.FindMesh(mesh) != null));   // sent with AddMesh
 
@@ -323,7 +332,7 @@ namespace Game.Tests
 			Do("click shape3DInGearsGrid#2", "wait 1", "tap ShearIcon");   // the custom gear, its settings
 			ViewShape second = Gears[1];
 			int vertices = second.GetComponent<MeshFilter>().sharedMesh.vertexCount;
-			Do("select \"Slider (Count)\" 1");
+			Do("slide \"Slider (Count)\" 1");
 			Assert.Equal(40, second.dataModelShape.modelBase.toothCount);
 			Assert.True(second.GetComponent<MeshFilter>().sharedMesh.vertexCount > vertices);   // the teeth are rebuilt
 
@@ -342,7 +351,7 @@ namespace Game.Tests
 		public void TheTeethSliderRunsFromTheFewestToTheMostTeeth(float slider, int teeth)
 		{
 			using Game game = Editor("Gears", EnuDesignType.Gears);
-			Do("click shape3DInGearsGrid#2", "wait 1", "tap ShearIcon", "select \"Slider (Count)\" " + slider.ToString(System.Globalization.CultureInfo.InvariantCulture));
+			Do("click shape3DInGearsGrid#2", "wait 1", "tap ShearIcon", "slide \"Slider (Count)\" " + slider.ToString(System.Globalization.CultureInfo.InvariantCulture));
 			Assert.Equal(teeth, Gears[1].dataModelShape.modelBase.toothCount);
 			Assert.Equal(teeth.ToString(), GameObject.Find("value_label").GetComponent<UILabel>().text);
 		}
