@@ -359,7 +359,7 @@ namespace Player
 			he.partGrid.transform.SetParent(he.partPanel.transform, false);
 			foreach (string slot in new[] { "Skin", "Hair", "Eye", "Nose", "Mouth", "Ear", "Beard", "Head", "Costume", "Back", "Hand", "Base", "Aura" })
 			{
-				UIButtonSelectable b = Child<UIButtonSelectable>(he.sortButtonParent.gameObject, slot);
+				UIButtonSelectable b = Child<UISprite>(he.sortButtonParent.gameObject, slot).gameObject.AddComponent<UIButtonSelectable>();
 				b.selectableButtonRoot = he.sortButtonParent;
 				EventDelegate.Add(b.onClickWhenSelecting, () => he.SlotSelected(slot));
 			}
