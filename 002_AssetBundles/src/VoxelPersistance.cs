@@ -36,9 +36,10 @@ public static class VoxelPersistance
 	public static PicaVoxelPoint BrushSize;
 	public static PicaVoxelBox BrushSourceBounds;
 
-	public static AnchorX BrushAnchorX = AnchorX.Left;
-	public static AnchorY BrushAnchorY = AnchorY.Bottom;
-	// The volume's z runs downwards (its floor is the last layer), so a held brush rests on the cell it is over.
+	// A held brush is centred on the cell it is over and, as the volume's z runs downwards (its
+	// floor is the last layer), rests on it; RaiseShape and ResetRaise aim at that point.
+	public static AnchorX BrushAnchorX = AnchorX.Center;
+	public static AnchorY BrushAnchorY = AnchorY.Center;
 	public static AnchorZ BrushAnchorZ = AnchorZ.Back;
 
 	public static Vector3 BrushRotation = Vector3.zero;

@@ -29,6 +29,9 @@ namespace Game.Tests
 		/// <summary>Logs demo in and opens a new design of the module the module selection names.</summary>
 		static Game Editor(string module, EnuDesignType type)
 		{
+			// The blocker's selection is static and outlives a test's engine world.
+			VoxelPersistance.BrushSourceBounds = null;
+			VoxelPersistance.Brush = null;
 			Game game = new Game();
 			game.Launch();
 			Assert.True(game.LogIn("demo", "demo123"));
@@ -77,10 +80,11 @@ namespace Game.Tests
 			Assert.InRange(kept, 1, 249);
 			Do("click selectableCamera", "tap " + Floor);
 			Assert.Equal(kept, Terrain._selectedPoints.Count);          // the connected blocks
-			int left = Terrain._selectedPoints.Min(p => p.X);
+			PicaVoxelPoint[] before = Terrain._selectedPoints.ToArray();
 			Do("drag " + Floor + " 30 0");                              // moved along the floor
 			Assert.Equal(kept, BlockCount);
-			Assert.NotEqual(left, Terrain._selectedPoints.Min(p => p.X));
+			Assert.Equal(before.Max(p => p.Z), Terrain._selectedPoints.Max(p => p.Z));
+			Assert.NotEqual(before.Min(p => p.X + 100 * p.Y), Terrain._selectedPoints.Min(p => p.X + 100 * p.Y));
 			Do("tap MenuIcon", "tap DuplicateIcon");
 			Assert.Equal(2 * kept, BlockCount);
 			Do("tap DeleteIcon");                                       // the copy, which is the selection
@@ -97,6 +101,20 @@ namespace Game.Tests
 			Reopen(game, EnuDesignType.Voxel);
 			Assert.Equal(made.Select(v => v.data), Blocks.Select(v => v.data));
 			Assert.Contains(kept + " blocks", game.Show());
+		}
+
+		[Fact]
+		public void ASelectionIsRaisedAndExtrudedSeenSideOn()
+		{
+			using Game game = Editor("Blocker", EnuDesignType.Voxel);
+			Do("slide ReferenceManagerStart/blockSizeSlider 1", "click selectableAdd", "tap " + Floor, "click selectableCamera", "tap " + Floor,
+				"drag 100 300 0 150");                                      // the view turned side-on shows the 3D handles
+			int bottom = Terrain._selectedPoints.Max(p => p.Z);
+			Do("drag RaiseIcon 0 40");                                  // up: z runs downwards
+			Assert.Equal(125, BlockCount);
+			Assert.True(Terrain._selectedPoints.Max(p => p.Z) < bottom);
+			Do("drag ExtrudeIcon 0 40");                                // taller
+			Assert.True(BlockCount > 125);
 		}
 
 		[Theory]
