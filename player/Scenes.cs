@@ -106,6 +106,9 @@ namespace Player
 			us.qualityPopupList.items.AddRange(new[] { "Fastest", "Simple", "Good", "Great", "Beautiful", "Fantastic", "Perfection" });
 			us.connectionIndicatorLabel.gameObject.AddComponent<TweenColor>();
 			EventDelegate.Add(us.buttonMyDesigns.onClickWhenSelecting, () => us.OnShowMyDesignsClicked());
+			EventDelegate.Add(us.buttonProfile.onClickWhenSelecting, us.OnShowProfileMasterPanelClicked);
+			EventDelegate.Add(us.buttonSettings.onClickWhenSelecting, us.OnShowSettingsClicked);
+			us.addChangePasswordButton.AddComponent<SL_NGUILabel>(); // its label's key says add or change
 			us.buttonProfilePointsSliderTop.foregroundWidget = Child<UISprite>(us.buttonProfilePointsSliderTop.gameObject, "foreground");
 			us.heroPictureRenderer.gameObject.AddComponent<MakeGrayscale>();
 			us.unlockCodeInput.gameObject.AddComponent<BoxCollider>(); // locked once a licence is applied
