@@ -109,6 +109,21 @@ namespace Player
 			EventDelegate.Add(us.buttonProfile.onClickWhenSelecting, us.OnShowProfileMasterPanelClicked);
 			EventDelegate.Add(us.buttonSettings.onClickWhenSelecting, us.OnShowSettingsClicked);
 			us.addChangePasswordButton.AddComponent<SL_NGUILabel>(); // its label's key says add or change
+			us.languageList.items.AddRange(new[] { "English (GB)", "English (US)", "Chinese (Simplified) (中文)", "Chinese (Traditional) (中文)", "Japanese (日本人)", "Korean (한국인)", "Persian (ف)" });
+			EventDelegate.Add(us.languageList.onChange, us.OnLanguageOptionChanged);
+			EventDelegate.Add(lr.languageListLogin.onChange, us.OnLanguageOptionChanged);
+			lr.languageListLogin.items.AddRange(us.languageList.items);
+			EventDelegate.Add(us.showTipButtonsCheckbox.onChange, us.OnShowTipsCheckboxChanged);
+			// The settings toggles: a click flips the toggle, then tells the settings, handing on the toggle's labels.
+			foreach ((UIToggle toggle, string handler, int labels) in new[] { (us.qualityToggle, "OnQualityToggleToggled", 4),
+				(us.subtractIntersectProcessingToggle, "OnSubtractIntersectProcessingToggled", 2), (us.measurementSystemToggle, "OnMeasurementsToggled", 2) })
+			{
+				EventDelegate click = new EventDelegate(us, handler);
+				for (int i = 0; i < labels; i++)
+					click.parameters[i].value = Child<UILabel>(toggle.gameObject, typeof(UserSettings).GetMethod(handler).GetParameters()[i].Name);
+				EventDelegate.Add(toggle.gameObject.AddComponent<UIButton>().onClick, click);
+			}
+			us.qualityToggle.transform.Find("message").gameObject.AddComponent<SL_NGUILabel>(); // the explanation shown under it
 			us.buttonProfilePointsSliderTop.foregroundWidget = Child<UISprite>(us.buttonProfilePointsSliderTop.gameObject, "foreground");
 			us.heroPictureRenderer.gameObject.AddComponent<MakeGrayscale>();
 			us.unlockCodeInput.gameObject.AddComponent<BoxCollider>(); // locked once a licence is applied
@@ -260,7 +275,8 @@ namespace Player
 
 		static void BuildEditor()
 		{
-			Scene s = new Scene(typeof(ShapeManager), typeof(ReferenceManagerEditor), typeof(World), typeof(PerfManager), typeof(ProductCreator), typeof(GearsManager));
+			Scene s = new Scene(typeof(ShapeManager), typeof(ReferenceManagerEditor), typeof(World), typeof(PerfManager), typeof(ProductCreator), typeof(GearsManager),
+				typeof(DimensionsManager));
 			s.Add<World>(typeof(ModifyTerrain));
 			// The selected shape's manipulation buttons are made from icon prefabs: a button with a background and an icon.
 			ShapeManager sm = s.Get<ShapeManager>();
@@ -274,6 +290,7 @@ namespace Player
 			s.Fill();
 			s.Drop<ShapeManager>(typeof(ShapeManager).GetFields().Where(f => f.Name.StartsWith("_") && f.FieldType == typeof(GameObject)).Select(f => f.Name).ToArray()); // made at run time
 			s.Get<ReferenceManagerEditor>().baseObject.AddComponent<MeshRenderer>();
+			EventDelegate.Add(UserSettings.Instance.qualityPopupList.onChange, s.Get<PerfManager>().QualityManuallyChanged); // the settings' quality list
 			s.Get<ModifyTerrain>().blockSizeIconSizes = new[] { new Vector2(16, 16), new Vector2(24, 24), new Vector2(32, 32), new Vector2(40, 40), new Vector2(48, 48) };
 			s.Wake();
 		}

@@ -50,5 +50,46 @@ namespace Game.Tests
 			Assert.Equal(sentName, demo.DisplayName);
 			Assert.Equal(sentDescription, demo.Description);
 		}
+			[Fact]
+		public void TheSettingsChangeLanguageQualityTogglesWindowAndExit()
+		{
+			using Game game = LoggedIn();
+			User demo = game.Store.FindUser("demo");
+			game.Click("UserSettings/buttonSettings");
+			game.Click("qualityToggle");
+			bool manual = PlayerPrefs.GetInt("ManualQuality") == 1;
+			game.Click("qualityToggle");
+			Assert.NotEqual(manual, PlayerPrefs.GetInt("ManualQuality") == 1);
+			Player.Commands.Select("qualityPopupList", "Great");
+			Assert.Equal(3, PlayerPrefs.GetInt("QualityLevel"));
+			int subtract = PlayerPrefs.GetInt("SubtractIntersectOnDownload", -1);
+			game.Click("subtractIntersectProcessingToggle");
+			Assert.NotEqual(subtract, PlayerPrefs.GetInt("SubtractIntersectOnDownload", -1));
+			game.Click("measurementSystemToggle");
+			Assert.Equal(PlayerPrefs.GetInt("imperialMeasurements") == 1, DimensionsManager.Instance.usingImperialSystem);
+			Assert.Equal(Settings.measurementSystemToggle.value ? "MetricLabel" : "ImperialLabel", Settings.setMeasurementLabel.text);
+			bool tips = PlayerPrefs.GetInt("ShowTips_" + demo.Id, 1) == 1;
+			game.Click("showTipButtonsCheckbox");
+			Assert.NotEqual(tips, PlayerPrefs.GetInt("ShowTips_" + demo.Id, 1) == 1);
+			bool full = Screen.fullScreen;
+			game.Click("MinMaxWindow");
+			Assert.NotEqual(full, Screen.fullScreen);
+			Player.Commands.Select("UserSettings/languageList", "Japanese (日本人)");
+			Assert.Equal("ja-JP", SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode);
+			Assert.True(game.RunUntil(() => demo.Language == "ja-JP"));
+			game.Click("ExitApplication");
+			Assert.True(EngineHost.QuitRequested);
+		}
+
+		[Fact]
+		public void ALanguagePickedBeforeLoggingInIsNotSentToTheServer()
+		{
+			using Game game = new Game();
+			game.Launch();
+			Player.Commands.Select("languageListLogin", "Korean (한국인)");
+			Assert.Equal("ko-KR", SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode);
+			Assert.True(game.LogIn("demo", "demo123"));
+			Assert.Equal("en-GB", game.Store.FindUser("demo").Language);
+		}
 	}
 }
