@@ -114,6 +114,12 @@ namespace Player
 			EventDelegate.Add(lr.languageListLogin.onChange, us.OnLanguageOptionChanged);
 			lr.languageListLogin.items.AddRange(us.languageList.items);
 			EventDelegate.Add(us.showTipButtonsCheckbox.onChange, us.OnShowTipsCheckboxChanged);
+			// The teachers' dashboard button (shown for teachers) asks whether to leave for the dashboard.
+			us.dashboardButton.SetActive(false);
+			Button(us.dashboardButton, us.OnDashboardButtonPresssed);
+			Button(Child<UIButton>(us.dashboardLeaveQuestion, "yesButton").gameObject, us.GoToTeachersDashboard);
+			Button(Child<UIButton>(us.dashboardLeaveQuestion, "noButton").gameObject, us.HideDashboardLeaveObject);
+			us.dashboardLeaveQuestion.SetActive(false);
 			// The settings toggles: a click flips the toggle, then tells the settings, handing on the toggle's labels.
 			foreach ((UIToggle toggle, string handler, int labels) in new[] { (us.qualityToggle, "OnQualityToggleToggled", 4),
 				(us.subtractIntersectProcessingToggle, "OnSubtractIntersectProcessingToggled", 2), (us.measurementSystemToggle, "OnMeasurementsToggled", 2) })

@@ -91,5 +91,28 @@ namespace Game.Tests
 			Assert.True(game.LogIn("demo", "demo123"));
 			Assert.Equal("en-GB", game.Store.FindUser("demo").Language);
 		}
+			[Fact]
+		public void ATeacherOpensTheDashboardWithTheSessionsTokenAndTheWebsite()
+		{
+			using Game game = LoggedIn("teacher", "teacher123");
+			game.Click("UserSettings/dashboardButton");
+			game.Click("dashboardLeaveQuestion/noButton");
+			Assert.Empty(EngineHost.OpenedUrls);
+			game.Click("UserSettings/dashboardButton");
+			game.Click("dashboardLeaveQuestion/yesButton");
+			Assert.Equal("https://www.portal.example/dashboard?token=" + SocialManager.Instance.m_sClientSessionToken, EngineHost.OpenedUrls.Single());
+			Assert.False(Settings.dashboardLeaveQuestion.activeSelf);
+			game.Click("OpenWebsite");
+			Assert.Equal("http://" + Player.Scenes.ServerAddress, EngineHost.OpenedUrls.Last());
+		}
+
+		[Theory]
+		[InlineData("teacher", "teacher123", true)]
+		[InlineData("demo", "demo123", false)]
+		public void TheDashboardButtonShowsOnlyForTeachers(string user, string password, bool shown)
+		{
+			using Game game = LoggedIn(user, password);
+			Assert.Equal(shown, Settings.dashboardButton.activeSelf);
+		}
 	}
 }
