@@ -46,6 +46,12 @@ namespace Player
 			sm.protocol = "http://";
 			sm.appServerAddressLive = sm.appServerAddressDebug = sm.appServerAddressFallback = ServerAddress;
 			sm.webServerAddress = sm.webServerAddressFallback = "http://" + ServerAddress;
+			// Worker mode: PRODUCT_CREATOR names what the worker makes (Avatar = covers, STLFile, BabylonScene, ImportedMesh).
+			if (Enum.TryParse(Environment.GetEnvironmentVariable("PRODUCT_CREATOR"), out EnuProductType product))
+			{
+				sm.isImageMaker = true;
+				sm.productCreatorType = product;
+			}
 			sm.versionLabel = Child<UILabel>(sm.gameObject, "versionLabel");
 			sm.versionLabel.text = "1.0.0";
 			LoginRegistationManagerNew lr = s.Get<LoginRegistationManagerNew>();

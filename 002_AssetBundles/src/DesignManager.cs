@@ -2888,15 +2888,13 @@ public class DesignManager : MonoBehaviour
 
     public void HideColourPicker()
     {
-        EnuDesignType activeDesignType = ShapeManager.Instance.GetDesign().designType;
+        EnuDesignType activeDesignType = (ShapeManager.Instance.GetDesign() != null)? ShapeManager.Instance.GetDesign().designType: EnuDesignType.NoModule;
 
         if(ReferenceManagerStart.Instance.shaperCustomColorPickerPanel)
         {
             ReferenceManagerStart.Instance.shaperCustomColorPickerPanel.gameObject.SetActive(false);
         }
 
-        // activeDesignType on the line above is read without a null check, while this one has a
-        // fallback of NoModule.
         EnuDesignType activeDesignType2 = (ShapeManager.Instance.GetDesign() != null)? ShapeManager.Instance.GetDesign().designType: EnuDesignType.NoModule;
         if(currentModule != EnuDesignType.Competition && activeDesignType2 != EnuDesignType.Doodler && activeDesignType2 != EnuDesignType.Hero && activeDesignType2 != EnuDesignType.Avatar)
         {

@@ -114,5 +114,49 @@ namespace Game.Tests
 			using Game game = LoggedIn(user, password);
 			Assert.Equal(shown, Settings.dashboardButton.activeSelf);
 		}
+			/// <summary>demo makes a design with a cube and leaves the editor: the app server saves it and queues its jobs.</summary>
+		static Design MakeDesign(Game game)
+		{
+			Assert.True(game.LogIn("demo", "demo123"));
+			game.Click("SwitchToEditor", "Button (Create)");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
+			game.Click("categoryButton");
+			game.Click("ShapePanelManager/categoryButtonGrid#3");
+			Assert.True(game.RunUntil(() => Player.Commands.Find("shape3DInShapePanelGrid#1") != null));
+			game.Click("shape3DInShapePanelGrid#1");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.dataShapes.Count == 1));
+			foreach (KeyCode key in new[] { KeyCode.Escape, KeyCode.Escape })
+			{
+				EngineHost.TapKey(key);
+				game.RunUntil(() => false, 0.2f);
+			}
+			Assert.True(game.RunUntil(() => game.Store.Designs.Any(d => d.OwnerId == 1 && d.Data != "")));
+			return game.Store.Designs.Single(d => d.OwnerId == 1);
+		}
+
+		/// <summary>The player started again in worker mode (PRODUCT_CREATOR) against the same app server.</summary>
+		static void StartWorker(Game game, string product)
+		{
+			EngineHost.Reset();
+			EngineHost.PersistentDataPath = game.DataPath + "-worker";
+			Player.Scenes.Register(Player.Scenes.ServerAddress);
+			System.Environment.SetEnvironmentVariable("PRODUCT_CREATOR", product);
+			try { Application.LoadLevel(Player.Scenes.First); game.RunUntil(() => ProductCreator.Instance != null); }
+			finally { System.Environment.SetEnvironmentVariable("PRODUCT_CREATOR", null); }
+		}
+
+		[Fact]
+		public void TheWorkerRendersTheCoverOfASavedDesign()
+		{
+			using Game game = new Game();
+			game.Launch();
+			Design design = MakeDesign(game);
+			WorkItem render = game.Store.Queue.Single(w => w.Kind == "render" && w.DesignId == design.Id);
+			Assert.Equal("pending", render.State);
+			StartWorker(game, "Avatar");
+			Assert.True(game.RunUntil(() => render.State == "done", 20f), render.State);
+			Assert.True(design.HasCover);
+			Assert.NotEmpty(game.Store.Files["covers/" + design.Id + ".jpg"]);
+		}
 	}
 }
