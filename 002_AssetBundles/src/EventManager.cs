@@ -2296,7 +2296,7 @@ public class EventManager : MonoBehaviour
                     myProcess.StartInfo.WindowStyle =
                         ProcessWindowStyle.Normal;
                     myProcess.StartInfo.UseShellExecute = false;
-                    myProcess.StartInfo.FileName = "\"" + Environment.GetEnvironmentVariable("BlenderExe") + "\"";
+                    myProcess.StartInfo.FileName = Environment.GetEnvironmentVariable("BlenderExe");
                     if (ProductCreator.meshTester)
                     {
                         myProcess.StartInfo.Arguments = "--background --python MeshTest.py -- " + p + " " + name;

@@ -138,7 +138,7 @@ namespace Game.Tests
 		static void StartWorker(Game game, string product)
 		{
 			EngineHost.Reset();
-			EngineHost.PersistentDataPath = game.DataPath + "-worker";
+			EngineHost.PersistentDataPath = System.IO.Path.Combine(game.DataPath, "worker");
 			Player.Scenes.Register(Player.Scenes.ServerAddress);
 			System.Environment.SetEnvironmentVariable("PRODUCT_CREATOR", product);
 			try { Application.LoadLevel(Player.Scenes.First); game.RunUntil(() => ProductCreator.Instance != null); }
@@ -157,6 +157,35 @@ namespace Game.Tests
 			Assert.True(game.RunUntil(() => render.State == "done", 20f), render.State);
 			Assert.True(design.HasCover);
 			Assert.NotEmpty(game.Store.Files["covers/" + design.Id + ".jpg"]);
+		}
+			[Fact]
+		public void TheWorkerExportsAnStlMergedByTheOutsideTool()
+		{
+			using Game game = new Game();
+			game.Launch();
+			Design design = MakeDesign(game);
+			WorkItem export = new WorkItem { Id = "export-1", Kind = "export", DesignId = design.Id, UserId = 1, Email = "demo@example.org" };
+			game.Store.Queue.Add(export);
+			// The merging tool: a script of the tests' own that joins the added parts into the named file.
+			string tool = System.IO.Path.Combine(game.DataPath, "merge.sh");
+			System.IO.Directory.CreateDirectory(game.DataPath);
+			System.IO.File.WriteAllText(tool, "#!/bin/sh\ncd \"$5\" && cat add_*.stl > \"$6\"\n");
+			System.IO.File.SetUnixFileMode(tool, System.IO.UnixFileMode.UserRead | System.IO.UnixFileMode.UserWrite | System.IO.UnixFileMode.UserExecute);
+			System.Environment.SetEnvironmentVariable("BlenderExe", tool);
+			System.Environment.SetEnvironmentVariable("BlenderScripts", game.DataPath);
+			try
+			{
+				StartWorker(game, "STLFile");
+				Assert.True(game.RunUntil(() => export.State == "done", 20f), export.State);
+			}
+			finally
+			{
+				System.Environment.SetEnvironmentVariable("BlenderExe", null);
+				System.Environment.SetEnvironmentVariable("BlenderScripts", null);
+			}
+			byte[] stl = game.Store.Files[Store.StlPath(design.Id)];
+			Assert.Equal(84 + 12 * 50, stl.Length); // one cube: 12 triangles
+			Assert.Contains(game.Store.Outbox, m => m.Kind == "stl_export" && m.To == "demo@example.org");
 		}
 	}
 }
