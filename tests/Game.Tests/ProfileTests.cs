@@ -187,5 +187,17 @@ namespace Game.Tests
 			Assert.Equal(84 + 12 * 50, stl.Length); // one cube: 12 triangles
 			Assert.Contains(game.Store.Outbox, m => m.Kind == "stl_export" && m.To == "demo@example.org");
 		}
+			[Fact]
+		public void TheWorkerBuildsTheWeb3DSceneOfASharedDesign()
+		{
+			using Game game = new Game();
+			game.Launch();
+			Design design = MakeDesign(game);
+			WorkItem babylon = new WorkItem { Id = "babylon-1", Kind = "babylon", DesignId = design.Id, UserId = 1 };
+			game.Store.Queue.Add(babylon);
+			StartWorker(game, "BabylonScene");
+			Assert.True(game.RunUntil(() => babylon.State == "done", 20f), babylon.State);
+			Assert.Contains("\"meshes\"", System.Text.Encoding.UTF8.GetString(game.Store.Files["babylon/" + design.Id + "/scene.babylon"]));
+		}
 	}
 }
