@@ -347,9 +347,9 @@ public class ProductCreator : MonoBehaviour
         }
 		if (www.error == null)
 		{
-			string path = MakerAssets.PATH_IMPORT + _currentMeshToImport.id + "\\";
+			string path = MakerAssets.PATH_IMPORT + _currentMeshToImport.id + Path.DirectorySeparatorChar;
 			// Rejects file names that would resolve outside the job's folder, for example names
-			// containing "..\".
+			// containing "../".
 			if (!IsInsideFolder(path, _currentMeshToImport.filename))
 			{
 				UnityEngine.Debug.Log("stl file name " + _currentMeshToImport.filename + " does not resolve inside " + path);
@@ -569,7 +569,7 @@ public class ProductCreator : MonoBehaviour
 
 			process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
 			process.StartInfo.UseShellExecute = false;
-            process.StartInfo.FileName = "\"" + System.Environment.GetEnvironmentVariable("BlenderExe") + "\"";
+            process.StartInfo.FileName = System.Environment.GetEnvironmentVariable("BlenderExe");
             // Double quotes are removed from the file name so it cannot end the quoted argument
             // early.
             process.StartInfo.Arguments = @"--background --python mesh_import.py -- " + _path_import + " \"" + _currentMeshToImport.filename.Replace("\"", string.Empty) + "\"";

@@ -134,15 +134,29 @@ namespace Game.Tests
 			return game.Store.Designs.Single(d => d.OwnerId == 1);
 		}
 
-		/// <summary>The player started again in worker mode (PRODUCT_CREATOR) against the same app server.</summary>
-		static void StartWorker(Game game, string product)
+		/// <summary>The player started again in worker mode (PRODUCT_CREATOR) against the same app server; the outside
+		/// 3D tool (BlenderExe) is a script of the test's own whose arguments are as the tool gets them ($5 folder, $6 file).</summary>
+		static Environ StartWorker(Game game, string product, string tool = "")
 		{
 			EngineHost.Reset();
 			EngineHost.PersistentDataPath = System.IO.Path.Combine(game.DataPath, "worker");
 			Player.Scenes.Register(Player.Scenes.ServerAddress);
-			System.Environment.SetEnvironmentVariable("PRODUCT_CREATOR", product);
-			try { Application.LoadLevel(Player.Scenes.First); game.RunUntil(() => ProductCreator.Instance != null); }
-			finally { System.Environment.SetEnvironmentVariable("PRODUCT_CREATOR", null); }
+			System.IO.Directory.CreateDirectory(game.DataPath);
+			string script = System.IO.Path.Combine(game.DataPath, "tool.sh");
+			System.IO.File.WriteAllText(script, "#!/bin/sh\n" + tool + "\n");
+			System.IO.File.SetUnixFileMode(script, System.IO.UnixFileMode.UserRead | System.IO.UnixFileMode.UserExecute);
+			(string, string)[] settings = { ("PRODUCT_CREATOR", product), ("BlenderExe", script), ("BlenderScripts", game.DataPath) };
+			Environ set = new Environ(settings);
+			Application.LoadLevel(Player.Scenes.First);
+			return set;
+		}
+
+		/// <summary>Environment settings, cleared again at the end of the test.</summary>
+		sealed class Environ : System.IDisposable
+		{
+			readonly (string Name, string Value)[] all;
+			public Environ((string, string)[] settings) { all = settings; foreach (var s in all) System.Environment.SetEnvironmentVariable(s.Name, s.Value); }
+			public void Dispose() { foreach (var s in all) System.Environment.SetEnvironmentVariable(s.Name, null); }
 		}
 
 		[Fact]
@@ -153,7 +167,7 @@ namespace Game.Tests
 			Design design = MakeDesign(game);
 			WorkItem render = game.Store.Queue.Single(w => w.Kind == "render" && w.DesignId == design.Id);
 			Assert.Equal("pending", render.State);
-			StartWorker(game, "Avatar");
+			using Environ worker = StartWorker(game, "Avatar");
 			Assert.True(game.RunUntil(() => render.State == "done", 20f), render.State);
 			Assert.True(design.HasCover);
 			Assert.NotEmpty(game.Store.Files["covers/" + design.Id + ".jpg"]);
@@ -167,22 +181,8 @@ namespace Game.Tests
 			WorkItem export = new WorkItem { Id = "export-1", Kind = "export", DesignId = design.Id, UserId = 1, Email = "demo@example.org" };
 			game.Store.Queue.Add(export);
 			// The merging tool: a script of the tests' own that joins the added parts into the named file.
-			string tool = System.IO.Path.Combine(game.DataPath, "merge.sh");
-			System.IO.Directory.CreateDirectory(game.DataPath);
-			System.IO.File.WriteAllText(tool, "#!/bin/sh\ncd \"$5\" && cat add_*.stl > \"$6\"\n");
-			System.IO.File.SetUnixFileMode(tool, System.IO.UnixFileMode.UserRead | System.IO.UnixFileMode.UserWrite | System.IO.UnixFileMode.UserExecute);
-			System.Environment.SetEnvironmentVariable("BlenderExe", tool);
-			System.Environment.SetEnvironmentVariable("BlenderScripts", game.DataPath);
-			try
-			{
-				StartWorker(game, "STLFile");
-				Assert.True(game.RunUntil(() => export.State == "done", 20f), export.State);
-			}
-			finally
-			{
-				System.Environment.SetEnvironmentVariable("BlenderExe", null);
-				System.Environment.SetEnvironmentVariable("BlenderScripts", null);
-			}
+			using Environ worker = StartWorker(game, "STLFile", "cd \"$5\" && cat add_*.stl > \"$6\"");
+			Assert.True(game.RunUntil(() => export.State == "done", 20f), export.State);
 			byte[] stl = game.Store.Files[Store.StlPath(design.Id)];
 			Assert.Equal(84 + 12 * 50, stl.Length); // one cube: 12 triangles
 			Assert.Contains(game.Store.Outbox, m => m.Kind == "stl_export" && m.To == "demo@example.org");
@@ -195,9 +195,39 @@ namespace Game.Tests
 			Design design = MakeDesign(game);
 			WorkItem babylon = new WorkItem { Id = "babylon-1", Kind = "babylon", DesignId = design.Id, UserId = 1 };
 			game.Store.Queue.Add(babylon);
-			StartWorker(game, "BabylonScene");
+			using Environ worker = StartWorker(game, "BabylonScene");
 			Assert.True(game.RunUntil(() => babylon.State == "done", 20f), babylon.State);
 			Assert.Contains("\"meshes\"", System.Text.Encoding.UTF8.GetString(game.Store.Files["babylon/" + design.Id + "/scene.babylon"]));
+		}
+			[Theory]
+		[InlineData("mkdir -p \"$5/modified\" && cp \"$5/$6\" \"$5/modified/$6\"", "done")]
+		[InlineData("mkdir -p \"$5/modified\" && echo 'Not a closed shape' > \"$5/modified/failure.txt\"", "pending")]
+		public void TheWorkerImportsAnUploadedStlOrTellsTheUserWhyNot(string tool, string state)
+		{
+			using Game game = new Game();
+			// A tetrahedron as binary STL: header, count, then per triangle a normal, three corners and two spare bytes.
+			float[][] v = { new[] { 0f, 0f, 0f }, new[] { 10f, 0f, 0f }, new[] { 0f, 10f, 0f }, new[] { 0f, 0f, 10f } };
+			int[][] faces = { new[] { 0, 2, 1 }, new[] { 0, 1, 3 }, new[] { 0, 3, 2 }, new[] { 1, 2, 3 } };
+			var stl = new System.IO.MemoryStream();
+			var w = new System.IO.BinaryWriter(stl);
+			w.Write(new byte[80]);
+			w.Write(faces.Length);
+			foreach (int[] f in faces)
+			{
+				w.Write(new byte[12]);
+				foreach (int i in f) foreach (float c in v[i]) w.Write(c);
+				w.Write((short)0);
+			}
+			WorkItem import = new WorkItem { Id = "900", Kind = "import", UserId = 1, FileName = "tetra.stl" };
+			game.Store.Queue.Add(import);
+			game.Store.Files["stl/import/900/tetra.stl"] = stl.ToArray();
+			int meshes = game.Store.Meshes.Count;
+			using Environ worker = StartWorker(game, "ImportedMesh", tool);
+			Assert.True(game.RunUntil(() => import.State == state && import.Attempts > 0 && (state == "pending" || game.Store.Meshes.Count > meshes), 20f), import.State);
+			if (state == "done")
+				Assert.Equal(1, game.Store.Meshes.Last().OwnerId);
+			else
+				Assert.True(game.RunUntil(() => game.Store.Notifications.Any(n => n.UserId == 1 && n.Text == "NotificationFailedToImport")), "no notification");
 		}
 	}
 }
