@@ -229,5 +229,23 @@ namespace Game.Tests
 			else
 				Assert.True(game.RunUntil(() => game.Store.Notifications.Any(n => n.UserId == 1 && n.Text == "NotificationFailedToImport")), "no notification");
 		}
+			[Theory]
+		[InlineData("dee@example.com", "dee@example.com", false)]
+		[InlineData("not an address", "demo@example.org", true)]
+		public void AnEmailIsSavedOnLeavingTheSettingsOnlyWhenWellFormed(string typed, string stored, bool refused)
+		{
+			using Game game = LoggedIn();
+			game.Click("SwitchToEditor", "Button (Create)");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
+			EngineHost.TapKey(KeyCode.Escape);
+			Assert.True(game.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+			game.Click("UserSettings/buttonProfile");
+			game.Click("UserSettings/buttonSettings");
+			game.Type("emailInput", typed);
+			EngineHost.TapKey(KeyCode.Escape);
+			game.RunUntil(() => false, 1.5f);
+			Assert.Equal(stored, game.Store.FindUser("demo").Email);
+			Assert.Equal(refused, game.Show().Contains(SmartLocalization.LanguageManager.Instance.GetTextValue("PopupContent65")));
+		}
 	}
 }
