@@ -26,7 +26,16 @@ namespace Player
 			EngineHost.RegisterScene(Start, BuildStart);
 			EngineHost.RegisterScene(Editor, BuildEditor);
 			// The 3D text tool's font store, loaded from an asset bundle.
-			foreach (string name in new[] { "TTFTextFontStore", "TTFTextFontStoreChinese" }) EngineHost.RegisterScene(name, () => new Scene(typeof(TTFTextFontStore)).Wake());
+			foreach (string name in new[] { "TTFTextFontStore", "TTFTextFontStoreChinese" }) EngineHost.RegisterScene(name, () => FontStore(name));
+		}
+
+		/// <summary>The font store scene: its fonts are the ones its bundle (shipped under StreamingAssets) names, one a line.</summary>
+		static void FontStore(string name)
+		{
+			Scene s = new Scene(typeof(TTFTextFontStore));
+			string bundle = Path.Combine(Application.streamingAssetsPath, "AssetBundles", name == "TTFTextFontStore" ? "scene_font_store" : "scene_font_store_chinese");
+			if (File.Exists(bundle)) s.Get<TTFTextFontStore>().embeddedFonts.AddRange(File.ReadAllLines(bundle).Select(f => new TTFTextFontStoreFont { fontid = f }));
+			s.Wake();
 		}
 
 		/// <summary>Loads the first scene and runs frames until the login screen shows (or an auto-login is done).</summary>
@@ -64,6 +73,7 @@ namespace Player
 			rs.loginScreenCamera = Child<Camera>(rs.gameObject, "loginScreenCamera");
 			rs.meshCreator = Child<Transform>(rs.gameObject, "meshCreator").gameObject; // the 2D shape drawer, shown by the shape editor
 			rs.meshCreator.SetActive(false);
+			rs.meshCreator.transform.localScale = Vector3.one * 5f; // its drawing area spans the canvas's middle
 			EngineHost.FillSceneReferences(Child<RuntimeEditor>(rs.meshCreator, "runtimeEditor"));
 			lr.loginStep1 = new GameObject("loginStep1");
 			lr.loginStep1.transform.SetParent(rs.loginScreenCamera.transform, false);
@@ -114,9 +124,11 @@ namespace Player
 			s.Drop<LoginRegistationManagerNew>("popupCreateStudent", "popupPasswordAsk"); // set while open
 			s.Drop<UserSettings>("popupPassword"); // set while open
 			Hide(s.Get<Competition>().zonePanel);
-			foreach (Type t in new[] { typeof(CameraOrbit), typeof(UIViewport), typeof(UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration),
+			foreach (Type t in new[] { typeof(CameraOrbit), typeof(TweenTransform), typeof(UIViewport), typeof(UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration),
 				typeof(UnityStandardAssets.ImageEffects.BloomOptimized), typeof(UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion) })
 				rs.editorShapesCamera.gameObject.AddComponent(t);
+			rs.editorShapesCamera.transform.rotation = Quaternion.Euler(330f, 0f, 0f); // the shaper's view: tilted 60 degrees down onto the base (CameraOrbit reads x - 270)
+			rs.editorShapesCamera.GetComponent<CameraOrbit>().distance = 150f; // within its zoom range (85-200 mm)
 			UserSettings us = s.Get<UserSettings>();
 			us.internalCategories = new[] { "_drawn", "_imported" };
 			us.internalCategoriesVoxel = new[] { "_mine", "_community" };
@@ -233,7 +245,7 @@ namespace Player
 			Scene s = new Scene(typeof(ReferenceManagerStart), typeof(DesignManager), typeof(SelectedGalleryItem), typeof(Search),
 				typeof(DesktopInputManager), typeof(MeshImporter), typeof(ShapeCapture), typeof(GetSnapShot), typeof(LevelUpStinger), typeof(ShapeExplorer), typeof(ChallengeManager), typeof(ShapeEditor),
 				typeof(PopulateAssets), typeof(ShapePanelManager), typeof(VoxelPanelManager), typeof(TextPanelState),
-				typeof(HelpManager), typeof(HeroEditor));
+				typeof(HelpManager), typeof(HeroEditor), typeof(CompleteStepsHandler));
 			ReferenceManagerStart rm = s.Get<ReferenceManagerStart>();
 			Color[] colours = { Color.red, new Color(1f, 0.5f, 0f), Color.yellow, Color.green, Color.cyan, Color.blue, Color.magenta, Color.white };
 			GameObject palette = Child<Transform>(rm.gameObject, "palette").gameObject;
@@ -246,6 +258,12 @@ namespace Player
 				return p;
 			}).ToArray();
 			rm.categoryButtonPrefab = Prefab("Prefabs/CategoryButton", typeof(CategoryButton));
+			// The text tool: its panel (first child, shown while a text is selected), the 3D text maker, the input the text is typed in.
+			TextPanelState tp = s.Get<TextPanelState>();
+			GameObject textPanel = Child<UIPanel>(tp.gameObject, "textPanel").gameObject;
+			tp.text3d = Child<TTFText>(tp.gameObject, "text3d").gameObject;
+			tp.inputField = Child<UnityEngine.UI.InputField>(textPanel, "inputField");
+			tp.gameObject.AddComponent<TextChanged>();
 			ShapePanelManager sp = s.Get<ShapePanelManager>();
 			sp.categoryButton = Child<UIButton>(sp.gameObject, "categoryButton").gameObject; // opens the shaper drawer's categories
 			EventDelegate.Add(sp.categoryButton.GetComponent<UIButton>().onClick, sp.CategoryButtonPressed);
@@ -278,6 +296,17 @@ namespace Player
 			se.blockerInternalPackDatas = Packs("_mine", "_community");
 			se.heroInternalPackDatas = Packs("_hero");
 			s.Fill();
+			EventDelegate.Add(dm.endGroupButton.onClick, dm.EndGrouping); // shown while grouping
+			Child<UISlider>(rm.bendShapePanel, "bendAmountSlider"); // the bend panel's angle
+			ShapeCapture sc = s.Get<ShapeCapture>();
+			EventDelegate.Add(Child<UIButton>(sc.rootPanel, "captureButton").onClick, sc.Capture); // the capture step's buttons
+			EventDelegate.Add(Child<UIButton>(sc.rootPanel, "skipCaptureButton").onClick, () => sc.Cancel(true));
+			EventDelegate.Add(tp.fontPopupEx.onChange, tp.OnFontChange);
+			EventDelegate.Add(Child<UIButton>(dm.UIPanel3D, "textButton").onClick, tp.StartWritingNewText); // the shaper's "add text" button
+			rm.colorPicker.tag = "ColorPicker"; // the shaper's main picker (the eye dropper's); its material sliders:
+			EventDelegate.Add(rm.sliderMetallic.onChange, rm.colorPicker.OnMetallicChange);
+			EventDelegate.Add(rm.sliderSmoothness.onChange, rm.colorPicker.OnSmoothnessChange);
+			EventDelegate.Add(rm.sliderNormalStrength.onChange, rm.colorPicker.OnNormalStrengthChange);
 			s.Drop<ReferenceManagerStart>("currentColor"); // set when a palette colour is picked
 			s.Drop<DesignManager>("selectedGalleryItem"); // set when a design card is picked
 			s.Drop<SelectedGalleryItem>("dynamicCommentObj"); // set while a comment is written
@@ -294,20 +323,21 @@ namespace Player
 			sp.categoryButtonGrid.transform.SetParent(sp.categoryRootPanel.transform, false);
 			Hide(rm.zonePanel, rm.entryPanel, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
 				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<HelpManager>().currentMoviePanel,
-				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler);
+				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler,
+				s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, s.Get<LevelUpStinger>().rootObject, dm.endGroupButton.gameObject, rm.bendShapePanel);
 			s.Wake();
 		}
 
 		static void BuildEditor()
 		{
-			Scene s = new Scene(typeof(ShapeManager), typeof(ReferenceManagerEditor), typeof(World), typeof(PerfManager), typeof(ProductCreator), typeof(GearsManager),
-				typeof(DimensionsManager));
+			Scene s = new Scene(typeof(ShapeManager), typeof(ReferenceManagerEditor), typeof(World), typeof(PerfManager), typeof(ProductCreator), typeof(GearsManager), typeof(Controller), typeof(DimensionsManager));
 			s.Add<World>(typeof(ModifyTerrain));
 			// The selected shape's manipulation buttons are made from icon prefabs: a button with a background and an icon.
 			ShapeManager sm = s.Get<ShapeManager>();
 			foreach (FieldInfo f in typeof(ShapeManager).GetFields().Where(f => f.Name.EndsWith("Icon") && f.Name != "saveIcon" && f.FieldType == typeof(GameObject)))
 			{
 				GameObject icon = Prefab("Prefabs/" + f.Name, typeof(UIButtonSelectable), typeof(BoxCollider));
+				icon.GetComponent<BoxCollider>().size = new Vector3(45f, 45f, 1f);
 				Child<UISprite>(icon, "Background");
 				Child<UISprite>(icon, "Icon");
 				f.SetValue(sm, icon);
@@ -316,6 +346,17 @@ namespace Player
 			s.Drop<ShapeManager>(typeof(ShapeManager).GetFields().Where(f => f.Name.StartsWith("_") && f.FieldType == typeof(GameObject)).Select(f => f.Name).ToArray()); // made at run time
 			s.Get<ReferenceManagerEditor>().baseObject.AddComponent<MeshRenderer>();
 			EventDelegate.Add(UserSettings.Instance.qualityPopupList.onChange, s.Get<PerfManager>().QualityManuallyChanged); // the settings' quality list
+			s.Drop<ShapeManager>("wheelsColorPicker", "trucksColorPicker"); // the deck variant's (the first scene's, set on Awake)
+			sm.layersGrid.AddComponent<UIGrid>(); // the layer list (its buttons are the other variant's)
+			// The canvas's background: the plane z = 0 that shapes stand on, picked on the shapes' layer.
+			BoxCollider ground = Child<BoxCollider>(s.Get<ReferenceManagerEditor>().gameObject, "background");
+			ground.gameObject.layer = LayerMask.NameToLayer("Shapes");
+			ground.gameObject.tag = "BackGround";
+			ground.center = new Vector3(0f, 0f, 0.5f);
+			ground.size = new Vector3(2000f, 2000f, 1f);
+			// The handles' panel: raycast by the editor on its layer; its scale makes a 45-unit icon 6.75 units on the canvas (ShapeManager sizes them so).
+			sm.panelManipulationControl.layer = LayerMask.NameToLayer("ManipulationControls");
+			sm.panelManipulationControl.transform.localScale = Vector3.one * 0.15f;
 			s.Get<ModifyTerrain>().blockSizeIconSizes = new[] { new Vector2(16, 16), new Vector2(24, 24), new Vector2(32, 32), new Vector2(40, 40), new Vector2(48, 48) };
 			s.Wake();
 		}
@@ -448,6 +489,20 @@ namespace Player
 			public string message;
 
 			void OnClick() => SendMessageUpwards(message, SendMessageOptions.DontRequireReceiver);
+		}
+
+		/// <summary>What the text panel's input field is wired to in the scene: a changed text goes to OnTextChanged.</summary>
+		public sealed class TextChanged : MonoBehaviour
+		{
+			string last = "";
+
+			void Update()
+			{
+				TextPanelState tp = GetComponent<TextPanelState>();
+				if (tp.inputField.text == last) return;
+				last = tp.inputField.text;
+				tp.OnTextChanged();
+			}
 		}
 
 		/// <summary>A colour-picker image: a spread of colours.</summary>
