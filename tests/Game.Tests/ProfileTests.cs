@@ -200,9 +200,9 @@ namespace Game.Tests
 			Assert.Contains("\"meshes\"", System.Text.Encoding.UTF8.GetString(game.Store.Files["babylon/" + design.Id + "/scene.babylon"]));
 		}
 			[Theory]
-		[InlineData("mkdir -p \"$5/modified\" && cp \"$5/$6\" \"$5/modified/$6\"", "done")]
-		[InlineData("mkdir -p \"$5/modified\" && echo 'Not a closed shape' > \"$5/modified/failure.txt\"", "pending")]
-		public void TheWorkerImportsAnUploadedStlOrTellsTheUserWhyNot(string tool, string state)
+		[InlineData("mkdir -p \"$5/modified\" && cp \"$5/$6\" \"$5/modified/$6\"", true)]
+		[InlineData("mkdir -p \"$5/modified\" && echo 'Not a closed shape' > \"$5/modified/failure.txt\"", false)]
+		public void TheWorkerImportsAnUploadedStlOrTellsTheUserWhyNot(string tool, bool imported)
 		{
 			using Game game = new Game();
 			// A tetrahedron as binary STL: header, count, then per triangle a normal, three corners and two spare bytes.
@@ -223,11 +223,18 @@ namespace Game.Tests
 			game.Store.Files["stl/import/900/tetra.stl"] = stl.ToArray();
 			int meshes = game.Store.Meshes.Count;
 			using Environ worker = StartWorker(game, "ImportedMesh", tool);
-			Assert.True(game.RunUntil(() => import.State == state && import.Attempts > 0 && (state == "pending" || game.Store.Meshes.Count > meshes), 20f), import.State);
-			if (state == "done")
+			if (imported)
+			{
+				Assert.True(game.RunUntil(() => import.State == "done", 20f), import.State);
 				Assert.Equal(1, game.Store.Meshes.Last().OwnerId);
+			}
 			else
-				Assert.True(game.RunUntil(() => game.Store.Notifications.Any(n => n.UserId == 1 && n.Text == "NotificationFailedToImport")), "no notification");
+			{
+				// The user is told why; the request goes back to the queue (tried again until its attempts are used up).
+				Assert.True(game.RunUntil(() => game.Store.Notifications.Any(n => n.UserId == 1 && n.Text == "NotificationFailedToImport" && n.Message == "Not a closed shape"), 20f));
+				Assert.NotEqual("done", import.State);
+				Assert.Equal(meshes, game.Store.Meshes.Count);
+			}
 		}
 			[Theory]
 		[InlineData("dee@example.com", "dee@example.com", false)]
