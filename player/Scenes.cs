@@ -70,7 +70,14 @@ namespace Player
 			foreach (string f in new[] { "sendSTLPrefab", "sendSTLGearsPrefab", "reportDesignPrefab", "proxyDetailsPopupPrefab", "popupSchoolDetailsPrefab", "popupFeedbackPrefab" })
 				Set(pm, f, Popup(Prefab(PopupName(f), typeof(UIPanel), typeof(TextInputPopup))));
 			pm.moduleSelectionPrefab = Prefab("Popups/ModuleSelection"); // its popup sits on a child
-			Popup(Child<SimplePopup>(pm.moduleSelectionPrefab, "ModuleSelection").gameObject);
+			GameObject modules = Child<UniflowGallery>(Popup(Child<SimplePopup>(pm.moduleSelectionPrefab, "ModuleSelection").gameObject), "modules").gameObject;
+			foreach ((string name, EnuDesignType type) in new[] { ("Shaper", EnuDesignType.Shaper), ("Blocker", EnuDesignType.Voxel), ("Doodler", EnuDesignType.Doodler),
+				("Character", EnuDesignType.Avatar), ("Toy Designer", EnuDesignType.ToyDesigner), ("Gears", EnuDesignType.Gears) })
+			{
+				ModuleButton button = Child<ModuleButton>(modules, name);
+				button.module = type;
+				Child<UILabel>(button.gameObject, "Label").text = name;
+			}
 			pm.loadingIndicatorPrefab = Prefab("Popups/LoadingIndicator", typeof(UIPanel), typeof(LoadingIndicator));
 			pm.uploadProgressBarPrefab = Prefab("Popups/UploadProgressBar", typeof(UIPanel), typeof(UploadProgressBar));
 			pm.imageEditorPrefab = Prefab("Popups/ImageEditor", typeof(UIPanel), typeof(ImageEditor));
@@ -171,7 +178,7 @@ namespace Player
 
 		static void BuildEditor()
 		{
-			Scene s = new Scene(typeof(ShapeManager), typeof(ReferenceManagerEditor), typeof(World), typeof(PerfManager), typeof(ProductCreator), typeof(GearsManager));
+			Scene s = new Scene(typeof(ShapeManager), typeof(ReferenceManagerEditor), typeof(World), typeof(PerfManager), typeof(ProductCreator), typeof(GearsManager), typeof(DimensionsManager));
 			s.Add<World>(typeof(ModifyTerrain));
 			// The selected shape's manipulation buttons are made from icon prefabs: a button with a background and an icon.
 			ShapeManager sm = s.Get<ShapeManager>();
@@ -313,6 +320,14 @@ namespace Player
 			public string message;
 
 			void OnClick() => SendMessageUpwards(message, SendMessageOptions.DontRequireReceiver);
+		}
+
+		/// <summary>A module button of the module selection popup: its onClick calls the popup's SelectModule with its module.</summary>
+		public sealed class ModuleButton : MonoBehaviour
+		{
+			public EnuDesignType module;
+
+			void OnClick() => GetComponentInParent<SimplePopup>().SelectModule(module);
 		}
 
 		/// <summary>A colour-picker image: a spread of colours.</summary>

@@ -506,6 +506,14 @@ public class SimplePopup : MonoBehaviour
         _gallery.ShowingTutorial(true);
     }
 
+    // The module selection popup's module buttons call this (onClick, the module set on each
+    // button): a new design in that module.
+    public void SelectModule(EnuDesignType module)
+    {
+        DesignManager.Instance.currentModule = module;
+        DesignManager.Instance.StartGoToEditor("Create");
+    }
+
 
 
     public void OnClick()
