@@ -83,13 +83,14 @@ namespace Player
 			pm.imageEditorPrefab = Prefab("Popups/ImageEditor", typeof(UIPanel), typeof(ImageEditor));
 			s.Fill();
 			lr.autoLoginCubeLoadingParent.SetActive(false);
+			EventDelegate.Add(lr.backButton.AddComponent<UIButton>().onClick, () => lr.OnBackButtonClicked()); // the top bar's back button
 			lr.usernameListStep1.items.Add("New User"); // the first entry; known users follow
 			s.Drop<ReferenceManagerSplash>("wheelsColorPicker", "trucksColorPicker"); // the deck variant's
 			rs.micInput.enabled = false; // no microphone here
 			s.Drop<PopupManager>("currentMenuPopup", "currentTextPopup"); // set while a popup is open
 			s.Drop<LoginRegistationManagerNew>("makersLogoTweener", "mainPanelTweener"); // the logo animation
 			s.Drop<LoginRegistationManagerNew>("popupCreateStudent", "popupPasswordAsk"); // set while open
-			Hide(s.Get<Competition>().zonePanel);
+			Hide(s.Get<Competition>().zonePanel, rs.infoPanel, lr.loginStep1_5, lr.loginStep2, lr.loginStep3a, lr.loginStep3b1, lr.loginStep3b2, s.Get<UserSettings>().profileMasterPanel);
 			foreach (Type t in new[] { typeof(CameraOrbit), typeof(UIViewport), typeof(UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration),
 				typeof(UnityStandardAssets.ImageEffects.BloomOptimized), typeof(UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion) })
 				rs.editorShapesCamera.gameObject.AddComponent(t);
@@ -112,7 +113,7 @@ namespace Player
 			Scene s = new Scene(typeof(ReferenceManagerStart), typeof(DesignManager), typeof(SelectedGalleryItem), typeof(Search),
 				typeof(DesktopInputManager), typeof(MeshImporter), typeof(ShapeCapture), typeof(GetSnapShot), typeof(LevelUpStinger), typeof(ShapeExplorer), typeof(ChallengeManager), typeof(ShapeEditor),
 				typeof(PopulateAssets), typeof(ShapePanelManager), typeof(VoxelPanelManager), typeof(TextPanelState),
-				typeof(HelpManager), typeof(HeroEditor));
+				typeof(HelpManager), typeof(HeroEditor), typeof(CompleteStepsHandler));
 			ReferenceManagerStart rm = s.Get<ReferenceManagerStart>();
 			Color[] colours = { Color.red, new Color(1f, 0.5f, 0f), Color.yellow, Color.green, Color.cyan, Color.blue, Color.magenta, Color.white };
 			GameObject palette = Child<Transform>(rm.gameObject, "palette").gameObject;
@@ -170,9 +171,10 @@ namespace Player
 				if (grid != sp.categoryButton) grid.AddComponent<UIGrid>();
 			}
 			sp.categoryButtonGrid.transform.SetParent(sp.categoryRootPanel.transform, false);
+			Hide(cm.challengeDescriptionObject, cm.largeChallengeDescriptionObject); // the editor's challenge card, opened from its button
 			Hide(rm.zonePanel, rm.entryPanel, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
 				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<HelpManager>().currentMoviePanel,
-				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler);
+				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, s.Get<LevelUpStinger>().rootObject, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler);
 			s.Wake();
 		}
 
