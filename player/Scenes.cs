@@ -103,6 +103,20 @@ namespace Player
 			EventDelegate.Add(us.buttonMyDesigns.onClickWhenSelecting, () => us.OnShowMyDesignsClicked());
 			us.buttonProfilePointsSliderTop.foregroundWidget = Child<UISprite>(us.buttonProfilePointsSliderTop.gameObject, "foreground");
 			us.heroPictureRenderer.gameObject.AddComponent<MakeGrayscale>();
+			// Points stars and token trails fly to the profile button along a path (iTween finds paths by name).
+			us.starPaths = new[] { Child<iTweenPath>(us.gameObject, "starPath") };
+			us.starPaths[0].pathName = "star_path";
+			us.pointsStarPrefab = Prefab("Prefabs/PointsStar", typeof(ParticleSystem));
+			Child<ParticleSystem>(us.pointsStarPrefab, "trail");
+			us.expandedPointsStarPrefab = Prefab("Prefabs/ExpandedPointsStar", typeof(ParticleSystem));
+			us.tokenParticlePrefab = Prefab("Prefabs/TokenTrail", typeof(ParticleSystem));
+			us.pointsGainLabel.text = "0";
+			us.pointsGainLabel.gameObject.AddComponent<TweenColor>();
+			// The profile settings page (shown by its button) holds the metric (on) / imperial toggle.
+			us.measurementSystemToggle.transform.SetParent(us.profileSettings.transform, false);
+			us.measurementSystemToggle.startsActive = true;
+			EventDelegate.Add(us.measurementSystemToggle.onChange, () => us.OnMeasurementsToggled(null, null));
+			Hide(us.profileSettings);
 			s.Wake();
 		}
 
@@ -114,6 +128,7 @@ namespace Player
 				typeof(DesktopInputManager), typeof(MeshImporter), typeof(ShapeCapture), typeof(GetSnapShot), typeof(LevelUpStinger), typeof(ShapeExplorer), typeof(ChallengeManager), typeof(ShapeEditor),
 				typeof(PopulateAssets), typeof(ShapePanelManager), typeof(VoxelPanelManager), typeof(TextPanelState),
 				typeof(HelpManager), typeof(HeroEditor), typeof(CompleteStepsHandler));
+			s.Add<ReferenceManagerStart>(typeof(GenericEventHandler)); // hides an open slide-out panel on a click elsewhere
 			ReferenceManagerStart rm = s.Get<ReferenceManagerStart>();
 			Color[] colours = { Color.red, new Color(1f, 0.5f, 0f), Color.yellow, Color.green, Color.cyan, Color.blue, Color.magenta, Color.white };
 			GameObject palette = Child<Transform>(rm.gameObject, "palette").gameObject;
@@ -172,6 +187,56 @@ namespace Player
 			}
 			sp.categoryButtonGrid.transform.SetParent(sp.categoryRootPanel.transform, false);
 			Hide(cm.challengeDescriptionObject, cm.largeChallengeDescriptionObject); // the editor's challenge card, opened from its button
+			EventDelegate.Add(sp.finishButton.AddComponent<UIButton>().onClick, dm.CompleteDesignButtonPressed);
+			// The finish screen, hidden until a design is finished; its reward card is a 3D object before the popups camera (layer
+			// DropDown), taken by a press on it (its name holds "reward").
+			CompleteStepsHandler cs = s.Get<CompleteStepsHandler>();
+			foreach (GameObject panel in new[] { cs.standardRewardPanel, cs.standardBottomPanel }) panel.transform.SetParent(cs.standardMasterPanel.transform, false);
+			cs.standardMasterPanel.transform.SetParent(cs.completeMasterPanel.transform, false);
+			GameObject card = cs.standardRewardObject;
+			card.name = "rewardCard";
+			card.layer = LayerMask.NameToLayer("DropDown");
+			card.AddComponent<MeshFilter>();
+			card.AddComponent<BoxCollider>();
+			card.transform.SetParent(cs.standardRewardPanel.transform, false);
+			Transform popups = ReferenceManagerSplash.Instance.popupsCamera.transform;
+			card.transform.position = popups.position + popups.forward * 10f;
+			foreach (GameObject b in new[] { cs.skipButton, cs.finishButton }) // both end the finish screen
+			{
+				b.transform.SetParent(cs.standardBottomPanel.transform, false);
+				EventDelegate.Add(b.AddComponent<UIButton>().onClick, () => dm.EndCompleteDesignProcess());
+			}
+			Hide(cs.completeMasterPanel);
+			// The blocker panel's finish button; the finish screen's steps (each step button holds its tutorial shield), its
+			// activity-feed panel (over the screen), and its title and description inputs.
+			EventDelegate.Add(s.Get<VoxelPanelManager>().finishButton.AddComponent<UIButton>().onClick, dm.CompleteDesignButtonPressed);
+			GameObject[] steps = { Child<UIButton>(cs.standardBottomPanel, "publicButton").gameObject, Child<UIButton>(cs.standardBottomPanel, "saveImageButton").gameObject,
+				Child<UIButton>(cs.standardBottomPanel, "broadcastButton").gameObject, cs.recordButton };
+			cs.buttonShields = steps.Select(b => Child<Transform>(b, "shield").gameObject).ToArray();
+			cs.broadcastPanel.transform.SetParent(cs.completeMasterPanel.transform, false);
+			foreach ((GameObject button, EventDelegate.Callback call) in new (GameObject, EventDelegate.Callback)[] { (steps[0], cs.PublicButtonPressed),
+				(steps[1], cs.SaveShareButtonPressed), (steps[2], cs.BroadcastButtonPressed), (steps[3], dm.StartRecordingVideo), (Child<UIButton>(cs.broadcastPanel, "sendButton").gameObject, dm.DoActivityShare) })
+				EventDelegate.Add((button.GetComponent<UIButton>() ?? button.AddComponent<UIButton>()).onClick, call);
+			EventDelegate.Add(rm.polaroidTitleInput.onSubmit, cs.SubmitDesignTitle);
+			EventDelegate.Add(rm.polaroidDescriptionInput.onSubmit, () => dm.SubmitDesignDescription());
+			// The editor's canvas settings: background swatches (a selection mark, then the colour; the selected one clicked again
+			// opens the custom colour picker), the base size inputs and the measurements button.
+			GameObject canvasSettings = Child<Transform>(rm.uiBarsEditorScreenCamera.gameObject, "canvasSettings").gameObject;
+			rm.bgColorButtons = new[] { new Color(0.51f, 0.78f, 0.77f), Color.white, new Color(1f, 0.85f, 0.4f), new Color(0.25f, 0.25f, 0.3f) }.Select((c, i) =>
+			{
+				UIButton b = Child<UIButton>(canvasSettings, "backgroundColour" + i);
+				Child<UISprite>(b.gameObject, "selected");
+				Child<UISprite>(b.gameObject, "color").color = c;
+				b.gameObject.AddComponent<SetColourByThreshold>();
+				EventDelegate.Add(b.onClick, () => dm.BackgroundColorButtonPressed(b));
+				return b;
+			}).ToArray();
+			rm.backgroundCustomColorPicker.isShapeColorPicker = false;
+			rm.backgroundCustomColorPicker.transform.SetParent(rm.backgroundCustomColorPanel.transform, false);
+			Hide(rm.backgroundCustomColorPanel);
+			UIInput baseWidth = Child<UIInput>(canvasSettings, "baseWidthInput"), baseDepth = Child<UIInput>(canvasSettings, "baseDepthInput");
+			foreach (UIInput input in new[] { baseWidth, baseDepth }) EventDelegate.Add(input.onSubmit, () => dm.SetBaseSize(baseWidth, baseDepth));
+			rm.dimensionsButton.gameObject.AddComponent<EventManager>().clicktype = EventManager.enuClickType.ToggleDimensions;
 			Hide(rm.zonePanel, rm.entryPanel, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
 				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<HelpManager>().currentMoviePanel,
 				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, s.Get<LevelUpStinger>().rootObject, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler);
@@ -180,7 +245,7 @@ namespace Player
 
 		static void BuildEditor()
 		{
-			Scene s = new Scene(typeof(ShapeManager), typeof(ReferenceManagerEditor), typeof(World), typeof(PerfManager), typeof(ProductCreator), typeof(GearsManager), typeof(DimensionsManager), typeof(Controller));
+			Scene s = new Scene(typeof(ShapeManager), typeof(ReferenceManagerEditor), typeof(World), typeof(PerfManager), typeof(ProductCreator), typeof(GearsManager), typeof(Controller), typeof(DimensionsManager));
 			s.Add<World>(typeof(ModifyTerrain));
 			// The selected shape's manipulation buttons are made from icon prefabs: a button with a background and an icon.
 			ShapeManager sm = s.Get<ShapeManager>();
@@ -191,9 +256,15 @@ namespace Player
 				Child<UISprite>(icon, "Icon");
 				f.SetValue(sm, icon);
 			}
+			// The measurements shown on a selected shape: a typed-in size with its label, its tween, and the widget that sees it squashed.
+			DimensionsManager dims = s.Get<DimensionsManager>();
+			dims.prefab = Prefab("Prefabs/DimensionLabel", typeof(TweenTransform));
+			Child<UIWidget>(dims.prefab, "SquashDetection").gameObject.AddComponent<TriggerOnSizeThreshold>();
+			Child<UILabel>(Child<UIInput>(dims.prefab, "size").gameObject, "label");
 			s.Fill();
 			s.Drop<ShapeManager>(typeof(ShapeManager).GetFields().Where(f => f.Name.StartsWith("_") && f.FieldType == typeof(GameObject)).Select(f => f.Name).ToArray()); // made at run time
 			s.Get<ReferenceManagerEditor>().baseObject.AddComponent<MeshRenderer>();
+			s.Drop<ShapeManager>("layersGrid"); // the other variant's layer list
 			s.Get<ModifyTerrain>().blockSizeIconSizes = new[] { new Vector2(16, 16), new Vector2(24, 24), new Vector2(32, 32), new Vector2(40, 40), new Vector2(48, 48) };
 			s.Wake();
 		}
