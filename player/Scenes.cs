@@ -175,6 +175,12 @@ namespace Player
 			s.Drop<ReferenceManagerStart>("currentColor"); // set when a palette colour is picked
 			s.Drop<DesignManager>("selectedGalleryItem"); // set when a design card is picked
 			s.Drop<SelectedGalleryItem>("dynamicCommentObj"); // set while a comment is written
+			// The card's edit and customise buttons open the editor; their names tell the action.
+			foreach ((GameObject b, string name) in new[] { (sg.editButton, "Button (Edit)"), (sg.customiseButtonSmall, "Button (Customise)") })
+			{
+				b.name = name;
+				b.AddComponent<EventManager>().clicktype = EventManager.enuClickType.SwitchToEditor;
+			}
 			s.Drop<ShapeEditor>("meshCreator"); // the first scene's
 			foreach (UILabel link in new[] { sg.authorLabel, sg.parentTitleLabel, sg.parentAuthorLabel }) link.gameObject.AddComponent<BoxCollider>(); // clickable
 			// The editors' panels (seen by the editor's UI camera) hold their drawers (grids of shapes); the shaper's has the category button.

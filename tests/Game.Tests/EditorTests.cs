@@ -46,7 +46,11 @@ namespace Game.Tests
 		/// <summary>A design of a cube on the server (not on this device).</summary>
 		static AppServer.Design CubeDesign(Game game, string id, string owner, bool customisable = true)
 		{
-			DataModelShape cube = DataModelShape.CreateShape(Cube, "", Vector3.zero, Vector3.one * 20);
+			DataModelShape cube = new DataModelShape();
+			cube.modelBase.meshUID = Cube;
+			cube.modelBase.keyframes = new List<DataModel.DataKeyframe> { new DataModel.DataKeyframe { scaleX = 20, scaleY = 20, scaleZ = 20,
+				colorPrimary = new DataModel.SerializableColor(200, 80, 40, 255), colorSecondary = new DataModel.SerializableColor(100, 100, 100, 255),
+				colorOutline = new DataModel.SerializableColor(40, 40, 40, 255), colorGradient = new DataModel.SerializableColor(0, 0, 0, 255) } };
 			AppServer.Design d = new AppServer.Design
 			{
 				Id = id, OwnerId = game.Store.FindUser(owner).Id, Title = "Tower", Type = (int)EnuDesignType.Shaper, IsShared = true, IsCustomisable = customisable,
@@ -77,6 +81,52 @@ namespace Game.Tests
 			DesignManager dm = DesignManager.Instance;
 			GameObject panel = type switch { EnuDesignType.Voxel => dm.UIPanelVoxel, EnuDesignType.Doodler => dm.UIPanelDoodler, EnuDesignType.Avatar => ReferenceManagerStart.Instance.UIPanelAvatar, _ => dm.UIPanel3D };
 			Assert.True(game.RunUntil(() => panel.activeInHierarchy, 2));
+		}
+
+		// Job 26: your design, saved on the server only, opens with Edit: its data comes from GetDesignData, its mesh is downloaded.
+		[Fact]
+		public void EditOpensYourDesignFromTheServer()
+		{
+			using Game game = new Game();
+			CubeDesign(game, "tower-1", "demo");
+			game.Launch();
+			Assert.True(game.LogIn("demo", "demo123"));
+			Assert.True(game.RunUntil(() => DesignManager.Instance.GetDesign("tower-1") != null));
+			game.Click("UserSettings/buttonMyDesigns");
+			Assert.True(game.RunUntil(() => game.Show().Contains("\"Tower\"")), game.Show());
+			game.Click("wrapContent#1");
+			Assert.True(game.RunUntil(() => DesignManager.Instance.selectedDesign?.globalUID == "tower-1"));
+			game.Click("SwitchToEditor", "Button (Edit)");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.shapes.Count == 1), game.Show());
+			Assert.Equal("tower-1", ShapeManager.Instance.GetDesign().globalUID);
+			Assert.Equal(Cube, ShapeManager.Instance.dataShapes[0].modelBase.meshUID);
+			Assert.True(System.IO.File.Exists(File(game, "Meshes", Cube + ".msh")));
+		}
+		// Job 26: customising another user's design opens your copy; saving it records the original as its parent.
+		[Fact]
+		public void CustomisingAnotherUsersDesignSavesYourCopyWithItsParent()
+		{
+			using Game game = new Game();
+			CubeDesign(game, "tower-2", "maker");
+			game.Launch();
+			Assert.True(game.LogIn("demo", "demo123"));
+			game.Click("UserSettings/buttonMyDesigns");
+			game.Click("ChangeGallery", use: "DesignManager/buttonGallery");
+			Assert.True(game.RunUntil(() => game.Show().Contains("\"Tower\"")), game.Show());
+			game.Click("wrapContent#1");
+			Assert.True(game.RunUntil(() => DesignManager.Instance.selectedDesign?.globalUID == "tower-2"));
+			game.Click("SwitchToEditor", "Button (Customise)");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.shapes.Count == 1), game.Show());
+			DesignInfo copy = ShapeManager.Instance.GetDesign();
+			Assert.NotEqual("tower-2", copy.globalUID);
+			Assert.Equal("tower-2", copy.parentUID);
+			AddCube(game);
+			game.Click("backButton");
+			Assert.True(game.RunUntil(() => game.Store.FindDesign(copy.globalUID) != null));
+			AppServer.Design saved = game.Store.FindDesign(copy.globalUID);
+			Assert.Equal((game.Store.FindUser("demo").Id, "tower-2"), (saved.OwnerId, saved.ParentId));
+			Assert.Equal(new List<string> { Cube, Cube }, Meshes(saved.Data));
+			Assert.Single(Meshes(game.Store.FindDesign("tower-2").Data));
 		}
 	}
 }
