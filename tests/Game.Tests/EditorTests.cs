@@ -36,6 +36,13 @@ namespace Game.Tests
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.shapes.Count == shapes + 1));
 		}
 
+		/// <summary>A key pressed and released, as the player's key command does.</summary>
+		static void Key(KeyCode key)
+		{
+			EngineHost.TapKey(key);
+			EngineHost.RunFrames(2);
+		}
+
 		static List<string> Meshes(string data)
 		{
 			List<DataModelShape> shapes = new List<DataModelShape>();
@@ -127,6 +134,133 @@ namespace Game.Tests
 			Assert.Equal((game.Store.FindUser("demo").Id, "tower-2"), (saved.OwnerId, saved.ParentId));
 			Assert.Equal(new List<string> { Cube, Cube }, Meshes(saved.Data));
 			Assert.Single(Meshes(game.Store.FindDesign("tower-2").Data));
+		}
+		// Job 26: a design its author didn't make customisable is not opened; the card says so.
+		[Fact]
+		public void ADesignThatIsNotCustomisableIsNotOpened()
+		{
+			using Game game = new Game();
+			CubeDesign(game, "tower-3", "maker", customisable: false);
+			game.Launch();
+			Assert.True(game.LogIn("demo", "demo123"));
+			game.Click("UserSettings/buttonMyDesigns");
+			game.Click("ChangeGallery", use: "DesignManager/buttonGallery");
+			Assert.True(game.RunUntil(() => game.Show().Contains("\"Tower\"")), game.Show());
+			game.Click("wrapContent#1");
+			Assert.True(game.RunUntil(() => DesignManager.Instance.selectedDesign?.globalUID == "tower-3"));
+			game.Click("SelectedGalleryItem");
+			Assert.True(game.RunUntil(() => game.Show().Contains("\"PopupTitle58\"")), game.Show());
+			Assert.False(ShapeManager.Instance.isEditorEnabled);
+		}
+
+		// Job 27: autosave sends the design; leaving saves <uid>.psv with its snapshots and sends it again; Resume reopens the same shapes.
+		[Fact]
+		public void ADesignIsSavedAndReopensWithTheSameShapes()
+		{
+			using Game game = NewDesign();
+			AddCube(game);
+			string id = ShapeManager.Instance.GetDesign().globalUID;
+			Assert.True(game.RunUntil(() => game.Store.FindDesign(id)?.Data != null, 20), "no autosave");
+			Assert.True(System.IO.File.Exists(File(game, "Designs", id + ".psv")));
+			Assert.False(System.IO.File.Exists(File(game, "Designs", id + ".jpg")), "an autosave takes no snapshot");
+			AddCube(game);
+			Key(KeyCode.Escape);
+			Key(KeyCode.Escape);
+			Assert.True(game.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && SelectedGalleryItem.Instance.gameObject.activeInHierarchy));
+			Assert.True(game.RunUntil(() => Meshes(game.Store.FindDesign(id).Data).Count == 2));
+			foreach (string file in new[] { ".psv", ".jpg", "_thumb.jpg" })
+				Assert.True(System.IO.File.Exists(File(game, "Designs", id + file)), file);
+			DesignInfo local = new DesignInfo();
+			local.Deserialize(System.IO.File.ReadAllBytes(File(game, "Designs", id + ".psv")));
+			Assert.Equal(new List<string> { Cube, Cube }, local.shapeList.ConvertAll(s => s.modelBase.meshUID));
+
+			game.Click("PopupInfo/buttonCenter");
+			game.Click("SelectedGalleryItem");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.shapes.Count == 2));
+			Assert.Equal(id, ShapeManager.Instance.GetDesign().globalUID);
+			Assert.Equal(local.shapeList.ConvertAll(s => s.GetPosition(0)), ShapeManager.Instance.dataShapes.ConvertAll(s => s.GetPosition(0)));
+		}
+
+		// Job 27: an empty new design is dropped when left, not saved.
+		[Fact]
+		public void AnEmptyNewDesignIsNotSaved()
+		{
+			using Game game = NewDesign();
+			string id = ShapeManager.Instance.GetDesign().globalUID;
+			Key(KeyCode.Escape);
+			Assert.True(game.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+			game.RunUntil(() => false, 1);
+			Assert.Null(game.Store.FindDesign(id));
+			Assert.Null(DesignManager.Instance.GetDesign(id));
+			Assert.False(System.IO.File.Exists(File(game, "Designs", id + ".psv")));
+		}
+
+		// Job 28: the back button leaves the editor (saving) for the design's card, then the gallery, then the module selection.
+		[Fact]
+		public void TheBackButtonLeavesTheEditor()
+		{
+			using Game game = NewDesign();
+			AddCube(game);
+			string id = ShapeManager.Instance.GetDesign().globalUID;
+			game.Click("backButton");
+			Assert.True(game.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && game.Store.FindDesign(id) != null));
+			Assert.True(SelectedGalleryItem.Instance.gameObject.activeInHierarchy);
+			game.Click("PopupInfo/buttonCenter");
+			game.Click("backButton");
+			Assert.True(game.RunUntil(() => ReferenceManagerStart.Instance.homePageCamera.enabled && !SelectedGalleryItem.Instance.gameObject.activeInHierarchy));
+			game.Click("backButton");
+			Assert.True(game.RunUntil(() => game.Show().Contains("popup ModuleSelection")), game.Show());
+		}
+		// Job 29: the shaper's undo and redo (the buttons and Ctrl+Z / Ctrl+Y); undo with nothing to undo changes nothing.
+		[Fact]
+		public void UndoAndRedoInTheShaper()
+		{
+			using Game game = NewDesign();
+			game.Click("Undo");
+			Assert.Empty(ShapeManager.Instance.shapes);
+			AddCube(game);
+			AddCube(game);
+			game.Click("Undo");
+			Assert.Single(ShapeManager.Instance.shapes);
+			game.Click("Undo");
+			Assert.Empty(ShapeManager.Instance.shapes);
+			game.Click("Redo");
+			Assert.Single(ShapeManager.Instance.shapes);
+			EngineHost.PressKey(KeyCode.LeftControl);
+			Key(KeyCode.Y);
+			Assert.Equal(2, ShapeManager.Instance.shapes.Count);
+			Key(KeyCode.Z);
+			EngineHost.ReleaseKey(KeyCode.LeftControl);
+			Assert.Single(ShapeManager.Instance.shapes);
+			Assert.Equal(Cube, ShapeManager.Instance.dataShapes[0].modelBase.meshUID);
+		}
+
+		// Job 29: the blocker's undo and redo of clearing the blocks of a saved design.
+		[Fact]
+		public void UndoAndRedoInTheBlocker()
+		{
+			using Game game = new Game();
+			game.Launch();
+			PicaVoxel.Volume volume = new GameObject("blocks").AddComponent<PicaVoxel.Volume>();
+			volume.CreateNew(8, 8, 8);
+			for (int x = 0; x < 3; x++) volume.SetVoxelAtArrayPosition(x, 0, 0, new PicaVoxel.Voxel { data = 1 });
+			game.Store.Designs.Add(new AppServer.Design { Id = "wall-1", OwnerId = game.Store.FindUser("demo").Id, Title = "Wall", Type = (int)EnuDesignType.Voxel, Data = "",
+				OtherData = "MEv1" + Convert.ToBase64String(volume.SaveForSerialize()) });
+			Assert.True(game.LogIn("demo", "demo123"));
+			Assert.True(game.RunUntil(() => DesignManager.Instance.GetDesign("wall-1") != null));
+			game.Click("UserSettings/buttonMyDesigns");
+			Assert.True(game.RunUntil(() => game.Show().Contains("\"Wall\"")), game.Show());
+			game.Click("wrapContent#1");
+			game.Click("SwitchToEditor", "Button (Edit)");
+			ModifyTerrain terrain = Singleton<World>.Instance.modifyTerrain;
+			int Blocks() => terrain.voxelObject.GetCurrentFrame().Voxels.Count(v => v.Active);
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && Blocks() == 3), game.Show());
+			game.Click("ClearAll");
+			Assert.Equal(0, Blocks());
+			game.Click("Undo");
+			Assert.Equal(3, Blocks());
+			game.Click("Redo");
+			Assert.Equal(0, Blocks());
 		}
 	}
 }
