@@ -50,24 +50,31 @@ namespace Game.Tests
 			return shapes.ConvertAll(s => s.modelBase.meshUID);
 		}
 
-		/// <summary>A design of a cube on the server (not on this device).</summary>
-		static AppServer.Design CubeDesign(Game game, string id, string owner, bool customisable = true)
+		/// <summary>A shared design of a cube on the server (not on this device), its card opened from the gallery of all designs.</summary>
+		static Game AtCard(string id, string owner, bool customisable = true)
 		{
+			Game game = new Game();
 			DataModelShape cube = new DataModelShape();
 			cube.modelBase.meshUID = Cube;
 			cube.modelBase.keyframes = new List<DataModel.DataKeyframe> { new DataModel.DataKeyframe { scaleX = 20, scaleY = 20, scaleZ = 20,
 				colorPrimary = new DataModel.SerializableColor(200, 80, 40, 255), colorSecondary = new DataModel.SerializableColor(100, 100, 100, 255),
 				colorOutline = new DataModel.SerializableColor(40, 40, 40, 255), colorGradient = new DataModel.SerializableColor(0, 0, 0, 255) } };
-			AppServer.Design d = new AppServer.Design
+			game.Store.Designs.Add(new AppServer.Design
 			{
 				Id = id, OwnerId = game.Store.FindUser(owner).Id, Title = "Tower", Type = (int)EnuDesignType.Shaper, IsShared = true, IsCustomisable = customisable,
 				Data = Convert.ToBase64String(DesignInfo.ShapesToByteArray(new List<DataModelShape> { cube }))
-			};
-			game.Store.Designs.Add(d);
-			return d;
+			});
+			game.Launch();
+			Assert.True(game.LogIn("demo", "demo123"));
+			game.Click("UserSettings/buttonMyDesigns");
+			game.Click("ChangeGallery", use: "DesignManager/buttonGallery");
+			Assert.True(game.RunUntil(() => game.Show().Contains("\"Tower\"")), game.Show());
+			game.Click("wrapContent#1");
+			Assert.True(game.RunUntil(() => DesignManager.Instance.selectedDesign?.globalUID == id));
+			return game;
 		}
 
-		static string File(Game game, string folder, string name) => Path.Combine(game.DataPath, "127", folder, name);
+		static string DataFile(Game game, string folder, string name) => Path.Combine(game.DataPath, "127", folder, name);
 
 		// Job 25: a module of the module selection opens a new design in that module's editor, with that module's panel.
 		[Theory]
@@ -94,34 +101,19 @@ namespace Game.Tests
 		[Fact]
 		public void EditOpensYourDesignFromTheServer()
 		{
-			using Game game = new Game();
-			CubeDesign(game, "tower-1", "demo");
-			game.Launch();
-			Assert.True(game.LogIn("demo", "demo123"));
-			Assert.True(game.RunUntil(() => DesignManager.Instance.GetDesign("tower-1") != null));
-			game.Click("UserSettings/buttonMyDesigns");
-			Assert.True(game.RunUntil(() => game.Show().Contains("\"Tower\"")), game.Show());
-			game.Click("wrapContent#1");
-			Assert.True(game.RunUntil(() => DesignManager.Instance.selectedDesign?.globalUID == "tower-1"));
+			using Game game = AtCard("tower-1", "demo");
 			game.Click("SwitchToEditor", "Button (Edit)");
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.shapes.Count == 1), game.Show());
 			Assert.Equal("tower-1", ShapeManager.Instance.GetDesign().globalUID);
 			Assert.Equal(Cube, ShapeManager.Instance.dataShapes[0].modelBase.meshUID);
-			Assert.True(System.IO.File.Exists(File(game, "Meshes", Cube + ".msh")));
+			Assert.True(File.Exists(DataFile(game, "Meshes", Cube + ".msh")));
 		}
+
 		// Job 26: customising another user's design opens your copy; saving it records the original as its parent.
 		[Fact]
 		public void CustomisingAnotherUsersDesignSavesYourCopyWithItsParent()
 		{
-			using Game game = new Game();
-			CubeDesign(game, "tower-2", "maker");
-			game.Launch();
-			Assert.True(game.LogIn("demo", "demo123"));
-			game.Click("UserSettings/buttonMyDesigns");
-			game.Click("ChangeGallery", use: "DesignManager/buttonGallery");
-			Assert.True(game.RunUntil(() => game.Show().Contains("\"Tower\"")), game.Show());
-			game.Click("wrapContent#1");
-			Assert.True(game.RunUntil(() => DesignManager.Instance.selectedDesign?.globalUID == "tower-2"));
+			using Game game = AtCard("tower-2", "maker");
 			game.Click("SwitchToEditor", "Button (Customise)");
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.shapes.Count == 1), game.Show());
 			DesignInfo copy = ShapeManager.Instance.GetDesign();
@@ -135,19 +127,12 @@ namespace Game.Tests
 			Assert.Equal(new List<string> { Cube, Cube }, Meshes(saved.Data));
 			Assert.Single(Meshes(game.Store.FindDesign("tower-2").Data));
 		}
+
 		// Job 26: a design its author didn't make customisable is not opened; the card says so.
 		[Fact]
 		public void ADesignThatIsNotCustomisableIsNotOpened()
 		{
-			using Game game = new Game();
-			CubeDesign(game, "tower-3", "maker", customisable: false);
-			game.Launch();
-			Assert.True(game.LogIn("demo", "demo123"));
-			game.Click("UserSettings/buttonMyDesigns");
-			game.Click("ChangeGallery", use: "DesignManager/buttonGallery");
-			Assert.True(game.RunUntil(() => game.Show().Contains("\"Tower\"")), game.Show());
-			game.Click("wrapContent#1");
-			Assert.True(game.RunUntil(() => DesignManager.Instance.selectedDesign?.globalUID == "tower-3"));
+			using Game game = AtCard("tower-3", "maker", customisable: false);
 			game.Click("SelectedGalleryItem");
 			Assert.True(game.RunUntil(() => game.Show().Contains("\"PopupTitle58\"")), game.Show());
 			Assert.False(ShapeManager.Instance.isEditorEnabled);
@@ -161,17 +146,17 @@ namespace Game.Tests
 			AddCube(game);
 			string id = ShapeManager.Instance.GetDesign().globalUID;
 			Assert.True(game.RunUntil(() => game.Store.FindDesign(id)?.Data != null, 20), "no autosave");
-			Assert.True(System.IO.File.Exists(File(game, "Designs", id + ".psv")));
-			Assert.False(System.IO.File.Exists(File(game, "Designs", id + ".jpg")), "an autosave takes no snapshot");
+			Assert.True(File.Exists(DataFile(game, "Designs", id + ".psv")));
+			Assert.False(File.Exists(DataFile(game, "Designs", id + ".jpg")), "an autosave takes no snapshot");
 			AddCube(game);
 			Key(KeyCode.Escape);
 			Key(KeyCode.Escape);
 			Assert.True(game.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && SelectedGalleryItem.Instance.gameObject.activeInHierarchy));
 			Assert.True(game.RunUntil(() => Meshes(game.Store.FindDesign(id).Data).Count == 2));
 			foreach (string file in new[] { ".psv", ".jpg", "_thumb.jpg" })
-				Assert.True(System.IO.File.Exists(File(game, "Designs", id + file)), file);
+				Assert.True(File.Exists(DataFile(game, "Designs", id + file)), file);
 			DesignInfo local = new DesignInfo();
-			local.Deserialize(System.IO.File.ReadAllBytes(File(game, "Designs", id + ".psv")));
+			local.Deserialize(File.ReadAllBytes(DataFile(game, "Designs", id + ".psv")));
 			Assert.Equal(new List<string> { Cube, Cube }, local.shapeList.ConvertAll(s => s.modelBase.meshUID));
 
 			game.Click("PopupInfo/buttonCenter");
@@ -192,7 +177,7 @@ namespace Game.Tests
 			game.RunUntil(() => false, 1);
 			Assert.Null(game.Store.FindDesign(id));
 			Assert.Null(DesignManager.Instance.GetDesign(id));
-			Assert.False(System.IO.File.Exists(File(game, "Designs", id + ".psv")));
+			Assert.False(File.Exists(DataFile(game, "Designs", id + ".psv")));
 		}
 
 		// Job 28: the back button leaves the editor (saving) for the design's card, then the gallery, then the module selection.
@@ -211,6 +196,7 @@ namespace Game.Tests
 			game.Click("backButton");
 			Assert.True(game.RunUntil(() => game.Show().Contains("popup ModuleSelection")), game.Show());
 		}
+
 		// Job 29: the shaper's undo and redo (the buttons and Ctrl+Z / Ctrl+Y); undo with nothing to undo changes nothing.
 		[Fact]
 		public void UndoAndRedoInTheShaper()
@@ -261,6 +247,98 @@ namespace Game.Tests
 			Assert.Equal(3, Blocks());
 			game.Click("Redo");
 			Assert.Equal(0, Blocks());
+		}
+		/// <summary>A cube design finished up to the finish screen, titled Robot.</summary>
+		static Game Finished(int tokens = 20)
+		{
+			Game game = NewDesign(seed: g => g.Store.FindUser("demo").Tokens = tokens);
+			AddCube(game);
+			game.Click("ShapePanelManager/finishButton");
+			Assert.True(game.RunUntil(() => CompleteStepsHandler.Instance.completeMasterPanel.activeInHierarchy));
+			game.Type("polaroidTitleInput", "Robot");
+			return game;
+		}
+
+		// Job 30: finishing takes a snapshot, names, describes and publishes the design, saves its image and posts it to the
+		// activity feed for 2 tokens.
+		[Fact]
+		public void FinishingPublishesTheDesign()
+		{
+			using Game game = Finished();
+			string id = ShapeManager.Instance.GetDesign().globalUID;
+			game.Type("polaroidDescriptionInput", "A small robot");
+			game.Click("saveImageButton");
+			Assert.True(game.RunUntil(() => File.Exists(DataFile(game, "Textures", "Robot.png"))));
+			game.Click("broadcastButton");
+			game.Type("broadcastInput", "Look at my robot");
+			game.Click("broadcastTermsToggle");
+			game.Click("sendButton");
+			Assert.True(game.RunUntil(() => game.Store.Outbox.Any(m => m.Kind == "activity_feed") && game.Store.FindUser("demo").Tokens == 18));
+			Assert.Equal(id + ": Look at my robot", game.Store.Outbox.Single(m => m.Kind == "activity_feed").Text);
+			game.Click("PopupInfo/buttonCenter");
+			game.Click("CompleteStepsHandler/skipButton");
+			Assert.True(game.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+			AppServer.Design saved = game.Store.FindDesign(id);
+			Assert.Equal(("Robot", "A small robot", true), (saved.Title, saved.Description, saved.IsShared));
+			Assert.True(File.Exists(DataFile(game, "Designs", id + ".jpg")));
+		}
+
+		// Job 30: the activity-feed post needs 2 tokens, a message and the terms ticked; otherwise it says which is missing.
+		[Theory]
+		[InlineData(1, "Look", true, "broadcastErrorTokens")]
+		[InlineData(20, "", true, "descriptionError")]
+		[InlineData(20, "Look", false, "broadcastErrorTerms")]
+		public void APostToTheActivityFeedIsRefused(int tokens, string message, bool terms, string error)
+		{
+			using Game game = Finished(tokens);
+			game.Click("broadcastButton");
+			game.Type("broadcastInput", message);
+			if (terms) game.Click("broadcastTermsToggle");
+			game.Click("sendButton");
+			CompleteStepsHandler steps = CompleteStepsHandler.Instance;
+			Assert.Equal(new[] { error }, new[] { steps.broadcastErrorTokens, steps.descriptionError, steps.broadcastErrorTerms }.Where(e => e.activeSelf).Select(e => e.name));
+			game.RunUntil(() => false, 0.5f);
+			Assert.DoesNotContain(game.Store.Outbox, m => m.Kind == "activity_feed");
+			Assert.Equal(tokens, game.Store.FindUser("demo").Tokens);
+		}
+
+		// Job 31: canvas settings: a background swatch (its custom colour kept in PlayerPrefs), the base size (clamped), zoom,
+		// measurements on/off and imperial units.
+		[Fact]
+		public void CanvasSettings()
+		{
+			using Game game = NewDesign();
+			DesignInfo design = ShapeManager.Instance.GetDesign();
+			game.Click("backgroundColour2");
+			Color swatch = ReferenceManagerStart.Instance.bgColorButtons[2].transform.Find("color").GetComponent<UISprite>().color;
+			Assert.True(ColorUtility.TryParseHtmlString(design.bgColor, out Color bg));
+			Assert.True(Mathf.Abs(bg.g - swatch.g) < 0.01f && Mathf.Abs(bg.b - swatch.b) < 0.01f, design.bgColor);
+			game.Click("backgroundColour2");
+			Assert.True(ReferenceManagerStart.Instance.backgroundCustomColorPanel.activeInHierarchy);
+			game.Click("backgroundCustomColorPicker");
+			Assert.Equal(design.bgColor, "#" + PlayerPrefs.GetString("BG_backgroundColour2"));
+
+			game.Type("baseWidthInput", "200");
+			Assert.Contains("baseWidthInput = \"150\"", game.Show());
+			Assert.Contains("baseDepthInput = \"80\"", game.Show());
+			Assert.Equal(1.1f / 32f * 150f, ReferenceManagerEditor.Instance.baseObject.transform.localScale.x, 3);
+
+			Camera camera = ReferenceManagerSplash.Instance.editorShapesCamera;
+			float fov = camera.fieldOfView;
+			game.Click("ZoomIn");
+			Assert.True(camera.fieldOfView < fov);
+			game.Click("ZoomToNormal");
+			Assert.Equal(fov, camera.fieldOfView);
+
+			game.Click("ToggleDimensions");
+			Assert.Equal((1, "EditorScreenMeasurementsOn"), (PlayerPrefs.GetInt("dimensionsEnabled"), ReferenceManagerStart.Instance.messageLabel.text));
+			game.Click("ToggleDimensions");
+			Assert.Equal((0, "EditorScreenMeasurementsOff"), (PlayerPrefs.GetInt("dimensionsEnabled"), ReferenceManagerStart.Instance.messageLabel.text));
+
+			game.Click("ShowUserSettings");
+			game.Click("measurementSystemToggle");
+			Assert.True(game.RunUntil(() => PlayerPrefs.GetInt("imperialMeasurements") == 1 && DimensionsManager.Instance.usingImperialSystem));
+			Assert.Contains("setMeasurementLabel: \"ImperialLabel\"", game.Show());
 		}
 	}
 }
