@@ -220,6 +220,10 @@ namespace Player
 				Child<UIButton>(cs.standardBottomPanel, "broadcastButton").gameObject, cs.recordButton };
 			cs.buttonShields = steps.Select(b => Child<Transform>(b, "shield").gameObject).ToArray();
 			cs.broadcastPanel.transform.SetParent(cs.completeMasterPanel.transform, false);
+			foreach (Component c in new Component[] { rm.polaroidTitleInput, rm.polaroidDescriptionInput, rm.polaroidAuthorLabel, rm.polaroidUITexture })
+				c.transform.SetParent(cs.standardMasterPanel.transform, false);
+			foreach (Component c in new Component[] { cs.authorPhoneLabel, cs.authorPhoneTexture, cs.broadcastInput, cs.broadcastUsernameLabel, cs.broadcastTermsToggle, cs.broadcastUserTokenCountLabel })
+				c.transform.SetParent(cs.broadcastPanel.transform, false);
 			foreach ((GameObject button, EventDelegate.Callback call) in new (GameObject, EventDelegate.Callback)[] { (steps[0], cs.PublicButtonPressed),
 				(steps[1], cs.SaveShareButtonPressed), (steps[2], cs.BroadcastButtonPressed), (steps[3], dm.StartRecordingVideo), (Child<UIButton>(cs.broadcastPanel, "sendButton").gameObject, dm.DoActivityShare) })
 				EventDelegate.Add((button.GetComponent<UIButton>() ?? button.AddComponent<UIButton>()).onClick, call);
@@ -228,6 +232,7 @@ namespace Player
 			// The editor's canvas settings: background swatches (a selection mark, then the colour; the selected one clicked again
 			// opens the custom colour picker), the base size inputs and the measurements button.
 			GameObject canvasSettings = Child<Transform>(rm.uiBarsEditorScreenCamera.gameObject, "canvasSettings").gameObject;
+			rm.uiBarsEditorScreenCamera.enabled = false; // on in the editor
 			rm.bgColorButtons = new[] { new Color(0.51f, 0.78f, 0.77f), Color.white, new Color(1f, 0.85f, 0.4f), new Color(0.25f, 0.25f, 0.3f) }.Select((c, i) =>
 			{
 				UIButton b = Child<UIButton>(canvasSettings, "backgroundColour" + i);
