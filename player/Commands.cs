@@ -13,7 +13,7 @@ namespace Player
 	{
 		public const string Help =
 			"click <ClickType> [name=<button>] [use=<object>] | click <object> | type <input> <text> | select <popup list> <item>\n" +
-			"key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)";
+			"scan <QR code text or picture file> | key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)";
 
 		/// <summary>Runs one command line; false when the player should stop.</summary>
 		public static bool Run(string line, TextWriter output)
@@ -54,6 +54,9 @@ namespace Player
 					case "select":
 						Select(Need(words, 1), string.Join(" ", words.Skip(2)));
 						break;
+					case "scan":
+						Scan(rest);
+						break;
 					default:
 						output.WriteLine("unknown command; " + Help);
 						return true;
@@ -76,7 +79,7 @@ namespace Player
 				Tap(go);
 				return go;
 			}
-			GameObject used = use == null ? null : Find(use) ?? throw new ArgumentException("no object " + use);
+			GameObject used = use == null ? null : Find(use) ?? Resources.Load(use) as GameObject ?? throw new ArgumentException("no object or prefab " + use);
 			GameObject button = EngineHost.AllObjects.Where(g => g.activeInHierarchy && (name == null || g.name == name))
 				.FirstOrDefault(g => g.GetComponents<EventManager>().Any(e => e.clicktype == type && (used == null || e.objectToUse == used)));
 			if (button == null)
@@ -106,6 +109,15 @@ namespace Player
 			UICamera.selectedObject = input.gameObject;
 			input.value = text;
 			input.Submit();
+		}
+
+		/// <summary>What the open QR scanner's camera sees: a picture file, else a code holding the text.</summary>
+		public static void Scan(string code)
+		{
+			QRCodeDecodeController scanner = EngineHost.AllObjects.Where(g => g.activeInHierarchy).Select(g => g.GetComponent<QRCodeDecodeController>())
+				.LastOrDefault(c => c != null) ?? throw new ArgumentException("no QR scanner is open");
+			if (!File.Exists(code)) scanner.Scanned(code);
+			else if (scanner.DecodeImageFile(code) == null) throw new ArgumentException("no QR code in " + code);
 		}
 
 		public static void Select(string listName, string item)
