@@ -98,7 +98,7 @@ namespace Player
 			s.Get<UserSettings>().popupChangePasswordPrefab = password.gameObject;
 			s.Fill();
 			lr.autoLoginCubeLoadingParent.SetActive(false);
-			EventDelegate.Add(lr.backButton.AddComponent<UIButton>().onClick, () => lr.OnBackButtonClicked()); // the top bar's back button
+			Button(lr.backButton, () => lr.OnBackButtonClicked()); // the top bar's back button
 			LoginSteps(lr, rs.loginScreenCamera.gameObject);
 			MaskedMakers mm = s.Get<MaskedMakers>(); // the speech bubbles hold their labels
 			Into(mm.boySpeechBubble, mm.boySpeechLabel.gameObject.AddComponent<TypewriterEffect>());
@@ -310,7 +310,7 @@ namespace Player
 			Hide(cs.completeMasterPanel);
 			// The blocker panel's finish button; the finish screen's steps (each step button holds its tutorial shield), its
 			// activity-feed panel (over the screen), and its title and description inputs.
-			EventDelegate.Add(s.Get<VoxelPanelManager>().finishButton.AddComponent<UIButton>().onClick, dm.CompleteDesignButtonPressed);
+			Button(s.Get<VoxelPanelManager>().finishButton, dm.CompleteDesignButtonPressed);
 			GameObject[] steps = { Child<UIButton>(cs.standardBottomPanel, "publicButton").gameObject, Child<UIButton>(cs.standardBottomPanel, "saveImageButton").gameObject,
 				Child<UIButton>(cs.standardBottomPanel, "broadcastButton").gameObject, cs.recordButton };
 			cs.buttonShields = steps.Select(b => Child<Transform>(b, "shield").gameObject).ToArray();
@@ -321,7 +321,7 @@ namespace Player
 				c.transform.SetParent(cs.broadcastPanel.transform, false);
 			foreach ((GameObject button, EventDelegate.Callback call) in new (GameObject, EventDelegate.Callback)[] { (steps[0], cs.PublicButtonPressed),
 				(steps[1], cs.SaveShareButtonPressed), (steps[2], cs.BroadcastButtonPressed), (steps[3], dm.StartRecordingVideo), (Child<UIButton>(cs.broadcastPanel, "sendButton").gameObject, dm.DoActivityShare) })
-				EventDelegate.Add((button.GetComponent<UIButton>() ?? button.AddComponent<UIButton>()).onClick, call);
+				Button(button, call);
 			EventDelegate.Add(rm.polaroidTitleInput.onSubmit, cs.SubmitDesignTitle);
 			EventDelegate.Add(rm.polaroidDescriptionInput.onSubmit, () => dm.SubmitDesignDescription());
 			// The editor's canvas settings: background swatches (a selection mark, then the colour; the selected one clicked again
