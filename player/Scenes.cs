@@ -165,7 +165,7 @@ namespace Player
 			us.dashboardLeaveQuestion.SetActive(false);
 			// The settings toggles: a click flips the toggle, then tells the settings, handing on the toggle's labels.
 			foreach ((UIToggle toggle, string handler, int labels) in new[] { (us.qualityToggle, "OnQualityToggleToggled", 4),
-				(us.subtractIntersectProcessingToggle, "OnSubtractIntersectProcessingToggled", 2), (us.measurementSystemToggle, "OnMeasurementsToggled", 2) })
+				(us.subtractIntersectProcessingToggle, "OnSubtractIntersectProcessingToggled", 2) })
 			{
 				EventDelegate click = new EventDelegate(us, handler);
 				for (int i = 0; i < labels; i++)

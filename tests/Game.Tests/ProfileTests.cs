@@ -65,9 +65,12 @@ namespace Game.Tests
 			int subtract = PlayerPrefs.GetInt("SubtractIntersectOnDownload", -1);
 			game.Click("subtractIntersectProcessingToggle");
 			Assert.NotEqual(subtract, PlayerPrefs.GetInt("SubtractIntersectOnDownload", -1));
+			game.Click("UserSettings/buttonProfile");
+			game.Click("ShowUserSettings");
 			game.Click("measurementSystemToggle");
-			Assert.Equal(PlayerPrefs.GetInt("imperialMeasurements") == 1, DimensionsManager.Instance.usingImperialSystem);
-			Assert.Equal(Settings.measurementSystemToggle.value ? "MetricLabel" : "ImperialLabel", Settings.setMeasurementLabel.text);
+			Assert.True(game.RunUntil(() => !Settings.measurementSystemToggle.value && Settings.setMeasurementLabel.text == "ImperialLabel"));
+			Assert.True(DimensionsManager.Instance.usingImperialSystem);
+			Assert.Equal(1, PlayerPrefs.GetInt("imperialMeasurements"));
 			bool tips = PlayerPrefs.GetInt("ShowTips_" + demo.Id, 1) == 1;
 			game.Click("showTipButtonsCheckbox");
 			Assert.NotEqual(tips, PlayerPrefs.GetInt("ShowTips_" + demo.Id, 1) == 1);
