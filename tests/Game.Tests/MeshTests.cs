@@ -324,6 +324,26 @@ namespace Game.Tests
 				Assert.Contains("\"" + refusal + "\"", game.Show());
 		}
 
+		// Job 49: undoing a shape just drawn takes its mesh out of the drawer, on the device and on the server.
+		[Fact]
+		public void UndoingADrawnShapeTakesItOutOfTheDrawer()
+		{
+			using var game = new Game();
+			OpenEditor(game);
+			foreach (string line in new[] { "click CreateOrEditMesh", "tap 600 300", "tap 680 300", "tap 640 380", "click FinishMeshCreation" })
+				Player.Commands.Run(line, TextWriter.Null);
+			Assert.True(game.RunUntil(() => ShapeCapture.Instance.rootPanel.activeSelf));
+			game.Click("captureButton");
+			AppServer.User demo = game.Store.FindUser("demo");
+			Assert.True(game.RunUntil(() => demo.Drawer.Count == 1 && ShapeManager.Instance.dataShapes.Count == 1));
+			string id = demo.Drawer[0].MeshId;
+			Assert.Contains("#1 shape \"Shape\"", game.Show());
+			game.Click("Undo");
+			Assert.True(game.RunUntil(() => demo.Drawer.Count == 0 && !game.Show().Contains("shape \"Shape\"")), game.Show());
+			Assert.Empty(ShapeManager.Instance.dataShapes);
+			Assert.DoesNotContain(id, HandleSocialEvents.Instance.meshInCategoriesIds["_drawn"]);
+		}
+
 		// Job 49: a mesh the server doesn't have (it was unreachable when the mesh was made, or it lost it) is sent again at the next login.
 		[Theory]
 		[InlineData(true)]
