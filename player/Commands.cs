@@ -120,8 +120,13 @@ namespace Player
 		public static GameObject Find(string path)
 		{
 			int hash = path.LastIndexOf('#');
-			if (hash > 0 && int.TryParse(path.Substring(hash + 1), out int n))
-				return FindAll(path.Substring(0, hash)).Select(list => Items(list).ElementAtOrDefault(n - 1)).LastOrDefault(item => item != null);
+			string[] after = hash > 0 ? path.Substring(hash + 1).Split('/', 2) : null; // "list#n/child" is a child of the item
+			if (hash > 0 && int.TryParse(after[0], out int n))
+			{
+				GameObject item = FindAll(path.Substring(0, hash)).Select(list => Items(list).ElementAtOrDefault(n - 1)).LastOrDefault(i => i != null);
+				return after.Length == 1 || item == null ? item : item.GetComponentsInChildren<Transform>(true).Select(t => t.gameObject)
+					.FirstOrDefault(g => g.name == after[1] || PathOf(g).EndsWith("/" + after[1]));
+			}
 			GameObject found = null;
 			foreach (GameObject go in FindAll(path))
 				if (found == null || go.activeInHierarchy || !found.activeInHierarchy) found = go;

@@ -74,6 +74,8 @@ namespace Player
 			pm.loadingIndicatorPrefab = Prefab("Popups/LoadingIndicator", typeof(UIPanel), typeof(LoadingIndicator));
 			pm.uploadProgressBarPrefab = Prefab("Popups/UploadProgressBar", typeof(UIPanel), typeof(UploadProgressBar));
 			pm.imageEditorPrefab = Prefab("Popups/ImageEditor", typeof(UIPanel), typeof(ImageEditor));
+			Child<UITexture>(pm.imageEditorPrefab, "photo"); // placed by dragging and pinching; OK sends what the frame shows
+			foreach (string b in new[] { "Ok", "Cancel" }) Child<PopupButton>(pm.imageEditorPrefab, "button" + b).message = "On" + b + "ButtonClicked";
 			s.Fill();
 			lr.autoLoginCubeLoadingParent.SetActive(false);
 			lr.usernameListStep1.items.Add("New User"); // the first entry; known users follow
@@ -123,7 +125,7 @@ namespace Player
 			EventDelegate.Add(sp.categoryButton.GetComponent<UIButton>().onClick, sp.CategoryButtonPressed);
 			SelectedGalleryItem sg = s.Get<SelectedGalleryItem>();
 			sg.photoPrefab = Prefab("Prefabs/PhotoSelector", typeof(PhotoSelector));
-			sg.titleTextbox = Child<UIInput>(sg.gameObject, "titleTextbox").gameObject;
+			sg.titleTextbox = Child<UIInput>(sg.gameObject, "TitleTextbox").gameObject;
 			// The gallery: a scroll view of 4 x 4 recycled design cards.
 			DesignManager dm = s.Get<DesignManager>();
 			rm.homePageCamera = Child<Camera>(rm.gameObject, "homePageCamera");
@@ -154,6 +156,7 @@ namespace Player
 			s.Drop<SelectedGalleryItem>("dynamicCommentObj"); // set while a comment is written
 			s.Drop<ShapeEditor>("meshCreator"); // the first scene's
 			foreach (UILabel link in new[] { sg.authorLabel, sg.parentTitleLabel, sg.parentAuthorLabel }) link.gameObject.AddComponent<BoxCollider>(); // clickable
+			DesignCard(sg, dm);
 			// The editors' panels (seen by the editor's UI camera) hold their drawers (grids of shapes); the shaper's has the category button.
 			foreach (GameObject panel in new[] { dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler }) panel.transform.SetParent(rm.otherUICamera.transform, false);
 			foreach ((GameObject grid, GameObject panel) in new[] { (rm.shape3DInShapePanelGrid, dm.UIPanel3D), (rm.shape3DInToyDesignerGrid, dm.UIPanel3D),
@@ -187,6 +190,91 @@ namespace Player
 			s.Get<ReferenceManagerEditor>().baseObject.AddComponent<MeshRenderer>();
 			s.Get<ModifyTerrain>().blockSizeIconSizes = new[] { new Vector2(16, 16), new Vector2(24, 24), new Vector2(32, 32), new Vector2(40, 40), new Vector2(48, 48) };
 			s.Wake();
+		}
+
+		/// <summary>
+		/// A design's card: the title and description inputs of the author, the price tag and its yes/no question, the parent
+		/// link's labels, the buttons that open the author's profile and the tags screen, and the comments panel with its rows.
+		/// </summary>
+		static void DesignCard(SelectedGalleryItem sg, DesignManager dm)
+		{
+			EventManager title = sg.titleLabel.gameObject.AddComponent<EventManager>();
+			title.clicktype = EventManager.enuClickType.EnableOrDisableObject;
+			title.objectToUse = sg.titleTextbox;
+			sg.titleTextbox.SetActive(false);
+			EventDelegate.Add(sg.titleTextbox.GetComponent<UIInput>().onSubmit, sg.OnTitleTextboxSubmit);
+			EventDelegate.Add(sg.mineDescriptionInput.onSubmit, dm.SubmitSelectedGalleryItemDescription);
+			EventDelegate.Add(sg.purchaseDesignCollider.gameObject.AddComponent<UIButton>().onClick, sg.PurchaseDesignButtonPressed);
+			EventDelegate.Add(Child<UIButton>(sg.yesNoPanel, "buttonYes").onClick, sg.YesButtonPressed);
+			EventDelegate.Add(Child<UIButton>(sg.yesNoPanel, "buttonNo").onClick, sg.NoButtonPressed);
+			sg.yesNoPanel.SetActive(false);
+			sg.parentTitleLabel.transform.SetParent(sg.existingParent.transform, false);
+			sg.parentAuthorLabel.transform.SetParent(sg.existingParent.transform, false);
+			sg.existingParent.transform.SetParent(sg.parentInfo.transform, false);
+
+			GameObject profile = Prefab("Popups/UserPopup", typeof(UIPanel), typeof(UserPopup));
+			Button(profile, "buttonFollow", EventManager.enuClickType.FollowOrUnfollowUser, null);
+			Child<PopupButton>(profile, "buttonClose").message = "ClosePopup";
+			Button(sg.gameObject, "Button (Author)", EventManager.enuClickType.ShowUserPopup, profile);
+			// The tags screen hides the card while it is open: its OK and cancel buttons show the card again and close the screen.
+			GameObject tagsScreen = Prefab("Popups/ScreenTagsNew", typeof(UIPanel));
+			Child<UIInput>(tagsScreen, "tagInput").gameObject.AddComponent<SL_NGUIInput>();
+			Button(tagsScreen, "Button (AddTag)", EventManager.enuClickType.AddNewTag, Child<TagsFlow>(tagsScreen, "tags").gameObject);
+			foreach (string b in new[] { "Button (OKTags)", "Button (CancelTags)" }) Button(tagsScreen, b, EventManager.enuClickType.ClosePopup, tagsScreen);
+			Button(sg.gameObject, "Button (Tags)", EventManager.enuClickType.ShowPopupScreen, tagsScreen);
+			Button(sg.gameObject, "Button (Tags)", EventManager.enuClickType.EnableOrDisableObject, sg.gameObject);
+
+			// The comments panel (made when first opened): a scroll view of comment rows (replies in each row's reply section),
+			// its add and close buttons.
+			foreach (GameObject blank in new[] { sg.commentsPanel, sg.commentList.gameObject, sg.commentsPanelPrefab, sg.dynamicCommentPrefab }) UnityEngine.Object.DestroyImmediate(blank);
+			sg.commentsPanel = null;
+			sg.commentList = null;
+			sg.commentsPanelPrefab = Prefab("Prefabs/CommentsPanel");
+			GameObject background = Child<UIWidget>(sg.commentsPanelPrefab, "PanelBackground").gameObject;
+			UIScrollView scroll = Child<UIScrollView>(background, "CommentsDragPanel");
+			scroll.gameObject.AddComponent<UIPanel>();
+			CommentList list = Child<CommentList>(scroll.gameObject, "table");
+			list.container = list.gameObject.AddComponent<UITable>();
+			list.draggablePanel = scroll;
+			list.endLoadingIndicatorAnchor = Child<Transform>(background, "endLoadingIndicator");
+			list.endLoadingIndicatorAnchor.gameObject.SetActive(false);
+			list.commentPrefab = CommentRow("Prefabs/Comment");
+			list.replyPrefab = CommentRow("Prefabs/Reply");
+			Button(background, "Button (AddComment)", EventManager.enuClickType.AddComment, null).AddComponent<UIButtonSelectable>();
+			Child<UIButtonSelectable>(background, "Button (Close)");
+			sg.dynamicCommentPrefab = Prefab("Prefabs/NewComment", typeof(Comment));
+			sg.dynamicCommentPrefab.GetComponent<Comment>().commentInput.gameObject.AddComponent<SL_NGUIInput>();
+			Child<UITexture>(sg.dynamicCommentPrefab, "Sprite (UserPicture)");
+			Button(sg.dynamicCommentPrefab, "Button (Cancel)", EventManager.enuClickType.CancelComment, null);
+		}
+
+		/// <summary>A comment row: its text is an input (its author edits it there), like and dislike, delete, reply, and a table of replies.</summary>
+		static GameObject CommentRow(string path)
+		{
+			GameObject row = Prefab(path, typeof(Comment));
+			Comment c = row.GetComponent<Comment>();
+			c.commentInput.gameObject.AddComponent<SL_NGUIInput>();
+			c.commentInput.gameObject.AddComponent<BoxCollider>();
+			c.likeButton.name = "Button (Like)";
+			c.likeButton.gameObject.AddComponent<EventManager>().clicktype = EventManager.enuClickType.RateOrUnrateComment;
+			Button(row, "Button (Dislike)", EventManager.enuClickType.RateOrUnrateComment, null);
+			EventManager reply = c.replyButton.AddComponent<EventManager>();
+			reply.clicktype = EventManager.enuClickType.AddComment;
+			reply.objectToUse = row;
+			c.replySection.AddComponent<UITable>();
+			c.deleteButton.SetActive(false);
+			return row;
+		}
+
+		/// <summary>A button under parent that clicks as the click type, on objectToUse.</summary>
+		static GameObject Button(GameObject parent, string name, EventManager.enuClickType type, GameObject objectToUse)
+		{
+			Transform t = parent.transform.Find(name);
+			GameObject go = t != null ? t.gameObject : Child<Transform>(parent, name).gameObject;
+			EventManager em = go.AddComponent<EventManager>();
+			em.clicktype = type;
+			em.objectToUse = objectToUse;
+			return go;
 		}
 
 		/// <summary>What a scene object of the first type carries besides: UI cameras raycast for NGUI, clickables have colliders.</summary>
@@ -271,7 +359,11 @@ namespace Player
 		{
 			MonoBehaviour popup = go.GetComponents<MonoBehaviour>().First(c => c.GetType().Name.EndsWith("Popup"));
 			EngineHost.FillSceneReferences(popup);
-			if (popup is SimplePopup sp) sp.borderTransform.gameObject.AddComponent<UISprite>();
+			if (popup is SimplePopup sp)
+			{
+				sp.borderTransform.gameObject.AddComponent<UISprite>();
+				sp.toggle.gameObject.SetActive(false); // shown by popups that ask to tick it
+			}
 			foreach (FieldInfo f in popup.GetType().GetFields().Where(f => f.FieldType == typeof(UIButtonSelectable) && f.Name.StartsWith("button")))
 			{
 				GameObject button = ((UIButtonSelectable)f.GetValue(popup)).gameObject;

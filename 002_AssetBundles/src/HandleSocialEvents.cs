@@ -1078,6 +1078,10 @@ public class HandleSocialEvents : MonoBehaviour
         if (!aData.ContainsKey("UserUID"))
             return;
         int userId = int.Parse((string)aData["UserUID"]);
+        if ((int)aData["result"] != 0 && UserPopup.Instance != null && UserPopup.Instance.currentUserId == userId)
+        {
+            UserPopup.Instance.isFollowedByMe = bIsFollowed;
+        }
     }
 
     //--------------------------------------------------

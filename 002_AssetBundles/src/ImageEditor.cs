@@ -69,6 +69,31 @@ public class ImageEditor : MonoBehaviour
 		}
 	}
 
+	/// <summary>
+	/// Sends the part of the photo inside the frame (a square as wide as the photo's shorter side
+	/// at its own size, centred) as the selected design's photo, then closes.
+	/// </summary>
+	public void OnOkButtonClicked(GameObject go)
+	{
+		UITexture photo = Photo;
+		Texture2D tex = photo != null ? photo.mainTexture as Texture2D : null;
+		DesignInfo design = DesignManager.Instance.selectedDesign;
+		if (tex != null && design != null)
+		{
+			float scale = photo.transform.localScale.x;
+			Vector3 offset = photo.transform.localPosition;
+			int size = Mathf.Min(Mathf.RoundToInt(Mathf.Min(tex.width, tex.height) / scale), tex.width, tex.height);
+			int x = Mathf.Clamp(Mathf.RoundToInt(tex.width * 0.5f - offset.x / scale - size * 0.5f), 0, tex.width - size);
+			int y = Mathf.Clamp(Mathf.RoundToInt(tex.height * 0.5f - offset.y / scale - size * 0.5f), 0, tex.height - size);
+			Texture2D square = new Texture2D(size, size, TextureFormat.RGB24, false);
+			square.SetPixels(tex.GetPixels(x, y, size, size));
+			square.Apply();
+			design.currentPhotoTexture = square;
+			SocialManager.Instance.AddDesignPhoto(design.globalUID, square.EncodeToJPG(), null, HandleSocialEvents.Instance.gameObject);
+		}
+		OnCancelButtonClicked(go);
+	}
+
 	public void OnCancelButtonClicked(GameObject go)
 	{
 		Instance = null;

@@ -2301,7 +2301,9 @@ public class SelectedGalleryItem : MonoBehaviour
 				Search.Instance.sPreviousInputText = string.Empty;
 				
 				EventManager.EnableHomeScreenCameras(true, false, false);
-				DesignManager.Instance.ChangeGallery(DesignManager.Instance.buttonOtherUsersDesigns);
+				// The search was cleared above; clearing it again would blank the author's name,
+				// which the search reads from the input's label.
+				DesignManager.Instance.ChangeGallery(DesignManager.Instance.buttonOtherUsersDesigns, false);
 			}
 		}
 	}

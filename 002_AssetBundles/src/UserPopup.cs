@@ -99,6 +99,7 @@ public class UserPopup : MonoBehaviour
     {
         this.userNameLabel.text = sName;
         this.artistNameLabel.text = sName;
+        this.isFollowedByMe = bIsFollowedByMe;
         
         // Only an exact empty string gets the placeholder. A null description goes to the label as
         // is.

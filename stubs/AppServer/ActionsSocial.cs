@@ -191,15 +191,13 @@ namespace AppServer
 			o["comments"] = comments.Select(c =>
 			{
 				User author = S.FindUser(c.UserId);
-				Reply x = new Reply
+				return new Reply
 				{
 					["CommentUID"] = Str(c.Id), ["UserUID"] = Str(c.UserId), ["UserName"] = author?.Name ?? "", ["PictureUrl"] = UserPicture(author),
 					["Text"] = c.Text, ["Date"] = Date(c.Date), ["Likes"] = Str(c.Rates.Values.Count(v => v > 0)), ["Dislikes"] = Str(c.Rates.Values.Count(v => v < 0)),
-					["MyRate"] = Str(viewer != null && c.Rates.TryGetValue(viewer.Id, out int rate) ? rate : 0), ["language_code"] = c.Language
+					["MyRate"] = Str(viewer != null && c.Rates.TryGetValue(viewer.Id, out int rate) ? rate : 0), ["language_code"] = c.Language,
+					["parent_id"] = Str(Math.Max(c.ParentId, 0)) // 0: not a reply
 				};
-				if (c.ParentId > 0)
-					x["parent_id"] = Str(c.ParentId);
-				return x;
 			}).ToList();
 			return o;
 		}
