@@ -13,7 +13,7 @@ namespace Player
 	{
 		public const string Help =
 			"click <ClickType> [name=<button>] [use=<object>] | click <object> | type <input> <text> | select <popup list> <item>\n" +
-			"key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)";
+			"scroll <scroll view> | image <file> | key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)";
 
 		/// <summary>Runs one command line; false when the player should stop.</summary>
 		public static bool Run(string line, TextWriter output)
@@ -50,6 +50,12 @@ namespace Player
 						break;
 					case "type":
 						Type(Need(words, 1), string.Join(" ", words.Skip(2)));
+						break;
+					case "scroll": // drags a scroll view to its end (a recycled list shows its next row)
+						(Find(rest)?.GetComponent<UIScrollView>() ?? throw new ArgumentException("no scroll view " + rest)).ScrollToEnd();
+						break;
+					case "image": // the device's image picker answers with this file (as its activity does, by message)
+						MakerAssets.Instance.ReceiveImagePath(Path.GetFullPath(rest));
 						break;
 					case "select":
 						Select(Need(words, 1), string.Join(" ", words.Skip(2)));

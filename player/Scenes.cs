@@ -125,6 +125,8 @@ namespace Player
 			EventDelegate.Add(sp.categoryButton.GetComponent<UIButton>().onClick, sp.CategoryButtonPressed);
 			SelectedGalleryItem sg = s.Get<SelectedGalleryItem>();
 			sg.photoPrefab = Prefab("Prefabs/PhotoSelector", typeof(PhotoSelector));
+			sg.photoPrefab.GetComponent<PhotoSelector>().acceptButton.SetActive(false); // shown for a photo waiting for the author
+			sg.photoPrefab.GetComponent<PhotoSelector>().removeButton.SetActive(false);
 			sg.titleTextbox = Child<UIInput>(sg.gameObject, "TitleTextbox").gameObject;
 			// The gallery: a scroll view of 4 x 4 recycled design cards.
 			DesignManager dm = s.Get<DesignManager>();
@@ -157,6 +159,7 @@ namespace Player
 			s.Drop<ShapeEditor>("meshCreator"); // the first scene's
 			foreach (UILabel link in new[] { sg.authorLabel, sg.parentTitleLabel, sg.parentAuthorLabel }) link.gameObject.AddComponent<BoxCollider>(); // clickable
 			DesignCard(sg, dm);
+			GalleryControls(dm, s.Get<Search>());
 			// The editors' panels (seen by the editor's UI camera) hold their drawers (grids of shapes); the shaper's has the category button.
 			foreach (GameObject panel in new[] { dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler }) panel.transform.SetParent(rm.otherUICamera.transform, false);
 			foreach ((GameObject grid, GameObject panel) in new[] { (rm.shape3DInShapePanelGrid, dm.UIPanel3D), (rm.shape3DInToyDesignerGrid, dm.UIPanel3D),
@@ -205,6 +208,8 @@ namespace Player
 			EventDelegate.Add(sg.titleTextbox.GetComponent<UIInput>().onSubmit, sg.OnTitleTextboxSubmit);
 			EventDelegate.Add(sg.mineDescriptionInput.onSubmit, dm.SubmitSelectedGalleryItemDescription);
 			EventDelegate.Add(sg.purchaseDesignCollider.gameObject.AddComponent<UIButton>().onClick, sg.PurchaseDesignButtonPressed);
+			dm.curatorSpeechBubble.speechKeys = new[] { "NotForSale", "FreeDesign", "PurchaseQuestion", "NotEnoughTokens", "SuccessfulPurchase" }
+				.Select(c => new SpeechKey { category = c, keys = new[] { "Curator" + c } }).ToArray(); // what the curator says (localisation keys)
 			EventDelegate.Add(Child<UIButton>(sg.yesNoPanel, "buttonYes").onClick, sg.YesButtonPressed);
 			EventDelegate.Add(Child<UIButton>(sg.yesNoPanel, "buttonNo").onClick, sg.NoButtonPressed);
 			sg.yesNoPanel.SetActive(false);
@@ -248,6 +253,31 @@ namespace Player
 			Button(sg.dynamicCommentPrefab, "Button (Cancel)", EventManager.enuClickType.CancelComment, null);
 		}
 
+		/// <summary>
+		/// The gallery's search box (Return searches), its sort and scope buttons (each a group: picking one lets go of the others;
+		/// a scope button's name is its scope) and its module filter (a popup list of the modules).
+		/// </summary>
+		static void GalleryControls(DesignManager dm, Search search)
+		{
+			EventDelegate.Add(search.input.onSubmit, search.OnInputSubmit);
+			search.nLimit = 16; // the first page fills the gallery's cells; later pages come a row at a time
+			dm.buttonWorld.name = "World";
+			dm.buttonSchool.name = "School";
+			dm.buttonClass.name = "Class";
+			foreach ((UIButtonSelectable b, GameObject group) in new[] { (dm.buttonHot, dm.searchSortOptions), (dm.buttonTop, dm.searchSortOptions),
+				(dm.buttonNewest, dm.searchSortOptions), (dm.buttonWorld, dm.searchScopeOptions), (dm.buttonSchool, dm.searchScopeOptions), (dm.buttonClass, dm.searchScopeOptions) })
+			{
+				b.transform.SetParent(group.transform, false);
+				b.selectableButtonRoot = group.transform;
+				EventDelegate.Add(b.onClickWhenSelecting, () => search.OnSortButtonClicked(b));
+			}
+			dm.buttonHot.isSelected = dm.buttonWorld.isSelected = true;
+			UIPopupList modules = Child<UIPopupList>(dm.galleryRoot, "moduleFilter");
+			modules.items.AddRange(new[] { "All", "Shaper", "Doodler", "Character", "Blocker", "Hero", "Toy Designer", "Gears" });
+			modules.value = "All";
+			EventDelegate.Add(modules.onChange, () => dm.FilterGalleryByModule(modules.items.IndexOf(modules.value) is int i && i > 0 ? i : -1));
+		}
+
 		/// <summary>A comment row: its text is an input (its author edits it there), like and dislike, delete, reply, and a table of replies.</summary>
 		static GameObject CommentRow(string path)
 		{
@@ -281,7 +311,7 @@ namespace Player
 		static readonly (Type, Type)[] Companions =
 		{
 			(typeof(Camera), typeof(UICamera)), (typeof(UIButton), typeof(BoxCollider)), (typeof(UIButton), typeof(UISprite)), (typeof(UIButtonSelectable), typeof(BoxCollider)),
-			(typeof(ColorPicker), typeof(BoxCollider)), (typeof(ViewShape), typeof(MeshFilter)), (typeof(UIInput), typeof(SL_NGUIInput)),
+			(typeof(ColorPicker), typeof(BoxCollider)), (typeof(ViewShape), typeof(MeshFilter)), (typeof(UIInput), typeof(SL_NGUIInput)), (typeof(UIInput), typeof(BoxCollider)),
 		};
 
 		/// <summary>

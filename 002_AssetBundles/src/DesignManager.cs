@@ -617,6 +617,17 @@ public class DesignManager : MonoBehaviour
         ResetGallery();
     }
     
+    /// <summary>
+    /// The gallery's module filter: only designs of that type (an EnuDesignType value, -1 for all)
+    /// are searched for, or shown of the user's own.
+    /// </summary>
+    public void FilterGalleryByModule(int designType)
+    {
+        isModuleSelected = designType != -1;
+        currentModuleTypeSelected = designType;
+        ChangeGallery(currentGallery != null ? currentGallery : buttonGallery, false);
+    }
+
     public void OnGalleryEndReached()
     {
         if(_galleryEndReachedRunning)

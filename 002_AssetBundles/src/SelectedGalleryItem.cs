@@ -1338,11 +1338,11 @@ public class SelectedGalleryItem : MonoBehaviour
 	/// <summary>
 	/// Puts a photo into the first slot that shows the plus sign and moves the plus sign to the
 	/// next slot. When the last slot is used, a new slot is added. Returns null for photos that are
-	/// not accepted.
+	/// not accepted, unless the design is the user's: its author accepts or removes them there.
 	/// </summary>
 	public PhotoSelector AddPhotoGalleryItem(PhotoInfo info)
 	{
-		if (!info.isAccepted)
+		if (!info.isAccepted && DesignManager.Instance.selectedDesign.authorID != SocialManager.Instance.m_nUserID)
 		{
 			return null;
 		}

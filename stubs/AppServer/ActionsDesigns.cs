@@ -89,6 +89,7 @@ namespace AppServer
 			On("GetOwnedDesigns", r =>
 			{
 				List<Reply> designs = S.Designs.Where(d => d.OwnerId == r.User.Id && !d.Deleted).Select(d => DesignRecord(d, r.User, false)).ToList();
+				designs.ForEach(d => d.Remove("DesignPhotos")); // they come with GetAdditionalDesignInfo, which adds them to the owned design
 				return With(Ok(), "designs", designs);
 			});
 			OnOptional("GetAdditionalDesignInfo", r =>

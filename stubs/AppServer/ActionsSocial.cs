@@ -68,9 +68,10 @@ namespace AppServer
 			{
 				Comment c = S.Comments.FirstOrDefault(x => x.Id == r.Int("comment_id"));
 				Design d = c == null ? null : S.FindDesign(c.DesignId);
-				if (c == null || (c.UserId != r.User.Id && d?.OwnerId != r.User.Id))
+				Comment parent = c == null ? null : S.Comments.FirstOrDefault(x => x.Id == c.ParentId);
+				if (c == null || (c.UserId != r.User.Id && d?.OwnerId != r.User.Id && parent?.UserId != r.User.Id)) // a reply goes with its comment
 					return With(Fail("The comment cannot be deleted"), "comment_id", r["comment_id"]);
-				S.Comments.RemoveAll(x => x.Id == c.Id || x.ParentId == c.Id);
+				S.Comments.Remove(c); // the client deletes the replies itself
 				Reply o = Ok();
 				o["comment_id"] = Str(c.Id);
 				o["design_uid"] = c.DesignId;

@@ -464,8 +464,9 @@ namespace UnityEngine
 
 		internal static void Reset()
 		{
-			foreach (GameObject go in gameObjects.ToArray())
-				if (!go.destroyed && go.transformComponent.parentTransform == null) DestroyNow(go);
+			// Objects made while tearing down (an OnDestroy reaching a lazy singleton) go too.
+			for (List<GameObject> roots; (roots = gameObjects.FindAll(go => !go.destroyed && go.transformComponent.parentTransform == null)).Count > 0;)
+				foreach (GameObject go in roots) DestroyNow(go);
 			gameObjects.Clear();
 			behaviours.Clear();
 			coroutines.Clear();
