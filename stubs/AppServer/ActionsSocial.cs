@@ -68,8 +68,10 @@ namespace AppServer
 			{
 				Comment c = S.Comments.FirstOrDefault(x => x.Id == r.Int("comment_id"));
 				Design d = c == null ? null : S.FindDesign(c.DesignId);
-				Comment parent = c == null ? null : S.Comments.FirstOrDefault(x => x.Id == c.ParentId);
-				if (c == null || (c.UserId != r.User.Id && d?.OwnerId != r.User.Id && parent?.UserId != r.User.Id)) // a reply goes with its comment
+				// A reply goes with its comment: the comment's author deletes it, and anyone an orphaned one (the client does both).
+				Comment parent = c == null || c.ParentId <= 0 ? null : S.Comments.FirstOrDefault(x => x.Id == c.ParentId);
+				bool reply = c != null && c.ParentId > 0 && (parent == null || parent.UserId == r.User.Id);
+				if (c == null || (c.UserId != r.User.Id && d?.OwnerId != r.User.Id && !reply))
 					return With(Fail("The comment cannot be deleted"), "comment_id", r["comment_id"]);
 				S.Comments.Remove(c); // the client deletes the replies itself
 				Reply o = Ok();

@@ -56,7 +56,7 @@ namespace Game.Tests
 			using Game game = Gallery(seed: store =>
 			{
 				for (int i = 1; i <= 17; i++)
-					store.Designs.Add(new AppServer.Design { Id = "extra-" + i, OwnerId = 3, Title = "Extra " + i, IsShared = true, Created = DateTime.UtcNow.AddDays(-i) });
+					store.Designs.Add(new AppServer.Design { Id = "extra-" + i, OwnerId = 3, Title = "Extra " + i, IsShared = true, Created = new DateTime(2025, 12, 31).AddDays(-i) });
 				store.Designs.Add(new AppServer.Design { Id = "private", OwnerId = 3, Title = "Private" });
 			});
 			Assert.Equal(new[] { "Rocket", "Castle", "Dog" }.Concat(Enumerable.Range(1, 13).Select(i => "Extra " + i)), Titles());
@@ -222,7 +222,7 @@ namespace Game.Tests
 		{
 			using Game game = Gallery(seed: store =>
 			{
-				store.Comments.Add(new AppServer.Comment { Id = 91, UserId = 1, DesignId = Rocket, Text = "Mine", Date = DateTime.UtcNow.AddDays(-1) });
+				store.Comments.Add(new AppServer.Comment { Id = 91, UserId = 1, DesignId = Rocket, Text = "Mine", Date = new DateTime(2025, 6, 1) });
 				store.Comments.Add(new AppServer.Comment { Id = 92, UserId = 2, DesignId = Rocket, Text = "Reply", ParentId = 91 });
 			});
 			OpenComments(game);
