@@ -223,8 +223,7 @@ namespace Player
 			EventDelegate.Add(sp.categoryButton.GetComponent<UIButton>().onClick, sp.CategoryButtonPressed);
 			SelectedGalleryItem sg = s.Get<SelectedGalleryItem>();
 			sg.photoPrefab = Prefab("Prefabs/PhotoSelector", typeof(PhotoSelector));
-			sg.photoPrefab.GetComponent<PhotoSelector>().acceptButton.SetActive(false); // shown for a photo waiting for the author
-			sg.photoPrefab.GetComponent<PhotoSelector>().removeButton.SetActive(false);
+			sg.photoPrefab.GetComponent<PhotoSelector>().Reset(); // an empty slot
 			sg.titleTextbox = Child<UIInput>(sg.gameObject, "TitleTextbox").gameObject;
 			// The gallery: a scroll view of 4 x 4 recycled design cards.
 			DesignManager dm = s.Get<DesignManager>();

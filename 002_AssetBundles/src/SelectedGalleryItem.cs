@@ -748,6 +748,10 @@ public class SelectedGalleryItem : MonoBehaviour
 
 		}
 
+		// The photo strip shows this design's photos: its first page, further ones as it scrolls.
+		ResetPhotoGallery();
+		UpdatePhotoGallery(selectedDesign);
+
 		RefreshLocalizableTexts(selectedDesign);
 		
 		//change label hinge - for the height of the text

@@ -67,6 +67,19 @@ namespace Game.Tests
 			Assert.DoesNotContain("Private", Titles());
 		}
 
+		[Fact]
+		public void OfflineTheGalleryHasOnlyTheLocalDesigns()
+		{
+			using Game game = Gallery("maker");
+			game.Click("onlineToggle");
+			game.Click("ChangeGallery", use: "UserSettings/buttonMyDesigns");
+			Assert.True(Shows(game, "Rocket", "Castle", "Dog"), string.Join(", ", Titles()));
+			Assert.True(File.Exists(Path.Combine(MakerAssets.PATH_DESIGNS, Rocket + ".psv")));
+			game.Click("ChangeGallery", use: "DesignManager/buttonGallery");
+			Assert.True(Shows(game), string.Join(", ", Titles()));
+			Assert.True(game.RunUntil(() => DesignManager.Instance.createNewDesignInfoLabel.text == "DetailsPanel19"), game.Show());
+		}
+
 		[Theory]
 		[InlineData("DesignManager/searchSortOptions/buttonTop", "Castle", "Rocket", "Dog")]
 		[InlineData("DesignManager/searchSortOptions/buttonNewest", "Dog", "Castle", "Rocket")]
@@ -130,7 +143,7 @@ namespace Game.Tests
 			Open(game, "Dog");
 			Assert.Equal("A robot dog", Card.notMineDescriptionLabel.text);
 			Assert.Equal("Rocket", Card.parentTitleLabel.text);
-			Assert.Equal(1, Stored(game, Dog).Views);
+			Assert.True(game.RunUntil(() => Stored(game, Dog).Views == 1));
 
 			game.Click("SelectedGalleryItem/parentTitleLabel");
 			Assert.True(game.RunUntil(() => Card.titleLabel.text == "Rocket" && Card.featuredCommentText.text.EndsWith("Nice rocket!")), game.Show());
