@@ -26,7 +26,16 @@ namespace Player
 			EngineHost.RegisterScene(Start, BuildStart);
 			EngineHost.RegisterScene(Editor, BuildEditor);
 			// The 3D text tool's font store, loaded from an asset bundle.
-			foreach (string name in new[] { "TTFTextFontStore", "TTFTextFontStoreChinese" }) EngineHost.RegisterScene(name, () => new Scene(typeof(TTFTextFontStore)).Wake());
+			foreach (string name in new[] { "TTFTextFontStore", "TTFTextFontStoreChinese" }) EngineHost.RegisterScene(name, () => FontStore(name));
+		}
+
+		/// <summary>The font store scene: its fonts are the ones its bundle (shipped under StreamingAssets) names, one a line.</summary>
+		static void FontStore(string name)
+		{
+			Scene s = new Scene(typeof(TTFTextFontStore));
+			string bundle = Path.Combine(Application.streamingAssetsPath, "AssetBundles", name == "TTFTextFontStore" ? "scene_font_store" : "scene_font_store_chinese");
+			if (File.Exists(bundle)) s.Get<TTFTextFontStore>().embeddedFonts.AddRange(File.ReadAllLines(bundle).Select(f => new TTFTextFontStoreFont { fontid = f }));
+			s.Wake();
 		}
 
 		/// <summary>Loads the first scene and runs frames until the login screen shows (or an auto-login is done).</summary>
@@ -58,6 +67,7 @@ namespace Player
 			rs.loginScreenCamera = Child<Camera>(rs.gameObject, "loginScreenCamera");
 			rs.meshCreator = Child<Transform>(rs.gameObject, "meshCreator").gameObject; // the 2D shape drawer, shown by the shape editor
 			rs.meshCreator.SetActive(false);
+			rs.meshCreator.transform.localScale = Vector3.one * 5f; // its drawing area spans the canvas's middle
 			EngineHost.FillSceneReferences(Child<RuntimeEditor>(rs.meshCreator, "runtimeEditor"));
 			lr.loginStep1 = new GameObject("loginStep1");
 			lr.loginStep1.transform.SetParent(rs.loginScreenCamera.transform, false);
@@ -74,13 +84,17 @@ namespace Player
 				Set(pm, f, Popup(Prefab(PopupName(f), typeof(UIPanel), typeof(SimplePopup))));
 			foreach (string f in new[] { "sendSTLPrefab", "sendSTLGearsPrefab", "reportDesignPrefab", "proxyDetailsPopupPrefab", "popupSchoolDetailsPrefab", "popupFeedbackPrefab" })
 				Set(pm, f, Popup(Prefab(PopupName(f), typeof(UIPanel), typeof(TextInputPopup))));
+			pm.popupEditMeshInfoPrefab.GetComponent<SimplePopup>().buttonCenter.gameObject.SetActive(false); // save and cancel only
 			pm.moduleSelectionPrefab = Prefab("Popups/ModuleSelection"); // its popup sits on a child
-			Child<UniflowGallery>(Popup(Child<SimplePopup>(pm.moduleSelectionPrefab, "ModuleSelection").gameObject), "uniflowGallery"); // the modules' thumbnails
-			// Each module's button has an export add-on badge, hidden once the module's export is unlocked.
+			GameObject modules = Child<UniflowGallery>(Popup(Child<SimplePopup>(pm.moduleSelectionPrefab, "ModuleSelection").gameObject), "uniflowGallery").gameObject; // the modules' thumbnails
+			// A click on a module's thumbnail starts a new design in it; each has an export add-on badge, hidden once the module's export is unlocked.
 			foreach ((string module, EnuDesignType type) in new[] { ("Shaper", EnuDesignType.Shaper), ("Character", EnuDesignType.Avatar), ("Blocker", EnuDesignType.Voxel),
 				("Doodler", EnuDesignType.Doodler), ("Toy Designer", EnuDesignType.ToyDesigner), ("Gears", EnuDesignType.Gears) })
 			{
-				EventManager buy = Child<EventManager>(Child<Transform>(pm.moduleSelectionPrefab.transform.GetChild(0).gameObject, module).gameObject, "buyExport");
+				ModuleButton button = Child<ModuleButton>(modules, module);
+				button.module = type;
+				Child<UILabel>(button.gameObject, "Label").text = module;
+				EventManager buy = Child<EventManager>(button.gameObject, "buyExport");
 				buy.clicktype = EventManager.enuClickType.ShowModulePurchase;
 				HideIfUnlocked badge = buy.gameObject.AddComponent<HideIfUnlocked>();
 				badge.type = type;
@@ -97,6 +111,7 @@ namespace Player
 			s.Get<UserSettings>().popupChangePasswordPrefab = password.gameObject;
 			s.Fill();
 			lr.autoLoginCubeLoadingParent.SetActive(false);
+			Button(lr.backButton, () => lr.OnBackButtonClicked()); // the top bar's back button
 			LoginSteps(lr, rs.loginScreenCamera.gameObject);
 			MaskedMakers mm = s.Get<MaskedMakers>(); // the speech bubbles hold their labels
 			Into(mm.boySpeechBubble, mm.boySpeechLabel.gameObject.AddComponent<TypewriterEffect>());
@@ -109,10 +124,20 @@ namespace Player
 			s.Drop<LoginRegistationManagerNew>("makersLogoTweener", "mainPanelTweener"); // the logo animation
 			s.Drop<LoginRegistationManagerNew>("popupCreateStudent", "popupPasswordAsk"); // set while open
 			s.Drop<UserSettings>("popupPassword"); // set while open
-			Hide(s.Get<Competition>().zonePanel);
-			foreach (Type t in new[] { typeof(CameraOrbit), typeof(UIViewport), typeof(UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration),
+			Hide(s.Get<Competition>().zonePanel, rs.infoPanel, s.Get<UserSettings>().profileMasterPanel);
+			// The in-app notification banner: it tweens open and shut, and a click on it opens what it tells of.
+			NotificationsManager nm = s.Get<NotificationsManager>();
+			nm.inAppNotificationObject.AddComponent<TweenScale>();
+			nm.inAppNotificationIcon.gameObject.AddComponent<TweenScale>();
+			Button(nm.inAppNotificationObject, nm.OnInAppNotificationClicked);
+			Hide(nm.inAppNotificationObject);
+			nm.notificationTypes = new[] { "competition", "liked", "liked_multiple", "comment", "comment_multiple", "featured", "mesh_uploaded", "mesh_ready", "message", "direct_message",
+				"graphics_change", "tokens", "set_password", "in_school_prompt", "teacher_challenge", "prompt_to_review", "design_stl_ready" }.Select(t => new NotificationType { typeName = t }).ToArray();
+			foreach (Type t in new[] { typeof(CameraOrbit), typeof(TweenTransform), typeof(UIViewport), typeof(UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration),
 				typeof(UnityStandardAssets.ImageEffects.BloomOptimized), typeof(UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion) })
 				rs.editorShapesCamera.gameObject.AddComponent(t);
+			rs.editorShapesCamera.transform.rotation = Quaternion.Euler(330f, 0f, 0f); // the shaper's view: tilted 60 degrees down onto the base (CameraOrbit reads x - 270)
+			rs.editorShapesCamera.GetComponent<CameraOrbit>().distance = 150f; // within its zoom range (85-200 mm)
 			UserSettings us = s.Get<UserSettings>();
 			us.internalCategories = new[] { "_drawn", "_imported" };
 			us.internalCategoriesVoxel = new[] { "_mine", "_community" };
@@ -122,6 +147,20 @@ namespace Player
 			EventDelegate.Add(us.buttonMyDesigns.onClickWhenSelecting, () => us.OnShowMyDesignsClicked());
 			us.buttonProfilePointsSliderTop.foregroundWidget = Child<UISprite>(us.buttonProfilePointsSliderTop.gameObject, "foreground");
 			us.heroPictureRenderer.gameObject.AddComponent<MakeGrayscale>();
+			// Points stars and token trails fly to the profile button along a path (iTween finds paths by name).
+			us.starPaths = new[] { Child<iTweenPath>(us.gameObject, "starPath") };
+			us.starPaths[0].pathName = "star_path";
+			us.pointsStarPrefab = Prefab("Prefabs/PointsStar", typeof(ParticleSystem));
+			Child<ParticleSystem>(us.pointsStarPrefab, "trail");
+			us.expandedPointsStarPrefab = Prefab("Prefabs/ExpandedPointsStar", typeof(ParticleSystem));
+			us.tokenParticlePrefab = Prefab("Prefabs/TokenTrail", typeof(ParticleSystem));
+			us.pointsGainLabel.text = "0";
+			us.pointsGainLabel.gameObject.AddComponent<TweenColor>();
+			// The profile settings page (shown by its button) holds the metric (on) / imperial toggle.
+			us.measurementSystemToggle.transform.SetParent(us.profileSettings.transform, false);
+			us.measurementSystemToggle.startsActive = true;
+			EventDelegate.Add(us.measurementSystemToggle.onChange, () => us.OnMeasurementsToggled(null, null));
+			Hide(us.profileSettings);
 			us.unlockCodeInput.gameObject.AddComponent<BoxCollider>(); // locked once a licence is applied
 			// The connection settings: a click on the online or proxy toggle tells the settings; the proxy toggle's parts.
 			foreach ((UIToggle toggle, string handler) in new[] { (us.onlineToggle, "OnGoOfflineToggled"), (us.proxyEnabledToggle, "SetEnabledStateOfProxyElements") })
@@ -205,7 +244,8 @@ namespace Player
 			Scene s = new Scene(typeof(ReferenceManagerStart), typeof(DesignManager), typeof(SelectedGalleryItem), typeof(Search),
 				typeof(DesktopInputManager), typeof(MeshImporter), typeof(ShapeCapture), typeof(GetSnapShot), typeof(LevelUpStinger), typeof(ShapeExplorer), typeof(ChallengeManager), typeof(ShapeEditor),
 				typeof(PopulateAssets), typeof(ShapePanelManager), typeof(VoxelPanelManager), typeof(TextPanelState),
-				typeof(HelpManager), typeof(HeroEditor));
+				typeof(HelpManager), typeof(HeroEditor), typeof(CompleteStepsHandler));
+			s.Add<ReferenceManagerStart>(typeof(GenericEventHandler)); // hides an open slide-out panel on a click elsewhere
 			ReferenceManagerStart rm = s.Get<ReferenceManagerStart>();
 			Color[] colours = { Color.red, new Color(1f, 0.5f, 0f), Color.yellow, Color.green, Color.cyan, Color.blue, Color.magenta, Color.white };
 			GameObject palette = Child<Transform>(rm.gameObject, "palette").gameObject;
@@ -218,6 +258,12 @@ namespace Player
 				return p;
 			}).ToArray();
 			rm.categoryButtonPrefab = Prefab("Prefabs/CategoryButton", typeof(CategoryButton));
+			// The text tool: its panel (first child, shown while a text is selected), the 3D text maker, the input the text is typed in.
+			TextPanelState tp = s.Get<TextPanelState>();
+			GameObject textPanel = Child<UIPanel>(tp.gameObject, "textPanel").gameObject;
+			tp.text3d = Child<TTFText>(tp.gameObject, "text3d").gameObject;
+			tp.inputField = Child<UnityEngine.UI.InputField>(textPanel, "inputField");
+			tp.gameObject.AddComponent<TextChanged>();
 			ShapePanelManager sp = s.Get<ShapePanelManager>();
 			sp.categoryButton = Child<UIButton>(sp.gameObject, "categoryButton").gameObject; // opens the shaper drawer's categories
 			EventDelegate.Add(sp.categoryButton.GetComponent<UIButton>().onClick, sp.CategoryButtonPressed);
@@ -250,11 +296,34 @@ namespace Player
 			se.shaperInternalPackDatas = Packs("_drawn", "_imported");
 			se.blockerInternalPackDatas = Packs("_mine", "_community");
 			se.heroInternalPackDatas = Packs("_hero");
+			se.cardPrefab = Prefab("Prefabs/Card", typeof(Card), typeof(ShopCard));
+			Child<UITexture>(se.cardPrefab, "picture");
+			se.dummyCardPrefab = Prefab("Prefabs/DummyCard", typeof(MeshRenderer));
 			s.Fill();
+			EventDelegate.Add(dm.endGroupButton.onClick, dm.EndGrouping); // shown while grouping
+			Child<UISlider>(rm.bendShapePanel, "bendAmountSlider"); // the bend panel's angle
+			ShapeCapture sc = s.Get<ShapeCapture>();
+			EventDelegate.Add(Child<UIButton>(sc.rootPanel, "captureButton").onClick, sc.Capture); // the capture step's buttons
+			EventDelegate.Add(Child<UIButton>(sc.rootPanel, "skipCaptureButton").onClick, () => sc.Cancel(true));
+			EventDelegate.Add(tp.fontPopupEx.onChange, tp.OnFontChange);
+			EventDelegate.Add(Child<UIButton>(dm.UIPanel3D, "textButton").onClick, tp.StartWritingNewText); // the shaper's "add text" button
+			rm.colorPicker.tag = "ColorPicker"; // the shaper's main picker (the eye dropper's); its material sliders:
+			EventDelegate.Add(rm.sliderMetallic.onChange, rm.colorPicker.OnMetallicChange);
+			EventDelegate.Add(rm.sliderSmoothness.onChange, rm.colorPicker.OnSmoothnessChange);
+			EventDelegate.Add(rm.sliderNormalStrength.onChange, rm.colorPicker.OnNormalStrengthChange);
 			s.Drop<ReferenceManagerStart>("currentColor"); // set when a palette colour is picked
 			s.Drop<DesignManager>("selectedGalleryItem"); // set when a design card is picked
 			s.Drop<SelectedGalleryItem>("dynamicCommentObj"); // set while a comment is written
+			// The card's edit and customise buttons open the editor; their names tell the action.
+			foreach ((GameObject b, string name) in new[] { (sg.editButton, "Button (Edit)"), (sg.customiseButtonSmall, "Button (Customise)") })
+			{
+				b.name = name;
+				b.AddComponent<EventManager>().clicktype = EventManager.enuClickType.SwitchToEditor;
+			}
 			s.Drop<ShapeEditor>("meshCreator"); // the first scene's
+			Shop(se, dm.UIPanel3D);
+			Importer(s.Get<MeshImporter>());
+			Hide(s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, s.Get<LevelUpStinger>().rootObject); // shown when a step is finished, a level reached
 			foreach (UILabel link in new[] { sg.authorLabel, sg.parentTitleLabel, sg.parentAuthorLabel }) link.gameObject.AddComponent<BoxCollider>(); // clickable
 			DesignCard(sg, dm);
 			GalleryControls(dm, s.Get<Search>());
@@ -267,28 +336,102 @@ namespace Player
 				if (grid != sp.categoryButton) grid.AddComponent<UIGrid>();
 			}
 			sp.categoryButtonGrid.transform.SetParent(sp.categoryRootPanel.transform, false);
+			Hide(cm.challengeDescriptionObject, cm.largeChallengeDescriptionObject); // the editor's challenge card, opened from its button
+			EventDelegate.Add(sp.finishButton.AddComponent<UIButton>().onClick, dm.CompleteDesignButtonPressed);
+			// The finish screen, hidden until a design is finished; its reward card is a 3D object before the popups camera (layer
+			// DropDown), taken by a press on it (its name holds "reward").
+			CompleteStepsHandler cs = s.Get<CompleteStepsHandler>();
+			foreach (GameObject panel in new[] { cs.standardRewardPanel, cs.standardBottomPanel }) panel.transform.SetParent(cs.standardMasterPanel.transform, false);
+			cs.standardMasterPanel.transform.SetParent(cs.completeMasterPanel.transform, false);
+			GameObject card = cs.standardRewardObject;
+			card.name = "rewardCard";
+			card.layer = LayerMask.NameToLayer("DropDown");
+			card.AddComponent<MeshFilter>();
+			card.AddComponent<BoxCollider>();
+			card.transform.SetParent(cs.standardRewardPanel.transform, false);
+			Transform popups = ReferenceManagerSplash.Instance.popupsCamera.transform;
+			card.transform.position = popups.position + popups.forward * 10f;
+			foreach (GameObject b in new[] { cs.skipButton, cs.finishButton }) // both end the finish screen
+			{
+				b.transform.SetParent(cs.standardBottomPanel.transform, false);
+				EventDelegate.Add(b.AddComponent<UIButton>().onClick, () => dm.EndCompleteDesignProcess());
+			}
+			Hide(cs.completeMasterPanel);
+			// The blocker panel's finish button; the finish screen's steps (each step button holds its tutorial shield), its
+			// activity-feed panel (over the screen), and its title and description inputs.
+			Button(s.Get<VoxelPanelManager>().finishButton, dm.CompleteDesignButtonPressed);
+			GameObject[] steps = { Child<UIButton>(cs.standardBottomPanel, "publicButton").gameObject, Child<UIButton>(cs.standardBottomPanel, "saveImageButton").gameObject,
+				Child<UIButton>(cs.standardBottomPanel, "broadcastButton").gameObject, cs.recordButton };
+			cs.buttonShields = steps.Select(b => Child<Transform>(b, "shield").gameObject).ToArray();
+			cs.broadcastPanel.transform.SetParent(cs.completeMasterPanel.transform, false);
+			foreach (Component c in new Component[] { rm.polaroidTitleInput, rm.polaroidDescriptionInput, rm.polaroidAuthorLabel, rm.polaroidUITexture })
+				c.transform.SetParent(cs.standardMasterPanel.transform, false);
+			foreach (Component c in new Component[] { cs.authorPhoneLabel, cs.authorPhoneTexture, cs.broadcastInput, cs.broadcastUsernameLabel, cs.broadcastTermsToggle, cs.broadcastUserTokenCountLabel })
+				c.transform.SetParent(cs.broadcastPanel.transform, false);
+			foreach ((GameObject button, EventDelegate.Callback call) in new (GameObject, EventDelegate.Callback)[] { (steps[0], cs.PublicButtonPressed),
+				(steps[1], cs.SaveShareButtonPressed), (steps[2], cs.BroadcastButtonPressed), (steps[3], dm.StartRecordingVideo), (Child<UIButton>(cs.broadcastPanel, "sendButton").gameObject, dm.DoActivityShare) })
+				Button(button, call);
+			EventDelegate.Add(rm.polaroidTitleInput.onSubmit, cs.SubmitDesignTitle);
+			EventDelegate.Add(rm.polaroidDescriptionInput.onSubmit, () => dm.SubmitDesignDescription());
+			// The editor's canvas settings: background swatches (a selection mark, then the colour; the selected one clicked again
+			// opens the custom colour picker), the base size inputs and the measurements button.
+			GameObject canvasSettings = Child<Transform>(rm.uiBarsEditorScreenCamera.gameObject, "canvasSettings").gameObject;
+			rm.uiBarsEditorScreenCamera.enabled = false; // on in the editor
+			rm.bgColorButtons = new[] { new Color(0.51f, 0.78f, 0.77f), Color.white, new Color(1f, 0.85f, 0.4f), new Color(0.25f, 0.25f, 0.3f) }.Select((c, i) =>
+			{
+				UIButton b = Child<UIButton>(canvasSettings, "backgroundColour" + i);
+				Child<UISprite>(b.gameObject, "selected");
+				Child<UISprite>(b.gameObject, "color").color = c;
+				b.gameObject.AddComponent<SetColourByThreshold>();
+				EventDelegate.Add(b.onClick, () => dm.BackgroundColorButtonPressed(b));
+				return b;
+			}).ToArray();
+			rm.backgroundCustomColorPicker.isShapeColorPicker = false;
+			rm.backgroundCustomColorPicker.transform.SetParent(rm.backgroundCustomColorPanel.transform, false);
+			Hide(rm.backgroundCustomColorPanel);
+			UIInput baseWidth = Child<UIInput>(canvasSettings, "baseWidthInput"), baseDepth = Child<UIInput>(canvasSettings, "baseDepthInput");
+			foreach (UIInput input in new[] { baseWidth, baseDepth }) EventDelegate.Add(input.onSubmit, () => dm.SetBaseSize(baseWidth, baseDepth));
+			rm.dimensionsButton.gameObject.AddComponent<EventManager>().clicktype = EventManager.enuClickType.ToggleDimensions;
 			Hide(rm.zonePanel, rm.entryPanel, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
 				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<HelpManager>().currentMoviePanel,
-				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler);
+				sp.categoryRootPanel, sp.plusOne, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler,
+				s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, s.Get<LevelUpStinger>().rootObject, dm.endGroupButton.gameObject, rm.bendShapePanel);
 			s.Wake();
 		}
 
 		static void BuildEditor()
 		{
-			Scene s = new Scene(typeof(ShapeManager), typeof(ReferenceManagerEditor), typeof(World), typeof(PerfManager), typeof(ProductCreator), typeof(GearsManager));
+			Scene s = new Scene(typeof(ShapeManager), typeof(ReferenceManagerEditor), typeof(World), typeof(PerfManager), typeof(ProductCreator), typeof(GearsManager), typeof(Controller), typeof(DimensionsManager));
 			s.Add<World>(typeof(ModifyTerrain));
 			// The selected shape's manipulation buttons are made from icon prefabs: a button with a background and an icon.
 			ShapeManager sm = s.Get<ShapeManager>();
 			foreach (FieldInfo f in typeof(ShapeManager).GetFields().Where(f => f.Name.EndsWith("Icon") && f.Name != "saveIcon" && f.FieldType == typeof(GameObject)))
 			{
 				GameObject icon = Prefab("Prefabs/" + f.Name, typeof(UIButtonSelectable), typeof(BoxCollider));
+				icon.GetComponent<BoxCollider>().size = new Vector3(45f, 45f, 1f);
 				Child<UISprite>(icon, "Background");
 				Child<UISprite>(icon, "Icon");
 				f.SetValue(sm, icon);
 			}
+			// The measurements shown on a selected shape: a typed-in size with its label, its tween, and the widget that sees it squashed.
+			DimensionsManager dims = s.Get<DimensionsManager>();
+			dims.prefab = Prefab("Prefabs/DimensionLabel", typeof(TweenTransform));
+			Child<UIWidget>(dims.prefab, "SquashDetection").gameObject.AddComponent<TriggerOnSizeThreshold>();
+			Child<UILabel>(Child<UIInput>(dims.prefab, "size").gameObject, "label");
 			s.Fill();
 			s.Drop<ShapeManager>(typeof(ShapeManager).GetFields().Where(f => f.Name.StartsWith("_") && f.FieldType == typeof(GameObject)).Select(f => f.Name).ToArray()); // made at run time
 			s.Get<ReferenceManagerEditor>().baseObject.AddComponent<MeshRenderer>();
+			s.Drop<ShapeManager>("wheelsColorPicker", "trucksColorPicker"); // the deck variant's (the first scene's, set on Awake)
+			sm.layersGrid.AddComponent<UIGrid>(); // the layer list (its buttons are the other variant's)
+			// The canvas's background: the plane z = 0 that shapes stand on, picked on the shapes' layer.
+			BoxCollider ground = Child<BoxCollider>(s.Get<ReferenceManagerEditor>().gameObject, "background");
+			ground.gameObject.layer = LayerMask.NameToLayer("Shapes");
+			ground.gameObject.tag = "BackGround";
+			ground.center = new Vector3(0f, 0f, 0.5f);
+			ground.size = new Vector3(2000f, 2000f, 1f);
+			// The handles' panel: raycast by the editor on its layer; its scale makes a 45-unit icon 6.75 units on the canvas (ShapeManager sizes them so).
+			sm.panelManipulationControl.layer = LayerMask.NameToLayer("ManipulationControls");
+			sm.panelManipulationControl.transform.localScale = Vector3.one * 0.15f;
 			s.Get<ModifyTerrain>().blockSizeIconSizes = new[] { new Vector2(16, 16), new Vector2(24, 24), new Vector2(32, 32), new Vector2(40, 40), new Vector2(48, 48) };
 			s.Wake();
 		}
@@ -479,6 +622,97 @@ namespace Player
 			}
 		}
 
+		/// <summary>The shape explorer ("shop"): its panels in its root panel, a shown card's info under the card, its buttons wired; the shaper panel opens it.</summary>
+		static void Shop(ShapeExplorer se, GameObject shaperPanel)
+		{
+			foreach (Transform t in se.transform.Cast<Transform>().Where(t => t.gameObject != se.rootObject).ToList()) t.SetParent(se.rootObject.transform, false);
+			Under(Child<Transform>(se.rootObject, "sortButtons").gameObject, se.shaperButton.gameObject, se.blockerButton.gameObject, se.heroButton.gameObject, se.luckyDipButton.gameObject);
+			Under(se.packsPanel, se.packsGrid.gameObject, se.packsLoadingIndicator);
+			Under(se.cardsPanel, se.cardsGrid.gameObject, se.selectedPackObject, se.packInfoPanelObject, se.displayCardPanel, se.cardsLoadingIndicator, se.searchResultsLabel.gameObject, se.noResultsLabelObject);
+			Under(se.displayCardPanel, se.displayCard.gameObject, se.buyCardButton, se.addToDesignButton, se.shapeInfoPanelObject);
+			se.shapeInfoPanelObject.SetActive(false); // a shown card's info takes the pack's place until the card is closed
+			Under(se.shapeInfoPanelObject, se.shapeInfoCard.gameObject, se.shapeInfoUnlockButton, se.shapeInfoEditObject, se.rightPanelTitle.gameObject, se.attributionLabel.gameObject);
+			Under(se.packInfoPanelObject, se.packInfoTitleLabel.gameObject, se.packInfoDescription.gameObject, se.packInfoCostLabel.gameObject, se.packInfoUnlockButton);
+			Under(se.luckyDipPanel, se.luckyDipMachine, se.outOfOrderSign, se.luckyDipRewardPanel);
+			Under(se.luckyDipRewardPanel, se.luckyDipRewardCard.gameObject);
+			foreach (UIButtonSelectable b in new[] { se.shaperButton, se.blockerButton, se.heroButton, se.luckyDipButton })
+			{
+				b.selectableButtonRoot = b.transform.parent;
+				EventDelegate.Add(b.onClickWhenSelecting, () => se.SortButtonSelected(b));
+			}
+			Button(se.buyCardButton, se.UnlockCard);
+			Button(se.shapeInfoUnlockButton, se.UnlockShapeOrPack);
+			Button(se.packInfoUnlockButton, se.UnlockShapeOrPack);
+			Button(se.addToDesignButton, se.AddToDesignButtonPressed);
+			Button(se.luckyDipMachine, se.UseLuckyDip);
+			Button(se.shapeInfoEditObject, se.EditMeshInfo);
+			Button(se.attributionLabel.gameObject, se.AttributionLinkClicked);
+			Button(Child<Transform>(se.luckyDipRewardPanel, "collectButton").gameObject, se.CollectReward);
+			Button(Child<Transform>(se.displayCardPanel, "closeCardButton").gameObject, () => { se.HideDisplayCard(); ShopCard.ShowInfo(false); });
+			Button(Child<Transform>(se.rootObject, "closeButton").gameObject, se.CloseButtonPressed);
+			Button(Child<Transform>(se.rootObject, "importButton").gameObject, se.ImportStlButtonPressed);
+			Button(Child<Transform>(shaperPanel, "shopButton").gameObject, () => se.OpenButtonClicked());
+			EventDelegate.Add(se.searchInput.onSubmit, () => se.SearchForShapes(se.searchInput.value));
+			EventDelegate.Add(se.rightPanelTitle.onSubmit, se.UpdateMeshInfo);
+			Hide(se.cardsPanel, se.displayCardPanel, se.luckyDipPanel, se.luckyDipRewardPanel, se.outOfOrderSign, se.flashInsufficientTokensObject,
+				se.packsLoadingIndicator, se.cardsLoadingIndicator, se.noResultsLabelObject, se.searchResultsLabel.gameObject);
+		}
+
+		/// <summary>The mesh importer's wizard: five tabs (scale, rotate, title, cost, licence) with their panels, its buttons and sliders wired.</summary>
+		static void Importer(MeshImporter mi)
+		{
+			string[] stages = { "Scale", "Rotate", "Details", "Cost", "Licence" };
+			GameObject tabs = Child<Transform>(mi.panel, "tabs").gameObject;
+			mi.tabButtons = stages.Select(n => Child<UIButtonSelectable>(tabs, "tab" + n)).ToArray();
+			Array.ForEach(mi.tabButtons, b => b.selectableButtonRoot = tabs.transform);
+			mi.stagePanels = stages.Select(n => Child<Transform>(mi.panel, "stage" + n).gameObject).ToArray();
+			for (int i = 0; i < stages.Length; i++) Child<UILabel>(mi.stagePanels[i], "title").text = stages[i]; // each stage's heading
+			Under(mi.panel, mi.okayButtonObject, mi.loadingProgressObject, mi.platform);
+			Under(mi.uploadProgressObject, mi.uploadProgressLabel.gameObject, mi.uploadProgressBar.gameObject);
+			Under(mi.stagePanels[0], mi.scaleSlider.gameObject, mi.hasBeenScaledLabelObject);
+			Under(mi.stagePanels[1], mi.snapRotationLabel.gameObject);
+			Under(mi.stagePanels[2], mi.meshTitleInput.gameObject, mi.descriptionInput.gameObject, mi.authorLabel.gameObject);
+			Under(mi.stagePanels[3], mi.costSlider.gameObject, mi.selectedTokenCostLabel.gameObject);
+			Under(mi.stagePanels[4], mi.licensePanelQuestion, mi.licensePanelMine, mi.licensePanelNotMine);
+			Under(mi.licensePanelMine, mi.licenseToggle.gameObject, mi.licenseErrorObject);
+			Under(mi.licensePanelNotMine, mi.licenseUrlInput.gameObject, mi.urlErrorObject);
+			Button(mi.okayButtonObject, mi.NextButtonPressed);
+			Button(Child<Transform>(mi.licensePanelQuestion, "yesButton").gameObject, () => mi.OnYesOrNoLicenseButtonPressed("yes"));
+			Button(Child<Transform>(mi.licensePanelQuestion, "noButton").gameObject, () => mi.OnYesOrNoLicenseButtonPressed("no"));
+			Button(Child<Transform>(mi.stagePanels[1], "resetRotationButton").gameObject, mi.ResetRotation);
+			Button(Child<Transform>(mi.stagePanels[1], "snapButton").gameObject, mi.SnapToPlatform);
+			Button(Child<Transform>(mi.panel, "closeButton").gameObject, mi.CloseMeshImporter);
+			Button(Child<Transform>(mi.uploadProgressObject, "cancelButton").gameObject, mi.CancelSTLUpload);
+			EventDelegate.Add(mi.scaleSlider.onChange, () => mi.ScaleSliderMoved(mi.scaleSlider));
+			EventDelegate.Add(mi.costSlider.onChange, () => mi.CostSliderMoved(mi.costSlider));
+			mi.modelCamera.gameObject.AddComponent<UIViewport>();
+			mi.shadowCamera.gameObject.AddComponent<UnityStandardAssets.ImageEffects.Blur>();
+			foreach (GameObject error in new[] { mi.licenseErrorObject, mi.urlErrorObject })
+			{
+				error.AddComponent<UISprite>();
+				error.AddComponent<TweenColor>();
+			}
+			Hide(mi.uploadProgressObject, mi.loadingProgressObject, mi.licenseErrorObject, mi.urlErrorObject, mi.snapRotationLabel.gameObject);
+		}
+
+		/// <summary>A shop card: a click shows it large with its info in place of the pack's.</summary>
+		public sealed class ShopCard : MonoBehaviour
+		{
+			void OnClick()
+			{
+				ShapeExplorer.Instance.SelectShape(null, GetComponent<Card>().dataModelMesh.uniqueID);
+				ShowInfo(true);
+			}
+
+			public static void ShowInfo(bool shape)
+			{
+				ShapeExplorer.Instance.shapeInfoPanelObject.SetActive(shape);
+				ShapeExplorer.Instance.packInfoPanelObject.SetActive(!shape);
+			}
+		}
+
+		static void Under(GameObject parent, params GameObject[] children) => Array.ForEach(children, c => c.transform.SetParent(parent.transform, false));
+
 		static ShapeExplorer.ShapePackData[] Packs(params string[] categories) =>
 			categories.Select(c => new ShapeExplorer.ShapePackData { packName = c, packCategory = c }).ToArray();
 
@@ -533,6 +767,28 @@ namespace Player
 			public string message;
 
 			void OnClick() => SendMessageUpwards(message, SendMessageOptions.DontRequireReceiver);
+		}
+
+		/// <summary>A module button of the module selection popup: its onClick calls the popup's SelectModule with its module.</summary>
+		public sealed class ModuleButton : MonoBehaviour
+		{
+			public EnuDesignType module;
+
+			void OnClick() => GetComponentInParent<SimplePopup>().SelectModule(module);
+		}
+
+		/// <summary>What the text panel's input field is wired to in the scene: a changed text goes to OnTextChanged.</summary>
+		public sealed class TextChanged : MonoBehaviour
+		{
+			string last = "";
+
+			void Update()
+			{
+				TextPanelState tp = GetComponent<TextPanelState>();
+				if (tp.inputField.text == last) return;
+				last = tp.inputField.text;
+				tp.OnTextChanged();
+			}
 		}
 
 		/// <summary>A colour-picker image: a spread of colours.</summary>

@@ -208,12 +208,12 @@ namespace Game.Tests
 			OpenComments(game);
 			game.Click("Button (AddComment)");
 			game.Type("NewComment(Clone)/commentInput", "Great rocket");
-			Assert.True(game.RunUntil(() => game.Store.Comments.Any(c => c.Text == "Great rocket" && c.UserId == 1)));
+			Assert.True(game.RunUntil(() => game.Store.Comments.ToArray().Any(c => c.Text == "Great rocket" && c.UserId == 1)));
 			Assert.Equal("2", Card.commentsButtonLabel.text);
 
 			game.Click("table#2/replyButton");
 			game.Type("NewComment(Clone)/commentInput", "Thank you");
-			Assert.True(game.RunUntil(() => game.Store.Comments.Any(c => c.Text == "Thank you" && c.ParentId == 90)));
+			Assert.True(game.RunUntil(() => game.Store.Comments.ToArray().Any(c => c.Text == "Thank you" && c.ParentId == 90)));
 			Assert.True(game.RunUntil(() => game.Show().Contains("replySection: #1 ") && game.Show().Contains("\"Thank you\"")), game.Show());
 			Assert.Equal(3, game.Store.Comments.Count);
 		}
@@ -240,11 +240,11 @@ namespace Game.Tests
 			});
 			OpenComments(game);
 			game.Type("table#2/commentInput", "Mine, edited");
-			Assert.True(game.RunUntil(() => game.Store.Comments.First(c => c.Id == 91).Text == "Mine, edited"));
+			Assert.True(game.RunUntil(() => game.Store.Comments.ToArray().First(c => c.Id == 91).Text == "Mine, edited"));
 			Assert.False(Find("table#1/deleteButton").activeSelf); // teacher's
 
 			game.Click("table#2/deleteButton");
-			Assert.True(game.RunUntil(() => game.Store.Comments.Select(c => c.Id).SequenceEqual(new[] { 90 }) && Card.commentsButtonLabel.text == "1"), game.Show());
+			Assert.True(game.RunUntil(() => game.Store.Comments.ToArray().Select(c => c.Id).SequenceEqual(new[] { 90 }) && Card.commentsButtonLabel.text == "1"), game.Show());
 		}
 
 		[Theory]
