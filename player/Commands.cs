@@ -13,7 +13,7 @@ namespace Player
 	{
 		public const string Help =
 			"click <ClickType> [name=<button>] [use=<object>] | click <object> | type <input> <text> | select <popup list> <item> | slide <slider> <0-1>\n" +
-			"file <path> | scan <QR code text or picture file> | key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)\n" +
+			"file <path> | scan <QR code text or picture file> | scroll <scroll view> | image <file> | key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)\n" +
 			"mouse <x> <y>|<object> | press [<KeyCode>] | release [<KeyCode>] | tap <x> <y>|<object> | drag <x> <y>|<object> <dx> <dy>   (screen pixels; an object, or shape#n as show lists it, is at its point on the editor's canvas)";
 
 		/// <summary>Runs one command line; false when the player should stop.</summary>
@@ -66,6 +66,12 @@ namespace Player
 						break;
 					case "type":
 						Type(Need(words, 1), string.Join(" ", words.Skip(2)));
+						break;
+					case "scroll": // drags a scroll view to its end (a recycled list shows its next row)
+						(Find(rest)?.GetComponent<UIScrollView>() ?? throw new ArgumentException("no scroll view " + rest)).ScrollToEnd();
+						break;
+					case "image": // the device's image picker answers with this file (as its activity does, by message)
+						MakerAssets.Instance.ReceiveImagePath(Path.GetFullPath(rest));
 						break;
 					case "slide":
 						Slide(Need(words, 1), Number(words, 2));
@@ -209,8 +215,13 @@ namespace Player
 		public static GameObject Find(string path)
 		{
 			int hash = path.LastIndexOf('#');
-			if (hash > 0 && int.TryParse(path.Substring(hash + 1), out int n))
-				return FindAll(path.Substring(0, hash)).Select(list => Items(list).ElementAtOrDefault(n - 1)).LastOrDefault(item => item != null);
+			string[] after = hash > 0 ? path.Substring(hash + 1).Split('/', 2) : null; // "list#n/child" is a child of the item
+			if (hash > 0 && int.TryParse(after[0], out int n))
+			{
+				GameObject item = FindAll(path.Substring(0, hash)).Select(list => Items(list).ElementAtOrDefault(n - 1)).LastOrDefault(i => i != null);
+				return after.Length == 1 || item == null ? item : item.GetComponentsInChildren<Transform>(true).Select(t => t.gameObject)
+					.FirstOrDefault(g => g.name == after[1] || PathOf(g).EndsWith("/" + after[1]));
+			}
 			GameObject found = null;
 			foreach (GameObject go in FindAll(path))
 				if (found == null || go.activeInHierarchy || !found.activeInHierarchy) found = go;
