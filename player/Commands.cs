@@ -116,12 +116,15 @@ namespace Player
 			else throw new ArgumentException(listName + " is not a popup list");
 		}
 
-		/// <summary>The object of that name or parent/child path, an active one first, the newest of equals; "path#n" is its n-th shown child.</summary>
+		/// <summary>The object of that name or parent/child path, an active one first, the newest of equals; "path#n" is its n-th shown child, "path#n/name" a child of that.</summary>
 		public static GameObject Find(string path)
 		{
-			int hash = path.LastIndexOf('#');
-			if (hash > 0 && int.TryParse(path.Substring(hash + 1), out int n))
-				return FindAll(path.Substring(0, hash)).Select(list => Items(list).ElementAtOrDefault(n - 1)).LastOrDefault(item => item != null);
+			Match m = Regex.Match(path, @"^(.+)#(\d+)(?:/([^/]+))?$");
+			if (m.Success)
+			{
+				GameObject item = FindAll(m.Groups[1].Value).Select(list => Items(list).ElementAtOrDefault(int.Parse(m.Groups[2].Value) - 1)).LastOrDefault(i => i != null);
+				return m.Groups[3].Success ? item?.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == m.Groups[3].Value)?.gameObject : item;
+			}
 			GameObject found = null;
 			foreach (GameObject go in FindAll(path))
 				if (found == null || go.activeInHierarchy || !found.activeInHierarchy) found = go;

@@ -71,6 +71,8 @@ namespace Player
 				Set(pm, f, Popup(Prefab(PopupName(f), typeof(UIPanel), typeof(TextInputPopup))));
 			pm.moduleSelectionPrefab = Prefab("Popups/ModuleSelection"); // its popup sits on a child
 			Popup(Child<SimplePopup>(pm.moduleSelectionPrefab, "ModuleSelection").gameObject);
+			UniflowGallery modules = Child<UniflowGallery>(pm.moduleSelectionPrefab.transform.GetChild(0).gameObject, "modules");
+			foreach (string screen in new[] { "Challenges", "Competition" }) Child<ModuleThumbnail>(modules.gameObject, screen).gameObject.AddComponent<BoxCollider>();
 			pm.loadingIndicatorPrefab = Prefab("Popups/LoadingIndicator", typeof(UIPanel), typeof(LoadingIndicator));
 			pm.uploadProgressBarPrefab = Prefab("Popups/UploadProgressBar", typeof(UIPanel), typeof(UploadProgressBar));
 			pm.imageEditorPrefab = Prefab("Popups/ImageEditor", typeof(UIPanel), typeof(ImageEditor));
@@ -95,6 +97,21 @@ namespace Player
 			EventDelegate.Add(us.buttonMyDesigns.onClickWhenSelecting, () => us.OnShowMyDesignsClicked());
 			us.buttonProfilePointsSliderTop.foregroundWidget = Child<UISprite>(us.buttonProfilePointsSliderTop.gameObject, "foreground");
 			us.heroPictureRenderer.gameObject.AddComponent<MakeGrayscale>();
+			TutorialManager tm = s.Get<TutorialManager>();
+			// The prompts are localisation keys (ShaperPrompts<stage>, …): each array's length is the stage where its tutorial ends.
+			tm.shaperPrompts = new string[37];
+			tm.blockerPrompts = new string[19];
+			tm.doodlerPrompts = new string[12];
+			tm.avatarPrompts = new string[16];
+			tm.encouragingSlogans = new string[4];
+			// A tap on the bubble goes a step on; a cancel button skips the camera steps, then quits (EventManager reads "Cancel" in its name).
+			foreach (Component c in new Component[] { tm.bottomSpeechBubbleText, tm.bottomSpeechBubbleBackground, tm.bottomNextArrow.transform })
+				c.transform.SetParent(tm.bottomSpeechBubbleObj.transform, false);
+			tm.cancelButtonLeft.name = "CancelLeft";
+			tm.cancelButtonRight.name = "CancelRight";
+			tm.cancelTexts = new[] { Child<UILabel>(tm.cancelButtonLeft, "Label"), Child<UILabel>(tm.cancelButtonRight, "Label") };
+			foreach (GameObject b in new[] { tm.bottomSpeechBubbleObj, tm.cancelButtonLeft, tm.cancelButtonRight })
+				b.AddComponent<EventManager>().clicktype = EventManager.enuClickType.ProgressTutorial;
 			s.Wake();
 		}
 
@@ -105,7 +122,7 @@ namespace Player
 			Scene s = new Scene(typeof(ReferenceManagerStart), typeof(DesignManager), typeof(SelectedGalleryItem), typeof(Search),
 				typeof(DesktopInputManager), typeof(MeshImporter), typeof(ShapeCapture), typeof(GetSnapShot), typeof(LevelUpStinger), typeof(ShapeExplorer), typeof(ChallengeManager), typeof(ShapeEditor),
 				typeof(PopulateAssets), typeof(ShapePanelManager), typeof(VoxelPanelManager), typeof(TextPanelState),
-				typeof(HelpManager), typeof(HeroEditor));
+				typeof(HelpManager), typeof(HeroEditor), typeof(CompleteStepsHandler));
 			ReferenceManagerStart rm = s.Get<ReferenceManagerStart>();
 			Color[] colours = { Color.red, new Color(1f, 0.5f, 0f), Color.yellow, Color.green, Color.cyan, Color.blue, Color.magenta, Color.white };
 			GameObject palette = Child<Transform>(rm.gameObject, "palette").gameObject;
@@ -163,6 +180,7 @@ namespace Player
 				if (grid != sp.categoryButton) grid.AddComponent<UIGrid>();
 			}
 			sp.categoryButtonGrid.transform.SetParent(sp.categoryRootPanel.transform, false);
+			foreach (GameObject panel in new[] { sp.tableSection3D, rm.shaperCustomColorPickerPanel }) panel.AddComponent<UIPanel>();
 			Hide(rm.zonePanel, rm.entryPanel, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
 				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<HelpManager>().currentMoviePanel,
 				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler);
@@ -171,7 +189,7 @@ namespace Player
 
 		static void BuildEditor()
 		{
-			Scene s = new Scene(typeof(ShapeManager), typeof(ReferenceManagerEditor), typeof(World), typeof(PerfManager), typeof(ProductCreator), typeof(GearsManager));
+			Scene s = new Scene(typeof(ShapeManager), typeof(ReferenceManagerEditor), typeof(World), typeof(PerfManager), typeof(ProductCreator), typeof(GearsManager), typeof(Controller));
 			s.Add<World>(typeof(ModifyTerrain));
 			// The selected shape's manipulation buttons are made from icon prefabs: a button with a background and an icon.
 			ShapeManager sm = s.Get<ShapeManager>();
@@ -194,6 +212,7 @@ namespace Player
 		{
 			(typeof(Camera), typeof(UICamera)), (typeof(UIButton), typeof(BoxCollider)), (typeof(UIButton), typeof(UISprite)), (typeof(UIButtonSelectable), typeof(BoxCollider)),
 			(typeof(ColorPicker), typeof(BoxCollider)), (typeof(ViewShape), typeof(MeshFilter)), (typeof(UIInput), typeof(SL_NGUIInput)),
+			(typeof(UIScrollView), typeof(UIPanel)),
 		};
 
 		/// <summary>
@@ -313,6 +332,17 @@ namespace Player
 			public string message;
 
 			void OnClick() => SendMessageUpwards(message, SendMessageOptions.DontRequireReceiver);
+		}
+
+		/// <summary>A thumbnail of the module selection popup (named for its screen): closes the popup and opens that screen.</summary>
+		public sealed class ModuleThumbnail : MonoBehaviour
+		{
+			void OnClick()
+			{
+				Destroy(PopupManager.Instance.currentMenuPopup.transform.parent.gameObject);
+				if (name == "Challenges") ChallengeManager.Instance.ShowChallengeScreen();
+				else Competition.Instance.DisplayCompetitionZone(true);
+			}
 		}
 
 		/// <summary>A colour-picker image: a spread of colours.</summary>
