@@ -13,7 +13,7 @@ namespace Player
 	{
 		public const string Help =
 			"click <ClickType> [name=<button>] [use=<object>] | click <object> | type <input> <text> | select <popup list> <item>\n" +
-			"key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)";
+			"touch <3D object> [camera] | key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)";
 
 		/// <summary>Runs one command line; false when the player should stop.</summary>
 		public static bool Run(string line, TextWriter output)
@@ -38,6 +38,9 @@ namespace Player
 						return true;
 					case "wait":
 						EngineHost.RunSeconds(float.Parse(rest, CultureInfo.InvariantCulture));
+						return true;
+					case "touch":
+						Touch(Need(words, 1), words.ElementAtOrDefault(2));
 						return true;
 					case "key":
 						EngineHost.TapKey((KeyCode)Enum.Parse(typeof(KeyCode), rest, true));
@@ -97,6 +100,27 @@ namespace Player
 			UICamera.Notify(go, "OnPress", true);
 			UICamera.Notify(go, "OnPress", false);
 			UICamera.Notify(go, "OnClick", null);
+		}
+
+		/// <summary>A mouse click on a 3D object (one with a collider) where the named camera, else the nearest that has it on screen, shows it.</summary>
+		public static void Touch(string target, string camera = null)
+		{
+			Collider col = Find(target)?.GetComponent<Collider>() ?? throw new ArgumentException("no object with a collider " + target);
+			IEnumerable<Camera> cameras = camera != null ? new[] { Find(camera)?.GetComponent<Camera>() ?? throw new ArgumentException("no camera " + camera) }
+				: EngineHost.AllObjects.Select(g => g.GetComponent<Camera>()).Where(c => c != null && c.enabled && c.gameObject.activeInHierarchy)
+					.OrderBy(c => (c.transform.position - col.bounds.center).sqrMagnitude);
+			foreach (Camera cam in cameras)
+			{
+				Vector3 p = cam.WorldToScreenPoint(col.bounds.center);
+				if (p.z > 0f && p.x >= 0f && p.y >= 0f && p.x <= Screen.width && p.y <= Screen.height && Physics.Raycast(cam.ScreenPointToRay(p), out RaycastHit hit, Mathf.Infinity, 1 << col.gameObject.layer) && hit.collider == col)
+				{
+					EngineHost.MoveMouse(p);
+					EngineHost.ClickMouse();
+					EngineHost.RunFrames(2);
+					return;
+				}
+			}
+			throw new ArgumentException(target + " is not in view");
 		}
 
 		/// <summary>Types text into the named UIInput and submits it.</summary>

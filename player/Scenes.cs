@@ -96,7 +96,19 @@ namespace Player
 			us.connectionIndicatorLabel.gameObject.AddComponent<TweenColor>();
 			EventDelegate.Add(us.buttonMyDesigns.onClickWhenSelecting, () => us.OnShowMyDesignsClicked());
 			us.buttonProfilePointsSliderTop.foregroundWidget = Child<UISprite>(us.buttonProfilePointsSliderTop.gameObject, "foreground");
+			us.profileBarColourSprites = new[] { (UISprite)us.buttonProfilePointsSliderTop.foregroundWidget };
+			us.profileBarTweenColours = new[] { us.buttonProfilePointsSliderTop.foregroundWidget.gameObject.AddComponent<TweenColor>() };
+			us.profileBarTweenColours[0].enabled = false; // pulses while a level-up waits
 			us.heroPictureRenderer.gameObject.AddComponent<MakeGrayscale>();
+			// Points stars and token trails fly to the profile button along a path (iTween finds paths by name).
+			us.starPaths = new[] { Child<iTweenPath>(us.gameObject, "starPath") };
+			us.starPaths[0].pathName = "star_path";
+			us.pointsStarPrefab = Prefab("Prefabs/PointsStar", typeof(ParticleSystem));
+			Child<ParticleSystem>(us.pointsStarPrefab, "trail");
+			us.expandedPointsStarPrefab = Prefab("Prefabs/ExpandedPointsStar", typeof(ParticleSystem));
+			us.tokenParticlePrefab = Prefab("Prefabs/TokenTrail", typeof(ParticleSystem));
+			us.pointsGainLabel.text = "0";
+			us.pointsGainLabel.gameObject.AddComponent<TweenColor>();
 			TutorialManager tm = s.Get<TutorialManager>();
 			// The prompts are localisation keys (ShaperPrompts<stage>, …): each array's length is the stage where its tutorial ends.
 			tm.shaperPrompts = new string[37];
@@ -122,7 +134,7 @@ namespace Player
 			Scene s = new Scene(typeof(ReferenceManagerStart), typeof(DesignManager), typeof(SelectedGalleryItem), typeof(Search),
 				typeof(DesktopInputManager), typeof(MeshImporter), typeof(ShapeCapture), typeof(GetSnapShot), typeof(LevelUpStinger), typeof(ShapeExplorer), typeof(ChallengeManager), typeof(ShapeEditor),
 				typeof(PopulateAssets), typeof(ShapePanelManager), typeof(VoxelPanelManager), typeof(TextPanelState),
-				typeof(HelpManager), typeof(HeroEditor), typeof(CompleteStepsHandler));
+				typeof(HelpManager), typeof(HeroEditor), typeof(CompleteStepsHandler), typeof(GenericEventHandler));
 			ReferenceManagerStart rm = s.Get<ReferenceManagerStart>();
 			Color[] colours = { Color.red, new Color(1f, 0.5f, 0f), Color.yellow, Color.green, Color.cyan, Color.blue, Color.magenta, Color.white };
 			GameObject palette = Child<Transform>(rm.gameObject, "palette").gameObject;
@@ -160,6 +172,10 @@ namespace Player
 			cm.rootObject.SetActive(false);
 			cm.challengeParentTransform = Child<UIGrid>(cm.rootObject, "challengeGrid").transform;
 			cm.challengePrefab = Prefab("Prefabs/Challenge", typeof(ChallengeObject));
+			ChallengeObject challenge = cm.challengePrefab.GetComponent<ChallengeObject>();
+			EventDelegate.Add(challenge.galleryButton.AddComponent<UIButton>().onClick, new EventDelegate(challenge, "GalleryButtonPressed"));
+			cm.challengeStarPath = Child<iTweenPath>(cm.gameObject, "challengeStarPath");
+			cm.challengeStarPath.pathName = "challenge_star_path";
 			ShapeExplorer se = s.Get<ShapeExplorer>();
 			se.shapePackPrefabObject = Prefab("Prefabs/ShapePack", typeof(CategoryButton));
 			se.shaperInternalPackDatas = Packs("_drawn", "_imported");
@@ -181,8 +197,50 @@ namespace Player
 			}
 			sp.categoryButtonGrid.transform.SetParent(sp.categoryRootPanel.transform, false);
 			foreach (GameObject panel in new[] { sp.tableSection3D, rm.shaperCustomColorPickerPanel }) panel.AddComponent<UIPanel>();
+			EventDelegate.Add(sp.finishButton.AddComponent<UIButton>().onClick, dm.CompleteDesignButtonPressed);
+			// The finish screen, hidden until a design is finished; its reward card is a 3D object before the popups camera (layer
+			// DropDown), taken by a press on it (its name holds "reward").
+			CompleteStepsHandler cs = s.Get<CompleteStepsHandler>();
+			foreach (GameObject panel in new[] { cs.standardRewardPanel, cs.standardBottomPanel }) panel.transform.SetParent(cs.standardMasterPanel.transform, false);
+			cs.standardMasterPanel.transform.SetParent(cs.completeMasterPanel.transform, false);
+			GameObject card = cs.standardRewardObject;
+			card.name = "rewardCard";
+			card.layer = LayerMask.NameToLayer("DropDown");
+			card.AddComponent<MeshFilter>();
+			card.AddComponent<BoxCollider>();
+			card.transform.SetParent(cs.standardRewardPanel.transform, false);
+			Transform popups = ReferenceManagerSplash.Instance.popupsCamera.transform;
+			card.transform.position = popups.position + popups.forward * 10f;
+			foreach (GameObject b in new[] { cs.skipButton, cs.finishButton }) // both end the finish screen
+			{
+				b.transform.SetParent(cs.standardBottomPanel.transform, false);
+				EventDelegate.Add(b.AddComponent<UIButton>().onClick, () => dm.EndCompleteDesignProcess());
+			}
+			Hide(cs.completeMasterPanel);
+			// The challenge screen (an NGUI root): two tabs (the completed one carries the badge of new completions), its labels and countdown; the
+			// gallery of a challenge's entries shows three polaroids with buttons to go on or to see more.
+			cm.gameObject.AddComponent<UIRoot>();
+			Transform tabs = Child<Transform>(cm.rootObject, "tabs");
+			foreach (Component c in new Component[] { cm.activeTab, cm.completedTab, cm.noActiveChallengesLabel, cm.noCompletedChallengesLabel, cm.countdownParentObject.transform, cm.loadingIndicator.transform })
+				c.transform.SetParent(c is UIButtonSelectable ? tabs : cm.rootObject.transform, false);
+			foreach (UIButtonSelectable tab in new[] { cm.activeTab, cm.completedTab })
+			{
+				tab.selectableButtonRoot = tabs;
+				EventDelegate.Add(tab.onClickWhenSelecting, () => cm.TabSelected(tab));
+			}
+			cm.activeTab.isSelected = true;
+			cm.countdownTimeLabel.transform.SetParent(cm.countdownParentObject.transform, false);
+			cm.newlyCompletedIndicatorObject.transform.SetParent(cm.completedTab.transform, false);
+			cm.newlyCompletedIndicatorLabel.transform.SetParent(cm.newlyCompletedIndicatorObject.transform, false);
+			Hide(cm.newlyCompletedIndicatorObject, cm.countdownParentObject, cm.loadingIndicator);
+			cm.galleryTitleLabel.transform.SetParent(cm.galleryRootObject.transform, false);
+			GameObject polaroids = Child<UIGrid>(cm.galleryRootObject, "polaroids").gameObject;
+			cm.challengePolaroids = Enumerable.Range(0, 3).Select(i => NGUITools.AddChild(polaroids, dm.browserItemTemplate).GetComponent<BrowserItemClick>()).ToArray();
+			cm.polaroidTargetTransforms = Enumerable.Range(0, 3).Select(i => Child<Transform>(cm.galleryRootObject, "polaroidTarget" + i)).ToArray();
+			EventDelegate.Add(Child<UIButton>(cm.galleryRootObject, "continueButton").onClick, cm.ContinueOnPolaroidsPressed);
+			EventDelegate.Add(Child<UIButton>(cm.galleryRootObject, "showMeMoreButton").onClick, cm.ShowMeMorePressed);
 			Hide(rm.zonePanel, rm.entryPanel, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
-				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<HelpManager>().currentMoviePanel,
+				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<LevelUpStinger>().rootObject, s.Get<HelpManager>().currentMoviePanel,
 				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler);
 			s.Wake();
 		}
