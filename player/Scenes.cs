@@ -72,7 +72,7 @@ namespace Player
 			pm.moduleSelectionPrefab = Prefab("Popups/ModuleSelection"); // its popup sits on a child
 			Popup(Child<SimplePopup>(pm.moduleSelectionPrefab, "ModuleSelection").gameObject);
 			UniflowGallery modules = Child<UniflowGallery>(pm.moduleSelectionPrefab.transform.GetChild(0).gameObject, "modules");
-			foreach (string screen in new[] { "Challenges", "Competition" }) Child<ModuleThumbnail>(modules.gameObject, screen).gameObject.AddComponent<BoxCollider>();
+			foreach (string screen in new[] { "challengesThumbnail", "competitionThumbnail" }) Child<ModuleThumbnail>(modules.gameObject, screen).gameObject.AddComponent<BoxCollider>();
 			pm.loadingIndicatorPrefab = Prefab("Popups/LoadingIndicator", typeof(UIPanel), typeof(LoadingIndicator));
 			pm.uploadProgressBarPrefab = Prefab("Popups/UploadProgressBar", typeof(UIPanel), typeof(UploadProgressBar));
 			pm.imageEditorPrefab = Prefab("Popups/ImageEditor", typeof(UIPanel), typeof(ImageEditor));
@@ -186,6 +186,7 @@ namespace Player
 			s.Drop<DesignManager>("selectedGalleryItem"); // set when a design card is picked
 			s.Drop<SelectedGalleryItem>("dynamicCommentObj"); // set while a comment is written
 			s.Drop<ShapeEditor>("meshCreator"); // the first scene's
+			s.Drop<GenericEventHandler>("visiblePanel"); // set while a panel of a group is open
 			foreach (UILabel link in new[] { sg.authorLabel, sg.parentTitleLabel, sg.parentAuthorLabel }) link.gameObject.AddComponent<BoxCollider>(); // clickable
 			// The editors' panels (seen by the editor's UI camera) hold their drawers (grids of shapes); the shaper's has the category button.
 			foreach (GameObject panel in new[] { dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler }) panel.transform.SetParent(rm.otherUICamera.transform, false);
@@ -197,6 +198,7 @@ namespace Player
 			}
 			sp.categoryButtonGrid.transform.SetParent(sp.categoryRootPanel.transform, false);
 			foreach (GameObject panel in new[] { sp.tableSection3D, rm.shaperCustomColorPickerPanel }) panel.AddComponent<UIPanel>();
+			foreach (PanelSlider slider in new[] { rm.slidePanel3D, rm.slidePanelVoxel, rm.slidePanelDoodler }) slider.hideButton = null; // not in a group of panels
 			EventDelegate.Add(sp.finishButton.AddComponent<UIButton>().onClick, dm.CompleteDesignButtonPressed);
 			// The finish screen, hidden until a design is finished; its reward card is a 3D object before the popups camera (layer
 			// DropDown), taken by a press on it (its name holds "reward").
@@ -217,6 +219,16 @@ namespace Player
 				EventDelegate.Add(b.AddComponent<UIButton>().onClick, () => dm.EndCompleteDesignProcess());
 			}
 			Hide(cs.completeMasterPanel);
+			// The competition zone and entry page hold their widgets (fields zone_… and entry_…); the age groups to pick from.
+			foreach (FieldInfo f in typeof(ReferenceManagerStart).GetFields().Where(f => f.Name.StartsWith("zone_") || f.Name.StartsWith("entry_")))
+				(f.GetValue(rm) is GameObject g ? g.transform : ((Component)f.GetValue(rm)).transform).SetParent((f.Name.StartsWith("zone_") ? rm.zonePanel : rm.entryPanel).transform, false);
+			foreach (Component c in new Component[] { rm.daysLabel, rm.hoursLabel, rm.minutesLabel, rm.secondsLabel }) c.transform.SetParent(rm.zonePanel.transform, false);
+			rm.currentUserSubmission.transform.SetParent(rm.zone_existingEntryPanel.transform, false);
+			rm.entry_ageRangePopup.items.AddRange(new[] { "7-10", "11-14", "15-18" });
+			// The level-up stinger (3D, before the popups camera) closes on a press on its exit button (layer Stingers).
+			BoxCollider exit = Child<BoxCollider>(s.Get<LevelUpStinger>().rootObject, "exit_button");
+			exit.gameObject.layer = LayerMask.NameToLayer("Stingers");
+			exit.transform.position = popups.position + popups.forward * 10f;
 			// The challenge screen (an NGUI root): two tabs (the completed one carries the badge of new completions), its labels and countdown; the
 			// gallery of a challenge's entries shows three polaroids with buttons to go on or to see more.
 			cm.gameObject.AddComponent<UIRoot>();
@@ -240,7 +252,7 @@ namespace Player
 			EventDelegate.Add(Child<UIButton>(cm.galleryRootObject, "continueButton").onClick, cm.ContinueOnPolaroidsPressed);
 			EventDelegate.Add(Child<UIButton>(cm.galleryRootObject, "showMeMoreButton").onClick, cm.ShowMeMorePressed);
 			Hide(rm.zonePanel, rm.entryPanel, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
-				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<LevelUpStinger>().rootObject, s.Get<HelpManager>().currentMoviePanel,
+				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<LevelUpStinger>().rootObject, rm.tutorialPromptObject, s.Get<HelpManager>().currentMoviePanel,
 				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler);
 			s.Wake();
 		}
@@ -398,7 +410,7 @@ namespace Player
 			void OnClick()
 			{
 				Destroy(PopupManager.Instance.currentMenuPopup.transform.parent.gameObject);
-				if (name == "Challenges") ChallengeManager.Instance.ShowChallengeScreen();
+				if (name == "challengesThumbnail") ChallengeManager.Instance.ShowChallengeScreen();
 				else Competition.Instance.DisplayCompetitionZone(true);
 			}
 		}

@@ -593,6 +593,17 @@ public class Competition : MonoBehaviour
 		}
 	}
 
+	/// <summary>
+	/// Answer to the server's "already entered" question: a yes sends the entry again, naming the
+	/// submission it replaces.
+	/// </summary>
+	public void ReplaceSubmission(bool replace) {
+		if(replace) {
+			SocialManager.Instance.SubmitDesignToCompetition(currentCompetitionDetails.id, DesignManager.Instance.selectedDesign.globalUID, entry_designDescriptionInput.value, entry_ageRangePopup.value, gameObject, _submissionIdToReplace);
+			DesignManager.Instance.ShowLoadingIndicator(false);
+		}
+	}
+
 	public void ChooseNewEntry() {
 		selectingNewEntry = true;
 		DesignManager.Instance.StartChangeGalleryWhenLoaded(DesignManager.Instance.buttonMyDesigns);

@@ -217,6 +217,11 @@ namespace AppServer
 				q = q.Where(d => d.ChallengeId == challenge);
 				keywords = "";
 			}
+			else if (keywords.StartsWith("_cid") && int.TryParse(keywords.Substring(4), out int competition)) // a competition's current entries
+			{
+				q = q.Where(d => S.Submissions.Any(s => s.DesignId == d.Id && s.CompetitionId == competition));
+				keywords = "";
+			}
 			bool mine = v != null && (r.Flag("MyDesigns") || r.Int("OwnerUID", -1) == v.Id);
 			q = mine ? q.Where(d => d.OwnerId == v.Id) : q.Where(d => d.IsShared);
 			if (r.Has("OwnerUID"))

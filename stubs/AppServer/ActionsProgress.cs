@@ -91,7 +91,8 @@ namespace AppServer
 					o["description"] = existing.Description;
 					return o;
 				}
-				if (existing != null && r["id_to_replace"] != Str(existing.Id))
+				// The client names the entry it replaces by its design, or (once asked) by the submission's id.
+				if (existing != null && r["id_to_replace"] != Str(existing.Id) && r["id_to_replace"] != existing.DesignId)
 				{
 					o = new Reply { ["result"] = 0 };
 					o["ExistingSubmissionId"] = Str(existing.Id);
