@@ -169,7 +169,7 @@ namespace Player
 			}
 		}
 
-		/// <summary>Prints the loaded scenes, the open popups, and the active labels and inputs with their text.</summary>
+		/// <summary>Prints the loaded scenes, the open popups, and the active labels, inputs and 3D texts with their text.</summary>
 		public static void Show(TextWriter output)
 		{
 			// Shown: active, and not seen only through a camera that is switched off.
@@ -204,6 +204,8 @@ namespace Player
 					output.WriteLine("input " + PathOf(go) + " = " + Quote(input.value));
 				else if (go.GetComponent<UILabel>() is UILabel label && !string.IsNullOrEmpty(label.text) && go.GetComponentInParent<UIInput>() == null)
 					output.WriteLine("label " + PathOf(go) + ": " + Quote(label.text));
+				else if (go.GetComponent<TextMesh>() is TextMesh mesh && !string.IsNullOrEmpty(mesh.text))
+					output.WriteLine("text " + PathOf(go) + ": " + Quote(mesh.text));
 			}
 		}
 

@@ -85,6 +85,17 @@ namespace Player
 			s.Drop<LoginRegistationManagerNew>("makersLogoTweener", "mainPanelTweener"); // the logo animation
 			s.Drop<LoginRegistationManagerNew>("popupCreateStudent", "popupPasswordAsk"); // set while open
 			Hide(s.Get<Competition>().zonePanel);
+			// The in-app notification banner (a button, with its close button) grows in and out; each type the server sends has an icon.
+			NotificationsManager nm = s.Get<NotificationsManager>();
+			foreach (Component c in new Component[] { nm.inAppNotificationLabel, nm.inAppNotificationIcon, nm.inAppNotificationIconBackground, nm.inAppNotificationTexture })
+				c.transform.SetParent(nm.inAppNotificationObject.transform, false);
+			foreach (GameObject go in new[] { nm.inAppNotificationObject, nm.inAppNotificationIcon.gameObject }) go.AddComponent<TweenScale>();
+			EventDelegate.Add(nm.inAppNotificationObject.AddComponent<UIButton>().onClick, nm.OnInAppNotificationClicked);
+			EventDelegate.Add(Child<UIButton>(nm.inAppNotificationObject, "closeButton").onClick, nm.CloseNotificationButtonPressed);
+			nm.notificationTypes = new[] { "competition", "liked", "liked_multiple", "comment", "comment_multiple", "featured", "mesh_uploaded", "mesh_ready", "message",
+				"direct_message", "graphics_change", "tokens", "set_password", "in_school_prompt", "teacher_challenge", "prompt_to_review", "design_stl_ready" }
+				.Select(t => new NotificationType { typeName = t, iconName = "icon_" + t, iconColor = Color.white }).ToArray();
+			Hide(nm.inAppNotificationObject);
 			foreach (Type t in new[] { typeof(CameraOrbit), typeof(UIViewport), typeof(UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration),
 				typeof(UnityStandardAssets.ImageEffects.BloomOptimized), typeof(UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion) })
 				rs.editorShapesCamera.gameObject.AddComponent(t);
@@ -224,6 +235,8 @@ namespace Player
 				(f.GetValue(rm) is GameObject g ? g.transform : ((Component)f.GetValue(rm)).transform).SetParent((f.Name.StartsWith("zone_") ? rm.zonePanel : rm.entryPanel).transform, false);
 			foreach (Component c in new Component[] { rm.daysLabel, rm.hoursLabel, rm.minutesLabel, rm.secondsLabel }) c.transform.SetParent(rm.zonePanel.transform, false);
 			rm.currentUserSubmission.transform.SetParent(rm.zone_existingEntryPanel.transform, false);
+			foreach (Component c in new Component[] { rm.tokenPanelHeaderLabel, rm.tokenPanelMessageLabel, rm.pigObjectText, rm.rewardCancelButton }) // a token award
+				c.transform.SetParent(rm.tokenAwardPanel.transform, false);
 			rm.entry_ageRangePopup.items.AddRange(new[] { "7-10", "11-14", "15-18" });
 			// The level-up stinger (3D, before the popups camera) closes on a press on its exit button (layer Stingers).
 			BoxCollider exit = Child<BoxCollider>(s.Get<LevelUpStinger>().rootObject, "exit_button");
@@ -251,7 +264,7 @@ namespace Player
 			cm.polaroidTargetTransforms = Enumerable.Range(0, 3).Select(i => Child<Transform>(cm.galleryRootObject, "polaroidTarget" + i)).ToArray();
 			EventDelegate.Add(Child<UIButton>(cm.galleryRootObject, "continueButton").onClick, cm.ContinueOnPolaroidsPressed);
 			EventDelegate.Add(Child<UIButton>(cm.galleryRootObject, "showMeMoreButton").onClick, cm.ShowMeMorePressed);
-			Hide(rm.zonePanel, rm.entryPanel, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
+			Hide(rm.zonePanel, rm.entryPanel, rm.tokenAwardPanel, s.Get<MeshImporter>().uploadProgressObject, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
 				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<LevelUpStinger>().rootObject, rm.tutorialPromptObject, s.Get<HelpManager>().currentMoviePanel,
 				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler);
 			s.Wake();
