@@ -238,6 +238,19 @@ namespace Player
 			foreach (Component c in new Component[] { rm.tokenPanelHeaderLabel, rm.tokenPanelMessageLabel, rm.pigObjectText, rm.rewardCancelButton }) // a token award
 				c.transform.SetParent(rm.tokenAwardPanel.transform, false);
 			rm.entry_ageRangePopup.items.AddRange(new[] { "7-10", "11-14", "15-18" });
+			// Help: the shaper panel's help button turns help mode on, where a button whose sprite flashes plays its video (by title,
+			// downloaded once) in the movie panel; the dimensions button is one.
+			HelpManager hm = s.Get<HelpManager>();
+			hm.videos = new[] { "Colours", "Measurements", "Mirror", "Raise", "Rotate", "Scale", "Shear", "Extrude", "Snap", "BooleanSubtract", "BooleanIntersect", "Draw", "Text" }
+				.Select(t => new ShortVideo { title = t, iconName = "help_" + t.ToLowerInvariant(), extension = ".mp4" }).ToArray();
+			hm.flashColours = new[] { Color.white, Color.yellow };
+			hm.validHelpButtons.Add(Child<UISprite>(rm.dimensionsButton.gameObject, "Icon"));
+			rm.dimensionsButton.gameObject.AddComponent<EventManager>().clicktype = EventManager.enuClickType.ToggleDimensions;
+			EventDelegate.Add(sp.helpButton.AddComponent<UIButton>().onClick, hm.OnHelpButtonClicked);
+			foreach (Component c in new Component[] { hm.movieTexture, hm.movieTitle, hm.movieIcon, hm.replayButton.transform, Child<UIButton>(hm.movieTexturePanel, "closeButton") })
+				c.transform.SetParent(hm.movieTexturePanel.transform, false);
+			EventDelegate.Add(hm.movieTexturePanel.transform.Find("closeButton").GetComponent<UIButton>().onClick, hm.CloseMoviePanel);
+			Hide(hm.movieTexturePanel, hm.movieCapturePanel);
 			// The level-up stinger (3D, before the popups camera) closes on a press on its exit button (layer Stingers).
 			BoxCollider exit = Child<BoxCollider>(s.Get<LevelUpStinger>().rootObject, "exit_button");
 			exit.gameObject.layer = LayerMask.NameToLayer("Stingers");
@@ -265,7 +278,7 @@ namespace Player
 			EventDelegate.Add(Child<UIButton>(cm.galleryRootObject, "continueButton").onClick, cm.ContinueOnPolaroidsPressed);
 			EventDelegate.Add(Child<UIButton>(cm.galleryRootObject, "showMeMoreButton").onClick, cm.ShowMeMorePressed);
 			Hide(rm.zonePanel, rm.entryPanel, rm.tokenAwardPanel, s.Get<MeshImporter>().uploadProgressObject, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
-				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<LevelUpStinger>().rootObject, rm.tutorialPromptObject, s.Get<HelpManager>().currentMoviePanel,
+				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<LevelUpStinger>().rootObject, rm.tutorialPromptObject,
 				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler);
 			s.Wake();
 		}

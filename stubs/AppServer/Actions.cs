@@ -59,6 +59,8 @@ namespace AppServer
 		{
 			if (S.Files.TryGetValue(path, out byte[] data))
 				return data;
+			if (path.StartsWith("videos/") && path.EndsWith(".mp4")) // a help video: a small placeholder stands for each
+				return Encoding.UTF8.GetBytes("placeholder video " + path.Substring(7));
 			string token = path == "soauth.php" ? query["oauth_token"] : path == "oauth/google" ? query["uid_ref"] : null;
 			OAuthGrant grant = token == null ? null : S.Grants.FirstOrDefault(g => g.Token == token);
 			if (grant == null)
