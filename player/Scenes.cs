@@ -106,6 +106,14 @@ namespace Player
 			us.qualityPopupList.items.AddRange(new[] { "Fastest", "Simple", "Good", "Great", "Beautiful", "Fantastic", "Perfection" });
 			us.connectionIndicatorLabel.gameObject.AddComponent<TweenColor>();
 			EventDelegate.Add(us.buttonMyDesigns.onClickWhenSelecting, () => us.OnShowMyDesignsClicked());
+			// The question page: its popup holds the question input, the ask button and the too-short error.
+			EventDelegate.Add(us.buttonQuestion.onClickWhenSelecting, us.OnShowQuestionClicked);
+			us.questionPanelPopup.transform.SetParent(us.questionSettings.transform, false);
+			foreach (Component c in new Component[] { us.questionInput, us.questionErrorObject.transform, Child<UIButton>(us.questionPanelPopup, "askButton") })
+				c.transform.SetParent(us.questionPanelPopup.transform, false);
+			EventDelegate.Add(us.questionPanelPopup.transform.Find("askButton").GetComponent<UIButton>().onClick, us.OnAskButtonPressed);
+			us.questionErrorTweenScale = us.questionErrorObject.AddComponent<TweenScale>();
+			Hide(us.questionSettings, us.questionErrorObject);
 			us.buttonProfilePointsSliderTop.foregroundWidget = Child<UISprite>(us.buttonProfilePointsSliderTop.gameObject, "foreground");
 			us.profileBarColourSprites = new[] { (UISprite)us.buttonProfilePointsSliderTop.foregroundWidget };
 			us.profileBarTweenColours = new[] { us.buttonProfilePointsSliderTop.foregroundWidget.gameObject.AddComponent<TweenColor>() };
@@ -386,7 +394,11 @@ namespace Player
 		{
 			MonoBehaviour popup = go.GetComponents<MonoBehaviour>().First(c => c.GetType().Name.EndsWith("Popup"));
 			EngineHost.FillSceneReferences(popup);
-			if (popup is SimplePopup sp) sp.borderTransform.gameObject.AddComponent<UISprite>();
+			if (popup is SimplePopup sp)
+			{
+				sp.borderTransform.gameObject.AddComponent<UISprite>();
+				sp.toggle.gameObject.SetActive(false); // shown by the popups that ask for it
+			}
 			foreach (FieldInfo f in popup.GetType().GetFields().Where(f => f.FieldType == typeof(UIButtonSelectable) && f.Name.StartsWith("button")))
 			{
 				GameObject button = ((UIButtonSelectable)f.GetValue(popup)).gameObject;

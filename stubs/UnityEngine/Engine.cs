@@ -464,8 +464,10 @@ namespace UnityEngine
 
 		internal static void Reset()
 		{
-			foreach (GameObject go in gameObjects.ToArray())
-				if (!go.destroyed && go.transformComponent.parentTransform == null) DestroyNow(go);
+			// Objects made by OnDisable/OnDestroy during the teardown (a singleton asked for again) go too, or they would outlive it.
+			for (int pass = 0; pass < 4 && gameObjects.Exists(go => !go.destroyed); pass++)
+				foreach (GameObject go in gameObjects.ToArray())
+					if (!go.destroyed && go.transformComponent.parentTransform == null) DestroyNow(go);
 			gameObjects.Clear();
 			behaviours.Clear();
 			coroutines.Clear();

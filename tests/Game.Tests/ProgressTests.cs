@@ -1,0 +1,259 @@
+using System;
+using System.IO;
+using System.Linq;
+using Player;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+	/// <summary>Challenges, points, competitions, notifications, tutorials, help videos, questions and crash reports (jobs 53-59).</summary>
+	public class ProgressTests
+	{
+		/// <summary>Runs player command lines; none may fail.</summary>
+		static void Do(params string[] lines)
+		{
+			foreach (string line in lines)
+			{
+				StringWriter output = new StringWriter();
+				Commands.Run(line, output);
+				Assert.DoesNotContain("error:", output.ToString());
+			}
+		}
+
+		static Game LoggedIn(Action<AppServer.Store> seed = null)
+		{
+			Game game = new Game();
+			seed?.Invoke(game.Store);
+			game.Launch();
+			Assert.True(game.LogIn("demo", "demo123"));
+			Do("wait 1");
+			return game;
+		}
+
+		static AppServer.Design House(int owner = 1, string title = "House") =>
+			new AppServer.Design { Id = title.ToLowerInvariant() + "-" + owner, OwnerId = owner, Title = title, IsShared = true, Type = (int)EnuDesignType.Shaper };
+
+		[Fact]
+		public void ChallengeIsCompletedItsRewardCollectedAndItsEntriesShown()
+		{
+			using Game game = LoggedIn();
+			AppServer.User demo = game.Store.FindUser("demo");
+			Do("click challengesThumbnail", "wait 1");
+			Assert.Contains("\"Take the Shaper tutorial\"", game.Show());
+
+			Do("click challengeGrid#1/startButton", "wait 2", "click CancelLeft", "click CancelLeft", "click categoryButton", "click ShapePanelManager/categoryButtonGrid#3",
+				"wait 1", "click shape3DInShapePanelGrid#1", "wait 2", "click ShapePanelManager/finishButton", "wait 3", "touch rewardCard");
+			Assert.True(game.RunUntil(() => demo.Challenges.TryGetValue(1, out AppServer.UserChallenge c) && c.Status == "complete"));
+			Assert.Equal(100, demo.Points);
+			Assert.False(LevelUpStinger.Instance.IsVisible); // a level-up waits while the editor is open
+			Assert.True(CompleteStepsHandler.Instance.skipButton.activeInHierarchy); // the first finish runs the mini tutorial
+
+			Do("click skipButton", "wait 2");
+			Assert.Contains("list ChallengeManager/galleryRootObject/polaroids: #1 \"by demo\"", game.Show());
+			Do("click continueButton", "wait 3");
+			Assert.True(game.RunUntil(() => LevelUpStinger.Instance.IsVisible));
+			Assert.Equal("2", UserSettings.Instance.buttonProfileLevelNumLabel.text);
+			Assert.Contains("list ChallengeManager/rootObject/challengeGrid: #1 \"Take the Blocker tutorial\"", game.Show());
+		}
+
+		[Theory]
+		[InlineData(3, true)]
+		[InlineData(24 * 3600, false)]
+		public void ANewChallengeUnlocksWhenTheCountdownEnds(int secondsToUnlock, bool unlocked)
+		{
+			using Game game = LoggedIn(store =>
+			{
+				AppServer.User demo = store.FindUser("demo");
+				demo.Challenges[1] = new AppServer.UserChallenge { Status = "complete" };
+				demo.NextChallengeUnlock = DateTime.UtcNow.AddSeconds(secondsToUnlock);
+			});
+			Do("click challengesThumbnail", "wait 1");
+			Assert.DoesNotContain("Design your hero", game.Show());
+			Assert.StartsWith(secondsToUnlock < 60 ? "00:00:0" : "23:59:", ChallengeManager.Instance.countdownTimeLabel.text);
+			Do("wait 4");
+			Assert.Equal(unlocked, game.Show().Contains("\"Design your hero\""));
+		}
+
+		[Fact]
+		public void PointsForVisitingTheZoneLevelUpWithTokens()
+		{
+			using Game game = LoggedIn(store => store.FindUser("demo").Points = 95);
+			Do("click competitionThumbnail");
+			Assert.True(game.RunUntil(() => LevelUpStinger.Instance.IsVisible));
+			Assert.Contains("text LevelUpStinger/levelNumberTextMesh: \"2\"", game.Show());
+			Assert.Equal("25", UserSettings.Instance.buttonProfileTokensLabel.text);
+			Do("touch exit_button");
+			Assert.False(LevelUpStinger.Instance.IsVisible);
+			AppServer.User demo = game.Store.FindUser("demo");
+			Assert.Equal((105, 25, true), (demo.Points, demo.Tokens, demo.SeenLevelUp));
+		}
+
+		/// <summary>Opens the demo's design card, presses "win" and fills the entry page.</summary>
+		static void FillEntry(string description = "It has a slide", bool agree = true, string age = "11-14", string email = null)
+		{
+			Do("click UserSettings/buttonMyDesigns", "wait 1", "click wrapContent#1", "wait 1", "click winButton", "wait 1");
+			if (description != null) Do("type entry_designDescriptionInput " + description);
+			else Competition.Instance.entry_designDescriptionInput.value = "";
+			if (agree) Do("click entry_agreedToggle");
+			if (age != null) Do("select entry_ageRangePopup " + age);
+			if (email != null) Do("type entry_emailInput " + email);
+		}
+
+		[Fact]
+		public void ADesignIsEnteredInTheCompetition()
+		{
+			using Game game = LoggedIn(store => store.Designs.Add(House()));
+			FillEntry();
+			Do("click entry_submitButton", "wait 2");
+			Assert.Contains("popup Popups/PopupInfo: \"PopupTitleDesignSubmit\"", game.Show());
+			AppServer.Submission entry = Assert.Single(game.Store.Submissions);
+			Assert.Equal(("house-1", "It has a slide", "11-14"), (entry.DesignId, entry.Description, entry.AgeGroup));
+			Do("click PopupInfo/buttonCenter", "key Escape", "key Escape", "click competitionThumbnail", "wait 1");
+			Assert.Contains("currentUserSubmission/labelDescription: \"It has a slide\"", game.Show());
+		}
+
+		[Theory]
+		[InlineData(false, "It has a slide", "House", "11-14", null, "PopupContentMustAgreeToTerms")]
+		[InlineData(true, null, "House", "11-14", null, "PopupContentMustEnterDescription")]
+		[InlineData(true, "It has a slide", "", "11-14", null, "PopupContentMustEnterTitle")]
+		[InlineData(true, "It has a slide", "House", null, null, "PopupContentMustChooseAge")]
+		[InlineData(true, "It has a slide", "House", "11-14", "not-an-email", "PopupContentEmailRequired")]
+		public void AnIncompleteEntryIsRefused(bool agree, string description, string title, string age, string email, string message)
+		{
+			using Game game = LoggedIn(store => { AppServer.Design d = House(); d.Title = title; store.Designs.Add(d); });
+			FillEntry(description, agree, age, email);
+			Do("click entry_submitButton", "wait 1");
+			Assert.Contains("\"" + message + "\"", game.Show());
+			Assert.Empty(game.Store.Submissions);
+		}
+
+		[Fact]
+		public void AnEntryMadeElsewhereIsReplacedOnceConfirmed()
+		{
+			using Game game = LoggedIn(store => { store.Designs.Add(House()); store.Designs.Add(House(1, "Castle")); });
+			game.Store.Submissions.Add(new AppServer.Submission { Id = 7, CompetitionId = 1, UserId = 1, DesignId = "castle-1", Description = "A castle" });
+			FillEntry();
+			Do("click entry_submitButton", "wait 1");
+			Assert.Contains("popup Popups/PopupYesNo: \"Previous Submission\"", game.Show());
+			Do("click PopupYesNo/buttonLeft", "wait 1");
+			AppServer.Submission entry = Assert.Single(game.Store.Submissions);
+			Assert.Equal("house-1", entry.DesignId);
+		}
+
+		[Theory]
+		[InlineData("zone_currentEntriesButton", "Dome")]
+		[InlineData("zone_hallOfFameButton", "Castle")]
+		public void TheZoneListsCurrentEntriesAndTheHallOfFame(string button, string shown)
+		{
+			using Game game = LoggedIn(store =>
+			{
+				store.Designs.Add(House(3, "Dome"));
+				store.Designs.Add(House(3, "Castle"));
+				store.Submissions.Add(new AppServer.Submission { Id = 7, CompetitionId = 1, UserId = 3, DesignId = "dome-3" });
+				store.Submissions.Add(new AppServer.Submission { Id = 8, CompetitionId = 0, UserId = 3, DesignId = "castle-3", Status = "winner" });
+			});
+			Do("click competitionThumbnail", "wait 1", "click " + button, "wait 2");
+			string list = game.Show().Split('\n').Single(l => l.StartsWith("list ReferenceManagerStart/homePageCamera"));
+			Assert.Equal("list ReferenceManagerStart/homePageCamera/galleryRoot/gridPanel/wrapContent: #1 \"by maker\" \"" + shown + "\" \"0\" \"0\" \"0\"", list.TrimEnd());
+		}
+
+		[Fact]
+		public void ATokenNotificationIsShownAndItsTokensGiven()
+		{
+			using Game game = LoggedIn(store => store.Notifications.Add(new AppServer.Notification { Id = 50, UserId = 1, Type = "tokens", Text = "Tokens for you", Message = "A gift", Tokens = 5 }));
+			Assert.Contains("inAppNotificationLabel: \"Tokens for you\"", game.Show());
+			Do("click inAppNotificationObject", "wait 1");
+			Assert.Contains("tokenPanelHeaderLabel: \"A gift\"", game.Show());
+			Assert.Equal("25", UserSettings.Instance.buttonProfileTokensLabel.text);
+			Assert.Equal(25, game.Store.FindUser("demo").Tokens);
+			AppServer.Notification n = Assert.Single(game.Store.Notifications);
+			Assert.True(n.Shown && n.Closed);
+		}
+
+		[Theory]
+		[InlineData("message", "inAppNotificationObject", "popup Popups/PopupInfo: \"PopupTitleMessage\" | \"See [c][0066ff]http://example.org/news[-][/c] today\"")]
+		[InlineData("liked", "inAppNotificationObject", "label SelectedGalleryItem/titleLabel: \"House\"")]
+		[InlineData("teacher_challenge", "inAppNotificationObject", "list ChallengeManager/rootObject/challengeGrid: #1 \"Take the Shaper tutorial\"")]
+		[InlineData("competition", "inAppNotificationObject", "label ReferenceManagerStart/zonePanel/zone_titleLabel: \"Dream house\"")]
+		[InlineData("tokens", "closeButton", "label UserSettings/buttonProfileTokensLabel: \"25\"")]
+		public void EachNotificationTypeOpensItsScreen(string type, string click, string shown)
+		{
+			using Game game = LoggedIn(store =>
+			{
+				store.Designs.Add(House());
+				store.Notifications.Add(new AppServer.Notification { Id = 50, UserId = 1, Type = type, Text = "Hello", Message = "See http://example.org/news today", DesignId = "house-1", Tokens = 5 });
+			});
+			Do("click " + click, "wait 2");
+			Assert.Contains(shown, game.Show());
+			Assert.True(game.Store.Notifications[0].Closed);
+		}
+
+		[Fact]
+		public void FeedbackIsAskedForWhenTheAppIsNotLoved()
+		{
+			using Game game = LoggedIn(store => store.Notifications.Add(new AppServer.Notification { Id = 50, UserId = 1, Type = "prompt_to_review", Text = "Hello", TextArgument = "3", Message = "Do you love making things?" }));
+			Do("click inAppNotificationObject", "wait 1", "click PopupYesNo/buttonRight", "wait 1", "type FeedbackPopup/textInput More colours please", "click FeedbackPopup/buttonLeft", "wait 1");
+			AppServer.Message sent = Assert.Single(game.Store.Outbox);
+			Assert.Equal(("feedback", "demo@example.org", "More colours please"), (sent.Kind, sent.To, sent.Text));
+		}
+
+		[Fact]
+		public void TheShaperTutorialGoesStepByStepAndIsCancelled()
+		{
+			using Game game = LoggedIn();
+			Do("click challengesThumbnail", "wait 1", "click challengeGrid#1/startButton", "wait 2");
+			Assert.Contains("bottomSpeechBubbleText: \"ShaperPrompts1\"", game.Show());
+			Do("click bottomSpeechBubbleObj", "click bottomSpeechBubbleObj");
+			Assert.Contains("bottomSpeechBubbleText: \"ShaperPrompts2\"", game.Show()); // this step waits for the camera to move
+			Do("click CancelLeft");
+			Assert.Contains("bottomSpeechBubbleText: \"ShaperPrompts5\"", game.Show()); // the camera steps are skipped
+			Do("click CancelLeft");
+			Assert.False(TutorialManager.Instance.IsATutorialRunning());
+			Assert.DoesNotContain("bottomSpeechBubbleText", game.Show());
+		}
+
+		[Fact]
+		public void AHelpVideoIsDownloadedAndPlayedInHelpMode()
+		{
+			using Game game = LoggedIn();
+			Do("click SwitchToEditor name=\"Button (Create)\"", "wait 2", "click ShapePanelManager/helpButton", "click ToggleDimensions", "wait 2");
+			string file = MakerAssets.PATH_VIDEOS + "Measurements.mp4";
+			Assert.Equal("placeholder video Measurements.mp4", File.ReadAllText(file));
+			Assert.Equal("file://" + file, HelpManager.Instance.easyVideoPlayer.m_strFileName);
+			Assert.Contains("movieTexturePanel/movieTitle: \"TitleMeasurements\"", game.Show());
+			Assert.False(HelpManager.Instance.helping); // playing a video ends help mode
+			Do("click movieTexturePanel/closeButton");
+			Assert.False(File.Exists(file)); // closing the panel frees the videos' space
+		}
+
+		[Fact]
+		public void AQuestionIsSentOnlyWhenLongEnough()
+		{
+			using Game game = LoggedIn();
+			Do("click UserSettings/buttonQuestion", "type questionInput Too short", "click askButton");
+			Assert.True(UserSettings.Instance.questionErrorObject.activeSelf);
+			Do("type questionInput How do I make a round shape?", "click askButton", "wait 1");
+			AppServer.Message sent = Assert.Single(game.Store.Outbox);
+			Assert.Equal(("question", "How do I make a round shape?"), (sent.Kind, sent.Text));
+			Assert.False(UserSettings.Instance.questionPanelPopup.activeSelf);
+		}
+
+		[Theory]
+		[InlineData(0, 5, 6, true)]
+		[InlineData(0, 6, 6, false)]
+		[InlineData(2, 6, 1, true)]
+		public void AtMostSixCrashReportsADay(int daysSinceFirst, int countThatDay, int countAfter, bool reported)
+		{
+			using Game game = LoggedIn();
+			PlayerPrefs.SetString("LastExceptionDate", DateTime.Now.AddDays(-daysSinceFirst).ToString());
+			PlayerPrefs.SetInt("NumExceptionsOnDay", countThatDay);
+			Debug.LogException(new InvalidOperationException("boom"));
+			Assert.Equal(countAfter, PlayerPrefs.GetInt("NumExceptionsOnDay"));
+			// The device's log comes back from the platform as a message; then the report goes out.
+			SocialManager.Instance.SendMessage("ReceiveLogcat", "device log");
+			Do("wait 1");
+			Assert.Equal(reported, game.Store.Outbox.Any(m => m.Kind == "exception" && m.Text.Contains("boom")));
+		}
+	}
+}
