@@ -106,6 +106,7 @@ namespace Player
 				badge.type = type;
 				badge.toHide = Child<UISprite>(buy.gameObject, "badge").gameObject;
 			}
+			foreach (string screen in new[] { "challengesThumbnail", "competitionThumbnail" }) Child<ModuleThumbnail>(modules, screen).gameObject.AddComponent<BoxCollider>();
 			pm.loadingIndicatorPrefab = Prefab("Popups/LoadingIndicator", typeof(UIPanel), typeof(LoadingIndicator));
 			pm.uploadProgressBarPrefab = Prefab("Popups/UploadProgressBar", typeof(UIPanel), typeof(UploadProgressBar));
 			pm.imageEditorPrefab = Prefab("Popups/ImageEditor", typeof(UIPanel), typeof(ImageEditor));
@@ -131,14 +132,17 @@ namespace Player
 			s.Drop<LoginRegistationManagerNew>("popupCreateStudent", "popupPasswordAsk"); // set while open
 			s.Drop<UserSettings>("popupPassword"); // set while open
 			Hide(s.Get<Competition>().zonePanel, rs.infoPanel, s.Get<UserSettings>().profileMasterPanel);
-			// The in-app notification banner: it tweens open and shut, and a click on it opens what it tells of.
+			// The in-app notification banner (a button, with its close button) grows in and out; each type the server sends has an icon.
 			NotificationsManager nm = s.Get<NotificationsManager>();
-			nm.inAppNotificationObject.AddComponent<TweenScale>();
-			nm.inAppNotificationIcon.gameObject.AddComponent<TweenScale>();
-			Button(nm.inAppNotificationObject, nm.OnInAppNotificationClicked);
+			foreach (Component c in new Component[] { nm.inAppNotificationLabel, nm.inAppNotificationIcon, nm.inAppNotificationIconBackground, nm.inAppNotificationTexture })
+				c.transform.SetParent(nm.inAppNotificationObject.transform, false);
+			foreach (GameObject go in new[] { nm.inAppNotificationObject, nm.inAppNotificationIcon.gameObject }) go.AddComponent<TweenScale>();
+			EventDelegate.Add(nm.inAppNotificationObject.AddComponent<UIButton>().onClick, nm.OnInAppNotificationClicked);
+			EventDelegate.Add(Child<UIButton>(nm.inAppNotificationObject, "closeButton").onClick, nm.CloseNotificationButtonPressed);
+			nm.notificationTypes = new[] { "competition", "liked", "liked_multiple", "comment", "comment_multiple", "featured", "mesh_uploaded", "mesh_ready", "message",
+				"direct_message", "graphics_change", "tokens", "set_password", "in_school_prompt", "teacher_challenge", "prompt_to_review", "design_stl_ready" }
+				.Select(t => new NotificationType { typeName = t, iconName = "icon_" + t, iconColor = Color.white }).ToArray();
 			Hide(nm.inAppNotificationObject);
-			nm.notificationTypes = new[] { "competition", "liked", "liked_multiple", "comment", "comment_multiple", "featured", "mesh_uploaded", "mesh_ready", "message", "direct_message",
-				"graphics_change", "tokens", "set_password", "in_school_prompt", "teacher_challenge", "prompt_to_review", "design_stl_ready" }.Select(t => new NotificationType { typeName = t }).ToArray();
 			foreach (Type t in new[] { typeof(CameraOrbit), typeof(TweenTransform), typeof(UIViewport), typeof(UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration),
 				typeof(UnityStandardAssets.ImageEffects.BloomOptimized), typeof(UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion) })
 				rs.editorShapesCamera.gameObject.AddComponent(t);
@@ -175,7 +179,18 @@ namespace Player
 				EventDelegate.Add(toggle.gameObject.AddComponent<UIButton>().onClick, click);
 			}
 			us.qualityToggle.transform.Find("message").gameObject.AddComponent<SL_NGUILabel>(); // the explanation shown under it
+			// The question page: its popup holds the question input, the ask button and the too-short error.
+			EventDelegate.Add(us.buttonQuestion.onClickWhenSelecting, us.OnShowQuestionClicked);
+			us.questionPanelPopup.transform.SetParent(us.questionSettings.transform, false);
+			foreach (Component c in new Component[] { us.questionInput, us.questionErrorObject.transform, Child<UIButton>(us.questionPanelPopup, "askButton") })
+				c.transform.SetParent(us.questionPanelPopup.transform, false);
+			EventDelegate.Add(us.questionPanelPopup.transform.Find("askButton").GetComponent<UIButton>().onClick, us.OnAskButtonPressed);
+			us.questionErrorTweenScale = us.questionErrorObject.AddComponent<TweenScale>();
+			Hide(us.questionSettings, us.questionErrorObject);
 			us.buttonProfilePointsSliderTop.foregroundWidget = Child<UISprite>(us.buttonProfilePointsSliderTop.gameObject, "foreground");
+			us.profileBarColourSprites = new[] { (UISprite)us.buttonProfilePointsSliderTop.foregroundWidget };
+			us.profileBarTweenColours = new[] { us.buttonProfilePointsSliderTop.foregroundWidget.gameObject.AddComponent<TweenColor>() };
+			us.profileBarTweenColours[0].enabled = false; // pulses while a level-up waits
 			us.heroPictureRenderer.gameObject.AddComponent<MakeGrayscale>();
 			// Points stars and token trails fly to the profile button along a path (iTween finds paths by name).
 			us.starPaths = new[] { Child<iTweenPath>(us.gameObject, "starPath") };
@@ -204,6 +219,21 @@ namespace Player
 			Child<UILabel>(us.proxyEnabledToggle.gameObject, "Label");
 			foreach (string part in new[] { "Background", "Checkmark" }) Child<UISprite>(us.proxyEnabledToggle.gameObject, part);
 			us.proxyOverrideLabel.gameObject.AddComponent<SL_NGUILabel>();
+			TutorialManager tm = s.Get<TutorialManager>();
+			// The prompts are localisation keys (ShaperPrompts<stage>, …): each array's length is the stage where its tutorial ends.
+			tm.shaperPrompts = new string[37];
+			tm.blockerPrompts = new string[19];
+			tm.doodlerPrompts = new string[12];
+			tm.avatarPrompts = new string[16];
+			tm.encouragingSlogans = new string[4];
+			// A tap on the bubble goes a step on; a cancel button skips the camera steps, then quits (EventManager reads "Cancel" in its name).
+			foreach (Component c in new Component[] { tm.bottomSpeechBubbleText, tm.bottomSpeechBubbleBackground, tm.bottomNextArrow.transform })
+				c.transform.SetParent(tm.bottomSpeechBubbleObj.transform, false);
+			tm.cancelButtonLeft.name = "CancelLeft";
+			tm.cancelButtonRight.name = "CancelRight";
+			tm.cancelTexts = new[] { Child<UILabel>(tm.cancelButtonLeft, "Label"), Child<UILabel>(tm.cancelButtonRight, "Label") };
+			foreach (GameObject b in new[] { tm.bottomSpeechBubbleObj, tm.cancelButtonLeft, tm.cancelButtonRight })
+				b.AddComponent<EventManager>().clicktype = EventManager.enuClickType.ProgressTutorial;
 			s.Wake();
 		}
 
@@ -321,6 +351,10 @@ namespace Player
 			cm.rootObject.SetActive(false);
 			cm.challengeParentTransform = Child<UIGrid>(cm.rootObject, "challengeGrid").transform;
 			cm.challengePrefab = Prefab("Prefabs/Challenge", typeof(ChallengeObject));
+			ChallengeObject challenge = cm.challengePrefab.GetComponent<ChallengeObject>();
+			EventDelegate.Add(challenge.galleryButton.AddComponent<UIButton>().onClick, new EventDelegate(challenge, "GalleryButtonPressed"));
+			cm.challengeStarPath = Child<iTweenPath>(cm.gameObject, "challengeStarPath");
+			cm.challengeStarPath.pathName = "challenge_star_path";
 			ShapeExplorer se = s.Get<ShapeExplorer>();
 			se.shapePackPrefabObject = Prefab("Prefabs/ShapePack", typeof(CategoryButton));
 			se.shaperInternalPackDatas = Packs("_drawn", "_imported");
@@ -354,6 +388,7 @@ namespace Player
 			Shop(se, dm.UIPanel3D);
 			Importer(s.Get<MeshImporter>());
 			Hide(s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, s.Get<LevelUpStinger>().rootObject); // shown when a step is finished, a level reached
+			s.Drop<GenericEventHandler>("visiblePanel"); // set while a panel of a group is open
 			foreach (UILabel link in new[] { sg.authorLabel, sg.parentTitleLabel, sg.parentAuthorLabel }) link.gameObject.AddComponent<BoxCollider>(); // clickable
 			DesignCard(sg, dm);
 			GalleryControls(dm, s.Get<Search>());
@@ -367,6 +402,8 @@ namespace Player
 			}
 			sp.categoryButtonGrid.transform.SetParent(sp.categoryRootPanel.transform, false);
 			Hide(cm.challengeDescriptionObject, cm.largeChallengeDescriptionObject); // the editor's challenge card, opened from its button
+			foreach (GameObject panel in new[] { sp.tableSection3D, rm.shaperCustomColorPickerPanel }) panel.AddComponent<UIPanel>();
+			foreach (PanelSlider slider in new[] { rm.slidePanel3D, rm.slidePanelVoxel, rm.slidePanelDoodler }) slider.hideButton = null; // not in a group of panels
 			EventDelegate.Add(sp.finishButton.AddComponent<UIButton>().onClick, dm.CompleteDesignButtonPressed);
 			// The finish screen, hidden until a design is finished; its reward card is a 3D object before the popups camera (layer
 			// DropDown), taken by a press on it (its name holds "reward").
@@ -421,11 +458,57 @@ namespace Player
 			Hide(rm.backgroundCustomColorPanel);
 			UIInput baseWidth = Child<UIInput>(canvasSettings, "baseWidthInput"), baseDepth = Child<UIInput>(canvasSettings, "baseDepthInput");
 			foreach (UIInput input in new[] { baseWidth, baseDepth }) EventDelegate.Add(input.onSubmit, () => dm.SetBaseSize(baseWidth, baseDepth));
+			// The competition zone and entry page hold their widgets (fields zone_… and entry_…); the age groups to pick from.
+			foreach (FieldInfo f in typeof(ReferenceManagerStart).GetFields().Where(f => f.Name.StartsWith("zone_") || f.Name.StartsWith("entry_")))
+				(f.GetValue(rm) is GameObject g ? g.transform : ((Component)f.GetValue(rm)).transform).SetParent((f.Name.StartsWith("zone_") ? rm.zonePanel : rm.entryPanel).transform, false);
+			foreach (Component c in new Component[] { rm.daysLabel, rm.hoursLabel, rm.minutesLabel, rm.secondsLabel }) c.transform.SetParent(rm.zonePanel.transform, false);
+			rm.currentUserSubmission.transform.SetParent(rm.zone_existingEntryPanel.transform, false);
+			foreach (Component c in new Component[] { rm.tokenPanelHeaderLabel, rm.tokenPanelMessageLabel, rm.pigObjectText, rm.rewardCancelButton }) // a token award
+				c.transform.SetParent(rm.tokenAwardPanel.transform, false);
+			rm.entry_ageRangePopup.items.AddRange(new[] { "7-10", "11-14", "15-18" });
+			// Help: the shaper panel's help button turns help mode on, where a button whose sprite flashes plays its video (by title,
+			// downloaded once) in the movie panel; the dimensions button is one.
+			HelpManager hm = s.Get<HelpManager>();
+			hm.videos = new[] { "Colours", "Measurements", "Mirror", "Raise", "Rotate", "Scale", "Shear", "Extrude", "Snap", "BooleanSubtract", "BooleanIntersect", "Draw", "Text" }
+				.Select(t => new ShortVideo { title = t, iconName = "help_" + t.ToLowerInvariant(), extension = ".mp4" }).ToArray();
+			hm.flashColours = new[] { Color.white, Color.yellow };
+			hm.validHelpButtons.Add(Child<UISprite>(rm.dimensionsButton.gameObject, "Icon"));
 			rm.dimensionsButton.gameObject.AddComponent<EventManager>().clicktype = EventManager.enuClickType.ToggleDimensions;
-			Hide(rm.zonePanel, rm.entryPanel, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
-				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<HelpManager>().currentMoviePanel,
-				sp.categoryRootPanel, sp.plusOne, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler,
-				s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, s.Get<LevelUpStinger>().rootObject, dm.endGroupButton.gameObject, rm.bendShapePanel);
+			EventDelegate.Add(sp.helpButton.AddComponent<UIButton>().onClick, hm.OnHelpButtonClicked);
+			foreach (Component c in new Component[] { hm.movieTexture, hm.movieTitle, hm.movieIcon, hm.replayButton.transform, Child<UIButton>(hm.movieTexturePanel, "closeButton") })
+				c.transform.SetParent(hm.movieTexturePanel.transform, false);
+			EventDelegate.Add(hm.movieTexturePanel.transform.Find("closeButton").GetComponent<UIButton>().onClick, hm.CloseMoviePanel);
+			Hide(hm.movieTexturePanel, hm.movieCapturePanel);
+			// The level-up stinger (3D, before the popups camera) closes on a press on its exit button (layer Stingers).
+			BoxCollider exit = Child<BoxCollider>(s.Get<LevelUpStinger>().rootObject, "exit_button");
+			exit.gameObject.layer = LayerMask.NameToLayer("Stingers");
+			exit.transform.position = popups.position + popups.forward * 10f;
+			// The challenge screen (an NGUI root): two tabs (the completed one carries the badge of new completions), its labels and countdown; the
+			// gallery of a challenge's entries shows three polaroids with buttons to go on or to see more.
+			cm.gameObject.AddComponent<UIRoot>();
+			Transform tabs = Child<Transform>(cm.rootObject, "tabs");
+			foreach (Component c in new Component[] { cm.activeTab, cm.completedTab, cm.noActiveChallengesLabel, cm.noCompletedChallengesLabel, cm.countdownParentObject.transform, cm.loadingIndicator.transform })
+				c.transform.SetParent(c is UIButtonSelectable ? tabs : cm.rootObject.transform, false);
+			foreach (UIButtonSelectable tab in new[] { cm.activeTab, cm.completedTab })
+			{
+				tab.selectableButtonRoot = tabs;
+				EventDelegate.Add(tab.onClickWhenSelecting, () => cm.TabSelected(tab));
+			}
+			cm.activeTab.isSelected = true;
+			cm.countdownTimeLabel.transform.SetParent(cm.countdownParentObject.transform, false);
+			cm.newlyCompletedIndicatorObject.transform.SetParent(cm.completedTab.transform, false);
+			cm.newlyCompletedIndicatorLabel.transform.SetParent(cm.newlyCompletedIndicatorObject.transform, false);
+			Hide(cm.newlyCompletedIndicatorObject, cm.countdownParentObject, cm.loadingIndicator);
+			cm.galleryTitleLabel.transform.SetParent(cm.galleryRootObject.transform, false);
+			GameObject polaroids = Child<UIGrid>(cm.galleryRootObject, "polaroids").gameObject;
+			cm.challengePolaroids = Enumerable.Range(0, 3).Select(i => NGUITools.AddChild(polaroids, dm.browserItemTemplate).GetComponent<BrowserItemClick>()).ToArray();
+			cm.polaroidTargetTransforms = Enumerable.Range(0, 3).Select(i => Child<Transform>(cm.galleryRootObject, "polaroidTarget" + i)).ToArray();
+			EventDelegate.Add(Child<UIButton>(cm.galleryRootObject, "continueButton").onClick, cm.ContinueOnPolaroidsPressed);
+			EventDelegate.Add(Child<UIButton>(cm.galleryRootObject, "showMeMoreButton").onClick, cm.ShowMeMorePressed);
+			Hide(rm.zonePanel, rm.entryPanel, rm.tokenAwardPanel, s.Get<HelpManager>().currentMoviePanel, sp.plusOne, s.Get<MeshImporter>().uploadProgressObject, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
+				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<LevelUpStinger>().rootObject, rm.tutorialPromptObject,
+				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler,
+				s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, dm.endGroupButton.gameObject, rm.bendShapePanel);
 			s.Wake();
 		}
 
@@ -584,6 +667,7 @@ namespace Player
 		{
 			(typeof(Camera), typeof(UICamera)), (typeof(UIButton), typeof(BoxCollider)), (typeof(UIButton), typeof(UISprite)), (typeof(UIButtonSelectable), typeof(BoxCollider)),
 			(typeof(ColorPicker), typeof(BoxCollider)), (typeof(ViewShape), typeof(MeshFilter)), (typeof(UIInput), typeof(SL_NGUIInput)), (typeof(UIInput), typeof(BoxCollider)),
+			(typeof(UIScrollView), typeof(UIPanel)),
 		};
 
 		/// <summary>
@@ -819,6 +903,17 @@ namespace Player
 				if (tp.inputField.text == last) return;
 				last = tp.inputField.text;
 				tp.OnTextChanged();
+			}
+		}
+
+		/// <summary>A thumbnail of the module selection popup (named for its screen): closes the popup and opens that screen.</summary>
+		public sealed class ModuleThumbnail : MonoBehaviour
+		{
+			void OnClick()
+			{
+				Destroy(PopupManager.Instance.currentMenuPopup.transform.parent.gameObject);
+				if (name == "challengesThumbnail") ChallengeManager.Instance.ShowChallengeScreen();
+				else Competition.Instance.DisplayCompetitionZone(true);
 			}
 		}
 
