@@ -13,7 +13,7 @@ namespace Player
 	{
 		public const string Help =
 			"click <ClickType> [name=<button>] [use=<object>] | click <object> | type <input> <text> | select <popup list> <item> | slide <slider> <0-1>\n" +
-			"file <path> | image <picture file> | scan <QR code text or picture file> | key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)\n" +
+			"touch <3D object> [camera] | file <path> | scan <QR code text or picture file> | scroll <scroll view> | image <file> | key <KeyCode> | frames <n> | wait <seconds> | show | help | quit   (objects by name or parent/child path; quote names with spaces)\n" +
 			"mouse <x> <y>|<object> | press [<KeyCode>] | release [<KeyCode>] | tap <x> <y>|<object> | drag <x> <y>|<object> <dx> <dy>   (screen pixels; an object, or shape#n as show lists it, is at its point on the editor's canvas)";
 
 		/// <summary>Runs one command line; false when the player should stop.</summary>
@@ -39,6 +39,9 @@ namespace Player
 						return true;
 					case "wait":
 						EngineHost.RunSeconds(float.Parse(rest, CultureInfo.InvariantCulture));
+						return true;
+					case "touch":
+						Touch(Need(words, 1), words.ElementAtOrDefault(2));
 						return true;
 					case "key":
 						EngineHost.TapKey((KeyCode)Enum.Parse(typeof(KeyCode), rest, true));
@@ -67,15 +70,18 @@ namespace Player
 					case "type":
 						Type(Need(words, 1), string.Join(" ", words.Skip(2)));
 						break;
+					case "scroll": // drags a scroll view to its end (a recycled list shows its next row)
+						(Find(rest)?.GetComponent<UIScrollView>() ?? throw new ArgumentException("no scroll view " + rest)).ScrollToEnd();
+						break;
+					case "image": // the device's image picker answers with this file (as its activity does, by message)
+						MakerAssets.Instance.ReceiveImagePath(Path.GetFullPath(rest));
+						break;
 					case "slide":
 						Slide(Need(words, 1), Number(words, 2));
 						break;
 					case "file": // the host's file picker: answers the open window, else the next one opened
 						if (UniFileBrowser.use.IsPicking) UniFileBrowser.use.CompletePick(rest);
 						else UniFileBrowser.NextPath = rest;
-						break;
-					case "image": // the device's image picker answers with this file (as its activity does, by message)
-						MakerAssets.Instance.ReceiveImagePath(Path.GetFullPath(rest));
 						break;
 					case "select":
 						Select(Need(words, 1), string.Join(" ", words.Skip(2)));
@@ -166,6 +172,27 @@ namespace Player
 			UICamera.Notify(go, "OnClick", null);
 		}
 
+		/// <summary>A mouse click on a 3D object (one with a collider) where the named camera, else the nearest that has it on screen, shows it.</summary>
+		public static void Touch(string target, string camera = null)
+		{
+			Collider col = Find(target)?.GetComponent<Collider>() ?? throw new ArgumentException("no object with a collider " + target);
+			IEnumerable<Camera> cameras = camera != null ? new[] { Find(camera)?.GetComponent<Camera>() ?? throw new ArgumentException("no camera " + camera) }
+				: EngineHost.AllObjects.Select(g => g.GetComponent<Camera>()).Where(c => c != null && c.enabled && c.gameObject.activeInHierarchy)
+					.OrderBy(c => (c.transform.position - col.bounds.center).sqrMagnitude);
+			foreach (Camera cam in cameras)
+			{
+				Vector3 p = cam.WorldToScreenPoint(col.bounds.center);
+				if (p.z > 0f && p.x >= 0f && p.y >= 0f && p.x <= Screen.width && p.y <= Screen.height && Physics.Raycast(cam.ScreenPointToRay(p), out RaycastHit hit, Mathf.Infinity, 1 << col.gameObject.layer) && hit.collider == col)
+				{
+					EngineHost.MoveMouse(p);
+					EngineHost.ClickMouse();
+					EngineHost.RunFrames(2);
+					return;
+				}
+			}
+			throw new ArgumentException(target + " is not in view");
+		}
+
 		/// <summary>Types text into the named UIInput and submits it.</summary>
 		public static void Type(string inputName, string text)
 		{
@@ -208,12 +235,17 @@ namespace Player
 			UICamera.Notify(bar.gameObject, "OnPress", false);
 		}
 
-		/// <summary>The object of that name or parent/child path, an active one first, the newest of equals; "path#n" is its n-th shown child.</summary>
+		/// <summary>The object of that name or parent/child path, an active one first, the newest of equals; "path#n" is its n-th shown child, "path#n/name" a child of that.</summary>
 		public static GameObject Find(string path)
 		{
 			int hash = path.LastIndexOf('#');
-			if (hash > 0 && int.TryParse(path.Substring(hash + 1), out int n))
-				return FindAll(path.Substring(0, hash)).Select(list => Items(list).ElementAtOrDefault(n - 1)).LastOrDefault(item => item != null);
+			string[] after = hash > 0 ? path.Substring(hash + 1).Split('/', 2) : null; // "list#n/child" is a child of the item
+			if (hash > 0 && int.TryParse(after[0], out int n))
+			{
+				GameObject item = FindAll(path.Substring(0, hash)).Select(list => Items(list).ElementAtOrDefault(n - 1)).LastOrDefault(i => i != null);
+				return after.Length == 1 || item == null ? item : item.GetComponentsInChildren<Transform>(true).Select(t => t.gameObject)
+					.FirstOrDefault(g => g.name == after[1] || PathOf(g).EndsWith("/" + after[1]));
+			}
 			GameObject found = null;
 			foreach (GameObject go in FindAll(path))
 				if (found == null || go.activeInHierarchy || !found.activeInHierarchy) found = go;
@@ -234,7 +266,7 @@ namespace Player
 			}
 		}
 
-		/// <summary>Prints the loaded scenes, the open popups, and the active labels and inputs with their text.</summary>
+		/// <summary>Prints the loaded scenes, the open popups, and the active labels, inputs and 3D texts with their text.</summary>
 		public static void Show(TextWriter output)
 		{
 			// Shown: active, and not seen only through a camera that is switched off.
@@ -270,6 +302,8 @@ namespace Player
 					output.WriteLine("input " + PathOf(go) + " = " + Quote(input.value));
 				else if (go.GetComponent<UILabel>() is UILabel label && !string.IsNullOrEmpty(label.text) && go.GetComponentInParent<UIInput>() == null)
 					output.WriteLine("label " + PathOf(go) + ": " + Quote(label.text));
+				else if (go.GetComponent<TextMesh>() is TextMesh mesh && !string.IsNullOrEmpty(mesh.text))
+					output.WriteLine("text " + PathOf(go) + ": " + Quote(mesh.text));
 			}
 		}
 

@@ -56,6 +56,12 @@ namespace Player
 			sm.protocol = "http://";
 			sm.appServerAddressLive = sm.appServerAddressDebug = sm.appServerAddressFallback = ServerAddress;
 			sm.webServerAddress = sm.webServerAddressFallback = "http://" + ServerAddress;
+			// Worker mode: PRODUCT_CREATOR names what the worker makes (Avatar = covers, STLFile, BabylonScene, ImportedMesh).
+			if (Enum.TryParse(Environment.GetEnvironmentVariable("PRODUCT_CREATOR"), out EnuProductType product))
+			{
+				sm.isImageMaker = true;
+				sm.productCreatorType = product;
+			}
 			sm.versionLabel = Child<UILabel>(sm.gameObject, "versionLabel");
 			sm.versionLabel.text = "1.0.0";
 			LoginRegistationManagerNew lr = s.Get<LoginRegistationManagerNew>();
@@ -86,29 +92,33 @@ namespace Player
 				Set(pm, f, Popup(Prefab(PopupName(f), typeof(UIPanel), typeof(TextInputPopup))));
 			pm.popupEditMeshInfoPrefab.GetComponent<SimplePopup>().buttonCenter.gameObject.SetActive(false); // save and cancel only
 			pm.moduleSelectionPrefab = Prefab("Popups/ModuleSelection"); // its popup sits on a child
-			Child<UniflowGallery>(Popup(Child<SimplePopup>(pm.moduleSelectionPrefab, "ModuleSelection").gameObject), "uniflowGallery"); // the modules' thumbnails
-			// Each module's button has an export add-on badge, hidden once the module's export is unlocked.
+			GameObject modules = Child<UniflowGallery>(Popup(Child<SimplePopup>(pm.moduleSelectionPrefab, "ModuleSelection").gameObject), "uniflowGallery").gameObject; // the modules' thumbnails
+			// A click on a module's thumbnail starts a new design in it; each has an export add-on badge, hidden once the module's export is unlocked.
 			foreach ((string module, EnuDesignType type) in new[] { ("Shaper", EnuDesignType.Shaper), ("Character", EnuDesignType.Avatar), ("Blocker", EnuDesignType.Voxel),
 				("Doodler", EnuDesignType.Doodler), ("Toy Designer", EnuDesignType.ToyDesigner), ("Gears", EnuDesignType.Gears) })
 			{
-				EventManager buy = Child<EventManager>(Child<Transform>(pm.moduleSelectionPrefab.transform.GetChild(0).gameObject, module).gameObject, "buyExport");
+				ModuleButton button = Child<ModuleButton>(modules, module);
+				button.module = type;
+				Child<UILabel>(button.gameObject, "Label").text = module;
+				EventManager buy = Child<EventManager>(button.gameObject, "buyExport");
 				buy.clicktype = EventManager.enuClickType.ShowModulePurchase;
 				HideIfUnlocked badge = buy.gameObject.AddComponent<HideIfUnlocked>();
 				badge.type = type;
 				badge.toHide = Child<UISprite>(buy.gameObject, "badge").gameObject;
-				buy.transform.parent.gameObject.AddComponent<ModuleButton>().module = type; // a click on the module starts a design in it
-				Child<UILabel>(buy.transform.parent.gameObject, "Label").text = module;
 			}
+			foreach (string screen in new[] { "challengesThumbnail", "competitionThumbnail" }) Child<ModuleThumbnail>(modules, screen).gameObject.AddComponent<BoxCollider>();
 			pm.loadingIndicatorPrefab = Prefab("Popups/LoadingIndicator", typeof(UIPanel), typeof(LoadingIndicator));
 			pm.uploadProgressBarPrefab = Prefab("Popups/UploadProgressBar", typeof(UIPanel), typeof(UploadProgressBar));
 			pm.imageEditorPrefab = Prefab("Popups/ImageEditor", typeof(UIPanel), typeof(ImageEditor));
+			Child<UITexture>(pm.imageEditorPrefab, "photo"); // placed by dragging and pinching; OK sends what the frame shows
+			foreach (string b in new[] { "Ok", "Cancel" }) Child<PopupButton>(pm.imageEditorPrefab, "button" + b).message = "On" + b + "ButtonClicked";
 			PopupUserPassword password = Prefab("Popups/PopupChangePassword", typeof(UIPanel), typeof(PopupUserPassword)).GetComponent<PopupUserPassword>();
 			password.popupType = PopupUserPassword.PopupType.CHANGE;
 			password.passwordSubmitButton.AddComponent<PopupButton>().message = "SubmitPassword";
 			s.Get<UserSettings>().popupChangePasswordPrefab = password.gameObject;
 			s.Fill();
 			lr.autoLoginCubeLoadingParent.SetActive(false);
-			EventDelegate.Add(lr.backButton.AddComponent<UIButton>().onClick, () => lr.OnBackButtonClicked()); // the top bar's back button
+			Button(lr.backButton, () => lr.OnBackButtonClicked()); // the top bar's back button
 			LoginSteps(lr, rs.loginScreenCamera.gameObject);
 			MaskedMakers mm = s.Get<MaskedMakers>(); // the speech bubbles hold their labels
 			Into(mm.boySpeechBubble, mm.boySpeechLabel.gameObject.AddComponent<TypewriterEffect>());
@@ -121,15 +131,18 @@ namespace Player
 			s.Drop<LoginRegistationManagerNew>("makersLogoTweener", "mainPanelTweener"); // the logo animation
 			s.Drop<LoginRegistationManagerNew>("popupCreateStudent", "popupPasswordAsk"); // set while open
 			s.Drop<UserSettings>("popupPassword"); // set while open
-			Hide(s.Get<Competition>().zonePanel);
-			// The in-app notification banner: it tweens open and shut, and a click on it opens what it tells of.
+			Hide(s.Get<Competition>().zonePanel, rs.infoPanel, s.Get<UserSettings>().profileMasterPanel);
+			// The in-app notification banner (a button, with its close button) grows in and out; each type the server sends has an icon.
 			NotificationsManager nm = s.Get<NotificationsManager>();
-			nm.inAppNotificationObject.AddComponent<TweenScale>();
-			nm.inAppNotificationIcon.gameObject.AddComponent<TweenScale>();
-			Button(nm.inAppNotificationObject, nm.OnInAppNotificationClicked);
+			foreach (Component c in new Component[] { nm.inAppNotificationLabel, nm.inAppNotificationIcon, nm.inAppNotificationIconBackground, nm.inAppNotificationTexture })
+				c.transform.SetParent(nm.inAppNotificationObject.transform, false);
+			foreach (GameObject go in new[] { nm.inAppNotificationObject, nm.inAppNotificationIcon.gameObject }) go.AddComponent<TweenScale>();
+			EventDelegate.Add(nm.inAppNotificationObject.AddComponent<UIButton>().onClick, nm.OnInAppNotificationClicked);
+			EventDelegate.Add(Child<UIButton>(nm.inAppNotificationObject, "closeButton").onClick, nm.CloseNotificationButtonPressed);
+			nm.notificationTypes = new[] { "competition", "liked", "liked_multiple", "comment", "comment_multiple", "featured", "mesh_uploaded", "mesh_ready", "message",
+				"direct_message", "graphics_change", "tokens", "set_password", "in_school_prompt", "teacher_challenge", "prompt_to_review", "design_stl_ready" }
+				.Select(t => new NotificationType { typeName = t, iconName = "icon_" + t, iconColor = Color.white }).ToArray();
 			Hide(nm.inAppNotificationObject);
-			nm.notificationTypes = new[] { "competition", "liked", "liked_multiple", "comment", "comment_multiple", "featured", "mesh_uploaded", "mesh_ready", "message", "direct_message",
-				"graphics_change", "tokens", "set_password", "in_school_prompt", "teacher_challenge", "prompt_to_review", "design_stl_ready" }.Select(t => new NotificationType { typeName = t }).ToArray();
 			foreach (Type t in new[] { typeof(CameraOrbit), typeof(TweenTransform), typeof(UIViewport), typeof(UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration),
 				typeof(UnityStandardAssets.ImageEffects.BloomOptimized), typeof(UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion) })
 				rs.editorShapesCamera.gameObject.AddComponent(t);
@@ -147,13 +160,61 @@ namespace Player
 			us.connectionIndicatorLabel.gameObject.AddComponent<TweenColor>();
 			EventDelegate.Add(us.buttonMyDesigns.onClickWhenSelecting, () => us.OnShowMyDesignsClicked());
 			EventDelegate.Add(us.buttonHero.onClickWhenSelecting, us.OnShowHeroClicked);
-			Hide(rs.infoPanel); // the info page, shown by its button
 			// The blocker settings (a click on the toggle tells them): grid lines on the blocks, the large editing area (its two pictures).
 			EventDelegate.Add(us.blockerGridToggle.gameObject.AddComponent<UIButton>().onClick, () => us.OnBlockerLinesToggled());
 			UISprite areaNormal = Child<UISprite>(us.blockerEditingAreaToggle.gameObject, "normal"), areaLarge = Child<UISprite>(us.blockerEditingAreaToggle.gameObject, "large");
 			EventDelegate.Add(us.blockerEditingAreaToggle.gameObject.AddComponent<UIButton>().onClick, () => us.OnBlockerEditAreaToggled(areaNormal, areaLarge));
+			EventDelegate.Add(us.buttonProfile.onClickWhenSelecting, us.OnShowProfileMasterPanelClicked);
+			EventDelegate.Add(us.buttonSettings.onClickWhenSelecting, us.OnShowSettingsClicked);
+			us.addChangePasswordButton.AddComponent<SL_NGUILabel>(); // its label's key says add or change
+			us.languageList.items.AddRange(new[] { "English (GB)", "English (US)", "Chinese (Simplified) (中文)", "Chinese (Traditional) (中文)", "Japanese (日本人)", "Korean (한국인)", "Persian (ف)" });
+			EventDelegate.Add(us.languageList.onChange, us.OnLanguageOptionChanged);
+			EventDelegate.Add(lr.languageListLogin.onChange, us.OnLanguageOptionChanged);
+			lr.languageListLogin.items.AddRange(us.languageList.items);
+			EventDelegate.Add(us.showTipButtonsCheckbox.onChange, us.OnShowTipsCheckboxChanged);
+			// The teachers' dashboard button (shown for teachers) asks whether to leave for the dashboard.
+			us.dashboardButton.SetActive(false);
+			Button(us.dashboardButton, us.OnDashboardButtonPresssed);
+			Button(Child<UIButton>(us.dashboardLeaveQuestion, "yesButton").gameObject, us.GoToTeachersDashboard);
+			Button(Child<UIButton>(us.dashboardLeaveQuestion, "noButton").gameObject, us.HideDashboardLeaveObject);
+			us.dashboardLeaveQuestion.SetActive(false);
+			// The settings toggles: a click flips the toggle, then tells the settings, handing on the toggle's labels.
+			foreach ((UIToggle toggle, string handler, int labels) in new[] { (us.qualityToggle, "OnQualityToggleToggled", 4),
+				(us.subtractIntersectProcessingToggle, "OnSubtractIntersectProcessingToggled", 2) })
+			{
+				EventDelegate click = new EventDelegate(us, handler);
+				for (int i = 0; i < labels; i++)
+					click.parameters[i].value = Child<UILabel>(toggle.gameObject, typeof(UserSettings).GetMethod(handler).GetParameters()[i].Name);
+				EventDelegate.Add(toggle.gameObject.AddComponent<UIButton>().onClick, click);
+			}
+			us.qualityToggle.transform.Find("message").gameObject.AddComponent<SL_NGUILabel>(); // the explanation shown under it
+			// The question page: its popup holds the question input, the ask button and the too-short error.
+			EventDelegate.Add(us.buttonQuestion.onClickWhenSelecting, us.OnShowQuestionClicked);
+			us.questionPanelPopup.transform.SetParent(us.questionSettings.transform, false);
+			foreach (Component c in new Component[] { us.questionInput, us.questionErrorObject.transform, Child<UIButton>(us.questionPanelPopup, "askButton") })
+				c.transform.SetParent(us.questionPanelPopup.transform, false);
+			EventDelegate.Add(us.questionPanelPopup.transform.Find("askButton").GetComponent<UIButton>().onClick, us.OnAskButtonPressed);
+			us.questionErrorTweenScale = us.questionErrorObject.AddComponent<TweenScale>();
+			Hide(us.questionSettings, us.questionErrorObject);
 			us.buttonProfilePointsSliderTop.foregroundWidget = Child<UISprite>(us.buttonProfilePointsSliderTop.gameObject, "foreground");
+			us.profileBarColourSprites = new[] { (UISprite)us.buttonProfilePointsSliderTop.foregroundWidget };
+			us.profileBarTweenColours = new[] { us.buttonProfilePointsSliderTop.foregroundWidget.gameObject.AddComponent<TweenColor>() };
+			us.profileBarTweenColours[0].enabled = false; // pulses while a level-up waits
 			us.heroPictureRenderer.gameObject.AddComponent<MakeGrayscale>();
+			// Points stars and token trails fly to the profile button along a path (iTween finds paths by name).
+			us.starPaths = new[] { Child<iTweenPath>(us.gameObject, "starPath") };
+			us.starPaths[0].pathName = "star_path";
+			us.pointsStarPrefab = Prefab("Prefabs/PointsStar", typeof(ParticleSystem));
+			Child<ParticleSystem>(us.pointsStarPrefab, "trail");
+			us.expandedPointsStarPrefab = Prefab("Prefabs/ExpandedPointsStar", typeof(ParticleSystem));
+			us.tokenParticlePrefab = Prefab("Prefabs/TokenTrail", typeof(ParticleSystem));
+			us.pointsGainLabel.text = "0";
+			us.pointsGainLabel.gameObject.AddComponent<TweenColor>();
+			// The profile settings page (shown by its button) holds the metric (on) / imperial toggle.
+			us.measurementSystemToggle.transform.SetParent(us.profileSettings.transform, false);
+			us.measurementSystemToggle.startsActive = true;
+			EventDelegate.Add(us.measurementSystemToggle.onChange, () => us.OnMeasurementsToggled(null, null));
+			Hide(us.profileSettings);
 			us.unlockCodeInput.gameObject.AddComponent<BoxCollider>(); // locked once a licence is applied
 			// The connection settings: a click on the online or proxy toggle tells the settings; the proxy toggle's parts.
 			foreach ((UIToggle toggle, string handler) in new[] { (us.onlineToggle, "OnGoOfflineToggled"), (us.proxyEnabledToggle, "SetEnabledStateOfProxyElements") })
@@ -167,6 +228,21 @@ namespace Player
 			Child<UILabel>(us.proxyEnabledToggle.gameObject, "Label");
 			foreach (string part in new[] { "Background", "Checkmark" }) Child<UISprite>(us.proxyEnabledToggle.gameObject, part);
 			us.proxyOverrideLabel.gameObject.AddComponent<SL_NGUILabel>();
+			TutorialManager tm = s.Get<TutorialManager>();
+			// The prompts are localisation keys (ShaperPrompts<stage>, …): each array's length is the stage where its tutorial ends.
+			tm.shaperPrompts = new string[37];
+			tm.blockerPrompts = new string[19];
+			tm.doodlerPrompts = new string[12];
+			tm.avatarPrompts = new string[16];
+			tm.encouragingSlogans = new string[4];
+			// A tap on the bubble goes a step on; a cancel button skips the camera steps, then quits (EventManager reads "Cancel" in its name).
+			foreach (Component c in new Component[] { tm.bottomSpeechBubbleText, tm.bottomSpeechBubbleBackground, tm.bottomNextArrow.transform })
+				c.transform.SetParent(tm.bottomSpeechBubbleObj.transform, false);
+			tm.cancelButtonLeft.name = "CancelLeft";
+			tm.cancelButtonRight.name = "CancelRight";
+			tm.cancelTexts = new[] { Child<UILabel>(tm.cancelButtonLeft, "Label"), Child<UILabel>(tm.cancelButtonRight, "Label") };
+			foreach (GameObject b in new[] { tm.bottomSpeechBubbleObj, tm.cancelButtonLeft, tm.cancelButtonRight })
+				b.AddComponent<EventManager>().clicktype = EventManager.enuClickType.ProgressTutorial;
 			s.Wake();
 		}
 
@@ -238,6 +314,7 @@ namespace Player
 				typeof(DesktopInputManager), typeof(MeshImporter), typeof(ShapeCapture), typeof(GetSnapShot), typeof(LevelUpStinger), typeof(ShapeExplorer), typeof(ChallengeManager), typeof(ShapeEditor),
 				typeof(PopulateAssets), typeof(ShapePanelManager), typeof(VoxelPanelManager), typeof(TextPanelState),
 				typeof(HelpManager), typeof(HeroEditor), typeof(CompleteStepsHandler));
+			s.Add<ReferenceManagerStart>(typeof(GenericEventHandler)); // hides an open slide-out panel on a click elsewhere
 			ReferenceManagerStart rm = s.Get<ReferenceManagerStart>();
 			Color[] colours = { Color.red, new Color(1f, 0.5f, 0f), Color.yellow, Color.green, Color.cyan, Color.blue, Color.magenta, Color.white };
 			GameObject palette = Child<Transform>(rm.gameObject, "palette").gameObject;
@@ -277,7 +354,8 @@ namespace Player
 			EventDelegate.Add(sp.categoryButton.GetComponent<UIButton>().onClick, sp.CategoryButtonPressed);
 			SelectedGalleryItem sg = s.Get<SelectedGalleryItem>();
 			sg.photoPrefab = Prefab("Prefabs/PhotoSelector", typeof(PhotoSelector));
-			sg.titleTextbox = Child<UIInput>(sg.gameObject, "titleTextbox").gameObject;
+			sg.photoPrefab.GetComponent<PhotoSelector>().Reset(); // an empty slot
+			sg.titleTextbox = Child<UIInput>(sg.gameObject, "TitleTextbox").gameObject;
 			// The gallery: a scroll view of 4 x 4 recycled design cards.
 			DesignManager dm = s.Get<DesignManager>();
 			EventDelegate.Add(Child<UIButton>(sg.gameObject, "buttonDownloadStl").onClick, () => dm.SelectStlDownloadMethod(true)); // the card's "get STL in the app"
@@ -298,6 +376,10 @@ namespace Player
 			cm.rootObject.SetActive(false);
 			cm.challengeParentTransform = Child<UIGrid>(cm.rootObject, "challengeGrid").transform;
 			cm.challengePrefab = Prefab("Prefabs/Challenge", typeof(ChallengeObject));
+			ChallengeObject challenge = cm.challengePrefab.GetComponent<ChallengeObject>();
+			EventDelegate.Add(challenge.galleryButton.AddComponent<UIButton>().onClick, new EventDelegate(challenge, "GalleryButtonPressed"));
+			cm.challengeStarPath = Child<iTweenPath>(cm.gameObject, "challengeStarPath");
+			cm.challengeStarPath.pathName = "challenge_star_path";
 			ShapeExplorer se = s.Get<ShapeExplorer>();
 			se.shapePackPrefabObject = Prefab("Prefabs/ShapePack", typeof(CategoryButton));
 			se.shaperInternalPackDatas = Packs("_drawn", "_imported");
@@ -321,6 +403,12 @@ namespace Player
 			s.Drop<ReferenceManagerStart>("currentColor"); // set when a palette colour is picked
 			s.Drop<DesignManager>("selectedGalleryItem"); // set when a design card is picked
 			s.Drop<SelectedGalleryItem>("dynamicCommentObj"); // set while a comment is written
+			// The card's edit and customise buttons open the editor; their names tell the action.
+			foreach ((GameObject b, string name) in new[] { (sg.editButton, "Button (Edit)"), (sg.customiseButtonSmall, "Button (Customise)") })
+			{
+				b.name = name;
+				b.AddComponent<EventManager>().clicktype = EventManager.enuClickType.SwitchToEditor;
+			}
 			s.Drop<ShapeEditor>("meshCreator"); // the first scene's
 			// The blocker's tools: one group of buttons on its panel (picking one lets go of the others); "add" is picked at first.
 			Transform tools = Child<Transform>(dm.UIPanelVoxel, "blockerTools").transform;
@@ -394,7 +482,10 @@ namespace Player
 			Shop(se, dm.UIPanel3D);
 			Importer(s.Get<MeshImporter>());
 			Hide(s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, s.Get<LevelUpStinger>().rootObject); // shown when a step is finished, a level reached
+			s.Drop<GenericEventHandler>("visiblePanel"); // set while a panel of a group is open
 			foreach (UILabel link in new[] { sg.authorLabel, sg.parentTitleLabel, sg.parentAuthorLabel }) link.gameObject.AddComponent<BoxCollider>(); // clickable
+			DesignCard(sg, dm);
+			GalleryControls(dm, s.Get<Search>());
 			// The editors' panels (seen by the editor's UI camera) hold their drawers (grids of shapes); the shaper's has the category button.
 			foreach (GameObject panel in new[] { dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler }) panel.transform.SetParent(rm.otherUICamera.transform, false);
 			foreach ((GameObject grid, GameObject panel) in new[] { (rm.shape3DInShapePanelGrid, dm.UIPanel3D), (rm.shape3DInToyDesignerGrid, dm.UIPanel3D),
@@ -405,10 +496,113 @@ namespace Player
 			}
 			sp.categoryButtonGrid.transform.SetParent(sp.categoryRootPanel.transform, false);
 			Hide(cm.challengeDescriptionObject, cm.largeChallengeDescriptionObject); // the editor's challenge card, opened from its button
-			Hide(rm.zonePanel, rm.entryPanel, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
-				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<HelpManager>().currentMoviePanel,
-				sp.categoryRootPanel, sp.plusOne, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler,
-				s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, s.Get<LevelUpStinger>().rootObject, dm.endGroupButton.gameObject, rm.bendShapePanel);
+			foreach (GameObject panel in new[] { sp.tableSection3D, rm.shaperCustomColorPickerPanel }) panel.AddComponent<UIPanel>();
+			foreach (PanelSlider slider in new[] { rm.slidePanel3D, rm.slidePanelVoxel, rm.slidePanelDoodler }) slider.hideButton = null; // not in a group of panels
+			EventDelegate.Add(sp.finishButton.AddComponent<UIButton>().onClick, dm.CompleteDesignButtonPressed);
+			// The finish screen, hidden until a design is finished; its reward card is a 3D object before the popups camera (layer
+			// DropDown), taken by a press on it (its name holds "reward").
+			CompleteStepsHandler cs = s.Get<CompleteStepsHandler>();
+			foreach (GameObject panel in new[] { cs.standardRewardPanel, cs.standardBottomPanel }) panel.transform.SetParent(cs.standardMasterPanel.transform, false);
+			cs.standardMasterPanel.transform.SetParent(cs.completeMasterPanel.transform, false);
+			GameObject card = cs.standardRewardObject;
+			card.name = "rewardCard";
+			card.layer = LayerMask.NameToLayer("DropDown");
+			card.AddComponent<MeshFilter>();
+			card.AddComponent<BoxCollider>();
+			card.transform.SetParent(cs.standardRewardPanel.transform, false);
+			Transform popups = ReferenceManagerSplash.Instance.popupsCamera.transform;
+			card.transform.position = popups.position + popups.forward * 10f;
+			foreach (GameObject b in new[] { cs.skipButton, cs.finishButton }) // both end the finish screen
+			{
+				b.transform.SetParent(cs.standardBottomPanel.transform, false);
+				EventDelegate.Add(b.AddComponent<UIButton>().onClick, () => dm.EndCompleteDesignProcess());
+			}
+			Hide(cs.completeMasterPanel);
+			// The blocker panel's finish button; the finish screen's steps (each step button holds its tutorial shield), its
+			// activity-feed panel (over the screen), and its title and description inputs.
+			Button(s.Get<VoxelPanelManager>().finishButton, dm.CompleteDesignButtonPressed);
+			GameObject[] steps = { Child<UIButton>(cs.standardBottomPanel, "publicButton").gameObject, Child<UIButton>(cs.standardBottomPanel, "saveImageButton").gameObject,
+				Child<UIButton>(cs.standardBottomPanel, "broadcastButton").gameObject, cs.recordButton };
+			cs.buttonShields = steps.Select(b => Child<Transform>(b, "shield").gameObject).ToArray();
+			cs.broadcastPanel.transform.SetParent(cs.completeMasterPanel.transform, false);
+			foreach (Component c in new Component[] { rm.polaroidTitleInput, rm.polaroidDescriptionInput, rm.polaroidAuthorLabel, rm.polaroidUITexture })
+				c.transform.SetParent(cs.standardMasterPanel.transform, false);
+			foreach (Component c in new Component[] { cs.authorPhoneLabel, cs.authorPhoneTexture, cs.broadcastInput, cs.broadcastUsernameLabel, cs.broadcastTermsToggle, cs.broadcastUserTokenCountLabel })
+				c.transform.SetParent(cs.broadcastPanel.transform, false);
+			foreach ((GameObject button, EventDelegate.Callback call) in new (GameObject, EventDelegate.Callback)[] { (steps[0], cs.PublicButtonPressed),
+				(steps[1], cs.SaveShareButtonPressed), (steps[2], cs.BroadcastButtonPressed), (steps[3], dm.StartRecordingVideo), (Child<UIButton>(cs.broadcastPanel, "sendButton").gameObject, dm.DoActivityShare) })
+				Button(button, call);
+			EventDelegate.Add(rm.polaroidTitleInput.onSubmit, cs.SubmitDesignTitle);
+			EventDelegate.Add(rm.polaroidDescriptionInput.onSubmit, () => dm.SubmitDesignDescription());
+			// The editor's canvas settings: background swatches (a selection mark, then the colour; the selected one clicked again
+			// opens the custom colour picker), the base size inputs and the measurements button.
+			GameObject canvasSettings = Child<Transform>(rm.uiBarsEditorScreenCamera.gameObject, "canvasSettings").gameObject;
+			rm.uiBarsEditorScreenCamera.enabled = false; // on in the editor
+			rm.bgColorButtons = new[] { new Color(0.51f, 0.78f, 0.77f), Color.white, new Color(1f, 0.85f, 0.4f), new Color(0.25f, 0.25f, 0.3f) }.Select((c, i) =>
+			{
+				UIButton b = Child<UIButton>(canvasSettings, "backgroundColour" + i);
+				Child<UISprite>(b.gameObject, "selected");
+				Child<UISprite>(b.gameObject, "color").color = c;
+				b.gameObject.AddComponent<SetColourByThreshold>();
+				EventDelegate.Add(b.onClick, () => dm.BackgroundColorButtonPressed(b));
+				return b;
+			}).ToArray();
+			rm.backgroundCustomColorPicker.isShapeColorPicker = false;
+			rm.backgroundCustomColorPicker.transform.SetParent(rm.backgroundCustomColorPanel.transform, false);
+			Hide(rm.backgroundCustomColorPanel);
+			UIInput baseWidth = Child<UIInput>(canvasSettings, "baseWidthInput"), baseDepth = Child<UIInput>(canvasSettings, "baseDepthInput");
+			foreach (UIInput input in new[] { baseWidth, baseDepth }) EventDelegate.Add(input.onSubmit, () => dm.SetBaseSize(baseWidth, baseDepth));
+			// The competition zone and entry page hold their widgets (fields zone_… and entry_…); the age groups to pick from.
+			foreach (FieldInfo f in typeof(ReferenceManagerStart).GetFields().Where(f => f.Name.StartsWith("zone_") || f.Name.StartsWith("entry_")))
+				(f.GetValue(rm) is GameObject g ? g.transform : ((Component)f.GetValue(rm)).transform).SetParent((f.Name.StartsWith("zone_") ? rm.zonePanel : rm.entryPanel).transform, false);
+			foreach (Component c in new Component[] { rm.daysLabel, rm.hoursLabel, rm.minutesLabel, rm.secondsLabel }) c.transform.SetParent(rm.zonePanel.transform, false);
+			rm.currentUserSubmission.transform.SetParent(rm.zone_existingEntryPanel.transform, false);
+			foreach (Component c in new Component[] { rm.tokenPanelHeaderLabel, rm.tokenPanelMessageLabel, rm.pigObjectText, rm.rewardCancelButton }) // a token award
+				c.transform.SetParent(rm.tokenAwardPanel.transform, false);
+			rm.entry_ageRangePopup.items.AddRange(new[] { "7-10", "11-14", "15-18" });
+			// Help: the shaper panel's help button turns help mode on, where a button whose sprite flashes plays its video (by title,
+			// downloaded once) in the movie panel; the dimensions button is one.
+			HelpManager hm = s.Get<HelpManager>();
+			hm.videos = new[] { "Colours", "Measurements", "Mirror", "Raise", "Rotate", "Scale", "Shear", "Extrude", "Snap", "BooleanSubtract", "BooleanIntersect", "Draw", "Text" }
+				.Select(t => new ShortVideo { title = t, iconName = "help_" + t.ToLowerInvariant(), extension = ".mp4" }).ToArray();
+			hm.flashColours = new[] { Color.white, Color.yellow };
+			hm.validHelpButtons.Add(Child<UISprite>(rm.dimensionsButton.gameObject, "Icon"));
+			rm.dimensionsButton.gameObject.AddComponent<EventManager>().clicktype = EventManager.enuClickType.ToggleDimensions;
+			EventDelegate.Add(sp.helpButton.AddComponent<UIButton>().onClick, hm.OnHelpButtonClicked);
+			foreach (Component c in new Component[] { hm.movieTexture, hm.movieTitle, hm.movieIcon, hm.replayButton.transform, Child<UIButton>(hm.movieTexturePanel, "closeButton") })
+				c.transform.SetParent(hm.movieTexturePanel.transform, false);
+			EventDelegate.Add(hm.movieTexturePanel.transform.Find("closeButton").GetComponent<UIButton>().onClick, hm.CloseMoviePanel);
+			Hide(hm.movieTexturePanel, hm.movieCapturePanel);
+			// The level-up stinger (3D, before the popups camera) closes on a press on its exit button (layer Stingers).
+			BoxCollider exit = Child<BoxCollider>(s.Get<LevelUpStinger>().rootObject, "exit_button");
+			exit.gameObject.layer = LayerMask.NameToLayer("Stingers");
+			exit.transform.position = popups.position + popups.forward * 10f;
+			// The challenge screen (an NGUI root): two tabs (the completed one carries the badge of new completions), its labels and countdown; the
+			// gallery of a challenge's entries shows three polaroids with buttons to go on or to see more.
+			cm.gameObject.AddComponent<UIRoot>();
+			Transform tabs = Child<Transform>(cm.rootObject, "tabs");
+			foreach (Component c in new Component[] { cm.activeTab, cm.completedTab, cm.noActiveChallengesLabel, cm.noCompletedChallengesLabel, cm.countdownParentObject.transform, cm.loadingIndicator.transform })
+				c.transform.SetParent(c is UIButtonSelectable ? tabs : cm.rootObject.transform, false);
+			foreach (UIButtonSelectable tab in new[] { cm.activeTab, cm.completedTab })
+			{
+				tab.selectableButtonRoot = tabs;
+				EventDelegate.Add(tab.onClickWhenSelecting, () => cm.TabSelected(tab));
+			}
+			cm.activeTab.isSelected = true;
+			cm.countdownTimeLabel.transform.SetParent(cm.countdownParentObject.transform, false);
+			cm.newlyCompletedIndicatorObject.transform.SetParent(cm.completedTab.transform, false);
+			cm.newlyCompletedIndicatorLabel.transform.SetParent(cm.newlyCompletedIndicatorObject.transform, false);
+			Hide(cm.newlyCompletedIndicatorObject, cm.countdownParentObject, cm.loadingIndicator);
+			cm.galleryTitleLabel.transform.SetParent(cm.galleryRootObject.transform, false);
+			GameObject polaroids = Child<UIGrid>(cm.galleryRootObject, "polaroids").gameObject;
+			cm.challengePolaroids = Enumerable.Range(0, 3).Select(i => NGUITools.AddChild(polaroids, dm.browserItemTemplate).GetComponent<BrowserItemClick>()).ToArray();
+			cm.polaroidTargetTransforms = Enumerable.Range(0, 3).Select(i => Child<Transform>(cm.galleryRootObject, "polaroidTarget" + i)).ToArray();
+			EventDelegate.Add(Child<UIButton>(cm.galleryRootObject, "continueButton").onClick, cm.ContinueOnPolaroidsPressed);
+			EventDelegate.Add(Child<UIButton>(cm.galleryRootObject, "showMeMoreButton").onClick, cm.ShowMeMorePressed);
+			Hide(rm.zonePanel, rm.entryPanel, rm.tokenAwardPanel, s.Get<HelpManager>().currentMoviePanel, sp.plusOne, s.Get<MeshImporter>().uploadProgressObject, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
+				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<LevelUpStinger>().rootObject, rm.tutorialPromptObject,
+				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler,
+				s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, dm.endGroupButton.gameObject, rm.bendShapePanel);
 			dm.UIPanelGears.transform.SetParent(dm.UIPanel3D.transform, false);
 			dm.UIPanelGears.SetActive(true);
 			s.Wake();
@@ -435,9 +629,15 @@ namespace Player
 			Child<ParticleSystem>(mt.subtractMissParticlePrefab, "ShatteredGround");
 			mt.magnifyPreviewObj = Prefab("Prefabs/magnifyPreview");
 			Child<MeshRenderer>(mt.magnifyPreviewObj, "preview");
+			// The measurements shown on a selected shape: a typed-in size with its label, its tween, and the widget that sees it squashed.
+			DimensionsManager dims = s.Get<DimensionsManager>();
+			dims.prefab = Prefab("Prefabs/DimensionLabel", typeof(TweenTransform));
+			Child<UIWidget>(dims.prefab, "SquashDetection").gameObject.AddComponent<TriggerOnSizeThreshold>();
+			Child<UILabel>(Child<UIInput>(dims.prefab, "size").gameObject, "label");
 			s.Fill();
 			s.Drop<ShapeManager>(typeof(ShapeManager).GetFields().Where(f => f.Name.StartsWith("_") && f.FieldType == typeof(GameObject)).Select(f => f.Name).ToArray()); // made at run time
 			s.Get<ReferenceManagerEditor>().baseObject.AddComponent<MeshRenderer>();
+			EventDelegate.Add(UserSettings.Instance.qualityPopupList.onChange, s.Get<PerfManager>().QualityManuallyChanged); // the settings' quality list
 			s.Drop<ShapeManager>("wheelsColorPicker", "trucksColorPicker"); // the deck variant's (the first scene's, set on Awake)
 			sm.layersGrid.AddComponent<UIGrid>(); // the layer list (its buttons are the other variant's)
 			// The canvas's background: the plane z = 0 that shapes stand on, picked on the shapes' layer.
@@ -470,11 +670,124 @@ namespace Player
 			s.Wake();
 		}
 
+		/// <summary>
+		/// A design's card: the title and description inputs of the author, the price tag and its yes/no question, the parent
+		/// link's labels, the buttons that open the author's profile and the tags screen, and the comments panel with its rows.
+		/// </summary>
+		static void DesignCard(SelectedGalleryItem sg, DesignManager dm)
+		{
+			EventManager title = sg.titleLabel.gameObject.AddComponent<EventManager>();
+			title.clicktype = EventManager.enuClickType.EnableOrDisableObject;
+			title.objectToUse = sg.titleTextbox;
+			sg.titleTextbox.SetActive(false);
+			EventDelegate.Add(sg.titleTextbox.GetComponent<UIInput>().onSubmit, sg.OnTitleTextboxSubmit);
+			EventDelegate.Add(sg.mineDescriptionInput.onSubmit, dm.SubmitSelectedGalleryItemDescription);
+			EventDelegate.Add(sg.purchaseDesignCollider.gameObject.AddComponent<UIButton>().onClick, sg.PurchaseDesignButtonPressed);
+			dm.curatorSpeechBubble.speechKeys = new[] { "NotForSale", "FreeDesign", "PurchaseQuestion", "NotEnoughTokens", "SuccessfulPurchase" }
+				.Select(c => new SpeechKey { category = c, keys = new[] { "Curator" + c } }).ToArray(); // what the curator says (localisation keys)
+			EventDelegate.Add(Child<UIButton>(sg.yesNoPanel, "buttonYes").onClick, sg.YesButtonPressed);
+			EventDelegate.Add(Child<UIButton>(sg.yesNoPanel, "buttonNo").onClick, sg.NoButtonPressed);
+			sg.yesNoPanel.SetActive(false);
+			sg.parentTitleLabel.transform.SetParent(sg.existingParent.transform, false);
+			sg.parentAuthorLabel.transform.SetParent(sg.existingParent.transform, false);
+			sg.existingParent.transform.SetParent(sg.parentInfo.transform, false);
+
+			GameObject profile = Prefab("Popups/UserPopup", typeof(UIPanel), typeof(UserPopup));
+			Button(profile, "buttonFollow", EventManager.enuClickType.FollowOrUnfollowUser, null);
+			Child<PopupButton>(profile, "buttonClose").message = "ClosePopup";
+			Button(sg.gameObject, "Button (Author)", EventManager.enuClickType.ShowUserPopup, profile);
+			// The tags screen hides the card while it is open: its OK and cancel buttons show the card again and close the screen.
+			GameObject tagsScreen = Prefab("Popups/ScreenTagsNew", typeof(UIPanel));
+			Child<UIInput>(tagsScreen, "tagInput").gameObject.AddComponent<SL_NGUIInput>();
+			Button(tagsScreen, "Button (AddTag)", EventManager.enuClickType.AddNewTag, Child<TagsFlow>(tagsScreen, "tags").gameObject);
+			foreach (string b in new[] { "Button (OKTags)", "Button (CancelTags)" }) Button(tagsScreen, b, EventManager.enuClickType.ClosePopup, tagsScreen);
+			Button(sg.gameObject, "Button (Tags)", EventManager.enuClickType.ShowPopupScreen, tagsScreen);
+			Button(sg.gameObject, "Button (Tags)", EventManager.enuClickType.EnableOrDisableObject, sg.gameObject);
+
+			// The comments panel (made when first opened): a scroll view of comment rows (replies in each row's reply section),
+			// its add and close buttons.
+			foreach (GameObject blank in new[] { sg.commentsPanel, sg.commentList.gameObject, sg.commentsPanelPrefab, sg.dynamicCommentPrefab }) UnityEngine.Object.DestroyImmediate(blank);
+			sg.commentsPanel = null;
+			sg.commentList = null;
+			sg.commentsPanelPrefab = Prefab("Prefabs/CommentsPanel");
+			GameObject background = Child<UIWidget>(sg.commentsPanelPrefab, "PanelBackground").gameObject;
+			UIScrollView scroll = Child<UIScrollView>(background, "CommentsDragPanel");
+			scroll.gameObject.AddComponent<UIPanel>();
+			CommentList list = Child<CommentList>(scroll.gameObject, "table");
+			list.container = list.gameObject.AddComponent<UITable>();
+			list.draggablePanel = scroll;
+			list.endLoadingIndicatorAnchor = Child<Transform>(background, "endLoadingIndicator");
+			list.endLoadingIndicatorAnchor.gameObject.SetActive(false);
+			list.commentPrefab = CommentRow("Prefabs/Comment");
+			list.replyPrefab = CommentRow("Prefabs/Reply");
+			Button(background, "Button (AddComment)", EventManager.enuClickType.AddComment, null).AddComponent<UIButtonSelectable>();
+			Child<UIButtonSelectable>(background, "Button (Close)");
+			sg.dynamicCommentPrefab = Prefab("Prefabs/NewComment", typeof(Comment));
+			sg.dynamicCommentPrefab.GetComponent<Comment>().commentInput.gameObject.AddComponent<SL_NGUIInput>();
+			Child<UITexture>(sg.dynamicCommentPrefab, "Sprite (UserPicture)");
+			Button(sg.dynamicCommentPrefab, "Button (Cancel)", EventManager.enuClickType.CancelComment, null);
+		}
+
+		/// <summary>
+		/// The gallery's search box (Return searches), its sort and scope buttons (each a group: picking one lets go of the others;
+		/// a scope button's name is its scope) and its module filter (a popup list of the modules).
+		/// </summary>
+		static void GalleryControls(DesignManager dm, Search search)
+		{
+			EventDelegate.Add(search.input.onSubmit, search.OnInputSubmit);
+			search.nLimit = 16; // the first page fills the gallery's cells; later pages come a row at a time
+			dm.buttonWorld.name = "World";
+			dm.buttonSchool.name = "School";
+			dm.buttonClass.name = "Class";
+			foreach ((UIButtonSelectable b, GameObject group) in new[] { (dm.buttonHot, dm.searchSortOptions), (dm.buttonTop, dm.searchSortOptions),
+				(dm.buttonNewest, dm.searchSortOptions), (dm.buttonWorld, dm.searchScopeOptions), (dm.buttonSchool, dm.searchScopeOptions), (dm.buttonClass, dm.searchScopeOptions) })
+			{
+				b.transform.SetParent(group.transform, false);
+				b.selectableButtonRoot = group.transform;
+				EventDelegate.Add(b.onClickWhenSelecting, () => search.OnSortButtonClicked(b));
+			}
+			dm.buttonHot.isSelected = dm.buttonWorld.isSelected = true;
+			UIPopupList modules = Child<UIPopupList>(dm.galleryRoot, "moduleFilter");
+			modules.items.AddRange(new[] { "All", "Shaper", "Doodler", "Character", "Blocker", "Hero", "Toy Designer", "Gears" });
+			modules.value = "All";
+			EventDelegate.Add(modules.onChange, () => dm.FilterGalleryByModule(modules.items.IndexOf(modules.value) is int i && i > 0 ? i : -1));
+		}
+
+		/// <summary>A comment row: its text is an input (its author edits it there), like and dislike, delete, reply, and a table of replies.</summary>
+		static GameObject CommentRow(string path)
+		{
+			GameObject row = Prefab(path, typeof(Comment));
+			Comment c = row.GetComponent<Comment>();
+			c.commentInput.gameObject.AddComponent<SL_NGUIInput>();
+			c.commentInput.gameObject.AddComponent<BoxCollider>();
+			c.likeButton.name = "Button (Like)";
+			c.likeButton.gameObject.AddComponent<EventManager>().clicktype = EventManager.enuClickType.RateOrUnrateComment;
+			Button(row, "Button (Dislike)", EventManager.enuClickType.RateOrUnrateComment, null);
+			EventManager reply = c.replyButton.AddComponent<EventManager>();
+			reply.clicktype = EventManager.enuClickType.AddComment;
+			reply.objectToUse = row;
+			c.replySection.AddComponent<UITable>();
+			c.deleteButton.SetActive(false);
+			return row;
+		}
+
+		/// <summary>A button under parent that clicks as the click type, on objectToUse.</summary>
+		static GameObject Button(GameObject parent, string name, EventManager.enuClickType type, GameObject objectToUse)
+		{
+			Transform t = parent.transform.Find(name);
+			GameObject go = t != null ? t.gameObject : Child<Transform>(parent, name).gameObject;
+			EventManager em = go.AddComponent<EventManager>();
+			em.clicktype = type;
+			em.objectToUse = objectToUse;
+			return go;
+		}
+
 		/// <summary>What a scene object of the first type carries besides: UI cameras raycast for NGUI, clickables have colliders.</summary>
 		static readonly (Type, Type)[] Companions =
 		{
 			(typeof(Camera), typeof(UICamera)), (typeof(UIButton), typeof(BoxCollider)), (typeof(UIButton), typeof(UISprite)), (typeof(UIButtonSelectable), typeof(BoxCollider)),
 			(typeof(ColorPicker), typeof(BoxCollider)), (typeof(ViewShape), typeof(MeshFilter)), (typeof(UIInput), typeof(SL_NGUIInput)), (typeof(UIInput), typeof(BoxCollider)),
+			(typeof(UIScrollView), typeof(UIPanel)),
 		};
 
 		/// <summary>
@@ -710,6 +1023,17 @@ namespace Player
 				if (tp.inputField.text == last) return;
 				last = tp.inputField.text;
 				tp.OnTextChanged();
+			}
+		}
+
+		/// <summary>A thumbnail of the module selection popup (named for its screen): closes the popup and opens that screen.</summary>
+		public sealed class ModuleThumbnail : MonoBehaviour
+		{
+			void OnClick()
+			{
+				Destroy(PopupManager.Instance.currentMenuPopup.transform.parent.gameObject);
+				if (name == "challengesThumbnail") ChallengeManager.Instance.ShowChallengeScreen();
+				else Competition.Instance.DisplayCompetitionZone(true);
 			}
 		}
 

@@ -617,6 +617,17 @@ public class DesignManager : MonoBehaviour
         ResetGallery();
     }
     
+    /// <summary>
+    /// The gallery's module filter: only designs of that type (an EnuDesignType value, -1 for all)
+    /// are searched for, or shown of the user's own.
+    /// </summary>
+    public void FilterGalleryByModule(int designType)
+    {
+        isModuleSelected = designType != -1;
+        currentModuleTypeSelected = designType;
+        ChangeGallery(currentGallery != null ? currentGallery : buttonGallery, false);
+    }
+
     public void OnGalleryEndReached()
     {
         if(_galleryEndReachedRunning)
@@ -2888,15 +2899,13 @@ public class DesignManager : MonoBehaviour
 
     public void HideColourPicker()
     {
-        EnuDesignType activeDesignType = ShapeManager.Instance.GetDesign().designType;
+        EnuDesignType activeDesignType = (ShapeManager.Instance.GetDesign() != null)? ShapeManager.Instance.GetDesign().designType: EnuDesignType.NoModule;
 
         if(ReferenceManagerStart.Instance.shaperCustomColorPickerPanel)
         {
             ReferenceManagerStart.Instance.shaperCustomColorPickerPanel.gameObject.SetActive(false);
         }
 
-        // activeDesignType on the line above is read without a null check, while this one has a
-        // fallback of NoModule.
         EnuDesignType activeDesignType2 = (ShapeManager.Instance.GetDesign() != null)? ShapeManager.Instance.GetDesign().designType: EnuDesignType.NoModule;
         if(currentModule != EnuDesignType.Competition && activeDesignType2 != EnuDesignType.Doodler && activeDesignType2 != EnuDesignType.Hero && activeDesignType2 != EnuDesignType.Avatar)
         {

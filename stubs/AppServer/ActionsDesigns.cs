@@ -89,6 +89,7 @@ namespace AppServer
 			On("GetOwnedDesigns", r =>
 			{
 				List<Reply> designs = S.Designs.Where(d => d.OwnerId == r.User.Id && !d.Deleted).Select(d => DesignRecord(d, r.User, false)).ToList();
+				designs.ForEach(d => d.Remove("DesignPhotos")); // they come with GetAdditionalDesignInfo, which adds them to the owned design
 				return With(Ok(), "designs", designs);
 			});
 			OnOptional("GetAdditionalDesignInfo", r =>
@@ -215,6 +216,11 @@ namespace AppServer
 			if (keywords.StartsWith("_challenge") && int.TryParse(keywords.Substring(10), out int challenge))
 			{
 				q = q.Where(d => d.ChallengeId == challenge);
+				keywords = "";
+			}
+			else if (keywords.StartsWith("_cid") && int.TryParse(keywords.Substring(4), out int competition)) // a competition's current entries
+			{
+				q = q.Where(d => S.Submissions.Any(s => s.DesignId == d.Id && s.CompetitionId == competition));
 				keywords = "";
 			}
 			bool mine = v != null && (r.Flag("MyDesigns") || r.Int("OwnerUID", -1) == v.Id);

@@ -68,9 +68,12 @@ namespace AppServer
 			{
 				Comment c = S.Comments.FirstOrDefault(x => x.Id == r.Int("comment_id"));
 				Design d = c == null ? null : S.FindDesign(c.DesignId);
-				if (c == null || (c.UserId != r.User.Id && d?.OwnerId != r.User.Id))
+				// A reply goes with its comment: the comment's author deletes it, and anyone an orphaned one (the client does both).
+				Comment parent = c == null || c.ParentId <= 0 ? null : S.Comments.FirstOrDefault(x => x.Id == c.ParentId);
+				bool reply = c != null && c.ParentId > 0 && (parent == null || parent.UserId == r.User.Id);
+				if (c == null || (c.UserId != r.User.Id && d?.OwnerId != r.User.Id && !reply))
 					return With(Fail("The comment cannot be deleted"), "comment_id", r["comment_id"]);
-				S.Comments.RemoveAll(x => x.Id == c.Id || x.ParentId == c.Id);
+				S.Comments.Remove(c); // the client deletes the replies itself
 				Reply o = Ok();
 				o["comment_id"] = Str(c.Id);
 				o["design_uid"] = c.DesignId;
@@ -191,15 +194,13 @@ namespace AppServer
 			o["comments"] = comments.Select(c =>
 			{
 				User author = S.FindUser(c.UserId);
-				Reply x = new Reply
+				return new Reply
 				{
 					["CommentUID"] = Str(c.Id), ["UserUID"] = Str(c.UserId), ["UserName"] = author?.Name ?? "", ["PictureUrl"] = UserPicture(author),
 					["Text"] = c.Text, ["Date"] = Date(c.Date), ["Likes"] = Str(c.Rates.Values.Count(v => v > 0)), ["Dislikes"] = Str(c.Rates.Values.Count(v => v < 0)),
-					["MyRate"] = Str(viewer != null && c.Rates.TryGetValue(viewer.Id, out int rate) ? rate : 0), ["language_code"] = c.Language
+					["MyRate"] = Str(viewer != null && c.Rates.TryGetValue(viewer.Id, out int rate) ? rate : 0), ["language_code"] = c.Language,
+					["parent_id"] = Str(Math.Max(c.ParentId, 0)) // 0: not a reply
 				};
-				if (c.ParentId > 0)
-					x["parent_id"] = Str(c.ParentId);
-				return x;
 			}).ToList();
 			return o;
 		}

@@ -1,0 +1,261 @@
+using System.Linq;
+using AppServer;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+	/// <summary>Profile, settings, teacher links and the product-creator worker.</summary>
+	public class ProfileTests
+	{
+		static UserSettings Settings => UserSettings.Instance;
+
+		static Game LoggedIn(string user = "demo", string password = "demo123")
+		{
+			Game game = new Game();
+			game.Launch();
+			Assert.True(game.LogIn(user, password));
+			return game;
+		}
+
+		[Fact]
+		public void TheProfileShowsTheServersStatsAndSavesNameAndDescription()
+		{
+			using Game game = LoggedIn();
+			User demo = game.Store.FindUser("demo");
+			game.Store.FindUser("teacher").Following.Add(demo.Id);
+			game.Click("UserSettings/buttonProfile");
+			game.Click("ShowUserSettings");
+			Assert.True(game.RunUntil(() => Settings.followsLabel.text == "1"));
+			game.Type("UserSettings/nameInput", "Dee");
+			game.Type("UserSettings/descriptionInput", "I make boats");
+			game.Click("SetUserInfo");
+			Assert.True(game.RunUntil(() => demo.Description == "I make boats"));
+			Assert.Equal("Dee", demo.DisplayName);
+		}
+
+		[Theory]
+		[InlineData("", "I make boats", "demo", "I make boats")] // an emptied name is sent as the previous one
+		[InlineData("", "", "", "")] // nothing changed: nothing is sent
+		public void SavingTheProfileSendsOnlyAChange(string name, string description, string sentName, string sentDescription)
+		{
+			using Game game = LoggedIn();
+			User demo = game.Store.FindUser("demo");
+			game.Click("UserSettings/buttonProfile");
+			game.Click("ShowUserSettings");
+			game.Type("UserSettings/nameInput", name);
+			game.Type("UserSettings/descriptionInput", description);
+			game.Click("SetUserInfo");
+			game.RunUntil(() => false, 1.5f);
+			Assert.Equal(sentName, demo.DisplayName);
+			Assert.Equal(sentDescription, demo.Description);
+		}
+			[Fact]
+		public void TheSettingsChangeLanguageQualityTogglesWindowAndExit()
+		{
+			using Game game = LoggedIn();
+			User demo = game.Store.FindUser("demo");
+			game.Click("UserSettings/buttonSettings");
+			game.Click("qualityToggle");
+			bool manual = PlayerPrefs.GetInt("ManualQuality") == 1;
+			game.Click("qualityToggle");
+			Assert.NotEqual(manual, PlayerPrefs.GetInt("ManualQuality") == 1);
+			Player.Commands.Select("qualityPopupList", "Great");
+			Assert.Equal(3, PlayerPrefs.GetInt("QualityLevel"));
+			int subtract = PlayerPrefs.GetInt("SubtractIntersectOnDownload", -1);
+			game.Click("subtractIntersectProcessingToggle");
+			Assert.NotEqual(subtract, PlayerPrefs.GetInt("SubtractIntersectOnDownload", -1));
+			game.Click("UserSettings/buttonProfile");
+			game.Click("ShowUserSettings");
+			game.Click("measurementSystemToggle");
+			Assert.True(game.RunUntil(() => !Settings.measurementSystemToggle.value && Settings.setMeasurementLabel.text == "ImperialLabel"));
+			Assert.True(DimensionsManager.Instance.usingImperialSystem);
+			Assert.Equal(1, PlayerPrefs.GetInt("imperialMeasurements"));
+			bool tips = PlayerPrefs.GetInt("ShowTips_" + demo.Id, 1) == 1;
+			game.Click("showTipButtonsCheckbox");
+			Assert.NotEqual(tips, PlayerPrefs.GetInt("ShowTips_" + demo.Id, 1) == 1);
+			bool full = Screen.fullScreen;
+			game.Click("MinMaxWindow");
+			Assert.NotEqual(full, Screen.fullScreen);
+			Player.Commands.Select("UserSettings/languageList", "Japanese (日本人)");
+			Assert.Equal("ja-JP", SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode);
+			Assert.True(game.RunUntil(() => demo.Language == "ja-JP"));
+			game.Click("ExitApplication");
+			Assert.True(EngineHost.QuitRequested);
+		}
+
+		[Fact]
+		public void ALanguagePickedBeforeLoggingInIsNotSentToTheServer()
+		{
+			using Game game = new Game();
+			game.Launch();
+			Player.Commands.Select("languageListLogin", "Korean (한국인)");
+			Assert.Equal("ko-KR", SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode);
+			Assert.True(game.LogIn("demo", "demo123"));
+			Assert.Equal("en-GB", game.Store.FindUser("demo").Language);
+		}
+			[Fact]
+		public void ATeacherOpensTheDashboardWithTheSessionsTokenAndTheWebsite()
+		{
+			using Game game = LoggedIn("teacher", "teacher123");
+			game.Click("UserSettings/dashboardButton");
+			game.Click("dashboardLeaveQuestion/noButton");
+			Assert.Empty(EngineHost.OpenedUrls);
+			game.Click("UserSettings/dashboardButton");
+			game.Click("dashboardLeaveQuestion/yesButton");
+			Assert.Equal("https://www.portal.example/dashboard?token=" + SocialManager.Instance.m_sClientSessionToken, EngineHost.OpenedUrls.Single());
+			Assert.False(Settings.dashboardLeaveQuestion.activeSelf);
+			game.Click("OpenWebsite");
+			Assert.Equal("http://" + Player.Scenes.ServerAddress, EngineHost.OpenedUrls.Last());
+		}
+
+		[Theory]
+		[InlineData("teacher", "teacher123", true)]
+		[InlineData("demo", "demo123", false)]
+		public void TheDashboardButtonShowsOnlyForTeachers(string user, string password, bool shown)
+		{
+			using Game game = LoggedIn(user, password);
+			Assert.Equal(shown, Settings.dashboardButton.activeSelf);
+		}
+			/// <summary>demo makes a design with a cube and leaves the editor: the app server saves it and queues its jobs.</summary>
+		static Design MakeDesign(Game game)
+		{
+			Assert.True(game.LogIn("demo", "demo123"));
+			game.Click("SwitchToEditor", "Button (Create)");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
+			game.Click("categoryButton");
+			game.Click("ShapePanelManager/categoryButtonGrid#3");
+			Assert.True(game.RunUntil(() => Player.Commands.Find("shape3DInShapePanelGrid#1") != null));
+			game.Click("shape3DInShapePanelGrid#1");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.dataShapes.Count == 1));
+			foreach (KeyCode key in new[] { KeyCode.Escape, KeyCode.Escape })
+			{
+				EngineHost.TapKey(key);
+				game.RunUntil(() => false, 0.2f);
+			}
+			Assert.True(game.RunUntil(() => game.Store.Designs.Any(d => d.OwnerId == 1 && d.Data != "")));
+			return game.Store.Designs.Single(d => d.OwnerId == 1);
+		}
+
+		/// <summary>The player started again in worker mode (PRODUCT_CREATOR) against the same app server; the outside
+		/// 3D tool (BlenderExe) is a script of the test's own whose arguments are as the tool gets them ($5 folder, $6 file).</summary>
+		static Environ StartWorker(Game game, string product, string tool = "")
+		{
+			EngineHost.Reset();
+			EngineHost.PersistentDataPath = System.IO.Path.Combine(game.DataPath, "worker");
+			Player.Scenes.Register(Player.Scenes.ServerAddress);
+			System.IO.Directory.CreateDirectory(game.DataPath);
+			string script = System.IO.Path.Combine(game.DataPath, "tool.sh");
+			System.IO.File.WriteAllText(script, "#!/bin/sh\n" + tool + "\n");
+			System.IO.File.SetUnixFileMode(script, System.IO.UnixFileMode.UserRead | System.IO.UnixFileMode.UserExecute);
+			(string, string)[] settings = { ("PRODUCT_CREATOR", product), ("BlenderExe", script), ("BlenderScripts", game.DataPath) };
+			Environ set = new Environ(settings);
+			Application.LoadLevel(Player.Scenes.First);
+			return set;
+		}
+
+		/// <summary>Environment settings, cleared again at the end of the test.</summary>
+		sealed class Environ : System.IDisposable
+		{
+			readonly (string Name, string Value)[] all;
+			public Environ((string, string)[] settings) { all = settings; foreach (var s in all) System.Environment.SetEnvironmentVariable(s.Name, s.Value); }
+			public void Dispose() { foreach (var s in all) System.Environment.SetEnvironmentVariable(s.Name, null); }
+		}
+
+		[Fact]
+		public void TheWorkerRendersTheCoverOfASavedDesign()
+		{
+			using Game game = new Game();
+			game.Launch();
+			Design design = MakeDesign(game);
+			WorkItem render = game.Store.Queue.Single(w => w.Kind == "render" && w.DesignId == design.Id);
+			Assert.Equal("pending", render.State);
+			using Environ worker = StartWorker(game, "Avatar");
+			Assert.True(game.RunUntil(() => render.State == "done", 20f), render.State);
+			Assert.True(design.HasCover);
+			Assert.NotEmpty(game.Store.Files["covers/" + design.Id + ".jpg"]);
+		}
+			[Fact]
+		public void TheWorkerExportsAnStlMergedByTheOutsideTool()
+		{
+			using Game game = new Game();
+			game.Launch();
+			Design design = MakeDesign(game);
+			WorkItem export = new WorkItem { Id = "export-1", Kind = "export", DesignId = design.Id, UserId = 1, Email = "demo@example.org" };
+			game.Store.Queue.Add(export);
+			// The merging tool: a script of the tests' own that joins the added parts into the named file.
+			using Environ worker = StartWorker(game, "STLFile", "cd \"$5\" && cat add_*.stl > \"$6\"");
+			Assert.True(game.RunUntil(() => export.State == "done", 20f), export.State);
+			byte[] stl = game.Store.Files[Store.StlPath(design.Id)];
+			Assert.Equal(84 + 12 * 50, stl.Length); // one cube: 12 triangles
+			Assert.Contains(game.Store.Outbox, m => m.Kind == "stl_export" && m.To == "demo@example.org");
+		}
+			[Fact]
+		public void TheWorkerBuildsTheWeb3DSceneOfASharedDesign()
+		{
+			using Game game = new Game();
+			game.Launch();
+			Design design = MakeDesign(game);
+			WorkItem babylon = new WorkItem { Id = "babylon-1", Kind = "babylon", DesignId = design.Id, UserId = 1 };
+			game.Store.Queue.Add(babylon);
+			using Environ worker = StartWorker(game, "BabylonScene");
+			Assert.True(game.RunUntil(() => babylon.State == "done", 20f), babylon.State);
+			Assert.Contains("\"meshes\"", System.Text.Encoding.UTF8.GetString(game.Store.Files["babylon/" + design.Id + "/scene.babylon"]));
+		}
+			[Theory]
+		[InlineData("mkdir -p \"$5/modified\" && cp \"$5/$6\" \"$5/modified/$6\"", true)]
+		[InlineData("mkdir -p \"$5/modified\" && echo 'Not a closed shape' > \"$5/modified/failure.txt\"", false)]
+		public void TheWorkerImportsAnUploadedStlOrTellsTheUserWhyNot(string tool, bool imported)
+		{
+			using Game game = new Game();
+			// A tetrahedron as binary STL: header, count, then per triangle a normal, three corners and two spare bytes.
+			float[][] v = { new[] { 0f, 0f, 0f }, new[] { 10f, 0f, 0f }, new[] { 0f, 10f, 0f }, new[] { 0f, 0f, 10f } };
+			int[][] faces = { new[] { 0, 2, 1 }, new[] { 0, 1, 3 }, new[] { 0, 3, 2 }, new[] { 1, 2, 3 } };
+			var stl = new System.IO.MemoryStream();
+			var w = new System.IO.BinaryWriter(stl);
+			w.Write(new byte[80]);
+			w.Write(faces.Length);
+			foreach (int[] f in faces)
+			{
+				w.Write(new byte[12]);
+				foreach (int i in f) foreach (float c in v[i]) w.Write(c);
+				w.Write((short)0);
+			}
+			WorkItem import = new WorkItem { Id = "900", Kind = "import", UserId = 1, FileName = "tetra.stl" };
+			game.Store.Queue.Add(import);
+			game.Store.Files["stl/import/900/tetra.stl"] = stl.ToArray();
+			int meshes = game.Store.Meshes.Count;
+			using Environ worker = StartWorker(game, "ImportedMesh", tool);
+			if (imported)
+			{
+				Assert.True(game.RunUntil(() => import.State == "done", 20f), import.State);
+				Assert.Equal(1, game.Store.Meshes.Last().OwnerId);
+			}
+			else
+			{
+				// The user is told why; the request goes back to the queue (tried again until its attempts are used up).
+				Assert.True(game.RunUntil(() => game.Store.Notifications.Any(n => n.UserId == 1 && n.Text == "NotificationFailedToImport" && n.Message == "Not a closed shape"), 20f));
+				Assert.NotEqual("done", import.State);
+				Assert.Equal(meshes, game.Store.Meshes.Count);
+			}
+		}
+			[Theory]
+		[InlineData("dee@example.com", "dee@example.com", false)]
+		[InlineData("not an address", "demo@example.org", true)]
+		public void AnEmailIsSavedOnLeavingTheSettingsOnlyWhenWellFormed(string typed, string stored, bool refused)
+		{
+			using Game game = LoggedIn();
+			game.Click("SwitchToEditor", "Button (Create)");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
+			EngineHost.TapKey(KeyCode.Escape);
+			Assert.True(game.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+			game.Click("UserSettings/buttonProfile");
+			game.Click("UserSettings/buttonSettings");
+			game.Type("emailInput", typed);
+			EngineHost.TapKey(KeyCode.Escape);
+			game.RunUntil(() => false, 1.5f);
+			Assert.Equal(stored, game.Store.FindUser("demo").Email);
+			Assert.Equal(refused, game.Show().Contains(SmartLocalization.LanguageManager.Instance.GetTextValue("PopupContent65")));
+		}
+	}
+}
