@@ -229,6 +229,7 @@ namespace AppServer
 				q = q.Where(d => d.OwnerId == r.Int("OwnerUID"));
 			if (r.Has("Type"))
 				q = q.Where(d => d.Type == r.Int("Type"));
+			q = q.Where(d => d.Type != 5 || r.Int("Type") == 5);   // a user's hero is their profile's, not a gallery design
 			if (r.Flag("IsFavorited"))
 				q = q.Where(d => v != null && (d.Likes.Contains(v.Id) || d.Favourites.Contains(v.Id)));
 			if (r.Flag("HallOfFame"))

@@ -28,7 +28,8 @@ namespace AppServer
 			{
 				User u = r.User;
 				DateTime since = DateTime.TryParse(r["sinceDate"], out DateTime d) ? d.ToUniversalTime() : DateTime.MinValue;
-				IEnumerable<Mesh> mine = S.Meshes.Where(m => (m.OwnerId == u.Id || u.Drawer.Any(e => e.MeshId == m.Id) || u.UnlockedMeshes.Contains(m.Id)) && m.Modified >= since);
+				// The hero editor's parts (every public one; the priced ones show locked) come with the user's own meshes.
+				IEnumerable<Mesh> mine = S.Meshes.Where(m => (m.OwnerId == u.Id || u.Drawer.Any(e => e.MeshId == m.Id) || u.UnlockedMeshes.Contains(m.Id) || (Kind(m.Type) == 2 && m.IsPublic)) && m.Modified >= since);
 				List<string> owned = S.Meshes.Where(m => m.OwnerId == u.Id).Select(m => m.Id).ToList();
 				owned.Sort();
 				return With(Meshes(mine, u), "OwnedMeshesHash", Store.Md5(string.Join(",", owned)));

@@ -189,7 +189,7 @@ namespace UnityEngine
 
 		public static void Pause(bool paused) => Engine.Broadcast("OnApplicationPause", paused);
 
-		/// <summary>Destroys every object now and forgets scenes, coroutines, timers, input, resources and URLs.</summary>
+		/// <summary>Destroys every object now and forgets scenes, coroutines, timers, input, the window size, resources and URLs.</summary>
 		public static void Reset()
 		{
 			Engine.Reset();
@@ -201,6 +201,7 @@ namespace UnityEngine
 			QuitRequested = false;
 			lastFrame = -1;
 			Input.Reset();
+			Screen.SetResolution(1280, 720, false);	// the window a game starts with
 			Resources.Reset();
 			PlayerPrefs.Unload();
 		}

@@ -134,7 +134,7 @@ namespace Game.Tests
 				game.RunUntil(() => false, 0.2f);
 			}
 			Assert.True(game.RunUntil(() => game.Store.Designs.Any(d => d.OwnerId == 1 && d.Data != "")));
-			return game.Store.Designs.Single(d => d.OwnerId == 1);
+			return game.Store.Designs.Single(d => d.OwnerId == 1 && d.Type != (int)EnuDesignType.Hero); // (the user's hero is saved at login too)
 		}
 
 		/// <summary>The player started again in worker mode (PRODUCT_CREATOR) against the same app server; the outside
