@@ -259,8 +259,11 @@ namespace Player
 				c.transform.SetParent(hm.movieTexturePanel.transform, false);
 			EventDelegate.Add(hm.movieTexturePanel.transform.Find("closeButton").GetComponent<UIButton>().onClick, hm.CloseMoviePanel);
 			Hide(hm.movieTexturePanel, hm.movieCapturePanel);
-			// The level-up stinger (3D, before the popups camera) closes on a press on its exit button (layer Stingers).
-			BoxCollider exit = Child<BoxCollider>(s.Get<LevelUpStinger>().rootObject, "exit_button");
+			// The level-up stinger (3D, before the popups camera; its parts inside its root object) closes on a press on its exit
+			// button (layer Stingers).
+			LevelUpStinger ls = s.Get<LevelUpStinger>();
+			foreach (Transform part in ls.transform.Cast<Transform>().Where(t => t.gameObject != ls.rootObject).ToList()) part.SetParent(ls.rootObject.transform, false);
+			BoxCollider exit = Child<BoxCollider>(ls.rootObject, "exit_button");
 			exit.gameObject.layer = LayerMask.NameToLayer("Stingers");
 			exit.transform.position = popups.position + popups.forward * 10f;
 			// The challenge screen (an NGUI root): two tabs (the completed one carries the badge of new completions), its labels and countdown; the

@@ -43,7 +43,7 @@ namespace Game.Tests
 			Assert.Contains("\"Take the Shaper tutorial\"", game.Show());
 
 			Do("click challengeGrid#1/startButton", "wait 2", "click CancelLeft", "click CancelLeft", "click categoryButton", "click ShapePanelManager/categoryButtonGrid#3",
-				"wait 1", "click shape3DInShapePanelGrid#1", "wait 2", "click ShapePanelManager/finishButton", "wait 3", "touch rewardCard");
+				"wait 1", "click shape3DInShapePanelGrid#1", "wait 2", "click ShapePanelManager/finishButton", "wait 3", "touch rewardCard popupsCamera");
 			Assert.True(game.RunUntil(() => demo.Challenges.TryGetValue(1, out AppServer.UserChallenge c) && c.Status == "complete"));
 			Assert.Equal(100, demo.Points);
 			Assert.False(LevelUpStinger.Instance.IsVisible); // a level-up waits while the editor is open
@@ -81,9 +81,9 @@ namespace Game.Tests
 			using Game game = LoggedIn(store => store.FindUser("demo").Points = 95);
 			Do("click competitionThumbnail");
 			Assert.True(game.RunUntil(() => LevelUpStinger.Instance.IsVisible));
-			Assert.Contains("text LevelUpStinger/levelNumberTextMesh: \"2\"", game.Show());
+			Assert.Contains("text LevelUpStinger/rootObject/levelNumberTextMesh: \"2\"", game.Show());
 			Assert.Equal("25", UserSettings.Instance.buttonProfileTokensLabel.text);
-			Do("touch exit_button");
+			Do("touch exit_button popupsCamera");
 			Assert.False(LevelUpStinger.Instance.IsVisible);
 			AppServer.User demo = game.Store.FindUser("demo");
 			Assert.Equal((105, 25, true), (demo.Points, demo.Tokens, demo.SeenLevelUp));
