@@ -27,9 +27,11 @@ namespace Game.Tests
 			seed?.Invoke(game.Store);
 			game.Launch();
 			Assert.True(game.LogIn("demo", "demo123"));
-			Do("wait 1");
+			Assert.True(game.RunUntil(() => !HandleSocialEvents.Instance.isWaitingForOwnedDesigns && !HandleSocialEvents.Instance.isWaitingForChallenges));
 			return game;
 		}
+
+		static void BannerShown(Game game) => Assert.True(game.RunUntil(() => NotificationsManager.Instance.inAppNotificationObject.activeSelf));
 
 		static AppServer.Design House(int owner = 1, string title = "House") =>
 			new AppServer.Design { Id = title.ToLowerInvariant() + "-" + owner, OwnerId = owner, Title = title, IsShared = true, Type = (int)EnuDesignType.Shaper };
@@ -42,16 +44,21 @@ namespace Game.Tests
 			Do("click challengesThumbnail", "wait 1");
 			Assert.Contains("\"Take the Shaper tutorial\"", game.Show());
 
-			Do("click challengeGrid#1/startButton", "wait 2", "click CancelLeft", "click CancelLeft", "click categoryButton", "click ShapePanelManager/categoryButtonGrid#3",
-				"wait 1", "click shape3DInShapePanelGrid#1", "wait 2", "click ShapePanelManager/finishButton", "wait 3", "touch rewardCard popupsCamera");
+			Do("click challengeGrid#1/startButton");
+			Assert.True(game.RunUntil(() => TutorialManager.Instance.IsATutorialRunning() && ShapeManager.Instance.isEditorEnabled));
+			Do("click CancelLeft", "click CancelLeft", "click categoryButton", "click ShapePanelManager/categoryButtonGrid#3", "wait 1", "click shape3DInShapePanelGrid#1");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.dataShapes.Count == 1));
+			Do("click ShapePanelManager/finishButton");
+			Assert.True(game.RunUntil(() => CompleteStepsHandler.Instance.standardRewardPanel.activeInHierarchy));
+			Do("touch rewardCard popupsCamera");
 			Assert.True(game.RunUntil(() => demo.Challenges.TryGetValue(1, out AppServer.UserChallenge c) && c.Status == "complete"));
 			Assert.Equal(100, demo.Points);
 			Assert.False(LevelUpStinger.Instance.IsVisible); // a level-up waits while the editor is open
 			Assert.True(CompleteStepsHandler.Instance.skipButton.activeInHierarchy); // the first finish runs the mini tutorial
 
-			Do("click skipButton", "wait 2");
-			Assert.Contains("list ChallengeManager/galleryRootObject/polaroids: #1 \"by demo\"", game.Show());
-			Do("click continueButton", "wait 3");
+			Do("click skipButton");
+			Assert.True(game.RunUntil(() => game.Show().Contains("list ChallengeManager/galleryRootObject/polaroids: #1 \"by demo\"")));
+			Do("click continueButton");
 			Assert.True(game.RunUntil(() => LevelUpStinger.Instance.IsVisible));
 			Assert.Equal("2", UserSettings.Instance.buttonProfileLevelNumLabel.text);
 			Assert.Contains("list ChallengeManager/rootObject/challengeGrid: #1 \"Take the Blocker tutorial\"", game.Show());
@@ -90,22 +97,24 @@ namespace Game.Tests
 		}
 
 		/// <summary>Opens the demo's design card, presses "win" and fills the entry page.</summary>
-		static void FillEntry(string description = "It has a slide", bool agree = true, string age = "11-14", string email = null)
+		static void FillEntry(Game game, string description = "It has a slide", bool agree = true, string age = "11-14", string email = null)
 		{
-			Do("click UserSettings/buttonMyDesigns", "wait 1", "click wrapContent#1", "wait 1", "click winButton", "wait 1");
+			Do("click UserSettings/buttonMyDesigns", "frames 5", "click wrapContent#1", "frames 5", "click winButton");
+			Assert.True(game.RunUntil(() => Competition.Instance.entryPanel.activeInHierarchy));
 			if (description != null) Do("type entry_designDescriptionInput " + description);
 			else Competition.Instance.entry_designDescriptionInput.value = "";
 			if (agree) Do("click entry_agreedToggle");
 			if (age != null) Do("select entry_ageRangePopup " + age);
 			if (email != null) Do("type entry_emailInput " + email);
+			Do("click entry_submitButton");
+			Assert.True(game.RunUntil(() => PopupManager.Instance.CurrentPopup != null));
 		}
 
 		[Fact]
 		public void ADesignIsEnteredInTheCompetition()
 		{
 			using Game game = LoggedIn(store => store.Designs.Add(House()));
-			FillEntry();
-			Do("click entry_submitButton", "wait 2");
+			FillEntry(game);
 			Assert.Contains("popup Popups/PopupInfo: \"PopupTitleDesignSubmit\"", game.Show());
 			AppServer.Submission entry = Assert.Single(game.Store.Submissions);
 			Assert.Equal(("house-1", "It has a slide", "11-14"), (entry.DesignId, entry.Description, entry.AgeGroup));
@@ -122,8 +131,7 @@ namespace Game.Tests
 		public void AnIncompleteEntryIsRefused(bool agree, string description, string title, string age, string email, string message)
 		{
 			using Game game = LoggedIn(store => { AppServer.Design d = House(); d.Title = title; store.Designs.Add(d); });
-			FillEntry(description, agree, age, email);
-			Do("click entry_submitButton", "wait 1");
+			FillEntry(game, description, agree, age, email);
 			Assert.Contains("\"" + message + "\"", game.Show());
 			Assert.Empty(game.Store.Submissions);
 		}
@@ -133,12 +141,10 @@ namespace Game.Tests
 		{
 			using Game game = LoggedIn(store => { store.Designs.Add(House()); store.Designs.Add(House(1, "Castle")); });
 			game.Store.Submissions.Add(new AppServer.Submission { Id = 7, CompetitionId = 1, UserId = 1, DesignId = "castle-1", Description = "A castle" });
-			FillEntry();
-			Do("click entry_submitButton", "wait 1");
+			FillEntry(game);
 			Assert.Contains("popup Popups/PopupYesNo: \"Previous Submission\"", game.Show());
-			Do("click PopupYesNo/buttonLeft", "wait 1");
-			AppServer.Submission entry = Assert.Single(game.Store.Submissions);
-			Assert.Equal("house-1", entry.DesignId);
+			Do("click PopupYesNo/buttonLeft");
+			Assert.True(game.RunUntil(() => game.Store.Submissions.Single().DesignId == "house-1"));
 		}
 
 		[Theory]
@@ -162,12 +168,13 @@ namespace Game.Tests
 		public void ATokenNotificationIsShownAndItsTokensGiven()
 		{
 			using Game game = LoggedIn(store => store.Notifications.Add(new AppServer.Notification { Id = 50, UserId = 1, Type = "tokens", Text = "Tokens for you", Message = "A gift", Tokens = 5 }));
+			BannerShown(game);
 			Assert.Contains("inAppNotificationLabel: \"Tokens for you\"", game.Show());
 			Do("click inAppNotificationObject", "wait 1");
 			Assert.Contains("tokenPanelHeaderLabel: \"A gift\"", game.Show());
 			Assert.Equal("25", UserSettings.Instance.buttonProfileTokensLabel.text);
 			Assert.Equal(25, game.Store.FindUser("demo").Tokens);
-			AppServer.Notification n = Assert.Single(game.Store.Notifications);
+			AppServer.Notification n = game.Store.Notifications.Single(x => x.Id == 50);
 			Assert.True(n.Shown && n.Closed);
 		}
 
@@ -184,15 +191,17 @@ namespace Game.Tests
 				store.Designs.Add(House());
 				store.Notifications.Add(new AppServer.Notification { Id = 50, UserId = 1, Type = type, Text = "Hello", Message = "See http://example.org/news today", DesignId = "house-1", Tokens = 5 });
 			});
+			BannerShown(game);
 			Do("click " + click, "wait 2");
 			Assert.Contains(shown, game.Show());
-			Assert.True(game.Store.Notifications[0].Closed);
+			Assert.True(game.Store.Notifications.Single(n => n.Id == 50).Closed);
 		}
 
 		[Fact]
 		public void FeedbackIsAskedForWhenTheAppIsNotLoved()
 		{
 			using Game game = LoggedIn(store => store.Notifications.Add(new AppServer.Notification { Id = 50, UserId = 1, Type = "prompt_to_review", Text = "Hello", TextArgument = "3", Message = "Do you love making things?" }));
+			BannerShown(game);
 			Do("click inAppNotificationObject", "wait 1", "click PopupYesNo/buttonRight", "wait 1", "type FeedbackPopup/textInput More colours please", "click FeedbackPopup/buttonLeft", "wait 1");
 			AppServer.Message sent = Assert.Single(game.Store.Outbox);
 			Assert.Equal(("feedback", "demo@example.org", "More colours please"), (sent.Kind, sent.To, sent.Text));
