@@ -26,7 +26,16 @@ namespace Player
 			EngineHost.RegisterScene(Start, BuildStart);
 			EngineHost.RegisterScene(Editor, BuildEditor);
 			// The 3D text tool's font store, loaded from an asset bundle.
-			foreach (string name in new[] { "TTFTextFontStore", "TTFTextFontStoreChinese" }) EngineHost.RegisterScene(name, () => new Scene(typeof(TTFTextFontStore)).Wake());
+			foreach (string name in new[] { "TTFTextFontStore", "TTFTextFontStoreChinese" }) EngineHost.RegisterScene(name, () => FontStore(name));
+		}
+
+		/// <summary>The font store scene: its fonts are the ones its bundle (shipped under StreamingAssets) names, one a line.</summary>
+		static void FontStore(string name)
+		{
+			Scene s = new Scene(typeof(TTFTextFontStore));
+			string bundle = Path.Combine(Application.streamingAssetsPath, "AssetBundles", name == "TTFTextFontStore" ? "scene_font_store" : "scene_font_store_chinese");
+			if (File.Exists(bundle)) s.Get<TTFTextFontStore>().embeddedFonts.AddRange(File.ReadAllLines(bundle).Select(f => new TTFTextFontStoreFont { fontid = f }));
+			s.Wake();
 		}
 
 		/// <summary>Loads the first scene and runs frames until the login screen shows (or an auto-login is done).</summary>
@@ -42,10 +51,17 @@ namespace Player
 			Scene s = new Scene(typeof(ReferenceManagerSplash), typeof(LoginRegistationManagerNew), typeof(SocialManager), typeof(MakerAssets),
 				typeof(PopupManager), typeof(HandleSocialEvents), typeof(UserSettings), typeof(MeshManager), typeof(MaskedMakers), typeof(TutorialManager),
 				typeof(Competition), typeof(NotificationsManager));
+			s.Add<MakerAssets>(typeof(InAppPurchaseManager)); // the billing connection
 			SocialManager sm = s.Get<SocialManager>();
 			sm.protocol = "http://";
 			sm.appServerAddressLive = sm.appServerAddressDebug = sm.appServerAddressFallback = ServerAddress;
 			sm.webServerAddress = sm.webServerAddressFallback = "http://" + ServerAddress;
+			// Worker mode: PRODUCT_CREATOR names what the worker makes (Avatar = covers, STLFile, BabylonScene, ImportedMesh).
+			if (Enum.TryParse(Environment.GetEnvironmentVariable("PRODUCT_CREATOR"), out EnuProductType product))
+			{
+				sm.isImageMaker = true;
+				sm.productCreatorType = product;
+			}
 			sm.versionLabel = Child<UILabel>(sm.gameObject, "versionLabel");
 			sm.versionLabel.text = "1.0.0";
 			LoginRegistationManagerNew lr = s.Get<LoginRegistationManagerNew>();
@@ -57,6 +73,7 @@ namespace Player
 			rs.loginScreenCamera = Child<Camera>(rs.gameObject, "loginScreenCamera");
 			rs.meshCreator = Child<Transform>(rs.gameObject, "meshCreator").gameObject; // the 2D shape drawer, shown by the shape editor
 			rs.meshCreator.SetActive(false);
+			rs.meshCreator.transform.localScale = Vector3.one * 5f; // its drawing area spans the canvas's middle
 			EngineHost.FillSceneReferences(Child<RuntimeEditor>(rs.meshCreator, "runtimeEditor"));
 			lr.loginStep1 = new GameObject("loginStep1");
 			lr.loginStep1.transform.SetParent(rs.loginScreenCamera.transform, false);
@@ -64,27 +81,57 @@ namespace Player
 			lr.existingUsernameInputStep1 = Child<UIInput>(lr.loginStep1, "existingUsernameInputStep1");
 			lr.passwordStep1Input = Child<UIInput>(lr.loginStep1, "passwordStep1Input");
 			lr.loginButtonStep1 = Child<UIButton>(lr.loginStep1, "loginButtonStep1").gameObject;
+			// While empty, the name inputs show "Username" on their label (the code refuses that name).
+			lr.existingUsernameStep1 = InputLabel(lr.existingUsernameInputStep1, "Username");
+			lr.newUsernameStep1 = Child<UIInput>(lr.gameObject, "newUsernameStep1");
+			lr.newUserInputLabel = InputLabel(lr.newUsernameStep1, "Username");
 			PopupManager pm = s.Get<PopupManager>();
 			foreach (string f in new[] { "popupInfoPrefab", "popupInfoLicensePrefab", "popupInfo2RowPrefab", "replaceSubmissionPopupPrefab", "popupEditMeshInfoPrefab" })
 				Set(pm, f, Popup(Prefab(PopupName(f), typeof(UIPanel), typeof(SimplePopup))));
 			foreach (string f in new[] { "sendSTLPrefab", "sendSTLGearsPrefab", "reportDesignPrefab", "proxyDetailsPopupPrefab", "popupSchoolDetailsPrefab", "popupFeedbackPrefab" })
 				Set(pm, f, Popup(Prefab(PopupName(f), typeof(UIPanel), typeof(TextInputPopup))));
+			pm.popupEditMeshInfoPrefab.GetComponent<SimplePopup>().buttonCenter.gameObject.SetActive(false); // save and cancel only
 			pm.moduleSelectionPrefab = Prefab("Popups/ModuleSelection"); // its popup sits on a child
-			Popup(Child<SimplePopup>(pm.moduleSelectionPrefab, "ModuleSelection").gameObject);
-			UniflowGallery modules = Child<UniflowGallery>(pm.moduleSelectionPrefab.transform.GetChild(0).gameObject, "modules");
-			foreach (string screen in new[] { "challengesThumbnail", "competitionThumbnail" }) Child<ModuleThumbnail>(modules.gameObject, screen).gameObject.AddComponent<BoxCollider>();
+			GameObject modules = Child<UniflowGallery>(Popup(Child<SimplePopup>(pm.moduleSelectionPrefab, "ModuleSelection").gameObject), "uniflowGallery").gameObject; // the modules' thumbnails
+			// A click on a module's thumbnail starts a new design in it; each has an export add-on badge, hidden once the module's export is unlocked.
+			foreach ((string module, EnuDesignType type) in new[] { ("Shaper", EnuDesignType.Shaper), ("Character", EnuDesignType.Avatar), ("Blocker", EnuDesignType.Voxel),
+				("Doodler", EnuDesignType.Doodler), ("Toy Designer", EnuDesignType.ToyDesigner), ("Gears", EnuDesignType.Gears) })
+			{
+				ModuleButton button = Child<ModuleButton>(modules, module);
+				button.module = type;
+				Child<UILabel>(button.gameObject, "Label").text = module;
+				EventManager buy = Child<EventManager>(button.gameObject, "buyExport");
+				buy.clicktype = EventManager.enuClickType.ShowModulePurchase;
+				HideIfUnlocked badge = buy.gameObject.AddComponent<HideIfUnlocked>();
+				badge.type = type;
+				badge.toHide = Child<UISprite>(buy.gameObject, "badge").gameObject;
+			}
+			foreach (string screen in new[] { "challengesThumbnail", "competitionThumbnail" }) Child<ModuleThumbnail>(modules, screen).gameObject.AddComponent<BoxCollider>();
 			pm.loadingIndicatorPrefab = Prefab("Popups/LoadingIndicator", typeof(UIPanel), typeof(LoadingIndicator));
 			pm.uploadProgressBarPrefab = Prefab("Popups/UploadProgressBar", typeof(UIPanel), typeof(UploadProgressBar));
 			pm.imageEditorPrefab = Prefab("Popups/ImageEditor", typeof(UIPanel), typeof(ImageEditor));
+			Child<UITexture>(pm.imageEditorPrefab, "photo"); // placed by dragging and pinching; OK sends what the frame shows
+			foreach (string b in new[] { "Ok", "Cancel" }) Child<PopupButton>(pm.imageEditorPrefab, "button" + b).message = "On" + b + "ButtonClicked";
+			PopupUserPassword password = Prefab("Popups/PopupChangePassword", typeof(UIPanel), typeof(PopupUserPassword)).GetComponent<PopupUserPassword>();
+			password.popupType = PopupUserPassword.PopupType.CHANGE;
+			password.passwordSubmitButton.AddComponent<PopupButton>().message = "SubmitPassword";
+			s.Get<UserSettings>().popupChangePasswordPrefab = password.gameObject;
 			s.Fill();
 			lr.autoLoginCubeLoadingParent.SetActive(false);
+			Button(lr.backButton, () => lr.OnBackButtonClicked()); // the top bar's back button
+			LoginSteps(lr, rs.loginScreenCamera.gameObject);
+			MaskedMakers mm = s.Get<MaskedMakers>(); // the speech bubbles hold their labels
+			Into(mm.boySpeechBubble, mm.boySpeechLabel.gameObject.AddComponent<TypewriterEffect>());
+			Into(mm.girlSpeechBubble, mm.girlSpeechLabel.gameObject.AddComponent<TypewriterEffect>());
 			lr.usernameListStep1.items.Add("New User"); // the first entry; known users follow
 			s.Drop<ReferenceManagerSplash>("wheelsColorPicker", "trucksColorPicker"); // the deck variant's
 			rs.micInput.enabled = false; // no microphone here
 			s.Drop<PopupManager>("currentMenuPopup", "currentTextPopup"); // set while a popup is open
+			s.Drop<UserSettings>("licenceInputLoadingIndicator"); // set while a licence code is checked
 			s.Drop<LoginRegistationManagerNew>("makersLogoTweener", "mainPanelTweener"); // the logo animation
 			s.Drop<LoginRegistationManagerNew>("popupCreateStudent", "popupPasswordAsk"); // set while open
-			Hide(s.Get<Competition>().zonePanel);
+			s.Drop<UserSettings>("popupPassword"); // set while open
+			Hide(s.Get<Competition>().zonePanel, rs.infoPanel, s.Get<UserSettings>().profileMasterPanel);
 			// The in-app notification banner (a button, with its close button) grows in and out; each type the server sends has an icon.
 			NotificationsManager nm = s.Get<NotificationsManager>();
 			foreach (Component c in new Component[] { nm.inAppNotificationLabel, nm.inAppNotificationIcon, nm.inAppNotificationIconBackground, nm.inAppNotificationTexture })
@@ -96,9 +143,11 @@ namespace Player
 				"direct_message", "graphics_change", "tokens", "set_password", "in_school_prompt", "teacher_challenge", "prompt_to_review", "design_stl_ready" }
 				.Select(t => new NotificationType { typeName = t, iconName = "icon_" + t, iconColor = Color.white }).ToArray();
 			Hide(nm.inAppNotificationObject);
-			foreach (Type t in new[] { typeof(CameraOrbit), typeof(UIViewport), typeof(UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration),
+			foreach (Type t in new[] { typeof(CameraOrbit), typeof(TweenTransform), typeof(UIViewport), typeof(UnityStandardAssets.ImageEffects.VignetteAndChromaticAberration),
 				typeof(UnityStandardAssets.ImageEffects.BloomOptimized), typeof(UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion) })
 				rs.editorShapesCamera.gameObject.AddComponent(t);
+			rs.editorShapesCamera.transform.rotation = Quaternion.Euler(330f, 0f, 0f); // the shaper's view: tilted 60 degrees down onto the base (CameraOrbit reads x - 270)
+			rs.editorShapesCamera.GetComponent<CameraOrbit>().distance = 150f; // within its zoom range (85-200 mm)
 			UserSettings us = s.Get<UserSettings>();
 			us.internalCategories = new[] { "_drawn", "_imported" };
 			us.internalCategoriesVoxel = new[] { "_mine", "_community" };
@@ -106,6 +155,30 @@ namespace Player
 			us.qualityPopupList.items.AddRange(new[] { "Fastest", "Simple", "Good", "Great", "Beautiful", "Fantastic", "Perfection" });
 			us.connectionIndicatorLabel.gameObject.AddComponent<TweenColor>();
 			EventDelegate.Add(us.buttonMyDesigns.onClickWhenSelecting, () => us.OnShowMyDesignsClicked());
+			EventDelegate.Add(us.buttonProfile.onClickWhenSelecting, us.OnShowProfileMasterPanelClicked);
+			EventDelegate.Add(us.buttonSettings.onClickWhenSelecting, us.OnShowSettingsClicked);
+			us.addChangePasswordButton.AddComponent<SL_NGUILabel>(); // its label's key says add or change
+			us.languageList.items.AddRange(new[] { "English (GB)", "English (US)", "Chinese (Simplified) (中文)", "Chinese (Traditional) (中文)", "Japanese (日本人)", "Korean (한국인)", "Persian (ف)" });
+			EventDelegate.Add(us.languageList.onChange, us.OnLanguageOptionChanged);
+			EventDelegate.Add(lr.languageListLogin.onChange, us.OnLanguageOptionChanged);
+			lr.languageListLogin.items.AddRange(us.languageList.items);
+			EventDelegate.Add(us.showTipButtonsCheckbox.onChange, us.OnShowTipsCheckboxChanged);
+			// The teachers' dashboard button (shown for teachers) asks whether to leave for the dashboard.
+			us.dashboardButton.SetActive(false);
+			Button(us.dashboardButton, us.OnDashboardButtonPresssed);
+			Button(Child<UIButton>(us.dashboardLeaveQuestion, "yesButton").gameObject, us.GoToTeachersDashboard);
+			Button(Child<UIButton>(us.dashboardLeaveQuestion, "noButton").gameObject, us.HideDashboardLeaveObject);
+			us.dashboardLeaveQuestion.SetActive(false);
+			// The settings toggles: a click flips the toggle, then tells the settings, handing on the toggle's labels.
+			foreach ((UIToggle toggle, string handler, int labels) in new[] { (us.qualityToggle, "OnQualityToggleToggled", 4),
+				(us.subtractIntersectProcessingToggle, "OnSubtractIntersectProcessingToggled", 2) })
+			{
+				EventDelegate click = new EventDelegate(us, handler);
+				for (int i = 0; i < labels; i++)
+					click.parameters[i].value = Child<UILabel>(toggle.gameObject, typeof(UserSettings).GetMethod(handler).GetParameters()[i].Name);
+				EventDelegate.Add(toggle.gameObject.AddComponent<UIButton>().onClick, click);
+			}
+			us.qualityToggle.transform.Find("message").gameObject.AddComponent<SL_NGUILabel>(); // the explanation shown under it
 			// The question page: its popup holds the question input, the ask button and the too-short error.
 			EventDelegate.Add(us.buttonQuestion.onClickWhenSelecting, us.OnShowQuestionClicked);
 			us.questionPanelPopup.transform.SetParent(us.questionSettings.transform, false);
@@ -128,6 +201,24 @@ namespace Player
 			us.tokenParticlePrefab = Prefab("Prefabs/TokenTrail", typeof(ParticleSystem));
 			us.pointsGainLabel.text = "0";
 			us.pointsGainLabel.gameObject.AddComponent<TweenColor>();
+			// The profile settings page (shown by its button) holds the metric (on) / imperial toggle.
+			us.measurementSystemToggle.transform.SetParent(us.profileSettings.transform, false);
+			us.measurementSystemToggle.startsActive = true;
+			EventDelegate.Add(us.measurementSystemToggle.onChange, () => us.OnMeasurementsToggled(null, null));
+			Hide(us.profileSettings);
+			us.unlockCodeInput.gameObject.AddComponent<BoxCollider>(); // locked once a licence is applied
+			// The connection settings: a click on the online or proxy toggle tells the settings; the proxy toggle's parts.
+			foreach ((UIToggle toggle, string handler) in new[] { (us.onlineToggle, "OnGoOfflineToggled"), (us.proxyEnabledToggle, "SetEnabledStateOfProxyElements") })
+			{
+				EventDelegate click = new EventDelegate(us, handler);
+				click.parameters[0].value = toggle;
+				EventDelegate.Add(toggle.gameObject.AddComponent<UIButton>().onClick, click);
+			}
+			us.onlineToggle.startsActive = true;
+			us.proxyEnabledToggle.gameObject.AddComponent<BoxCollider>();
+			Child<UILabel>(us.proxyEnabledToggle.gameObject, "Label");
+			foreach (string part in new[] { "Background", "Checkmark" }) Child<UISprite>(us.proxyEnabledToggle.gameObject, part);
+			us.proxyOverrideLabel.gameObject.AddComponent<SL_NGUILabel>();
 			TutorialManager tm = s.Get<TutorialManager>();
 			// The prompts are localisation keys (ShaperPrompts<stage>, …): each array's length is the stage where its tutorial ends.
 			tm.shaperPrompts = new string[37];
@@ -146,6 +237,66 @@ namespace Player
 			s.Wake();
 		}
 
+		/// <summary>The login screen's other steps: panels of the login camera holding their inputs and buttons; the buttons' handlers.</summary>
+		static void LoginSteps(LoginRegistationManagerNew lr, GameObject screen)
+		{
+			Into(lr.loginStep1, lr.switch_createPanel, lr.schoologyButton, lr.labelOrLoginWith, lr.loginUserPanel, lr.createNewUserPanel);
+			Button(lr.switch_createPanel, lr.OnCreateNewUserButtonPressed);
+			Button(lr.schoologyButton, lr.LoginWithOAuth);
+			Button(Child<UIButton>(lr.loginStep1, "googleButton").gameObject, lr.LoginWithGoogle);
+			Button(Child<UIButton>(lr.loginStep1, "qrButton").gameObject, lr.LoginWithQR);
+			Into(lr.createNewUserPanel, lr.newUsernameStep1, lr.okButtonStep1);
+			EventDelegate.Add(lr.newUsernameStep1.onSubmit, lr.OnInputUsernameStep1Submit);
+			Button(lr.okButtonStep1, lr.OnInputUsernameStep1Submit);
+			Into(lr.loginStep1_5, lr.inputUsernameStep1_5, lr.okButtonStep1_5, lr.messageLabelStep1_5);
+			EventDelegate.Add(lr.inputUsernameStep1_5.onSubmit, lr.OnInputUsernameStep1_5Submit);
+			Into(lr.schoolQuestionPanel, lr.messageLabelStep2, lr.inputLicenceStep2, lr.iconLicenceTick, lr.skipLicenceButtonStep2);
+			Into(lr.categorySectionStep3a, lr.labelLicenceDescriptionStep3a, lr.categoryListStep3a);
+			Into(lr.loginStep3a, lr.categorySectionStep3a, lr.inputFullNameStep3a, lr.inputPasswordStep3a, lr.okButtonStep3a);
+			Into(lr.loginStep3b1, lr.okButtonStep3b1, lr.skipButtonStep3b1);
+			Into(lr.loginStep3b2, lr.inputPasswordStep3b2, lr.inputEmailStep3b2, lr.schoolNameInputStep3b2, lr.okButtonStep3b2);
+			foreach (UIInput input in new[] { lr.inputPasswordStep3a, lr.inputPasswordStep3b2, lr.inputEmailStep3b2 }) Child<UISprite>(input.gameObject, "flash_background");
+			// The class login: the class list (it tells its label of a change), the students' grid in a scroll view, a button to add one.
+			GameObject scroll = Child<UIScrollView>(lr.massLoginScreen, "studentsScrollView").gameObject;
+			Into(scroll, lr.studentsGrid);
+			Into(lr.massLoginScreen, lr.classesPopup, lr.classNameLabel, lr.numStudentsLabel);
+			EventDelegate.Add(lr.classesPopup.onChange, lr.classNameLabel.MarkAsChanged);
+			Button(Child<UIButton>(lr.massLoginScreen, "createStudentButton").gameObject, lr.OnCreateStudentUserButtonPressed);
+			GameObject student = Prefab("Prefabs/StudentDetails", typeof(UIButton));
+			StudentDetails details = student.AddComponent<StudentDetails>();
+			details.labelName = Child<UILabel>(student, "LabelName");
+			EngineHost.FillSceneReferences(details);
+			details.labelNumDesigns.gameObject.AddComponent<SL_NGUILabel>();
+			lr.studentDetailsPrefab = student;
+			lr.qrPefab = Prefab("Prefabs/QRScanner", typeof(QRCodeDecodeController)); // the camera's scanner
+			lr.createStudentPopupPrefab = Prefab("Popups/PopupCreateStudent", typeof(UIPanel), typeof(PopupCreateAccount));
+			PopupCreateAccount create = lr.createStudentPopupPrefab.GetComponent<PopupCreateAccount>();
+			foreach (UIInput input in new[] { create.usernameUIInput, create.nicknameUIInput, create.passwordUIInput }) Child<UISprite>(input.gameObject, "border");
+			create.submitButton.AddComponent<PopupButton>().message = "OnSubmitCreateStudent";
+			foreach (GameObject panel in new[] { lr.loginStep0, lr.loginStep1_5, lr.schoolQuestionPanel, lr.loginStep2,
+				lr.loginStep2b, lr.loginStep3a, lr.loginStep3b1, lr.loginStep3b2, lr.massLoginScreen, lr.qrUIPanel })
+			{
+				panel.transform.SetParent(screen.transform, false);
+				panel.SetActive(false);
+			}
+		}
+
+		/// <summary>Puts the items (components or objects) into the panel.</summary>
+		static void Into(GameObject panel, params object[] items)
+		{
+			foreach (object item in items) (item is GameObject go ? go.transform : ((Component)item).transform).SetParent(panel.transform, false);
+		}
+
+		static void Button(GameObject go, EventDelegate.Callback onClick) => EventDelegate.Add((go.GetComponent<UIButton>() ?? go.AddComponent<UIButton>()).onClick, onClick);
+
+		/// <summary>The input's label, showing the default text while the input is empty.</summary>
+		static UILabel InputLabel(UIInput input, string defaultText)
+		{
+			input.label = Child<UILabel>(input.gameObject, "Label");
+			input.label.text = defaultText;
+			return input.label;
+		}
+
 		// The start scene also holds the editors' UI: ShapeEditor (ReferenceManagerStart.shapeEditor names it), MeshImporter and
 		// ShapeCapture (DesktopInputManager reads their Instance every frame, before the editor scene is loaded).
 		static void BuildStart()
@@ -153,7 +304,8 @@ namespace Player
 			Scene s = new Scene(typeof(ReferenceManagerStart), typeof(DesignManager), typeof(SelectedGalleryItem), typeof(Search),
 				typeof(DesktopInputManager), typeof(MeshImporter), typeof(ShapeCapture), typeof(GetSnapShot), typeof(LevelUpStinger), typeof(ShapeExplorer), typeof(ChallengeManager), typeof(ShapeEditor),
 				typeof(PopulateAssets), typeof(ShapePanelManager), typeof(VoxelPanelManager), typeof(TextPanelState),
-				typeof(HelpManager), typeof(HeroEditor), typeof(CompleteStepsHandler), typeof(GenericEventHandler));
+				typeof(HelpManager), typeof(HeroEditor), typeof(CompleteStepsHandler));
+			s.Add<ReferenceManagerStart>(typeof(GenericEventHandler)); // hides an open slide-out panel on a click elsewhere
 			ReferenceManagerStart rm = s.Get<ReferenceManagerStart>();
 			Color[] colours = { Color.red, new Color(1f, 0.5f, 0f), Color.yellow, Color.green, Color.cyan, Color.blue, Color.magenta, Color.white };
 			GameObject palette = Child<Transform>(rm.gameObject, "palette").gameObject;
@@ -166,14 +318,22 @@ namespace Player
 				return p;
 			}).ToArray();
 			rm.categoryButtonPrefab = Prefab("Prefabs/CategoryButton", typeof(CategoryButton));
+			// The text tool: its panel (first child, shown while a text is selected), the 3D text maker, the input the text is typed in.
+			TextPanelState tp = s.Get<TextPanelState>();
+			GameObject textPanel = Child<UIPanel>(tp.gameObject, "textPanel").gameObject;
+			tp.text3d = Child<TTFText>(tp.gameObject, "text3d").gameObject;
+			tp.inputField = Child<UnityEngine.UI.InputField>(textPanel, "inputField");
+			tp.gameObject.AddComponent<TextChanged>();
 			ShapePanelManager sp = s.Get<ShapePanelManager>();
 			sp.categoryButton = Child<UIButton>(sp.gameObject, "categoryButton").gameObject; // opens the shaper drawer's categories
 			EventDelegate.Add(sp.categoryButton.GetComponent<UIButton>().onClick, sp.CategoryButtonPressed);
 			SelectedGalleryItem sg = s.Get<SelectedGalleryItem>();
 			sg.photoPrefab = Prefab("Prefabs/PhotoSelector", typeof(PhotoSelector));
-			sg.titleTextbox = Child<UIInput>(sg.gameObject, "titleTextbox").gameObject;
+			sg.photoPrefab.GetComponent<PhotoSelector>().Reset(); // an empty slot
+			sg.titleTextbox = Child<UIInput>(sg.gameObject, "TitleTextbox").gameObject;
 			// The gallery: a scroll view of 4 x 4 recycled design cards.
 			DesignManager dm = s.Get<DesignManager>();
+			EventDelegate.Add(Child<UIButton>(sg.gameObject, "buttonDownloadStl").onClick, () => dm.SelectStlDownloadMethod(true)); // the card's "get STL in the app"
 			rm.homePageCamera = Child<Camera>(rm.gameObject, "homePageCamera");
 			dm.galleryRoot = Child<Transform>(rm.homePageCamera.gameObject, "galleryRoot").gameObject;
 			dm.gridPanel = Child<UIScrollView>(dm.galleryRoot, "gridPanel").gameObject;
@@ -200,13 +360,38 @@ namespace Player
 			se.shaperInternalPackDatas = Packs("_drawn", "_imported");
 			se.blockerInternalPackDatas = Packs("_mine", "_community");
 			se.heroInternalPackDatas = Packs("_hero");
+			se.cardPrefab = Prefab("Prefabs/Card", typeof(Card), typeof(ShopCard));
+			Child<UITexture>(se.cardPrefab, "picture");
+			se.dummyCardPrefab = Prefab("Prefabs/DummyCard", typeof(MeshRenderer));
 			s.Fill();
+			EventDelegate.Add(dm.endGroupButton.onClick, dm.EndGrouping); // shown while grouping
+			Child<UISlider>(rm.bendShapePanel, "bendAmountSlider"); // the bend panel's angle
+			ShapeCapture sc = s.Get<ShapeCapture>();
+			EventDelegate.Add(Child<UIButton>(sc.rootPanel, "captureButton").onClick, sc.Capture); // the capture step's buttons
+			EventDelegate.Add(Child<UIButton>(sc.rootPanel, "skipCaptureButton").onClick, () => sc.Cancel(true));
+			EventDelegate.Add(tp.fontPopupEx.onChange, tp.OnFontChange);
+			EventDelegate.Add(Child<UIButton>(dm.UIPanel3D, "textButton").onClick, tp.StartWritingNewText); // the shaper's "add text" button
+			rm.colorPicker.tag = "ColorPicker"; // the shaper's main picker (the eye dropper's); its material sliders:
+			EventDelegate.Add(rm.sliderMetallic.onChange, rm.colorPicker.OnMetallicChange);
+			EventDelegate.Add(rm.sliderSmoothness.onChange, rm.colorPicker.OnSmoothnessChange);
+			EventDelegate.Add(rm.sliderNormalStrength.onChange, rm.colorPicker.OnNormalStrengthChange);
 			s.Drop<ReferenceManagerStart>("currentColor"); // set when a palette colour is picked
 			s.Drop<DesignManager>("selectedGalleryItem"); // set when a design card is picked
 			s.Drop<SelectedGalleryItem>("dynamicCommentObj"); // set while a comment is written
+			// The card's edit and customise buttons open the editor; their names tell the action.
+			foreach ((GameObject b, string name) in new[] { (sg.editButton, "Button (Edit)"), (sg.customiseButtonSmall, "Button (Customise)") })
+			{
+				b.name = name;
+				b.AddComponent<EventManager>().clicktype = EventManager.enuClickType.SwitchToEditor;
+			}
 			s.Drop<ShapeEditor>("meshCreator"); // the first scene's
+			Shop(se, dm.UIPanel3D);
+			Importer(s.Get<MeshImporter>());
+			Hide(s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, s.Get<LevelUpStinger>().rootObject); // shown when a step is finished, a level reached
 			s.Drop<GenericEventHandler>("visiblePanel"); // set while a panel of a group is open
 			foreach (UILabel link in new[] { sg.authorLabel, sg.parentTitleLabel, sg.parentAuthorLabel }) link.gameObject.AddComponent<BoxCollider>(); // clickable
+			DesignCard(sg, dm);
+			GalleryControls(dm, s.Get<Search>());
 			// The editors' panels (seen by the editor's UI camera) hold their drawers (grids of shapes); the shaper's has the category button.
 			foreach (GameObject panel in new[] { dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler }) panel.transform.SetParent(rm.otherUICamera.transform, false);
 			foreach ((GameObject grid, GameObject panel) in new[] { (rm.shape3DInShapePanelGrid, dm.UIPanel3D), (rm.shape3DInToyDesignerGrid, dm.UIPanel3D),
@@ -216,6 +401,7 @@ namespace Player
 				if (grid != sp.categoryButton) grid.AddComponent<UIGrid>();
 			}
 			sp.categoryButtonGrid.transform.SetParent(sp.categoryRootPanel.transform, false);
+			Hide(cm.challengeDescriptionObject, cm.largeChallengeDescriptionObject); // the editor's challenge card, opened from its button
 			foreach (GameObject panel in new[] { sp.tableSection3D, rm.shaperCustomColorPickerPanel }) panel.AddComponent<UIPanel>();
 			foreach (PanelSlider slider in new[] { rm.slidePanel3D, rm.slidePanelVoxel, rm.slidePanelDoodler }) slider.hideButton = null; // not in a group of panels
 			EventDelegate.Add(sp.finishButton.AddComponent<UIButton>().onClick, dm.CompleteDesignButtonPressed);
@@ -238,6 +424,40 @@ namespace Player
 				EventDelegate.Add(b.AddComponent<UIButton>().onClick, () => dm.EndCompleteDesignProcess());
 			}
 			Hide(cs.completeMasterPanel);
+			// The blocker panel's finish button; the finish screen's steps (each step button holds its tutorial shield), its
+			// activity-feed panel (over the screen), and its title and description inputs.
+			Button(s.Get<VoxelPanelManager>().finishButton, dm.CompleteDesignButtonPressed);
+			GameObject[] steps = { Child<UIButton>(cs.standardBottomPanel, "publicButton").gameObject, Child<UIButton>(cs.standardBottomPanel, "saveImageButton").gameObject,
+				Child<UIButton>(cs.standardBottomPanel, "broadcastButton").gameObject, cs.recordButton };
+			cs.buttonShields = steps.Select(b => Child<Transform>(b, "shield").gameObject).ToArray();
+			cs.broadcastPanel.transform.SetParent(cs.completeMasterPanel.transform, false);
+			foreach (Component c in new Component[] { rm.polaroidTitleInput, rm.polaroidDescriptionInput, rm.polaroidAuthorLabel, rm.polaroidUITexture })
+				c.transform.SetParent(cs.standardMasterPanel.transform, false);
+			foreach (Component c in new Component[] { cs.authorPhoneLabel, cs.authorPhoneTexture, cs.broadcastInput, cs.broadcastUsernameLabel, cs.broadcastTermsToggle, cs.broadcastUserTokenCountLabel })
+				c.transform.SetParent(cs.broadcastPanel.transform, false);
+			foreach ((GameObject button, EventDelegate.Callback call) in new (GameObject, EventDelegate.Callback)[] { (steps[0], cs.PublicButtonPressed),
+				(steps[1], cs.SaveShareButtonPressed), (steps[2], cs.BroadcastButtonPressed), (steps[3], dm.StartRecordingVideo), (Child<UIButton>(cs.broadcastPanel, "sendButton").gameObject, dm.DoActivityShare) })
+				Button(button, call);
+			EventDelegate.Add(rm.polaroidTitleInput.onSubmit, cs.SubmitDesignTitle);
+			EventDelegate.Add(rm.polaroidDescriptionInput.onSubmit, () => dm.SubmitDesignDescription());
+			// The editor's canvas settings: background swatches (a selection mark, then the colour; the selected one clicked again
+			// opens the custom colour picker), the base size inputs and the measurements button.
+			GameObject canvasSettings = Child<Transform>(rm.uiBarsEditorScreenCamera.gameObject, "canvasSettings").gameObject;
+			rm.uiBarsEditorScreenCamera.enabled = false; // on in the editor
+			rm.bgColorButtons = new[] { new Color(0.51f, 0.78f, 0.77f), Color.white, new Color(1f, 0.85f, 0.4f), new Color(0.25f, 0.25f, 0.3f) }.Select((c, i) =>
+			{
+				UIButton b = Child<UIButton>(canvasSettings, "backgroundColour" + i);
+				Child<UISprite>(b.gameObject, "selected");
+				Child<UISprite>(b.gameObject, "color").color = c;
+				b.gameObject.AddComponent<SetColourByThreshold>();
+				EventDelegate.Add(b.onClick, () => dm.BackgroundColorButtonPressed(b));
+				return b;
+			}).ToArray();
+			rm.backgroundCustomColorPicker.isShapeColorPicker = false;
+			rm.backgroundCustomColorPicker.transform.SetParent(rm.backgroundCustomColorPanel.transform, false);
+			Hide(rm.backgroundCustomColorPanel);
+			UIInput baseWidth = Child<UIInput>(canvasSettings, "baseWidthInput"), baseDepth = Child<UIInput>(canvasSettings, "baseDepthInput");
+			foreach (UIInput input in new[] { baseWidth, baseDepth }) EventDelegate.Add(input.onSubmit, () => dm.SetBaseSize(baseWidth, baseDepth));
 			// The competition zone and entry page hold their widgets (fields zone_… and entry_…); the age groups to pick from.
 			foreach (FieldInfo f in typeof(ReferenceManagerStart).GetFields().Where(f => f.Name.StartsWith("zone_") || f.Name.StartsWith("entry_")))
 				(f.GetValue(rm) is GameObject g ? g.transform : ((Component)f.GetValue(rm)).transform).SetParent((f.Name.StartsWith("zone_") ? rm.zonePanel : rm.entryPanel).transform, false);
@@ -288,37 +508,168 @@ namespace Player
 			cm.polaroidTargetTransforms = Enumerable.Range(0, 3).Select(i => Child<Transform>(cm.galleryRootObject, "polaroidTarget" + i)).ToArray();
 			EventDelegate.Add(Child<UIButton>(cm.galleryRootObject, "continueButton").onClick, cm.ContinueOnPolaroidsPressed);
 			EventDelegate.Add(Child<UIButton>(cm.galleryRootObject, "showMeMoreButton").onClick, cm.ShowMeMorePressed);
-			Hide(rm.zonePanel, rm.entryPanel, rm.tokenAwardPanel, s.Get<MeshImporter>().uploadProgressObject, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
+			Hide(rm.zonePanel, rm.entryPanel, rm.tokenAwardPanel, s.Get<HelpManager>().currentMoviePanel, sp.plusOne, s.Get<MeshImporter>().uploadProgressObject, rm.competitionDescriptionPanel, s.Get<MeshImporter>().panel, s.Get<ShapeExplorer>().rootObject,
 				s.Get<ShapeCapture>().rootPanel, s.Get<ChallengeManager>().galleryRootObject, s.Get<LevelUpStinger>().rootObject, rm.tutorialPromptObject,
-				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler);
+				sp.categoryRootPanel, s.Get<VoxelPanelManager>().categoryRootPanel, dm.UIPanel3D, dm.UIPanelGears, dm.UIPanelVoxel, dm.UIPanelDoodler,
+				s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, dm.endGroupButton.gameObject, rm.bendShapePanel);
 			s.Wake();
 		}
 
 		static void BuildEditor()
 		{
-			Scene s = new Scene(typeof(ShapeManager), typeof(ReferenceManagerEditor), typeof(World), typeof(PerfManager), typeof(ProductCreator), typeof(GearsManager), typeof(Controller));
+			Scene s = new Scene(typeof(ShapeManager), typeof(ReferenceManagerEditor), typeof(World), typeof(PerfManager), typeof(ProductCreator), typeof(GearsManager), typeof(Controller), typeof(DimensionsManager));
 			s.Add<World>(typeof(ModifyTerrain));
 			// The selected shape's manipulation buttons are made from icon prefabs: a button with a background and an icon.
 			ShapeManager sm = s.Get<ShapeManager>();
 			foreach (FieldInfo f in typeof(ShapeManager).GetFields().Where(f => f.Name.EndsWith("Icon") && f.Name != "saveIcon" && f.FieldType == typeof(GameObject)))
 			{
 				GameObject icon = Prefab("Prefabs/" + f.Name, typeof(UIButtonSelectable), typeof(BoxCollider));
+				icon.GetComponent<BoxCollider>().size = new Vector3(45f, 45f, 1f);
 				Child<UISprite>(icon, "Background");
 				Child<UISprite>(icon, "Icon");
 				f.SetValue(sm, icon);
 			}
+			// The measurements shown on a selected shape: a typed-in size with its label, its tween, and the widget that sees it squashed.
+			DimensionsManager dims = s.Get<DimensionsManager>();
+			dims.prefab = Prefab("Prefabs/DimensionLabel", typeof(TweenTransform));
+			Child<UIWidget>(dims.prefab, "SquashDetection").gameObject.AddComponent<TriggerOnSizeThreshold>();
+			Child<UILabel>(Child<UIInput>(dims.prefab, "size").gameObject, "label");
 			s.Fill();
 			s.Drop<ShapeManager>(typeof(ShapeManager).GetFields().Where(f => f.Name.StartsWith("_") && f.FieldType == typeof(GameObject)).Select(f => f.Name).ToArray()); // made at run time
 			s.Get<ReferenceManagerEditor>().baseObject.AddComponent<MeshRenderer>();
+			EventDelegate.Add(UserSettings.Instance.qualityPopupList.onChange, s.Get<PerfManager>().QualityManuallyChanged); // the settings' quality list
+			s.Drop<ShapeManager>("wheelsColorPicker", "trucksColorPicker"); // the deck variant's (the first scene's, set on Awake)
+			sm.layersGrid.AddComponent<UIGrid>(); // the layer list (its buttons are the other variant's)
+			// The canvas's background: the plane z = 0 that shapes stand on, picked on the shapes' layer.
+			BoxCollider ground = Child<BoxCollider>(s.Get<ReferenceManagerEditor>().gameObject, "background");
+			ground.gameObject.layer = LayerMask.NameToLayer("Shapes");
+			ground.gameObject.tag = "BackGround";
+			ground.center = new Vector3(0f, 0f, 0.5f);
+			ground.size = new Vector3(2000f, 2000f, 1f);
+			// The handles' panel: raycast by the editor on its layer; its scale makes a 45-unit icon 6.75 units on the canvas (ShapeManager sizes them so).
+			sm.panelManipulationControl.layer = LayerMask.NameToLayer("ManipulationControls");
+			sm.panelManipulationControl.transform.localScale = Vector3.one * 0.15f;
 			s.Get<ModifyTerrain>().blockSizeIconSizes = new[] { new Vector2(16, 16), new Vector2(24, 24), new Vector2(32, 32), new Vector2(40, 40), new Vector2(48, 48) };
 			s.Wake();
+		}
+
+		/// <summary>
+		/// A design's card: the title and description inputs of the author, the price tag and its yes/no question, the parent
+		/// link's labels, the buttons that open the author's profile and the tags screen, and the comments panel with its rows.
+		/// </summary>
+		static void DesignCard(SelectedGalleryItem sg, DesignManager dm)
+		{
+			EventManager title = sg.titleLabel.gameObject.AddComponent<EventManager>();
+			title.clicktype = EventManager.enuClickType.EnableOrDisableObject;
+			title.objectToUse = sg.titleTextbox;
+			sg.titleTextbox.SetActive(false);
+			EventDelegate.Add(sg.titleTextbox.GetComponent<UIInput>().onSubmit, sg.OnTitleTextboxSubmit);
+			EventDelegate.Add(sg.mineDescriptionInput.onSubmit, dm.SubmitSelectedGalleryItemDescription);
+			EventDelegate.Add(sg.purchaseDesignCollider.gameObject.AddComponent<UIButton>().onClick, sg.PurchaseDesignButtonPressed);
+			dm.curatorSpeechBubble.speechKeys = new[] { "NotForSale", "FreeDesign", "PurchaseQuestion", "NotEnoughTokens", "SuccessfulPurchase" }
+				.Select(c => new SpeechKey { category = c, keys = new[] { "Curator" + c } }).ToArray(); // what the curator says (localisation keys)
+			EventDelegate.Add(Child<UIButton>(sg.yesNoPanel, "buttonYes").onClick, sg.YesButtonPressed);
+			EventDelegate.Add(Child<UIButton>(sg.yesNoPanel, "buttonNo").onClick, sg.NoButtonPressed);
+			sg.yesNoPanel.SetActive(false);
+			sg.parentTitleLabel.transform.SetParent(sg.existingParent.transform, false);
+			sg.parentAuthorLabel.transform.SetParent(sg.existingParent.transform, false);
+			sg.existingParent.transform.SetParent(sg.parentInfo.transform, false);
+
+			GameObject profile = Prefab("Popups/UserPopup", typeof(UIPanel), typeof(UserPopup));
+			Button(profile, "buttonFollow", EventManager.enuClickType.FollowOrUnfollowUser, null);
+			Child<PopupButton>(profile, "buttonClose").message = "ClosePopup";
+			Button(sg.gameObject, "Button (Author)", EventManager.enuClickType.ShowUserPopup, profile);
+			// The tags screen hides the card while it is open: its OK and cancel buttons show the card again and close the screen.
+			GameObject tagsScreen = Prefab("Popups/ScreenTagsNew", typeof(UIPanel));
+			Child<UIInput>(tagsScreen, "tagInput").gameObject.AddComponent<SL_NGUIInput>();
+			Button(tagsScreen, "Button (AddTag)", EventManager.enuClickType.AddNewTag, Child<TagsFlow>(tagsScreen, "tags").gameObject);
+			foreach (string b in new[] { "Button (OKTags)", "Button (CancelTags)" }) Button(tagsScreen, b, EventManager.enuClickType.ClosePopup, tagsScreen);
+			Button(sg.gameObject, "Button (Tags)", EventManager.enuClickType.ShowPopupScreen, tagsScreen);
+			Button(sg.gameObject, "Button (Tags)", EventManager.enuClickType.EnableOrDisableObject, sg.gameObject);
+
+			// The comments panel (made when first opened): a scroll view of comment rows (replies in each row's reply section),
+			// its add and close buttons.
+			foreach (GameObject blank in new[] { sg.commentsPanel, sg.commentList.gameObject, sg.commentsPanelPrefab, sg.dynamicCommentPrefab }) UnityEngine.Object.DestroyImmediate(blank);
+			sg.commentsPanel = null;
+			sg.commentList = null;
+			sg.commentsPanelPrefab = Prefab("Prefabs/CommentsPanel");
+			GameObject background = Child<UIWidget>(sg.commentsPanelPrefab, "PanelBackground").gameObject;
+			UIScrollView scroll = Child<UIScrollView>(background, "CommentsDragPanel");
+			scroll.gameObject.AddComponent<UIPanel>();
+			CommentList list = Child<CommentList>(scroll.gameObject, "table");
+			list.container = list.gameObject.AddComponent<UITable>();
+			list.draggablePanel = scroll;
+			list.endLoadingIndicatorAnchor = Child<Transform>(background, "endLoadingIndicator");
+			list.endLoadingIndicatorAnchor.gameObject.SetActive(false);
+			list.commentPrefab = CommentRow("Prefabs/Comment");
+			list.replyPrefab = CommentRow("Prefabs/Reply");
+			Button(background, "Button (AddComment)", EventManager.enuClickType.AddComment, null).AddComponent<UIButtonSelectable>();
+			Child<UIButtonSelectable>(background, "Button (Close)");
+			sg.dynamicCommentPrefab = Prefab("Prefabs/NewComment", typeof(Comment));
+			sg.dynamicCommentPrefab.GetComponent<Comment>().commentInput.gameObject.AddComponent<SL_NGUIInput>();
+			Child<UITexture>(sg.dynamicCommentPrefab, "Sprite (UserPicture)");
+			Button(sg.dynamicCommentPrefab, "Button (Cancel)", EventManager.enuClickType.CancelComment, null);
+		}
+
+		/// <summary>
+		/// The gallery's search box (Return searches), its sort and scope buttons (each a group: picking one lets go of the others;
+		/// a scope button's name is its scope) and its module filter (a popup list of the modules).
+		/// </summary>
+		static void GalleryControls(DesignManager dm, Search search)
+		{
+			EventDelegate.Add(search.input.onSubmit, search.OnInputSubmit);
+			search.nLimit = 16; // the first page fills the gallery's cells; later pages come a row at a time
+			dm.buttonWorld.name = "World";
+			dm.buttonSchool.name = "School";
+			dm.buttonClass.name = "Class";
+			foreach ((UIButtonSelectable b, GameObject group) in new[] { (dm.buttonHot, dm.searchSortOptions), (dm.buttonTop, dm.searchSortOptions),
+				(dm.buttonNewest, dm.searchSortOptions), (dm.buttonWorld, dm.searchScopeOptions), (dm.buttonSchool, dm.searchScopeOptions), (dm.buttonClass, dm.searchScopeOptions) })
+			{
+				b.transform.SetParent(group.transform, false);
+				b.selectableButtonRoot = group.transform;
+				EventDelegate.Add(b.onClickWhenSelecting, () => search.OnSortButtonClicked(b));
+			}
+			dm.buttonHot.isSelected = dm.buttonWorld.isSelected = true;
+			UIPopupList modules = Child<UIPopupList>(dm.galleryRoot, "moduleFilter");
+			modules.items.AddRange(new[] { "All", "Shaper", "Doodler", "Character", "Blocker", "Hero", "Toy Designer", "Gears" });
+			modules.value = "All";
+			EventDelegate.Add(modules.onChange, () => dm.FilterGalleryByModule(modules.items.IndexOf(modules.value) is int i && i > 0 ? i : -1));
+		}
+
+		/// <summary>A comment row: its text is an input (its author edits it there), like and dislike, delete, reply, and a table of replies.</summary>
+		static GameObject CommentRow(string path)
+		{
+			GameObject row = Prefab(path, typeof(Comment));
+			Comment c = row.GetComponent<Comment>();
+			c.commentInput.gameObject.AddComponent<SL_NGUIInput>();
+			c.commentInput.gameObject.AddComponent<BoxCollider>();
+			c.likeButton.name = "Button (Like)";
+			c.likeButton.gameObject.AddComponent<EventManager>().clicktype = EventManager.enuClickType.RateOrUnrateComment;
+			Button(row, "Button (Dislike)", EventManager.enuClickType.RateOrUnrateComment, null);
+			EventManager reply = c.replyButton.AddComponent<EventManager>();
+			reply.clicktype = EventManager.enuClickType.AddComment;
+			reply.objectToUse = row;
+			c.replySection.AddComponent<UITable>();
+			c.deleteButton.SetActive(false);
+			return row;
+		}
+
+		/// <summary>A button under parent that clicks as the click type, on objectToUse.</summary>
+		static GameObject Button(GameObject parent, string name, EventManager.enuClickType type, GameObject objectToUse)
+		{
+			Transform t = parent.transform.Find(name);
+			GameObject go = t != null ? t.gameObject : Child<Transform>(parent, name).gameObject;
+			EventManager em = go.AddComponent<EventManager>();
+			em.clicktype = type;
+			em.objectToUse = objectToUse;
+			return go;
 		}
 
 		/// <summary>What a scene object of the first type carries besides: UI cameras raycast for NGUI, clickables have colliders.</summary>
 		static readonly (Type, Type)[] Companions =
 		{
 			(typeof(Camera), typeof(UICamera)), (typeof(UIButton), typeof(BoxCollider)), (typeof(UIButton), typeof(UISprite)), (typeof(UIButtonSelectable), typeof(BoxCollider)),
-			(typeof(ColorPicker), typeof(BoxCollider)), (typeof(ViewShape), typeof(MeshFilter)), (typeof(UIInput), typeof(SL_NGUIInput)),
+			(typeof(ColorPicker), typeof(BoxCollider)), (typeof(ViewShape), typeof(MeshFilter)), (typeof(UIInput), typeof(SL_NGUIInput)), (typeof(UIInput), typeof(BoxCollider)),
 			(typeof(UIScrollView), typeof(UIPanel)),
 		};
 
@@ -389,6 +740,97 @@ namespace Player
 			}
 		}
 
+		/// <summary>The shape explorer ("shop"): its panels in its root panel, a shown card's info under the card, its buttons wired; the shaper panel opens it.</summary>
+		static void Shop(ShapeExplorer se, GameObject shaperPanel)
+		{
+			foreach (Transform t in se.transform.Cast<Transform>().Where(t => t.gameObject != se.rootObject).ToList()) t.SetParent(se.rootObject.transform, false);
+			Under(Child<Transform>(se.rootObject, "sortButtons").gameObject, se.shaperButton.gameObject, se.blockerButton.gameObject, se.heroButton.gameObject, se.luckyDipButton.gameObject);
+			Under(se.packsPanel, se.packsGrid.gameObject, se.packsLoadingIndicator);
+			Under(se.cardsPanel, se.cardsGrid.gameObject, se.selectedPackObject, se.packInfoPanelObject, se.displayCardPanel, se.cardsLoadingIndicator, se.searchResultsLabel.gameObject, se.noResultsLabelObject);
+			Under(se.displayCardPanel, se.displayCard.gameObject, se.buyCardButton, se.addToDesignButton, se.shapeInfoPanelObject);
+			se.shapeInfoPanelObject.SetActive(false); // a shown card's info takes the pack's place until the card is closed
+			Under(se.shapeInfoPanelObject, se.shapeInfoCard.gameObject, se.shapeInfoUnlockButton, se.shapeInfoEditObject, se.rightPanelTitle.gameObject, se.attributionLabel.gameObject);
+			Under(se.packInfoPanelObject, se.packInfoTitleLabel.gameObject, se.packInfoDescription.gameObject, se.packInfoCostLabel.gameObject, se.packInfoUnlockButton);
+			Under(se.luckyDipPanel, se.luckyDipMachine, se.outOfOrderSign, se.luckyDipRewardPanel);
+			Under(se.luckyDipRewardPanel, se.luckyDipRewardCard.gameObject);
+			foreach (UIButtonSelectable b in new[] { se.shaperButton, se.blockerButton, se.heroButton, se.luckyDipButton })
+			{
+				b.selectableButtonRoot = b.transform.parent;
+				EventDelegate.Add(b.onClickWhenSelecting, () => se.SortButtonSelected(b));
+			}
+			Button(se.buyCardButton, se.UnlockCard);
+			Button(se.shapeInfoUnlockButton, se.UnlockShapeOrPack);
+			Button(se.packInfoUnlockButton, se.UnlockShapeOrPack);
+			Button(se.addToDesignButton, se.AddToDesignButtonPressed);
+			Button(se.luckyDipMachine, se.UseLuckyDip);
+			Button(se.shapeInfoEditObject, se.EditMeshInfo);
+			Button(se.attributionLabel.gameObject, se.AttributionLinkClicked);
+			Button(Child<Transform>(se.luckyDipRewardPanel, "collectButton").gameObject, se.CollectReward);
+			Button(Child<Transform>(se.displayCardPanel, "closeCardButton").gameObject, () => { se.HideDisplayCard(); ShopCard.ShowInfo(false); });
+			Button(Child<Transform>(se.rootObject, "closeButton").gameObject, se.CloseButtonPressed);
+			Button(Child<Transform>(se.rootObject, "importButton").gameObject, se.ImportStlButtonPressed);
+			Button(Child<Transform>(shaperPanel, "shopButton").gameObject, () => se.OpenButtonClicked());
+			EventDelegate.Add(se.searchInput.onSubmit, () => se.SearchForShapes(se.searchInput.value));
+			EventDelegate.Add(se.rightPanelTitle.onSubmit, se.UpdateMeshInfo);
+			Hide(se.cardsPanel, se.displayCardPanel, se.luckyDipPanel, se.luckyDipRewardPanel, se.outOfOrderSign, se.flashInsufficientTokensObject,
+				se.packsLoadingIndicator, se.cardsLoadingIndicator, se.noResultsLabelObject, se.searchResultsLabel.gameObject);
+		}
+
+		/// <summary>The mesh importer's wizard: five tabs (scale, rotate, title, cost, licence) with their panels, its buttons and sliders wired.</summary>
+		static void Importer(MeshImporter mi)
+		{
+			string[] stages = { "Scale", "Rotate", "Details", "Cost", "Licence" };
+			GameObject tabs = Child<Transform>(mi.panel, "tabs").gameObject;
+			mi.tabButtons = stages.Select(n => Child<UIButtonSelectable>(tabs, "tab" + n)).ToArray();
+			Array.ForEach(mi.tabButtons, b => b.selectableButtonRoot = tabs.transform);
+			mi.stagePanels = stages.Select(n => Child<Transform>(mi.panel, "stage" + n).gameObject).ToArray();
+			for (int i = 0; i < stages.Length; i++) Child<UILabel>(mi.stagePanels[i], "title").text = stages[i]; // each stage's heading
+			Under(mi.panel, mi.okayButtonObject, mi.loadingProgressObject, mi.platform);
+			Under(mi.uploadProgressObject, mi.uploadProgressLabel.gameObject, mi.uploadProgressBar.gameObject);
+			Under(mi.stagePanels[0], mi.scaleSlider.gameObject, mi.hasBeenScaledLabelObject);
+			Under(mi.stagePanels[1], mi.snapRotationLabel.gameObject);
+			Under(mi.stagePanels[2], mi.meshTitleInput.gameObject, mi.descriptionInput.gameObject, mi.authorLabel.gameObject);
+			Under(mi.stagePanels[3], mi.costSlider.gameObject, mi.selectedTokenCostLabel.gameObject);
+			Under(mi.stagePanels[4], mi.licensePanelQuestion, mi.licensePanelMine, mi.licensePanelNotMine);
+			Under(mi.licensePanelMine, mi.licenseToggle.gameObject, mi.licenseErrorObject);
+			Under(mi.licensePanelNotMine, mi.licenseUrlInput.gameObject, mi.urlErrorObject);
+			Button(mi.okayButtonObject, mi.NextButtonPressed);
+			Button(Child<Transform>(mi.licensePanelQuestion, "yesButton").gameObject, () => mi.OnYesOrNoLicenseButtonPressed("yes"));
+			Button(Child<Transform>(mi.licensePanelQuestion, "noButton").gameObject, () => mi.OnYesOrNoLicenseButtonPressed("no"));
+			Button(Child<Transform>(mi.stagePanels[1], "resetRotationButton").gameObject, mi.ResetRotation);
+			Button(Child<Transform>(mi.stagePanels[1], "snapButton").gameObject, mi.SnapToPlatform);
+			Button(Child<Transform>(mi.panel, "closeButton").gameObject, mi.CloseMeshImporter);
+			Button(Child<Transform>(mi.uploadProgressObject, "cancelButton").gameObject, mi.CancelSTLUpload);
+			EventDelegate.Add(mi.scaleSlider.onChange, () => mi.ScaleSliderMoved(mi.scaleSlider));
+			EventDelegate.Add(mi.costSlider.onChange, () => mi.CostSliderMoved(mi.costSlider));
+			mi.modelCamera.gameObject.AddComponent<UIViewport>();
+			mi.shadowCamera.gameObject.AddComponent<UnityStandardAssets.ImageEffects.Blur>();
+			foreach (GameObject error in new[] { mi.licenseErrorObject, mi.urlErrorObject })
+			{
+				error.AddComponent<UISprite>();
+				error.AddComponent<TweenColor>();
+			}
+			Hide(mi.uploadProgressObject, mi.loadingProgressObject, mi.licenseErrorObject, mi.urlErrorObject, mi.snapRotationLabel.gameObject);
+		}
+
+		/// <summary>A shop card: a click shows it large with its info in place of the pack's.</summary>
+		public sealed class ShopCard : MonoBehaviour
+		{
+			void OnClick()
+			{
+				ShapeExplorer.Instance.SelectShape(null, GetComponent<Card>().dataModelMesh.uniqueID);
+				ShowInfo(true);
+			}
+
+			public static void ShowInfo(bool shape)
+			{
+				ShapeExplorer.Instance.shapeInfoPanelObject.SetActive(shape);
+				ShapeExplorer.Instance.packInfoPanelObject.SetActive(!shape);
+			}
+		}
+
+		static void Under(GameObject parent, params GameObject[] children) => Array.ForEach(children, c => c.transform.SetParent(parent.transform, false));
+
 		static ShapeExplorer.ShapePackData[] Packs(params string[] categories) =>
 			categories.Select(c => new ShapeExplorer.ShapePackData { packName = c, packCategory = c }).ToArray();
 
@@ -400,7 +842,7 @@ namespace Player
 			if (popup is SimplePopup sp)
 			{
 				sp.borderTransform.gameObject.AddComponent<UISprite>();
-				sp.toggle.gameObject.SetActive(false); // shown by the popups that ask for it
+				sp.toggle.gameObject.SetActive(false); // shown when a popup asks for it
 			}
 			foreach (FieldInfo f in popup.GetType().GetFields().Where(f => f.FieldType == typeof(UIButtonSelectable) && f.Name.StartsWith("button")))
 			{
@@ -443,6 +885,28 @@ namespace Player
 			public string message;
 
 			void OnClick() => SendMessageUpwards(message, SendMessageOptions.DontRequireReceiver);
+		}
+
+		/// <summary>A module button of the module selection popup: its onClick calls the popup's SelectModule with its module.</summary>
+		public sealed class ModuleButton : MonoBehaviour
+		{
+			public EnuDesignType module;
+
+			void OnClick() => GetComponentInParent<SimplePopup>().SelectModule(module);
+		}
+
+		/// <summary>What the text panel's input field is wired to in the scene: a changed text goes to OnTextChanged.</summary>
+		public sealed class TextChanged : MonoBehaviour
+		{
+			string last = "";
+
+			void Update()
+			{
+				TextPanelState tp = GetComponent<TextPanelState>();
+				if (tp.inputField.text == last) return;
+				last = tp.inputField.text;
+				tp.OnTextChanged();
+			}
 		}
 
 		/// <summary>A thumbnail of the module selection popup (named for its screen): closes the popup and opens that screen.</summary>

@@ -748,6 +748,10 @@ public class SelectedGalleryItem : MonoBehaviour
 
 		}
 
+		// The photo strip shows this design's photos: its first page, further ones as it scrolls.
+		ResetPhotoGallery();
+		UpdatePhotoGallery(selectedDesign);
+
 		RefreshLocalizableTexts(selectedDesign);
 		
 		//change label hinge - for the height of the text
@@ -1338,11 +1342,11 @@ public class SelectedGalleryItem : MonoBehaviour
 	/// <summary>
 	/// Puts a photo into the first slot that shows the plus sign and moves the plus sign to the
 	/// next slot. When the last slot is used, a new slot is added. Returns null for photos that are
-	/// not accepted.
+	/// not accepted, unless the design is the user's: its author accepts or removes them there.
 	/// </summary>
 	public PhotoSelector AddPhotoGalleryItem(PhotoInfo info)
 	{
-		if (!info.isAccepted)
+		if (!info.isAccepted && DesignManager.Instance.selectedDesign.authorID != SocialManager.Instance.m_nUserID)
 		{
 			return null;
 		}
@@ -2301,7 +2305,9 @@ public class SelectedGalleryItem : MonoBehaviour
 				Search.Instance.sPreviousInputText = string.Empty;
 				
 				EventManager.EnableHomeScreenCameras(true, false, false);
-				DesignManager.Instance.ChangeGallery(DesignManager.Instance.buttonOtherUsersDesigns);
+				// The search was cleared above; clearing it again would blank the author's name,
+				// which the search reads from the input's label.
+				DesignManager.Instance.ChangeGallery(DesignManager.Instance.buttonOtherUsersDesigns, false);
 			}
 		}
 	}

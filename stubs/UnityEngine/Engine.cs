@@ -464,10 +464,9 @@ namespace UnityEngine
 
 		internal static void Reset()
 		{
-			// Objects made by OnDisable/OnDestroy during the teardown (a singleton asked for again) go too, or they would outlive it.
-			for (int pass = 0; pass < 4 && gameObjects.Exists(go => !go.destroyed); pass++)
-				foreach (GameObject go in gameObjects.ToArray())
-					if (!go.destroyed && go.transformComponent.parentTransform == null) DestroyNow(go);
+			// Objects made while tearing down (an OnDestroy reaching a lazy singleton) go too.
+			for (List<GameObject> roots; (roots = gameObjects.FindAll(go => !go.destroyed && go.transformComponent.parentTransform == null)).Count > 0;)
+				foreach (GameObject go in roots) DestroyNow(go);
 			gameObjects.Clear();
 			behaviours.Clear();
 			coroutines.Clear();
