@@ -62,6 +62,7 @@ namespace Player
 				sm.isImageMaker = true;
 				sm.productCreatorType = product;
 			}
+			if (Enum.TryParse(Environment.GetEnvironmentVariable("APPLICATION"), out EnuApplication app)) sm.application = app; // the variant (Pictodeck: the deck designer)
 			sm.versionLabel = Child<UILabel>(sm.gameObject, "versionLabel");
 			sm.versionLabel.text = "1.0.0";
 			LoginRegistationManagerNew lr = s.Get<LoginRegistationManagerNew>();
@@ -124,7 +125,8 @@ namespace Player
 			Into(mm.boySpeechBubble, mm.boySpeechLabel.gameObject.AddComponent<TypewriterEffect>());
 			Into(mm.girlSpeechBubble, mm.girlSpeechLabel.gameObject.AddComponent<TypewriterEffect>());
 			lr.usernameListStep1.items.Add("New User"); // the first entry; known users follow
-			s.Drop<ReferenceManagerSplash>("wheelsColorPicker", "trucksColorPicker"); // the deck variant's
+			if (sm.application == EnuApplication.Pictodeck) DeckVariant(rs);
+			else s.Drop<ReferenceManagerSplash>("wheelsColorPicker", "trucksColorPicker"); // the deck variant's
 			rs.micInput.enabled = false; // no microphone here
 			s.Drop<PopupManager>("currentMenuPopup", "currentTextPopup"); // set while a popup is open
 			s.Drop<UserSettings>("licenceInputLoadingIndicator"); // set while a licence code is checked
@@ -244,6 +246,36 @@ namespace Player
 			foreach (GameObject b in new[] { tm.bottomSpeechBubbleObj, tm.cancelButtonLeft, tm.cancelButtonRight })
 				b.AddComponent<EventManager>().clicktype = EventManager.enuClickType.ProgressTutorial;
 			s.Wake();
+		}
+
+		/// <summary>
+		/// The deck variant's: the wheel and truck colour pickers (hidden until their buttons show them, their colour maps beside
+		/// them; each tab colours a material, the wheels' has no middle tab) and its default shape, the "Rectangle" deck (a flat box)
+		/// that a new design starts with.
+		/// </summary>
+		static void DeckVariant(ReferenceManagerSplash rs)
+		{
+			foreach (MaterialColorPicker p in new[] { rs.wheelsColorPicker, rs.trucksColorPicker })
+			{
+				p.gameObject.SetActive(false);
+				p.colorPicker.transform.SetParent(rs.transform, false);
+				p.materialTabLeft = new Material(Shader.Find("Standard"));
+				p.materialTabRight = new Material(Shader.Find("Standard"));
+			}
+			rs.trucksColorPicker.materialTabMiddle = new Material(Shader.Find("Standard"));
+			foreach ((UIButtonSelectable b, MaterialColorPicker p) in new[] { (rs.wheelsColorButton, rs.wheelsColorPicker), (rs.trucksColorButton, rs.trucksColorPicker) })
+			{
+				EventManager show = b.gameObject.AddComponent<EventManager>(); // shows the picker while selected
+				show.clicktype = EventManager.enuClickType.EnableOrDisableObject;
+				show.objectToUse = p.gameObject;
+			}
+			int[][] faces = { new[] { 0, 1, 3, 2 }, new[] { 4, 6, 7, 5 }, new[] { 0, 4, 5, 1 }, new[] { 2, 3, 7, 6 }, new[] { 0, 2, 6, 4 }, new[] { 1, 5, 7, 3 } };
+			DataModelMesh deck = new DataModelMesh { uniqueID = "dec0000a-0000-4000-8000-000000000001", meshName = "Rectangle", ownerID = -1, isPublic = true, unlocked = true,
+				meshType = DataModel.MeshType.PolyClosed, isBaseDataLoaded = true, uv = new Vector2[8], attachmentPoints = new Vector3[0], attachmentRotations = new Vector3[0],
+				vertices = Enumerable.Range(0, 8).Select(i => new Vector3((i & 1) - 0.5f, (i >> 1 & 1) - 0.5f, ((i >> 2) - 0.5f) * 0.1f)).ToArray(),
+				triangles = faces.SelectMany(f => new[] { f[0], f[1], f[2], f[0], f[2], f[3] }).ToArray() };
+			EngineHost.RegisterResource("DefaultAssets/Meshes/" + deck.uniqueID, new TextAsset(deck.DoSerializeMetadata()));
+			EngineHost.RegisterResource("DefaultAssets/MeshData/" + deck.uniqueID + "_msh", new TextAsset(deck.DoSerializeBase()));
 		}
 
 		/// <summary>The login screen's other steps: panels of the login camera holding their inputs and buttons; the buttons' handlers.</summary>
@@ -480,6 +512,7 @@ namespace Player
 			Child<UILabel>(rm.gearToothCountSlider.gameObject, "value_label");
 			Hide(rm.gearVariablesPanel); // shown for the selected gear
 			Shop(se, dm.UIPanel3D);
+			if (SocialManager.Instance.application == EnuApplication.Pictodeck) OrderOptions(dm.UIPanel3D);
 			Importer(s.Get<MeshImporter>());
 			Hide(s.Get<CompleteStepsHandler>().completeMasterPanel, s.Get<CompleteStepsHandler>().standardRewardPanel, s.Get<LevelUpStinger>().rootObject); // shown when a step is finished, a level reached
 			s.Drop<GenericEventHandler>("visiblePanel"); // set while a panel of a group is open
@@ -642,7 +675,9 @@ namespace Player
 			s.Get<ReferenceManagerEditor>().baseObject.AddComponent<MeshRenderer>();
 			EventDelegate.Add(UserSettings.Instance.qualityPopupList.onChange, s.Get<PerfManager>().QualityManuallyChanged); // the settings' quality list
 			s.Drop<ShapeManager>("wheelsColorPicker", "trucksColorPicker"); // the deck variant's (the first scene's, set on Awake)
-			sm.layersGrid.AddComponent<UIGrid>(); // the layer list (its buttons are the other variant's)
+			sm.layersGrid.AddComponent<UIGrid>(); // the layer list; the deck variant's button per shape shows the shape's thumbnail
+			sm.layersButton2 = Prefab("Prefabs/LayerButton", typeof(LayerButton));
+			sm.layersButton2.GetComponent<LayerButton>().layerThumbnailShapes = new[] { Child<MeshRenderer>(sm.layersButton2, "thumbnail").gameObject };
 			// The canvas's background: the plane z = 0 that shapes stand on, picked on the shapes' layer.
 			BoxCollider ground = Child<BoxCollider>(s.Get<ReferenceManagerEditor>().gameObject, "background");
 			ground.gameObject.layer = LayerMask.NameToLayer("Shapes");
@@ -894,6 +929,37 @@ namespace Player
 			EventDelegate.Add(se.rightPanelTitle.onSubmit, se.UpdateMeshInfo);
 			Hide(se.cardsPanel, se.displayCardPanel, se.luckyDipPanel, se.luckyDipRewardPanel, se.outOfOrderSign, se.flashInsufficientTokensObject,
 				se.packsLoadingIndicator, se.cardsLoadingIndicator, se.noResultsLabelObject, se.searchResultsLabel.gameObject);
+		}
+
+		/// <summary>
+		/// The deck variant's buy button (on the shaper panel) opens the order options: the deck width and shipping lists, a basic or
+		/// complete deck (radio toggles; a complete deck shows the trucks and wheels lists), the total price and a close button.
+		/// </summary>
+		static void OrderOptions(GameObject panel)
+		{
+			GameObject popup = Prefab("Popups/BuyOptions", typeof(UIPanel), typeof(BuyOptions));
+			BuyOptions bo = popup.GetComponent<BuyOptions>();
+			foreach ((Component c, string handler) in new (Component, string)[] { (bo.listWidths, "OnDeckWidthChange"), (bo.listShipment, "OnShipmentLocationChange"),
+				(bo.listTrucks, "OnTrucksChange"), (bo.listWheels, "OnWheelsChange"), (bo.basicDeck, "OnDeckOptionChanged"), (bo.completeDeck, "OnDeckOptionChanged") })
+				c.gameObject.AddComponent<PopupChange>().message = handler;
+			Under(bo.additionalOptions, bo.listTrucks.gameObject, bo.listWheels.gameObject, bo.spriteListTruck.gameObject, bo.spriteListWheel.gameObject);
+			bo.additionalOptions.SetActive(false);
+			bo.basicDeck.group = bo.completeDeck.group = 1;
+			bo.basicDeck.startsActive = true;
+			Button(popup, "Button (Close)", EventManager.enuClickType.ClosePopup, popup);
+			Button(panel, "Button (Buy)", EventManager.enuClickType.ShowPopupScreen, popup).AddComponent<UIButtonSelectable>();
+		}
+
+		/// <summary>What a popup's list or toggle is wired to in the scene: a change sends the message with its value up to the popup.</summary>
+		public sealed class PopupChange : MonoBehaviour
+		{
+			public string message;
+
+			void Awake()
+			{
+				if (GetComponent<UIPopupList>() is UIPopupList list) EventDelegate.Add(list.onChange, () => SendMessageUpwards(message, list.value));
+				else EventDelegate.Add(GetComponent<UIToggle>().onChange, () => SendMessageUpwards(message, UIToggle.current.value));
+			}
 		}
 
 		/// <summary>The mesh importer's wizard: five tabs (scale, rotate, title, cost, licence) with their panels, its buttons and sliders wired.</summary>

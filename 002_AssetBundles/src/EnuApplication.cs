@@ -1,5 +1,5 @@
 /// <summary>
-/// Which app the shared code runs as. SocialManager.application is left at its default, Maker3D.
+/// Which app the shared code runs as: SocialManager.application, set in the first scene (Maker3D unless it names another).
 /// </summary>
 public enum EnuApplication
 {

@@ -327,6 +327,7 @@ public class HandleSocialEvents : MonoBehaviour
                 if (SocialManager.Instance.application != EnuApplication.Maker3D)
                 {
                     Search.Instance.OnSubmit(string.Empty);
+                    SocialManager.Instance.GetBuyOptions(gameObject); // the order options' price lists (GetBuyOptionsReply)
                 }
 
                 if (NotificationsManager.Instance)
@@ -738,6 +739,7 @@ public class HandleSocialEvents : MonoBehaviour
             case "GetUsersActiveChallenges"     : StartCoroutine(GetUsersActiveChallengesReply(aData));     break;
             case "GetUsersCompletedChallenges": StartCoroutine(GetUsersActiveChallengesReply(aData)); break;
             case "PurchaseDesign"           : PurchaseDesignReply(aData);           break;
+            case "GetBuyOptions"            : GetBuyOptionsReply(aData);            break;
             case "GetMeshesToSync": GetMeshesToSyncReply(aData); break;
         }
     }
@@ -2546,6 +2548,25 @@ public class HandleSocialEvents : MonoBehaviour
     }
 
     //--------------------------------------------------
+    /// <summary>
+    /// The deck variant's order options: the lists of widths, shipments, trucks and wheels, each item a name and a price.
+    /// An open order panel shows them.
+    /// </summary>
+    private void GetBuyOptionsReply(Dictionary<string, object> aData)
+    {
+        if ((int)aData["result"] != 0)
+        {
+            deckPrices = (Dictionary<string, object>[])aData["deckPrices"];
+            shipmentPrices = (Dictionary<string, object>[])aData["shipmentPrices"];
+            truckPrices = (Dictionary<string, object>[])aData["truckPrices"];
+            wheelPrices = (Dictionary<string, object>[])aData["wheelPrices"];
+            if (BuyOptions.Instance != null)
+                BuyOptions.Instance.RefreshLists();
+        }
+    }
+
+    //------------------------------------------------------------------
+
     private void PurchaseDesignReply(Dictionary<string, object> aData)
     {
         if ((int)aData["result"] != 0)

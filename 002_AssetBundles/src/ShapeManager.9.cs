@@ -175,7 +175,8 @@ public partial class ShapeManager : MonoBehaviour
 		var tlf = _rotate.transform.position;
 		var trf = _scale.transform.position;
 		var blf = _shear.transform.position;
-		var mlf = _menu.transform.position;
+		// The fourth corner: the menu button, or the delete button in the other variants' 2D layout (no menu there).
+		var mlf = (SocialManager.Instance.application == EnuApplication.Maker3D ? _menu : _delete).transform.position;
 
 		var depthMod = currentSelectionRotation * Vector3.back;
 		var depth = 0.0f;

@@ -1,4 +1,4 @@
-// Stand-in for the game's app server: designs (save, delete, preview, data, owned list, gallery search, share, tags, purchase, STL export).
+// Stand-in for the game's app server: designs (save, delete, preview, data, owned list, gallery search, share, tags, purchase, deck order options, STL export).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -131,6 +131,13 @@ namespace AppServer
 					return Fail("The design cannot be found");
 				d.ParentId = r["parent_id"] == NoParent ? "" : r["parent_id"];
 				return With(Ok(), "design_id", d.Id);
+			});
+			OnAnonymous("GetBuyOptions", r =>
+			{
+				Reply o = Ok();
+				foreach (KeyValuePair<string, Dictionary<string, int>> list in S.BuyOptions)
+					o[list.Key] = list.Value.Select(item => new Reply { ["name"] = item.Key, ["price"] = item.Value }).ToList();
+				return o;
 			});
 			On("PurchaseDesign", r =>
 			{

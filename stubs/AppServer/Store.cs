@@ -149,6 +149,8 @@ namespace AppServer
 		public Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
 		/// <summary>Base64 mesh data of seeded meshes, keyed by mesh id; moved into Files on load.</summary>
 		public Dictionary<string, string> MeshData = new Dictionary<string, string>();
+		/// <summary>The deck variant's order options: each list (deckPrices, shipmentPrices, truckPrices, wheelPrices) names its items with their prices.</summary>
+		public Dictionary<string, Dictionary<string, int>> BuyOptions = new Dictionary<string, Dictionary<string, int>>();
 		public int LastId = 100;
 
 		public static Store Load(string path)
@@ -170,7 +172,8 @@ namespace AppServer
 			return user;
 		}
 
-		public User FindUser(string name) { return Users.FirstOrDefault(u => string.Equals(u.Name, name, StringComparison.OrdinalIgnoreCase)); }
+		/// <summary>By name, or by e-mail (the deck variant names its users by e-mail).</summary>
+		public User FindUser(string name) { return Users.FirstOrDefault(u => string.Equals(u.Name, name, StringComparison.OrdinalIgnoreCase) || u.Email != "" && string.Equals(u.Email, name, StringComparison.OrdinalIgnoreCase)); }
 		public User FindUser(int id) { return Users.FirstOrDefault(u => u.Id == id); }
 		public Design FindDesign(string id) { return Designs.FirstOrDefault(d => d.Id == id && !d.Deleted); }
 		public Mesh FindMesh(string id) { return Meshes.FirstOrDefault(m => m.Id == id); }

@@ -373,5 +373,44 @@ namespace Game.Tests
 			Assert.Equal(teeth, Gears[1].dataModelShape.modelBase.toothCount);
 			Assert.Equal(teeth.ToString(), GameObject.Find("value_label").GetComponent<UILabel>().text);
 		}
+
+		/// <summary>demo in the deck variant (APPLICATION=Pictodeck, as the player reads it) in a new deck design, its order options open.</summary>
+		static Game DeckOrder()
+		{
+			Game game = new Game();
+			Environment.SetEnvironmentVariable("APPLICATION", "Pictodeck");
+			try { game.Launch(); }
+			finally { Environment.SetEnvironmentVariable("APPLICATION", null); }
+			Assert.True(game.LogIn("demo", "demo123"));
+			Do("click Shaper");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign() != null), game.Show());
+			Do("frames 10", "click \"Button (Buy)\"", "frames 2");
+			return game;
+		}
+
+		static int Price(Game game, string list, string item) => game.Store.BuyOptions[list][item];
+
+		[Fact]
+		public void ADeckOrderIsPricedFromTheServersWidthShippingTrucksAndWheels()
+		{
+			using Game game = DeckOrder();
+			Assert.Contains("shape #1 \"Rectangle\"", game.Show());       // a new deck design starts with its deck
+			Assert.Equal(game.Store.BuyOptions["shipmentPrices"].Keys, BuyOptions.Instance.listShipment.items);
+			Do("select listWidths \"8.25 in\"", "select listShipment Europe", "click completeDeck");
+			int sum = Price(game, "deckPrices", "8.25 in") + Price(game, "shipmentPrices", "Europe") + Price(game, "truckPrices", "standard") + Price(game, "wheelPrices", "standard");
+			Assert.Equal("$" + sum, BuyOptions.Instance.totalPrice.text);
+		}
+
+		[Fact]
+		public void ABasicDeckHasNoTrucksOrWheelsAndACompleteOneHasStandardOnes()
+		{
+			using Game game = DeckOrder();
+			Do("select listWidths \"7.75 in\"", "click completeDeck", "select listWheels pro", "click basicDeck");
+			Assert.False(BuyOptions.Instance.additionalOptions.activeSelf);
+			Assert.Equal(new object[] { "none", "none" }, new[] { BuyOptions.Instance.currentTrucks["name"], BuyOptions.Instance.currentWheels["name"] });
+			Assert.Equal("$" + (Price(game, "deckPrices", "7.75 in") + Price(game, "truckPrices", "none") + Price(game, "wheelPrices", "none")), BuyOptions.Instance.totalPrice.text);
+			Do("click completeDeck");
+			Assert.Equal(new object[] { "standard", "standard" }, new[] { BuyOptions.Instance.currentTrucks["name"], BuyOptions.Instance.currentWheels["name"] });
+		}
 	}
 }
