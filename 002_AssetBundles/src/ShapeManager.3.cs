@@ -279,33 +279,11 @@ public partial class ShapeManager : MonoBehaviour
 			redoStates.Add(redoAction);
 
 			foreach(UndoRedoState state in undoAction.shapeStatesList) {
-				// Reads the saved text and font from the stored buffer, then rebuilds the shared
-				// Text3d mesh and copies its geometry into the shape's mesh data.
+				// Reads the saved text and font from the stored buffer, then rebuilds the shape's text mesh.
 				DataModelShape dataModelShape = new DataModelShape();
 				dataModelShape.DoDeserialize(state.bufferDataModelShape);
 				state.ExtractInformation(false);
-				
-				string fontName = dataModelShape.modelBase.fontName;
-				string newText = dataModelShape.modelBase.text;
-				TTFText textComponent = Text3d.GetComponent<TTFText>();
-				textComponent.FontId = fontName;
-				textComponent.Text = newText;
-				textComponent.RebuildMesh();
-				
-				DataModelMesh meshData = MeshManager.Instance.Meshes[dataModelShape.modelBase.meshUID];
-				
-				Mesh newMesh = Text3d.GetComponent<MeshFilter>().mesh;
-				newMesh.name = "Text3d "+newText;
-				
-				meshData.isBaseDataLoaded = true;
-				// Cloned because Text3d's mesh is rebuilt for every text shape, so shared arrays
-				// would be overwritten by the next rebuild.
-				meshData.vertices = (Vector3[]) newMesh.vertices.Clone();
-				meshData.uv = (Vector2[]) newMesh.uv.Clone();
-				meshData.triangles = (int[]) newMesh.triangles.Clone();
-				
-				meshData.ExtractOutlinePoints();
-				meshData.OnMeshChanged();
+				RebuildTextMesh(dataModelShape);
 			}
 			if(isTextSelected) {
 				TextPanelState.Instance.OnLayerSelect(selectedText,true);
@@ -582,23 +560,7 @@ public partial class ShapeManager : MonoBehaviour
 			foreach(UndoRedoState state in redoAction.shapeStatesList) {
 				DataModelShape dataModelShape = state.GetDataModelShape();
 				state.ExtractInformation(false);
-
-				TTFText textComponent = Text3d.GetComponent<TTFText>();
-				textComponent.FontId = dataModelShape.modelBase.fontName;
-				textComponent.Text = dataModelShape.modelBase.text;
-				textComponent.RebuildMesh();
-
-				DataModelMesh meshData = MeshManager.Instance.Meshes[dataModelShape.modelBase.meshUID];
-				Mesh newMesh = Text3d.GetComponent<MeshFilter>().mesh;
-				newMesh.name = "Text3d "+dataModelShape.modelBase.text;
-
-				meshData.isBaseDataLoaded = true;
-				meshData.vertices = (Vector3[]) newMesh.vertices.Clone();
-				meshData.uv = (Vector2[]) newMesh.uv.Clone();
-				meshData.triangles = (int[]) newMesh.triangles.Clone();
-
-				meshData.ExtractOutlinePoints();
-				meshData.OnMeshChanged();
+				RebuildTextMesh(dataModelShape);
 			}
 			if(isTextSelected) {
 				TextPanelState.Instance.OnLayerSelect(selectedText,true);
@@ -670,6 +632,33 @@ public partial class ShapeManager : MonoBehaviour
 
 		CalculateBounds();
 		EvaluateMode();
+	}
+
+	/// <summary>
+	/// Rebuilds the shared Text3d mesh for a text shape's text and font and copies its geometry
+	/// into the shape's mesh data.
+	/// </summary>
+	void RebuildTextMesh(DataModelShape dataModelShape) {
+		string newText = dataModelShape.modelBase.text;
+		TTFText textComponent = Text3d.GetComponent<TTFText>();
+		textComponent.FontId = dataModelShape.modelBase.fontName;
+		textComponent.Text = newText;
+		textComponent.RebuildMesh();
+		
+		DataModelMesh meshData = MeshManager.Instance.Meshes[dataModelShape.modelBase.meshUID];
+		
+		Mesh newMesh = Text3d.GetComponent<MeshFilter>().mesh;
+		newMesh.name = "Text3d "+newText;
+		
+		meshData.isBaseDataLoaded = true;
+		// Cloned because Text3d's mesh is rebuilt for every text shape, so shared arrays
+		// would be overwritten by the next rebuild.
+		meshData.vertices = (Vector3[]) newMesh.vertices.Clone();
+		meshData.uv = (Vector2[]) newMesh.uv.Clone();
+		meshData.triangles = (int[]) newMesh.triangles.Clone();
+		
+		meshData.ExtractOutlinePoints();
+		meshData.OnMeshChanged();
 	}
 
 	public void RefreshUndoRedoButtons() {

@@ -348,10 +348,7 @@ namespace Game.Tests
 			Assert.True(game.LogIn("demo", "demo123"));
 			game.Click("SwitchToEditor", "Button (Create)");
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
-			game.Click("categoryButton");
-			game.Click("ShapePanelManager/categoryButtonGrid#3");
-			Assert.True(game.RunUntil(() => Player.Commands.Find("shape3DInShapePanelGrid#1") != null));
-			game.Click("shape3DInShapePanelGrid#1");
+			game.AddCube();
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.dataShapes.Count == 1));
 			string id = ShapeManager.Instance.GetDesign().globalUID; // (the user's new hero, made at login, is saved too)
 			game.Click("onlineToggle");

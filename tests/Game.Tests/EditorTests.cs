@@ -25,17 +25,6 @@ namespace Game.Tests
 			return game;
 		}
 
-		/// <summary>Adds a cube from the shaper's drawer.</summary>
-		static void AddCube(Game game)
-		{
-			int shapes = ShapeManager.Instance.shapes.Count;
-			game.Click("categoryButton");
-			game.Click("ShapePanelManager/categoryButtonGrid#3");
-			Assert.True(game.RunUntil(() => game.Show().Contains("shape \"Cube\"")), game.Show());
-			game.Click("shape3DInShapePanelGrid#1");
-			Assert.True(game.RunUntil(() => ShapeManager.Instance.shapes.Count == shapes + 1));
-		}
-
 		/// <summary>A key pressed and released, as the player's key command does.</summary>
 		static void Key(KeyCode key)
 		{
@@ -119,7 +108,7 @@ namespace Game.Tests
 			DesignInfo copy = ShapeManager.Instance.GetDesign();
 			Assert.NotEqual("tower-2", copy.globalUID);
 			Assert.Equal("tower-2", copy.parentUID);
-			AddCube(game);
+			game.AddCube();
 			game.Click("backButton");
 			Assert.True(game.RunUntil(() => game.Store.FindDesign(copy.globalUID) != null));
 			AppServer.Design saved = game.Store.FindDesign(copy.globalUID);
@@ -143,12 +132,12 @@ namespace Game.Tests
 		public void ADesignIsSavedAndReopensWithTheSameShapes()
 		{
 			using Game game = NewDesign();
-			AddCube(game);
+			game.AddCube();
 			string id = ShapeManager.Instance.GetDesign().globalUID;
 			Assert.True(game.RunUntil(() => game.Store.FindDesign(id)?.Data != null, 20), "no autosave");
 			Assert.True(File.Exists(DataFile(game, "Designs", id + ".psv")));
 			Assert.False(File.Exists(DataFile(game, "Designs", id + ".jpg")), "an autosave takes no snapshot");
-			AddCube(game);
+			game.AddCube();
 			Key(KeyCode.Escape);
 			Key(KeyCode.Escape);
 			Assert.True(game.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && SelectedGalleryItem.Instance.gameObject.activeInHierarchy));
@@ -185,7 +174,7 @@ namespace Game.Tests
 		public void TheBackButtonLeavesTheEditor()
 		{
 			using Game game = NewDesign();
-			AddCube(game);
+			game.AddCube();
 			string id = ShapeManager.Instance.GetDesign().globalUID;
 			game.Click("backButton");
 			Assert.True(game.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && game.Store.FindDesign(id) != null));
@@ -204,8 +193,8 @@ namespace Game.Tests
 			using Game game = NewDesign();
 			game.Click("Undo");
 			Assert.Empty(ShapeManager.Instance.shapes);
-			AddCube(game);
-			AddCube(game);
+			game.AddCube();
+			game.AddCube();
 			game.Click("Undo");
 			Assert.Single(ShapeManager.Instance.shapes);
 			game.Click("Undo");
@@ -252,7 +241,7 @@ namespace Game.Tests
 		static Game Finished(int tokens = 20)
 		{
 			Game game = NewDesign(seed: g => g.Store.FindUser("demo").Tokens = tokens);
-			AddCube(game);
+			game.AddCube();
 			game.Click("ShapePanelManager/finishButton");
 			Assert.True(game.RunUntil(() => CompleteStepsHandler.Instance.completeMasterPanel.activeInHierarchy));
 			game.Type("polaroidTitleInput", "Robot");

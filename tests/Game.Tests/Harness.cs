@@ -46,6 +46,17 @@ namespace Game.Tests
 
 		public bool RunUntil(Func<bool> condition, float seconds = 10f) => EngineHost.RunUntil(condition, seconds);
 
+		/// <summary>Adds a cube from the open shaper design's drawer (the seeded pack's first shape).</summary>
+		public void AddCube()
+		{
+			int shapes = ShapeManager.Instance.shapes.Count;
+			Click("categoryButton");
+			Click("ShapePanelManager/categoryButtonGrid#3");
+			Assert.True(RunUntil(() => Show().Contains("shape \"Cube\"")), Show());
+			Click("shape3DInShapePanelGrid#1");
+			Assert.True(RunUntil(() => ShapeManager.Instance.shapes.Count == shapes + 1));
+		}
+
 		/// <summary>What the player's show command prints.</summary>
 		public string Show()
 		{

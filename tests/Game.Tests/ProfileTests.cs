@@ -123,10 +123,7 @@ namespace Game.Tests
 			Assert.True(game.LogIn("demo", "demo123"));
 			game.Click("SwitchToEditor", "Button (Create)");
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
-			game.Click("categoryButton");
-			game.Click("ShapePanelManager/categoryButtonGrid#3");
-			Assert.True(game.RunUntil(() => Player.Commands.Find("shape3DInShapePanelGrid#1") != null));
-			game.Click("shape3DInShapePanelGrid#1");
+			game.AddCube();
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.dataShapes.Count == 1));
 			foreach (KeyCode key in new[] { KeyCode.Escape, KeyCode.Escape })
 			{
