@@ -378,7 +378,7 @@ namespace Player
 			// The text tool: its panel (first child, shown while a text is selected), the 3D text maker, the input the text is typed in.
 			TextPanelState tp = s.Get<TextPanelState>();
 			GameObject textPanel = Child<UIPanel>(tp.gameObject, "textPanel").gameObject;
-			tp.text3d = Child<TTFText>(tp.gameObject, "text3d").gameObject;
+			tp.text3d = rm.text3d = Child<TTFText>(tp.gameObject, "text3d").gameObject; // also the maker that text undo rebuilds with (ShapeManager.Text3d)
 			tp.inputField = Child<UnityEngine.UI.InputField>(textPanel, "inputField");
 			tp.gameObject.AddComponent<TextChanged>();
 			ShapePanelManager sp = s.Get<ShapePanelManager>();

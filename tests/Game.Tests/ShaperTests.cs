@@ -285,6 +285,20 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void ATextChangeIsUndoneAndRedoneWithItsMeshRebuilt()
+		{
+			using Game game = OpenShaper();
+			Do("click textButton");
+			Assert.True(game.RunUntil(() => Shapes.Length == 1));
+			Do("type inputField Hi", "frames 2", "type inputField Bye", "frames 2", "click Undo");
+			Assert.Equal("Hi", Shape(1).dataModelShape.modelBase.text);
+			Assert.True(ShapeManager.Instance.redoButton.isEnabled); // the undo ran to its end
+			Do("click Redo");
+			Assert.Equal("Bye", Shape(1).dataModelShape.modelBase.text);
+			Assert.Equal("Text3d Bye", ShapeManager.Instance.Text3d.GetComponent<MeshFilter>().mesh.name);
+		}
+
+		[Fact]
 		public void TextKeepsOnlyLatinCharactersAndFontsOfTheStore()
 		{
 			using Game game = OpenShaper();
