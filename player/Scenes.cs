@@ -836,11 +836,17 @@ namespace Player
 		{
 			readonly List<Component> managers = new List<Component>();
 
+			/// <summary>The managers whose objects the game's code knows by name (DesignManager.RetryLoadingDesign).</summary>
+			static readonly Dictionary<Type, string> ObjectNames = new Dictionary<Type, string>
+			{
+				[typeof(ChallengeManager)] = "challenge_manager", [typeof(Competition)] = "competition_manager", [typeof(UserSettings)] = "User Settings",
+			};
+
 			public Scene(params Type[] types)
 			{
 				foreach (Type t in types)
 				{
-					GameObject go = new GameObject(t.Name);
+					GameObject go = new GameObject(ObjectNames.TryGetValue(t, out string name) ? name : t.Name);
 					go.SetActive(false);
 					managers.Add(go.AddComponent(t));
 				}

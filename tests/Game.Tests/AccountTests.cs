@@ -333,7 +333,7 @@ namespace Game.Tests
 			game.Launch();
 			Assert.True(game.LogIn("demo", "demo123"));
 			game.Store.FindUser("demo").Sessions.Clear();
-			game.Click("UserSettings/buttonMyDesigns");
+			game.Click("User Settings/buttonMyDesigns");
 			Shows(game, Text("PopupContent73"));
 			Assert.True(game.RunUntil(() => Login.loginStep1.activeInHierarchy));
 			Assert.False(SocialManager.IsLoggedIn);

@@ -55,7 +55,7 @@ namespace Game.Tests
 			});
 			game.Launch();
 			Assert.True(game.LogIn("demo", "demo123"));
-			game.Click("UserSettings/buttonMyDesigns");
+			game.Click("User Settings/buttonMyDesigns");
 			game.Click("ChangeGallery", use: "DesignManager/buttonGallery");
 			Assert.True(game.RunUntil(() => game.Show().Contains("\"Tower\"")), game.Show());
 			game.Click("wrapContent#1");
@@ -223,7 +223,7 @@ namespace Game.Tests
 				OtherData = "MEv1" + Convert.ToBase64String(volume.SaveForSerialize()) });
 			Assert.True(game.LogIn("demo", "demo123"));
 			Assert.True(game.RunUntil(() => DesignManager.Instance.GetDesign("wall-1") != null));
-			game.Click("UserSettings/buttonMyDesigns");
+			game.Click("User Settings/buttonMyDesigns");
 			Assert.True(game.RunUntil(() => game.Show().Contains("\"Wall\"")), game.Show());
 			game.Click("wrapContent#1");
 			game.Click("SwitchToEditor", "Button (Edit)");

@@ -20,7 +20,7 @@ namespace Game.Tests
 			game.Launch();
 			Assert.True(game.LogIn(user, password));
 			Assert.True(game.RunUntil(() => DesignManager.Instance.ownedDesigns.Any(d => d.title == "Boat")));
-			game.Click("UserSettings/buttonMyDesigns");
+			game.Click("User Settings/buttonMyDesigns");
 			Assert.True(game.RunUntil(() => game.Show().Contains("\"Boat\"")), game.Show());
 			game.Click("wrapContent#1");
 			Assert.True(game.RunUntil(() => DesignManager.Instance.selectedDesign?.globalUID == "boat-" + u.Id));
@@ -172,7 +172,7 @@ namespace Game.Tests
 			game.Click("ShowUserSettings");
 			game.Type("unlockCodeInput", "SCHOOL01");
 			Assert.True(game.RunUntil(() => demo.CodeId == 1 && CanExportAny()));
-			Assert.True(game.RunUntil(() => game.Show().Contains("label UserSettings/unlockedFor: \"Example School\"")), game.Show());
+			Assert.True(game.RunUntil(() => game.Show().Contains("label User Settings/unlockedFor: \"Example School\"")), game.Show());
 			Assert.Equal("Class A", UserSettings.Instance.categoryList.value);
 
 			Commands.Select("categoryList", "Class B");

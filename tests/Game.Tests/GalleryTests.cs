@@ -19,7 +19,7 @@ namespace Game.Tests
 			seed?.Invoke(game.Store);
 			game.Launch();
 			Assert.True(game.LogIn(user, user + "123"));
-			game.Click("UserSettings/buttonMyDesigns");
+			game.Click("User Settings/buttonMyDesigns");
 			game.Click("ChangeGallery", use: "DesignManager/buttonGallery");
 			Assert.True(game.RunUntil(() => Titles().Contains("Rocket")), game.Show());
 			return game;
@@ -72,7 +72,7 @@ namespace Game.Tests
 		{
 			using Game game = Gallery("maker");
 			game.Click("onlineToggle");
-			game.Click("ChangeGallery", use: "UserSettings/buttonMyDesigns");
+			game.Click("ChangeGallery", use: "User Settings/buttonMyDesigns");
 			Assert.True(Shows(game, "Rocket", "Castle", "Dog"), string.Join(", ", Titles()));
 			Assert.True(File.Exists(Path.Combine(MakerAssets.PATH_DESIGNS, Rocket + ".psv")));
 			game.Click("ChangeGallery", use: "DesignManager/buttonGallery");
@@ -114,7 +114,7 @@ namespace Game.Tests
 			game.Store.FindUser("teacher").CategoryId = 2;
 			game.Launch();
 			Assert.True(game.LogIn("teacher", "teacher123"));
-			game.Click("UserSettings/buttonMyDesigns");
+			game.Click("User Settings/buttonMyDesigns");
 			game.Click("ChangeGallery", use: "DesignManager/buttonGallery");
 			Assert.True(Shows(game, "Pupil's boat", "Teacher's plane"), string.Join(", ", Titles()));
 			Assert.False(DesignManager.Instance.buttonWorld.gameObject.activeSelf);

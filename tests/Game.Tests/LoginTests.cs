@@ -18,7 +18,7 @@ namespace Game.Tests
 			Assert.Equal("demo", SocialManager.Instance.m_sUsername);
 			Assert.True(game.RunUntil(() => DesignManager.Instance.ownedDesigns.Any(d => d.globalUID == "robot-1")));
 
-			game.Click("UserSettings/buttonMyDesigns");
+			game.Click("User Settings/buttonMyDesigns");
 			Assert.True(game.RunUntil(() => game.Show().Contains("\"Robot\"")), game.Show());
 			Assert.DoesNotContain("existingUsernameInputStep1", game.Show());
 		}

@@ -18,7 +18,7 @@ namespace Game.Tests
 		{
 			game.Launch();
 			Assert.True(game.LogIn("demo", "demo123"));
-			game.Click("UserSettings/buttonMyDesigns");
+			game.Click("User Settings/buttonMyDesigns");
 			game.Click("SwitchToEditor", "Button (Create)");
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && DesignManager.Instance.UIPanel3D.activeInHierarchy));
 		}

@@ -134,7 +134,7 @@ namespace Game.Tests
 			using Game game = new Game();
 			game.Launch();
 			Assert.True(game.LogIn("demo", "demo123"));
-			Do("click UserSettings/blockerEditingAreaToggle", "click UserSettings/blockerGridToggle", "click Blocker");
+			Do("click \"User Settings/blockerEditingAreaToggle\"", "click \"User Settings/blockerGridToggle\"", "click Blocker");
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
 			Assert.Equal(80, Terrain.voxelObject.XSize);
 			// Each palette colour is a tile of the colour texture; with lines on, its rim is grey.
@@ -155,7 +155,7 @@ namespace Game.Tests
 			game.Launch();
 			Assert.True(game.LogIn("demo", "demo123"));
 			Assert.True(game.RunUntil(() => DesignManager.Instance.ownedDesigns.Any(d => d.globalUID == "old-blocks")));
-			Do("click UserSettings/buttonMyDesigns");
+			Do("click \"User Settings/buttonMyDesigns\"");
 			Assert.True(game.RunUntil(() => game.Show().Contains("\"Old\"")), game.Show());
 			Do("click wrapContent#1", "wait 1", "click SwitchToEditor name=\"Button (Edit)\"");
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign()?.designType == EnuDesignType.Voxel), game.Show());
@@ -278,7 +278,7 @@ namespace Game.Tests
 		static void OpenHero(Game game)
 		{
 			Assert.True(game.RunUntil(() => DesignManager.Instance.GetUserHero() != null));
-			Do("click UserSettings/buttonHero");
+			Do("click \"User Settings/buttonHero\"");
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign()?.designType == EnuDesignType.Hero), game.Show());
 		}
 

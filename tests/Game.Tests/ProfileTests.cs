@@ -24,11 +24,11 @@ namespace Game.Tests
 			using Game game = LoggedIn();
 			User demo = game.Store.FindUser("demo");
 			game.Store.FindUser("teacher").Following.Add(demo.Id);
-			game.Click("UserSettings/buttonProfile");
+			game.Click("User Settings/buttonProfile");
 			game.Click("ShowUserSettings");
 			Assert.True(game.RunUntil(() => Settings.followsLabel.text == "1"));
-			game.Type("UserSettings/nameInput", "Dee");
-			game.Type("UserSettings/descriptionInput", "I make boats");
+			game.Type("User Settings/nameInput", "Dee");
+			game.Type("User Settings/descriptionInput", "I make boats");
 			game.Click("SetUserInfo");
 			Assert.True(game.RunUntil(() => demo.Description == "I make boats"));
 			Assert.Equal("Dee", demo.DisplayName);
@@ -41,10 +41,10 @@ namespace Game.Tests
 		{
 			using Game game = LoggedIn();
 			User demo = game.Store.FindUser("demo");
-			game.Click("UserSettings/buttonProfile");
+			game.Click("User Settings/buttonProfile");
 			game.Click("ShowUserSettings");
-			game.Type("UserSettings/nameInput", name);
-			game.Type("UserSettings/descriptionInput", description);
+			game.Type("User Settings/nameInput", name);
+			game.Type("User Settings/descriptionInput", description);
 			game.Click("SetUserInfo");
 			game.RunUntil(() => false, 1.5f);
 			Assert.Equal(sentName, demo.DisplayName);
@@ -55,7 +55,7 @@ namespace Game.Tests
 		{
 			using Game game = LoggedIn();
 			User demo = game.Store.FindUser("demo");
-			game.Click("UserSettings/buttonSettings");
+			game.Click("User Settings/buttonSettings");
 			game.Click("qualityToggle");
 			bool manual = PlayerPrefs.GetInt("ManualQuality") == 1;
 			game.Click("qualityToggle");
@@ -65,7 +65,7 @@ namespace Game.Tests
 			int subtract = PlayerPrefs.GetInt("SubtractIntersectOnDownload", -1);
 			game.Click("subtractIntersectProcessingToggle");
 			Assert.NotEqual(subtract, PlayerPrefs.GetInt("SubtractIntersectOnDownload", -1));
-			game.Click("UserSettings/buttonProfile");
+			game.Click("User Settings/buttonProfile");
 			game.Click("ShowUserSettings");
 			game.Click("measurementSystemToggle");
 			Assert.True(game.RunUntil(() => !Settings.measurementSystemToggle.value && Settings.setMeasurementLabel.text == "ImperialLabel"));
@@ -77,7 +77,7 @@ namespace Game.Tests
 			bool full = Screen.fullScreen;
 			game.Click("MinMaxWindow");
 			Assert.NotEqual(full, Screen.fullScreen);
-			Player.Commands.Select("UserSettings/languageList", "Japanese (日本人)");
+			Player.Commands.Select("User Settings/languageList", "Japanese (日本人)");
 			Assert.Equal("ja-JP", SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode);
 			Assert.True(game.RunUntil(() => demo.Language == "ja-JP"));
 			game.Click("ExitApplication");
@@ -98,10 +98,10 @@ namespace Game.Tests
 		public void ATeacherOpensTheDashboardWithTheSessionsTokenAndTheWebsite()
 		{
 			using Game game = LoggedIn("teacher", "teacher123");
-			game.Click("UserSettings/dashboardButton");
+			game.Click("User Settings/dashboardButton");
 			game.Click("dashboardLeaveQuestion/noButton");
 			Assert.Empty(EngineHost.OpenedUrls);
-			game.Click("UserSettings/dashboardButton");
+			game.Click("User Settings/dashboardButton");
 			game.Click("dashboardLeaveQuestion/yesButton");
 			Assert.Equal("https://www.portal.example/dashboard?token=" + SocialManager.Instance.m_sClientSessionToken, EngineHost.OpenedUrls.Single());
 			Assert.False(Settings.dashboardLeaveQuestion.activeSelf);
@@ -246,8 +246,8 @@ namespace Game.Tests
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
 			EngineHost.TapKey(KeyCode.Escape);
 			Assert.True(game.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
-			game.Click("UserSettings/buttonProfile");
-			game.Click("UserSettings/buttonSettings");
+			game.Click("User Settings/buttonProfile");
+			game.Click("User Settings/buttonSettings");
 			game.Type("emailInput", typed);
 			EngineHost.TapKey(KeyCode.Escape);
 			game.RunUntil(() => false, 1.5f);

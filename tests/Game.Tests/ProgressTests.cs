@@ -57,11 +57,11 @@ namespace Game.Tests
 			Assert.True(CompleteStepsHandler.Instance.skipButton.activeInHierarchy); // the first finish runs the mini tutorial
 
 			Do("click skipButton");
-			Assert.True(game.RunUntil(() => game.Show().Contains("list ChallengeManager/galleryRootObject/polaroids: #1 \"by demo\"")));
+			Assert.True(game.RunUntil(() => game.Show().Contains("list challenge_manager/galleryRootObject/polaroids: #1 \"by demo\"")));
 			Do("click continueButton");
 			Assert.True(game.RunUntil(() => LevelUpStinger.Instance.IsVisible));
 			Assert.Equal("2", UserSettings.Instance.buttonProfileLevelNumLabel.text);
-			Assert.Contains("list ChallengeManager/rootObject/challengeGrid: #1 \"Take the Blocker tutorial\"", game.Show());
+			Assert.Contains("list challenge_manager/rootObject/challengeGrid: #1 \"Take the Blocker tutorial\"", game.Show());
 		}
 
 		[Theory]
@@ -99,7 +99,7 @@ namespace Game.Tests
 		/// <summary>Opens the demo's design card, presses "win" and fills the entry page.</summary>
 		static void FillEntry(Game game, string description = "It has a slide", bool agree = true, string age = "11-14", string email = null)
 		{
-			Do("click UserSettings/buttonMyDesigns", "frames 5", "click wrapContent#1", "frames 5", "click winButton");
+			Do("click \"User Settings/buttonMyDesigns\"", "frames 5", "click wrapContent#1", "frames 5", "click winButton");
 			Assert.True(game.RunUntil(() => Competition.Instance.entryPanel.activeInHierarchy));
 			if (description != null) Do("type entry_designDescriptionInput " + description);
 			else Competition.Instance.entry_designDescriptionInput.value = "";
@@ -181,9 +181,9 @@ namespace Game.Tests
 		[Theory]
 		[InlineData("message", "inAppNotificationObject", "popup Popups/PopupInfo: \"PopupTitleMessage\" | \"See [c][0066ff]http://example.org/news[-][/c] today\"")]
 		[InlineData("liked", "inAppNotificationObject", "label SelectedGalleryItem/titleLabel: \"House\"")]
-		[InlineData("teacher_challenge", "inAppNotificationObject", "list ChallengeManager/rootObject/challengeGrid: #1 \"Take the Shaper tutorial\"")]
+		[InlineData("teacher_challenge", "inAppNotificationObject", "list challenge_manager/rootObject/challengeGrid: #1 \"Take the Shaper tutorial\"")]
 		[InlineData("competition", "inAppNotificationObject", "label ReferenceManagerStart/zonePanel/zone_titleLabel: \"Dream house\"")]
-		[InlineData("tokens", "closeButton", "label UserSettings/buttonProfileTokensLabel: \"25\"")]
+		[InlineData("tokens", "closeButton", "label User Settings/buttonProfileTokensLabel: \"25\"")]
 		public void EachNotificationTypeOpensItsScreen(string type, string click, string shown)
 		{
 			using Game game = LoggedIn(store =>
@@ -240,7 +240,7 @@ namespace Game.Tests
 		public void AQuestionIsSentOnlyWhenLongEnough()
 		{
 			using Game game = LoggedIn();
-			Do("click UserSettings/buttonQuestion", "type questionInput Too short", "click askButton");
+			Do("click \"User Settings/buttonQuestion\"", "type questionInput Too short", "click askButton");
 			Assert.True(UserSettings.Instance.questionErrorObject.activeSelf);
 			Do("type questionInput How do I make a round shape?", "click askButton", "wait 1");
 			AppServer.Message sent = Assert.Single(game.Store.Outbox);
