@@ -1137,7 +1137,7 @@ public class MakerAssets : MonoBehaviour
 
     public void SetSTLExportFlags(string productID)
     {
-      if (productID == "STLKeychain" || productID == "stl.keychain")
+      if (productID == "STLKeychain" || productID == "stl.keychain" || productID == "stl.shaper")
         SocialManager.Instance.m_bCanExportKeychain = true;
       else if (productID == "STLAvatar" || productID == "stl.avatar")
         SocialManager.Instance.m_bCanExportAvatar = true;

@@ -138,22 +138,8 @@ namespace AppServer
 				r.User.CategoryId = r.Int("CategoryUID");
 				return CategoryReply(r.User);
 			});
-			On("VerifyCode", r =>
-			{
-				LicenceCode code = S.Codes.FirstOrDefault(c => string.Equals(c.Code, r["Code"].Trim(), StringComparison.OrdinalIgnoreCase));
-				if (code == null)
-					return Fail("This licence key is not valid");
-				User u = r.User;
-				if (u.CodeId != code.Id || !code.Categories.Any(c => c.Id == u.CategoryId))
-					u.CategoryId = code.Categories.Count > 0 ? code.Categories[0].Id : 0;
-				u.CodeId = code.Id;
-				u.Exports.UnionWith(ExportModules);
-				Reply o = CategoryReply(u);
-				o["CodeUID"] = Str(code.Id);
-				o["CodeDescription"] = code.Description;
-				o["Categories"] = CategoryRecords(code);
-				return o;
-			});
+			// The licence server is not rebuilt: every code is refused (the client shows its cross), so only a test's own call gives a user a school licence.
+			On("VerifyCode", r => Fail("This licence key is not valid"));
 			On("FollowUser", r => Follow(r, true));
 			On("UnfollowUser", r => Follow(r, false));
 			// Purchases are never verified here (billing stays unpaid), so the client cannot grant itself an export licence.

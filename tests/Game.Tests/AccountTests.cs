@@ -81,27 +81,6 @@ namespace Game.Tests
 			Assert.Equal(0, PlayerPrefs.GetInt("AutoLogin"));
 		}
 
-		[Fact]
-		public void ANewUserWithALicenceCodeJoinsTheSchool()
-		{
-			using var game = new Game();
-			game.Launch();
-			game.Type("newUsernameStep1", "newkid");
-			Assert.True(game.RunUntil(() => Login.schoolQuestionPanel.activeInHierarchy));
-			game.Type("inputLicenceStep2", "SCHOOL01");
-			Assert.True(game.RunUntil(() => Login.loginStep3a.activeInHierarchy));
-			Shows(game, "\"Example School\"");
-			game.Type("inputPasswordStep3a", "secret1");
-			game.Click("okButtonStep3a");
-			Assert.True(InEditor(game));
-			User kid = game.Store.FindUser("newkid");
-			Assert.Equal(1, kid.CodeId);
-			Assert.Equal(Store.Md5("secret1"), kid.PasswordHash);
-			Assert.Equal("newkid", SocialManager.Instance.m_sUsername);
-			Assert.True(SocialManager.Instance.m_bCanExportBlocker);
-			Assert.Equal(Store.Md5("secret1"), PlayerPrefs.GetString("PasswordHash"));
-		}
-
 		[Theory]
 		[InlineData("demo", "demo1")]
 		[InlineData("kid@example.org", null)]
@@ -122,14 +101,16 @@ namespace Game.Tests
 			Assert.False(Login.schoolQuestionPanel.activeInHierarchy);
 		}
 
+		// The licence server stand-in refuses every code, a school's own too (the store holds SCHOOL01 here).
 		[Fact]
 		public void WithoutALicenceTheNewUserGivesAPasswordAndAValidEmail()
 		{
 			using var game = new Game();
+			game.GiveSchoolLicence();
 			game.Launch();
 			game.Type("newUsernameStep1", "homekid");
 			Assert.True(game.RunUntil(() => Login.schoolQuestionPanel.activeInHierarchy));
-			game.Type("inputLicenceStep2", "NOTACODE");
+			game.Type("inputLicenceStep2", "SCHOOL01");
 			Assert.True(game.RunUntil(() => Login.iconLicenceTick.spriteName == "MAK_LicenseCross"));
 			Assert.Equal(0, game.Store.FindUser("homekid").CodeId);
 			game.Click("skipLicenceButtonStep2");

@@ -11,11 +11,13 @@ namespace Game.Tests
 	/// <summary>Jobs 50-52: export for 3D printing, the export add-on (purchase or school), school licence codes.</summary>
 	public class ExportTests
 	{
-		/// <summary>Logs in with a design of the user's in the store and opens its card from "my designs".</summary>
-		static Game OpenOwnDesign(string user, string password, EnuDesignType type = EnuDesignType.Shaper)
+		/// <summary>Logs in with a design of the user's in the store and opens its card from "my designs"; the test gives the export
+		/// rights it names (the app server's module names, e.g. "Keychain" for the Shaper) to the user's record first.</summary>
+		static Game OpenOwnDesign(string user, string password, EnuDesignType type = EnuDesignType.Shaper, params string[] exports)
 		{
 			Game game = new Game();
 			AppServer.User u = game.Store.FindUser(user);
+			u.Exports.UnionWith(exports);
 			game.Store.Designs.Add(new AppServer.Design { Id = "boat-" + u.Id, OwnerId = u.Id, Title = "Boat", Type = (int)type });
 			game.Launch();
 			Assert.True(game.LogIn(user, password));
@@ -40,7 +42,7 @@ namespace Game.Tests
 		[Fact]
 		public void AnAllowedUserExportsADesignByEmail()
 		{
-			using Game game = OpenOwnDesign("maker", "maker123");
+			using Game game = OpenOwnDesign("maker", "maker123", EnuDesignType.Shaper, "Keychain");
 			game.Click("SaveToDisk");
 			Assert.True(Shown("SendSTLEmailPopup"), game.Show());
 			game.Type("SendSTLEmailPopup/emailInput", "print@shop.org");
@@ -50,10 +52,13 @@ namespace Game.Tests
 			Assert.Equal(("boat-3", "print@shop.org"), (work.DesignId, work.Email));
 		}
 
-		[Fact]
-		public void WithoutTheEntitlementExportOffersTheAddOnInstead()
+		[Theory]
+		[InlineData("demo")]
+		[InlineData("maker")]
+		[InlineData("teacher")]
+		public void NoSeededUserMayExportSoTheAddOnIsOfferedInstead(string user)
 		{
-			using Game game = OpenOwnDesign("demo", "demo123");
+			using Game game = OpenOwnDesign(user, user + "123");
 			game.Click("SaveToDisk");
 			Assert.True(Shown("PopupYesNo"), game.Show());
 			Assert.False(Shown("SendSTLEmailPopup"));
@@ -65,7 +70,7 @@ namespace Game.Tests
 		[InlineData("print@shop", "PopupContent59")]
 		public void AnEmptyOrMalformedAddressIsRefused(string email, string message)
 		{
-			using Game game = OpenOwnDesign("maker", "maker123");
+			using Game game = OpenOwnDesign("maker", "maker123", EnuDesignType.Shaper, "Keychain");
 			game.Click("SaveToDisk");
 			game.Type("SendSTLEmailPopup/emailInput", email);
 			game.Click("SendSTLEmailPopup/buttonLeft");
@@ -116,15 +121,17 @@ namespace Game.Tests
 		}
 
 		[Theory]
-		[InlineData("demo", "demo123", true)]
-		[InlineData("maker", "maker123", false)]
-		public void TheAddOnBadgeShowsUntilTheModuleIsUnlocked(string user, string password, bool shown)
+		[InlineData(false)]
+		[InlineData(true)]
+		public void TheAddOnBadgeShowsUntilTheModuleIsUnlocked(bool unlocked)
 		{
 			using Game game = new Game();
+			if (unlocked)
+				game.Store.FindUser("demo").Exports.Add("Keychain");
 			game.Launch();
-			Assert.True(game.LogIn(user, password));
+			Assert.True(game.LogIn("demo", "demo123"));
 			game.RunUntil(() => false, 0.2f);
-			Assert.Equal(shown, Commands.Find("Shaper/buyExport/badge").activeSelf);
+			Assert.Equal(!unlocked, Commands.Find("Shaper/buyExport/badge").activeSelf);
 		}
 
 		[Theory]
@@ -145,15 +152,19 @@ namespace Game.Tests
 			Assert.False(Shown("SendSTLEmailPopup"));
 		}
 
-		[Fact]
-		public void APurchaseTheServerCannotVerifyExportsNothing()
+		// The add-on is billed as "stl." and the module (PopupManager.OnBuyAreYouInSchool); the purchase the billing stand-in
+		// reports at the test's call unlocks the module in the app, but the app server verifies no purchase.
+		[Theory]
+		[InlineData(EnuDesignType.Voxel)]
+		[InlineData(EnuDesignType.Shaper)]
+		public void APurchaseTheServerCannotVerifyExportsNothing(EnuDesignType type)
 		{
-			using Game game = OpenOwnDesign("demo", "demo123", EnuDesignType.Voxel);
+			using Game game = OpenOwnDesign("demo", "demo123", type);
 			game.Click("SaveToDisk");
 			game.Click("PopupYesNo/buttonRight");
 			game.Click("ThreeButtonsPopup/buttonLeft");
-			OpenIAB.SimulatePurchaseForTest("stl.voxel");
-			Assert.True(SocialManager.Instance.m_bCanExportBlocker);
+			OpenIAB.SimulatePurchaseForTest("stl." + type.ToString().ToLower());
+			Assert.True(CanExportAny());
 			Assert.True(game.RunUntil(() => game.Show().Contains(Text("PopupTitle56"))), game.Show());
 			Assert.Empty(game.Store.FindUser("demo").Exports);
 
@@ -164,14 +175,16 @@ namespace Game.Tests
 			Assert.Empty(game.Store.Queue.Where(w => w.Kind == "export"));
 		}
 
+		// Job 52 behind the licence check: the school licence is the test's own grant; the class is chosen in the settings.
 		[Fact]
-		public void ASchoolCodeUnlocksExportAndTheClassCanBeChosen()
+		public void WithASchoolLicenceTheSchoolShowsAndTheClassCanBeChosen()
 		{
-			using Game game = OpenOwnDesign("demo", "demo123");
+			using Game game = new Game();
+			game.GiveSchoolLicence("demo");
 			AppServer.User demo = game.Store.FindUser("demo");
+			game.Launch();
+			Assert.True(game.LogIn("demo", "demo123"));
 			game.Click("ShowUserSettings");
-			game.Type("unlockCodeInput", "SCHOOL01");
-			Assert.True(game.RunUntil(() => demo.CodeId == 1 && CanExportAny()));
 			Assert.True(game.RunUntil(() => game.Show().Contains("label User Settings/unlockedFor: \"Example School\"")), game.Show());
 			Assert.Equal("Class A", UserSettings.Instance.categoryList.value);
 
@@ -180,26 +193,28 @@ namespace Game.Tests
 			Commands.Select("categoryList", "Class Z");
 			Assert.True(game.RunUntil(() => game.Show().Contains(Text("PopupContent11"))), game.Show());
 			Assert.Equal(2, demo.CategoryId);
-
-			game.Click("SaveToDisk");
-			Assert.True(Shown("SendSTLEmailPopup"), game.Show());
 		}
 
+		// The licence server stand-in refuses every code, the school's own too: a cross, no school, and export still asks about a licence.
 		[Theory]
 		[InlineData("SCHOOL1")]
 		[InlineData("SCHOOL012")]
-		[InlineData("WRONG123")]
-		public void OnlyAVerifiedEightCharacterCodeUnlocks(string code)
+		[InlineData("SCHOOL01")]
+		public void EveryTypedCodeIsRefusedAndExportStillAsksAboutALicence(string code)
 		{
-			using Game game = new Game();
-			game.Launch();
-			Assert.True(game.LogIn("demo", "demo123"));
+			using Game game = OpenOwnDesign("demo", "demo123");
+			game.GiveSchoolLicence();
 			game.Click("ShowUserSettings");
 			game.Type("unlockCodeInput", code);
 			game.RunUntil(() => false, 1f);
 			Assert.Equal(code.Length == 8 ? "MAK_LicenseCross" : null, UserSettings.Instance.iconLicenceTick.enabled ? UserSettings.Instance.iconLicenceTick.spriteName : null);
+			Assert.DoesNotContain("Example School", game.Show());
 			Assert.False(CanExportAny());
 			Assert.Equal(0, game.Store.FindUser("demo").CodeId);
+
+			game.Click("SaveToDisk");
+			Assert.True(Shown("PopupYesNo"), game.Show());
+			Assert.False(Shown("SendSTLEmailPopup"));
 		}
 	}
 }

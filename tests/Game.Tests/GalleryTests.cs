@@ -111,6 +111,7 @@ namespace Game.Tests
 			using Game game = new Game();
 			game.Store.Designs.Add(new AppServer.Design { Id = "school-1", OwnerId = 5, Title = "Pupil's boat", IsShared = true });
 			game.Store.Designs.Add(new AppServer.Design { Id = "school-2", OwnerId = 2, Title = "Teacher's plane", IsShared = true, Created = DateTime.UtcNow.AddDays(-1) });
+			game.GiveSchoolLicence("teacher", "pupil1");
 			game.Store.FindUser("teacher").CategoryId = 2;
 			game.Launch();
 			Assert.True(game.LogIn("teacher", "teacher123"));

@@ -30,6 +30,16 @@ namespace Game.Tests
 
 		public void Launch() => Assert.True(Scenes.Launch(), "the login screen did not show");
 
+		/// <summary>The test's own grant of a school licence (the licence server stand-in refuses every code): the code
+		/// "SCHOOL01" of "Example School" with "Class A" and "Class B", held by the named users, in Class A.</summary>
+		public void GiveSchoolLicence(params string[] users)
+		{
+			Store.Codes.Add(new AppServer.LicenceCode { Id = 1, Code = "SCHOOL01", Description = "Example School",
+				Categories = { new AppServer.Category { Id = 1, Name = "Class A" }, new AppServer.Category { Id = 2, Name = "Class B" } } });
+			foreach (string user in users)
+				(Store.FindUser(user).CodeId, Store.FindUser(user).CategoryId) = (1, 1);
+		}
+
 		/// <summary>Types the name and password into the login screen and clicks log in; true once logged in and the editor scene is loaded.</summary>
 		public bool LogIn(string user, string password)
 		{

@@ -115,6 +115,23 @@ namespace Game.Tests
 			Assert.Equal(left, demo.Tokens);
 		}
 
+		// The app server charges its stored price, not the cost the app sends: the Pyramid's went up from 2 to 5 after the shop showed it.
+		[Fact]
+		public void TheServerChargesItsOwnPriceNotTheOneTheAppSends()
+		{
+			using var game = new Game();
+			AppServer.User demo = game.Store.FindUser("demo");
+			demo.Tokens = 3;
+			OpenEditor(game);
+			ShowCard(game, 2);
+			game.Store.FindMesh(Pyramid).Cost = 5;
+			game.Click("shapeInfoUnlockButton");
+			game.Click("PopupYesNo/buttonLeft");
+			game.RunUntil(() => false, 1);
+			Assert.Empty(demo.UnlockedMeshes);
+			Assert.Equal(3, demo.Tokens);
+		}
+
 		// The lucky dip wins a locked shop shape for a token; once none is left the machine is out of order.
 		[Theory]
 		[InlineData(false)]
