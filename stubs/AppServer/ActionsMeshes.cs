@@ -114,8 +114,9 @@ namespace AppServer
 			{
 				User u = r.User;
 				List<Mesh> meshes = Csv(r["meshIds"]).Select(S.FindMesh).Where(m => m != null && !Unlocked(m, u)).ToList();
-				// The stored price: the pack's, where the client buys a pack (all the shapes in it, at its price), else the shapes' own.
-				Pack pack = S.Packs.FirstOrDefault(p => p.Cost == r.Int("cost") && meshes.All(m => m.Category == "_" + p.Id));
+				// The stored price: the pack's, where the client buys a pack (all its locked shapes, at its price), else the shapes' own.
+				Pack pack = S.Packs.FirstOrDefault(p => p.Cost == r.Int("cost") && meshes.All(m => m.Category == "_" + p.Id)
+					&& S.Meshes.Count(m => m.Category == "_" + p.Id && !Unlocked(m, u)) == meshes.Count);
 				int cost = pack != null ? pack.Cost : meshes.Sum(m => m.Cost);
 				if (meshes.Count == 0)
 					return Fail("Nothing to unlock");
