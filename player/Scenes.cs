@@ -593,6 +593,7 @@ namespace Player
 			foreach (Component c in new Component[] { rm.tokenPanelHeaderLabel, rm.tokenPanelMessageLabel, rm.pigObjectText, rm.rewardCancelButton }) // a token award
 				c.transform.SetParent(rm.tokenAwardPanel.transform, false);
 			rm.entry_ageRangePopup.items.AddRange(new[] { "7-10", "11-14", "15-18" });
+			Child<UILabel>(rm.descriptionPanel_likeButton.gameObject, "Label"); // an entry's like button says like or unlike
 			// Help: the shaper panel's help button turns help mode on, where a button whose sprite flashes plays its video (by title,
 			// downloaded once) in the movie panel; the dimensions button is one.
 			HelpManager hm = s.Get<HelpManager>();

@@ -61,6 +61,8 @@ namespace AppServer
 				return data;
 			if (path.StartsWith("videos/") && path.EndsWith(".mp4")) // a help video: a small placeholder stands for each
 				return Encoding.UTF8.GetBytes("placeholder video " + path.Substring(7));
+			if (S.Competitions.Any(c => path == "competitions/get_small_banner/" + c.Id + ".jpg")) // a competition's banner: a blank 1 x 1 PNG stands for each
+				return Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR42mP4//8/AAX+Av4zEpUUAAAAAElFTkSuQmCC");
 			string token = path == "soauth.php" ? query["oauth_token"] : path == "oauth/google" ? query["uid_ref"] : null;
 			OAuthGrant grant = token == null ? null : S.Grants.FirstOrDefault(g => g.Token == token);
 			if (grant == null)
@@ -137,8 +139,9 @@ namespace AppServer
 				o["ParentOwnerName"] = parentOwner?.Name ?? "";
 				o["ParentLanguageCode"] = parent?.Language ?? "";
 			}
-			if (d.WinnerStatus != "")
-				o["winner_status"] = d.WinnerStatus;
+			Submission prized = S.Submissions.FirstOrDefault(s => s.DesignId == d.Id && s.Status != "");
+			if (prized != null)
+				o["winner_status"] = prized.Status;
 			if (d.Colors != null && d.Colors.Length == 5)
 			{
 				string[] names = { "ColorWheels", "ColorBearings", "ColorTrucks", "ColorBushings", "ColorBase" };

@@ -109,7 +109,7 @@ namespace AppServer
 				User u = S.FindUser(r.Int("UserUID"));
 				if (u == null)
 					return Fail("User cannot be found");
-				List<Design> designs = S.Designs.Where(d => d.OwnerId == u.Id && !d.Deleted && CanSee(d, r.User)).ToList();
+				List<Design> designs = S.Designs.Where(d => d.OwnerId == u.Id && !d.Deleted && d.Type != 5 && CanSee(d, r.User)).ToList(); // as the galleries, without the hero
 				var level = LevelOf(u.Points);
 				Reply o = Ok();
 				o["UserUID"] = Str(u.Id);

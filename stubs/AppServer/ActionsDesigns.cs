@@ -222,7 +222,7 @@ namespace AppServer
 			string keywords = r["Keywords"].Trim();
 			if (keywords.StartsWith("_challenge") && int.TryParse(keywords.Substring(10), out int challenge))
 			{
-				q = q.Where(d => d.ChallengeId == challenge);
+				q = q.Where(d => S.FindUser(d.OwnerId)?.Challenges.GetValueOrDefault(challenge)?.DesignId == d.Id);
 				keywords = "";
 			}
 			else if (keywords.StartsWith("_cid") && int.TryParse(keywords.Substring(4), out int competition)) // a competition's current entries
@@ -240,7 +240,7 @@ namespace AppServer
 			if (r.Flag("IsFavorited"))
 				q = q.Where(d => v != null && (d.Likes.Contains(v.Id) || d.Favourites.Contains(v.Id)));
 			if (r.Flag("HallOfFame"))
-				q = q.Where(d => d.WinnerStatus != "" || S.Submissions.Any(s => s.DesignId == d.Id && s.Status != ""));
+				q = q.Where(d => S.Submissions.Any(s => s.DesignId == d.Id && s.Status != ""));
 			if (r.Has("competitionId"))
 				q = q.Where(d => S.Submissions.Any(s => s.DesignId == d.Id && s.CompetitionId == r.Int("competitionId")));
 			int scope = Math.Min(ScopeLevel(r["Scope"]), v == null || v.CodeId == 0 ? 3 : Policies(v).Viewing);

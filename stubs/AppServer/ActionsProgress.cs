@@ -59,12 +59,7 @@ namespace AppServer
 					return Fail("The challenge cannot be found");
 				if (!u.Challenges.TryGetValue(c.Id, out UserChallenge uc))
 					u.Challenges[c.Id] = uc = new UserChallenge();
-				Design d = S.FindDesign(r["designId"]);
-				if (d != null && d.OwnerId == u.Id)
-				{
-					d.ChallengeId = c.Id;
-					uc.DesignId = d.Id;
-				}
+				uc.DesignId = r["designId"]; // as sent: the client sends the design's SaveDesign along with this call, which may arrive first
 				if (uc.Status != "complete")
 					uc.Status = r["status"] == "" ? "started" : r["status"];
 				if (uc.Status == "complete" && u.NextChallengeUnlock < DateTime.UtcNow)
@@ -141,6 +136,7 @@ namespace AppServer
 				n.Message = r["message"];
 				n.MessageArgument = r["message_argument"];
 				n.Localized = r.Flag("is_localized");
+				n.Tokens = r.Int("tokens");
 				return With(Ok(), "id", Str(n.Id));
 			});
 		}

@@ -44,9 +44,9 @@ namespace AppServer
 	public class Design
 	{
 		public string Id;
-		public int OwnerId, Type, Cost, Views, ChallengeId, SharingPolicy = -1;
+		public int OwnerId, Type, Cost, Views, SharingPolicy = -1;
 		public string Title = "", Description = "", OtherData = "", Data, CameraData, AppVersion = "", ParentId = "", MeshesUsed = "";
-		public string Language = "en-GB", WinnerStatus = "";
+		public string Language = "en-GB";
 		public bool IsShared, IsCustomisable, HasCover, Deleted;
 		public List<Tag> Tags = new List<Tag>();
 		public DateTime Created = DateTime.UtcNow, Modified = DateTime.UtcNow;

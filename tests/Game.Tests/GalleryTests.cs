@@ -265,7 +265,8 @@ namespace Game.Tests
 		[Fact]
 		public void TheAuthorsProfileShowsTheirStatsAndFollowingTogglesBetweenFollowAndUnfollow()
 		{
-			using Game game = Gallery();
+			// The author's hero is counted out, as the galleries leave it out.
+			using Game game = Gallery(seed: store => store.Designs.Add(new AppServer.Design { Id = "hero-3", OwnerId = 3, Type = (int)EnuDesignType.Hero, IsShared = true }));
 			Open(game, "Rocket");
 			game.Click("ShowUserPopup");
 			Assert.True(game.RunUntil(() => game.Show().Contains("popup Popups/UserPopup: \"maker\"")), game.Show());

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using Player;
 using UnityEngine;
 using Xunit;
@@ -64,6 +66,24 @@ namespace Game.Tests
 			Assert.Contains("list challenge_manager/rootObject/challengeGrid: #1 \"Take the Blocker tutorial\"", game.Show());
 		}
 
+		[Fact]
+		public void AContinuedChallengeOpensItsDesignEvenWhenItsLinkArrivedBeforeTheDesign()
+		{
+			using Game game = LoggedIn();
+			Do("click SwitchToEditor name=\"Button (Create)\"", "wait 2");
+			game.AddCube();
+			// The editor's save sends UpdateUserChallenge together with SaveDesign: here the challenge's call is answered first.
+			SocialManager.Instance.UpdateUserChallenge(ShapeManager.Instance.GetDesign().globalUID, "started", 1);
+			Assert.True(game.RunUntil(() => game.Store.FindUser("demo").Challenges.ContainsKey(1)));
+			Do("key Escape", "key Escape");
+			Assert.True(game.RunUntil(() => game.Store.Designs.Any(d => d.OwnerId == 1 && d.Type == (int)EnuDesignType.Shaper)));
+			Do("click LogOut");
+			Assert.True(game.RunUntil(() => LoginRegistationManagerNew.Instance.loginStep1.activeInHierarchy));
+			Assert.True(game.LogIn("demo", "demo123"));
+			Do("click challengesThumbnail", "wait 1", "click challengeGrid#1/continueButton");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.dataShapes.Count == 1), game.Show());
+		}
+
 		[Theory]
 		[InlineData(3, true)]
 		[InlineData(24 * 3600, false)]
@@ -116,7 +136,7 @@ namespace Game.Tests
 			using Game game = LoggedIn(store => store.Designs.Add(House()));
 			FillEntry(game);
 			Assert.Contains("popup Popups/PopupInfo: \"PopupTitleDesignSubmit\"", game.Show());
-			AppServer.Submission entry = Assert.Single(game.Store.Submissions);
+			AppServer.Submission entry = Assert.Single(game.Store.Submissions, s => s.CompetitionId == 1);
 			Assert.Equal(("house-1", "It has a slide", "11-14"), (entry.DesignId, entry.Description, entry.AgeGroup));
 			Do("click PopupInfo/buttonCenter", "key Escape", "key Escape", "click competitionThumbnail", "wait 1");
 			Assert.Contains("currentUserSubmission/labelDescription: \"It has a slide\"", game.Show());
@@ -133,7 +153,7 @@ namespace Game.Tests
 			using Game game = LoggedIn(store => { AppServer.Design d = House(); d.Title = title; store.Designs.Add(d); });
 			FillEntry(game, description, agree, age, email);
 			Assert.Contains("\"" + message + "\"", game.Show());
-			Assert.Empty(game.Store.Submissions);
+			Assert.DoesNotContain(game.Store.Submissions, s => s.CompetitionId == 1);
 		}
 
 		[Fact]
@@ -144,37 +164,46 @@ namespace Game.Tests
 			FillEntry(game);
 			Assert.Contains("popup Popups/PopupYesNo: \"Previous Submission\"", game.Show());
 			Do("click PopupYesNo/buttonLeft");
-			Assert.True(game.RunUntil(() => game.Store.Submissions.Single().DesignId == "house-1"));
+			Assert.True(game.RunUntil(() => game.Store.Submissions.Single(s => s.CompetitionId == 1).DesignId == "house-1"));
 		}
 
 		[Theory]
-		[InlineData("zone_currentEntriesButton", "Dome")]
-		[InlineData("zone_hallOfFameButton", "Castle")]
-		public void TheZoneListsCurrentEntriesAndTheHallOfFame(string button, string shown)
+		[InlineData("zone_currentEntriesButton", "\"Dome\" \"0\" \"0\" \"0\"", "descriptionPanel_descriptionLabel: \"A round house\"")]
+		[InlineData("zone_hallOfFameButton", "\"Rocket\" \"1\" \"12\" \"1\"", "hallOfFameResultLabel: \"Awarded [fada9e]Winner[-] in the 'Space race' competition\"")] // the seed's ended competition
+		public void TheZoneListsCurrentEntriesAndTheHallOfFame(string button, string shown, string entry)
 		{
 			using Game game = LoggedIn(store =>
 			{
 				store.Designs.Add(House(3, "Dome"));
-				store.Designs.Add(House(3, "Castle"));
-				store.Submissions.Add(new AppServer.Submission { Id = 7, CompetitionId = 1, UserId = 3, DesignId = "dome-3" });
-				store.Submissions.Add(new AppServer.Submission { Id = 8, CompetitionId = 0, UserId = 3, DesignId = "castle-3", Status = "winner" });
+				store.Submissions.Add(new AppServer.Submission { Id = 7, CompetitionId = 1, UserId = 3, DesignId = "dome-3", Description = "A round house" });
 			});
 			Do("click competitionThumbnail", "wait 1", "click " + button, "wait 2");
 			string list = game.Show().Split('\n').Single(l => l.StartsWith("list ReferenceManagerStart/homePageCamera"));
-			Assert.Equal("list ReferenceManagerStart/homePageCamera/galleryRoot/gridPanel/wrapContent: #1 \"by maker\" \"" + shown + "\" \"0\" \"0\" \"0\"", list.TrimEnd());
+			Assert.Equal("list ReferenceManagerStart/homePageCamera/galleryRoot/gridPanel/wrapContent: #1 \"by maker\" " + shown, list.TrimEnd());
+			Assert.True(File.Exists(MakerAssets.PATH_UI_TEXTURES + "competitions\\competition_1.jpg")); // the zone's banner, cached
+			Do("click wrapContent#1");
+			Assert.True(game.RunUntil(() => game.Show().Contains(entry)), game.Show());
 		}
 
 		[Fact]
 		public void ATokenNotificationIsShownAndItsTokensGiven()
 		{
-			using Game game = LoggedIn(store => store.Notifications.Add(new AppServer.Notification { Id = 50, UserId = 1, Type = "tokens", Text = "Tokens for you", Message = "A gift", Tokens = 5 }));
+			using Game game = new Game();
+			// Added as the server's back office adds it, with the tokens it gives.
+			using (HttpClient http = new HttpClient())
+				Assert.True(http.PostAsync(game.Server.BaseUrl + "gateway.php", new FormUrlEncodedContent(new Dictionary<string, string>
+				{
+					["method"] = "AddNotificationForUser", ["user_id"] = "1", ["type_of"] = "tokens", ["text"] = "Tokens for you", ["message"] = "A gift", ["tokens"] = "5"
+				})).Result.IsSuccessStatusCode);
+			game.Launch();
+			Assert.True(game.LogIn("demo", "demo123"));
 			BannerShown(game);
 			Assert.Contains("inAppNotificationLabel: \"Tokens for you\"", game.Show());
 			Do("click inAppNotificationObject", "wait 1");
 			Assert.Contains("tokenPanelHeaderLabel: \"A gift\"", game.Show());
 			Assert.Equal("25", UserSettings.Instance.buttonProfileTokensLabel.text);
 			Assert.Equal(25, game.Store.FindUser("demo").Tokens);
-			AppServer.Notification n = game.Store.Notifications.Single(x => x.Id == 50);
+			AppServer.Notification n = game.Store.Notifications.Single(x => x.UserId == 1);
 			Assert.True(n.Shown && n.Closed);
 		}
 
