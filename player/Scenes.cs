@@ -92,6 +92,7 @@ namespace Player
 			foreach (string f in new[] { "sendSTLPrefab", "sendSTLGearsPrefab", "reportDesignPrefab", "proxyDetailsPopupPrefab", "popupSchoolDetailsPrefab", "popupFeedbackPrefab" })
 				Set(pm, f, Popup(Prefab(PopupName(f), typeof(UIPanel), typeof(TextInputPopup))));
 			pm.popupEditMeshInfoPrefab.GetComponent<SimplePopup>().buttonCenter.gameObject.SetActive(false); // save and cancel only
+			pm.replaceSubmissionPopupPrefab.GetComponent<SimplePopup>().buttonCenter.gameObject.SetActive(false); // replace or keep: a yes/no popup
 			pm.moduleSelectionPrefab = Prefab("Popups/ModuleSelection"); // its popup sits on a child
 			GameObject modules = Child<UniflowGallery>(Popup(Child<SimplePopup>(pm.moduleSelectionPrefab, "ModuleSelection").gameObject), "uniflowGallery").gameObject; // the modules' thumbnails
 			// A click on a module's thumbnail starts a new design in it; each has an export add-on badge, hidden once the module's export is unlocked.
@@ -196,6 +197,7 @@ namespace Player
 			foreach (Component c in new Component[] { us.questionInput, us.questionErrorObject.transform, Child<UIButton>(us.questionPanelPopup, "askButton") })
 				c.transform.SetParent(us.questionPanelPopup.transform, false);
 			EventDelegate.Add(us.questionPanelPopup.transform.Find("askButton").GetComponent<UIButton>().onClick, us.OnAskButtonPressed);
+			Button(Child<UIButton>(us.questionSettings, "closeButton").gameObject, () => { us.OnHideQuestionClicked(); us.buttonQuestion.ChangeSelection(false); }); // the page's close button lets go of its button
 			us.questionErrorTweenScale = us.questionErrorObject.AddComponent<TweenScale>();
 			Hide(us.questionSettings, us.questionErrorObject);
 			us.buttonProfilePointsSliderTop.foregroundWidget = Child<UISprite>(us.buttonProfilePointsSliderTop.gameObject, "foreground");
@@ -265,10 +267,15 @@ namespace Player
 			rs.trucksColorPicker.materialTabMiddle = new Material(Shader.Find("Standard"));
 			foreach ((UIButtonSelectable b, MaterialColorPicker p) in new[] { (rs.wheelsColorButton, rs.wheelsColorPicker), (rs.trucksColorButton, rs.trucksColorPicker) })
 			{
+				b.selectableButtonRoot = null; // on its own: a click selects or lets go of it
 				EventManager show = b.gameObject.AddComponent<EventManager>(); // shows the picker while selected
 				show.clicktype = EventManager.enuClickType.EnableOrDisableObject;
 				show.objectToUse = p.gameObject;
 			}
+			MinMaxPanel minMax = Child<MinMaxPanel>(rs.gameObject, "minMaxPanel"); // minimises or restores the picked panel (its icon turns)
+			minMax.panelButtonsEditor = new[] { rs.wheelsColorButton, rs.trucksColorButton };
+			minMax.currentPanelInEditor = rs.wheelsColorButton;
+			minMax.iconTransform = Child<Transform>(minMax.gameObject, "icon");
 			int[][] faces = { new[] { 0, 1, 3, 2 }, new[] { 4, 6, 7, 5 }, new[] { 0, 4, 5, 1 }, new[] { 2, 3, 7, 6 }, new[] { 0, 2, 6, 4 }, new[] { 1, 5, 7, 3 } };
 			DataModelMesh deck = new DataModelMesh { uniqueID = "dec0000a-0000-4000-8000-000000000001", meshName = "Rectangle", ownerID = -1, isPublic = true, unlocked = true,
 				meshType = DataModel.MeshType.PolyClosed, isBaseDataLoaded = true, uv = new Vector2[8], attachmentPoints = new Vector3[0], attachmentRotations = new Vector3[0],
@@ -441,6 +448,10 @@ namespace Player
 				b.name = name;
 				b.AddComponent<EventManager>().clicktype = EventManager.enuClickType.SwitchToEditor;
 			}
+			// The editor's offer of another user's design (shown when it is opened): the curator's words and the button that accepts them.
+			dm.buyDesignLabel.transform.SetParent(dm.buyDesignControls.transform, false);
+			Button(Child<UIButton>(dm.buyDesignControls, "buyDesignButton").gameObject, dm.PurchaseActiveDesign);
+			dm.buyDesignControls.SetActive(false);
 			s.Drop<ShapeEditor>("meshCreator"); // the first scene's
 			// The blocker's tools: one group of buttons on its panel (picking one lets go of the others); "add" is picked at first.
 			Transform tools = Child<Transform>(dm.UIPanelVoxel, "blockerTools").transform;
@@ -674,7 +685,7 @@ namespace Player
 			s.Drop<ShapeManager>(typeof(ShapeManager).GetFields().Where(f => f.Name.StartsWith("_") && f.FieldType == typeof(GameObject)).Select(f => f.Name).ToArray()); // made at run time
 			s.Get<ReferenceManagerEditor>().baseObject.AddComponent<MeshRenderer>();
 			EventDelegate.Add(UserSettings.Instance.qualityPopupList.onChange, s.Get<PerfManager>().QualityManuallyChanged); // the settings' quality list
-			s.Drop<ShapeManager>("wheelsColorPicker", "trucksColorPicker"); // the deck variant's (the first scene's, set on Awake)
+			s.Drop<ShapeManager>("wheelsColorPicker", "trucksColorPicker", "wheelsColorButton", "trucksColorButton"); // the deck variant's (the first scene's, set on Awake)
 			sm.layersGrid.AddComponent<UIGrid>(); // the layer list; the deck variant's button per shape shows the shape's thumbnail
 			sm.layersButton2 = Prefab("Prefabs/LayerButton", typeof(LayerButton));
 			sm.layersButton2.GetComponent<LayerButton>().layerThumbnailShapes = new[] { Child<MeshRenderer>(sm.layersButton2, "thumbnail").gameObject };

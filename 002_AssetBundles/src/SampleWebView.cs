@@ -53,10 +53,14 @@ public class SampleWebView : MonoBehaviour
         {
             UserSettings.Instance.HideWebLoadingIndicator();
             // This is a substring test on the loaded URL, so any loaded page whose URL contains
-            // this path and token query (on whichever app server is in use) counts as an approved sign-in.
+            // one of these paths and token queries (on whichever app server is in use) counts as an approved sign-in.
             if (msg.Contains("/soauth.php?oauth_token="))
             {
                 LoginRegistationManagerNew.Instance.SchoologyTokenApproved();
+            }
+            else if (msg.Contains("/oauth/google?uid_ref="))
+            {
+                LoginRegistationManagerNew.Instance.GoogleTokenApproved();
             }
 
         },

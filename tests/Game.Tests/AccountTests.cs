@@ -152,15 +152,17 @@ namespace Game.Tests
 			Assert.False(SocialManager.Instance.m_bCanExportBlocker);
 		}
 
-		[Fact]
-		public void TheLearningPlatformSignInApprovesInTheWebViewAndMakesAnAccount()
+		[Theory]
+		[InlineData("schoologyButton", "schoology-")]
+		[InlineData("googleButton", "google-")]
+		public void TheLearningPlatformOrGoogleSignInApprovesInTheWebViewAndMakesAnAccount(string button, string account)
 		{
 			using var game = new Game();
 			game.Launch();
-			game.Click("schoologyButton");
+			game.Click(button);
 			Assert.True(game.RunUntil(() => Login.loginStep1_5.activeInHierarchy));
 			Assert.True(game.Store.Grants.Single().Approved);
-			Assert.StartsWith("schoology-", Login.inputUsernameStep1_5.value);
+			Assert.StartsWith(account, Login.inputUsernameStep1_5.value);
 			game.Type("inputUsernameStep1_5", "learner");
 			Assert.True(InEditor(game));
 			User learner = game.Store.FindUser("learner");

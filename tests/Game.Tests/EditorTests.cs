@@ -40,7 +40,7 @@ namespace Game.Tests
 		}
 
 		/// <summary>A shared design of a cube on the server (not on this device), its card opened from the gallery of all designs.</summary>
-		static Game AtCard(string id, string owner, bool customisable = true)
+		static Game AtCard(string id, string owner, bool customisable = true, int cost = 0)
 		{
 			Game game = new Game();
 			DataModelShape cube = new DataModelShape();
@@ -50,7 +50,7 @@ namespace Game.Tests
 				colorOutline = new DataModel.SerializableColor(40, 40, 40, 255), colorGradient = new DataModel.SerializableColor(0, 0, 0, 255) } };
 			game.Store.Designs.Add(new AppServer.Design
 			{
-				Id = id, OwnerId = game.Store.FindUser(owner).Id, Title = "Tower", Type = (int)EnuDesignType.Shaper, IsShared = true, IsCustomisable = customisable,
+				Id = id, OwnerId = game.Store.FindUser(owner).Id, Title = "Tower", Type = (int)EnuDesignType.Shaper, IsShared = true, IsCustomisable = customisable, Cost = cost,
 				Data = Convert.ToBase64String(DesignInfo.ShapesToByteArray(new List<DataModelShape> { cube }))
 			});
 			game.Launch();
@@ -115,6 +115,23 @@ namespace Game.Tests
 			Assert.Equal((game.Store.FindUser("demo").Id, "tower-2"), (saved.OwnerId, saved.ParentId));
 			Assert.Equal(new List<string> { Cube, Cube }, Meshes(saved.Data));
 			Assert.Single(Meshes(game.Store.FindDesign("tower-2").Data));
+		}
+
+		// Job 26: the curator's offer on a customised design is taken: its stored price is spent, the unchanged copy is saved as yours and its shapes move.
+		[Fact]
+		public void TakingTheOfferOnACustomisedDesignSpendsItsPriceAndSavesYourCopy()
+		{
+			using Game game = AtCard("tower-2", "maker", cost: 5);
+			game.Click("SwitchToEditor", "Button (Customise)");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.shapes.Count == 1), game.Show());
+			string copy = ShapeManager.Instance.GetDesign().globalUID;
+			game.Click("buyDesignButton");
+			Assert.True(game.RunUntil(() => game.Store.FindDesign(copy) != null));
+			AppServer.Design saved = game.Store.FindDesign(copy);
+			Assert.Equal((game.Store.FindUser("demo").Id, "tower-2", 15), (saved.OwnerId, saved.ParentId, game.Store.FindUser("demo").Tokens));
+			Vector3 before = ShapeManager.Instance.shapes[0].transform.position;
+			Player.Commands.Run("drag shape#1 100 0", TextWriter.Null);
+			Assert.NotEqual(before, ShapeManager.Instance.shapes[0].transform.position);
 		}
 
 		// Job 26: a design its author didn't make customisable is not opened; the card says so.

@@ -412,5 +412,15 @@ namespace Game.Tests
 			Do("click completeDeck");
 			Assert.Equal(new object[] { "standard", "standard" }, new[] { BuyOptions.Instance.currentTrucks["name"], BuyOptions.Instance.currentWheels["name"] });
 		}
+
+		[Fact]
+		public void TheDeckWheelsColourButtonShowsAndHidesItsPicker()
+		{
+			using Game game = DeckOrder();
+			Do("click \"BuyOptions/Button (Close)\"", "click wheelsColorButton");
+			Assert.True(ShapeManager.Instance.wheelsColorPicker.gameObject.activeSelf);
+			Do("click wheelsColorButton");
+			Assert.False(ShapeManager.Instance.wheelsColorPicker.gameObject.activeSelf);
+		}
 	}
 }

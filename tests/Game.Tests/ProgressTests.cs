@@ -97,9 +97,10 @@ namespace Game.Tests
 		}
 
 		/// <summary>Opens the demo's design card, presses "win" and fills the entry page.</summary>
-		static void FillEntry(Game game, string description = "It has a slide", bool agree = true, string age = "11-14", string email = null)
+		static void FillEntry(Game game, string description = "It has a slide", bool agree = true, string age = "11-14", string email = null, bool replace = false)
 		{
 			Do("click \"User Settings/buttonMyDesigns\"", "frames 5", "click wrapContent#1", "frames 5", "click winButton");
+			if (replace) Do("click ReplaceSubmissionPopup/buttonLeft"); // the entry it replaces is known: asked before the entry page
 			Assert.True(game.RunUntil(() => Competition.Instance.entryPanel.activeInHierarchy));
 			if (description != null) Do("type entry_designDescriptionInput " + description);
 			else Competition.Instance.entry_designDescriptionInput.value = "";
@@ -145,6 +146,20 @@ namespace Game.Tests
 			Assert.Contains("popup Popups/PopupYesNo: \"Previous Submission\"", game.Show());
 			Do("click PopupYesNo/buttonLeft");
 			Assert.True(game.RunUntil(() => game.Store.Submissions.Single().DesignId == "house-1"));
+		}
+
+		[Fact]
+		public void TheEntryIsReplacedByAnotherDesignOnceConfirmed()
+		{
+			using Game game = LoggedIn(store =>
+			{
+				store.Designs.Add(House());
+				store.Designs.Add(House(1, "Castle"));
+				store.Submissions.Add(new AppServer.Submission { Id = 7, CompetitionId = 1, UserId = 1, DesignId = "castle-1", Description = "A castle" });
+			});
+			FillEntry(game, replace: true);
+			Assert.Contains("popup Popups/PopupInfo: \"PopupTitleDesignSubmit\"", game.Show());
+			Assert.Equal(("house-1", "It has a slide"), (game.Store.Submissions.Single().DesignId, game.Store.Submissions.Single().Description));
 		}
 
 		[Theory]
@@ -246,6 +261,15 @@ namespace Game.Tests
 			AppServer.Message sent = Assert.Single(game.Store.Outbox);
 			Assert.Equal(("question", "How do I make a round shape?"), (sent.Kind, sent.Text));
 			Assert.False(UserSettings.Instance.questionPanelPopup.activeSelf);
+		}
+
+		[Fact]
+		public void ASecondQuestionIsAskedOnceThePageIsClosed()
+		{
+			using Game game = LoggedIn();
+			Do("click \"User Settings/buttonQuestion\"", "type questionInput How do I make a round shape?", "click askButton", "click questionSettings/closeButton",
+				"click \"User Settings/buttonQuestion\"", "type questionInput How do I make a square one?", "click askButton", "wait 1");
+			Assert.Equal(new[] { "How do I make a round shape?", "How do I make a square one?" }, game.Store.Outbox.Where(m => m.Kind == "question").Select(m => m.Text));
 		}
 
 		[Theory]
