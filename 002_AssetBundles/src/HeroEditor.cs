@@ -500,7 +500,7 @@ public class HeroEditor : MonoBehaviour
         {
 			DesignInfo designInfo = DesignManager.Instance.GetUserHero();
 
-	        DataModelHero heroData = designInfo.heroData;
+	        DataModelHero heroData = designInfo.heroData ?? (designInfo.heroData = new DataModelHero());
 
             heroData.animationFrame = dataModelHero.animationFrame;
             heroData.animationName = dataModelHero.animationName;

@@ -340,7 +340,7 @@ public class PopulateAssets : MonoBehaviour
 	GameObject AddShapeItem(GameObject grid, DataModelMesh mesh, bool inShapeExplorer)
 	{
 		GameObject item = NGUITools.AddChild(grid, shapeItemPrefab);
-		OnDragShape dragShape = item.GetComponentInChildren<OnDragShape>();
+		OnDragShape dragShape = item.GetComponentInChildren<OnDragShape>(true);
 		if (dragShape == null)
 		{
 			dragShape = item.AddComponent<OnDragShape>();

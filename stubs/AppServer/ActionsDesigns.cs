@@ -22,7 +22,7 @@ namespace AppServer
 					return Fail("This design belongs to another user");
 				if (d == null)
 				{
-					d = new Design { Id = id, OwnerId = u.Id };
+					d = new Design { Id = id, OwnerId = u.Id, ChallengeId = u.Challenges.FirstOrDefault(c => c.Value.DesignId == id).Key };
 					S.Designs.Add(d);
 				}
 				d.Deleted = false;

@@ -28,8 +28,9 @@ namespace AppServer
 			{
 				User u = r.User;
 				DateTime since = DateTime.TryParse(r["sinceDate"], out DateTime d) ? d.ToUniversalTime() : DateTime.MinValue;
-				// The hero editor's parts (every public one; the priced ones show locked) come with the user's own meshes.
-				IEnumerable<Mesh> mine = S.Meshes.Where(m => (m.OwnerId == u.Id || u.Drawer.Any(e => e.MeshId == m.Id) || u.UnlockedMeshes.Contains(m.Id) || (Kind(m.Type) == 2 && m.IsPublic)) && m.Modified >= since);
+				// The hero editor's parts (every public one; the priced ones show locked) and the shapes of the user's current drawers come with the user's own meshes.
+				IEnumerable<Mesh> mine = S.Meshes.Where(m => (m.OwnerId == u.Id || u.Drawer.Any(e => e.MeshId == m.Id) || u.UnlockedMeshes.Contains(m.Id) || (Kind(m.Type) == 2 && m.IsPublic)
+					|| (Visible(m, u) && m.Category == (Kind(m.Type) == 1 ? u.CurrentDrawerVoxel : u.CurrentDrawer))) && m.Modified >= since);
 				List<string> owned = S.Meshes.Where(m => m.OwnerId == u.Id).Select(m => m.Id).ToList();
 				owned.Sort();
 				return With(Meshes(mine, u), "OwnedMeshesHash", Store.Md5(string.Join(",", owned)));

@@ -59,11 +59,13 @@ namespace AppServer
 					return Fail("The challenge cannot be found");
 				if (!u.Challenges.TryGetValue(c.Id, out UserChallenge uc))
 					u.Challenges[c.Id] = uc = new UserChallenge();
+				// The game sends this beside the design's first save, which may arrive after it: SaveDesign then marks the design.
 				Design d = S.FindDesign(r["designId"]);
-				if (d != null && d.OwnerId == u.Id)
+				if (r["designId"] != "" && (d == null || d.OwnerId == u.Id))
 				{
-					d.ChallengeId = c.Id;
-					uc.DesignId = d.Id;
+					uc.DesignId = r["designId"];
+					if (d != null)
+						d.ChallengeId = c.Id;
 				}
 				if (uc.Status != "complete")
 					uc.Status = r["status"] == "" ? "started" : r["status"];

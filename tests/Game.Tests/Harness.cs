@@ -15,11 +15,13 @@ namespace Game.Tests
 	/// </summary>
 	public sealed class Game : IDisposable
 	{
-		public readonly AppServer.Server Server = new AppServer.Server();
+		public readonly AppServer.Server Server;
 		public readonly string DataPath = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
 
-		public Game()
+		/// <summary>A new device: its own data folder, on the seeded server or one over the given store (a returning user's).</summary>
+		public Game(AppServer.Store store = null)
 		{
+			Server = new AppServer.Server(store ?? AppServer.Server.LoadSeed());
 			EngineHost.Reset();
 			EngineHost.PersistentDataPath = DataPath;
 			Server.Start();
