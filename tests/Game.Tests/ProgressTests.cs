@@ -179,7 +179,8 @@ namespace Game.Tests
 			});
 			FillEntry(game, replace: true);
 			Assert.Contains("popup Popups/PopupInfo: \"PopupTitleDesignSubmit\"", game.Show());
-			Assert.Equal(("house-1", "It has a slide"), (game.Store.Submissions.Single().DesignId, game.Store.Submissions.Single().Description));
+			AppServer.Submission entry = Assert.Single(game.Store.Submissions, s => s.CompetitionId == 1);
+			Assert.Equal(("house-1", "It has a slide"), (entry.DesignId, entry.Description));
 		}
 
 		[Theory]
