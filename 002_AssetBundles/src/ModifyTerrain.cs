@@ -1290,13 +1290,13 @@ public class ModifyTerrain : MonoBehaviour
 
 				_changedVoxelExtents = VoxelPersistance.BrushSourceBounds;
 
-				if (ShapeManager.Instance.currentShapeAction == ShapeManager.ShapeActionType.Rotate)
+				if (ShapeManager.Instance.currentShapeAction == ShapeManager.ShapeActionType.Rotate || ShapeManager.Instance.currentShapeAction == ShapeManager.ShapeActionType.Rotate3D)
 				{
-					// A rotated box can grow up to its diagonal in x and y, so the changed extents
-					// are widened by the difference. Example: for a 3x4 brush, r is 5 and the box
-					// grows by (2, 1, 0) on each side.
-					float r = (int)Mathf.Sqrt(VoxelPersistance.BrushSize.X * VoxelPersistance.BrushSize.X + VoxelPersistance.BrushSize.Y * VoxelPersistance.BrushSize.Y);
-					PicaVoxelPoint diff = new PicaVoxelPoint((int)(r), (int)(r), VoxelPersistance.BrushSize.Z) - VoxelPersistance.BrushSize;
+					// A rotated box can grow up to its diagonal (in x and y, or, turned in 3D, in z
+					// too), so the changed extents are widened by the difference. Example: for a
+					// 3x4x1 brush, r is 5 and the box grows by (2, 1, 4) on each side.
+					float r = (int)Mathf.Sqrt(VoxelPersistance.BrushSize.X * VoxelPersistance.BrushSize.X + VoxelPersistance.BrushSize.Y * VoxelPersistance.BrushSize.Y + VoxelPersistance.BrushSize.Z * VoxelPersistance.BrushSize.Z);
+					PicaVoxelPoint diff = new PicaVoxelPoint((int)(r), (int)(r), (int)(r)) - VoxelPersistance.BrushSize;
 
 					_changedVoxelExtents.BottomLeftFront -= diff;
 					_changedVoxelExtents.TopRightBack += diff;
@@ -1387,7 +1387,7 @@ public class ModifyTerrain : MonoBehaviour
 			// Position brush and reset
 			if (VoxelPersistance.Brush != null)
 			{
-				if (ShapeManager.Instance.currentShapeAction == ShapeManager.ShapeActionType.Rotate || ShapeManager.Instance.currentShapeAction == ShapeManager.ShapeActionType.Flip ||
+				if (ShapeManager.Instance.currentShapeAction == ShapeManager.ShapeActionType.Rotate || ShapeManager.Instance.currentShapeAction == ShapeManager.ShapeActionType.Rotate3D || ShapeManager.Instance.currentShapeAction == ShapeManager.ShapeActionType.Flip ||
 					ShapeManager.Instance.currentShapeAction == ShapeManager.ShapeActionType.Scale || ShapeManager.Instance.currentShapeAction == ShapeManager.ShapeActionType.Extrude)
 				{
 					// After a transform, the points written by that transform become the new
@@ -1694,10 +1694,14 @@ public class ModifyTerrain : MonoBehaviour
 
 		// Half-extent of the sampling box in whole cells, covering the rotated corners. Ceil minus
 		// 0.5 keeps samples on cell centres. Example: a rotated corner reach of 2.3 gives a range
-		// of −2.5..2.5, which is 6 samples.
+		// of −2.5..2.5, which is 6 samples. That holds where the centre is on a cell corner; along
+		// a side an odd number of cells long it is on a cell centre, and the samples move half a
+		// cell.
 		float aox = Mathf.Ceil(Mathf.Max(0.5f * VoxelPersistance.BrushSize.X, Mathf.Max(Mathf.Abs(rotBottomLeftFront.x), Mathf.Abs(rotTopRightBack.x)))) - 0.5f;
 		float aoy = Mathf.Ceil(Mathf.Max(0.5f * VoxelPersistance.BrushSize.Y, Mathf.Max(Mathf.Abs(rotBottomLeftFront.y), Mathf.Abs(rotTopRightBack.y)))) - 0.5f;
 		float aoz = Mathf.Ceil(Mathf.Max(0.5f * VoxelPersistance.BrushSize.Z, Mathf.Max(Mathf.Abs(rotBottomLeftFront.z), Mathf.Abs(rotTopRightBack.z)))) - 0.5f;
+
+		Vector3 half = 0.5f * new Vector3(VoxelPersistance.BrushSize.X % 2, VoxelPersistance.BrushSize.Y % 2, VoxelPersistance.BrushSize.Z % 2);
 
 		_selectedPointsEditing.Clear();
 		// Inverse mapping: every target cell looks up its rotated source cell. This leaves no
@@ -1708,8 +1712,8 @@ public class ModifyTerrain : MonoBehaviour
 			{
 				for (float iii = -aoz; iii <= aoz; iii++)
 				{
-					Vector3 targetPoint = new Vector3(VoxelPersistance.BrushRotationCentre.x + i, VoxelPersistance.BrushRotationCentre.y + ii, VoxelPersistance.BrushRotationCentre.z + iii);
-					Vector3 sourcePoint = new Vector3(i, ii, iii);
+					Vector3 targetPoint = new Vector3(VoxelPersistance.BrushRotationCentre.x + i, VoxelPersistance.BrushRotationCentre.y + ii, VoxelPersistance.BrushRotationCentre.z + iii) + half;
+					Vector3 sourcePoint = new Vector3(i, ii, iii) + half;
 					Vector3 sourcePointRotated = VoxelPersistance.BrushRotationCentre + aboutAxis * sourcePoint;
 					PicaVoxelPoint targetVoxel = voxelObject.GetVoxelArrayPosition(targetPoint);
 					PicaVoxelPoint sourcePointRotatedVoxel = voxelObject.GetVoxelArrayPosition(sourcePointRotated);

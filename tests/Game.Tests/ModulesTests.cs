@@ -117,6 +117,20 @@ namespace Game.Tests
 			Assert.True(BlockCount > 125);
 		}
 
+		[Fact]
+		public void ASelectionTurnedSideOnKeepsItsBlocks()
+		{
+			using Game game = Editor("Blocker", EnuDesignType.Voxel);
+			Do("slide ReferenceManagerStart/blockSizeSlider 1", "click selectableAdd", "tap " + Floor, "tap " + Floor, "click selectableCamera", "tap " + Floor,
+				"drag 100 300 0 150");                                      // side-on: the 3D handle turns it about the upright axis
+			PicaVoxelPoint[] before = Terrain._selectedPoints.ToArray();
+			Do("drag Rotate3DIcon -45 50");                             // a quarter turn: its 5 by 5 side turns onto itself
+			Assert.True(Terrain._selectedPoints.SetEquals(before));
+			Assert.Equal(250, BlockCount);
+			Do("drag Rotate3DIcon 30 0", "drag Rotate3DIcon 30 0");    // a few degrees, twice
+			Assert.Equal((250, 250), (BlockCount, Terrain._selectedPoints.Count));
+		}
+
 		[Theory]
 		[InlineData(0f, 1)]      // the slider's first step: blocks of 1
 		[InlineData(0.5f, 27)]   // the middle: 3 a side
