@@ -201,6 +201,18 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void AWhitePictureGivesTheTallestRelief()
+		{
+			using Game game = Editor("Blocker", EnuDesignType.Voxel);
+			Texture2D picture = new Texture2D(2, 2);
+			picture.SetPixels(Enumerable.Repeat(Color.white, 4).ToArray());
+			string file = Path.Combine(game.DataPath, "white.png");
+			File.WriteAllBytes(file, picture.EncodeToPNG());
+			Do("click ShowImageFileBrowser", "image " + file, "wait 1");
+			Assert.Equal(40 * 40 * 11, BlockCount);                     // every column 10 + 1 high
+		}
+
+		[Fact]
 		public void CapturedBlocksGoIntoTheDrawerAndAreInsertedFromIt()
 		{
 			using Game game = Editor("Blocker", EnuDesignType.Voxel);

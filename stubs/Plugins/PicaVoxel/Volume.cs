@@ -29,7 +29,8 @@ namespace PicaVoxel
 		private static Color32[] NewPalette()
 		{
 			Color32[] colors = new Color32[256];
-			for (int i = 0; i < colors.Length; i++)
+			// Slot 0 is the empty voxel's: it has no colour, so no colour is found there.
+			for (int i = 1; i < colors.Length; i++)
 			{
 				colors[i] = new Color32(255, 255, 255, 255);
 			}
