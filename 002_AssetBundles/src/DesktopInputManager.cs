@@ -237,12 +237,13 @@ public class DesktopInputManager : MonoBehaviour
                         if (UIInput.selection == null && !TextPanelState.Instance.inputField.isFocused && Input.GetKeyDown(KeyCode.Escape))
                         {
                             // Escape first clears the selection; only with nothing selected does
-                            // it leave the editor, and not while the capture panel is open.
+                            // it leave the editor, and not while the capture panel is open or a
+                            // save-on-leave is already running (as for Backspace below).
                             if (ShapeManager.Instance.selectedShapes.Count > 0)
                                 ShapeManager.Instance.DeselectAllShapes();
 
                             // also escape editor
-                            else if (!ShapeCapture.Instance.rootPanel.activeInHierarchy)
+                            else if (!ShapeCapture.Instance.rootPanel.activeInHierarchy && !DesignManager.Instance.savingDesignInLeaveEditor)
                                 DesignManager.Instance.LeaveEditor(false, false);
                         }
 

@@ -226,6 +226,12 @@ namespace Game.Tests
 			Assert.True(game.RunUntil(() => game.Store.FindMesh(mesh) != null));   // sent with AddMesh
 
 			Assert.Equal(mesh, LeaveAndSave(game, id).MeshesUsed);
+
+			// A second design: no first-design popup this time, so both Escapes reach the editor while it saves.
+			Do("click PopupInfo/buttonCenter", "key Escape", "wait 1", "click backButton", "wait 1", "click Blocker");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign()?.globalUID != id), game.Show());
+			Do("frames 10", "click shape3DInVoxelGrid#1", "wait 1");
+			Assert.Equal(mesh, LeaveAndSave(game, ShapeManager.Instance.GetDesign().globalUID).MeshesUsed);
 		}
 
 		static PaintCurveMeshComponent Painter => Singleton<DoodlerIO>.Instance.painter;
