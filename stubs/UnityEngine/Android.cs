@@ -1,16 +1,25 @@
-// Stand-in for the Unity engine: the Android Java bridge (there is no Android: calls do nothing and answer default values).
+// Stand-in for the Unity engine: the Android Java bridge. There is no Android: the device's public folders are folders under
+// the data folder, the activity takes what it is sent (the media scanner's broadcast), other calls do nothing and answer default values.
 using System;
+using System.IO;
 
 namespace UnityEngine
 {
 	public class AndroidJavaObject : IDisposable
 	{
-		public AndroidJavaObject(string className, params object[] args) { }
+		private readonly string _className;
+		private readonly object[] _args;
+
+		public AndroidJavaObject(string className, params object[] args) { _className = className; _args = args; }
 
 		public void Call(string methodName, params object[] args) { }
-		public T Call<T>(string methodName, params object[] args) => default(T);
-		public T CallStatic<T>(string methodName, params object[] args) => default(T);
-		public T GetStatic<T>(string fieldName) => default(T);
+		// A java.io.File answers getPath with the path it was made with.
+		public T Call<T>(string methodName, params object[] args) => _className == "java.io.File" && methodName == "getPath" ? (T)_args[0] : default(T);
+		// Environment.getExternalStoragePublicDirectory(type): the folder of that name under the data folder, there as on a device.
+		public T CallStatic<T>(string methodName, params object[] args) => _className == "android.os.Environment" && methodName == "getExternalStoragePublicDirectory"
+			? (T)(object)new AndroidJavaObject("java.io.File", Directory.CreateDirectory(Path.Combine(Application.persistentDataPath, (string)args[0])).FullName) : default(T);
+		// UnityPlayer.currentActivity: the running activity.
+		public T GetStatic<T>(string fieldName) => _className == "com.unity3d.player.UnityPlayer" && fieldName == "currentActivity" ? (T)(object)new AndroidJavaObject("android.app.Activity") : default(T);
 		public void Dispose() { }
 	}
 

@@ -257,7 +257,8 @@ namespace Game.Tests
 			string id = ShapeManager.Instance.GetDesign().globalUID;
 			game.Type("polaroidDescriptionInput", "A small robot");
 			game.Click("saveImageButton");
-			Assert.True(game.RunUntil(() => File.Exists(DataFile(game, "Textures", "Robot.png"))));
+			// The image goes to the device's pictures and the steps go on: after the post, the last step's button ends the screen.
+			Assert.True(game.RunUntil(() => File.Exists(Path.Combine(game.DataPath, "DCIM", "CyneRa", "Robot.png"))));
 			game.Click("broadcastButton");
 			game.Type("broadcastInput", "Look at my robot");
 			game.Click("broadcastTermsToggle");
@@ -265,7 +266,7 @@ namespace Game.Tests
 			Assert.True(game.RunUntil(() => game.Store.Outbox.Any(m => m.Kind == "activity_feed") && game.Store.FindUser("demo").Tokens == 18));
 			Assert.Equal(id + ": Look at my robot", game.Store.Outbox.Single(m => m.Kind == "activity_feed").Text);
 			game.Click("PopupInfo/buttonCenter");
-			game.Click("CompleteStepsHandler/skipButton");
+			game.Click("CompleteStepsHandler/finishButton");
 			Assert.True(game.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
 			AppServer.Design saved = game.Store.FindDesign(id);
 			Assert.Equal(("Robot", "A small robot", true), (saved.Title, saved.Description, saved.IsShared));
