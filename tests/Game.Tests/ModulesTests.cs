@@ -117,6 +117,20 @@ namespace Game.Tests
 			Assert.True(BlockCount > 125);
 		}
 
+		[Fact]
+		public void ASelectionTurnedSideOnKeepsItsBlocks()
+		{
+			using Game game = Editor("Blocker", EnuDesignType.Voxel);
+			Do("slide ReferenceManagerStart/blockSizeSlider 1", "click selectableAdd", "tap " + Floor, "tap " + Floor, "click selectableCamera", "tap " + Floor,
+				"drag 100 300 0 150");                                      // side-on: the 3D handle turns it about the upright axis
+			PicaVoxelPoint[] before = Terrain._selectedPoints.ToArray();
+			Do("drag Rotate3DIcon -45 50");                             // a quarter turn: its 5 by 5 side turns onto itself
+			Assert.True(Terrain._selectedPoints.SetEquals(before));
+			Assert.Equal(250, BlockCount);
+			Do("drag Rotate3DIcon 30 0", "drag Rotate3DIcon 30 0");    // a few degrees, twice
+			Assert.Equal((250, 250), (BlockCount, Terrain._selectedPoints.Count));
+		}
+
 		[Theory]
 		[InlineData(0f, 1)]      // the slider's first step: blocks of 1
 		[InlineData(0.5f, 27)]   // the middle: 3 a side
@@ -187,6 +201,18 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void AWhitePictureGivesTheTallestRelief()
+		{
+			using Game game = Editor("Blocker", EnuDesignType.Voxel);
+			Texture2D picture = new Texture2D(2, 2);
+			picture.SetPixels(Enumerable.Repeat(Color.white, 4).ToArray());
+			string file = Path.Combine(game.DataPath, "white.png");
+			File.WriteAllBytes(file, picture.EncodeToPNG());
+			Do("click ShowImageFileBrowser", "image " + file, "wait 1");
+			Assert.Equal(40 * 40 * 11, BlockCount);                     // every column 10 + 1 high
+		}
+
+		[Fact]
 		public void CapturedBlocksGoIntoTheDrawerAndAreInsertedFromIt()
 		{
 			using Game game = Editor("Blocker", EnuDesignType.Voxel);
@@ -200,6 +226,12 @@ namespace Game.Tests
 			Assert.True(game.RunUntil(() => game.Store.FindMesh(mesh) != null));   // sent with AddMesh
 
 			Assert.Equal(mesh, LeaveAndSave(game, id).MeshesUsed);
+
+			// A second design: no first-design popup this time, so both Escapes reach the editor while it saves.
+			Do("click PopupInfo/buttonCenter", "key Escape", "wait 1", "click backButton", "wait 1", "click Blocker");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign()?.globalUID != id), game.Show());
+			Do("frames 10", "click shape3DInVoxelGrid#1", "wait 1");
+			Assert.Equal(mesh, LeaveAndSave(game, ShapeManager.Instance.GetDesign().globalUID).MeshesUsed);
 		}
 
 		static PaintCurveMeshComponent Painter => Singleton<DoodlerIO>.Instance.painter;
