@@ -427,6 +427,7 @@ namespace Player
 			EventDelegate.Add(Child<UIButton>(sc.rootPanel, "captureButton").onClick, sc.Capture); // the capture step's buttons
 			EventDelegate.Add(Child<UIButton>(sc.rootPanel, "skipCaptureButton").onClick, () => sc.Cancel(true));
 			EventDelegate.Add(tp.fontPopupEx.onChange, tp.OnFontChange);
+			tp.fontPopupEx.items.Add("EditorScreen1"); // the default font (its name in the language once TextPanelState fills the list)
 			EventDelegate.Add(Child<UIButton>(dm.UIPanel3D, "textButton").onClick, tp.StartWritingNewText); // the shaper's "add text" button
 			rm.colorPicker.tag = "ColorPicker"; // the shaper's main picker (the eye dropper's); its material sliders:
 			EventDelegate.Add(rm.sliderMetallic.onChange, rm.colorPicker.OnMetallicChange);
@@ -653,11 +654,23 @@ namespace Player
 			foreach (FieldInfo f in typeof(ShapeManager).GetFields().Where(f => f.Name.EndsWith("Icon") && f.Name != "saveIcon" && f.FieldType == typeof(GameObject)))
 			{
 				GameObject icon = Prefab("Prefabs/" + f.Name, typeof(UIButtonSelectable), typeof(BoxCollider));
-				icon.GetComponent<BoxCollider>().size = new Vector3(45f, 45f, 1f);
+				icon.GetComponent<BoxCollider>().size = new Vector3(22.5f, 22.5f, 1f); // as drawn: ShapeManager makes it about 30 pixels, half its 45-unit step
 				Child<UISprite>(icon, "Background");
 				Child<UISprite>(icon, "Icon");
 				f.SetValue(sm, icon);
 			}
+			// The rotation handles (on a shape in rotate mode, or on the bone being posed): four knobs before it, facing the camera.
+			sm.rotationHandlePrefab = Prefab("Prefabs/RotationHandles");
+			foreach ((string name, Vector3 at) in new[] { ("rotate_x", Vector3.up), ("rotate_y", Vector3.right), ("rotate_z", Vector3.left), ("rotate_free", Vector3.down) })
+			{
+				BoxCollider handle = Child<BoxCollider>(sm.rotationHandlePrefab, name);
+				handle.gameObject.layer = LayerMask.NameToLayer("ManipulationControls");
+				handle.transform.localPosition = at * 8f + Vector3.back * 10f;
+				handle.size = Vector3.one * 4f;
+			}
+			// A Toy Designer shape's attachment point (made for each, on the shapes layer): a box to pick it, its pulsing visual.
+			sm.attachmentPointPrefab = Prefab("Prefabs/AttachmentPoint", typeof(BoxCollider));
+			Child<MeshRenderer>(sm.attachmentPointPrefab, "AttachmentVisual").gameObject.AddComponent<TweenColor>();
 			// The blocker's particle bursts (a removed block; a miss, with its ground shards) and the magnifier held under the pointer.
 			ModifyTerrain mt = s.Get<ModifyTerrain>();
 			mt.destroyParticlePrefab = Prefab("Prefabs/destroyParticle", typeof(ParticleSystem));
@@ -672,6 +685,7 @@ namespace Player
 			Child<UILabel>(Child<UIInput>(dims.prefab, "size").gameObject, "label");
 			s.Fill();
 			s.Drop<ShapeManager>(typeof(ShapeManager).GetFields().Where(f => f.Name.StartsWith("_") && f.FieldType == typeof(GameObject)).Select(f => f.Name).ToArray()); // made at run time
+			s.Drop<ShapeManager>("rotationHandles"); // made from their prefab where they are shown
 			s.Get<ReferenceManagerEditor>().baseObject.AddComponent<MeshRenderer>();
 			EventDelegate.Add(UserSettings.Instance.qualityPopupList.onChange, s.Get<PerfManager>().QualityManuallyChanged); // the settings' quality list
 			s.Drop<ShapeManager>("wheelsColorPicker", "trucksColorPicker"); // the deck variant's (the first scene's, set on Awake)
@@ -684,9 +698,10 @@ namespace Player
 			ground.gameObject.tag = "BackGround";
 			ground.center = new Vector3(0f, 0f, 0.5f);
 			ground.size = new Vector3(2000f, 2000f, 1f);
-			// The handles' panel: raycast by the editor on its layer; its scale makes a 45-unit icon 6.75 units on the canvas (ShapeManager sizes them so).
+			// The handles' panel: raycast by the editor on its layer; its scale makes a 45-unit step 6.75 units on the canvas (ShapeManager sizes handles by it).
 			sm.panelManipulationControl.layer = LayerMask.NameToLayer("ManipulationControls");
 			sm.panelManipulationControl.transform.localScale = Vector3.one * 0.15f;
+			(sm.zoomInStep, sm.zoomMin, sm.zoomMax) = (10f, 20f, 60f); // zoom: a ZoomIn click narrows the view 0.75 degrees, from the camera's 60 down to 20
 			s.Drop<GearsManager>("poweredGear", "pinStart", "pinEnd", "inProgressRod"); // set while the machine is built
 			// The doodler's painter (one, under the doodler's object) draws on its model; its panel's model buttons swap the model.
 			ReferenceManagerEditor re = s.Get<ReferenceManagerEditor>();
@@ -1035,6 +1050,7 @@ namespace Player
 			{
 				sp.borderTransform.gameObject.AddComponent<UISprite>();
 				sp.toggle.gameObject.SetActive(false); // shown when a popup asks for it
+				sp.linkLabel.gameObject.AddComponent<BoxCollider>(); // the incorrect-password popup's link, sized to its text
 			}
 			foreach (FieldInfo f in popup.GetType().GetFields().Where(f => f.FieldType == typeof(UIButtonSelectable) && f.Name.StartsWith("button")))
 			{

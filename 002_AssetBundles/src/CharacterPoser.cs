@@ -56,11 +56,30 @@ public class CharacterPoser
 	{
 		Transform bone = boneTarget.transform.parent;
 		CurrentBone = (bone != null) ? bone.gameObject : null;
+		ShowPoseHandles();
 	}
 
 	public void DeselectBones()
 	{
 		CurrentBone = null;
+		ShowPoseHandles();
+	}
+
+	/// <summary>
+	/// The editor's rotation handles (rotate_x, rotate_y, rotate_z, rotate_free) sit on the selected
+	/// bone and turn it; with no bone selected they are hidden.
+	/// </summary>
+	private void ShowPoseHandles()
+	{
+		ShapeManager shapeManager = ShapeManager.Instance;
+		if (shapeManager.rotationHandles == null)
+		{
+			shapeManager.rotationHandles = UnityEngine.Object.Instantiate(shapeManager.rotationHandlePrefab);
+		}
+		shapeManager.rotationHandles.transform.parent = (CurrentBone != null) ? CurrentBone.transform : null;
+		shapeManager.rotationHandles.transform.localPosition = Vector3.zero;
+		shapeManager.rotationHandles.transform.localRotation = Quaternion.identity;
+		shapeManager.rotationHandles.SetActive(CurrentBone != null);
 	}
 
 	/// <summary>

@@ -75,6 +75,7 @@ namespace Game.Tests
 			PlayerPrefs.SetString("PasswordHash", Store.Md5("old password"));
 			Application.LoadLevel(Player.Scenes.First);
 			Shows(game, "Password incorrect");
+			Assert.False(PlayerPrefs.HasKey("LastExceptionDate")); // opened with no exception (the game's crash reports count them)
 			game.Click("PopupIncorrectPassword/buttonCenter");
 			Assert.True(game.RunUntil(() => Login.loginStep1.activeInHierarchy));
 			Assert.False(SocialManager.IsLoggedIn);

@@ -117,6 +117,19 @@ namespace Game.Tests
 			Assert.True(BlockCount > 125);
 		}
 
+		[Fact]
+		public void ASmallSelectionMovesByADragOnItAndItsMenuIsTapped()
+		{
+			using Game game = Editor("Blocker", EnuDesignType.Voxel);
+			Do("slide ReferenceManagerStart/blockSizeSlider 0.5", "click selectableAdd", "tap " + Floor, "click selectableCamera", "tap " + Floor);
+			PicaVoxelPoint[] before = Terrain._selectedPoints.ToArray();
+			Do("drag 594 210 30 0");                                    // on its blocks, off the handles drawn at its corners
+			Assert.Equal(27, BlockCount);
+			Assert.NotEqual(before.Min(p => p.X + 100 * p.Y), Terrain._selectedPoints.Min(p => p.X + 100 * p.Y));
+			Do("tap MenuIcon", "tap DuplicateIcon");
+			Assert.Equal(54, BlockCount);
+		}
+
 		[Theory]
 		[InlineData(0f, 1)]      // the slider's first step: blocks of 1
 		[InlineData(0.5f, 27)]   // the middle: 3 a side
@@ -268,6 +281,20 @@ namespace Game.Tests
 			Reopen(game, EnuDesignType.Avatar);
 			Assert.True(game.RunUntil(() => !Controller.Instance.loading));
 			Assert.True(Controller.Instance.isFemale);
+		}
+
+		[Fact]
+		public void ABoneTurnedWithItsPoseHandleIsSavedPosed()
+		{
+			using Game game = Editor("Character", EnuDesignType.Avatar);
+			string id = ShapeManager.Instance.GetDesign().globalUID;
+			Assert.True(game.RunUntil(() => Controller.Instance.GetAvatar() != null));
+			Do("click ButtonPose", "tap LeftHand/BoneTarget", "drag rotate_x 0 40");
+			AppServer.Design saved = LeaveAndSave(game, id);
+			DesignInfo read = new DesignInfo();
+			read.BoneInfoFromByteArray(Convert.FromBase64String(saved.Data));
+			SerializableVector3 hand = read.characterBoneData.boneRotations[Controller.BoneIndex("LeftHand")];
+			Assert.True(hand.x != 0f && hand.y == 0f && hand.z == 0f, hand.x + " " + hand.y + " " + hand.z); // about its own x axis only
 		}
 
 		static DataModelHero HeroData => DesignManager.Instance.GetUserHero().heroData;

@@ -91,6 +91,7 @@ namespace Game.Tests
 			game.Launch();
 			Player.Commands.Select("languageListLogin", "Korean (한국인)");
 			Assert.Equal("ko-KR", SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode);
+			Assert.Equal(SmartLocalization.LanguageManager.Instance.GetTextValue("EditorScreen1"), TextPanelState.Instance.fontPopupEx.value); // the text tool's default font, renamed
 			Assert.True(game.LogIn("demo", "demo123"));
 			Assert.Equal("en-GB", game.Store.FindUser("demo").Language);
 		}

@@ -10,14 +10,15 @@ namespace Game.Tests
 	{
 		const string Cube = "c0be0000-0000-4000-8000-000000000001";
 
-		/// <summary>Logs demo in and opens a new Shaper design; the drawer shows the seeded category of the cube.</summary>
-		static Game OpenShaper(System.Action beforeLaunch = null)
+		/// <summary>Logs demo in and opens a new Shaper design (or one of the module named); the drawer shows the seeded category of the cube.</summary>
+		static Game OpenShaper(System.Action beforeLaunch = null, string module = null)
 		{
 			Game game = new Game();
 			beforeLaunch?.Invoke();
 			game.Launch();
 			Assert.True(game.LogIn("demo", "demo123"));
-			game.Click("SwitchToEditor", name: "Button (Create)");
+			if (module == null) game.Click("SwitchToEditor", name: "Button (Create)");
+			else Do("click \"" + module + "\"");
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign() != null));
 			Do("click categoryButton", "click ShapePanelManager/categoryButtonGrid#3");
 			Assert.True(game.RunUntil(() => game.Show().Contains("shape \"Cube\"")), game.Show());
@@ -73,12 +74,40 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void InTheToyDesignerASecondShapeAttachesToTheFreePointOfTheFirst()
+		{
+			using Game game = OpenShaper(module: "Toy Designer");
+			AddCube(game);
+			Vector3 top = ShapeManager.Instance.selectedAttachmentPoint.transform.position; // the cube's one point, on its top
+			AddCube(game);
+			Assert.Equal((top.x, top.y), (Shape(2).transform.position.x, Shape(2).transform.position.y));
+			Assert.True(Shape(2).transform.position.z < Shape(1).transform.position.z); // on the first, which stays
+			Assert.True(Selected(2));
+			Assert.False(PlayerPrefs.HasKey("LastExceptionDate")); // no exception showing the points (the game's crash reports count them)
+		}
+
+		[Fact]
 		public void ALockedShapeOpensTheShapeExplorerInsteadOfBeingAdded()
 		{
 			using Game game = OpenShaper();
 			Do("click shape3DInShapePanelGrid#2");
 			Assert.True(game.RunUntil(() => ShapeExplorer.Instance.rootObject.activeSelf));
 			Assert.Empty(Shapes);
+		}
+
+		// Job 31 in the Shaper: ZoomIn narrows the view a step, Alt-drag zooms out or in, within the camera's range.
+		[Fact]
+		public void ZoomInIsAStepAndAltDragZoomsWithinTheCamerasRange()
+		{
+			using Game game = OpenShaper();
+			Camera camera = ReferenceManagerSplash.Instance.editorShapesCamera;
+			float start = camera.fieldOfView;
+			Do("click ZoomIn");
+			Near(start - 0.75f, camera.fieldOfView, 0.01f);
+			Do("press LeftAlt", "drag 100 300 0 -100", "release LeftAlt");  // down: out, no wider than at first
+			Assert.Equal(start, camera.fieldOfView);
+			Do("press LeftAlt", "drag 100 100 0 600", "release LeftAlt");   // far up: in, to the closest view
+			Assert.Equal(20f, camera.fieldOfView);
 		}
 
 		// Job 33
