@@ -139,7 +139,7 @@ namespace AppServer
 				o["ParentOwnerName"] = parentOwner?.Name ?? "";
 				o["ParentLanguageCode"] = parent?.Language ?? "";
 			}
-			Submission prized = S.Submissions.FirstOrDefault(s => s.DesignId == d.Id && s.Status != "");
+			Submission prized = S.FindPrizedEntry(d.Id);
 			if (prized != null)
 				o["winner_status"] = prized.Status;
 			if (d.Colors != null && d.Colors.Length == 5)

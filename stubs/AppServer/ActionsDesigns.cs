@@ -240,7 +240,7 @@ namespace AppServer
 			if (r.Flag("IsFavorited"))
 				q = q.Where(d => v != null && (d.Likes.Contains(v.Id) || d.Favourites.Contains(v.Id)));
 			if (r.Flag("HallOfFame"))
-				q = q.Where(d => S.Submissions.Any(s => s.DesignId == d.Id && s.Status != ""));
+				q = q.Where(d => S.FindPrizedEntry(d.Id) != null);
 			if (r.Has("competitionId"))
 				q = q.Where(d => S.Submissions.Any(s => s.DesignId == d.Id && s.CompetitionId == r.Int("competitionId")));
 			int scope = Math.Min(ScopeLevel(r["Scope"]), v == null || v.CodeId == 0 ? 3 : Policies(v).Viewing);

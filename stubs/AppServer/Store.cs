@@ -178,6 +178,8 @@ namespace AppServer
 		public Design FindDesign(string id) { return Designs.FirstOrDefault(d => d.Id == id && !d.Deleted); }
 		public Mesh FindMesh(string id) { return Meshes.FirstOrDefault(m => m.Id == id); }
 		public LicenceCode FindCode(int id) { return Codes.FirstOrDefault(c => c.Id == id); }
+		/// <summary>The design's competition entry that was awarded (its status: winner, runner-up…), if any.</summary>
+		public Submission FindPrizedEntry(string designId) { return Submissions.FirstOrDefault(s => s.DesignId == designId && s.Status != ""); }
 
 		public static string MeshPath(string id) { return "stl/mesh/" + id.Substring(0, Math.Min(2, id.Length)) + "/" + id + ".msh"; }
 		public static string StlPath(string id) { return "stl/" + id.Substring(0, Math.Min(2, id.Length)) + "/" + id + ".stl"; }
