@@ -169,6 +169,10 @@ namespace Player
 			EventDelegate.Add(us.blockerEditingAreaToggle.gameObject.AddComponent<UIButton>().onClick, () => us.OnBlockerEditAreaToggled(areaNormal, areaLarge));
 			EventDelegate.Add(us.buttonProfile.onClickWhenSelecting, us.OnShowProfileMasterPanelClicked);
 			EventDelegate.Add(us.buttonSettings.onClickWhenSelecting, us.OnShowSettingsClicked);
+			// The tabs are one group under their parent; the profile button that opens the panel is the one HideMasterPanel lets go of.
+			foreach (UIButtonSelectable tab in new[] { us.buttonProfile, us.buttonHero, us.buttonMyDesigns, us.buttonSettings, us.buttonQuestion }) tab.selectableButtonRoot = us.transform;
+			s.Drop<UserSettings>("buttonProfileSettings");
+			us.buttonProfileSettings = us.buttonProfile;
 			us.addChangePasswordButton.AddComponent<SL_NGUILabel>(); // its label's key says add or change
 			us.languageList.items.AddRange(new[] { "English (GB)", "English (US)", "Chinese (Simplified) (中文)", "Chinese (Traditional) (中文)", "Japanese (日本人)", "Korean (한국인)", "Persian (ف)" });
 			EventDelegate.Add(us.languageList.onChange, us.OnLanguageOptionChanged);
@@ -619,6 +623,7 @@ namespace Player
 				c.transform.SetParent(hm.movieTexturePanel.transform, false);
 			EventDelegate.Add(hm.movieTexturePanel.transform.Find("closeButton").GetComponent<UIButton>().onClick, hm.CloseMoviePanel);
 			Hide(hm.movieTexturePanel, hm.movieCapturePanel);
+			Button(Child<Transform>(rm.tutorialPromptObject, "closeButton").gameObject, dm.CloseTutorialPrompt); // a new user's tutorial prompt holds the button that closes it
 			// The level-up stinger (3D, before the popups camera; its parts inside its root object) closes on a press on its exit
 			// button (layer Stingers).
 			LevelUpStinger ls = s.Get<LevelUpStinger>();
@@ -1062,7 +1067,10 @@ namespace Player
 			{
 				sp.borderTransform.gameObject.AddComponent<UISprite>();
 				sp.toggle.gameObject.SetActive(false); // shown when a popup asks for it
-				sp.linkLabel.gameObject.AddComponent<BoxCollider>(); // the incorrect-password popup's link, sized to its text
+				sp.linkLabel.gameObject.AddComponent<BoxCollider>(); // the incorrect-password popup's link, sized to its text: its click goes to the popup (OnClick)
+				UIForwardEvents link = sp.linkLabel.gameObject.AddComponent<UIForwardEvents>();
+				link.target = go;
+				link.onClick = true;
 			}
 			foreach (FieldInfo f in popup.GetType().GetFields().Where(f => f.FieldType == typeof(UIButtonSelectable) && f.Name.StartsWith("button")))
 			{

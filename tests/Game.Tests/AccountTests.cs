@@ -67,8 +67,10 @@ namespace Game.Tests
 			Assert.Single(game.Store.FindUser("demo").Sessions);
 		}
 
-		[Fact]
-		public void AStaleStoredPasswordShowsTheServersMessageAndTheLoginScreen()
+		[Theory]
+		[InlineData("buttonCenter")]
+		[InlineData("linkLabel")]
+		public void AStaleStoredPasswordShowsTheServersMessageThenTheLoginScreenOrTheResetLink(string button)
 		{
 			using var game = new Game();
 			PlayerPrefs.SetString("Username", "demo");
@@ -76,7 +78,13 @@ namespace Game.Tests
 			Application.LoadLevel(Player.Scenes.First);
 			Shows(game, "Password incorrect");
 			Assert.False(PlayerPrefs.HasKey("LastExceptionDate")); // opened with no exception (the game's crash reports count them)
-			game.Click("PopupIncorrectPassword/buttonCenter");
+			game.Click("PopupIncorrectPassword/" + button);
+			if (button == "linkLabel") // "Click here to reset it" sends the link
+			{
+				Shows(game, Text("PopupContent16"));
+				Assert.Equal("demo@example.org", game.Store.Outbox.Single().To);
+				return;
+			}
 			Assert.True(game.RunUntil(() => Login.loginStep1.activeInHierarchy));
 			Assert.False(SocialManager.IsLoggedIn);
 			Assert.Equal(0, PlayerPrefs.GetInt("AutoLogin"));
@@ -132,6 +140,9 @@ namespace Game.Tests
 			Assert.Equal(("kid@example.org", "Home School", 0), (kid.Email, kid.SchoolName, kid.CodeId));
 			Assert.Equal(Store.Md5("longer1"), kid.PasswordHash);
 			Assert.False(SocialManager.Instance.m_bCanExportBlocker);
+			game.Click("tutorialPromptObject/closeButton"); // the new user's tutorial prompt hides the modules until closed
+			game.Click("Shaper");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled), game.Show());
 		}
 
 		[Theory]

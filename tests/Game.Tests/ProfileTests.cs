@@ -247,13 +247,21 @@ namespace Game.Tests
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
 			EngineHost.TapKey(KeyCode.Escape);
 			Assert.True(game.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
-			game.Click("User Settings/buttonProfile");
-			game.Click("User Settings/buttonSettings");
-			game.Type("emailInput", typed);
-			EngineHost.TapKey(KeyCode.Escape);
+			void EditEmail(string email)
+			{
+				game.Click("User Settings/buttonProfile");
+				game.Click("User Settings/buttonSettings");
+				game.Type("emailInput", email);
+				EngineHost.TapKey(KeyCode.Escape);
+			}
+			EditEmail(typed);
 			game.RunUntil(() => false, 1.5f);
 			Assert.Equal(stored, game.Store.FindUser("demo").Email);
 			Assert.Equal(refused, game.Show().Contains(SmartLocalization.LanguageManager.Instance.GetTextValue("PopupContent65")));
+			if (!refused) return;
+			game.Click("PopupInfo/buttonCenter"); // corrected in a second round, it is saved
+			EditEmail("dee@example.com");
+			Assert.True(game.RunUntil(() => game.Store.FindUser("demo").Email == "dee@example.com"));
 		}
 	}
 }
