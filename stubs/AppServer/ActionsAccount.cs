@@ -15,24 +15,24 @@ namespace AppServer
 			{
 				User u = S.FindUser(r["username"]);
 				if (u == null)
-					return Fail("User " + r["username"] + " cannot be found");
+					return Fail("User " + r["username"] + " cannot be found", "ServerMessageUserNotFound");
 				bool ok = r["password"] == Store.Md5(r["token"] + u.PasswordHash);
 				User group = r["groupUsername"] == "" ? null : S.FindUser(r["groupUsername"]);
 				if (!ok && group != null && string.Equals(u.Group, group.Name, StringComparison.OrdinalIgnoreCase))
 					ok = r["password"] == Store.Md5(r["token"] + group.PasswordHash);
-				return ok ? LoginFields(u, r) : Fail("Password incorrect");
+				return ok ? LoginFields(u, r) : Fail("Password incorrect", "MMPasswordIncorrect");
 			});
 			OnAnonymous("CreateAccountWithUsername", r =>
 			{
 				string name = r["username"].Trim();
 				if (name.Length < 2)
-					return Fail("The username is too short");
+					return Fail("The username is too short", "PopupContent74");
 				User group = null;
 				if (r["groupUsername"] != "")
 				{
 					group = S.FindUser(r["groupUsername"]);
 					if (group == null || r["password"] != Store.Md5(r["token"] + group.PasswordHash))
-						return Fail("Password incorrect");
+						return Fail("Password incorrect", "MMPasswordIncorrect");
 				}
 				User existing = S.FindUser(name);
 				if (existing != null && group == null && existing.PasswordHash == Store.Md5(r["password"]))
@@ -157,9 +157,12 @@ namespace AppServer
 			return Ok();
 		}
 
+		/// <summary>A failure the client shows in its sign-in popup: the text, and the key of its text in the client's language file.</summary>
+		static Reply Fail(string msg, string msgKey) { return With(Fail(msg), "msgKey", msgKey); }
+
 		Reply Taken(string name)
 		{
-			Reply o = Fail("An account with selected username already exists in the database");
+			Reply o = Fail("An account with selected username already exists in the database", "ServerMessageUsernameTaken");
 			o["requested_username"] = name;
 			o["suggested_username"] = FreeName(name);
 			return o;
@@ -271,7 +274,7 @@ namespace AppServer
 		{
 			OAuthGrant g = ApprovedGrant(provider, token);
 			if (g == null)
-				return provider == "schoology" ? With(Fail("Sign-in was not approved"), "schoology_error", "not approved") : Fail("Sign-in was not approved");
+				return provider == "schoology" ? With(Fail("Sign-in was not approved", "ServerMessageSignInNotApproved"), "schoology_error", "not approved") : Fail("Sign-in was not approved", "ServerMessageSignInNotApproved");
 			if (S.OAuthLinks.TryGetValue(provider + ":" + g.Account, out int id) && S.FindUser(id) != null)
 				return LoginFields(S.FindUser(id), r);
 			Reply o = new Reply { ["result"] = 0 };
@@ -284,9 +287,9 @@ namespace AppServer
 			OAuthGrant g = ApprovedGrant(provider, token);
 			string name = r["username"].Trim();
 			if (g == null)
-				return provider == "schoology" ? With(Fail("Sign-in was not approved"), "schoology_error", "not approved") : Fail("Sign-in was not approved");
+				return provider == "schoology" ? With(Fail("Sign-in was not approved", "ServerMessageSignInNotApproved"), "schoology_error", "not approved") : Fail("Sign-in was not approved", "ServerMessageSignInNotApproved");
 			if (name.Length < 2)
-				return Fail("The username is too short");
+				return Fail("The username is too short", "PopupContent74");
 			if (S.FindUser(name) != null)
 				return Taken(name);
 			User u = new User { Id = S.NextId(), Name = name, PasswordHash = Store.Md5(token), Language = r["language"] == "" ? "en-GB" : r["language"] };

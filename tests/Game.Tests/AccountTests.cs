@@ -74,7 +74,7 @@ namespace Game.Tests
 			PlayerPrefs.SetString("Username", "demo");
 			PlayerPrefs.SetString("PasswordHash", Store.Md5("old password"));
 			Application.LoadLevel(Player.Scenes.First);
-			Shows(game, "Password incorrect");
+			Shows(game, Text("MMPasswordIncorrect"));
 			Assert.False(PlayerPrefs.HasKey("LastExceptionDate")); // opened with no exception (the game's crash reports count them)
 			game.Click("PopupIncorrectPassword/buttonCenter");
 			Assert.True(game.RunUntil(() => Login.loginStep1.activeInHierarchy));
@@ -161,7 +161,7 @@ namespace Game.Tests
 			game.Click("schoologyButton");
 			Assert.True(game.RunUntil(() => Login.loginStep1_5.activeInHierarchy));
 			game.Type("inputUsernameStep1_5", "demo");
-			Shows(game, "An account with selected username already exists in the database");
+			Shows(game, Text("ServerMessageUsernameTaken"));
 			Assert.False(SocialManager.IsLoggedIn);
 			Assert.Empty(game.Store.OAuthLinks);
 		}
@@ -230,6 +230,11 @@ namespace Game.Tests
 			Assert.Null(game.Store.FindUser("pupil9"));
 			game.Type("nicknameUIInput", "Nina");
 			game.Type("passwordUIInput", "nina123");
+			game.Type("usernameUIInput", "pupil1");
+			game.Click("submitButton");
+			Shows(game, "\"" + Text("PopupTitle3") + "\" | \"" + Text("ServerMessageUsernameTaken") + "\""); // the taken name's popup says why
+			game.Click("PopupInfo/buttonCenter");
+			game.Type("usernameUIInput", "pupil9");
 			game.Click("submitButton");
 			Shows(game, "#2 \"pupil9\"");
 			User pupil = game.Store.FindUser("pupil9");
