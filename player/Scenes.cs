@@ -397,7 +397,18 @@ namespace Player
 			sg.titleTextbox = Child<UIInput>(sg.gameObject, "TitleTextbox").gameObject;
 			// The gallery: a scroll view of 4 x 4 recycled design cards.
 			DesignManager dm = s.Get<DesignManager>();
-			EventDelegate.Add(Child<UIButton>(sg.gameObject, "buttonDownloadStl").onClick, () => dm.SelectStlDownloadMethod(true)); // the card's "get STL in the app"
+			// The card's "get STL in the app": only where the export rights that EventManager.ShowExportPopup reads allow the design's module; else where that leads.
+			EventDelegate.Add(Child<UIButton>(sg.gameObject, "buttonDownloadStl").onClick, () =>
+			{
+				SocialManager so = SocialManager.Instance;
+				bool allowed = SocialManager.IsLoggedIn && !SocialManager.IsDefaultUser && dm.selectedDesign.designType switch
+				{
+					EnuDesignType.Avatar => so.m_bCanExportAvatar, EnuDesignType.Doodler => so.m_bCanExportDoodler, EnuDesignType.Shaper => so.m_bCanExportKeychain,
+					EnuDesignType.Voxel => so.m_bCanExportBlocker, EnuDesignType.ToyDesigner => so.m_bCanExportToyDesigner, EnuDesignType.Gears => so.m_bCanExportGears, _ => true
+				};
+				if (allowed) dm.SelectStlDownloadMethod(true);
+				else EventManager.ShowExportPopup();
+			});
 			rm.homePageCamera = Child<Camera>(rm.gameObject, "homePageCamera");
 			dm.galleryRoot = Child<Transform>(rm.homePageCamera.gameObject, "galleryRoot").gameObject;
 			dm.gridPanel = Child<UIScrollView>(dm.galleryRoot, "gridPanel").gameObject;
@@ -405,10 +416,12 @@ namespace Player
 			dm.wrapContent = Child<UIWrapContent>(dm.gridPanel, "wrapContent");
 			dm.wrapContent.columnCount = 4;
 			dm.browserItemTemplate = Prefab("Prefabs/BrowserItem", typeof(BrowserItemClick));
+			dm.browserItemTemplate.GetComponent<BrowserItemClick>().winnerRibbonObject.AddComponent<UISprite>(); // a winner's or runner-up's ribbon
 			dm.selectedGalleryItemRoot = sg.gameObject; // a design's card, hidden until one is opened
 			for (int i = 0; i < 16; i++) NGUITools.AddChild(dm.wrapContent.gameObject, dm.browserItemTemplate).name = "design" + i;
 			PopulateAssets pa = s.Get<PopulateAssets>();
 			pa.shapeItemPrefab = Prefab("Prefabs/ShapeItem", typeof(OnDragShape));
+			pa.shapeItemPrefab.GetComponent<OnDragShape>().lockIconObject.AddComponent<UISprite>(); // the chains, broken when it is unlocked
 			pa.loadingItemPrefab = Prefab("Prefabs/LoadingItem", typeof(LoadingDrawerItem));
 			ChallengeManager cm = s.Get<ChallengeManager>();
 			cm.rootObject = Child<Transform>(cm.gameObject, "rootObject").gameObject;
@@ -671,15 +684,7 @@ namespace Player
 				Child<UISprite>(icon, "Icon");
 				f.SetValue(sm, icon);
 			}
-			// The rotation handles (on a shape in rotate mode, or on the bone being posed): four knobs before it, facing the camera.
-			sm.rotationHandlePrefab = Prefab("Prefabs/RotationHandles");
-			foreach ((string name, Vector3 at) in new[] { ("rotate_x", Vector3.up), ("rotate_y", Vector3.right), ("rotate_z", Vector3.left), ("rotate_free", Vector3.down) })
-			{
-				BoxCollider handle = Child<BoxCollider>(sm.rotationHandlePrefab, name);
-				handle.gameObject.layer = LayerMask.NameToLayer("ManipulationControls");
-				handle.transform.localPosition = at * 8f + Vector3.back * 10f;
-				handle.size = Vector3.one * 4f;
-			}
+			sm.rotationHandlePrefab = RotationHandles("Prefabs/RotationHandles", "ManipulationControls");
 			// A Toy Designer shape's attachment point (made for each, on the shapes layer): a box to pick it, its pulsing visual.
 			sm.attachmentPointPrefab = Prefab("Prefabs/AttachmentPoint", typeof(BoxCollider));
 			Child<MeshRenderer>(sm.attachmentPointPrefab, "AttachmentVisual").gameObject.AddComponent<TweenColor>();
@@ -995,6 +1000,21 @@ namespace Player
 			}
 		}
 
+		/// <summary>The rotation handles (on a shape in rotate mode, on the bone being posed, on an imported mesh in the wizard's turn step):
+		/// four knobs before it, facing the camera, picked on the given layer.</summary>
+		static GameObject RotationHandles(string path, string layer)
+		{
+			GameObject prefab = Prefab(path);
+			foreach ((string name, Vector3 at) in new[] { ("rotate_x", Vector3.up), ("rotate_y", Vector3.right), ("rotate_z", Vector3.left), ("rotate_free", Vector3.down) })
+			{
+				BoxCollider handle = Child<BoxCollider>(prefab, name);
+				handle.gameObject.layer = LayerMask.NameToLayer(layer);
+				handle.transform.localPosition = at * 8f + Vector3.back * 10f;
+				handle.size = Vector3.one * 4f;
+			}
+			return prefab;
+		}
+
 		/// <summary>The mesh importer's wizard: five tabs (scale, rotate, title, cost, licence) with their panels, its buttons and sliders wired.</summary>
 		static void Importer(MeshImporter mi)
 		{
@@ -1023,6 +1043,12 @@ namespace Player
 			EventDelegate.Add(mi.scaleSlider.onChange, () => mi.ScaleSliderMoved(mi.scaleSlider));
 			EventDelegate.Add(mi.costSlider.onChange, () => mi.CostSliderMoved(mi.costSlider));
 			mi.modelCamera.gameObject.AddComponent<UIViewport>();
+			// The model camera looks at the mesh (shown at the origin, at 1/100 of its size) as the shaper's camera looks at its base, and orbits it.
+			mi.modelCamera.transform.rotation = Quaternion.Euler(330f, 0f, 0f);
+			mi.modelCamera.transform.position = mi.modelCamera.transform.rotation * Vector3.back;
+			CameraOrbit orbit = mi.modelCamera.gameObject.AddComponent<CameraOrbit>();
+			(orbit.target, orbit.distance) = (mi.targetTransform, 1f);
+			mi.rotationHandlesPrefab = RotationHandles("Prefabs/ImportRotationHandles", "ImportedMeshManipulation"); // the turn step's handles on the mesh
 			mi.shadowCamera.gameObject.AddComponent<UnityStandardAssets.ImageEffects.Blur>();
 			foreach (GameObject error in new[] { mi.licenseErrorObject, mi.urlErrorObject })
 			{

@@ -80,19 +80,23 @@ namespace Game.Tests
 			Assert.Empty(game.Store.Queue.Where(w => w.Kind == "export"));
 		}
 
+		// The in-app download needs the right to export the design's module (a Shaper design: "Keychain"); without it the add-on is offered.
 		[Theory]
-		[InlineData(true)]
-		[InlineData(false)]
-		public void GettingTheStlInTheAppWritesTheServersFile(bool madeByServer)
+		[InlineData(true, "Keychain")]
+		[InlineData(false, "Keychain")]
+		[InlineData(true, "Blocker")]
+		public void GettingTheStlInTheAppWritesTheServersFile(bool madeByServer, string export)
 		{
-			using Game game = OpenOwnDesign("maker", "maker123");
+			using Game game = OpenOwnDesign("maker", "maker123", EnuDesignType.Shaper, export);
 			byte[] stl = { 1, 2, 3, 4, 5 };
 			if (madeByServer)
 				game.Store.Files[AppServer.Store.StlPath("boat-3")] = stl;
 			game.Click("SelectedGalleryItem/buttonDownloadStl");
 			string file = MakerAssets.PATH_DESIGNS + "boat-3.stl";
-			Assert.Equal(madeByServer, game.RunUntil(() => File.Exists(file), madeByServer ? 10f : 1f));
-			if (madeByServer)
+			bool allowed = export == "Keychain";
+			Assert.Equal(madeByServer && allowed, game.RunUntil(() => File.Exists(file), madeByServer && allowed ? 10f : 1f));
+			Assert.Equal(!allowed, Shown("PopupYesNo"));
+			if (madeByServer && allowed)
 				Assert.Equal(stl, File.ReadAllBytes(file));
 		}
 

@@ -153,6 +153,7 @@ namespace Game.Tests
 			game.Click("HideDesignDetailsPanel");
 			Assert.False(Card.gameObject.activeInHierarchy);
 			Assert.Equal(new[] { "Rocket", "Castle", "Dog" }, Titles());
+			Assert.Equal("MAK_Gallery - Winner", DesignManager.Instance.GetBrowserItemByDesignUid(Rocket).winnerRibbonObject.GetComponent<UISprite>()?.spriteName); // the competition's winner
 		}
 
 		[Fact]

@@ -69,12 +69,17 @@ namespace Game.Tests
 			return ms.ToArray();
 		}
 
-		// Job 47: browse a pack and unlock a shape with tokens.
+		// Job 47: browse a pack and unlock a shape with tokens; the drawer's shape breaks its chains.
 		[Fact]
 		public void UnlockingAShapeInThePackSpendsItsTokens()
 		{
 			using var game = new Game();
 			OpenEditor(game);
+			game.Click("categoryButton");
+			game.Click("ShapePanelManager/categoryButtonGrid#3");
+			Assert.True(game.RunUntil(() => game.Show().Contains("shape \"Pyramid\"")), game.Show());
+			OnDragShape drawn = ReferenceManagerStart.Instance.shape3DInShapePanelGrid.GetComponentsInChildren<OnDragShape>().Single(s => s.uniqueID == Pyramid);
+			Assert.True(drawn.lockIconObject.activeInHierarchy);
 			ShowCard(game, 2);
 			Assert.Contains("\"Pyramid\" \"A square pyramid\" locked", game.Show());
 			game.Click("shapeInfoUnlockButton");
@@ -85,6 +90,7 @@ namespace Game.Tests
 			Assert.Equal(18, demo.Tokens);
 			Assert.Equal("18", UserSettings.Instance.buttonProfileTokensLabel.text);
 			Assert.DoesNotContain("locked", game.Show());
+			Assert.True(game.RunUntil(() => !drawn.lockIconObject.activeSelf, 2f));
 		}
 
 		// The unlock rule: a shape or the whole pack for its cost, nothing with too few tokens.
@@ -289,6 +295,9 @@ namespace Game.Tests
 			Assert.True(game.RunUntil(() => MeshImporter.Instance.CurrentObject != null));
 			Assert.Contains("stageScale/title: \"Scale\"", game.Show());
 			game.Click("okayButtonObject");
+			Vector3 handle = MeshImporter.Instance.modelCamera.WorldToScreenPoint(Player.Commands.Find("rotate_x").GetComponent<Collider>().bounds.center);
+			Assert.True(Player.Commands.Run(FormattableString.Invariant($"drag {handle.x} {handle.y} 0 -40"), TextWriter.Null));
+			Assert.StartsWith("x : ", MeshImporter.Instance.snapRotationLabel.text); // turned on its x handle
 			game.Click("okayButtonObject");
 			game.Type("meshTitleInput", "Tetra");
 			game.Click("okayButtonObject");
