@@ -566,6 +566,7 @@ namespace Player
 			// The blocker panel's finish button; the finish screen's steps (each step button holds its tutorial shield), its
 			// activity-feed panel (over the screen), and its title and description inputs.
 			Button(s.Get<VoxelPanelManager>().finishButton, dm.CompleteDesignButtonPressed);
+			Button(Child<UIButton>(dm.UIPanelVoxel, "categoryButton").gameObject, s.Get<VoxelPanelManager>().CategoryButtonPressed); // opens the blocker drawer's categories
 			GameObject[] steps = { Child<UIButton>(cs.standardBottomPanel, "publicButton").gameObject, Child<UIButton>(cs.standardBottomPanel, "saveImageButton").gameObject,
 				Child<UIButton>(cs.standardBottomPanel, "broadcastButton").gameObject, cs.recordButton };
 			cs.buttonShields = steps.Select(b => Child<Transform>(b, "shield").gameObject).ToArray();

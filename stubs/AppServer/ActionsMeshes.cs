@@ -290,6 +290,8 @@ namespace AppServer
 			m.Scaled = r.Has("has_been_scaled");
 			m.Language = owner.Language;
 			m.Modified = DateTime.UtcNow;
+			if (m.Category == "" && Kind(m.Type) == 1)
+				m.Category = "_mine"; // a captured block shape is in its maker's "_mine" drawer, as the app files it
 			SetTags(m, owner.Id, Csv(r["Tags"]), true);
 			S.Files[Store.MeshPath(id)] = Convert.FromBase64String(r["Data"]);
 			if (r.Has("ImageData"))

@@ -245,6 +245,14 @@ namespace Game.Tests
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign()?.globalUID != id), game.Show());
 			Do("frames 10", "click shape3DInVoxelGrid#1", "wait 1");
 			Assert.Equal(mesh, LeaveAndSave(game, ShapeManager.Instance.GetDesign().globalUID).MeshesUsed);
+
+			using Game device = new Game(game.Store);                  // on a new device the capture is in the drawer, and again after another category
+			device.Launch();
+			Assert.True(device.LogIn("demo", "demo123") && device.RunUntil(() => !HandleSocialEvents.Instance.IsWaitingForData));
+			Do("click Blocker");
+			Assert.True(device.RunUntil(() => device.Show().Contains("shape3DInVoxelGrid: #1 shape \"Capture\"")), device.Show());
+			Do("click categoryButton", "click VoxelPanelManager/categoryButtonGrid#2", "wait 1", "click categoryButton", "click VoxelPanelManager/categoryButtonGrid#1", "wait 1");
+			Assert.Contains("shape3DInVoxelGrid: #1 shape \"Capture\"", device.Show());
 		}
 
 		static PaintCurveMeshComponent Painter => Singleton<DoodlerIO>.Instance.painter;
