@@ -220,6 +220,8 @@ namespace Player
 		public static void Select(string listName, string item)
 		{
 			GameObject go = Find(listName) ?? throw new ArgumentException("no popup list " + listName);
+			List<string> items = go.GetComponent<UIPopupList>()?.items ?? go.GetComponent<UIPopupListEx>()?.items;
+			if (items != null && !items.Contains(item)) throw new ArgumentException("no item " + item + " in " + listName);
 			if (go.GetComponent<UIPopupList>() is UIPopupList list) list.value = item;
 			else if (go.GetComponent<UIPopupListEx>() is UIPopupListEx ex) ex.value = item;
 			else if (go.GetComponent<UISlider>() is UISlider slider) slider.value = float.Parse(item, CultureInfo.InvariantCulture);
@@ -235,7 +237,7 @@ namespace Player
 			UICamera.Notify(bar.gameObject, "OnPress", false);
 		}
 
-		/// <summary>The object of that name or parent/child path, an active one first, the newest of equals; "path#n" is its n-th shown child, "path#n/name" a child of that.</summary>
+		/// <summary>The object of that name or parent/child path, an active one first, then the nearest under the parent, the newest of equals; "path#n" is its n-th shown child, "path#n/name" a child of that.</summary>
 		public static GameObject Find(string path)
 		{
 			int hash = path.LastIndexOf('#');
@@ -252,18 +254,22 @@ namespace Player
 			return found;
 		}
 
+		/// <summary>The objects of that name or path, those nearest under the path's parent last (breadth-first), the newest last of equals.</summary>
 		static IEnumerable<GameObject> FindAll(string path)
 		{
 			string[] parts = path.Split('/');
-			foreach (GameObject go in EngineHost.AllObjects)
-			{
-				if (go.name != parts[^1]) continue;
-				Transform t = go.transform.parent;
-				int i = parts.Length - 2;
-				for (; i >= 0 && t != null; t = t.parent)
-					if (t.name == parts[i]) i--;
-				if (i < 0) yield return go;
-			}
+			return EngineHost.AllObjects.Where(go => go.name == parts[^1]).Select(go => (go, depth: Depth(go, parts))).Where(f => f.depth >= 0)
+				.OrderByDescending(f => f.depth).Select(f => f.go);
+		}
+
+		/// <summary>How many levels under the nearest parent of the path's parent name the object is (0 for a plain name); -1 when it is not under the path.</summary>
+		static int Depth(GameObject go, string[] parts)
+		{
+			Transform t = go.transform.parent;
+			int i = parts.Length - 2, depth = 0;
+			for (int steps = 1; i >= 0 && t != null; t = t.parent, steps++)
+				if (t.name == parts[i] && i-- == parts.Length - 2) depth = steps;
+			return i < 0 ? depth : -1;
 		}
 
 		/// <summary>Prints the loaded scenes, the open popups, and the active labels, inputs and 3D texts with their text.</summary>

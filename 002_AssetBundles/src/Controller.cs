@@ -180,7 +180,7 @@ public class Controller : MonoBehaviour
 
 	/// <summary>
 	/// Rebuilds the body mesh as one box per limb, from each bone's parent to the bone in the
-	/// current pose, plus the head above the neck.
+	/// current pose, plus the head above the neck; each bone's pick box goes on its limb (the head's on the head).
 	/// </summary>
 	public void RefreshAvatarMesh()
 	{
@@ -196,15 +196,30 @@ public class Controller : MonoBehaviour
 			Vector3 from = toAvatar.MultiplyPoint(bones[boneParents[i]].position);
 			Vector3 to = toAvatar.MultiplyPoint(bones[i].position);
 			AddLimb(vertices, triangles, from, to, boneRadius[i]);
+			FitTarget(bones[i], bones[boneParents[i]].position, bones[i].position, boneRadius[i]);
 		}
 		Vector3 head = toAvatar.MultiplyPoint(bones[BoneIndex("Head")].position);
 		AddLimb(vertices, triangles, head, head + toAvatar.MultiplyVector(bones[BoneIndex("Head")].up) * 12f, 6f);
+		FitTarget(bones[BoneIndex("Head")], bones[BoneIndex("Head")].position, bones[BoneIndex("Head")].position + bones[BoneIndex("Head")].up * 12f, 6f);
 		Mesh mesh = umaData.myRenderer.sharedMesh;
 		mesh.triangles = new int[0];
 		mesh.vertices = vertices.ToArray();
 		mesh.triangles = triangles.ToArray();
 		mesh.RecalculateNormals();
 		mesh.RecalculateBounds();
+	}
+
+	/// <summary>
+	/// Puts a bone's pick box on what is drawn for it, the limb between two points (world), so a tap
+	/// picks the bone drawn there.
+	/// </summary>
+	private static void FitTarget(Transform bone, Vector3 from, Vector3 to, float radius)
+	{
+		Transform target = bone.Find("BoneTarget");
+		Vector3 a = bone.InverseTransformPoint(from), b = bone.InverseTransformPoint(to);
+		target.localPosition = (a + b) * 0.5f;
+		target.localRotation = Quaternion.FromToRotation(Vector3.forward, b - a);
+		target.GetComponent<BoxCollider>().size = new Vector3(radius * 2f, radius * 2f, (b - a).magnitude);
 	}
 
 	private static void AddLimb(List<Vector3> vertices, List<int> triangles, Vector3 from, Vector3 to, float radius)

@@ -190,8 +190,7 @@ namespace Game.Tests
 
 			Commands.Select("categoryList", "Class B");
 			Assert.True(game.RunUntil(() => demo.CategoryId == 2));
-			Commands.Select("categoryList", "Class Z");
-			Assert.True(game.RunUntil(() => game.Show().Contains(Text("PopupContent11"))), game.Show());
+			Assert.Throws<System.ArgumentException>(() => Commands.Select("categoryList", "Class Z"));   // not in the list: refused
 			Assert.Equal(2, demo.CategoryId);
 		}
 

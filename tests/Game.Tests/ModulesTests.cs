@@ -329,7 +329,11 @@ namespace Game.Tests
 			using Game game = Editor("Character", EnuDesignType.Avatar);
 			string id = ShapeManager.Instance.GetDesign().globalUID;
 			Assert.True(game.RunUntil(() => Controller.Instance.GetAvatar() != null));
-			Do("click ButtonPose", "tap LeftHand/BoneTarget", "drag rotate_x 0 40");
+			Do("click ButtonPose", "tap Head/BoneTarget");
+			Assert.Equal("Head", Controller.Instance.characterPoser.CurrentBone.name);           // the head, not the chest before it
+			Do("tap RightForeArm/BoneTarget");
+			Assert.Equal("RightForeArm", Controller.Instance.characterPoser.CurrentBone.name);   // its own target, not the hand's under it
+			Do("tap LeftHand/BoneTarget", "drag rotate_x 0 40");
 			AppServer.Design saved = LeaveAndSave(game, id);
 			DesignInfo read = new DesignInfo();
 			read.BoneInfoFromByteArray(Convert.FromBase64String(saved.Data));
