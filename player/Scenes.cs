@@ -440,6 +440,7 @@ namespace Player
 			EventDelegate.Add(rm.sliderMetallic.onChange, rm.colorPicker.OnMetallicChange);
 			EventDelegate.Add(rm.sliderSmoothness.onChange, rm.colorPicker.OnSmoothnessChange);
 			EventDelegate.Add(rm.sliderNormalStrength.onChange, rm.colorPicker.OnNormalStrengthChange);
+			foreach (UISlider slider in new[] { rm.sliderMetallic, rm.sliderSmoothness, rm.sliderNormalStrength }) slider.transform.SetParent(rm.shaperCustomColorPickerPanel.transform, false); // shown with the picker
 			s.Drop<ReferenceManagerStart>("currentColor"); // set when a palette colour is picked
 			s.Drop<DesignManager>("selectedGalleryItem"); // set when a design card is picked
 			s.Drop<SelectedGalleryItem>("dynamicCommentObj"); // set while a comment is written

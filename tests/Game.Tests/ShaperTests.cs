@@ -271,7 +271,9 @@ namespace Game.Tests
 			Do("click Maker3DChangeColor use=paletteColour5");
 			Color blue = ReferenceManagerStart.Instance.paletteButtons[5].GetComponent<Renderer>().material.color;
 			Assert.Equal(blue, Shape(1).GetComponent<Renderer>().sharedMaterial.color);
-			Do("drag shape#1 100 0");
+			Do("click Undo"); // one colour change is one undo step (the hidden material sliders take its values silently)
+			Assert.NotEqual(blue, Shape(1).GetComponent<Renderer>().sharedMaterial.color);
+			Do("click Redo", "drag shape#1 100 0");
 			AddCube(game);
 			Do("click Maker3DChangeColor use=paletteColour2", "click EyeDropper", "tap shape#1");
 			Assert.Equal(blue, Shape(2).GetComponent<Renderer>().sharedMaterial.color);

@@ -1,4 +1,4 @@
-// Stand-in for NGUI: UIProgressBar (a 0..1 value that raises onChange with current set).
+// Stand-in for NGUI: UIProgressBar (a 0..1 value that raises onChange with current set, as NGUI does only while it is shown).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -33,7 +33,7 @@ public class UIProgressBar : UIWidgetContainer
 		if (mValue == val) return;
 		float before = value;
 		mValue = val;
-		if (notify && before != value && current == null)
+		if (notify && before != value && current == null && isActiveAndEnabled)
 		{
 			current = this;
 			try
