@@ -366,7 +366,9 @@ namespace Player
 		static IEnumerable<GameObject> Items(GameObject list)
 		{
 			if (list == null) yield break;
-			foreach (Transform t in list.transform) if (t.gameObject.activeInHierarchy) yield return t.gameObject;
+			IEnumerable<Transform> children = list.transform.Cast<Transform>();
+			if (list.GetComponent<UIWrapContent>() != null) children = children.OrderByDescending(t => t.localPosition.y); // its rows move as it scrolls: top row first
+			foreach (Transform t in children) if (t.gameObject.activeInHierarchy) yield return t.gameObject;
 		}
 
 		/// <summary>An item as the screen shows it: its texts and what its picture shows (a drawer category, a shape); null if blank.</summary>

@@ -64,6 +64,7 @@ namespace Game.Tests
 			Run("scroll gridPanel");
 			Assert.True(game.RunUntil(() => Titles().Contains("Extra 17")), string.Join(", ", Titles()));
 			Assert.Equal("Extra 14", Titles()[12]);
+			Assert.Contains("#13 \"by maker\" \"Extra 14\"", game.Show()); // the player lists the wrapped row last, where it stands
 			Assert.DoesNotContain("Private", Titles());
 		}
 
