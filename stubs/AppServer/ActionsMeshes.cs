@@ -28,9 +28,10 @@ namespace AppServer
 			{
 				User u = r.User;
 				DateTime since = DateTime.TryParse(r["sinceDate"], out DateTime d) ? d.ToUniversalTime() : DateTime.MinValue;
-				// The hero editor's parts (every public one; the priced ones show locked) and the shapes of the user's current drawers come with the user's own meshes.
+				// The hero editor's parts (every public one; the priced ones show locked) and the shapes of the user's current drawers come with the user's own meshes;
+				// another's shape the user may use comes even when unchanged since the last login, as the device locks it until this list says so.
 				IEnumerable<Mesh> mine = S.Meshes.Where(m => (m.OwnerId == u.Id || u.Drawer.Any(e => e.MeshId == m.Id) || u.UnlockedMeshes.Contains(m.Id) || (Kind(m.Type) == 2 && m.IsPublic)
-					|| (Visible(m, u) && m.Category == (Kind(m.Type) == 1 ? u.CurrentDrawerVoxel : u.CurrentDrawer))) && m.Modified >= since);
+					|| (Visible(m, u) && m.Category == (Kind(m.Type) == 1 ? u.CurrentDrawerVoxel : u.CurrentDrawer))) && (m.Modified >= since || m.OwnerId != u.Id && Unlocked(m, u)));
 				List<string> owned = S.Meshes.Where(m => m.OwnerId == u.Id).Select(m => m.Id).ToList();
 				owned.Sort();
 				return With(Meshes(mine, u), "OwnedMeshesHash", Store.Md5(string.Join(",", owned)));

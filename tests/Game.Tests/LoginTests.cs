@@ -90,7 +90,7 @@ namespace Game.Tests
 				Assert.True(game.RunUntil(() => ShapeManager.Instance.shapes.Count == 1), game.Show());
 				game.Click("categoryButton");
 				game.Click("ShapePanelManager/categoryButtonGrid#3");
-				Assert.True(game.RunUntil(() => game.Show().Contains("shape \"Cube\"")), game.Show());
+				Assert.True(game.RunUntil(() => game.Show().Contains("#1 shape \"Cube\" | #2 shape \"Pyramid\"")), game.Show()); // the drawer's order of the first login
 				Assert.Empty(exceptions);
 			}
 			finally { Application.logMessageReceived -= log; }
