@@ -268,7 +268,11 @@ namespace Player
 			Transform t = go.transform.parent;
 			int i = parts.Length - 2, depth = 0;
 			for (int steps = 1; i >= 0 && t != null; t = t.parent, steps++)
-				if (t.name == parts[i] && i-- == parts.Length - 2) depth = steps;
+				if (t.name == parts[i])
+				{
+					if (i == parts.Length - 2) depth = steps;
+					i--;
+				}
 			return i < 0 ? depth : -1;
 		}
 

@@ -198,9 +198,10 @@ public class Controller : MonoBehaviour
 			AddLimb(vertices, triangles, from, to, boneRadius[i]);
 			FitTarget(bones[i], bones[boneParents[i]].position, bones[i].position, boneRadius[i]);
 		}
-		Vector3 head = toAvatar.MultiplyPoint(bones[BoneIndex("Head")].position);
-		AddLimb(vertices, triangles, head, head + toAvatar.MultiplyVector(bones[BoneIndex("Head")].up) * 12f, 6f);
-		FitTarget(bones[BoneIndex("Head")], bones[BoneIndex("Head")].position, bones[BoneIndex("Head")].position + bones[BoneIndex("Head")].up * 12f, 6f);
+		Transform headBone = bones[BoneIndex("Head")];
+		Vector3 head = toAvatar.MultiplyPoint(headBone.position);
+		AddLimb(vertices, triangles, head, head + toAvatar.MultiplyVector(headBone.up) * 12f, 6f);
+		FitTarget(headBone, headBone.position, headBone.position + headBone.up * 12f, 6f);
 		Mesh mesh = umaData.myRenderer.sharedMesh;
 		mesh.triangles = new int[0];
 		mesh.vertices = vertices.ToArray();

@@ -171,7 +171,7 @@ namespace AppServer
 			string Drawer(string kind) { return viewer?.Drawer.FirstOrDefault(e => e.MeshId == m.Id && e.Kind == kind)?.Id.ToString(CultureInfo.InvariantCulture); }
 			// A shape of the user's current drawer is numbered by its place there, counted from the end (the client sorts a drawer
 			// from the highest id), so the drawer keeps the order its category lists at every login.
-			List<Mesh> drawer = S.Meshes.Where(x => Kind(x.Type) == 0 && viewer != null && x.Category == viewer.CurrentDrawer).ToList();
+			List<Mesh> drawer = viewer != null && Kind(m.Type) == 0 && m.Category == viewer.CurrentDrawer ? S.Meshes.Where(x => Kind(x.Type) == 0 && x.Category == m.Category).ToList() : null;
 			User owner = S.FindUser(m.OwnerId);
 			string picture = "meshes/" + m.Id + ".jpg", large = "meshes/" + m.Id + "_lrg.jpg";
 			return new Reply
@@ -184,7 +184,7 @@ namespace AppServer
 				["has_been_scaled"] = TF(m.Scaled),
 				["MyTags"] = m.Tags.Where(t => viewer != null && t.UserId == viewer.Id).Select(TagRecord).ToList(),
 				["PopularTags"] = m.Tags.Where(t => viewer == null || t.UserId != viewer.Id).GroupBy(t => t.Text).OrderByDescending(g => g.Count()).Take(5).Select(g => TagRecord(g.First())).ToList(),
-				["md_id"] = drawer.Contains(m) ? Str(drawer.Count - drawer.IndexOf(m)) : Drawer("shaper"), ["vmd_id"] = Drawer("voxel"), ["hmd_id"] = Drawer("hero")
+				["md_id"] = drawer != null ? Str(drawer.Count - drawer.IndexOf(m)) : Drawer("shaper"), ["vmd_id"] = Drawer("voxel"), ["hmd_id"] = Drawer("hero")
 			};
 		}
 

@@ -160,6 +160,13 @@ namespace AppServer
 		/// <summary>A failure the client shows in its sign-in popup: the text, and the key of its text in the client's language file.</summary>
 		static Reply Fail(string msg, string msgKey) { return With(Fail(msg), "msgKey", msgKey); }
 
+		/// <summary>An OAuth sign-in the user did not approve (Schoology's reply also says so in its own field).</summary>
+		static Reply NotApproved(string provider)
+		{
+			Reply o = Fail("Sign-in was not approved", "ServerMessageSignInNotApproved");
+			return provider == "schoology" ? With(o, "schoology_error", "not approved") : o;
+		}
+
 		Reply Taken(string name)
 		{
 			Reply o = Fail("An account with selected username already exists in the database", "ServerMessageUsernameTaken");
@@ -274,7 +281,7 @@ namespace AppServer
 		{
 			OAuthGrant g = ApprovedGrant(provider, token);
 			if (g == null)
-				return provider == "schoology" ? With(Fail("Sign-in was not approved", "ServerMessageSignInNotApproved"), "schoology_error", "not approved") : Fail("Sign-in was not approved", "ServerMessageSignInNotApproved");
+				return NotApproved(provider);
 			if (S.OAuthLinks.TryGetValue(provider + ":" + g.Account, out int id) && S.FindUser(id) != null)
 				return LoginFields(S.FindUser(id), r);
 			Reply o = new Reply { ["result"] = 0 };
@@ -287,7 +294,7 @@ namespace AppServer
 			OAuthGrant g = ApprovedGrant(provider, token);
 			string name = r["username"].Trim();
 			if (g == null)
-				return provider == "schoology" ? With(Fail("Sign-in was not approved", "ServerMessageSignInNotApproved"), "schoology_error", "not approved") : Fail("Sign-in was not approved", "ServerMessageSignInNotApproved");
+				return NotApproved(provider);
 			if (name.Length < 2)
 				return Fail("The username is too short", "PopupContent74");
 			if (S.FindUser(name) != null)
