@@ -194,7 +194,7 @@ namespace Player
 					click.parameters[i].value = Child<UILabel>(toggle.gameObject, typeof(UserSettings).GetMethod(handler).GetParameters()[i].Name);
 				EventDelegate.Add(toggle.gameObject.AddComponent<UIButton>().onClick, click);
 			}
-			us.qualityToggle.transform.Find("message").gameObject.AddComponent<SL_NGUILabel>(); // the explanation shown under it
+			us.qualityToggle.transform.Find("message").gameObject.AddComponent<SL_NGUILabel>().localizedKey = "UserSettingsQualityExplanationManual"; // the explanation shown under it (off: manual)
 			// The question page: its popup holds the question input, the ask button and the too-short error.
 			EventDelegate.Add(us.buttonQuestion.onClickWhenSelecting, us.OnShowQuestionClicked);
 			us.questionPanelPopup.transform.SetParent(us.questionSettings.transform, false);
@@ -235,7 +235,7 @@ namespace Player
 			us.proxyEnabledToggle.gameObject.AddComponent<BoxCollider>();
 			Child<UILabel>(us.proxyEnabledToggle.gameObject, "Label");
 			foreach (string part in new[] { "Background", "Checkmark" }) Child<UISprite>(us.proxyEnabledToggle.gameObject, part);
-			us.proxyOverrideLabel.gameObject.AddComponent<SL_NGUILabel>();
+			us.proxyOverrideLabel.gameObject.AddComponent<SL_NGUILabel>().localizedKey = "ConnectionProxyDisabled"; // the proxy toggle starts off
 			TutorialManager tm = s.Get<TutorialManager>();
 			// The prompts are localisation keys (ShaperPrompts<stage>, …): each array's length is the stage where its tutorial ends.
 			tm.shaperPrompts = new string[37];

@@ -68,7 +68,7 @@ namespace Game.Tests
 			game.Click("User Settings/buttonProfile");
 			game.Click("ShowUserSettings");
 			game.Click("measurementSystemToggle");
-			Assert.True(game.RunUntil(() => !Settings.measurementSystemToggle.value && Settings.setMeasurementLabel.text == "ImperialLabel"));
+			Assert.True(game.RunUntil(() => !Settings.measurementSystemToggle.value && Settings.setMeasurementLabel.text == SmartLocalization.LanguageManager.Instance.GetTextValue("ImperialLabel")));
 			Assert.True(DimensionsManager.Instance.usingImperialSystem);
 			Assert.Equal(1, PlayerPrefs.GetInt("imperialMeasurements"));
 			bool tips = PlayerPrefs.GetInt("ShowTips_" + demo.Id, 1) == 1;
