@@ -63,6 +63,7 @@ namespace Game.Tests
 			return game;
 		}
 
+		static string Text(string key) => SmartLocalization.LanguageManager.Instance.GetTextValue(key);
 		static string DataFile(Game game, string folder, string name) => Path.Combine(game.DataPath, "127", folder, name);
 
 		// Job 25: a module of the module selection opens a new design in that module's editor, with that module's panel.
@@ -140,7 +141,7 @@ namespace Game.Tests
 		{
 			using Game game = AtCard("tower-3", "maker", customisable: false);
 			game.Click("SelectedGalleryItem");
-			Assert.True(game.RunUntil(() => game.Show().Contains("\"PopupTitle58\"")), game.Show());
+			Assert.True(game.RunUntil(() => game.Show().Contains("\"" + Text("PopupTitle58") + "\"")), game.Show());
 			Assert.False(ShapeManager.Instance.isEditorEnabled);
 		}
 
@@ -338,9 +339,9 @@ namespace Game.Tests
 			Assert.Equal(fov, camera.fieldOfView);
 
 			game.Click("ToggleDimensions");
-			Assert.Equal((1, "EditorScreenMeasurementsOn"), (PlayerPrefs.GetInt("dimensionsEnabled"), ReferenceManagerStart.Instance.messageLabel.text));
+			Assert.Equal((1, Text("EditorScreenMeasurementsOn")), (PlayerPrefs.GetInt("dimensionsEnabled"), ReferenceManagerStart.Instance.messageLabel.text));
 			game.Click("ToggleDimensions");
-			Assert.Equal((0, "EditorScreenMeasurementsOff"), (PlayerPrefs.GetInt("dimensionsEnabled"), ReferenceManagerStart.Instance.messageLabel.text));
+			Assert.Equal((0, Text("EditorScreenMeasurementsOff")), (PlayerPrefs.GetInt("dimensionsEnabled"), ReferenceManagerStart.Instance.messageLabel.text));
 
 			game.Click("ShowUserSettings");
 			game.Click("measurementSystemToggle");

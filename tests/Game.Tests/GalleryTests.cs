@@ -49,6 +49,9 @@ namespace Game.Tests
 		static GameObject Find(string path) => Commands.Find(path);
 
 		static string SaidByCurator => DesignManager.Instance.curatorSpeechBubble.speechLabel.text;
+		static string Text(string key) => SmartLocalization.LanguageManager.Instance.GetTextValue(key);
+		static string CuratorLine(string key) => Text(key).Replace("<arg>", SocialManager.Instance.m_sUsername) // the key's text as the curator says it
+			.Replace("<cost>", DesignManager.Instance.selectedDesign.cost.ToString());
 
 		[Fact]
 		public void BrowsingTheGalleryShowsSharedDesignsAndLoadsTheNextPageAtTheEnd()
@@ -228,7 +231,7 @@ namespace Game.Tests
 			OpenComments(game);
 			game.Click("Button (AddComment)");
 			game.Type("NewComment(Clone)/commentInput", "   ");
-			Assert.Contains("popup Popups/PopupInfo: \"PopupTitle7\" | \"PopupContent9\"", game.Show());
+			Assert.Contains("popup Popups/PopupInfo: \"" + Text("PopupTitle7") + "\" | \"" + Text("PopupContent9") + "\"", game.Show());
 			game.RunUntil(() => false, 0.5f);
 			Assert.Single(game.Store.Comments);
 		}
@@ -405,7 +408,7 @@ namespace Game.Tests
 			using Game game = Gallery();
 			Open(game, "Castle");
 			game.Click("SelectedGalleryItem/purchaseDesignCollider");
-			Assert.Equal("CuratorPurchaseQuestion", SaidByCurator);
+			Assert.Equal(CuratorLine("CuratorPurchaseQuestion"), SaidByCurator);
 			game.Click("SelectedGalleryItem/yesNoPanel/buttonYes");
 			Assert.Equal("15", UserSettings.Instance.buttonProfileTokensLabel.text);
 			Assert.True(game.RunUntil(() => DesignManager.Instance.ownedDesigns.Any(d => d.parentUID == Castle)));
@@ -423,7 +426,7 @@ namespace Game.Tests
 			using Game game = Gallery(seed: store => { if (cost > 0) store.Designs.First(d => d.Title == title).Cost = cost; });
 			Open(game, title);
 			game.Click("SelectedGalleryItem/purchaseDesignCollider");
-			Assert.Equal(said, SaidByCurator);
+			Assert.Equal(CuratorLine(said), SaidByCurator);
 			Assert.Equal(asked, Card.yesNoPanel.activeSelf);
 		}
 

@@ -33,6 +33,7 @@ namespace Game.Tests
 			return game;
 		}
 
+		static string Text(string key) => SmartLocalization.LanguageManager.Instance.GetTextValue(key);
 		static void BannerShown(Game game) => Assert.True(game.RunUntil(() => NotificationsManager.Instance.inAppNotificationObject.activeSelf));
 
 		static AppServer.Design House(int owner = 1, string title = "House") =>
@@ -136,7 +137,7 @@ namespace Game.Tests
 		{
 			using Game game = LoggedIn(store => store.Designs.Add(House()));
 			FillEntry(game);
-			Assert.Contains("popup Popups/PopupInfo: \"PopupTitleDesignSubmit\"", game.Show());
+			Assert.Contains("popup Popups/PopupInfo: \"" + Text("PopupTitleDesignSubmit") + "\"", game.Show());
 			AppServer.Submission entry = Assert.Single(game.Store.Submissions, s => s.CompetitionId == 1);
 			Assert.Equal(("house-1", "It has a slide", "11-14"), (entry.DesignId, entry.Description, entry.AgeGroup));
 			Do("click PopupInfo/buttonCenter", "key Escape", "key Escape", "click competitionThumbnail", "wait 1");
@@ -153,7 +154,7 @@ namespace Game.Tests
 		{
 			using Game game = LoggedIn(store => { AppServer.Design d = House(); d.Title = title; store.Designs.Add(d); });
 			FillEntry(game, description, agree, age, email);
-			Assert.Contains("\"" + message + "\"", game.Show());
+			Assert.Contains("\"" + Text(message) + "\"", game.Show());
 			Assert.DoesNotContain(game.Store.Submissions, s => s.CompetitionId == 1);
 		}
 
@@ -178,7 +179,7 @@ namespace Game.Tests
 				store.Submissions.Add(new AppServer.Submission { Id = 7, CompetitionId = 1, UserId = 1, DesignId = "castle-1", Description = "A castle" });
 			});
 			FillEntry(game, replace: true);
-			Assert.Contains("popup Popups/PopupInfo: \"PopupTitleDesignSubmit\"", game.Show());
+			Assert.Contains("popup Popups/PopupInfo: \"" + Text("PopupTitleDesignSubmit") + "\"", game.Show());
 			AppServer.Submission entry = Assert.Single(game.Store.Submissions, s => s.CompetitionId == 1);
 			Assert.Equal(("house-1", "It has a slide"), (entry.DesignId, entry.Description));
 		}
@@ -275,7 +276,7 @@ namespace Game.Tests
 			string file = MakerAssets.PATH_VIDEOS + "Measurements.mp4";
 			Assert.Equal("placeholder video Measurements.mp4", File.ReadAllText(file));
 			Assert.Equal("file://" + file, HelpManager.Instance.easyVideoPlayer.m_strFileName);
-			Assert.Contains("movieTexturePanel/movieTitle: \"TitleMeasurements\"", game.Show());
+			Assert.Contains("movieTexturePanel/movieTitle: \"" + Text("TitleMeasurements") + "\"", game.Show());
 			Assert.False(HelpManager.Instance.helping); // playing a video ends help mode
 			Do("click movieTexturePanel/closeButton");
 			Assert.False(File.Exists(file)); // closing the panel frees the videos' space
