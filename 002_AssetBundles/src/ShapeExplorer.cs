@@ -365,6 +365,7 @@ public class ShapeExplorer : MonoBehaviour
         else if (cardsPanel.activeSelf)
         {
             ClearGrid(cardsGrid);
+            ClearGrid(packsGrid);
             cardsPanel.SetActive(false);
             packsPanel.SetActive(true);
             LoadPacks(_selectedSortButton);

@@ -226,15 +226,16 @@ namespace AppServer
 			return safe == "" ? "mesh.stl" : safe;
 		}
 
-		/// <summary>Adds (or removes) this user's tags; a tag starting with "_" also files the mesh under that category.</summary>
-		static void SetTags(Mesh m, int userId, List<string> tags, bool adding)
+		/// <summary>Adds (or removes) this user's tags; a tag starting with "_" also files the mesh under that category, unless the
+		/// worker sends it (an imported mesh is filed when its owner completes it).</summary>
+		static void SetTags(Mesh m, int userId, List<string> tags, bool adding, bool file = true)
 		{
 			foreach (string text in tags)
 			{
 				m.Tags.RemoveAll(t => t.UserId == userId && t.Text == text);
 				if (adding)
 					m.Tags.Add(new Tag { Text = text, UserId = userId });
-				if (adding && text.StartsWith("_") && m.OwnerId == userId)
+				if (adding && file && text.StartsWith("_") && m.OwnerId == userId)
 					m.Category = text;
 			}
 		}
@@ -293,7 +294,7 @@ namespace AppServer
 			m.Modified = DateTime.UtcNow;
 			if (m.Category == "" && Kind(m.Type) == 1)
 				m.Category = "_mine"; // a captured block shape is in its maker's "_mine" drawer, as the app files it
-			SetTags(m, owner.Id, Csv(r["Tags"]), true);
+			SetTags(m, owner.Id, Csv(r["Tags"]), true, import == null);
 			S.Files[Store.MeshPath(id)] = Convert.FromBase64String(r["Data"]);
 			if (r.Has("ImageData"))
 				S.Files["meshes/" + id + ".jpg"] = r.File("ImageData");

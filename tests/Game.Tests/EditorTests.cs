@@ -13,12 +13,12 @@ namespace Game.Tests
 		const string Cube = "c0be0000-0000-4000-8000-000000000001";
 
 		/// <summary>Logged in with a new design of the module (a button of the module selection) open in the editor.</summary>
-		static Game NewDesign(string module = "Shaper", Action<Game> seed = null)
+		static Game NewDesign(string module = "Shaper", Action<Game> seed = null, string user = "demo")
 		{
 			Game game = new Game();
 			seed?.Invoke(game);
 			game.Launch();
-			Assert.True(game.LogIn("demo", "demo123"));
+			Assert.True(game.LogIn(user, user + "123"));
 			Assert.True(game.RunUntil(() => PopupManager.Instance.currentMenuPopup != null));
 			game.Click(module);
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign() != null), game.Show());
@@ -145,10 +145,13 @@ namespace Game.Tests
 		}
 
 		// Job 27: autosave sends the design; leaving saves <uid>.psv with its snapshots and sends it again; Resume reopens the same shapes.
-		[Fact]
-		public void ADesignIsSavedAndReopensWithTheSameShapes()
+		// Only a user's first design gets the "first design" popup (maker owns seeded designs).
+		[Theory]
+		[InlineData("demo", true)]
+		[InlineData("maker", false)]
+		public void ADesignIsSavedAndReopensWithTheSameShapes(string user, bool first)
 		{
-			using Game game = NewDesign();
+			using Game game = NewDesign(user: user);
 			game.AddCube();
 			string id = ShapeManager.Instance.GetDesign().globalUID;
 			Assert.True(game.RunUntil(() => game.Store.FindDesign(id)?.Data != null, 20), "no autosave");
@@ -165,7 +168,8 @@ namespace Game.Tests
 			local.Deserialize(File.ReadAllBytes(DataFile(game, "Designs", id + ".psv")));
 			Assert.Equal(new List<string> { Cube, Cube }, local.shapeList.ConvertAll(s => s.modelBase.meshUID));
 
-			game.Click("PopupInfo/buttonCenter");
+			Assert.Equal(first, game.Show().Contains("\"PopupTitle2\""));
+			if (first) game.Click("PopupInfo/buttonCenter");
 			game.Click("SelectedGalleryItem");
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.shapes.Count == 2));
 			Assert.Equal(id, ShapeManager.Instance.GetDesign().globalUID);

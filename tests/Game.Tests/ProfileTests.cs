@@ -228,6 +228,7 @@ namespace Game.Tests
 			{
 				Assert.True(game.RunUntil(() => import.State == "done", 20f), import.State);
 				Assert.Equal(1, game.Store.Meshes.Last().OwnerId);
+				Assert.Equal("", game.Store.Meshes.Last().Category); // in no drawer until its owner completes the import wizard
 			}
 			else
 			{

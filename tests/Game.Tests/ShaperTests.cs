@@ -93,6 +93,8 @@ namespace Game.Tests
 			Do("click shape3DInShapePanelGrid#2");
 			Assert.True(game.RunUntil(() => ShapeExplorer.Instance.rootObject.activeSelf));
 			Assert.Empty(Shapes);
+			Do("click ShapeExplorer/closeButton", "frames 2"); // from its card back to the packs, listed once
+			Assert.Equal(3, ShapeExplorer.Instance.packsGrid.transform.childCount);
 		}
 
 		// Job 31 in the Shaper: ZoomIn narrows the view a step, Alt-drag zooms out or in, within the camera's range.
