@@ -155,6 +155,7 @@ namespace Player
 			Transform rig = Child<Transform>(rs.gameObject, "editorCameraRig");
 			rig.localScale = Vector3.one * 0.0025f;
 			rs.editorShapesCamera.transform.SetParent(rig, false);
+			rs.editorShapesCamera.transform.position = rs.editorShapesCamera.transform.rotation * Vector3.back * 150f; // its orbit place about the platform (at the origin), where a design is shown from
 			UserSettings us = s.Get<UserSettings>();
 			us.internalCategories = new[] { "_drawn", "_imported" };
 			us.internalCategoriesVoxel = new[] { "_mine", "_community" };
@@ -726,6 +727,7 @@ namespace Player
 			sm.panelManipulationControl.layer = LayerMask.NameToLayer("ManipulationControls");
 			sm.panelManipulationControl.transform.localScale = Vector3.one * 0.15f;
 			(sm.zoomInStep, sm.zoomMin, sm.zoomMax) = (10f, 20f, 60f); // zoom: a ZoomIn click narrows the view 0.75 degrees, from the camera's 60 down to 20
+			sm.shouldStackOnOtherShapes = true; // a drawer shape added once its mesh is downloaded stacks on the shapes under it, as one already on the device does
 			s.Drop<GearsManager>("poweredGear", "pinStart", "pinEnd", "inProgressRod"); // set while the machine is built
 			// The doodler's painter (one, under the doodler's object) draws on its model; its panel's model buttons swap the model.
 			ReferenceManagerEditor re = s.Get<ReferenceManagerEditor>();

@@ -283,13 +283,23 @@ namespace Game.Tests
 			return id;
 		}
 
-		// The import wizard on a validated STL: scale, rotate, title, cost, licence, then the mesh is completed.
-		[Fact]
-		public void TheImportWizardCompletesAValidatedStl()
+		// The import wizard on a validated STL, opened in a design or at the module selection: scale, rotate, title, cost, licence, then the mesh is completed.
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void TheImportWizardCompletesAValidatedStl(bool inDesign)
 		{
 			using var game = new Game();
 			string id = WorkerImported(game);
-			OpenEditor(game);
+			if (inDesign)
+				OpenEditor(game);
+			else
+			{
+				// A returning user's (one whose hero is saved): the editor has shown no design since the start.
+				game.Store.Designs.Add(new AppServer.Design { Id = "hero-1", OwnerId = game.Store.FindUser("demo").Id, Type = (int)EnuDesignType.Hero });
+				game.Launch();
+				Assert.True(game.LogIn("demo", "demo123"));
+			}
 			Assert.True(game.RunUntil(() => NotificationsManager.Instance.inAppNotificationObject.activeSelf));
 			game.Click("inAppNotificationObject");
 			Assert.True(game.RunUntil(() => MeshImporter.Instance.CurrentObject != null));

@@ -8,13 +8,13 @@ namespace Game.Tests
 	/// <summary>The Shaper (jobs 32-38): a new Shaper design of demo's, edited with the player's clicks, keys and mouse.</summary>
 	public class ShaperTests
 	{
-		const string Cube = "c0be0000-0000-4000-8000-000000000001";
+		const string Cube = "c0be0000-0000-4000-8000-000000000001", Pyramid = "9f2a0000-0000-4000-8000-000000000002";
 
 		/// <summary>Logs demo in and opens a new Shaper design (or one of the module named); the drawer shows the seeded category of the cube.</summary>
-		static Game OpenShaper(System.Action beforeLaunch = null, string module = null)
+		static Game OpenShaper(System.Action<Game> beforeLaunch = null, string module = null)
 		{
 			Game game = new Game();
-			beforeLaunch?.Invoke();
+			beforeLaunch?.Invoke(game);
 			game.Launch();
 			Assert.True(game.LogIn("demo", "demo123"));
 			if (module == null) game.Click("SwitchToEditor", name: "Button (Create)");
@@ -64,12 +64,17 @@ namespace Game.Tests
 			Assert.Contains("shape #1 \"Cube\"", game.Show());
 		}
 
-		[Fact]
-		public void ACubeAddedOverAnotherIsStackedOnIt()
+		// A second cube, or the Pyramid (unlocked, its mesh not yet on the device: added once downloaded), stands on the first.
+		[Theory]
+		[InlineData(1)]
+		[InlineData(2)]
+		public void ACubeAddedOverAnotherIsStackedOnIt(int second)
 		{
-			using Game game = OpenShaper();
+			using Game game = OpenShaper(g => g.Store.FindUser("demo").UnlockedMeshes.Add(Pyramid));
 			AddCube(game);
-			AddCube(game);
+			Do("click shape3DInShapePanelGrid#" + second);
+			Assert.True(game.RunUntil(() => Shapes.Length == 2));
+			Assert.Equal(second == 1 ? Cube : Pyramid, Shape(2).dataModelShape.modelBase.meshUID);
 			Near(-30f, Shape(2).transform.localPosition.z);
 		}
 
@@ -292,7 +297,7 @@ namespace Game.Tests
 		public void TheSavedPaletteIsLoadedWithTheEditor()
 		{
 			Color saved = new Color32(12, 34, 56, 255);
-			using Game game = OpenShaper(() => PlayerPrefs.SetInt("ShaperColour_paletteColour0", ColorPicker.ColorToInt(saved)));
+			using Game game = OpenShaper(_ => PlayerPrefs.SetInt("ShaperColour_paletteColour0", ColorPicker.ColorToInt(saved)));
 			Assert.Equal(saved, ReferenceManagerStart.Instance.paletteButtons[0].GetComponent<Renderer>().material.color);
 			Assert.Equal(Color.yellow, ReferenceManagerStart.Instance.paletteButtons[2].GetComponent<Renderer>().material.color);
 		}
