@@ -244,6 +244,7 @@ namespace Player
 			tm.doodlerPrompts = new string[12];
 			tm.avatarPrompts = new string[16];
 			tm.encouragingSlogans = new string[4];
+			tm.fireworkPrefabs = new[] { Prefab("Prefabs/Firework", typeof(ParticleSystem)) }; // the last step's fireworks
 			// A tap on the bubble goes a step on; a cancel button skips the camera steps, then quits (EventManager reads "Cancel" in its name).
 			foreach (Component c in new Component[] { tm.bottomSpeechBubbleText, tm.bottomSpeechBubbleBackground, tm.bottomNextArrow.transform })
 				c.transform.SetParent(tm.bottomSpeechBubbleObj.transform, false);
