@@ -169,7 +169,7 @@ namespace Game.Tests
 			local.Deserialize(File.ReadAllBytes(DataFile(game, "Designs", id + ".psv")));
 			Assert.Equal(new List<string> { Cube, Cube }, local.shapeList.ConvertAll(s => s.modelBase.meshUID));
 
-			Assert.Equal(first, game.Show().Contains("\"PopupTitle2\""));
+			Assert.Equal(first, game.Show().Contains("\"" + Text("PopupTitle2") + "\""));
 			if (first) game.Click("PopupInfo/buttonCenter");
 			game.Click("SelectedGalleryItem");
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.shapes.Count == 2));
@@ -350,7 +350,7 @@ namespace Game.Tests
 			game.Click("ShowUserSettings");
 			game.Click("measurementSystemToggle");
 			Assert.True(game.RunUntil(() => PlayerPrefs.GetInt("imperialMeasurements") == 1 && DimensionsManager.Instance.usingImperialSystem));
-			Assert.Contains("setMeasurementLabel: \"ImperialLabel\"", game.Show());
+			Assert.Contains("setMeasurementLabel: \"" + Text("ImperialLabel") + "\"", game.Show());
 		}
 	}
 }

@@ -81,7 +81,7 @@ namespace Game.Tests
 			Assert.True(File.Exists(Path.Combine(MakerAssets.PATH_DESIGNS, Rocket + ".psv")));
 			game.Click("ChangeGallery", use: "DesignManager/buttonGallery");
 			Assert.True(Shows(game), string.Join(", ", Titles()));
-			Assert.True(game.RunUntil(() => DesignManager.Instance.createNewDesignInfoLabel.text == "DetailsPanel19"), game.Show());
+			Assert.True(game.RunUntil(() => DesignManager.Instance.createNewDesignInfoLabel.text == Text("DetailsPanel19")), game.Show());
 		}
 
 		[Theory]

@@ -34,6 +34,8 @@ namespace Game.Tests
 				game.Click("cardsGrid#" + card);
 		}
 
+		static string Text(string key) => SmartLocalization.LanguageManager.Instance.GetTextValue(key);
+
 		static string WriteFile(Game game, string name, byte[] data)
 		{
 			string path = Path.Combine(game.DataPath, name);
@@ -239,7 +241,7 @@ namespace Game.Tests
 			Assert.True(game.Store.Files.ContainsKey(AppServer.Store.MeshPath(mesh.Id)));
 			Assert.Equal(mesh.Id, ShapeManager.Instance.dataShapes.Single().modelBase.meshUID);
 			Assert.Contains("#1 shape \"star\"", game.Show());
-			Assert.Contains("popup Popups/PopupInfo: \"PopupTitle52\"", game.Show());
+			Assert.Contains("popup Popups/PopupInfo: \"" + Text("PopupTitle52") + "\"", game.Show());
 		}
 
 		// An STL goes to the server for validation; the worker's import queue gets the file.
@@ -249,7 +251,7 @@ namespace Game.Tests
 			using var game = new Game();
 			OpenEditor(game);
 			Import(game, WriteFile(game, "my tetra.stl", Tetrahedron()));
-			Assert.True(game.RunUntil(() => game.Show().Contains("inAppNotificationLabel: \"NotificationMeshUploaded\"")), game.Show());
+			Assert.True(game.RunUntil(() => game.Show().Contains("inAppNotificationLabel: \"" + Text("NotificationMeshUploaded") + "\"")), game.Show());
 			AppServer.WorkItem item = game.Store.Queue.Single(w => w.Kind == "import");
 			Assert.Equal("my_tetra.stl", item.FileName);
 			Assert.Equal(Tetrahedron(), game.Store.Files["stl/import/" + item.Id + "/my_tetra.stl"]);
@@ -267,7 +269,7 @@ namespace Game.Tests
 			using (FileStream f = File.Create(path))
 				f.SetLength(size);
 			Import(game, path);
-			Assert.True(game.RunUntil(() => game.Show().Contains("\"" + message + "\"")), game.Show());
+			Assert.True(game.RunUntil(() => game.Show().Contains("\"" + Text(message) + "\"")), game.Show());
 			game.RunUntil(() => false, 0.5f);
 			Assert.DoesNotContain(game.Store.Queue, w => w.Kind == "import"); // (the new hero made at login is queued for its picture)
 			Assert.Empty(ShapeManager.Instance.dataShapes);
@@ -324,7 +326,7 @@ namespace Game.Tests
 			Assert.Contains(game.Store.FindUser("demo").Drawer, e => e.MeshId == id);
 			Assert.True(game.RunUntil(() => game.Store.Files.ContainsKey("meshes/" + id + "_lrg.jpg")));
 			Assert.True(File.Exists(MakerAssets.PATH_MESHES + id + "_lrg.png"));
-			Assert.Contains("\"PopupTitleMeshReady\"", game.Show());
+			Assert.Contains("\"" + Text("PopupTitleMeshReady") + "\"", game.Show());
 			Assert.False(MeshImporter.Instance.panel.activeSelf);
 		}
 
@@ -357,7 +359,7 @@ namespace Game.Tests
 			else if (refusal == "urlErrorObject")
 				Assert.True(MeshImporter.Instance.urlErrorObject.activeSelf);
 			else if (refusal != null)
-				Assert.Contains("\"" + refusal + "\"", game.Show());
+				Assert.Contains("\"" + Text(refusal) + "\"", game.Show());
 		}
 
 		// Job 49: undoing a shape just drawn takes its mesh out of the drawer, on the device and on the server.

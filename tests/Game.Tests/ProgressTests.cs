@@ -239,7 +239,7 @@ namespace Game.Tests
 			});
 			BannerShown(game);
 			Do("click " + click, "wait 2");
-			Assert.Contains(shown, game.Show());
+			Assert.Contains(shown.Replace("PopupTitleMessage", Text("PopupTitleMessage")), game.Show());
 			Assert.True(game.Store.Notifications.Single(n => n.Id == 50).Closed);
 		}
 
@@ -258,11 +258,11 @@ namespace Game.Tests
 		{
 			using Game game = LoggedIn();
 			Do("click challengesThumbnail", "wait 1", "click challengeGrid#1/startButton", "wait 2");
-			Assert.Contains("bottomSpeechBubbleText: \"ShaperPrompts1\"", game.Show());
+			Assert.Contains("bottomSpeechBubbleText: \"" + Text("ShaperPrompts1") + "\"", game.Show());
 			Do("click bottomSpeechBubbleObj", "click bottomSpeechBubbleObj");
-			Assert.Contains("bottomSpeechBubbleText: \"ShaperPrompts2\"", game.Show()); // this step waits for the camera to move
+			Assert.Contains("bottomSpeechBubbleText: \"" + Text("ShaperPrompts2") + "\"", game.Show()); // this step waits for the camera to move
 			Do("click CancelLeft");
-			Assert.Contains("bottomSpeechBubbleText: \"ShaperPrompts5\"", game.Show()); // the camera steps are skipped
+			Assert.Contains("bottomSpeechBubbleText: \"" + Text("ShaperPrompts5") + "\"", game.Show()); // the camera steps are skipped
 			Do("click CancelLeft");
 			Assert.False(TutorialManager.Instance.IsATutorialRunning());
 			Assert.DoesNotContain("bottomSpeechBubbleText", game.Show());

@@ -47,6 +47,8 @@ namespace Game.Tests
 
 		static void Near(float expected, float actual, float tolerance = 0.05f) => Assert.InRange(actual, expected - tolerance, expected + tolerance);
 
+		static string Text(string key) => SmartLocalization.LanguageManager.Instance.GetTextValue(key);
+
 		static bool Selected(int n) => ShapeManager.Instance.selectedShapes.Contains(Shape(n).gameObject);
 
 		// Job 32
@@ -374,7 +376,7 @@ namespace Game.Tests
 			Do(drawing);
 			Do("click FinishMeshCreation", "wait 0.2");
 			Assert.True(ShapeEditor.IsShapeEditorEnabled);
-			Assert.Equal(drawing.Length > 2, game.Show().Contains("\"PopupTitleIntersectingLines\""));
+			Assert.Equal(drawing.Length > 2, game.Show().Contains("\"" + Text("PopupTitleIntersectingLines") + "\""));
 			Assert.Empty(Shapes);
 			Assert.DoesNotContain(game.Store.Meshes, m => m.Name == "Shape");
 		}
@@ -384,7 +386,7 @@ namespace Game.Tests
 		{
 			using Game game = OpenShaper();
 			Do("click CreateOrEditMesh", "tap 600 300", "tap 680 300", "tap 640 380", "click CancelMeshCreation");
-			Assert.Contains("\"DialogTitle10\"", game.Show());
+			Assert.Contains("\"" + Text("DialogTitle10") + "\"", game.Show());
 			Do("click PopupYesNo/buttonLeft");
 			Assert.False(ShapeEditor.IsShapeEditorEnabled);
 			Assert.Empty(Shapes);
