@@ -388,6 +388,10 @@ public class Controller : MonoBehaviour
 		}
 		characterPoser.SetRestPositions(RestPositions(female));
 		characterPoser.UpdateBoneRotationValues();
+		if (TutorialManager.Instance.awaitingCharSpawn)
+		{
+			TutorialManager.Instance.ProgressTutorial();
+		}
 	}
 
 	public void StopTween()

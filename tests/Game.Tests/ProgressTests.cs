@@ -266,6 +266,8 @@ namespace Game.Tests
 			Do("click CancelLeft");
 			Assert.False(TutorialManager.Instance.IsATutorialRunning());
 			Assert.DoesNotContain("bottomSpeechBubbleText", game.Show());
+			Do("key Escape", "wait 2", "click challengeGrid#3/startButton", "wait 2", "click ButtonMale");
+			Assert.Contains("bottomSpeechBubbleText: \"" + Text("CharacterPrompts2") + "\"", game.Show()); // the Character tutorial's first step waits for a figure to be chosen
 		}
 
 		[Fact]
