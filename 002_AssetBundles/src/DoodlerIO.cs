@@ -63,6 +63,10 @@ public class DoodlerIO : Singleton<DoodlerIO>
 		else if (Input.GetMouseButton(0))
 		{
 			painter.PointerDrag(Input.mousePosition);
+			if (painter.IsDrawing && TutorialManager.Instance.needSomeDoodling)
+			{
+				TutorialManager.Instance.cameraMovementReceived++;
+			}
 		}
 		else if (Input.GetMouseButtonUp(0))
 		{

@@ -266,6 +266,9 @@ namespace Game.Tests
 			Do("click CancelLeft");
 			Assert.False(TutorialManager.Instance.IsATutorialRunning());
 			Assert.DoesNotContain("bottomSpeechBubbleText", game.Show());
+			Do("key Escape", "wait 1", "click challengeGrid#4/startButton", "wait 2", "click bottomSpeechBubbleObj", "click CancelLeft",
+				"click bottomSpeechBubbleObj", "click plaque_icon", "drag 610 340 60 40", "wait 3");
+			Assert.Contains("bottomSpeechBubbleText: \"" + Text("DoodlerPrompts9") + "\"", game.Show()); // the Doodler's doodling step goes on once the user draws
 		}
 
 		[Fact]
