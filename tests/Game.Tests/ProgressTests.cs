@@ -266,8 +266,18 @@ namespace Game.Tests
 			Do("click CancelLeft");
 			Assert.False(TutorialManager.Instance.IsATutorialRunning());
 			Assert.DoesNotContain("bottomSpeechBubbleText", game.Show());
-			Do("key Escape", "wait 2", "click challengeGrid#3/startButton", "wait 2", "click ButtonMale");
-			Assert.Contains("bottomSpeechBubbleText: \"" + Text("CharacterPrompts2") + "\"", game.Show()); // the Character tutorial's first step waits for a figure to be chosen
+		}
+
+		// Job 57: a tutorial's step that waits for its editor's own input goes on once it comes (a figure chosen, a doodle drawn).
+		[Theory]
+		[InlineData(3, new[] { "click ButtonMale" }, "CharacterPrompts2")]
+		[InlineData(4, new[] { "click bottomSpeechBubbleObj", "click CancelLeft", "click bottomSpeechBubbleObj", "click plaque_icon", "drag 610 340 60 40", "wait 3" }, "DoodlerPrompts9")]
+		public void ATutorialStepGoesOnWithItsEditorsInput(int challenge, string[] steps, string prompt)
+		{
+			using Game game = LoggedIn();
+			Do("click challengesThumbnail", "wait 1", "click challengeGrid#" + challenge + "/startButton", "wait 2");
+			Do(steps);
+			Assert.Contains("bottomSpeechBubbleText: \"" + Text(prompt) + "\"", game.Show());
 		}
 
 		[Fact]
