@@ -143,7 +143,8 @@ public class ShapeCapture : MonoBehaviour
 
 	/// <summary>
 	/// A drawn shape: a new one goes into the "_drawn" category and onto the canvas as a drawn
-	/// shape (its undo removes the mesh again); an edited one only has its mesh saved again.
+	/// shape (its undo removes the mesh again), which ends the tutorial's drawing step; an edited
+	/// one only has its mesh saved again.
 	/// </summary>
 	void FinishShape(Texture2D thumbnail, Texture2D largeIcon)
 	{
@@ -168,6 +169,10 @@ public class ShapeCapture : MonoBehaviour
 
 			ShapeManager.Instance.newDrawnShape = true;
 			ShapeManager.Instance.AddAndSelectShape(Vector3.zero, mesh.uniqueID);
+			if (TutorialManager.Instance != null && TutorialManager.Instance.awaitingDrawnShape)
+			{
+				TutorialManager.Instance.ProgressTutorial();
+			}
 		}
 		else
 		{

@@ -263,6 +263,10 @@ namespace Game.Tests
 			Assert.Contains("bottomSpeechBubbleText: \"" + Text("ShaperPrompts2") + "\"", game.Show()); // this step waits for the camera to move
 			Do("click CancelLeft");
 			Assert.Contains("bottomSpeechBubbleText: \"" + Text("ShaperPrompts5") + "\"", game.Show()); // the camera steps are skipped
+			TutorialManager.Instance.ProgressTutorial(25); // on to the draw button's step
+			Do("click ShapePanelManager/drawButton", "click bottomSpeechBubbleObj", "click bottomSpeechBubbleObj", "click bottomSpeechBubbleObj",
+				"mouse 600 300", "press", "mouse 700 300", "mouse 700 400", "mouse 600 400", "mouse 600 305", "release", "click FinishMeshCreation", "wait 1", "click captureButton", "wait 1");
+			Assert.Contains("bottomSpeechBubbleText: \"" + Text("ShaperPrompts31") + "\"", game.Show()); // the drawn shape ends the drawing step
 			Do("click CancelLeft");
 			Assert.False(TutorialManager.Instance.IsATutorialRunning());
 			Assert.DoesNotContain("bottomSpeechBubbleText", game.Show());
