@@ -9,8 +9,6 @@ namespace Game.Tests
 	/// <summary>Account and session: log in, auto-login, register, learning-platform and QR sign-in, class login, passwords, log out, offline.</summary>
 	public class AccountTests
 	{
-		static string Text(string key) => SmartLocalization.LanguageManager.Instance.GetTextValue(key);
-
 		static LoginRegistationManagerNew Login => LoginRegistationManagerNew.Instance;
 
 		static bool InEditor(Game game) => game.RunUntil(() => SocialManager.IsLoggedIn && ReferenceManagerEditor.Instance != null && ReferenceManagerEditor.Instance.hasStarted

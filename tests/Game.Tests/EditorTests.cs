@@ -63,7 +63,6 @@ namespace Game.Tests
 			return game;
 		}
 
-		static string Text(string key) => SmartLocalization.LanguageManager.Instance.GetTextValue(key);
 		static string DataFile(Game game, string folder, string name) => Path.Combine(game.DataPath, "127", folder, name);
 
 		// Job 25: a module of the module selection opens a new design in that module's editor, with that module's panel.

@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using OnePF;
 using Player;
-using SmartLocalization;
 using UnityEngine;
 using Xunit;
 
@@ -30,8 +29,6 @@ namespace Game.Tests
 		}
 
 		static bool Shown(string popup) => Commands.Find("Popups/" + popup) is GameObject go && go.activeInHierarchy;
-
-		static string Text(string key) => LanguageManager.Instance.GetTextValue(key);
 
 		static bool CanExportAny()
 		{

@@ -49,7 +49,6 @@ namespace Game.Tests
 		static GameObject Find(string path) => Commands.Find(path);
 
 		static string SaidByCurator => DesignManager.Instance.curatorSpeechBubble.speechLabel.text;
-		static string Text(string key) => SmartLocalization.LanguageManager.Instance.GetTextValue(key);
 		static string CuratorLine(string key) => Text(key).Replace("<arg>", SocialManager.Instance.m_sUsername) // the key's text as the curator says it
 			.Replace("<cost>", DesignManager.Instance.selectedDesign.cost.ToString());
 

@@ -1,3 +1,4 @@
+global using static Game.Tests.Texts;
 using System;
 using System.IO;
 using Player;
@@ -13,6 +14,12 @@ namespace Game.Tests
 	/// The game as the player starts it: the app server stand-in in-process (seed it before Launch), a fresh data folder
 	/// and PlayerPrefs, the player's scene builders registered; Launch loads the first scene up to the login screen.
 	/// </summary>
+	/// <summary>A localisation key's text, as the game shows it.</summary>
+	public static class Texts
+	{
+		public static string Text(string key) => SmartLocalization.LanguageManager.Instance.GetTextValue(key);
+	}
+
 	public sealed class Game : IDisposable
 	{
 		public readonly AppServer.Server Server;

@@ -34,8 +34,6 @@ namespace Game.Tests
 				game.Click("cardsGrid#" + card);
 		}
 
-		static string Text(string key) => SmartLocalization.LanguageManager.Instance.GetTextValue(key);
-
 		static string WriteFile(Game game, string name, byte[] data)
 		{
 			string path = Path.Combine(game.DataPath, name);

@@ -68,7 +68,7 @@ namespace Game.Tests
 			game.Click("User Settings/buttonProfile");
 			game.Click("ShowUserSettings");
 			game.Click("measurementSystemToggle");
-			Assert.True(game.RunUntil(() => !Settings.measurementSystemToggle.value && Settings.setMeasurementLabel.text == SmartLocalization.LanguageManager.Instance.GetTextValue("ImperialLabel")));
+			Assert.True(game.RunUntil(() => !Settings.measurementSystemToggle.value && Settings.setMeasurementLabel.text == Text("ImperialLabel")));
 			Assert.True(DimensionsManager.Instance.usingImperialSystem);
 			Assert.Equal(1, PlayerPrefs.GetInt("imperialMeasurements"));
 			bool tips = PlayerPrefs.GetInt("ShowTips_" + demo.Id, 1) == 1;
@@ -91,7 +91,7 @@ namespace Game.Tests
 			game.Launch();
 			Player.Commands.Select("languageListLogin", "Korean (한국인)");
 			Assert.Equal("ko-KR", SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode);
-			Assert.Equal(SmartLocalization.LanguageManager.Instance.GetTextValue("EditorScreen1"), TextPanelState.Instance.fontPopupEx.value); // the text tool's default font, renamed
+			Assert.Equal(Text("EditorScreen1"), TextPanelState.Instance.fontPopupEx.value); // the text tool's default font, renamed
 			Assert.True(game.LogIn("demo", "demo123"));
 			Assert.Equal("en-GB", game.Store.FindUser("demo").Language);
 		}
@@ -258,7 +258,7 @@ namespace Game.Tests
 			EditEmail(typed);
 			game.RunUntil(() => false, 1.5f);
 			Assert.Equal(stored, game.Store.FindUser("demo").Email);
-			Assert.Equal(refused, game.Show().Contains(SmartLocalization.LanguageManager.Instance.GetTextValue("PopupContent65")));
+			Assert.Equal(refused, game.Show().Contains(Text("PopupContent65")));
 			if (!refused) return;
 			game.Click("PopupInfo/buttonCenter"); // corrected in a second round, it is saved
 			EditEmail("dee@example.com");

@@ -33,7 +33,6 @@ namespace Game.Tests
 			return game;
 		}
 
-		static string Text(string key) => SmartLocalization.LanguageManager.Instance.GetTextValue(key);
 		static void BannerShown(Game game) => Assert.True(game.RunUntil(() => NotificationsManager.Instance.inAppNotificationObject.activeSelf));
 
 		static AppServer.Design House(int owner = 1, string title = "House") =>

@@ -47,8 +47,6 @@ namespace Game.Tests
 
 		static void Near(float expected, float actual, float tolerance = 0.05f) => Assert.InRange(actual, expected - tolerance, expected + tolerance);
 
-		static string Text(string key) => SmartLocalization.LanguageManager.Instance.GetTextValue(key);
-
 		static bool Selected(int n) => ShapeManager.Instance.selectedShapes.Contains(Shape(n).gameObject);
 
 		// Job 32
