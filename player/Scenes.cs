@@ -150,12 +150,13 @@ namespace Player
 				typeof(UnityStandardAssets.ImageEffects.BloomOptimized), typeof(UnityStandardAssets.ImageEffects.ScreenSpaceAmbientOcclusion) })
 				rs.editorShapesCamera.gameObject.AddComponent(t);
 			rs.editorShapesCamera.transform.rotation = Quaternion.Euler(330f, 0f, 0f); // the shaper's view: tilted 60 degrees down onto the base (CameraOrbit reads x - 270)
-			rs.editorShapesCamera.GetComponent<CameraOrbit>().distance = 150f; // within its zoom range (85-200 mm)
+			CameraOrbit orbit = rs.editorShapesCamera.GetComponent<CameraOrbit>();
+			orbit.distance = 150f; // within its zoom range (85-200 mm)
 			// The editor camera's saved views are in the units of a rig scaled 1/400: the default views look at the origin from ~114 units.
 			Transform rig = Child<Transform>(rs.gameObject, "editorCameraRig");
 			rig.localScale = Vector3.one * 0.0025f;
 			rs.editorShapesCamera.transform.SetParent(rig, false);
-			rs.editorShapesCamera.transform.position = rs.editorShapesCamera.transform.rotation * Vector3.back * 150f; // its orbit place about the platform (at the origin), where a design is shown from
+			rs.editorShapesCamera.transform.position = rs.editorShapesCamera.transform.rotation * Vector3.back * orbit.distance; // its orbit place about the platform (at the origin), where a design is shown from
 			UserSettings us = s.Get<UserSettings>();
 			us.internalCategories = new[] { "_drawn", "_imported" };
 			us.internalCategoriesVoxel = new[] { "_mine", "_community" };
