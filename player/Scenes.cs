@@ -584,9 +584,13 @@ namespace Player
 				EventDelegate.Add(b.AddComponent<UIButton>().onClick, () => dm.EndCompleteDesignProcess());
 			}
 			Hide(cs.completeMasterPanel);
-			// The blocker panel's finish button; the finish screen's steps (each step button holds its tutorial shield), its
-			// activity-feed panel (over the screen), and its title and description inputs.
-			Button(s.Get<VoxelPanelManager>().finishButton, dm.CompleteDesignButtonPressed);
+			// The blocker's, doodler's and character's finish buttons (the character's is also the one its tutorial hides); the finish
+			// screen's steps (each step button holds its tutorial shield), its activity-feed panel (over the screen), and its title and description inputs.
+			rm.doodlerFinishButton.transform.SetParent(dm.UIPanelDoodler.transform, false);
+			rm.completeAvatarButton.transform.SetParent(rm.UIPanelAvatar.transform, false);
+			UnityEngine.Object.DestroyImmediate(rm.avatarFinishButton);
+			rm.avatarFinishButton = rm.completeAvatarButton;
+			foreach (GameObject finish in new[] { s.Get<VoxelPanelManager>().finishButton, rm.doodlerFinishButton, rm.completeAvatarButton }) Button(finish, dm.CompleteDesignButtonPressed);
 			Button(Child<UIButton>(dm.UIPanelVoxel, "categoryButton").gameObject, s.Get<VoxelPanelManager>().CategoryButtonPressed); // opens the blocker drawer's categories
 			GameObject[] steps = { Child<UIButton>(cs.standardBottomPanel, "publicButton").gameObject, Child<UIButton>(cs.standardBottomPanel, "saveImageButton").gameObject,
 				Child<UIButton>(cs.standardBottomPanel, "broadcastButton").gameObject, cs.recordButton };
