@@ -475,9 +475,9 @@ namespace Player
 			Button(Child<UIButton>(dm.buyDesignControls, "buyDesignButton").gameObject, dm.PurchaseActiveDesign);
 			dm.buyDesignControls.SetActive(false);
 			s.Drop<ShapeEditor>("meshCreator"); // the first scene's
-			// The blocker's tools: one group of buttons on its panel (picking one lets go of the others); "add" is picked at first.
+			// The blocker's tools (its mode buttons): one group of buttons on its panel (picking one lets go of the others); "add" is picked at first.
 			Transform tools = Child<Transform>(dm.UIPanelVoxel, "blockerTools").transform;
-			foreach (UIButtonSelectable b in new[] { rm.selectableCamera, rm.selectableAdd, rm.selectableBoxAdd, rm.selectableFace, rm.selectableBrushAdd,
+			foreach (UIButtonSelectable b in rm.allBlockerModeButtons = new[] { rm.selectableCamera, rm.selectableAdd, rm.selectableBoxAdd, rm.selectableFace, rm.selectableBrushAdd,
 				rm.selectableFillPaint, rm.selectableSubtract, rm.selectableBoxPaint, rm.selectablePaint, rm.selectableBoxSubtract })
 			{
 				b.transform.SetParent(tools, false);
