@@ -59,6 +59,15 @@ namespace Game.Tests
 			Do("frames 10");
 		}
 
+		/// <summary>Finishes the open design from its editor's finish button: titled on the finish screen, whose skip button (a first finish's) leaves for the gallery.</summary>
+		static void Finish(Game game, string button, string id, string title)
+		{
+			Do("click " + button);
+			Assert.True(game.RunUntil(() => CompleteStepsHandler.Instance.completeMasterPanel.activeInHierarchy), game.Show());
+			Do("type polaroidTitleInput " + title, "click skipButton");
+			Assert.True(game.RunUntil(() => !ShapeManager.Instance.isEditorEnabled && game.Store.FindDesign(id).Title == title), game.Show());
+		}
+
 		static ModifyTerrain Terrain => Singleton<World>.Instance.modifyTerrain;
 
 		static Voxel[] Blocks => Terrain.voxelObject.GetCurrentFrame().Voxels;
@@ -281,6 +290,7 @@ namespace Game.Tests
 			Assert.Single(read.doodleData.curves);
 			Reopen(game, EnuDesignType.Doodler);
 			Assert.Contains("model \"keyring_icon\", 1 curves", game.Show());
+			Finish(game, "doodlerFinishButton", id, "Keyring");
 		}
 
 		[Theory]
@@ -321,6 +331,7 @@ namespace Game.Tests
 			Reopen(game, EnuDesignType.Avatar);
 			Assert.True(game.RunUntil(() => !Controller.Instance.loading));
 			Assert.True(Controller.Instance.isFemale);
+			Finish(game, "completeAvatarButton", id, "Anna");
 		}
 
 		[Fact]

@@ -271,16 +271,34 @@ namespace Game.Tests
 			Assert.DoesNotContain("bottomSpeechBubbleText", game.Show());
 		}
 
-		// Job 57: a tutorial's step that waits for its editor's own input goes on once it comes (a figure chosen, a doodle drawn).
+		// Job 57: a tutorial's step that waits for its editor's own input goes on once it comes (the view spun, a figure chosen, a doodle
+		// drawn), and the design holds only what that input makes (the Blocker's starts in camera mode: its swipe builds nothing).
 		[Theory]
-		[InlineData(3, new[] { "click ButtonMale" }, "CharacterPrompts2")]
-		[InlineData(4, new[] { "click bottomSpeechBubbleObj", "click CancelLeft", "click bottomSpeechBubbleObj", "click plaque_icon", "drag 610 340 60 40", "wait 3" }, "DoodlerPrompts9")]
-		public void ATutorialStepGoesOnWithItsEditorsInput(int challenge, string[] steps, string prompt)
+		[InlineData(2, new[] { "click bottomSpeechBubbleObj", "drag 640 560 200 0", "wait 2" }, "BlockerPrompts3", " 0 blocks")]
+		[InlineData(3, new[] { "click ButtonMale" }, "CharacterPrompts2", ", male figure")]
+		[InlineData(4, new[] { "click bottomSpeechBubbleObj", "click CancelLeft", "click bottomSpeechBubbleObj", "click plaque_icon", "drag 610 340 60 40", "wait 3" }, "DoodlerPrompts9", " 1 curves")]
+		public void ATutorialStepGoesOnWithItsEditorsInput(int challenge, string[] steps, string prompt, string design)
 		{
 			using Game game = LoggedIn();
 			Do("click challengesThumbnail", "wait 1", "click challengeGrid#" + challenge + "/startButton", "wait 2");
 			Do(steps);
-			Assert.Contains("bottomSpeechBubbleText: \"" + Text(prompt) + "\"", game.Show());
+			string shown = game.Show();
+			Assert.Contains("bottomSpeechBubbleText: \"" + Text(prompt) + "\"", shown);
+			Assert.Contains(design, shown);
+		}
+
+		// Job 57: the Doodler tutorial run to its end; its challenge is then completed from the doodler's own finish button.
+		[Fact]
+		public void TheDoodlerTutorialsChallengeIsCompletedFromTheDoodlersFinishButton()
+		{
+			using Game game = LoggedIn();
+			Do("click challengesThumbnail", "wait 1", "click challengeGrid#4/startButton", "wait 2", "click bottomSpeechBubbleObj", "click CancelLeft", "click bottomSpeechBubbleObj",
+				"click plaque_icon", "drag 610 340 60 40", "wait 3", "click bottomSpeechBubbleObj", "click bottomSpeechBubbleObj", "click bottomSpeechBubbleObj");
+			Assert.False(TutorialManager.Instance.IsATutorialRunning());
+			Do("click doodlerFinishButton");
+			Assert.True(game.RunUntil(() => CompleteStepsHandler.Instance.standardRewardPanel.activeInHierarchy), game.Show());
+			Do("touch rewardCard popupsCamera");
+			Assert.True(game.RunUntil(() => game.Store.FindUser("demo").Challenges.TryGetValue(4, out AppServer.UserChallenge c) && c.Status == "complete"));
 		}
 
 		[Fact]
