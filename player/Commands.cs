@@ -145,7 +145,7 @@ namespace Player
 			EngineHost.RunSeconds(0.35f);
 		}
 
-		/// <summary>Words from 1: "x y" in screen pixels, or an object at the screen point of its collider (else its position) seen by the editor's camera.</summary>
+		/// <summary>Words from 1: "x y" in screen pixels, or an object at the screen point of its collider (else its position) seen by the camera that draws it.</summary>
 		public static Vector2 Point(List<string> words, out int next)
 		{
 			if (float.TryParse(Need(words, 1), NumberStyles.Float, CultureInfo.InvariantCulture, out float x))
@@ -158,8 +158,13 @@ namespace Player
 			if (go == null) throw new ArgumentException("no object " + words[1]);
 			if (!go.activeInHierarchy) throw new ArgumentException(go.name + " is not shown");
 			Vector3 at = go.GetComponent<Collider>() is Collider c ? c.bounds.center : go.transform.position;
-			return ReferenceManagerSplash.Instance.editorShapesCamera.WorldToScreenPoint(at);
+			return View(go).WorldToScreenPoint(at);
 		}
+
+		/// <summary>The camera that draws an object: the import wizard's model camera for its turn handles (on their own layer), else the editor's.</summary>
+		static Camera View(GameObject go) => TurnHandle(go) ? MeshImporter.Instance.modelCamera : ReferenceManagerSplash.Instance.editorShapesCamera;
+
+		static bool TurnHandle(GameObject go) => go.layer == LayerMask.NameToLayer("ImportedMeshManipulation");
 
 		static float Number(List<string> words, int i) => float.Parse(Need(words, i), CultureInfo.InvariantCulture);
 
@@ -284,7 +289,7 @@ namespace Player
 			output.WriteLine("scenes: " + string.Join(", ", EngineHost.LoadedScenes) + (SocialManager.Instance != null && SocialManager.IsLoggedIn ? "   (logged in as " + SocialManager.Instance.m_sUsername + ")" : ""));
 			if (ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign() is DesignInfo design)
 				output.WriteLine("editor: " + design.designType + " design " + Quote(design.title) + ", " + ShapeManager.Instance.shapes.Count + " shapes" + Content(design));
-			if (ShapeManager.Instance != null && ShapeManager.Instance.isEditorEnabled) Canvas(output, live);
+			if (ShapeManager.Instance != null && (ShapeManager.Instance.isEditorEnabled || MeshImporter.Instance.panel.activeInHierarchy)) Canvas(output, live);
 			HashSet<GameObject> inPopups = new HashSet<GameObject>();
 			// Open popups: made at run time, so not inside a manager's object.
 			foreach (GameObject go in live.Where(g => g.GetComponents<MonoBehaviour>().Any(c => c.GetType().Name.EndsWith("Popup"))))
@@ -334,12 +339,12 @@ namespace Player
 			return ", " + terrain.voxelObject.GetCurrentFrame().Voxels.Count(v => v.Active) + " blocks (" + terrain._selectedPoints.Count + " selected)";
 		}
 
-		/// <summary>The editor's shapes (where they show on screen and how they stand) and its shown handles.</summary>
+		/// <summary>The editor's shapes (where they show on screen and how they stand) and its shown handles, the import wizard's too.</summary>
 		static void Canvas(TextWriter output, List<GameObject> live)
 		{
 			Camera cam = ReferenceManagerSplash.Instance.editorShapesCamera;
 			string P(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "({0:0.##}, {1:0.##}, {2:0.##})", v.x, v.y, v.z);
-			string At(Vector3 world) { Vector3 p = cam.WorldToScreenPoint(world); return string.Format(CultureInfo.InvariantCulture, "({0:0}, {1:0})", p.x, p.y); }
+			string At(Vector3 world, Camera by = null) { Vector3 p = (by ?? cam).WorldToScreenPoint(world); return string.Format(CultureInfo.InvariantCulture, "({0:0}, {1:0})", p.x, p.y); }
 			List<GameObject> shapes = ShapeManager.Instance.shapes;
 			for (int i = 0; i < shapes.Count; i++)
 			{
@@ -361,7 +366,7 @@ namespace Player
 				output.WriteLine("shape editor: drawing area " + At(rt.TransformPoint(new Vector3(-r.areaSize, -r.areaSize, 0f))) + " to " + At(rt.TransformPoint(new Vector3(r.areaSize, r.areaSize, 0f)))
 					+ ", " + r.GetPointCount() + " points" + string.Concat(Enumerable.Range(0, r.GetPointCount()).Select(i => " " + At(rt.TransformPoint(r.GetRageCurve().points[i].point)))));
 			}
-			List<string> controls = live.Where(g => g.tag == "ManipulationControls" && g.GetComponent<Collider>() != null).Select(g => g.name + " at " + At(g.GetComponent<Collider>().bounds.center)).ToList();
+			List<string> controls = live.Where(g => (g.tag == "ManipulationControls" || TurnHandle(g)) && g.GetComponent<Collider>() != null).Select(g => g.name + " at " + At(g.GetComponent<Collider>().bounds.center, View(g))).ToList();
 			if (controls.Count > 0) output.WriteLine("controls: " + string.Join(" | ", controls));
 		}
 

@@ -184,7 +184,7 @@ public class PopulateAssets : MonoBehaviour
 	/// <summary>
 	/// Adds a shape made on this device (drawn, imported or converted) to the front of its category,
 	/// the category on screen when none is given, and shows it at once when that category is the
-	/// one in the drawer.
+	/// one in the drawer. A category this device has not loaded yet is left for the drawer to load.
 	/// </summary>
 	public void AddNewShape(string meshId, string category)
 	{
@@ -204,7 +204,7 @@ public class PopulateAssets : MonoBehaviour
 		}
 		if (!categories.ContainsKey(category))
 		{
-			categories.Add(category, new List<string>());
+			return;
 		}
 		if (!categories[category].Contains(meshId))
 		{

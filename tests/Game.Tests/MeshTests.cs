@@ -291,6 +291,9 @@ namespace Game.Tests
 		{
 			using var game = new Game();
 			string id = WorkerImported(game);
+			const string tent = "7e570000-0000-4000-8000-0000000000ab"; // imported before, in the "_imported" drawer on the server but not yet on this device
+			game.Store.Meshes.Add(new AppServer.Mesh { Id = tent, OwnerId = game.Store.FindUser("demo").Id, Name = "Tent", Type = 1, Category = "_imported" });
+			game.Store.Files[AppServer.Store.MeshPath(tent)] = game.Store.Files[AppServer.Store.MeshPath(Cube)];
 			if (inDesign)
 				OpenEditor(game);
 			else
@@ -305,9 +308,11 @@ namespace Game.Tests
 			Assert.True(game.RunUntil(() => MeshImporter.Instance.CurrentObject != null));
 			Assert.Contains("stageScale/title: \"Scale\"", game.Show());
 			game.Click("okayButtonObject");
-			Vector3 handle = MeshImporter.Instance.modelCamera.WorldToScreenPoint(Player.Commands.Find("rotate_x").GetComponent<Collider>().bounds.center);
-			Assert.True(Player.Commands.Run(FormattableString.Invariant($"drag {handle.x} {handle.y} 0 -40"), TextWriter.Null));
+			Quaternion turn = MeshImporter.Instance.CurrentObject.transform.rotation;
+			Assert.Contains("controls: rotate_x at (", game.Show());
+			Assert.True(Player.Commands.Run("drag rotate_x 0 -40", TextWriter.Null)); // the handle where the wizard's model camera draws it
 			Assert.StartsWith("x : ", MeshImporter.Instance.snapRotationLabel.text); // turned on its x handle
+			Assert.NotEqual(turn, MeshImporter.Instance.CurrentObject.transform.rotation);
 			game.Click("okayButtonObject");
 			game.Type("meshTitleInput", "Tetra");
 			game.Click("okayButtonObject");
@@ -326,6 +331,13 @@ namespace Game.Tests
 			Assert.True(File.Exists(MakerAssets.PATH_MESHES + id + "_lrg.png"));
 			Assert.Contains("\"" + Text("PopupTitleMeshReady") + "\"", game.Show());
 			Assert.False(MeshImporter.Instance.panel.activeSelf);
+			game.Click("PopupInfo/buttonCenter");
+			if (!inDesign)
+				game.Click("Shaper");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
+			game.Click("categoryButton");
+			game.Click("ShapePanelManager/categoryButtonGrid#2"); // "_imported": the drawer asks the server, so both show, once each
+			Assert.True(game.RunUntil(() => game.Show().Contains("shape3DInShapePanelGrid: #1 shape \"Tetra\" | #2 shape \"Tent\"\n")), game.Show());
 		}
 
 		// The wizard's last tab: an own mesh needs the licence box ticked, another's its source; a title needs 3 letters.
