@@ -317,13 +317,14 @@ namespace Player
 			}
 		}
 
-		/// <summary>What a blocker design (its blocks, how many selected), a doodle (its model and curves), a character, a hero or a gears machine holds.</summary>
+		/// <summary>What a blocker design (its blocks, how many selected), a doodle (its model and curves), a character (its height, the clip it plays), a hero or a gears machine holds.</summary>
 		static string Content(DesignInfo design)
 		{
 			if (design.designType == EnuDesignType.Doodler)
 				return ", model " + Quote(Singleton<DoodlerIO>.Instance.painter.Doodle.scene) + ", " + Singleton<DoodlerIO>.Instance.painter.Doodle.curves.Count + " curves";
-			if (design.designType == EnuDesignType.Avatar)
-				return ", " + (Controller.Instance.isFemale ? "female" : "male") + " figure, " + Controller.Instance.currentMode + " mode" + (Controller.Instance.currentMode == "sliders" ? " (" + Controller.Instance.currentSliders + ")" : "");
+			if (design.designType == EnuDesignType.Avatar && Controller.Instance.GetAvatar()?.GetComponent<Animator>() is Animator clip)
+				return ", " + (Controller.Instance.isFemale ? "female" : "male") + " figure, " + Controller.Instance.currentMode + " mode" + (Controller.Instance.currentMode == "sliders" ? " (" + Controller.Instance.currentSliders + ")" : "")
+					+ string.Format(CultureInfo.InvariantCulture, ", {0:0.#} mm tall", Controller.Instance.umaData.myRenderer.sharedMesh.bounds.size.y) + (clip.currentState != null ? ", clip " + Quote(clip.currentState) + (clip.enabled ? " playing" : " paused") : "");
 			if (design.designType == EnuDesignType.Hero && design.heroData?.parts != null)
 				return ", parts: " + string.Join(", ", design.heroData.parts.Select(p => MeshManager.Instance.GetMeshData(p.meshUID)?.meshName ?? p.meshUID));
 			if (design.designType == EnuDesignType.Gears)

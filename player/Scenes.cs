@@ -246,6 +246,7 @@ namespace Player
 			tm.avatarPrompts = new string[16];
 			tm.encouragingSlogans = new string[4];
 			tm.fireworkPrefabs = new[] { Prefab("Prefabs/Firework", typeof(ParticleSystem)) }; // the last step's fireworks
+			Child<UISprite>(tm.pointingHandPrefab, "PointingHandSprite"); // the hand that points at the character editor's silhouette and tabs
 			// A tap on the bubble goes a step on; a cancel button skips the camera steps, then quits (EventManager reads "Cancel" in its name).
 			foreach (Component c in new Component[] { tm.bottomSpeechBubbleText, tm.bottomSpeechBubbleBackground, tm.bottomNextArrow.transform })
 				c.transform.SetParent(tm.bottomSpeechBubbleObj.transform, false);
@@ -504,6 +505,16 @@ namespace Player
 					button.clicktype = type;
 					button.objectToUse = button.gameObject;
 				}
+			// Its sliders, one a body part (sliderParentObjects, in the silhouette's order), each lengthening that part; the animations' list.
+			rm.sliderParentObjects = Controller.SliderGroups.Select((part, i) =>
+			{
+				UISlider slider = Child<UISlider>(Child<Transform>(rm.UIPanelAvatar, part + "Sliders").gameObject, "lengthSlider");
+				EventDelegate.Add(slider.onChange, () => Controller.Instance.SliderMoved(i, slider.value));
+				return slider.transform.parent.gameObject;
+			}).ToArray();
+			rm.avatarPopup.transform.SetParent(rm.avatarAnimationsPanel.transform, false);
+			rm.avatarPopup.items.AddRange(new[] { "Idle", "Walk", "Run", "Jump", "Wave", "Dance" });
+			EventDelegate.Add(rm.avatarPopup.onChange, rm.OnAnimationSelectionChanged);
 			// Its panel: slot buttons (skin, then the hero mesh types in order), the parts' grid and colour presets, skin colours, reset, finish.
 			s.Drop<HeroEditor>("editorHero", "heroPanel"); // made from the prefab; the start scene's
 			he.heroPanel = rm.heroPanel;

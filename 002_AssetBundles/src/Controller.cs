@@ -37,6 +37,12 @@ public class Controller : MonoBehaviour
 	// Half the thickness of the limb that runs from each bone's parent to the bone.
 	private static readonly float[] boneRadius = { 0f, 0f, 0f, 7f, 8f, 3f, 3f, 4f, 3.5f, 3f, 2.5f, 4f, 3.5f, 3f, 2.5f, 5f, 4f, 3.5f, 5f, 4f, 3.5f };
 
+	// The body parts of the silhouette, in the order of ReferenceManagerStart.sliderParentObjects, and the bones whose rest
+	// lengths each part's slider sets (the overview's: all of them).
+	public static readonly string[] SliderGroups = { "overview", "head", "torso", "arms", "legs" };
+
+	private static readonly int[][] sliderBones = { new[] { 3, 4, 5, 6, 8, 9, 10, 12, 13, 14, 16, 17, 19, 20 }, new[] { 5, 6 }, new[] { 3, 4 }, new[] { 8, 9, 10, 12, 13, 14 }, new[] { 16, 17, 19, 20 } };
+
 	public AvatarAnimation avatarAnimation = new AvatarAnimation();
 
 	public CharacterPoser characterPoser = new CharacterPoser();
@@ -100,6 +106,8 @@ public class Controller : MonoBehaviour
 		// A saved figure carries its build in its bone positions (the hips are wider on a female).
 		isFemale = bones[BoneIndex("LeftUpLeg")].localPosition.x > 6.5f;
 		appliedDesign = design;
+		// It opens on the whole figure's sliders (the editor's snapshot, taken when a design is left, empties them).
+		currentSliders = "overview";
 		SetActive(true);
 		isLoading = false;
 	}
@@ -314,6 +322,51 @@ public class Controller : MonoBehaviour
 		SetPanel(refs.avatarPlayPausePanel, show);
 		SetPanel(refs.avatarAnimationsPanel, show && currentMode == "animation");
 		SetPanel(refs.avatarSilhouettePanel, show && currentMode == "sliders" && currentSliders != "empty");
+		ShowSliders(show && currentMode == "sliders");
+	}
+
+	/// <summary>
+	/// Shows the chosen body part's sliders (its entry of sliderParentObjects), set to how long that part is; the others hidden.
+	/// </summary>
+	private void ShowSliders(bool show)
+	{
+		GameObject[] parents = ReferenceManagerStart.Instance.sliderParentObjects;
+		for (int i = 0; i < parents.Length; i++)
+		{
+			bool shown = show && SliderGroups[i] == currentSliders;
+			SetPanel(parents[i], shown);
+			if (shown)
+			{
+				parents[i].GetComponentInChildren<UISlider>().Set(PartLength(i) - 0.5f, false);
+			}
+		}
+	}
+
+	/// <summary>
+	/// How long a body part is for the build: its first bone's length over its rest length.
+	/// </summary>
+	private float PartLength(int group)
+	{
+		int bone = sliderBones[group][0];
+		return bones[bone].localPosition.magnitude / RestPositions(isFemale)[bone].magnitude;
+	}
+
+	/// <summary>
+	/// A body part's slider (0 to 1) sets its bones' rest lengths from half to one and a half times the build's; the figure is
+	/// kept in the design's bone positions. While the tutorial waits for it, a move counts as the camera's moves do.
+	/// </summary>
+	public void SliderMoved(int group, float value)
+	{
+		float scale = (value + 0.5f) / PartLength(group);
+		foreach (int bone in sliderBones[group])
+		{
+			bones[bone].localPosition *= scale;
+		}
+		characterPoser.UpdateBoneRotationValues();
+		if (TutorialManager.Instance.needSliderMovement)
+		{
+			TutorialManager.Instance.cameraMovementReceived++;
+		}
 	}
 
 	private static void SetPanel(GameObject panel, bool show)
@@ -334,6 +387,7 @@ public class Controller : MonoBehaviour
 		if (refs != null)
 		{
 			SetPanel(refs.avatarSilhouettePanel, currentMode == "sliders" && sliderGroup != "empty" && GetAvatar() != null);
+			ShowSliders(currentMode == "sliders" && GetAvatar() != null);
 		}
 	}
 
@@ -363,6 +417,10 @@ public class Controller : MonoBehaviour
 		{
 			currentMode = "bones";
 			avatarAnimation.Pause();
+			if (TutorialManager.Instance.awaitingPoseSelection)
+			{
+				TutorialManager.Instance.ProgressTutorial();
+			}
 		}
 		else if (buttonName.Contains("anim"))
 		{

@@ -426,13 +426,17 @@ public class ReferenceManagerStart : MonoBehaviour
     #region Blocker/Mask
     /// <summary>
     /// Switching the animation stamps the design's lastChange with the current tick count, so the
-    /// design counts as modified.
+    /// design counts as modified; it moves on the tutorial that waits for a new animation.
     /// </summary>
     public void OnAnimationSelectionChanged()
 	{
 		Controller.Instance.avatarAnimation.SwitchAnimation( true, avatarPopup.value );
 		DesignInfo design = ShapeManager.Instance.GetDesign();
 		design.lastChange = System.DateTime.Now.Ticks;
+		if (TutorialManager.Instance.awaitingNewAnimation)
+		{
+			TutorialManager.Instance.ProgressTutorial();
+		}
 	}
 	
 	/// <summary>

@@ -324,6 +324,26 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void ALegsSliderLengthensTheFigureWhichIsSavedAndReopened()
+		{
+			using Game game = Editor("Character", EnuDesignType.Avatar);
+			string id = ShapeManager.Instance.GetDesign().globalUID;
+			Assert.True(game.RunUntil(() => Controller.Instance.GetAvatar() != null));
+			Do("click legs");
+			Assert.Equal(0.5f, Commands.Find("legsSliders/lengthSlider").GetComponent<UISlider>().value); // the legs as built
+			Do("slide legsSliders/lengthSlider 0.8");
+			Assert.Contains("sliders mode (legs), 113.2 mm tall", game.Show()); // legs 1.3 times as long, from 100 mm
+			AppServer.Design saved = LeaveAndSave(game, id);
+			DesignInfo read = new DesignInfo();
+			read.BoneInfoFromByteArray(Convert.FromBase64String(saved.Data));
+			Assert.Equal(-22f * 1.3f, read.characterBoneData.bonePositions[Controller.BoneIndex("LeftLeg")].y, 3);
+			Reopen(game, EnuDesignType.Avatar);
+			Assert.True(game.RunUntil(() => !Controller.Instance.loading));
+			Do("click legs");
+			Assert.Contains("sliders mode (legs), 113.2 mm tall", game.Show());
+		}
+
+		[Fact]
 		public void ABoneTurnedWithItsPoseHandleIsSavedPosed()
 		{
 			using Game game = Editor("Character", EnuDesignType.Avatar);

@@ -283,6 +283,22 @@ namespace Game.Tests
 			Assert.Contains("bottomSpeechBubbleText: \"" + Text(prompt) + "\"", game.Show());
 		}
 
+		// Job 57: the Character tutorial (challenge 3), each step done as its bubble asks, to its end.
+		[Fact]
+		public void TheCharacterTutorialRunsThroughEveryStepToItsEnd()
+		{
+			using Game game = LoggedIn();
+			Do("click challengesThumbnail", "wait 1", "click challengeGrid#3/startButton", "wait 2", "click ButtonFemale", "click CancelRight", "click bottomSpeechBubbleObj",
+				"slide overviewSliders/lengthSlider 0.6", "wait 3", "click bottomSpeechBubbleObj", "click head", "click torso", "click arms", "click legs", "wait 3",
+				"click bottomSpeechBubbleObj", "click ButtonPose", "click bottomSpeechBubbleObj", "click ButtonAnimation", "select avatarPopup Walk");
+			Assert.Contains("clip \"Walk\" playing", game.Show());
+			Do("click bottomSpeechBubbleObj");
+			Assert.Contains(EngineHost.AllObjects, g => g.name == "PointingHandSprite" && g.layer == LayerMask.NameToLayer("Popups")); // the hand at the attributes tab
+			Do("click bottomSpeechBubbleObj");
+			Assert.False(TutorialManager.Instance.IsATutorialRunning());
+			Assert.True(game.RunUntil(() => game.Store.FindUser("demo").Tutorials.Contains("character")));
+		}
+
 		[Fact]
 		public void AHelpVideoIsDownloadedAndPlayedInHelpMode()
 		{
