@@ -329,7 +329,8 @@ namespace Player
 				return ", model " + Quote(Singleton<DoodlerIO>.Instance.painter.Doodle.scene) + ", " + Singleton<DoodlerIO>.Instance.painter.Doodle.curves.Count + " curves";
 			if (design.designType == EnuDesignType.Avatar && Controller.Instance.GetAvatar()?.GetComponent<Animator>() is Animator clip)
 				return ", " + (Controller.Instance.isFemale ? "female" : "male") + " figure, " + Controller.Instance.currentMode + " mode" + (Controller.Instance.currentMode == "sliders" ? " (" + Controller.Instance.currentSliders + ")" : "")
-					+ string.Format(CultureInfo.InvariantCulture, ", {0:0.#} mm tall", Controller.Instance.umaData.myRenderer.sharedMesh.bounds.size.y) + (clip.currentState != null ? ", clip " + Quote(clip.currentState) + (clip.enabled ? " playing" : " paused") : "");
+					+ string.Format(CultureInfo.InvariantCulture, ", {0:0.#} mm tall", Controller.Instance.umaData.myRenderer.sharedMesh.bounds.size.y)
+					+ (Controller.Instance.characterPoser.CurrentBone is GameObject bone ? ", bone " + Quote(bone.name) + " turned " + P(bone.transform.localEulerAngles) : "") + (clip.currentState != null ? ", clip " + Quote(clip.currentState) + (clip.enabled ? " playing" : " paused") : "");
 			if (design.designType == EnuDesignType.Hero && design.heroData?.parts != null)
 				return ", parts: " + string.Join(", ", design.heroData.parts.Select(p => MeshManager.Instance.GetMeshData(p.meshUID)?.meshName ?? p.meshUID));
 			if (design.designType == EnuDesignType.Gears)
@@ -340,11 +341,13 @@ namespace Player
 			return ", " + terrain.voxelObject.GetCurrentFrame().Voxels.Count(v => v.Active) + " blocks (" + terrain._selectedPoints.Count + " selected)";
 		}
 
+		/// <summary>A position, scale or turn as show prints it (a -0 as 0).</summary>
+		static string P(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "({0:0.##}, {1:0.##}, {2:0.##})", v.x + 0f, v.y + 0f, v.z + 0f);
+
 		/// <summary>The editor's shapes (where they show on screen and how they stand) and its shown handles, the import wizard's too.</summary>
 		static void Canvas(TextWriter output, List<GameObject> live)
 		{
 			Camera cam = ReferenceManagerSplash.Instance.editorShapesCamera;
-			string P(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "({0:0.##}, {1:0.##}, {2:0.##})", v.x, v.y, v.z);
 			string At(Vector3 world, Camera by = null) { Vector3 p = (by ?? cam).WorldToScreenPoint(world); return string.Format(CultureInfo.InvariantCulture, "({0:0}, {1:0})", p.x, p.y); }
 			List<GameObject> shapes = ShapeManager.Instance.shapes;
 			for (int i = 0; i < shapes.Count; i++)
@@ -367,7 +370,7 @@ namespace Player
 				output.WriteLine("shape editor: drawing area " + At(rt.TransformPoint(new Vector3(-r.areaSize, -r.areaSize, 0f))) + " to " + At(rt.TransformPoint(new Vector3(r.areaSize, r.areaSize, 0f)))
 					+ ", " + r.GetPointCount() + " points" + string.Concat(Enumerable.Range(0, r.GetPointCount()).Select(i => " " + At(rt.TransformPoint(r.GetRageCurve().points[i].point)))));
 			}
-			List<string> controls = live.Where(g => (g.tag == "ManipulationControls" || TurnHandle(g)) && g.GetComponent<Collider>() != null).Select(g => g.name + " at " + At(g.GetComponent<Collider>().bounds.center, View(g))).ToList();
+			List<string> controls = live.Where(g => (g.tag == "ManipulationControls" || TurnHandle(g) || g.transform.parent?.gameObject == ShapeManager.Instance.rotationHandles) && g.GetComponent<Collider>() != null).Select(g => g.name + " at " + At(g.GetComponent<Collider>().bounds.center, View(g))).ToList();
 			if (controls.Count > 0) output.WriteLine("controls: " + string.Join(" | ", controls));
 		}
 

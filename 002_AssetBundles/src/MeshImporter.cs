@@ -862,6 +862,7 @@ public class MeshImporter : MonoBehaviour
 			_currentDataModelMesh.localisedDescription = descriptionInput.value;
 			_currentDataModelMesh.cost = cost;
 			_currentDataModelMesh.meshName = meshTitleInput.value;
+			_currentDataModelMesh.localisedName = meshTitleInput.value;
 
 			if( HandleSocialEvents.Instance.meshInCategoriesIds.ContainsKey( "_imported" ) )
 			{

@@ -210,6 +210,14 @@ public class PopulateAssets : MonoBehaviour
 		{
 			categories[category].Insert(0, meshId);
 		}
+		// The shop's own pack of that category, once loaded, lists it too; one not loaded yet
+		// loads the whole category when it's opened.
+		EnuDesignType module = isVoxel ? EnuDesignType.Voxel : EnuDesignType.Shaper;
+		ShapeExplorer.ShapePackData pack = ShapeExplorer.Instance.GetShapePackData(module, category);
+		if (pack != null && pack.meshIdsInPack.Count > 0 && !pack.meshIdsInPack.Contains(meshId))
+		{
+			ShapeExplorer.Instance.AddShapeToInternalPack(module, category, meshId);
+		}
 
 		if (category == currentCategory)
 		{

@@ -61,7 +61,8 @@ namespace AppServer
 				return data;
 			if (path.StartsWith("videos/") && path.EndsWith(".mp4")) // a help video: a small placeholder stands for each
 				return Encoding.UTF8.GetBytes("placeholder video " + path.Substring(7));
-			if (S.Competitions.Any(c => path == "competitions/get_small_banner/" + c.Id + ".jpg") // a competition's banner, or a seeded design's cover: a blank 1 x 1 PNG stands for each
+			if (S.Competitions.Any(c => path == "competitions/get_small_banner/" + c.Id + ".jpg") // a competition's banner, a pack's picture, or a seeded design's cover: a blank 1 x 1 PNG stands for each
+				|| S.Packs.Any(p => path == "shape_packs/get_small_image/" + p.Id + ".jpg")
 				|| S.Designs.Any(d => d.HasCover && (path == "covers/" + d.Id + ".jpg" || path == "covers/" + d.Id + "_thumb.jpg")))
 				return Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR42mP4//8/AAX+Av4zEpUUAAAAAElFTkSuQmCC");
 			string token = path == "soauth.php" ? query["oauth_token"] : path == "oauth/google" ? query["uid_ref"] : null;

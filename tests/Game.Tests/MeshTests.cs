@@ -81,6 +81,7 @@ namespace Game.Tests
 			OnDragShape drawn = ReferenceManagerStart.Instance.shape3DInShapePanelGrid.GetComponentsInChildren<OnDragShape>().Single(s => s.uniqueID == Pyramid);
 			Assert.True(drawn.lockIconObject.activeInHierarchy);
 			ShowCard(game, 2);
+			Assert.True(game.RunUntil(() => File.Exists(MakerAssets.PATH_UI_TEXTURES + "shape_pack_small_1.png"))); // the pack's picture, fetched at login
 			Assert.Contains("\"Pyramid\" \"A square pyramid\" locked", game.Show());
 			game.Click("shapeInfoUnlockButton");
 			game.Click("PopupYesNo/buttonLeft");
@@ -90,7 +91,8 @@ namespace Game.Tests
 			Assert.Equal(18, demo.Tokens);
 			Assert.Equal("18", UserSettings.Instance.buttonProfileTokensLabel.text);
 			Assert.DoesNotContain("locked", game.Show());
-			Assert.True(game.RunUntil(() => !drawn.lockIconObject.activeSelf, 2f));
+			// The unlock refills the drawer: its Pyramid item is a new one, without the lock.
+			Assert.True(game.RunUntil(() => ReferenceManagerStart.Instance.shape3DInShapePanelGrid.GetComponentsInChildren<OnDragShape>().Any(s => s.uniqueID == Pyramid && !s.lockIconObject.activeSelf), 2f));
 		}
 
 		// The unlock rule: a shape or the whole pack for its cost, nothing with too few tokens.
@@ -300,6 +302,7 @@ namespace Game.Tests
 			{
 				// A returning user's (one whose hero is saved): the editor has shown no design since the start.
 				game.Store.Designs.Add(new AppServer.Design { Id = "hero-1", OwnerId = game.Store.FindUser("demo").Id, Type = (int)EnuDesignType.Hero });
+				game.Store.FindUser("demo").CurrentDrawer = "_imported"; // loaded at login, into the shop's own pack too
 				game.Launch();
 				Assert.True(game.LogIn("demo", "demo123"));
 			}
@@ -336,8 +339,12 @@ namespace Game.Tests
 				game.Click("Shaper");
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled));
 			game.Click("categoryButton");
-			game.Click("ShapePanelManager/categoryButtonGrid#2"); // "_imported": the drawer asks the server, so both show, once each
+			game.Click("ShapePanelManager/categoryButtonGrid#2"); // "_imported": both show, once each, whether it was loaded or the drawer asks the server
 			Assert.True(game.RunUntil(() => game.Show().Contains("shape3DInShapePanelGrid: #1 shape \"Tetra\" | #2 shape \"Tent\"\n")), game.Show());
+			game.Click("shopButton");
+			game.Click("packsGrid#2"); // the shop's own "_imported" pack
+			Assert.True(game.RunUntil(() => ShapeExplorer.Instance.cardsGrid.transform.childCount == 2), game.Show());
+			Assert.Matches("cardsGrid: #1 \"Tetra\"[^|]*\\| #2 \"Tent\"", game.Show());
 		}
 
 		// The wizard's last tab: an own mesh needs the licence box ticked, another's its source; a title needs 3 letters.

@@ -364,7 +364,10 @@ namespace Game.Tests
 			Assert.Equal("Head", Controller.Instance.characterPoser.CurrentBone.name);           // the head, not the chest before it
 			Do("tap RightForeArm/BoneTarget");
 			Assert.Equal("RightForeArm", Controller.Instance.characterPoser.CurrentBone.name);   // its own target, not the hand's under it
-			Do("tap LeftHand/BoneTarget", "drag rotate_x 0 40");
+			Do("tap LeftHand/BoneTarget");
+			Assert.Contains("controls: rotate_x at (", game.Show()); // its pose handles, as show lists them
+			Do("drag rotate_x 0 40");
+			Assert.Matches("bone \"LeftHand\" turned \\((?!0, 0, 0\\))", game.Show()); // turned, as show prints it
 			AppServer.Design saved = LeaveAndSave(game, id);
 			DesignInfo read = new DesignInfo();
 			read.BoneInfoFromByteArray(Convert.FromBase64String(saved.Data));
