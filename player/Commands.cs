@@ -370,7 +370,7 @@ namespace Player
 				output.WriteLine("shape editor: drawing area " + At(rt.TransformPoint(new Vector3(-r.areaSize, -r.areaSize, 0f))) + " to " + At(rt.TransformPoint(new Vector3(r.areaSize, r.areaSize, 0f)))
 					+ ", " + r.GetPointCount() + " points" + string.Concat(Enumerable.Range(0, r.GetPointCount()).Select(i => " " + At(rt.TransformPoint(r.GetRageCurve().points[i].point)))));
 			}
-			List<string> controls = live.Where(g => (g.tag == "ManipulationControls" || TurnHandle(g) || g.transform.parent?.gameObject == ShapeManager.Instance.rotationHandles) && g.GetComponent<Collider>() != null).Select(g => g.name + " at " + At(g.GetComponent<Collider>().bounds.center, View(g))).ToList();
+			List<string> controls = live.Where(g => (g.tag == "ManipulationControls" || TurnHandle(g) || g.transform.parent != null && g.transform.parent.gameObject == ShapeManager.Instance.rotationHandles) && g.GetComponent<Collider>() != null).Select(g => g.name + " at " + At(g.GetComponent<Collider>().bounds.center, View(g))).ToList();
 			if (controls.Count > 0) output.WriteLine("controls: " + string.Join(" | ", controls));
 		}
 
