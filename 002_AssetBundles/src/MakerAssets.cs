@@ -766,6 +766,7 @@ public class MakerAssets : MonoBehaviour
             dataModelMesh.isInDrawer = bIsInDrawer;
             dataModelMesh.uniqueID = SocialManager.Instance.GenerateGUID();
             dataModelMesh.meshName = this.fileName;
+            dataModelMesh.localisedName = this.fileName;
             dataModelMesh.isBaseDataLoaded = true;
             dataModelMesh.modificationDate = DateTime.Now;
             foreach (string aTag in aTags ?? new string[0])
@@ -828,6 +829,7 @@ public class MakerAssets : MonoBehaviour
               dataModelMesh.isOnServer = false;
               dataModelMesh.uniqueID = SocialManager.Instance.GenerateGUID();
               dataModelMesh.meshName = this.fileName + (object) index;
+              dataModelMesh.localisedName = dataModelMesh.meshName;
               dataModelMesh.isBaseDataLoaded = true;
               dataModelMesh.modificationDate = DateTime.Now;
               MeshManager.Instance.AddMeshData(dataModelMesh);

@@ -190,6 +190,9 @@ namespace AppServer
 			{
 				string kind = r.Flag("IsToyDesigner") ? "toy" : null;
 				r.User.Drawer.RemoveAll(e => e.MeshId == r["MeshUID"] && (kind == null ? e.Kind != "toy" : e.Kind == kind));
+				Mesh m = S.FindMesh(r["MeshUID"]);
+				if (m != null && m.OwnerId == r.User.Id && m.Category == "_drawn" && kind == null)
+					m.Category = "";
 				return With(Ok(), "MeshUID", r["MeshUID"]);
 			});
 			On("AddOrRemoveMeshTags", r =>
@@ -247,7 +250,7 @@ namespace AppServer
 			IEnumerable<Mesh> q = S.Meshes.Where(m => Kind(m.Type) == kind && Visible(m, u));
 			q = category == "_mine" ? q.Where(m => m.OwnerId == u.Id)
 				: category == "_shape_library" ? q.Where(m => u.Drawer.Any(e => e.MeshId == m.Id) || m.Category == category)
-				: q.Where(m => m.Category == category);
+				: q.Where(m => m.Category == category && (category != "_drawn" || m.OwnerId == u.Id));
 			if (kind == 0 && !r.Has("shapeExplorer"))
 				u.CurrentDrawer = category;
 			else if (kind == 1 && !r.Has("shapeExplorer"))
@@ -294,6 +297,8 @@ namespace AppServer
 			m.Modified = DateTime.UtcNow;
 			if (m.Category == "" && Kind(m.Type) == 1)
 				m.Category = "_mine"; // a captured block shape is in its maker's "_mine" drawer, as the app files it
+			else if (m.Category == "" && m.Type == 0 && r.Flag("IsInDrawer"))
+				m.Category = "_drawn"; // and a drawn shape in its "_drawn" one, until it's taken out of the drawer
 			SetTags(m, owner.Id, Csv(r["Tags"]), true, import == null);
 			S.Files[Store.MeshPath(id)] = Convert.FromBase64String(r["Data"]);
 			if (r.Has("ImageData"))

@@ -197,6 +197,7 @@ namespace Game.Tests
 			game.Type("searchInput", "star");
 			Assert.True(game.RunUntil(() => ShapeExplorer.Instance.cardsGrid.transform.childCount == 1));
 			game.Click("cardsGrid#1");
+			Assert.Contains("displayCard/titleLabel: \"star\"", game.Show()); // the imported file's name
 			game.Click("shapeInfoEditObject");
 			game.Type("PopupEditMesh/titleInput", "Star");
 			game.Type("PopupEditMesh/descriptionInput", "A red star");
@@ -397,6 +398,7 @@ namespace Game.Tests
 			Assert.True(game.RunUntil(() => demo.Drawer.Count == 0 && !game.Show().Contains("shape \"Shape\"")), game.Show());
 			Assert.Empty(ShapeManager.Instance.dataShapes);
 			Assert.DoesNotContain(id, HandleSocialEvents.Instance.meshInCategoriesIds["_drawn"]);
+			Assert.Equal("", game.Store.FindMesh(id).Category); // nor does the server list it under "_drawn" at the next login
 		}
 
 		// Job 49: a mesh the server doesn't have (it was unreachable when the mesh was made, or it lost it) is sent again at the next login.

@@ -231,16 +231,23 @@ namespace Game.Tests
 			Do("drag shape#2 70 0", "tap MenuIcon", "tap MenuBooleanIcon");
 		}
 
-		[Fact]
-		public void SubtractingCutsTheSelectedShapeFromTheOneItOverlaps()
+		[Theory]
+		[InlineData("SubtractIcon", DataModel.ModifierType.Subtract, 12.28f)] // the first cube less the overlap
+		[InlineData("IntersectIcon", DataModel.ModifierType.Intersect, 7.72f)] // the overlap alone
+		public void SubtractOrIntersectCutsTheOverlappedShapeWithTheSelectedOne(string icon, DataModel.ModifierType type, float width)
 		{
 			using Game game = OpenShaper();
 			OverlappingCubes(game);
-			Do("tap SubtractIcon", "tap 100 100");
+			Do("tap " + icon, "tap 100 100");
 			Assert.True(game.RunUntil(() => !Shape(1).GetComponent<Renderer>().enabled));
-			Assert.Contains(DataModel.ModifierType.Subtract, Shape(2).dataModelShape.modelBase.modifiers);
-			Vector3 result = Shape(2).GetComponent<MeshFilter>().sharedMesh.bounds.size;
-			Assert.True(result.x > 20f, result.ToString()); // the first cube's remains, beside the cut
+			Assert.Contains(type, Shape(2).dataModelShape.modelBase.modifiers);
+			Mesh result = Shape(2).GetComponent<MeshFilter>().sharedMesh;
+			Assert.True(Vector3.Distance(new Vector3(width, 20, 20), result.bounds.size) < 0.05f, result.bounds.size.ToString());
+			// a closed solid: the volume its triangles enclose is the box's
+			Vector3[] v = result.vertices;
+			int[] t = result.triangles;
+			double volume = Enumerable.Range(0, t.Length / 3).Sum(i => Vector3.Dot(v[t[3 * i]], Vector3.Cross(v[t[3 * i + 1]], v[t[3 * i + 2]])) / 6.0);
+			Assert.Equal(width * 400, volume, 0);
 		}
 
 		[Fact]
@@ -362,6 +369,14 @@ namespace Game.Tests
 			Assert.Equal(game.Store.FindUser("demo").Id, mesh.OwnerId);
 			Assert.Equal(3, Shape(1).dataModelMesh.points.Length);
 			Assert.False(ShapeEditor.IsShapeEditorEnabled);
+			// a new device lists it in demo's "_drawn" drawer
+			using Game other = new Game(game.Store);
+			other.Launch();
+			Assert.True(other.LogIn("demo", "demo123"));
+			other.Click("SwitchToEditor", name: "Button (Create)");
+			Assert.True(other.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.GetDesign() != null));
+			Do("click categoryButton", "click ShapePanelManager/categoryButtonGrid#1");
+			Assert.True(other.RunUntil(() => other.Show().Contains("shape3DInShapePanelGrid: #1 shape \"Shape\"\n")), other.Show());
 		}
 
 		[Theory]
