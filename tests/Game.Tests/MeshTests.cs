@@ -52,7 +52,7 @@ namespace Game.Tests
 		}
 
 		/// <summary>A binary STL of a tetrahedron.</summary>
-		static byte[] Tetrahedron()
+		internal static byte[] Tetrahedron()
 		{
 			Vector3[] v = { new Vector3(0, 0, 0), new Vector3(10, 0, 0), new Vector3(0, 10, 0), new Vector3(0, 0, 10) };
 			int[][] faces = { new[] { 0, 2, 1 }, new[] { 0, 1, 3 }, new[] { 0, 3, 2 }, new[] { 1, 2, 3 } };

@@ -136,17 +136,14 @@ namespace Game.Tests
 		}
 
 		/// <summary>The player started again in worker mode (PRODUCT_CREATOR) against the same app server; the outside
-		/// 3D tool (BlenderExe) is a script of the test's own whose arguments are as the tool gets them ($5 folder, $6 file).</summary>
-		static Environ StartWorker(Game game, string product, string tool = "")
+		/// 3D tool (BlenderExe) is its stand-in in stubs/Blender.</summary>
+		static Environ StartWorker(Game game, string product)
 		{
 			EngineHost.Reset();
 			EngineHost.PersistentDataPath = System.IO.Path.Combine(game.DataPath, "worker");
 			Player.Scenes.Register(Player.Scenes.ServerAddress);
-			System.IO.Directory.CreateDirectory(game.DataPath);
-			string script = System.IO.Path.Combine(game.DataPath, "tool.sh");
-			System.IO.File.WriteAllText(script, "#!/bin/sh\n" + tool + "\n");
-			System.IO.File.SetUnixFileMode(script, System.IO.UnixFileMode.UserRead | System.IO.UnixFileMode.UserExecute);
-			(string, string)[] settings = { ("PRODUCT_CREATOR", product), ("BlenderExe", script), ("BlenderScripts", game.DataPath) };
+			string tool = System.IO.Path.GetFullPath(System.IO.Path.Combine(System.AppContext.BaseDirectory, "../../../../../stubs/Blender"));
+			(string, string)[] settings = { ("PRODUCT_CREATOR", product), ("BlenderExe", System.IO.Path.Combine(tool, "blender")), ("BlenderScripts", tool) };
 			Environ set = new Environ(settings);
 			Application.LoadLevel(Player.Scenes.First);
 			return set;
@@ -181,8 +178,7 @@ namespace Game.Tests
 			Design design = MakeDesign(game);
 			WorkItem export = new WorkItem { Id = "export-1", Kind = "export", DesignId = design.Id, UserId = 1, Email = "demo@example.org" };
 			game.Store.Queue.Add(export);
-			// The merging tool: a script of the tests' own that joins the added parts into the named file.
-			using Environ worker = StartWorker(game, "STLFile", "cd \"$5\" && cat add_*.stl > \"$6\"");
+			using Environ worker = StartWorker(game, "STLFile");
 			Assert.True(game.RunUntil(() => export.State == "done", 20f), export.State);
 			byte[] stl = game.Store.Files[Store.StlPath(design.Id)];
 			Assert.Equal(84 + 12 * 50, stl.Length); // one cube: 12 triangles
@@ -201,29 +197,16 @@ namespace Game.Tests
 			Assert.Contains("\"meshes\"", System.Text.Encoding.UTF8.GetString(game.Store.Files["babylon/" + design.Id + "/scene.babylon"]));
 		}
 			[Theory]
-		[InlineData("mkdir -p \"$5/modified\" && cp \"$5/$6\" \"$5/modified/$6\"", true)]
-		[InlineData("mkdir -p \"$5/modified\" && echo 'Not a closed shape' > \"$5/modified/failure.txt\"", false)]
-		public void TheWorkerImportsAnUploadedStlOrTellsTheUserWhyNot(string tool, bool imported)
+		[InlineData(true)]
+		[InlineData(false)]
+		public void TheWorkerImportsAnUploadedStlOrTellsTheUserWhyNot(bool imported)
 		{
 			using Game game = new Game();
-			// A tetrahedron as binary STL: header, count, then per triangle a normal, three corners and two spare bytes.
-			float[][] v = { new[] { 0f, 0f, 0f }, new[] { 10f, 0f, 0f }, new[] { 0f, 10f, 0f }, new[] { 0f, 0f, 10f } };
-			int[][] faces = { new[] { 0, 2, 1 }, new[] { 0, 1, 3 }, new[] { 0, 3, 2 }, new[] { 1, 2, 3 } };
-			var stl = new System.IO.MemoryStream();
-			var w = new System.IO.BinaryWriter(stl);
-			w.Write(new byte[80]);
-			w.Write(faces.Length);
-			foreach (int[] f in faces)
-			{
-				w.Write(new byte[12]);
-				foreach (int i in f) foreach (float c in v[i]) w.Write(c);
-				w.Write((short)0);
-			}
 			WorkItem import = new WorkItem { Id = "900", Kind = "import", UserId = 1, FileName = "tetra.stl" };
 			game.Store.Queue.Add(import);
-			game.Store.Files["stl/import/900/tetra.stl"] = stl.ToArray();
+			game.Store.Files["stl/import/900/tetra.stl"] = imported ? MeshTests.Tetrahedron() : System.Text.Encoding.ASCII.GetBytes("not a mesh");
 			int meshes = game.Store.Meshes.Count;
-			using Environ worker = StartWorker(game, "ImportedMesh", tool);
+			using Environ worker = StartWorker(game, "ImportedMesh");
 			if (imported)
 			{
 				Assert.True(game.RunUntil(() => import.State == "done", 20f), import.State);
@@ -233,7 +216,7 @@ namespace Game.Tests
 			else
 			{
 				// The user is told why; the request goes back to the queue (tried again until its attempts are used up).
-				Assert.True(game.RunUntil(() => game.Store.Notifications.Any(n => n.UserId == 1 && n.Text == "NotificationFailedToImport" && n.Message == "Not a closed shape"), 20f));
+				Assert.True(game.RunUntil(() => game.Store.Notifications.Any(n => n.UserId == 1 && n.Text == "NotificationFailedToImport" && n.Message == "No triangles could be read from this file."), 20f));
 				Assert.NotEqual("done", import.State);
 				Assert.Equal(meshes, game.Store.Meshes.Count);
 			}
