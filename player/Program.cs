@@ -36,7 +36,7 @@ namespace Player
 			}) { IsBackground = true }.Start();
 
 			Scenes.Register(server);
-			if (!Scenes.Launch()) Console.WriteLine("the login screen did not show (the log on standard error says why)");
+			if (!Scenes.Launch() && SocialManager.Instance?.isImageMaker != true) Console.WriteLine("the login screen did not show (the log on standard error says why)"); // the worker shows none
 			Commands.Show(Console.Out);
 			try
 			{
