@@ -79,7 +79,7 @@ namespace DataModel
 		[ProtoMember(25)]
 		public bool					isShared = false;
 		
-		[ProtoMember(26)]
+		[ProtoMember(26, IsRequired = true)]
 		public bool					isCustomisable = true;
 		
 		[ProtoMember(27)]
