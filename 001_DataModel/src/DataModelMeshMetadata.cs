@@ -83,16 +83,16 @@ namespace DataModel
 		[ProtoMember(18)]
 		public string		localisedDescription;
 
-		[ProtoMember(19)]
+		[ProtoMember(19, IsRequired = true)]
 		public int			cost = 1; // Cost to unlock (in diamonds)
 
 		[ProtoMember(20)]
 		public string ownerName;
 		
-		[ProtoMember(21)]
+		[ProtoMember(21, IsRequired = true)]
 		public bool         isOnServer;
 
-		[ProtoMember(22)]
+		[ProtoMember(22, IsRequired = true)]
 		public bool         isModifiedLocally;
 
 		[ProtoMember(23)]
