@@ -62,10 +62,10 @@ namespace DataModel
 		/// <summary>
 		/// Starts at -1, not 0, as do parentShapeID and groupCreatorID.
 		/// </summary>
-		[ProtoMember(17)]
+		[ProtoMember(17, IsRequired = true)]
 		public int shapeID = -1;
 		
-		[ProtoMember(18)]
+		[ProtoMember(18, IsRequired = true)]
 		public int parentShapeID = -1;
 
 		[ProtoMember(19)]
