@@ -275,8 +275,8 @@ public class BrowserItemClick : MonoBehaviour
 					// Scroll left by the overflow plus 20 px; with a 300 px label in a 200 px
 					// panel, to.x is -120.
 					tween.to.x = -(width - panel.width) - 20;
-					// to.x is negative here, so this duration comes out negative.
-					tween.duration = tween.to.x / 6; // same speed in each direction;
+					// to.x is negative here, so the duration uses its magnitude.
+					tween.duration = Mathf.Abs(tween.to.x) / 6; // same speed in each direction;
 					
 					tween.PlayForward();
 				}
@@ -307,7 +307,7 @@ public class BrowserItemClick : MonoBehaviour
 					if(!tween.enabled) tween.enabled = true;
 					
 					tween.to.x = -(width - panel.width) - 20;
-					tween.duration = tween.to.x / 6; // same speed in each direction;
+					tween.duration = Mathf.Abs(tween.to.x) / 6; // same speed in each direction;
 					
 					tween.PlayForward();
 				}
