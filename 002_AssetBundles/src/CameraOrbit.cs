@@ -212,6 +212,7 @@ public class CameraOrbit : MonoBehaviour
 		transform.position = _originalPosition;
 		transform.rotation = _originalRotation;
 		_camera.fieldOfView = initialFieldOfView;
+		totalPositionShift = Vector3.zero;
 		ResetAngles();
 	}
 
