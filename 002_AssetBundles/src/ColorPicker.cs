@@ -377,6 +377,7 @@ public class ColorPicker : MonoBehaviour
 			}
 		}
 		texture.Apply();
+		textureMap = texture;
 
 
 		if(isEyeDropperEnabled == false)
