@@ -308,6 +308,7 @@ public class Comment : MonoBehaviour
                 pencil.gameObject.SetActive(commentData.userId == SocialManager.Instance.m_nUserID);
 
 			deleteButton.SetActive(true);
+			UIEventListener.Get(deleteButton).onClick -= SelectedGalleryItem.Instance.DeleteComment;
 			UIEventListener.Get(deleteButton).onClick += SelectedGalleryItem.Instance.DeleteComment;
 		}
 		else
