@@ -60,8 +60,9 @@ public class CommentList : MonoBehaviour
 	
 	/// <summary>
 	/// Loads more only when online, with no request running, more comments on the server than
-	/// shown, and at least one comment loaded. The indicator sits just under the content. For
-	/// example, a clip height of 800 and content height of 1200 give y = 400 - 1200 = -800.
+	/// loaded (replies included), and at least one comment loaded. The indicator sits just under
+	/// the content. For example, a clip height of 800 and content height of 1200 give
+	/// y = 400 - 1200 = -800.
 	/// </summary>
 	public void OnGalleryEndReached()
 	{
@@ -69,7 +70,7 @@ public class CommentList : MonoBehaviour
 			return;
 		
 		if( !bIsRequestRunning &&
-		    designInfo.comments > commentList.Count &&
+		    designInfo.comments > designInfo.commentList.Count &&
 		    designInfo.commentList.Count > 0 )
 		{
 			Bounds b = draggablePanel.bounds;
