@@ -544,7 +544,7 @@ public class Competition : MonoBehaviour
 			PopupManager.Instance.ShowInfoPopup(SmartLocalization.LanguageManager.Instance.GetTextValue("PopupTitleTerms"), SmartLocalization.LanguageManager.Instance.GetTextValue("PopupContentMustAgreeToTerms"), "OK");
 			return;
 		}
-		else if(entry_designDescriptionInput.value == string.Empty) {
+		else if(entry_designDescriptionInput.value == string.Empty || entry_designDescriptionInput.value == GetDescriptionPrompt()) {
 			PopupManager.Instance.ShowInfoPopup(SmartLocalization.LanguageManager.Instance.GetTextValue("PopupTitleSubmissionError"), SmartLocalization.LanguageManager.Instance.GetTextValue("PopupContentMustEnterDescription"), "OK");
 			return;
 		}
@@ -602,6 +602,13 @@ public class Competition : MonoBehaviour
 			SocialManager.Instance.SubmitDesignToCompetition(currentCompetitionDetails.id, DesignManager.Instance.selectedDesign.globalUID, entry_designDescriptionInput.value, entry_ageRangePopup.value, gameObject, _submissionIdToReplace);
 			DesignManager.Instance.ShowLoadingIndicator(false);
 		}
+	}
+
+	private string GetDescriptionPrompt() {
+		var prompt = SmartLocalization.LanguageManager.Instance.GetTextValue("CompEnterDescription");
+		if(SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode == "fa-IR")
+			prompt = ArabicFixer.Fix(prompt, false, false);
+		return prompt;
 	}
 
 	public void ChooseNewEntry() {
