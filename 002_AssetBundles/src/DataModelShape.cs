@@ -223,6 +223,9 @@ public partial class DataModelShape
             newKeyframe.gradRamp = Mathf.Lerp(modelBase.keyframes[nIndex - 1].gradRamp, modelBase.keyframes[nIndex].gradRamp, fLerpFactor);
             newKeyframe.gradTexRamp = Mathf.Lerp(modelBase.keyframes[nIndex - 1].gradTexRamp, modelBase.keyframes[nIndex].gradTexRamp, fLerpFactor);
             newKeyframe.outlineWidth = Mathf.Lerp(modelBase.keyframes[nIndex - 1].outlineWidth, modelBase.keyframes[nIndex].outlineWidth, fLerpFactor);
+            newKeyframe.metallic = Mathf.Lerp(modelBase.keyframes[nIndex - 1].metallic, modelBase.keyframes[nIndex].metallic, fLerpFactor);
+            newKeyframe.smoothness = Mathf.Lerp(modelBase.keyframes[nIndex - 1].smoothness, modelBase.keyframes[nIndex].smoothness, fLerpFactor);
+            newKeyframe.normalStrength = Mathf.Lerp(modelBase.keyframes[nIndex - 1].normalStrength, modelBase.keyframes[nIndex].normalStrength, fLerpFactor);
             // The Z snap offset is reset to zero here rather than interpolated.
             newKeyframe.snapOffsetZ = 0;
             newKeyframe.snapRotationX = Mathf.Lerp(modelBase.keyframes[nIndex - 1].snapRotationX, modelBase.keyframes[nIndex].snapRotationX, fLerpFactor);
