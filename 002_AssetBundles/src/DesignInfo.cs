@@ -135,9 +135,9 @@ using Language;
 				DataModelShape shape = new DataModelShape( s );
 				if( SocialManager.Instance.application == EnuApplication.Maker3D )
 				{
-					// Same Maker3D keyframe rewrite as ShapesFromByteArray, but with no check on
-					// keyframe count, no snap offset merge and no position filter.
-					if( shape.modelBase != null && shape.modelBase.keyframes[0] != null )
+					// Same Maker3D keyframe rewrite as ShapesFromByteArray, but with no snap
+					// offset merge and no position filter; a shape without keyframes is kept.
+					if( shape.modelBase != null && shape.modelBase.keyframes != null && shape.modelBase.keyframes.Count > 0 && shape.modelBase.keyframes[0] != null )
 					{
 						if( shape.modelBase.keyframes[0].scaleZ == 0 )
 						{
