@@ -587,6 +587,10 @@ public class DesignManager : MonoBehaviour
                             recentlyUsedDesigns.RemoveAt(GetIndexOfDesignInList(recentlyUsedDesigns, recentlyUsedDesignKeys.First.Value));                            
                             recentlyUsedDesignKeys.RemoveFirst();                            
                         }
+                        else
+                        {
+                            recentlyUsedDesignKeys.RemoveFirst();
+                        }
                     }
 
                     recentlyUsedDesigns.Add(designInfo);
@@ -1093,7 +1097,7 @@ public class DesignManager : MonoBehaviour
             // mark as deleted since we don't actually delete it from database
             designToDelete.isDeleted = true;
 
-            if(ShapeManager.Instance.lastEditedDesignId == designToDelete.globalUID)
+            if(ShapeManager.Instance != null && ShapeManager.Instance.lastEditedDesignId == designToDelete.globalUID)
             {
                 ShapeManager.Instance.lastEditedDesignId = string.Empty;
             }
