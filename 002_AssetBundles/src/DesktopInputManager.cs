@@ -68,6 +68,21 @@ public class DesktopInputManager : MonoBehaviour
         IT_Gesture.onPinchE += OnPinch;
     }
 
+    protected void OnDisable()
+    {
+        IT_Gesture.onDraggingE -= OnDrag;
+        IT_Gesture.onDraggingEndE -= OnDragEnd;
+        IT_Gesture.onMFDraggingE -= OnDragMF;
+        IT_Gesture.onMFDraggingEndE -= OnDragMFEnd;
+        IT_Gesture.onMouse1UpE -= OnMouse1Up;
+        IT_Gesture.onMouse1DownE -= OnMouse1Down;
+        IT_Gesture.onMouse3UpE -= OnMouse3Up;
+        IT_Gesture.onMouse3DownE -= OnMouse3Down;
+        IT_Gesture.onTouchDownE -= OnTouchDown;
+        IT_Gesture.onTouchUpE -= OnTouchUp;
+        IT_Gesture.onPinchE -= OnPinch;
+    }
+
     private void OnTouchDown(Touch touch)
     {
         OnMouse1Down(touch.position, touch.fingerId);
@@ -260,7 +275,7 @@ public class DesktopInputManager : MonoBehaviour
             }
             else
             {
-                if(!ReferenceManagerStart.Instance.webView.visible)
+                if(ReferenceManagerStart.Instance == null || !ReferenceManagerStart.Instance.webView.visible)
                 {
                     if (LoginRegistationManagerNew.Instance != null)
                     {
@@ -309,11 +324,11 @@ public class DesktopInputManager : MonoBehaviour
 
         //validate whether its ok to do mouse scroll input for zoom
         if ((ShapeManager.Instance == null || !ShapeManager.Instance.isEditorEnabled) && ImageEditor.Instance == null &&
-            MeshImporter.Instance.CurrentObject == null && !ShapeCapture.Instance.rootPanel.activeSelf)
+            (MeshImporter.Instance == null || MeshImporter.Instance.CurrentObject == null) && !ShapeCapture.Instance.rootPanel.activeSelf)
             return;
 
         //below is zoom stuff for mouse - mouse pinch is handled in OnPinch
-        if (MeshImporter.Instance.CurrentObject != null || ShapeCapture.Instance.rootPanel.activeSelf || 
+        if ((MeshImporter.Instance != null && MeshImporter.Instance.CurrentObject != null) || ShapeCapture.Instance.rootPanel.activeSelf || 
             ReferenceManagerSplash.Instance.editorShapesCamera && ReferenceManagerSplash.Instance.editorShapesCamera.enabled || EventManager.skateboard3DCamera && EventManager.skateboard3DCamera.enabled || ImageEditor.Instance != null)
         {
             //hack - on hover on newly added shape sometimes the canvas is not colliding
@@ -337,7 +352,7 @@ public class DesktopInputManager : MonoBehaviour
                 {
                     OnPinch(-scroll * pinchStep);
                 }
-                else if (MeshImporter.Instance.CurrentObject != null || ShapeCapture.Instance.rootPanel.activeSelf || ReferenceManagerSplash.Instance.editorShapesCamera.enabled) //dont really need this condition anymore
+                else if ((MeshImporter.Instance != null && MeshImporter.Instance.CurrentObject != null) || ShapeCapture.Instance.rootPanel.activeSelf || ReferenceManagerSplash.Instance.editorShapesCamera.enabled) //dont really need this condition anymore
                 {
                     Transform canvasItem;
                     Vector3 canvasPos;
@@ -1121,7 +1136,7 @@ public class DesktopInputManager : MonoBehaviour
 
         // A middle-button drag, more than one finger or Ctrl pan is routed to the multi-finger pan
         // handler instead of shape editing.
-        if (isMouse3DownOnCanvas || isMouse3DownOn3DView || fingerCount > 1 || (ShapeManager.Instance.currentShapeAction == ShapeManager.ShapeActionType.CameraPan))
+        if (isMouse3DownOnCanvas || isMouse3DownOn3DView || fingerCount > 1 || ShapeManager.Instance == null || (ShapeManager.Instance.currentShapeAction == ShapeManager.ShapeActionType.CameraPan))
         {
             OnDragMF(position, previousPosition, id); //orbit and pan around
             return;
