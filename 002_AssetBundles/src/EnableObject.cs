@@ -86,14 +86,14 @@ public class EnableObject : MonoBehaviour
 	{
 		if (!Application.isPlaying) return;
 
-		if (repeat)
+		// The first action fires one delay after Start, then repeats only when repeat is set.
+		if (Time.time > nextEnable)
 		{
-			// The first action fires one delay after Start, then repeats.
-			if (Time.time > nextEnable)
-			{
-				PerformAction();
+			PerformAction();
+			if (repeat)
 				ScheduleEnable();
-			}
+			else
+				nextEnable = float.MaxValue;
 		}
 	}
 }
