@@ -2269,23 +2269,23 @@ public class EventManager : MonoBehaviour
                 {
                     MeshFilter[] filter = new MeshFilter[] { csgFilter[i] };
                     // With keepFiles set, up to the first 10 characters of the mesh name are added
-                    // to the file name. The cut length is taken from the name before special
+                    // to the file name. The cut length is taken from the name after special
                     // characters and spaces are removed.
-                    string meshName = ProductCreator.keepFiles ? filter[0].name.RemoveSpecialCharacters().Replace(" ", string.Empty).Substring(0, filter[0].name.Length > 10 ? 10 : filter[0].name.Length) + "_" : string.Empty;
+                    string meshName = ProductCreator.keepFiles ? filter[0].name.RemoveSpecialCharacters().Replace(" ", string.Empty).Substring(0, Math.Min(10, filter[0].name.RemoveSpecialCharacters().Replace(" ", string.Empty).Length)) + "_" : string.Empty;
                     string outputFile = path + Path.DirectorySeparatorChar + "add_" + i + "_" + meshName + System.DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + ".stl";
                     STL.ExportBinary(filter, outputFile);
                 }
                 for (int i = 0; i < subtractFilter.Count; i++)
                 {
                     MeshFilter[] filter = new MeshFilter[] { subtractFilter[i] };
-                    string meshName = ProductCreator.keepFiles ? filter[0].name.RemoveSpecialCharacters().Replace(" ", string.Empty).Substring(0, filter[0].name.Length > 10 ? 10 : filter[0].name.Length) + "_" : string.Empty;
+                    string meshName = ProductCreator.keepFiles ? filter[0].name.RemoveSpecialCharacters().Replace(" ", string.Empty).Substring(0, Math.Min(10, filter[0].name.RemoveSpecialCharacters().Replace(" ", string.Empty).Length)) + "_" : string.Empty;
                     string outputFile = path + Path.DirectorySeparatorChar + "subtract_" + i + "_" + meshName + System.DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + ".stl";
                     STL.ExportBinary(filter, outputFile);
                 }
                 for (int i = 0; i < intersectFilter.Count; i++)
                 {
                     MeshFilter[] filter = new MeshFilter[] { intersectFilter[i] };
-                    string meshName = ProductCreator.keepFiles ? filter[0].name.RemoveSpecialCharacters().Replace(" ", string.Empty).Substring(0, filter[0].name.Length > 10 ? 10 : filter[0].name.Length) + "_" : string.Empty;
+                    string meshName = ProductCreator.keepFiles ? filter[0].name.RemoveSpecialCharacters().Replace(" ", string.Empty).Substring(0, Math.Min(10, filter[0].name.RemoveSpecialCharacters().Replace(" ", string.Empty).Length)) + "_" : string.Empty;
                     string outputFile = path + Path.DirectorySeparatorChar + "intersect_" + i + "_" + meshName + System.DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + ".stl";
                     STL.ExportBinary(filter, outputFile);
                 }
