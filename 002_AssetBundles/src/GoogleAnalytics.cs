@@ -56,7 +56,7 @@ public class GoogleAnalytics : MonoBehaviour {
 
         // The Measurement Protocol collect endpoint takes all hits as a POST body of form-style
         // key=value pairs.
-        url = "http://www.google-analytics.com/collect";
+        url = "https://www.google-analytics.com/collect";
         screenRes = Screen.width + "x" + Screen.height;
 
         //Fetch ClientID
@@ -310,7 +310,7 @@ public class GoogleAnalytics : MonoBehaviour {
 
         // The default of -1 omits tr; zero revenue is still sent.
         if (revenue >= 0) {
-            revenueLine = "&tr=" + revenue;
+            revenueLine = "&tr=" + revenue.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
         if (currency.Length > 0) {
