@@ -4052,10 +4052,10 @@ public class HandleSocialEvents : MonoBehaviour
                 return 0;
 
             if (MeshA.drawerID == 0 && MeshB.drawerID == 0)
-                return (MeshA.useCount > MeshB.useCount) ? -1 : 1;
+                return (MeshA.useCount > MeshB.useCount) ? -1 : (MeshA.useCount < MeshB.useCount ? 1 : 0);
             else if (MeshA.drawerID > MeshB.drawerID)
                 return -1;
-            return 1;
+            return (MeshA.drawerID < MeshB.drawerID) ? 1 : 0;
         }
     }
 
