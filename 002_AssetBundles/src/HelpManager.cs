@@ -278,7 +278,7 @@ public class HelpManager : MonoBehaviour
 
             // The movie is looked up again by title, since a newer PlayShortVideo call may have
             // replaced _currentMovie during the download.
-            if (_cancelRequest == false)
+            if (_cancelRequest == false && string.IsNullOrEmpty(www.error))
             {
                 ShortVideo video = GetVideoByName(title);
 
