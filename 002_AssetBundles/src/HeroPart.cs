@@ -351,9 +351,10 @@ public class HeroPart : MonoBehaviour
                     var hueTo = Color.white;
                     var source = (HSLColor) colours[c];
 
-                    // Unlike the greyscale branch, this does not null-check colorReplacements. A
-                    // saved part with no match, or the image maker, keeps white as the target.
-                    if (existingPart != null && !SocialManager.Instance.isImageMaker)
+                    // Like the greyscale branch, this null-checks colorReplacements. A saved
+                    // part with no matching colour keeps white as the target; a saved part with
+                    // no replacements, or the image maker, takes the first preset's colour.
+                    if (existingPart != null && existingPart.colorReplacements != null && !SocialManager.Instance.isImageMaker)
                     {
                         foreach (var colourReplacement in existingPart.colorReplacements)
                         {
