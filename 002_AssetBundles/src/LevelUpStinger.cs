@@ -116,6 +116,7 @@ public class LevelUpStinger : MonoBehaviour
         _rootObjectInitialPosition = rootObject.transform.position;
         _rewardsButtonCenterInitialLocalYPosition = rewardsButtonCenter.transform.localPosition.y;
         _pigInitialLocalRotation = moneyBoxObject.transform.localRotation;
+        _handleInitialLocalRotiation = rewardsHandleObject.transform.localRotation;
         LanguageManager.Instance.OnChangeLanguage += OnLanguageChanged;
         // Called once by hand so the right 3D title exists before any language change.
         OnLanguageChanged(LanguageManager.Instance);
@@ -399,8 +400,11 @@ public class LevelUpStinger : MonoBehaviour
         {
             foreach (GameObject uiBlocker in DesignManager.Instance.uiBlockers)
             {
-                // There is no null check here, unlike the loop that turns the blockers on.
-                uiBlocker.SetActive(false);
+                // Null entries are skipped, as in the loop that turns the blockers on.
+                if (uiBlocker != null)
+                {
+                    uiBlocker.SetActive(false);
+                }
             }
         }
 
