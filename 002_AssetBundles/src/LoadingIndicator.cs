@@ -38,7 +38,7 @@ public class LoadingIndicator : MonoBehaviour
         // when the check passes.
         float maxDimension = vParentSize.x < vParentSize.y ? vParentSize.x : vParentSize.y;
 
-        if(maxDimension-20 < spinner.transform.localScale.x)
+        if(maxDimension-20 < spinner.width)
             spinner.SetDimensions((int)(maxDimension-20), (int)(maxDimension-20));
 
         // This starts the spin whatever spinAtStart is set to.
