@@ -334,6 +334,8 @@ public class MakerAssets : MonoBehaviour
         }
         else
         {
+          if (File.Exists(path))
+            File.Delete(path);
           File.Move(NotificationsManager.Instance.currentlyDisplayedInAppNotification.location, path);
           this.lastFileBrowserWasSuccessful = true;
         }
@@ -474,6 +476,8 @@ public class MakerAssets : MonoBehaviour
           path += "/CyneRa";
           Directory.CreateDirectory(path);
           string destFileName = path + "/" + str1;
+          if (File.Exists(destFileName))
+            File.Delete(destFileName);
           File.Move(str2, destFileName);
           Debug.Log((object) ("Image moved to " + path));
           AndroidJavaClass androidJavaClass = new AndroidJavaClass("android.content.Intent");
@@ -545,8 +549,8 @@ public class MakerAssets : MonoBehaviour
         else
         {
           Texture2D texture = new Texture2D(0, 0);
-          WWW www = new WWW("file:///" + this.fileName);
-          www.LoadImageIntoTexture(texture);
+          if (File.Exists(this.fileName))
+            texture.LoadImage(File.ReadAllBytes(this.fileName));
           if ((bool) ((UnityEngine.Object) texture) && texture.width > 8 && texture.height > 8)
           {
             texture.name = "LoadTextureFromFile " + this.fileName + " size: " + (object) texture.width + "x" + (object) texture.height;
@@ -666,6 +670,14 @@ public class MakerAssets : MonoBehaviour
           mesh = mesh1;
           break;
         }
+      }
+      if ((UnityEngine.Object) mesh == (UnityEngine.Object) null)
+      {
+        if (meshesToImportId != -1)
+          ProductCreator.Instance.SkipCurrentDesign("StlToMesh", string.Empty);
+        else
+          this.LoadMeshFromFile(string.Empty, string.Empty);
+        return;
       }
       this.MeshToMesh(path, mesh, placeOnZPlane, aTags, bIsInDrawer, bIsInToyDesignerDrawer, userId, meshesToImportId, beenScaled);
     }
