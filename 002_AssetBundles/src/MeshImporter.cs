@@ -635,9 +635,9 @@ public class MeshImporter : MonoBehaviour
 
 	public void CostSliderMoved( UISlider slider )
 	{
-		// Displayed price runs from 1 to 25. Slider 0 gives 1, 0.5 gives 12.5, which
-		// Mathf.RoundToInt takes to 12, and 1 gives 25.
-		int cost = Mathf.Clamp( Mathf.RoundToInt( slider.value * 25 ), 1, 25 );
+		// Displayed price runs from 1 to 50, matching the stored price. Slider 0 gives 1, 0.5
+		// gives 25, and 1 gives 50.
+		int cost = Mathf.Clamp( Mathf.RoundToInt( slider.value * 50 ), 1, 50 );
 		selectedTokenCostLabel.text = cost.ToString();
 	}
 
@@ -745,6 +745,7 @@ public class MeshImporter : MonoBehaviour
 		// Widens the field of view so the frustum height is 4×. The model then covers about a
 		// quarter of the viewport width, and the 64-pixel read starts at viewport 0.375 to sit
 		// inside that area.
+		float originalFieldOfView = modelCamera.fieldOfView;
 		float distance = modelCamera.transform.position.magnitude;
 		float frustumHeight = 2.0f * distance * Mathf.Tan( modelCamera.fieldOfView * 0.5f * Mathf.Deg2Rad );
 		frustumHeight *= 4;
@@ -769,9 +770,9 @@ public class MeshImporter : MonoBehaviour
 		thumbnail.Apply();
 
 		byte[] tBytes = thumbnail.EncodeToPNG();
-		// Divides the angle by 4 to bring the preview field of view back down after the thumbnail
+		// Restores the original preview field of view after the thumbnail
 		// read.
-		modelCamera.fieldOfView = modelCamera.fieldOfView / 4;
+		modelCamera.fieldOfView = originalFieldOfView;
 		
 		// The thumbnail goes to <id>.png and the 256-pixel icon goes to <id>_lrg.png in the mesh
 		// folder.
