@@ -9,7 +9,7 @@ public class MicrophoneInput : MonoBehaviour {
 	bool _isInitialized;
  
 	void InitMic() {
-		if(_device == null && Microphone.devices.Length > 0) 
+		if((_device == null || !Microphone.IsRecording(_device)) && Microphone.devices.Length > 0) 
 		{
 			_device = Microphone.devices[0];
 			// Looping 999-second buffer at 44.1 kHz on the first device; with no device, _device

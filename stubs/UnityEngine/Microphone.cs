@@ -6,6 +6,7 @@ namespace UnityEngine
 		public static string[] devices => new string[0];
 		public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency) => null;
 		public static void End(string deviceName) { }
+		public static bool IsRecording(string deviceName) => false;
 		public static int GetPosition(string deviceName) => 0;
 	}
 }
