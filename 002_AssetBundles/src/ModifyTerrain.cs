@@ -1466,7 +1466,7 @@ public class ModifyTerrain : MonoBehaviour
 			// Add is dropped completely if any part of the cube would fall outside the volume.
 			// Subtract and paint are not bounds-checked here.
 			if (pv.X + selectedBlockSize > voxelObject.XSize ||
-				pv.Y + selectedBlockSize > voxelObject.YSize || pv.Z - selectedBlockSize < 0)
+				pv.Y + selectedBlockSize > voxelObject.YSize || pv.Z + 1 - selectedBlockSize < 0)
 			{
 				return;
 			}
