@@ -15,8 +15,12 @@ public class MultiSelectionEvent : MonoBehaviour {
 
 	// Use this for initialization
 	void Start () {
-		// Subscribed here with no matching unsubscribe.
+		// Subscribed here; unsubscribed in OnDestroy.
 		EventDelegatemanager.onMultiSelection += onMultiSelection;
+	}
+
+	void OnDestroy () {
+		EventDelegatemanager.onMultiSelection -= onMultiSelection;
 	}
 	
 	
