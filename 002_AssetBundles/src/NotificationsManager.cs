@@ -404,12 +404,16 @@ public class NotificationsManager : MonoBehaviour {
 		inAppNotificationObject.SetActive(true);
 		
 		// Content is only refreshed and reported as shown when the selected item changed;
-		// reopening on the same id keeps the existing label.
+		// reopening on the same id keeps the existing label. Either way the banner is tweened
+		// open again, as HideInAppNotifications left it at y-scale 0.
 		if(lastNotificationId != currentlyDisplayedInAppNotification.id) {
 			_inAppNotificationTweener.ResetToBeginning();
 			_inAppNotificationTweener.PlayForward();
 
 			UpdateCurrentNotification();
+		} else {
+			_inAppNotificationTweener.ResetToBeginning();
+			_inAppNotificationTweener.PlayForward();
 		}
 	}
 
@@ -831,11 +835,11 @@ public class NotificationsManager : MonoBehaviour {
 	private void ShowTokenAward() {
 		LanguageManager lm = LanguageManager.Instance;
 
+		ReferenceManagerStart.Instance.pigObjectText.text = SocialManager.Instance.tokens.ToString();
 		SocialManager.Instance.GainedTokens(currentlyDisplayedInAppNotification.tokens, true);
 
 		ReferenceManagerStart.Instance.tokenPanelHeaderLabel.text = currentlyDisplayedInAppNotification.message;
 		ReferenceManagerStart.Instance.tokenPanelMessageLabel.text = lm.GetTextValue("RewardTokensEarned").Replace("<arg>", currentlyDisplayedInAppNotification.tokens.ToString());
-		ReferenceManagerStart.Instance.pigObjectText.text = SocialManager.Instance.tokens.ToString();
 		
 		ReferenceManagerStart.Instance.tokenAwardPanel.SetActive(true);
 
@@ -872,8 +876,8 @@ public class NotificationsManager : MonoBehaviour {
 		Destroy(token);
 
 		iTween.PunchRotation(ReferenceManagerStart.Instance.pigObject, iTween.Hash("z", 5f, "islocal", true, "time", 0.5f));
-		// Assumes the label still holds a plain integer; it is set from
-		// SocialManager.Instance.tokens in ShowTokenAward.
+		// Assumes the label still holds a plain integer; it is set to the balance before the
+		// award in ShowTokenAward.
 		ReferenceManagerStart.Instance.pigObjectText.text = (int.Parse(ReferenceManagerStart.Instance.pigObjectText.text) + 1).ToString();
 	}
 
