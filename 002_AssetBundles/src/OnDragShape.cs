@@ -150,9 +150,8 @@ public class OnDragShape : MonoBehaviour {
 				else if( dataModelMesh != null )
 				{
 					// Locked shapes are only blocked outside ToyDesigner designs, and also when
-					// there is no design at all is false, so with no design a locked shape goes on
-					// to the download and add steps.
-					if( !dataModelMesh.unlocked && (ShapeManager.Instance.GetDesign() != null && ShapeManager.Instance.GetDesign().designType != EnuDesignType.ToyDesigner))
+					// there is no design at all.
+					if( !dataModelMesh.unlocked && (ShapeManager.Instance.GetDesign() == null || ShapeManager.Instance.GetDesign().designType != EnuDesignType.ToyDesigner))
 					{
 						if(TutorialManager.Instance.IsATutorialRunning())
 						{
