@@ -60,20 +60,20 @@ public class OutputSceneInfo : MonoBehaviour
 		}
 		else
 		{
-			// With no objects listed, only the first root object found is dumped, because of the
-			// break; FindObjectsOfType gives no fixed order.
+			// With no objects listed, every root object found is dumped; FindObjectsOfType gives
+			// no fixed order.
 			Object[] gameObjects = FindObjectsOfType(typeof(GameObject));
 			foreach(GameObject obj in gameObjects)
 			{
 				if(obj.transform.parent == null){
 					BuildDebugString(obj, ref outputString);
-					break;
 				}
 			}
 		}
 		
-		// The string is built but never written anywhere.
+		// The string is built and then written to the log.
 		outputString += "end";
+		Debug.Log(outputString);
 	}
 	
 	/// <summary>
