@@ -120,9 +120,9 @@ public class PanelScroller : MonoBehaviour
 				-panelSize.y + clipedRegion.w : vPanelEndPosition.y - clipedRegion.w - additionalShift;
 				
 				// Near the end the receiver can add more content, and the bounds are then
-				// remeasured so the step can go further. This test compares against x although the
+				// remeasured so the step can go further. This test compares against y as the
 				// scroll is vertical.
-				if(eventReceiver != null && endPanelY - vPanelEndPosition.x < clipedRegion.z + additionalShift)
+				if(eventReceiver != null && vPanelEndPosition.y - endPanelY < clipedRegion.w + additionalShift)
 				{
 					eventReceiver.SendMessage(functionName, SendMessageOptions.DontRequireReceiver);
 					
