@@ -556,6 +556,7 @@ public class PerfManager : MonoBehaviour
                         {
                             _currentQualityNum++;
                             numChecksAtSameLevel = 0;
+                            qualityWentUpLastCheck = true;
 
                             SetQualityByCurrentNum(true);
                         }
