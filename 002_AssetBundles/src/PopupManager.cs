@@ -79,10 +79,13 @@ public class PopupManager : MonoBehaviour
 	{
 		// With no popup open and a focused input that has submit handlers, Enter belongs to that
 		// input; Escape still falls through.
-		if (currentPopup == null && !escape && UIInput.selection.onSubmit.Count > 0)
+		if (currentPopup == null && !escape && UIInput.selection != null && UIInput.selection.onSubmit.Count > 0)
 			return;
 
 		if (processingShortcut)
+			return;
+
+		if (currentPopup == null && currentTextPopup == null)
 			return;
 
 		// Guards against a second shortcut while the 0.25 s delay in ButtonPress is running; the
