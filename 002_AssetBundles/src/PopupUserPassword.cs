@@ -123,7 +123,8 @@ public class PopupUserPassword : MonoBehaviour
 
 		if(popupType != PopupType.NEW) {
 		
-			if(sCurrentPassword != "None set" || 
+			if((sCurrentPassword != "None set" &&
+			    (SmartLocalization.LanguageManager.Instance == null || sCurrentPassword != SmartLocalization.LanguageManager.Instance.GetTextValue("SettingsPanel22"))) || 
 			   SocialManager.Instance.ComparePassword(PlayerPrefs.GetString("DefaultUserPassword")) == false)
 			{
 				if(SocialManager.Instance.ComparePassword(sCurrentPassword) == false)
