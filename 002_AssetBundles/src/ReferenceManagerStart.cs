@@ -189,10 +189,15 @@ public class ReferenceManagerStart : MonoBehaviour
 		// Subscribed with +=, so each Start adds one more handler, and nothing shown here ever
 		// removes it.
 		UIEventListener.Get(rewardCancelButton.gameObject).onClick += NotificationsManager.Instance.RewardCancelButtonPressed;
-		// The language handler is subscribed but never unsubscribed in this class, so the
-		// LanguageManager keeps a reference to this object after it is destroyed.
+		// The language handler is subscribed here and unsubscribed again in OnDestroy.
 		SmartLocalization.LanguageManager.Instance.OnChangeLanguage += OnLanguageChanged;
 
+	}
+
+	private void OnDestroy()
+	{
+		if (SmartLocalization.LanguageManager.HasInstance)
+			SmartLocalization.LanguageManager.Instance.OnChangeLanguage -= OnLanguageChanged;
 	}
 
 	/// <summary>
