@@ -285,8 +285,7 @@ public class SelectedGalleryItem : MonoBehaviour
 
 		if (descriptionPanel != null)
 		{
-			// The collider searched here comes from wikiLinkButton, while OnDisable searches
-			// descriptionPanel; the two only match when they resolve to the same collider.
+			// The collider searched here comes from wikiLinkButton, the same one OnDisable searches.
 			var descriptionPanelCollider = wikiLinkButton.GetComponentInChildren<Collider>();
 			if(descriptionPanelCollider)
 			{
@@ -313,7 +312,7 @@ public class SelectedGalleryItem : MonoBehaviour
 		
 		if (descriptionPanel != null)
 		{
-			var descriptionPanelCollider = descriptionPanel.GetComponentInChildren<Collider>();
+			var descriptionPanelCollider = wikiLinkButton.GetComponentInChildren<Collider>();
 			if(descriptionPanelCollider)
 			{
 				UIEventListener.Get(descriptionPanelCollider.gameObject).onClick -= OnLinkClicked;
@@ -1269,11 +1268,10 @@ public class SelectedGalleryItem : MonoBehaviour
 			parentTitleLabel.UpdateNGUIText();
 		}
 		
-		// For the user's own design the description input is set here to the "no description"
-		// text; UpdateInfo writes the real description after this call.
+		// For the user's own design the description input is set here to the real description.
 		if (selectedDesign.authorID == SocialManager.Instance.m_nUserID)
 		{
-			mineDescriptionInput.value = txtDesignWithoutDescription;
+			mineDescriptionInput.value = selectedDesign.description;
 		}
 		else 
 		{
@@ -1795,9 +1793,7 @@ public class SelectedGalleryItem : MonoBehaviour
 		string likeText = (selectedDesign.isLikedByMe ? (smartLocalizationLanguageManager ? smartLocalizationLanguageManager.GetTextValue("DetailsPanel12") : "Liked") : (smartLocalizationLanguageManager ? smartLocalizationLanguageManager.GetTextValue("DetailsPanel11") : "Like")).ToUpper();
 		string likeThisText = (selectedDesign.isLikedByMe ? (smartLocalizationLanguageManager ? smartLocalizationLanguageManager.GetTextValue("DetailsPanel10") : "I Like This") : (smartLocalizationLanguageManager ? smartLocalizationLanguageManager.GetTextValue("DetailsPanel9") : "Like This")).ToUpper();
 		string shareText = (selectedDesign.isShared ? (smartLocalizationLanguageManager ? smartLocalizationLanguageManager.GetTextValue("DetailsPanel14") : "Shared") : (smartLocalizationLanguageManager ? smartLocalizationLanguageManager.GetTextValue("DetailsPanel13") : "Share")).ToUpper();
-		// Unlike the lines above, this one has no fallback for a missing language manager, so it
-		// needs Maker3D.
-		string followText = (selectedDesign.following ? smartLocalizationLanguageManager.GetTextValue("DetailsPanelFollowing") : smartLocalizationLanguageManager.GetTextValue("DetailsPanelFollow")).ToUpper();
+		string followText = (selectedDesign.following ? (smartLocalizationLanguageManager ? smartLocalizationLanguageManager.GetTextValue("DetailsPanelFollowing") : "Following") : (smartLocalizationLanguageManager ? smartLocalizationLanguageManager.GetTextValue("DetailsPanelFollow") : "Follow")).ToUpper();
 
 		if (SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode == "fa-IR")
 		{
