@@ -511,6 +511,12 @@ public class ShapeEditor : MonoBehaviour {
 	public void DiscardChanges()
 	{
 		RuntimeEditor.Instance.CleanUp();
+
+		if (!bCreatingNewShape && ShapeManager.Instance.selectedShapes.Count == 1)
+		{
+			Renderer originalRenderer = ShapeManager.Instance.selectedShapes[0].GetComponent<Renderer>();
+			if (originalRenderer != null) originalRenderer.enabled = true;
+		}
 		
 		meshCreator.SetActive (false);
 		if (editorBackground)
