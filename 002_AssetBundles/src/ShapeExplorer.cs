@@ -341,7 +341,7 @@ public class ShapeExplorer : MonoBehaviour
         noResultsLabelObject.SetActive(false);
 
         var packData = GetShapePackData(module, (module == EnuDesignType.Shaper) ? UserSettings.Instance.currentCategory : UserSettings.Instance.currentCategoryVoxel);
-        CreateCards(packData);
+        if (packData != null) CreateCards(packData);
         _currentlyDisplayedShapePack = packData;
 
         packsPanel.SetActive(false);
