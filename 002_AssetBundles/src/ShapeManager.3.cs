@@ -393,7 +393,7 @@ public partial class ShapeManager : MonoBehaviour
 			// design that has been saved before.
 			if(undoAction.parentUID != string.Empty) {
 				if (!editCanvasSaveInfo.neverSaved) {
-					SocialManager.Instance.ChangeParentId(editCanvasSaveInfo.globalUID, editCanvasSaveInfo.parentUID, HandleSocialEvents.Instance.gameObject);
+					SocialManager.Instance.ChangeParentId(editCanvasSaveInfo.globalUID, undoAction.parentUID, HandleSocialEvents.Instance.gameObject);
 				}
 				editCanvasSaveInfo.parentUID = undoAction.parentUID;
 			}
