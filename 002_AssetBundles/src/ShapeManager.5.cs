@@ -692,7 +692,7 @@ public partial class ShapeManager : MonoBehaviour
 		else if (TutorialManager.Instance != null && TutorialManager.Instance.inputNeeded == "manipulationDescriptions") {
 			TutorialManager.Instance.ToggleTooltip("RotateIcon");
 		}
-		else if (selectedShapes.Count <= 0) {
+		if (selectedShapes.Count <= 0) {
 			return;
 		}
 		if (SocialManager.Instance.m_bIsConnectedToInternet && !_usedRotate) {
