@@ -383,12 +383,6 @@ public partial class ShapeManager : MonoBehaviour
 		}
 		else
 		{
-			if (isImporting)
-			{
-				// From here on, the import case takes the shape path, and bounds and the action
-				// flag are updated for it too.
-				isImporting = false;
-			}
 			viewShape.Rotate3D(pivot, rotation, this.currentTime);
 			if (!isImporting)
 			{
