@@ -38,9 +38,9 @@ public partial class ShapeManager : MonoBehaviour
 		if (MeshImporter.Instance != null && MeshImporter.Instance.panel.activeInHierarchy
 			|| ShapeCapture.Instance != null && ShapeCapture.Instance.rootPanel.activeInHierarchy)
 		{
-			// The viewer is picked by the importer panel state. That panel is read even when only
-			// the capture panel is open.
-			Camera viewer = MeshImporter.Instance.panel.activeInHierarchy ? MeshImporter.Instance.modelCamera : ShapeCapture.Instance.CurrentCamera;
+			// The viewer is picked by the importer panel state. That panel is read only when the
+			// importer instance exists.
+			Camera viewer = MeshImporter.Instance != null && MeshImporter.Instance.panel.activeInHierarchy ? MeshImporter.Instance.modelCamera : ShapeCapture.Instance.CurrentCamera;
 
 			mask = 1 << LayerMask.NameToLayer("ImportedMeshManipulation");
 
@@ -173,7 +173,7 @@ public partial class ShapeManager : MonoBehaviour
 		
 		// A hit on the shape layers is ignored while the mesh importer panel is open, so the
 		// fallback below is used instead.
-		if (Physics.Raycast(ray2, out hitInfo2, Mathf.Infinity, mask) && !MeshImporter.Instance.panel.activeInHierarchy)
+		if (Physics.Raycast(ray2, out hitInfo2, Mathf.Infinity, mask) && (MeshImporter.Instance == null || !MeshImporter.Instance.panel.activeInHierarchy))
 		{
 			hitTransform = hitInfo2.collider.transform;
 
@@ -186,7 +186,7 @@ public partial class ShapeManager : MonoBehaviour
 		// always returns true, with a position from ScreenToWorldPoint instead of a hit point.
 		shapeCamera = EventManager.skateboard3DCamera && EventManager.skateboard3DCamera.enabled ?
 			EventManager.skateboard3DCamera : 
-				MeshImporter.Instance.panel.activeSelf ?
+				MeshImporter.Instance != null && MeshImporter.Instance.panel.activeSelf ?
 				MeshImporter.Instance.modelCamera : ReferenceManagerSplash.Instance.editorShapesCamera;
 
 		mousePositionOnCanvas = shapeCamera.ScreenToWorldPoint(currentMousePixels);
