@@ -757,14 +757,17 @@ public partial class ShapeManager : MonoBehaviour
         foreach (Transform child in selectedShapes[0].transform)
         {
             MegaBend colMeshBend = child.gameObject.GetComponent<MegaBend>();
-            colMeshBend.angle = bendComp.angle;
+            if (colMeshBend != null)
+            {
+                colMeshBend.angle = angle * 360f;
+            }
         }
 
         ViewShape viewShape = selectedShapes[0].GetComponent<ViewShape>();
         var mParams = viewShape.GetModifierParams(DataModel.ModifierType.Bend);
         // Parameter 0 holds the angle in degrees; ToggleBendMode divides it by 360 to restore the
         // slider position.
-        mParams[0] = bendComp.angle;
+        mParams[0] = angle * 360f;
         selectedShapes[0].GetComponent<ViewShape>().SetModifierParams(DataModel.ModifierType.Bend, mParams);
 
         CalculateBounds();
