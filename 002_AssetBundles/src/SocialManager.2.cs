@@ -345,6 +345,7 @@ public partial class SocialManager : MonoBehaviour {
 	            if (cancelSTLUpload && sMethod == "UploadMeshForValidation") {
 	                www.Dispose();
 	                cancelSTLUpload = false;
+	                requestInProgress = false;
 	                yield break;
 	            }
 
