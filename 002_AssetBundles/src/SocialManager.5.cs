@@ -200,7 +200,20 @@ public partial class SocialManager : MonoBehaviour
 		RequestWithImage ri = (RequestWithImage)result.AsyncState;
 		HttpWebRequest request = ri.request;
 			
-		HttpWebResponse response = request.EndGetResponse(result) as HttpWebResponse;
+		HttpWebResponse response;
+		try
+		{
+			response = request.EndGetResponse(result) as HttpWebResponse;
+		}
+		catch (WebException e)
+		{
+			if (e.Response != null)
+			{
+				e.Response.Close();
+			}
+			Debug.LogWarning("GetTextureHttpWebRequestResponse failed: " + e.Message);
+			return;
+		}
 		//We check that the mime type of the response is an image (sometimes we get back this weird text/html something
 		if(response.ContentType == "image/jpeg")
 		{
@@ -248,6 +261,10 @@ public partial class SocialManager : MonoBehaviour
 				ri.data = data;
 				tempImages.Add (ri);
 			}
+		}
+		else
+		{
+			response.Close();
 		}
 	}
 
