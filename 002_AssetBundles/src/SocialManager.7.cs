@@ -226,8 +226,11 @@ public partial class SocialManager : MonoBehaviour
         UserSettings.Instance.wasInShop = false;
 
         UserSettings.Instance.heroPictureRenderer.GetComponent<MakeGrayscale>().SetTexture(null);
-        HeroEditor.Instance.skinColour = Color.white;
-        HeroEditor.Instance.hairColour = new Color(155f/255f, 95f/255f, 14f/255f);
+        if (HeroEditor.Instance != null)
+        {
+            HeroEditor.Instance.skinColour = Color.white;
+            HeroEditor.Instance.hairColour = new Color(155f/255f, 95f/255f, 14f/255f);
+        }
 
         if (Competition.Instance != null && Competition.Instance.currentCompetitionDetails != null) {
             Competition.Instance.ClearCurrentCompetition();
@@ -401,11 +404,12 @@ public partial class SocialManager : MonoBehaviour
         int start = -1;
         while (true)
         {
-            // IndexOf returns -1 once no escape is left, so the loop ends. Because the search
-            // restarts at start + 1, every occurrence is found, including ones that overlap.
+            // The loop ends when IndexOf returns -1, or at an escape with fewer than four
+            // characters after it. Because the search restarts at start + 1, every occurrence
+            // before that is found, including ones that overlap.
             start = textStore.IndexOf("\\u", start + 1);
             int end = start + 6; // \uxxxx
-            if (start > -1 && end > start)
+            if (start > -1 && end <= textStore.Length)
             {
                 int idstart = start + 2, idend = end - idstart;
                 matches.Add(textStore.Substring(idstart, idend));
@@ -415,7 +419,9 @@ public partial class SocialManager : MonoBehaviour
         }
         foreach (string m in matches)
         {
-            int unicode = Int32.Parse(m,System.Globalization.NumberStyles.HexNumber);
+            int unicode;
+            if (!Int32.TryParse(m, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out unicode))
+                continue;
             // The same escape found twice is simply replaced again, and since Replace removes
             // every copy in the first pass, the second pass has no effect.
             if (unicode >= 0xD800 && unicode <= 0xDFFF)
