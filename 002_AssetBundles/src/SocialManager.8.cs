@@ -121,7 +121,7 @@ public partial class SocialManager : MonoBehaviour {
                         string pictureUrl = (string)jsonObj ["PictureUrl"];
                         string level = (string)jsonObj ["Level"];
                         string numDesigns = (string)jsonObj ["NumDesigns"];
-						string className = jsonObj.ContainsKey("CategoryName")? (string)jsonObj["CategoryName"] : studentDetailsList[0].className;
+						string className = jsonObj.ContainsKey("CategoryName")? (string)jsonObj["CategoryName"] : (studentDetailsList.Count > 0 ? studentDetailsList[0].className : string.Empty);
 
                         StudentDetails data = new StudentDetails 
                         (
@@ -192,7 +192,7 @@ public partial class SocialManager : MonoBehaviour {
 				Dictionary<string, object> levelInfo;
 				if (outputDict.ContainsKey("level_info")) {
 					levelInfo = (Dictionary<string, object>)outputDict["level_info"];
-					tokens = outputDict.ContainsKey("tokens") ? int.Parse((string)levelInfo["tokens"]) : 0;
+					tokens = levelInfo.ContainsKey("tokens") ? int.Parse((string)levelInfo["tokens"]) : 0;
 					int currentLevel = int.Parse((string)levelInfo["level"]);
 					int userPoints = levelInfo.ContainsKey("current_points") ? int.Parse((string)levelInfo["current_points"]) : 0;
 					int levelEndValue = int.Parse((string)levelInfo["level_end"]);
@@ -351,7 +351,7 @@ public partial class SocialManager : MonoBehaviour {
 						string pictureUrl = (string)jsonObj ["PictureUrl"];
 						string level = (string)jsonObj ["Level"];
 						string numDesigns = (string)jsonObj ["NumDesigns"];
-						string className = jsonObj.ContainsKey("CategoryName")? (string)jsonObj["CategoryName"] : studentDetailsList[0].className;
+						string className = jsonObj.ContainsKey("CategoryName")? (string)jsonObj["CategoryName"] : (studentDetailsList.Count > 0 ? studentDetailsList[0].className : string.Empty);
 						
 						StudentDetails data = new StudentDetails 
 							(
