@@ -195,7 +195,7 @@ public class TextInputPopup : MonoBehaviour
         if (type != EnuTextInputPopupType.SetProxyCredentials)
         {
             //check email first
-            if (SocialManager.IsLoggedIn && !SocialManager.IsDefaultUser && type != EnuTextInputPopupType.SendSTLEmail)
+            if (SocialManager.IsLoggedIn && !SocialManager.IsDefaultUser && type != EnuTextInputPopupType.SendSTLEmail && type != EnuTextInputPopupType.SendSTLEmailGears)
             {
                 email = SocialManager.Instance.m_sEmail;
             }
