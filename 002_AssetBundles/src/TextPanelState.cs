@@ -40,6 +40,12 @@ public class TextPanelState : MonoBehaviour
     [HideInInspector]
     public bool isPanelVisible;
     public bool chineseFontsUsed = false;
+    private bool isAddingText = false;
+
+    void OnDisable()
+    {
+        isAddingText = false;
+    }
 
     void Awake()
     {
@@ -87,8 +93,6 @@ public class TextPanelState : MonoBehaviour
 					// Persian text is reshaped so its letters display joined.
 					sDefaultFontName = ArabicFixer.Fix(sDefaultFontName, false, false);
 				} 
-
-				fontPopupEx.items.Add(sDefaultFontName);
 			}
 			
 			// Add the default font
@@ -106,11 +110,11 @@ public class TextPanelState : MonoBehaviour
 						 			(font.fontid.StartsWith("Microsoft YaHei") || font.fontid.StartsWith("FangSong") || font.fontid.StartsWith("KaiTi")))
                 	{
 						fontPopupEx.items.Add(font.fontid);
-                	}					
-                    if (fontPopupEx.items.Count == 2)
-                    {
-                        fontName = font.fontid;
-                    }
+	                    if (fontPopupEx.items.Count == 2)
+	                    {
+	                        fontName = font.fontid;
+	                    }
+                	}
                 }
             }
 		}
@@ -213,8 +217,11 @@ public class TextPanelState : MonoBehaviour
         }
         else
         {
-			if( filteredText != string.Empty )
+			if( filteredText != string.Empty && !isAddingText )
+			{
+				isAddingText = true;
 				StartCoroutine(AddText());
+			}
         }
     }
 
@@ -253,6 +260,7 @@ public class TextPanelState : MonoBehaviour
 			ShapeManager.Instance.HideLoadingIndicator();
         }
 		
+		isAddingText = false;
 		UpdateTextMesh( true );
     }
 

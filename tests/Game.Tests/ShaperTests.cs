@@ -352,7 +352,7 @@ namespace Game.Tests
 			Do("type inputField Café", "frames 2", "select fontPopupEx Gothic");
 			DataModel.DataModelShapeBase text = Shape(1).dataModelShape.modelBase;
 			Assert.Equal("Caf ", text.text);
-			Assert.Equal("", text.fontName);
+			Assert.Equal("Rounded", text.fontName); // the store's first font, as Gothic is not in it
 		}
 
 		// Job 38
