@@ -1016,9 +1016,9 @@ public class TutorialManager : MonoBehaviour
             tutorialStage += 1;
         }
 
-        // The shaper jumps from 6 straight to 8 and from 29 to 30. Stages 7 and 29 never show a
-        // prompt, so prompt arrays still need entries at those indexes.
-        if (currentTutorial == "shaper" && tutorialStage == 6)
+        // The shaper skips stage 7 (on to 8) and stage 29 (on to 30). They never show a prompt,
+        // so prompt arrays still need entries at those indexes.
+        if (currentTutorial == "shaper" && tutorialStage == 7)
         {
             tutorialStage = 8;
         }
@@ -1666,13 +1666,13 @@ public class TutorialManager : MonoBehaviour
             promptObject.SetActive(true);
         }
 
-        // A non-empty prompt is ignored; text is filled in only for shaper stage 19.
+        // A non-empty prompt is ignored; text is filled in only for shaper stage 22.
         if (prompt != string.Empty)
         {
         }
         else
         {
-            if (currentTutorial == "shaper" && tutorialStage == 19)
+            if (currentTutorial == "shaper" && tutorialStage == 22)
             {
                 if (SocialManager.Instance.application == EnuApplication.Maker3D)
                 {
