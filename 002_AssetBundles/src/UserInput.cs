@@ -38,6 +38,10 @@ public class UserInput : MonoBehaviour
     
     protected void Awake()
     {
+        if (UserInput._instance == null)
+        {
+            UserInput._instance = this;
+        }
         // UNSET falls back to MOBILE, so any value set in the Inspector wins.
         if (this.userInputDevice == UserInput.UserInputDevice.UNSET)
         {
