@@ -632,7 +632,10 @@ public class ViewShape : MonoBehaviour
             {
                 GFGear gear = joinedShape._gearGen.gear;
                 ConnectingRod shapesConnectingRod = GearsManager.Instance.GetShapesConnectingRod(this, joinedShape, ConnectingRod.ConnectionType.joiningRod);
-                shapesConnectingRod.UpdatePlacement(IsShapeTooSmallForPinholes());
+                if (shapesConnectingRod != null)
+                {
+                    shapesConnectingRod.UpdatePlacement(IsShapeTooSmallForPinholes());
+                }
             }
         }
         else
