@@ -504,12 +504,11 @@ public class World : Singleton<World>
 
                                     if (offsetXPos % actualBlockSize == 0 && offsetYPos % actualBlockSize == 0 && (zePos + 1) % actualBlockSize == 0)
                                     { 
-                                        // The loop counters are overwritten here when the block
-                                        // size is not 1, which changes how later iterations
-                                        // advance.
-                                        x = actualBlockSize == 1 ? x : x / 2;
-                                        y = actualBlockSize == 1 ? y : y / 2;
-                                        z = actualBlockSize == 1 ? z : z / 2;
+                                        // The coordinates are halved into locals when the block
+                                        // size is not 1, leaving the loop counters untouched.
+                                        int xPos = actualBlockSize == 1 ? x : x / 2;
+                                        int yPos = actualBlockSize == 1 ? y : y / 2;
+                                        zePos = actualBlockSize == 1 ? zePos : zePos / 2;
 
                                         int voxelType = bytes[target] & (1 << 5) - 1;
                                         if (voxelType != 0)
@@ -520,7 +519,7 @@ public class World : Singleton<World>
                                                 {
                                                     for (int zRange = 0; zRange > -checkRange; zRange--)
                                                     {
-                                                        PicaVoxel.PicaVoxelPoint currentVoxelPoint = new PicaVoxel.PicaVoxelPoint(x + xRange, y + yRange, zePos + zRange);
+                                                        PicaVoxel.PicaVoxelPoint currentVoxelPoint = new PicaVoxel.PicaVoxelPoint(xPos + xRange, yPos + yRange, zePos + zRange);
                                                         tempVoxel = new PicaVoxel.Voxel();
                                                         tempVoxel.data = (byte)(voxelType + 1);
                                                         modifyTerrain.voxelObject.SetVoxelAtArrayPosition(currentVoxelPoint, tempVoxel, true);
@@ -588,9 +587,9 @@ public class World : Singleton<World>
                                      
                                     if (offsetXPos % actualBlockSize == 0 && offsetYPos % actualBlockSize == 0  && (zePos + 1) % actualBlockSize == 0)
                                     {
-                                        x = actualBlockSize == 1 ? x : x / 2;
-                                        y = actualBlockSize == 1 ? y : y / 2;
-                                        z = actualBlockSize == 1 ? z : z / 2;
+                                        int xPos = actualBlockSize == 1 ? x : x / 2;
+                                        int yPos = actualBlockSize == 1 ? y : y / 2;
+                                        zePos = actualBlockSize == 1 ? zePos : zePos / 2;
 
                                         int voxelType = loopVoxel & (1 << 5) - 1;
                                         if (voxelType != 0)
@@ -601,7 +600,7 @@ public class World : Singleton<World>
                                                 {
                                                     for (int zRange = 0; zRange > -checkRange; zRange--)
                                                     {
-                                                        PicaVoxel.PicaVoxelPoint currentVoxelPoint = new PicaVoxel.PicaVoxelPoint(x + xRange, y + yRange, zePos + zRange);
+                                                        PicaVoxel.PicaVoxelPoint currentVoxelPoint = new PicaVoxel.PicaVoxelPoint(xPos + xRange, yPos + yRange, zePos + zRange);
                                                         tempVoxel = new PicaVoxel.Voxel();
                                                         tempVoxel.data = (byte)(voxelType + 1);
                                                         modifyTerrain.voxelObject.SetVoxelAtArrayPosition(currentVoxelPoint, tempVoxel, true);
