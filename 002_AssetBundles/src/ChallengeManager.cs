@@ -89,6 +89,11 @@ public class ChallengeManager : MonoBehaviour {
 
 		SmartLocalization.LanguageManager.Instance.OnChangeLanguage += OnLanguageChanged;
 	}
+
+	void OnDestroy() {
+		if (SmartLocalization.LanguageManager.HasInstance)
+			SmartLocalization.LanguageManager.Instance.OnChangeLanguage -= OnLanguageChanged;
+	}
 	
 	/// <summary>
 	/// When the language changes, the lists are cleared and both lists are fetched again,

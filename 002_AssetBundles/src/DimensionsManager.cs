@@ -53,6 +53,14 @@ public class DimensionsManager : MonoBehaviour
         SetMeasurementLabel();
     }
 
+    void OnDestroy()
+    {
+        if (LanguageManager.HasInstance)
+        {
+            LanguageManager.Instance.OnChangeLanguage -= OnLanguageChanged;
+        }
+    }
+
     private void OnLanguageChanged(LanguageManager thisLanguageManager)
     {
         SetMeasurementLabel();

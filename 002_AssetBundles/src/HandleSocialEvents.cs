@@ -119,6 +119,14 @@ public class HandleSocialEvents : MonoBehaviour
         LanguageManager.Instance.OnChangeLanguage += OnLanguageChanged;
     }
 
+    void OnDestroy()
+    {
+        if (LanguageManager.HasInstance)
+        {
+            LanguageManager.Instance.OnChangeLanguage -= OnLanguageChanged;
+        }
+    }
+
     private void OnLanguageChanged(LanguageManager thisLanguageManager)
     {
         //Once any language swap is complete, we want to try and get meshes again

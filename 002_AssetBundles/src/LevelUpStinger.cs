@@ -122,6 +122,14 @@ public class LevelUpStinger : MonoBehaviour
         OnLanguageChanged(LanguageManager.Instance);
     }
 
+    void OnDestroy()
+    {
+        if (LanguageManager.HasInstance)
+        {
+            LanguageManager.Instance.OnChangeLanguage -= OnLanguageChanged;
+        }
+    }
+
     void OnLanguageChanged(LanguageManager thisLanguageManager)
     {
         if (thisLanguageManager.CurrentlyLoadedCulture.languageCode == "zh-CHS" ||

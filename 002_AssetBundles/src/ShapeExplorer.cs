@@ -167,6 +167,14 @@ public class ShapeExplorer : MonoBehaviour
         LanguageManager.Instance.OnChangeLanguage += OnLanguageChanged;
     }
 
+    void OnDestroy()
+    {
+        if (LanguageManager.HasInstance)
+        {
+            LanguageManager.Instance.OnChangeLanguage -= OnLanguageChanged;
+        }
+    }
+
     /// <summary>
     /// A language change deletes every cached UI texture whose file name contains "pack", so pack
     /// images in the new language are downloaded again. The flag is raised before the refetch

@@ -505,6 +505,11 @@ public partial class ShapeManager : MonoBehaviour
         }
     }
 
+    void OnDestroy()
+    {
+        EventDelegatemanager.onMultiSelection -= onMultiselection;
+    }
+
 
     /// <summary>
     /// Sets the camera of all current vectorlines. Can optionally destroy this camera after we've found it, as we've probably just made it.

@@ -63,6 +63,15 @@ public class TextPanelState : MonoBehaviour
 		OnLanguageChanged(SmartLocalization.LanguageManager.Instance);
     }
 
+    void OnDestroy()
+    {
+        EventDelegatemanager.onFontChange -= FontChange;
+        if (LanguageManager.HasInstance)
+        {
+            LanguageManager.Instance.OnChangeLanguage -= OnLanguageChanged;
+        }
+    }
+
 	/// <summary>
 	/// Rebuilds the font list on every call. Chinese cultures use a localized list; other cultures
 	/// get a localized default name.
