@@ -44,6 +44,33 @@ namespace Game.Tests
 			Assert.Equal(new List<float> { 0.5f }, key.modifierParams);
 		}
 
+		static T RoundTrip<T>(T value)
+		{
+			var stream = new MemoryStream();
+			Serializer.Serialize(stream, value);
+			stream.Position = 0;
+			return Serializer.Deserialize<T>(stream);
+		}
+
+		[Fact]
+		public void FalseAndZeroValuesOfFieldsThatStartOtherwiseSurviveTheRoundTrip()
+		{
+			var design = new DataModelDesign { isCustomisable = false, data = new DataModelShapeBaseList() };
+			DataModelShapeBase shape = Shape("cube", 0f);
+			shape.shapeID = 0;
+			shape.parentShapeID = 0;
+			design.data.serializedShapes.Add(shape);
+			DataModelDesign read = RoundTrip(design);
+			Assert.False(read.isCustomisable);
+			Assert.Equal(0, read.data.serializedShapes[0].shapeID);
+			Assert.Equal(0, read.data.serializedShapes[0].parentShapeID);
+
+			DataModelMeshMetadata meta = RoundTrip(new DataModelMeshMetadata { cost = 0, isOnServer = false, isModifiedLocally = false });
+			Assert.Equal(0, meta.cost);
+			Assert.False(meta.isOnServer);
+			Assert.False(meta.isModifiedLocally);
+		}
+
 		[Fact]
 		public void MeshTagMatchIsWholeWordAndCaseInsensitive()
 		{

@@ -36,5 +36,22 @@ namespace Game.Tests
 			Assert.Equal(new Vector3(-4, 0, 5), read.shapeList[1].GetPosition(0));
 			Assert.Equal("tex", read.shapeList[1].modelBase.textureUID);
 		}
+
+		[Fact]
+		public void AShapeWithoutKeyframesDoesNotStopTheDesignFromBeingRead()
+		{
+			using var game = new Game();
+			game.Launch();
+			var design = new DesignInfo { globalUID = "d-3", title = "Robot", designType = EnuDesignType.Shaper };
+			design.shapeList.Add(Shape("cube", "", Vector3.one));
+			DataModelShape bare = Shape("star", "", Vector3.zero);
+			bare.modelBase.keyframes.Clear();
+			design.shapeList.Add(bare);
+
+			var read = new DesignInfo();
+			read.Deserialize(design.Serialize());
+
+			Assert.Equal(new List<string> { "cube", "star" }, read.shapeList.ConvertAll(s => s.modelBase.meshUID));
+		}
 	}
 }

@@ -36,14 +36,16 @@ namespace Game.Tests
 			return sm.m_bCanExportKeychain || sm.m_bCanExportDoodler || sm.m_bCanExportAvatar || sm.m_bCanExportBlocker || sm.m_bCanExportToyDesigner || sm.m_bCanExportGears;
 		}
 
-		[Fact]
-		public void AnAllowedUserExportsADesignByEmail()
+		[Theory]
+		[InlineData(EnuDesignType.Shaper, "Keychain", "SendSTLEmailPopup")]
+		[InlineData(EnuDesignType.Gears, "Gears", "SendSTLEmailGearsPopup")]
+		public void AnAllowedUserExportsADesignByEmail(EnuDesignType type, string right, string popup)
 		{
-			using Game game = OpenOwnDesign("maker", "maker123", EnuDesignType.Shaper, "Keychain");
+			using Game game = OpenOwnDesign("maker", "maker123", type, right);
 			game.Click("SaveToDisk");
-			Assert.True(Shown("SendSTLEmailPopup"), game.Show());
-			game.Type("SendSTLEmailPopup/emailInput", "print@shop.org");
-			game.Click("SendSTLEmailPopup/buttonLeft");
+			Assert.True(Shown(popup), game.Show());
+			game.Type(popup + "/emailInput", "print@shop.org");
+			game.Click(popup + "/buttonLeft");
 			Assert.True(game.RunUntil(() => game.Show().Contains(Text("PopupContent18"))), game.Show());
 			AppServer.WorkItem work = Assert.Single(game.Store.Queue, w => w.Kind == "export");
 			Assert.Equal(("boat-3", "print@shop.org"), (work.DesignId, work.Email));

@@ -71,6 +71,13 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void ATitleWithABackslashIsShown()
+		{
+			using Game game = Gallery(seed: store => store.Designs.First(d => d.Id == Castle).Title = @"Castle \user");
+			Assert.Contains(@"Castle \user", Titles());
+		}
+
+		[Fact]
 		public void OfflineTheGalleryHasOnlyTheLocalDesigns()
 		{
 			using Game game = Gallery("maker");
@@ -333,6 +340,9 @@ namespace Game.Tests
 		{
 			using Game game = Gallery("maker");
 			Open(game, "Rocket");
+			Run("frames 2");
+			SmartLocalization.LanguageManager.Instance.ChangeLanguage("en-GB");
+			Assert.Equal("A rocket to the moon", Card.mineDescriptionInput.value);
 			game.Click("SelectedGalleryItem/titleLabel");
 			game.Type("TitleTextbox", "Moon rocket");
 			game.Type("SelectedGalleryItem/mineDescriptionInput", "Off to the moon");

@@ -179,13 +179,22 @@ namespace Game.Tests
 			Assert.Equal(Volume.PaletteColors[1], (Color32)colours.GetPixel(5, 1));
 		}
 
-		[Fact]
-		public void AnOldBlockerDesignOfBlockRecordsIsReadIntoTheVolume()
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void AnOldBlockerDesignIsReadIntoTheVolume(bool dense)
 		{
 			using Game game = new Game();
 			// Before "MEv1": records of x, y, z (stored flipped against 79) and type; byte 3's top bits give the block size (index 2: size 2),
-			// whose records are halved into a 40 volume.
+			// whose records are halved into a 40 volume. A payload of 576000 bytes is instead a dense grid of one type a cell, in x, z, y order.
 			byte[] records = { 10, 4, 0, 2 | (2 << 5), 12, 4, 0, 3 };
+			if (dense)
+			{
+				records = new byte[576000];
+				records[3] = 2 << 5;
+				records[10 * 4800 + 4] = 2;
+				records[12 * 4800 + 4] = 3;
+			}
 			game.Store.Designs.Add(new AppServer.Design { Id = "old-blocks", OwnerId = game.Store.FindUser("demo").Id, Title = "Old", Type = (int)EnuDesignType.Voxel,
 				OtherData = Convert.ToBase64String(records) });
 			game.Launch();

@@ -122,8 +122,8 @@ namespace Game.Tests
 			Do("click \"User Settings/buttonMyDesigns\"", "frames 5", "click wrapContent#1", "frames 5", "click winButton");
 			if (replace) Do("click ReplaceSubmissionPopup/buttonLeft"); // the entry it replaces is known: asked before the entry page
 			Assert.True(game.RunUntil(() => Competition.Instance.entryPanel.activeInHierarchy));
-			if (description != null) Do("type entry_designDescriptionInput " + description);
-			else Competition.Instance.entry_designDescriptionInput.value = "";
+			if (description == "") Competition.Instance.entry_designDescriptionInput.value = "";
+			else if (description != null) Do("type entry_designDescriptionInput " + description); // none typed leaves the page's prompt
 			if (agree) Do("click entry_agreedToggle");
 			if (age != null) Do("select entry_ageRangePopup " + age);
 			if (email != null) Do("type entry_emailInput " + email);
@@ -146,6 +146,7 @@ namespace Game.Tests
 		[Theory]
 		[InlineData(false, "It has a slide", "House", "11-14", null, "PopupContentMustAgreeToTerms")]
 		[InlineData(true, null, "House", "11-14", null, "PopupContentMustEnterDescription")]
+		[InlineData(true, "", "House", "11-14", null, "PopupContentMustEnterDescription")]
 		[InlineData(true, "It has a slide", "", "11-14", null, "PopupContentMustEnterTitle")]
 		[InlineData(true, "It has a slide", "House", null, null, "PopupContentMustChooseAge")]
 		[InlineData(true, "It has a slide", "House", "11-14", "not-an-email", "PopupContentEmailRequired")]
@@ -219,6 +220,8 @@ namespace Game.Tests
 			Assert.Contains("tokenPanelHeaderLabel: \"A gift\"", game.Show());
 			Assert.Equal("25", UserSettings.Instance.buttonProfileTokensLabel.text);
 			Assert.Equal(25, game.Store.FindUser("demo").Tokens);
+			Do("wait 5"); // the tokens fly into the piggy bank, one by one
+			Assert.Equal("25", ReferenceManagerStart.Instance.pigObjectText.text);
 			AppServer.Notification n = game.Store.Notifications.Single(x => x.UserId == 1);
 			Assert.True(n.Shown && n.Closed);
 		}
@@ -262,6 +265,10 @@ namespace Game.Tests
 			Assert.Contains("bottomSpeechBubbleText: \"" + Text("ShaperPrompts2") + "\"", game.Show()); // this step waits for the camera to move
 			Do("click CancelLeft");
 			Assert.Contains("bottomSpeechBubbleText: \"" + Text("ShaperPrompts5") + "\"", game.Show()); // the camera steps are skipped
+			game.AddCube();
+			Assert.True(game.RunUntil(() => game.Show().Contains("bottomSpeechBubbleText: \"" + Text("ShaperPrompts6") + "\"")), game.Show());
+			Do("click bottomSpeechBubbleObj");
+			Assert.Contains("bottomSpeechBubbleText: \"" + Text("ShaperPrompts8") + "\"", game.Show()); // stage 7 is skipped
 			TutorialManager.Instance.ProgressTutorial(25); // on to the draw button's step
 			Do("click ShapePanelManager/drawButton", "click bottomSpeechBubbleObj", "click bottomSpeechBubbleObj", "click bottomSpeechBubbleObj",
 				"mouse 600 300", "press", "mouse 700 300", "mouse 700 400", "mouse 600 400", "mouse 600 305", "release", "click FinishMeshCreation", "wait 1", "click captureButton", "wait 1");
@@ -329,6 +336,18 @@ namespace Game.Tests
 			Assert.False(HelpManager.Instance.helping); // playing a video ends help mode
 			Do("click movieTexturePanel/closeButton");
 			Assert.False(File.Exists(file)); // closing the panel frees the videos' space
+		}
+
+		[Fact]
+		public void AHelpVideoThatFailsToDownloadIsNeitherKeptNorPlayed()
+		{
+			using Game game = LoggedIn();
+			Do("click SwitchToEditor name=\"Button (Create)\"", "wait 2");
+			SocialManager.Instance.activeWebServerAddress += "/missing"; // the server answers 404
+			Do("click ShapePanelManager/helpButton", "click ToggleDimensions", "wait 2");
+			string file = MakerAssets.PATH_VIDEOS + "Measurements.mp4";
+			Assert.False(File.Exists(file));
+			Assert.NotEqual("file://" + file, HelpManager.Instance.easyVideoPlayer.m_strFileName);
 		}
 
 		[Fact]

@@ -344,6 +344,16 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void TextTypedWhileTheFontsLoadMakesOneShape()
+		{
+			using Game game = OpenShaper();
+			Do("click textButton", "type inputField H", "type inputField Hi");
+			Assert.True(game.RunUntil(() => TTFTextFontStore.Instance != null && Shapes.Length > 0));
+			Do("frames 5");
+			Assert.Equal("Hi", Assert.Single(Shapes).dataModelShape.modelBase.text);
+		}
+
+		[Fact]
 		public void TextKeepsOnlyLatinCharactersAndFontsOfTheStore()
 		{
 			using Game game = OpenShaper();
