@@ -65,7 +65,7 @@ namespace Game.Tests
 
 		static string DataFile(Game game, string folder, string name) => Path.Combine(game.DataPath, "127", folder, name);
 
-		// Job 25: a module of the module selection opens a new design in that module's editor, with that module's panel.
+		// A module of the module selection opens a new design in that module's editor, with that module's panel.
 		[Theory]
 		[InlineData("Shaper", EnuDesignType.Shaper)]
 		[InlineData("Blocker", EnuDesignType.Voxel)]
@@ -86,7 +86,7 @@ namespace Game.Tests
 			Assert.True(game.RunUntil(() => panel.activeInHierarchy, 2));
 		}
 
-		// Job 26: your design, saved on the server only, opens with Edit: its data comes from GetDesignData, its mesh is downloaded.
+		// Your design, saved on the server only, opens with Edit: its data comes from GetDesignData, its mesh is downloaded.
 		[Fact]
 		public void EditOpensYourDesignFromTheServer()
 		{
@@ -98,7 +98,7 @@ namespace Game.Tests
 			Assert.True(File.Exists(DataFile(game, "Meshes", Cube + ".msh")));
 		}
 
-		// Job 26: customising another user's design opens your copy; saving it records the original as its parent.
+		// Customising another user's design opens your copy; saving it records the original as its parent.
 		[Fact]
 		public void CustomisingAnotherUsersDesignSavesYourCopyWithItsParent()
 		{
@@ -117,7 +117,7 @@ namespace Game.Tests
 			Assert.Single(Meshes(game.Store.FindDesign("tower-2").Data));
 		}
 
-		// Job 26: the curator's offer on a customised design is taken: its stored price is spent, the unchanged copy is saved as yours and its shapes move.
+		// The curator's offer on a customised design is taken: its stored price is spent, the unchanged copy is saved as yours and its shapes move.
 		[Fact]
 		public void TakingTheOfferOnACustomisedDesignSpendsItsPriceAndSavesYourCopy()
 		{
@@ -134,7 +134,7 @@ namespace Game.Tests
 			Assert.NotEqual(before, ShapeManager.Instance.shapes[0].transform.position);
 		}
 
-		// Job 26: a design its author didn't make customisable is not opened; the card says so.
+		// A design its author didn't make customisable is not opened; the card says so.
 		[Fact]
 		public void ADesignThatIsNotCustomisableIsNotOpened()
 		{
@@ -144,7 +144,7 @@ namespace Game.Tests
 			Assert.False(ShapeManager.Instance.isEditorEnabled);
 		}
 
-		// Job 27: autosave sends the design; leaving saves <uid>.psv with its snapshots and sends it again; Resume reopens the same shapes.
+		// Autosave sends the design; leaving saves <uid>.psv with its snapshots and sends it again; Resume reopens the same shapes.
 		// Only a user's first design gets the "first design" popup (maker owns seeded designs).
 		[Theory]
 		[InlineData("demo", true)]
@@ -176,7 +176,7 @@ namespace Game.Tests
 			Assert.Equal(local.shapeList.ConvertAll(s => s.GetPosition(0)), ShapeManager.Instance.dataShapes.ConvertAll(s => s.GetPosition(0)));
 		}
 
-		// Job 27: an empty new design is dropped when left, not saved.
+		// An empty new design is dropped when left, not saved.
 		[Fact]
 		public void AnEmptyNewDesignIsNotSaved()
 		{
@@ -190,7 +190,7 @@ namespace Game.Tests
 			Assert.False(File.Exists(DataFile(game, "Designs", id + ".psv")));
 		}
 
-		// Job 28: the back button leaves the editor (saving) for the design's card, then the gallery, then the module selection.
+		// The back button leaves the editor (saving) for the design's card, then the gallery, then the module selection.
 		[Fact]
 		public void TheBackButtonLeavesTheEditor()
 		{
@@ -207,7 +207,7 @@ namespace Game.Tests
 			Assert.True(game.RunUntil(() => game.Show().Contains("popup ModuleSelection")), game.Show());
 		}
 
-		// Job 29: the shaper's undo and redo (the buttons and Ctrl+Z / Ctrl+Y); undo with nothing to undo changes nothing.
+		// The shaper's undo and redo (the buttons and Ctrl+Z / Ctrl+Y); undo with nothing to undo changes nothing.
 		[Fact]
 		public void UndoAndRedoInTheShaper()
 		{
@@ -231,7 +231,7 @@ namespace Game.Tests
 			Assert.Equal(Cube, ShapeManager.Instance.dataShapes[0].modelBase.meshUID);
 		}
 
-		// Job 29: the blocker's undo and redo of clearing the blocks of a saved design.
+		// The blocker's undo and redo of clearing the blocks of a saved design.
 		[Fact]
 		public void UndoAndRedoInTheBlocker()
 		{
@@ -269,7 +269,7 @@ namespace Game.Tests
 			return game;
 		}
 
-		// Job 30: finishing takes a snapshot, names, describes and publishes the design, saves its image and posts it to the
+		// Finishing takes a snapshot, names, describes and publishes the design, saves its image and posts it to the
 		// activity feed for 2 tokens.
 		[Fact]
 		public void FinishingPublishesTheDesign()
@@ -294,7 +294,7 @@ namespace Game.Tests
 			Assert.True(File.Exists(DataFile(game, "Designs", id + ".jpg")));
 		}
 
-		// Job 30: the activity-feed post needs 2 tokens, a message and the terms ticked; otherwise it says which is missing.
+		// The activity-feed post needs 2 tokens, a message and the terms ticked; otherwise it says which is missing.
 		[Theory]
 		[InlineData(1, "Look", true, "broadcastErrorTokens")]
 		[InlineData(20, "", true, "descriptionError")]
@@ -313,7 +313,7 @@ namespace Game.Tests
 			Assert.Equal(tokens, game.Store.FindUser("demo").Tokens);
 		}
 
-		// Job 31: canvas settings: a background swatch (its custom colour kept in PlayerPrefs), the base size (clamped), zoom,
+		// Canvas settings: a background swatch (its custom colour kept in PlayerPrefs), the base size (clamped), zoom,
 		// measurements on/off and imperial units.
 		[Fact]
 		public void CanvasSettings()

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-	/// <summary>Jobs 50-52: export for 3D printing, the export add-on (purchase or school), school licence codes.</summary>
+	/// <summary>Export for 3D printing, the export add-on (purchase or school), school licence codes.</summary>
 	public class ExportTests
 	{
 		/// <summary>Logs in with a design of the user's in the store and opens its card from "my designs"; the test gives the export
@@ -178,7 +178,7 @@ namespace Game.Tests
 			Assert.Empty(game.Store.Queue.Where(w => w.Kind == "export"));
 		}
 
-		// Job 52 behind the licence check: the school licence is the test's own grant; the class is chosen in the settings.
+		// Behind the licence check: the school licence is the test's own grant; the class is chosen in the settings.
 		[Fact]
 		public void WithASchoolLicenceTheSchoolShowsAndTheClassCanBeChosen()
 		{

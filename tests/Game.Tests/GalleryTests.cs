@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-	/// <summary>The gallery and social jobs (jobs.md 11-24), on the seeded shared designs of "maker": Rocket, Castle (5 tokens) and Dog (a remix of Rocket, not for sale).</summary>
+	/// <summary>The gallery and social jobs, on the seeded shared designs of "maker": Rocket, Castle (5 tokens) and Dog (a remix of Rocket, not for sale).</summary>
 	public class GalleryTests
 	{
 		const string Rocket = "d0000000-0000-4000-8000-000000000001", Castle = "d0000000-0000-4000-8000-000000000002", Dog = "d0000000-0000-4000-8000-000000000003";

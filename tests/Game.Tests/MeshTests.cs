@@ -69,7 +69,7 @@ namespace Game.Tests
 			return ms.ToArray();
 		}
 
-		// Job 47: browse a pack and unlock a shape with tokens; the drawer's shape breaks its chains.
+		// Browse a pack and unlock a shape with tokens; the drawer's shape breaks its chains.
 		[Fact]
 		public void UnlockingAShapeInThePackSpendsItsTokens()
 		{
@@ -229,7 +229,7 @@ namespace Game.Tests
 			Assert.Equal(opens ? new[] { link } : new string[0], EngineHost.OpenedUrls.Skip(opened).ToArray());
 		}
 
-		// Job 48: an SVG file is converted on the device into a shape of the design and the drawer, and sent to the server.
+		// An SVG file is converted on the device into a shape of the design and the drawer, and sent to the server.
 		[Fact]
 		public void ImportingAnSvgMakesAShapeInTheDesignAndTheDrawer()
 		{
@@ -380,7 +380,7 @@ namespace Game.Tests
 				Assert.Contains("\"" + Text(refusal) + "\"", game.Show());
 		}
 
-		// Job 49: undoing a shape just drawn takes its mesh out of the drawer, on the device and on the server.
+		// Undoing a shape just drawn takes its mesh out of the drawer, on the device and on the server.
 		[Fact]
 		public void UndoingADrawnShapeTakesItOutOfTheDrawer()
 		{
@@ -401,7 +401,7 @@ namespace Game.Tests
 			Assert.Equal("", game.Store.FindMesh(id).Category); // nor does the server list it under "_drawn" at the next login
 		}
 
-		// Job 49: a mesh the server doesn't have (it was unreachable when the mesh was made, or it lost it) is sent again at the next login.
+		// A mesh the server doesn't have (it was unreachable when the mesh was made, or it lost it) is sent again at the next login.
 		[Theory]
 		[InlineData(true)]
 		[InlineData(false)]

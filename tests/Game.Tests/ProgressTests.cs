@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-	/// <summary>Challenges, points, competitions, notifications, tutorials, help videos, questions and crash reports (jobs 53-59).</summary>
+	/// <summary>Challenges, points, competitions, notifications, tutorials, help videos, questions and crash reports.</summary>
 	public class ProgressTests
 	{
 		/// <summary>Runs player command lines; none may fail.</summary>
@@ -278,7 +278,7 @@ namespace Game.Tests
 			Assert.DoesNotContain("bottomSpeechBubbleText", game.Show());
 		}
 
-		// Job 57: a tutorial's step that waits for its editor's own input goes on once it comes (the view spun, a figure chosen, a doodle
+		// A tutorial's step that waits for its editor's own input goes on once it comes (the view spun, a figure chosen, a doodle
 		// drawn), and the design holds only what that input makes (the Blocker's starts in camera mode: its swipe builds nothing).
 		[Theory]
 		[InlineData(2, new[] { "click bottomSpeechBubbleObj", "drag 640 560 200 0", "wait 2" }, "BlockerPrompts3", " 0 blocks")]
@@ -294,7 +294,7 @@ namespace Game.Tests
 			Assert.Contains(design, shown);
 		}
 
-		// Job 57: the Doodler tutorial run to its end; its challenge is then completed from the doodler's own finish button.
+		// The Doodler tutorial run to its end; its challenge is then completed from the doodler's own finish button.
 		[Fact]
 		public void TheDoodlerTutorialsChallengeIsCompletedFromTheDoodlersFinishButton()
 		{
@@ -308,7 +308,7 @@ namespace Game.Tests
 			Assert.True(game.RunUntil(() => game.Store.FindUser("demo").Challenges.TryGetValue(4, out AppServer.UserChallenge c) && c.Status == "complete"));
 		}
 
-		// Job 57: the Character tutorial (challenge 3), each step done as its bubble asks, to its end.
+		// The Character tutorial (challenge 3), each step done as its bubble asks, to its end.
 		[Fact]
 		public void TheCharacterTutorialRunsThroughEveryStepToItsEnd()
 		{

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-	/// <summary>The Shaper (jobs 32-38): a new Shaper design of demo's, edited with the player's clicks, keys and mouse.</summary>
+	/// <summary>The Shaper: a new Shaper design of demo's, edited with the player's clicks, keys and mouse.</summary>
 	public class ShaperTests
 	{
 		const string Cube = "c0be0000-0000-4000-8000-000000000001", Pyramid = "9f2a0000-0000-4000-8000-000000000002";
@@ -49,7 +49,6 @@ namespace Game.Tests
 
 		static bool Selected(int n) => ShapeManager.Instance.selectedShapes.Contains(Shape(n).gameObject);
 
-		// Job 32
 		[Fact]
 		public void AddingACubeFromTheDrawerBuildsItsMeshStandingOnTheBase()
 		{
@@ -102,7 +101,7 @@ namespace Game.Tests
 			Assert.Equal(3, ShapeExplorer.Instance.packsGrid.transform.childCount);
 		}
 
-		// Job 31 in the Shaper: ZoomIn narrows the view a step, Alt-drag zooms out or in, within the camera's range.
+		// In the Shaper: ZoomIn narrows the view a step, Alt-drag zooms out or in, within the camera's range.
 		[Fact]
 		public void ZoomInIsAStepAndAltDragZoomsWithinTheCamerasRange()
 		{
@@ -117,7 +116,6 @@ namespace Game.Tests
 			Assert.Equal(20f, camera.fieldOfView);
 		}
 
-		// Job 33
 		[Fact]
 		public void DraggingTheShapeAndItsHandlesMovesScalesRotatesAndShearsIt()
 		{
@@ -179,7 +177,6 @@ namespace Game.Tests
 			Assert.Empty(Shapes);
 		}
 
-		// Job 34
 		[Fact]
 		public void LayersAreDuplicatedReorderedDeletedAndCleared()
 		{
@@ -221,7 +218,6 @@ namespace Game.Tests
 			Assert.True(Shape(1).transform.localPosition.y > y1 + 5f && Shape(2).transform.localPosition.y > y2 + 5f);
 		}
 
-		// Job 35
 		/// <summary>Two overlapping cubes: the first 12 units right of the second, which is selected and gets the boolean.</summary>
 		static void OverlappingCubes(Game game)
 		{
@@ -276,7 +272,6 @@ namespace Game.Tests
 			Assert.True(Size(cube).y < 19f, Size(cube).ToString());
 		}
 
-		// Job 36
 		[Fact]
 		public void PaletteColourEyeDropperAndColourPickerColourTheSelection()
 		{
@@ -311,7 +306,6 @@ namespace Game.Tests
 			Assert.Equal(Color.yellow, ReferenceManagerStart.Instance.paletteButtons[2].GetComponent<Renderer>().material.color);
 		}
 
-		// Job 37
 		[Fact]
 		public void TextIsAddedTypedAndGivenAFontFromTheStore()
 		{
@@ -365,7 +359,6 @@ namespace Game.Tests
 			Assert.Equal("Rounded", text.fontName); // the store's first font, as Gothic is not in it
 		}
 
-		// Job 38
 		[Fact]
 		public void ADrawnShapeBecomesAMeshOfTheLibraryAndIsAdded()
 		{
