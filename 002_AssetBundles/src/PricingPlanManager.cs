@@ -1,5 +1,5 @@
 /// <summary>
-/// Imported with "using static" in ShapeManager.4.cs; none of its members are used in this tree.
+/// Imported with "using static" in ShapeManager.Canvas.cs; none of its members are used in this tree.
 /// </summary>
 public static class PricingPlanManager
 {
