@@ -571,7 +571,7 @@ public partial class ShapeManager : MonoBehaviour
 			}
 			viewShape.Scale(selectionActionPivot, scale, true, currentTime);
 			if (desiredSize != -1f && viewShape.IsGear) {
-				viewShape.gearPinholesVisible = viewShape.IsShapeTooSmallForPinholes();
+				viewShape.gearPinholesVisible = viewShape.HasRoomForPinholes();
 				if (viewShape.gearPinholesVisible) {
 					viewShape.GearPinholeRefresh();
 				}

@@ -548,9 +548,8 @@ public partial class ShapeManager : MonoBehaviour
 							}
 							targetView._gearGen.gear.toothCountBeforeMove = -1;
 							targetView.GearToothCountRefresh();
-							// Pinholes are rebuilt only when IsShapeTooSmallForPinholes returns
-							// true.
-							targetView.gearPinholesVisible = targetView.IsShapeTooSmallForPinholes();
+							// Pinholes are rebuilt only when the gear has room for them.
+							targetView.gearPinholesVisible = targetView.HasRoomForPinholes();
 							if (targetView.gearPinholesVisible)
 							{
 								targetView.GearPinholeRefresh();
@@ -593,7 +592,7 @@ public partial class ShapeManager : MonoBehaviour
 							if (joinedShape.IsGear && completedAction == ShapeManager.ShapeActionType.Extrude)
 							{
 								joinedShape._gearGen.ggp.GenerateGear(joinedShape._gearGen);
-								joinedShape.gearPinholesVisible = joinedShape.IsShapeTooSmallForPinholes();
+								joinedShape.gearPinholesVisible = joinedShape.HasRoomForPinholes();
 								if (joinedShape.gearPinholesVisible)
 								{
 									joinedShape.GearPinholeRefresh();

@@ -634,7 +634,7 @@ public class ViewShape : MonoBehaviour
                 ConnectingRod shapesConnectingRod = GearsManager.Instance.GetShapesConnectingRod(this, joinedShape, ConnectingRod.ConnectionType.joiningRod);
                 if (shapesConnectingRod != null)
                 {
-                    shapesConnectingRod.UpdatePlacement(IsShapeTooSmallForPinholes());
+                    shapesConnectingRod.UpdatePlacement(HasRoomForPinholes());
                 }
             }
         }
@@ -1017,7 +1017,7 @@ public class ViewShape : MonoBehaviour
         }
     }
 
-    public bool IsShapeTooSmallForPinholes()
+    public bool HasRoomForPinholes()
     {
         if (!IsGear)
         {
@@ -1025,11 +1025,11 @@ public class ViewShape : MonoBehaviour
         }
         // Needed space is one radius, the gap and a full diameter; for example radius 1 and gap
         // 0.5 need 3.5.
-        float num = GearsManager.Instance.pinholeRadius + GearsManager.Instance.pinSubtractorGap + GearsManager.Instance.pinholeRadius * 2f;
-        float num2 = _gearGen.radius - _gearGen.tipLength;
-        // Too small when that need minus the inner radius (radius minus tooth length) minus the
-        // required excess is negative.
-        if (num - num2 - GearsManager.Instance.excessRequiredForGearPinholes < 0f)
+        float neededSpace = GearsManager.Instance.pinholeRadius + GearsManager.Instance.pinSubtractorGap + GearsManager.Instance.pinholeRadius * 2f;
+        float innerRadius = _gearGen.radius - _gearGen.tipLength;
+        // There is room when the inner radius (radius minus tooth length) exceeds that need by
+        // more than the required excess; the pin subtractors are then shown.
+        if (neededSpace - innerRadius - GearsManager.Instance.excessRequiredForGearPinholes < 0f)
         {
             // Subtractor renderers are toggled only outside STL export in the image maker, so the
             // export path leaves their visibility alone.
@@ -1044,9 +1044,9 @@ public class ViewShape : MonoBehaviour
         }
         if (!SocialManager.Instance.isImageMaker || SocialManager.Instance.productCreatorType != EnuProductType.STLFile)
         {
-            foreach (GameObject pinSubtractor2 in pinSubtractors)
+            foreach (GameObject pinSubtractor in pinSubtractors)
             {
-                pinSubtractor2.GetComponent<Renderer>().enabled = false;
+                pinSubtractor.GetComponent<Renderer>().enabled = false;
             }
         }
         return false;
@@ -1400,9 +1400,8 @@ public class ViewShape : MonoBehaviour
         {
             UpdatePinSubtractorZScale();
         }
-        // The flag is true when the gear is too small, so pin subtractors stay visible exactly in
-        // that case.
-        gearPinholesVisible = IsShapeTooSmallForPinholes();
+        // Pinholes are shown exactly when the gear has room for them.
+        gearPinholesVisible = HasRoomForPinholes();
         colliderNeedsUpdating = true;
         // The collider is refreshed in the deferred pass with no CSG.
         StartCoroutine("ProcessAfterMegafiers", false);
