@@ -429,10 +429,10 @@ public class ViewShape : MonoBehaviour
         {
             EvaluateShape(ShapeManager.Instance.CurrentTime);
         }
-        Vector2 vector = dataModelShape.GetScale(ShapeManager.Instance.CurrentTime);
+        Vector2 scale = dataModelShape.GetScale(ShapeManager.Instance.CurrentTime);
         // When exactly one of x and y scale is negative the shape is mirrored, so the local scale
         // is negated.
-        if ((vector.x < 0f && vector.y >= 0f) || (vector.x >= 0f && vector.y < 0f))
+        if ((scale.x < 0f && scale.y >= 0f) || (scale.x >= 0f && scale.y < 0f))
         {
             _transform.localScale *= -1f;
         }
@@ -450,16 +450,16 @@ public class ViewShape : MonoBehaviour
     public void UpdatePinDimensions()
     {
         Vector3 size = GetBound(true).size;
-        float num = GearsManager.Instance.pinBaseHeight;
+        float pinBaseHeight = GearsManager.Instance.pinBaseHeight;
         if (IsGear && _gearGen.gear.pin != null)
         {
-            Vector3 vector = new Vector3(0f, 0f, size.z / 2f);
+            Vector3 topPosition = new Vector3(0f, 0f, size.z / 2f);
             // The pin base sits half the thickness plus the base height below centre; the top sits
             // half the thickness above it.
-            Vector3 vector2 = new Vector3(0f, 0f, (0f - size.z) / 2f - num);
+            Vector3 basePosition = new Vector3(0f, 0f, (0f - size.z) / 2f - pinBaseHeight);
             // The pin starts 3.6 above its base.
-            Vector3 startpos = vector2 + new Vector3(0f, 0f, 3.6f);
-            _gearGen.gear.UpdatePinDimensions(vector2, startpos, vector);
+            Vector3 startpos = basePosition + new Vector3(0f, 0f, 3.6f);
+            _gearGen.gear.UpdatePinDimensions(basePosition, startpos, topPosition);
         }
     }
 
@@ -534,12 +534,12 @@ public class ViewShape : MonoBehaviour
             }
             if (!allowMoveBelowZeroZ)
             {
-                Vector3 vector = base.transform.localToWorldMatrix.MultiplyPoint(meshForDisplay.bounds.center);
+                Vector3 worldCenter = base.transform.localToWorldMatrix.MultiplyPoint(meshForDisplay.bounds.center);
                 // Stops the shape centre from moving above z = 0, the build plate in this
                 // coordinate system.
-                if (vPosition.z + vector.z > 0f)
+                if (vPosition.z + worldCenter.z > 0f)
                 {
-                    vPosition.z = 0f - vector.z;
+                    vPosition.z = 0f - worldCenter.z;
                 }
             }
         }
@@ -576,8 +576,8 @@ public class ViewShape : MonoBehaviour
             }
             List<GFGear> touchingGears = _gearGen.gear.GetTouchingGears();
             ViewShape joinedShape = GetJoinedShape();
-            GFGear gFGear = (joinedShape == null || !joinedShape.IsGear) ? null : joinedShape._gearGen.gear;
-            ConnectingRod connectingRod = (gFGear == null) ? null : GearsManager.Instance.GetShapesConnectingRod(this, joinedShape, ConnectingRod.ConnectionType.joiningRod);
+            GFGear joinedGear = (joinedShape == null || !joinedShape.IsGear) ? null : joinedShape._gearGen.gear;
+            ConnectingRod connectingRod = (joinedGear == null) ? null : GearsManager.Instance.GetShapesConnectingRod(this, joinedShape, ConnectingRod.ConnectionType.joiningRod);
             if (touchingGears.Count > 0)
             {
                 GameObject gameObject = touchingGears[0].gameObject;
@@ -590,19 +590,19 @@ public class ViewShape : MonoBehaviour
                     }
                 }
                 component.gearGen.Align(gameObject.GetComponent<GFGear>().gearGen);
-                if (gFGear != null && connectingRod != null)
+                if (joinedGear != null && connectingRod != null)
                 {
                     // The rod placement depends on whether the nearest gear turns the other way
                     // from the joined gear.
-                    connectingRod.UpdatePlacement(gameObject.GetComponent<GFGear>().CCW != gFGear.CCW && gameObject != gFGear);
+                    connectingRod.UpdatePlacement(gameObject.GetComponent<GFGear>().CCW != joinedGear.CCW && gameObject != joinedGear);
                 }
             }
-            else if (gFGear != null && connectingRod != null)
+            else if (joinedGear != null && connectingRod != null)
             {
                 connectingRod.UpdatePlacement(true);
-                if (base.transform.rotation != gFGear.transform.rotation)
+                if (base.transform.rotation != joinedGear.transform.rotation)
                 {
-                    gFGear.MatchRotation(component);
+                    joinedGear.MatchRotation(component);
                 }
             }
             foreach (ConnectingRod allConnectingRodsToAndFromShape in GearsManager.Instance.GetAllConnectingRodsToAndFromShape(this))
@@ -646,11 +646,11 @@ public class ViewShape : MonoBehaviour
                 Vector3 position = dataModelShape.GetPosition(fTime);
                 // In Maker3D the offset from the pivot is scaled in local axes so the shape moves
                 // with the scale about the pivot.
-                Vector3 vector = position - vCenter;
-                Vector3 vector2 = base.transform.worldToLocalMatrix.MultiplyVector(vector);
-                vector2.Scale(vScale);
-                vector = base.transform.localToWorldMatrix.MultiplyVector(vector2);
-                dataModelShape.SetPosition(fTime, vCenter + vector);
+                Vector3 offset = position - vCenter;
+                Vector3 localOffset = base.transform.worldToLocalMatrix.MultiplyVector(offset);
+                localOffset.Scale(vScale);
+                offset = base.transform.localToWorldMatrix.MultiplyVector(localOffset);
+                dataModelShape.SetPosition(fTime, vCenter + offset);
                 ScaleAllChildShapes(vCenter, vScale, fTime);
             }
         }
@@ -674,14 +674,14 @@ public class ViewShape : MonoBehaviour
                 Bounds bounds = component.meshForDisplay.bounds;
                 // Child offsets are measured from the top of the child's bounds, half its depth
                 // above its centre.
-                Vector3 vector = shape.transform.localToWorldMatrix.MultiplyPoint(bounds.center + new Vector3(0f, 0f, bounds.extents.z));
-                Vector3 vector2 = vector - vCenter;
-                Vector3 vector3 = base.transform.worldToLocalMatrix.MultiplyVector(vector2);
-                vector3.Scale(vScale);
-                Vector3 vector4 = base.transform.localToWorldMatrix.MultiplyVector(vector3);
+                Vector3 childTop = shape.transform.localToWorldMatrix.MultiplyPoint(bounds.center + new Vector3(0f, 0f, bounds.extents.z));
+                Vector3 offset = childTop - vCenter;
+                Vector3 localOffset = base.transform.worldToLocalMatrix.MultiplyVector(offset);
+                localOffset.Scale(vScale);
+                Vector3 scaledOffset = base.transform.localToWorldMatrix.MultiplyVector(localOffset);
                 // The move is the difference between the scaled and unscaled offset, so children
                 // keep their relative place.
-                Vector3 vPosition = vector4 - vector2;
+                Vector3 vPosition = scaledOffset - offset;
                 component.Move(vPosition, fTime);
             }
         }
@@ -699,16 +699,16 @@ public class ViewShape : MonoBehaviour
 
     public void Rotate3D(Vector3 vCenter, Quaternion worldRotation, float fTime)
     {
-        Vector3 vector = base.transform.position - vCenter;
-        Quaternion quaternion = worldRotation * base.transform.rotation;
-        base.transform.rotation = quaternion;
+        Vector3 offset = base.transform.position - vCenter;
+        Quaternion newRotation = worldRotation * base.transform.rotation;
+        base.transform.rotation = newRotation;
         float rotation = dataModelShape.GetRotation(fTime);
         // The in-plane angle is removed before storing, so only the out-of-plane part is saved as
         // the snap rotation.
-        Quaternion rotation2 = quaternion * Quaternion.AngleAxis(0f - rotation, -Vector3.forward);
-        SetSnapRotation(rotation2, fTime);
-        Vector3 vector2 = worldRotation * vector;
-        Vector3 vPosition = vector2 - vector;
+        Quaternion snapRotation = newRotation * Quaternion.AngleAxis(0f - rotation, -Vector3.forward);
+        SetSnapRotation(snapRotation, fTime);
+        Vector3 rotatedOffset = worldRotation * offset;
+        Vector3 vPosition = rotatedOffset - offset;
         // Children are rotated separately below, so the move does not carry them.
         Move(vPosition, fTime, true, false);
         RotateAllChildShapes(vCenter, worldRotation, fTime);
@@ -736,18 +736,18 @@ public class ViewShape : MonoBehaviour
             // be smaller than requested.
             dataModelShape.modelBase.gearThickness -= extrudeDelta;
             dataModelShape.modelBase.gearThickness = Mathf.Clamp(dataModelShape.modelBase.gearThickness, GearsManager.Instance.minimumGearThickness, GearsManager.Instance.maximumGearThickness);
-            float num = dataModelShape.modelBase.gearThickness;
-            result = gearThickness - num;
+            float newThickness = dataModelShape.modelBase.gearThickness;
+            result = gearThickness - newThickness;
         }
         else
         {
-            float z = dataModelShape.GetScale(fTime).z;
-            float num2 = dataModelShape.Extrude(extrudeDelta, fTime);
-            ScaleAllChildShapes(base.transform.position, new Vector3(1f, 1f, num2), fTime);
-            float z2 = dataModelShape.GetScale(fTime).z;
+            float oldScaleZ = dataModelShape.GetScale(fTime).z;
+            float scaleFactor = dataModelShape.Extrude(extrudeDelta, fTime);
+            ScaleAllChildShapes(base.transform.position, new Vector3(1f, 1f, scaleFactor), fTime);
+            float newScaleZ = dataModelShape.GetScale(fTime).z;
             // Returned in display units, the scale change divided by 50; for example 100 to 50
             // gives 1.
-            result = (z - z2) / 50f;
+            result = (oldScaleZ - newScaleZ) / 50f;
         }
         colliderNeedsUpdating = true;
         EvaluateShape(fTime);
@@ -952,10 +952,10 @@ public class ViewShape : MonoBehaviour
                                 }
                             }
                         }
-                        CSGObject cSGObject2 = shape.GetComponent<CSGObject>();
-                        if (cSGObject2 == null)
+                        CSGObject shapeCsgObject = shape.GetComponent<CSGObject>();
+                        if (shapeCsgObject == null)
                         {
-                            cSGObject2 = shape.AddComponent<CSGObject>();
+                            shapeCsgObject = shape.AddComponent<CSGObject>();
                         }
                     }
                 }
@@ -965,10 +965,10 @@ public class ViewShape : MonoBehaviour
                 foreach (GameObject pinSubtractor in pinSubtractors)
                 {
                     objectsToMerge.Add(pinSubtractor);
-                    CSGObject cSGObject3 = pinSubtractor.GetComponent<CSGObject>();
-                    if (cSGObject3 == null)
+                    CSGObject pinCsgObject = pinSubtractor.GetComponent<CSGObject>();
+                    if (pinCsgObject == null)
                     {
-                        cSGObject3 = pinSubtractor.AddComponent<CSGObject>();
+                        pinCsgObject = pinSubtractor.AddComponent<CSGObject>();
                     }
                 }
             }
@@ -1063,14 +1063,14 @@ public class ViewShape : MonoBehaviour
         Vector3 scale;
         Matrix4x4 meshTransformMatrix;
         Color color;
-        Color color2;
-        Color color3;
-        Color color4;
+        Color secondaryColor;
+        Color gradientColor;
+        Color texGradientColor;
         Vector3 euler;
         float metallic;
         float refraction;
         float normalStrength;
-        dataModelShape.GetComponents(fTime, out position, out rotationIn, out scale, out meshTransformMatrix, out color, out color2, out currentColorOutline, out color3, out color4, out currentTexScaleX, out currentTexScaleY, out currentTexOffsetX, out currentTexOffsetY, out currentGradRamp, out currentGradTexRamp, out currentOutlineWidth, out euler, out metallic, out refraction, out normalStrength);
+        dataModelShape.GetComponents(fTime, out position, out rotationIn, out scale, out meshTransformMatrix, out color, out secondaryColor, out currentColorOutline, out gradientColor, out texGradientColor, out currentTexScaleX, out currentTexScaleY, out currentTexOffsetX, out currentTexOffsetY, out currentGradRamp, out currentGradTexRamp, out currentOutlineWidth, out euler, out metallic, out refraction, out normalStrength);
         currentScale = scale;
         this.meshTransformMatrix = meshTransformMatrix;
         // A NaN position or rotation from the data model leaves the transform at its last valid
@@ -1126,11 +1126,11 @@ public class ViewShape : MonoBehaviour
             foreach (GameObject shape in ShapeManager.Instance.shapes)
             {
                 ViewShape component = shape.GetComponent<ViewShape>();
-                foreach (ConnectingRod connectingRod2 in component.connectingRods)
+                foreach (ConnectingRod otherRod in component.connectingRods)
                 {
-                    if (connectingRod2.ContainsSingle(this))
+                    if (otherRod.ContainsSingle(this))
                     {
-                        connectingRod2.RefreshMesh();
+                        otherRod.RefreshMesh();
                     }
                 }
             }
@@ -1139,11 +1139,11 @@ public class ViewShape : MonoBehaviour
         {
             // Vertices are transformed by the shape matrix and then scaled per axis, so scale acts
             // in the transformed space, not before the transform.
-            Vector3[] array = new Vector3[dataModelMesh.vertices.Length];
+            Vector3[] transformedVertices = new Vector3[dataModelMesh.vertices.Length];
             for (int i = 0; i < dataModelMesh.vertices.Length; i++)
             {
-                array[i] = meshTransformMatrix.MultiplyPoint(dataModelMesh.vertices[i]);
-                array[i].Scale(scale);
+                transformedVertices[i] = meshTransformMatrix.MultiplyPoint(dataModelMesh.vertices[i]);
+                transformedVertices[i].Scale(scale);
             }
             int requiredForSubdivision = 100;
             // When the filter holds a different mesh (typically a subdivided or CSG result), the
@@ -1163,8 +1163,8 @@ public class ViewShape : MonoBehaviour
             MeshHelper meshHelper = GetComponent<MeshHelper>();
             // Subdivision applies only to meshes with fewer than 100 vertices; for example a
             // 24-vertex box qualifies, a 400-vertex import does not.
-            bool flag = dataModelShape.GetRequiresSubdivision() && array.Length < requiredForSubdivision;
-            ModifierType cSGType = dataModelShape.GetCSGType();
+            bool subdivide = dataModelShape.GetRequiresSubdivision() && transformedVertices.Length < requiredForSubdivision;
+            ModifierType csgType = dataModelShape.GetCSGType();
             // During an active interaction, any subdivided or CSG result is dropped back to the
             // plain collision mesh, and subdivision and CSG are suppressed for this pass; they are
             // redone when the action returns to None.
@@ -1174,7 +1174,7 @@ public class ViewShape : MonoBehaviour
                 {
                     // This reset runs once per interaction: evaluationPending is set just below,
                     // so later frames of the same drag skip it.
-                    if (subdivided || appliedCSG || flag || cSGType != ModifierType.None)
+                    if (subdivided || appliedCSG || subdivide || csgType != ModifierType.None)
                     {
                         meshForDisplay = meshForCollision;
                         GetComponent<MeshFilter>().sharedMesh = meshForDisplay;
@@ -1185,8 +1185,8 @@ public class ViewShape : MonoBehaviour
                 }
                 evaluationPending = true;
                 HideWireframes();
-                flag = false;
-                cSGType = ModifierType.None;
+                subdivide = false;
+                csgType = ModifierType.None;
                 // The wireframe survives camera orbit, move, rotate and raise because those do not
                 // change the mesh shape; any other action rebuilds it later.
                 if ((bool)wireframeObject && ShapeManager.Instance.currentShapeAction != ShapeManager.ShapeActionType.CameraOrbit && ShapeManager.Instance.currentShapeAction != ShapeManager.ShapeActionType.Move && ShapeManager.Instance.currentShapeAction != ShapeManager.ShapeActionType.Rotate && ShapeManager.Instance.currentShapeAction != ShapeManager.ShapeActionType.Rotate3D && ShapeManager.Instance.currentShapeAction != ShapeManager.ShapeActionType.Raise)
@@ -1195,19 +1195,19 @@ public class ViewShape : MonoBehaviour
                     wireframeObject = null;
                 }
             }
-            else if (cSGType == ModifierType.None)
+            else if (csgType == ModifierType.None)
             {
                 evaluationPending = false;
             }
-            if (flag || cSGType != ModifierType.None)
+            if (subdivide || csgType != ModifierType.None)
             {
                 if (!progressBar)
                 {
                     // Cancel is offered only when no loading indicator was showing before it was
                     // hidden.
-                    bool flag2 = DesignManager.Instance.loadingIndicator == null;
+                    bool offerCancel = DesignManager.Instance.loadingIndicator == null;
                     ShapeManager.Instance.HideLoadingIndicator();
-                    if (flag2)
+                    if (offerCancel)
                     {
                         // The static progress bar is created once and reused until the CSG
                         // finishes or is cancelled.
@@ -1223,23 +1223,23 @@ public class ViewShape : MonoBehaviour
                 // built from a clone of the base data instead.
                 if (!subdivided && !appliedCSG)
                 {
-                    meshForDisplay.vertices = array;
+                    meshForDisplay.vertices = transformedVertices;
                     mesh = GetComponent<MeshFilter>().mesh;
                 }
                 else
                 {
                     // The clone keeps the shared data model's vertices untouched.
                     mesh = MeshManager.Instance.GetMesh(dataModelMesh.Clone());
-                    mesh.vertices = array;
+                    mesh.vertices = transformedVertices;
                 }
             }
             else
             {
-                meshForDisplay.vertices = array;
+                meshForDisplay.vertices = transformedVertices;
             }
             // Subdivision replaces both display and collision meshes with the new mesh, so each
             // old mesh is destroyed exactly once.
-            if (flag)
+            if (subdivide)
             {
                 UnityEngine.Object.Destroy(meshForDisplay);
                 if (meshForCollision != null && meshForCollision != meshForDisplay)
@@ -1256,13 +1256,13 @@ public class ViewShape : MonoBehaviour
                 subdivided = true;
                 // The deformer caches the mesh, so it must be told after subdivision changed the
                 // vertex count.
-                MegaModifyObject component2 = GetComponent<MegaModifyObject>();
-                if ((bool)component2)
+                MegaModifyObject megaModifier = GetComponent<MegaModifyObject>();
+                if ((bool)megaModifier)
                 {
-                    component2.MeshUpdated();
+                    megaModifier.MeshUpdated();
                 }
             }
-            else if (cSGType != ModifierType.None)
+            else if (csgType != ModifierType.None)
             {
                 meshForDisplay = mesh;
                 GetComponent<MeshFilter>().sharedMesh = mesh;
@@ -1275,7 +1275,7 @@ public class ViewShape : MonoBehaviour
             {
                 // Heavy work such as the collider refresh and CSG is deferred to a coroutine and
                 // only runs once no shape action is active.
-                StartCoroutine("ProcessAfterMegafiers", cSGType != ModifierType.None);
+                StartCoroutine("ProcessAfterMegafiers", csgType != ModifierType.None);
             }
         }
         else
@@ -1289,22 +1289,22 @@ public class ViewShape : MonoBehaviour
             material.SetFloat("_Metallic", metallic);
             material.SetFloat("_Glossiness", refraction);
             material.SetFloat("_BumpScale", normalStrength);
-            Color32 color5 = material.color;
+            Color32 materialColor = material.color;
             // Dividing by 255 and truncating gives 0 for any value below 255, so these name parts
             // are 0 for typical 0–1 inputs.
-            int num = (int)(metallic / 255f);
-            int num2 = (int)(refraction / 255f);
-            int num3 = (int)(normalStrength / 255f);
+            int metallicPart = (int)(metallic / 255f);
+            int refractionPart = (int)(refraction / 255f);
+            int normalStrengthPart = (int)(normalStrength / 255f);
             // The material name encodes colour and surface settings as hex, so shapes with
             // identical settings get identical names.
-            material.name = "Shape-" + color5.r.ToString("X") + color5.g.ToString("X") + color5.b.ToString("X") + "." + num.ToString("X") + "." + num2.ToString("X") + "." + num3.ToString("X");
+            material.name = "Shape-" + materialColor.r.ToString("X") + materialColor.g.ToString("X") + materialColor.b.ToString("X") + "." + metallicPart.ToString("X") + "." + refractionPart.ToString("X") + "." + normalStrengthPart.ToString("X");
         }
         else
         {
             material.SetColor("_Color", color);
-            material.SetColor("_Color2", color2);
-            material.SetColor("_Gradient", color3);
-            material.SetColor("_TexGradient", color4);
+            material.SetColor("_Color2", secondaryColor);
+            material.SetColor("_Gradient", gradientColor);
+            material.SetColor("_TexGradient", texGradientColor);
             material.SetTextureScale("_MainTex", new Vector2(currentTexScaleX, currentTexScaleY));
             material.SetTextureOffset("_MainTex", new Vector2(currentTexOffsetX, currentTexOffsetY));
             material.SetFloat("_Bound", RuntimeEditor.ConvertRange(0f, 1f, 0f, 5f, currentGradRamp));
@@ -1384,7 +1384,7 @@ public class ViewShape : MonoBehaviour
         }
         // The thickness change must be detected before the data model value is copied into the
         // generator; comparing afterwards would always find them equal.
-        bool flag = _gearGen.thickness != dataModelShape.modelBase.gearThickness;
+        bool thicknessChanged = _gearGen.thickness != dataModelShape.modelBase.gearThickness;
         _gearGen.radius = dataModelShape.modelBase.gearRadius;
         _gearGen.thickness = dataModelShape.modelBase.gearThickness;
         _gearGen.numberOfTeeth = dataModelShape.modelBase.toothCount;
@@ -1396,7 +1396,7 @@ public class ViewShape : MonoBehaviour
         _gearGen.valleyAngleOffset = dataModelShape.modelBase.toothValleyAngleOffset;
         _gearGen.twistAngle = dataModelShape.modelBase.twistAngle;
         _gearGen.ggp.GenerateGear(_gearGen);
-        if (flag)
+        if (thicknessChanged)
         {
             UpdatePinSubtractorZScale();
         }
@@ -1428,34 +1428,34 @@ public class ViewShape : MonoBehaviour
             list.Add(base.gameObject);
             // A new CSGObject is added and every other one on the object is destroyed, so exactly
             // one remains before the union runs.
-            CSGObject cSGObject = base.gameObject.AddComponent<CSGObject>();
+            CSGObject csgObject = base.gameObject.AddComponent<CSGObject>();
             CSGObject[] components = base.gameObject.GetComponents<CSGObject>();
             CSGObject[] array = components;
-            foreach (CSGObject cSGObject2 in array)
+            foreach (CSGObject otherCsgObject in array)
             {
-                if (cSGObject2 != null && cSGObject2 != cSGObject)
+                if (otherCsgObject != null && otherCsgObject != csgObject)
                 {
-                    UnityEngine.Object.Destroy(cSGObject2);
+                    UnityEngine.Object.Destroy(otherCsgObject);
                 }
             }
             foreach (GameObject pinSubtractor in pinSubtractors)
             {
-                CSGObject cSGObject3 = pinSubtractor.AddComponent<CSGObject>();
+                CSGObject pinCsgObject = pinSubtractor.AddComponent<CSGObject>();
                 list.Add(pinSubtractor);
-                CSGObject[] components2 = pinSubtractor.GetComponents<CSGObject>();
-                CSGObject[] array2 = components2;
-                foreach (CSGObject cSGObject4 in array2)
+                CSGObject[] pinComponents = pinSubtractor.GetComponents<CSGObject>();
+                CSGObject[] array2 = pinComponents;
+                foreach (CSGObject otherPinCsgObject in array2)
                 {
-                    if (cSGObject4 != null && cSGObject4 != cSGObject3)
+                    if (otherPinCsgObject != null && otherPinCsgObject != pinCsgObject)
                     {
-                        UnityEngine.Object.Destroy(cSGObject4);
+                        UnityEngine.Object.Destroy(otherPinCsgObject);
                     }
                 }
             }
             // Cleared by the progress handler once progress reaches 1; while pin subtractors
             // exist, the handler drives this flag instead of the progress bar.
             csgInProgress = true;
-            StartCoroutine(cSGObject.PerformCSG(CsgOperation.ECsgOperation.ECO_Union, list.ToArray(), CsgProgressHandler));
+            StartCoroutine(csgObject.PerformCSG(CsgOperation.ECsgOperation.ECO_Union, list.ToArray(), CsgProgressHandler));
             gearNeedsPinholeRefresh = false;
             StartCoroutine("ProcessAfterMegafiers", false);
         }
@@ -1472,13 +1472,13 @@ public class ViewShape : MonoBehaviour
         {
             // Three pins sit at equal distance from the centre, 120 degrees apart, starting on +y;
             // this assumes at least three subtractors exist.
-            float num = GearsManager.Instance.pinholeRadius * 2f + GearsManager.Instance.pinSubtractorGap;
-            Vector3 vector = new Vector3(0f, num, 0f);
-            pinSubtractors[0].transform.localPosition = vector;
-            vector = Quaternion.Euler(0f, 0f, 120f) * vector;
-            pinSubtractors[1].transform.localPosition = vector;
-            vector = Quaternion.Euler(0f, 0f, 120f) * vector;
-            pinSubtractors[2].transform.localPosition = vector;
+            float pinDistance = GearsManager.Instance.pinholeRadius * 2f + GearsManager.Instance.pinSubtractorGap;
+            Vector3 pinPosition = new Vector3(0f, pinDistance, 0f);
+            pinSubtractors[0].transform.localPosition = pinPosition;
+            pinPosition = Quaternion.Euler(0f, 0f, 120f) * pinPosition;
+            pinSubtractors[1].transform.localPosition = pinPosition;
+            pinPosition = Quaternion.Euler(0f, 0f, 120f) * pinPosition;
+            pinSubtractors[2].transform.localPosition = pinPosition;
             // With pinholes hidden, any leftover CSG components are removed and the original
             // materials restored.
             if (!gearPinholesVisible)
@@ -1543,30 +1543,30 @@ public class ViewShape : MonoBehaviour
             // Subtractor height shrinks as the point rises: for example a = 2 gives 1, a = 0 gives
             // 2.
             float y = -0.5f * a.z + 2f;
-            Vector3 localScale2 = pinSubtractors[i].transform.localScale;
-            localScale2.y = y;
-            pinSubtractors[i].transform.localScale = localScale2;
+            Vector3 localScale = pinSubtractors[i].transform.localScale;
+            localScale.y = y;
+            pinSubtractors[i].transform.localScale = localScale;
         }
     }
 
     private void RemovePinSubtractorCSG()
     {
-        CSGObject component = GetComponent<CSGObject>();
-        if (component != null)
+        CSGObject csgObject = GetComponent<CSGObject>();
+        if (csgObject != null)
         {
-            UnityEngine.Object.Destroy(component);
+            UnityEngine.Object.Destroy(csgObject);
         }
         foreach (GameObject pinSubtractor in pinSubtractors)
         {
-            CSGObject component2 = pinSubtractor.GetComponent<CSGObject>();
-            if (component2 != null)
+            CSGObject pinCsgObject = pinSubtractor.GetComponent<CSGObject>();
+            if (pinCsgObject != null)
             {
-                UnityEngine.Object.Destroy(component2);
+                UnityEngine.Object.Destroy(pinCsgObject);
             }
         }
-        ViewShape component3 = GetComponent<ViewShape>();
-        GetComponent<Renderer>().sharedMaterials = component3.currentMaterials;
-        component3.gearMeshUpdated = true;
+        ViewShape viewShape = GetComponent<ViewShape>();
+        GetComponent<Renderer>().sharedMaterials = viewShape.currentMaterials;
+        viewShape.gearMeshUpdated = true;
     }
 
     public void GoToTimeEvent(float i)
@@ -1771,17 +1771,17 @@ public class ViewShape : MonoBehaviour
     public bool AssureMinimalSize(Vector3 vCenter, float fTime)
     {
         Bounds bound = GetBound(false);
-        float num = 0.01f;
-        if (Mathf.Abs(bound.size.x) < num || Mathf.Abs(bound.size.y) < num)
+        float minimumSize = 0.01f;
+        if (Mathf.Abs(bound.size.x) < minimumSize || Mathf.Abs(bound.size.y) < minimumSize)
         {
             // Only axes below 0.01 are enlarged, to 0.01; for example 0.005 gives a factor of 2,
             // and larger axes keep 1.
-            float num2 = num / bound.size.x;
-            float num3 = num / bound.size.y;
-            Vector2 vector = Vector2.one;
-            vector.x = ((!(num2 > 1f)) ? 1f : num2);
-            vector.y = ((!(num3 > 1f)) ? 1f : num3);
-            Scale(vCenter, vector, true, fTime);
+            float factorX = minimumSize / bound.size.x;
+            float factorY = minimumSize / bound.size.y;
+            Vector2 factor = Vector2.one;
+            factor.x = ((!(factorX > 1f)) ? 1f : factorX);
+            factor.y = ((!(factorY > 1f)) ? 1f : factorY);
+            Scale(vCenter, factor, true, fTime);
             return true;
         }
         return false;
