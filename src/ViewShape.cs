@@ -278,8 +278,8 @@ public class ViewShape : MonoBehaviour
         }
         // Ticks give a per-instance id; two shapes set up within the same tick would share one.
         uniqueId = DateTime.Now.Ticks.ToString();
-        DataModelMesh dataModelMesh = (!importingMesh) ? MeshManager.Instance.GetMeshData(dataShape.modelBase.meshUID) : MeshImporter.Instance.CurrentMesh;
-        SetMeshInfo(dataModelMesh);
+        DataModelMesh meshData = (!importingMesh) ? MeshManager.Instance.GetMeshData(dataShape.modelBase.meshUID) : MeshImporter.Instance.CurrentMesh;
+        SetMeshInfo(meshData);
         currentMaterials = GetComponent<Renderer>().sharedMaterials;
         if (IsGear)
         {
@@ -527,14 +527,14 @@ public class ViewShape : MonoBehaviour
         {
             vPosition = new Vector3(vPosition.x, vPosition.y, vPosition.z);
             // Moving discards the old wireframe child; it is rebuilt after the move.
-            Transform transform = base.transform.Find("collision_mesh");
-            if ((bool)transform)
+            Transform wireframeChild = transform.Find("collision_mesh");
+            if ((bool)wireframeChild)
             {
-                UnityEngine.Object.Destroy(transform.gameObject);
+                UnityEngine.Object.Destroy(wireframeChild.gameObject);
             }
             if (!allowMoveBelowZeroZ)
             {
-                Vector3 worldCenter = base.transform.localToWorldMatrix.MultiplyPoint(meshForDisplay.bounds.center);
+                Vector3 worldCenter = transform.localToWorldMatrix.MultiplyPoint(meshForDisplay.bounds.center);
                 // Stops the shape centre from moving above z = 0, the build plate in this
                 // coordinate system.
                 if (vPosition.z + worldCenter.z > 0f)
@@ -580,21 +580,21 @@ public class ViewShape : MonoBehaviour
             ConnectingRod connectingRod = (joinedGear == null) ? null : GearsManager.Instance.GetShapesConnectingRod(this, joinedShape, ConnectingRod.ConnectionType.joiningRod);
             if (touchingGears.Count > 0)
             {
-                GameObject gameObject = touchingGears[0].gameObject;
+                GameObject nearestGear = touchingGears[0].gameObject;
                 foreach (GFGear item in touchingGears)
                 {
                     // The gear aligns to the nearest touching gear.
-                    if (Vector3.Distance(base.gameObject.transform.position, item.transform.position) < Vector3.Distance(base.gameObject.transform.position, gameObject.transform.position))
+                    if (Vector3.Distance(gameObject.transform.position, item.transform.position) < Vector3.Distance(gameObject.transform.position, nearestGear.transform.position))
                     {
-                        gameObject = item.gameObject;
+                        nearestGear = item.gameObject;
                     }
                 }
-                component.gearGen.Align(gameObject.GetComponent<GFGear>().gearGen);
+                component.gearGen.Align(nearestGear.GetComponent<GFGear>().gearGen);
                 if (joinedGear != null && connectingRod != null)
                 {
                     // The rod placement depends on whether the nearest gear turns the other way
                     // from the joined gear.
-                    connectingRod.UpdatePlacement(gameObject.GetComponent<GFGear>().CCW != joinedGear.CCW && gameObject != joinedGear);
+                    connectingRod.UpdatePlacement(nearestGear.GetComponent<GFGear>().CCW != joinedGear.CCW && nearestGear != joinedGear);
                 }
             }
             else if (joinedGear != null && connectingRod != null)
@@ -806,19 +806,19 @@ public class ViewShape : MonoBehaviour
 
     public GameObject AddWireframeObject(Transform shape, Mesh mesh)
     {
-        GameObject gameObject = new GameObject();
-        gameObject.name = "collision_mesh";
-        gameObject.transform.parent = shape;
-        gameObject.transform.localPosition = Vector3.zero;
-        gameObject.transform.localRotation = Quaternion.identity;
-        gameObject.transform.localScale = Vector3.one;
-        gameObject.layer = LayerMask.NameToLayer("Shapes");
-        MeshRenderer meshRenderer = gameObject.AddComponent<MeshRenderer>();
-        MeshFilter meshFilter = gameObject.AddComponent<MeshFilter>();
+        GameObject wireframe = new GameObject();
+        wireframe.name = "collision_mesh";
+        wireframe.transform.parent = shape;
+        wireframe.transform.localPosition = Vector3.zero;
+        wireframe.transform.localRotation = Quaternion.identity;
+        wireframe.transform.localScale = Vector3.one;
+        wireframe.layer = LayerMask.NameToLayer("Shapes");
+        MeshRenderer meshRenderer = wireframe.AddComponent<MeshRenderer>();
+        MeshFilter meshFilter = wireframe.AddComponent<MeshFilter>();
         meshFilter.sharedMesh = mesh;
         meshRenderer.material = ShapeManager.Instance.wireframeMaterialMaker3DObject;
-        gameObject.AddComponent<TheAmazingWireframeGenerator>();
-        return gameObject;
+        wireframe.AddComponent<TheAmazingWireframeGenerator>();
+        return wireframe;
     }
 
     private IEnumerator RemoveCancelledCSG()
