@@ -297,7 +297,7 @@ public class ViewShape : MonoBehaviour
             zValue = 1.9f - (float)layerIndex / layersPerUnitZ;
             _transform.localPosition = new Vector3(_transform.localPosition.x, _transform.localPosition.y, zValue);
         }
-        if ((bool)layerButton)
+        if (layerButton)
         {
             layerButton.UpdateName(zValue.ToString());
         }
@@ -528,7 +528,7 @@ public class ViewShape : MonoBehaviour
             vPosition = new Vector3(vPosition.x, vPosition.y, vPosition.z);
             // Moving discards the old wireframe child; it is rebuilt after the move.
             Transform wireframeChild = transform.Find("collision_mesh");
-            if ((bool)wireframeChild)
+            if (wireframeChild)
             {
                 UnityEngine.Object.Destroy(wireframeChild.gameObject);
             }
@@ -853,7 +853,7 @@ public class ViewShape : MonoBehaviour
                 csgInProgress = false;
             }
         }
-        else if ((bool)progressBar)
+        else if (progressBar)
         {
             progressBar.sliderValue = progress;
             if (progress >= 1f)
@@ -881,12 +881,12 @@ public class ViewShape : MonoBehaviour
         {
             showCSG = false;
         }
-        if (colliderNeedsUpdating && (bool)GetComponent<Collider>())
+        if (colliderNeedsUpdating && GetComponent<Collider>())
         {
             if (GetComponent<Collider>().GetType() == typeof(MeshCollider))
             {
                 MeshCollider meshCollider = (MeshCollider)GetComponent<Collider>();
-                if ((bool)meshCollider)
+                if (meshCollider)
                 {
                     // Setting the mesh to null first forces the collider to rebuild even when the
                     // same mesh object is reassigned.
@@ -1010,7 +1010,7 @@ public class ViewShape : MonoBehaviour
         foreach (GameObject shape in ShapeManager.Instance.shapes)
         {
             ViewShape component = shape.GetComponent<ViewShape>();
-            if ((bool)component.wireframeObject && component.wireframeObject.activeSelf)
+            if (component.wireframeObject && component.wireframeObject.activeSelf)
             {
                 component.wireframeObject.SetActive(false);
             }
@@ -1189,7 +1189,7 @@ public class ViewShape : MonoBehaviour
                 csgType = ModifierType.None;
                 // The wireframe survives camera orbit, move, rotate and raise because those do not
                 // change the mesh shape; any other action rebuilds it later.
-                if ((bool)wireframeObject && ShapeManager.Instance.currentShapeAction != ShapeManager.ShapeActionType.CameraOrbit && ShapeManager.Instance.currentShapeAction != ShapeManager.ShapeActionType.Move && ShapeManager.Instance.currentShapeAction != ShapeManager.ShapeActionType.Rotate && ShapeManager.Instance.currentShapeAction != ShapeManager.ShapeActionType.Rotate3D && ShapeManager.Instance.currentShapeAction != ShapeManager.ShapeActionType.Raise)
+                if (wireframeObject && ShapeManager.Instance.currentShapeAction != ShapeManager.ShapeActionType.CameraOrbit && ShapeManager.Instance.currentShapeAction != ShapeManager.ShapeActionType.Move && ShapeManager.Instance.currentShapeAction != ShapeManager.ShapeActionType.Rotate && ShapeManager.Instance.currentShapeAction != ShapeManager.ShapeActionType.Rotate3D && ShapeManager.Instance.currentShapeAction != ShapeManager.ShapeActionType.Raise)
                 {
                     WireframeManager.DestroyWireMesh(meshForCollision);
                     wireframeObject = null;
@@ -1257,7 +1257,7 @@ public class ViewShape : MonoBehaviour
                 // The deformer caches the mesh, so it must be told after subdivision changed the
                 // vertex count.
                 MegaModifyObject megaModifier = GetComponent<MegaModifyObject>();
-                if ((bool)megaModifier)
+                if (megaModifier)
                 {
                     megaModifier.MeshUpdated();
                 }
