@@ -33,7 +33,7 @@ public partial class ShapeManager : MonoBehaviour
 			this._usedExtrude = true;
 			SocialManager.Instance.AwardPoints("used_control_extrude", null, false, -1);
 		}
-		GameObject shapeObject = (!(joinedShape == null)) ? joinedShape : this.selectedShapes[0];
+		GameObject shapeObject = (joinedShape != null) ? joinedShape : this.selectedShapes[0];
 		ViewShape shapeView = shapeObject.GetComponent<ViewShape>();
 		// The pointer movement is converted into the shape's local space and x and y are zeroed,
 		// so only movement along the shape's own z axis counts.
@@ -475,7 +475,7 @@ public partial class ShapeManager : MonoBehaviour
 			// the second pass sees a flag left over from before.
 			foreach (GameObject current2 in ShapeManager.Instance.shapes)
 			{
-				if (!(current2 == null))
+				if (current2 != null)
 				{
 					ViewShape shapeView = current2.GetComponent<ViewShape>();
 					if (!shapeView.IsGear)
@@ -487,7 +487,7 @@ public partial class ShapeManager : MonoBehaviour
 			}
 			foreach (GameObject current3 in ShapeManager.Instance.shapes)
 			{
-				if (!(current3 == null))
+				if (current3 != null)
 				{
 					ViewShape shapeView = current3.GetComponent<ViewShape>();
 					if (!shapeView.IsGear)

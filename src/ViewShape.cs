@@ -485,7 +485,7 @@ public class ViewShape : MonoBehaviour
 
     public void DestroyWorldPin()
     {
-        if (!(worldPin == null))
+        if (worldPin != null)
         {
             UnityEngine.Object.Destroy(worldPin.gameObject);
             worldPin = null;
@@ -504,7 +504,7 @@ public class ViewShape : MonoBehaviour
             if (item.connectionType == ConnectingRod.ConnectionType.joiningRod || item.connectionType == ConnectingRod.ConnectionType.hingedRod)
             {
                 // Returns whichever end of the first joining or hinged rod is not this shape.
-                return (!(item.viewOne == this)) ? item.viewOne : item.viewTwo;
+                return (item.viewOne != this) ? item.viewOne : item.viewTwo;
             }
         }
         return null;
