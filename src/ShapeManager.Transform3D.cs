@@ -43,8 +43,8 @@ public partial class ShapeManager : MonoBehaviour
 		DataModelMesh meshData = MeshManager.Instance.GetMeshData(shapeView.dataModelShape.modelBase.meshUID);
 		// This is looked up only on the outer call. A recursive call passes joinedShape, which
 		// leaves this null, so the recursion stops after one level.
-		ViewShape viewShape = (!(joinedShape != null)) ? shapeView.GetJoinedShape() : null;
-		ConnectingRod connectingRod = (!(viewShape != null)) ? null : GearsManager.Instance.GetShapesConnectingRod(shapeView, viewShape, ConnectingRod.ConnectionType.hingedRod);
+		ViewShape viewShape = (joinedShape == null) ? shapeView.GetJoinedShape() : null;
+		ConnectingRod connectingRod = (viewShape == null) ? null : GearsManager.Instance.GetShapesConnectingRod(shapeView, viewShape, ConnectingRod.ConnectionType.hingedRod);
 		if (shapeView.GetMeshInfo().meshType == MeshType.Gear)
 		{
 			shapeView.gearPinholesVisible = false;

@@ -1576,7 +1576,7 @@ public class ViewShape : MonoBehaviour
 
     public void GetTextWarnings()
     {
-        if (!(WarningManager.Instance != null))
+        if (WarningManager.Instance == null)
         {
             return;
         }
