@@ -1430,8 +1430,7 @@ public class ViewShape : MonoBehaviour
             // one remains before the union runs.
             CSGObject csgObject = base.gameObject.AddComponent<CSGObject>();
             CSGObject[] components = base.gameObject.GetComponents<CSGObject>();
-            CSGObject[] array = components;
-            foreach (CSGObject otherCsgObject in array)
+            foreach (CSGObject otherCsgObject in components)
             {
                 if (otherCsgObject != null && otherCsgObject != csgObject)
                 {
@@ -1443,8 +1442,7 @@ public class ViewShape : MonoBehaviour
                 CSGObject pinCsgObject = pinSubtractor.AddComponent<CSGObject>();
                 list.Add(pinSubtractor);
                 CSGObject[] pinComponents = pinSubtractor.GetComponents<CSGObject>();
-                CSGObject[] array2 = pinComponents;
-                foreach (CSGObject otherPinCsgObject in array2)
+                foreach (CSGObject otherPinCsgObject in pinComponents)
                 {
                     if (otherPinCsgObject != null && otherPinCsgObject != pinCsgObject)
                     {
@@ -1764,8 +1762,7 @@ public class ViewShape : MonoBehaviour
         {
             GetComponent<MeshFilter>().sharedMesh.RecalculateBounds();
         }
-        Bounds bounds = GetComponent<Renderer>().bounds;
-        return bounds;
+        return GetComponent<Renderer>().bounds;
     }
 
     public bool AssureMinimalSize(Vector3 vCenter, float fTime)
