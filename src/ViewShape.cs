@@ -274,7 +274,7 @@ public class ViewShape : MonoBehaviour
         {
             // Layers step down from 1.9; for example with 500 layers per unit, layer 10 sits at
             // 1.88.
-            zValue = 1.9f - (float)layerIndex / layersPerUnitZ;
+            zValue = BOTTOM_LAYER_Z - (float)layerIndex / layersPerUnitZ;
         }
         // Ticks give a per-instance id; two shapes set up within the same tick would share one.
         uniqueId = DateTime.Now.Ticks.ToString();
@@ -294,7 +294,7 @@ public class ViewShape : MonoBehaviour
     {
         if (SocialManager.Instance.application != EnuApplication.Maker3D)
         {
-            zValue = 1.9f - (float)layerIndex / layersPerUnitZ;
+            zValue = BOTTOM_LAYER_Z - (float)layerIndex / layersPerUnitZ;
             _transform.localPosition = new Vector3(_transform.localPosition.x, _transform.localPosition.y, zValue);
         }
         if (layerButton)
@@ -307,7 +307,7 @@ public class ViewShape : MonoBehaviour
     {
         // Inverse of the layer depth formula, rounded to the nearest integer; 1.88 gives back
         // layer 10.
-        return Mathf.FloorToInt((1.9f - zValue) * layersPerUnitZ + 0.5f);
+        return Mathf.FloorToInt((BOTTOM_LAYER_Z - zValue) * layersPerUnitZ + 0.5f);
     }
 
     public void AddRemoveCollisionObject(GameObject other, bool add)
