@@ -473,11 +473,11 @@ public partial class ShapeManager : MonoBehaviour
 			bool isGearsDesign = this.editCanvasSaveInfo.designType == EnuDesignType.Gears;
 			// All CSG merge flags are cleared in a separate first pass, so that no evaluation in
 			// the second pass sees a flag left over from before.
-			foreach (GameObject current2 in ShapeManager.Instance.shapes)
+			foreach (GameObject shape in ShapeManager.Instance.shapes)
 			{
-				if (current2 != null)
+				if (shape != null)
 				{
-					ViewShape shapeView = current2.GetComponent<ViewShape>();
+					ViewShape shapeView = shape.GetComponent<ViewShape>();
 					if (!shapeView.IsGear)
 					{
 						shapeView.mergedByCSG = ModifierType.None;
@@ -485,11 +485,11 @@ public partial class ShapeManager : MonoBehaviour
 					}
 				}
 			}
-			foreach (GameObject current3 in ShapeManager.Instance.shapes)
+			foreach (GameObject shape in ShapeManager.Instance.shapes)
 			{
-				if (current3 != null)
+				if (shape != null)
 				{
-					ViewShape shapeView = current3.GetComponent<ViewShape>();
+					ViewShape shapeView = shape.GetComponent<ViewShape>();
 					if (!shapeView.IsGear)
 					{
 						// In gears designs, only shapes that were already pending are evaluated.
@@ -689,8 +689,8 @@ public partial class ShapeManager : MonoBehaviour
 				// Only x and y are padded. The mouse z is set to the bounds center, so depth never
 				// excludes a hit.
 				Bounds selectionBounds = new Bounds(this.currentSelectionBounds.center, new Vector3(this.currentSelectionBounds.size.x + padding2D.x, this.currentSelectionBounds.size.y + padding2D.y, this.currentSelectionBounds.size.z));
-				Vector3 point2 = new Vector3(mousePos.x, mousePos.y, currentSelectionBounds.center.z);
-				if (selectionBounds.Contains(point2))
+				Vector3 point = new Vector3(mousePos.x, mousePos.y, currentSelectionBounds.center.z);
+				if (selectionBounds.Contains(point))
 				{
 					return true;
 				}
@@ -707,8 +707,8 @@ public partial class ShapeManager : MonoBehaviour
 			Vector3 size = rotatePosition - corner;
 			Vector3 center = corner + size * 0.5f;
 			Bounds handleBounds = new Bounds(center, size);
-			Vector3 point3 = new Vector3(mousePos.x, mousePos.y, mousePos.z);
-			if (handleBounds.Contains(point3))
+			Vector3 point = new Vector3(mousePos.x, mousePos.y, mousePos.z);
+			if (handleBounds.Contains(point))
 			{
 				return true;
 			}
