@@ -1027,8 +1027,8 @@ public class ViewShape : MonoBehaviour
         // 0.5 need 3.5.
         float neededSpace = GearsManager.Instance.pinholeRadius + GearsManager.Instance.pinSubtractorGap + GearsManager.Instance.pinholeRadius * 2f;
         float innerRadius = _gearGen.radius - _gearGen.tipLength;
-        // There is room when the inner radius (radius minus tooth length) exceeds that need by
-        // more than the required excess; the pin subtractors are then shown.
+        // There is room when the inner radius (radius minus tooth length) is more than that need
+        // less the required excess; the pin subtractors are then shown.
         if (neededSpace - innerRadius - GearsManager.Instance.excessRequiredForGearPinholes < 0f)
         {
             // Subtractor renderers are toggled only outside STL export in the image maker, so the
