@@ -167,7 +167,7 @@ public class MakerAssets : MonoBehaviour
     {
       this.isLoadingLocalDesigns = true;
       this.isLoadingLocalMeshes = true;
-      if ((UnityEngine.Object) ReferenceManagerStart.Instance != (UnityEngine.Object) null)
+      if (ReferenceManagerStart.Instance != null)
       {
         if (MakerAssets.showTimeStamps)
           Debug.LogWarning((object) ("Timestamp: " + new TimeSpan(DateTime.Now.Ticks - MakerAssets.ticksAtStart).TotalSeconds.ToString("N2") + " - MakerAssets->LoadLocalContent load local designs"));
@@ -377,9 +377,9 @@ public class MakerAssets : MonoBehaviour
 
     public void HideLoadingIndicator()
     {
-      if (!((UnityEngine.Object) this.loadItemInfoPopup != (UnityEngine.Object) null))
+      if (!(this.loadItemInfoPopup != null))
         return;
-      UnityEngine.Object.Destroy((UnityEngine.Object) this.loadItemInfoPopup);
+      UnityEngine.Object.Destroy(this.loadItemInfoPopup);
       this.loadItemInfoPopup = (GameObject) null;
     }
 
@@ -439,7 +439,7 @@ public class MakerAssets : MonoBehaviour
         else
         {
           Texture2D texture2D = www.texture;
-          if ((UnityEngine.Object) texture2D != (UnityEngine.Object) null)
+          if (texture2D != null)
           {
             texture2D.name = filePath;
             del(texture2D);
@@ -496,7 +496,7 @@ public class MakerAssets : MonoBehaviour
     {
       this.HideLoadingIndicator();
       DesignInfo design = ShapeManager.Instance.GetDesign();
-      if (SocialManager.Instance.application == EnuApplication.Maker3D && design != null && (design.designType == EnuDesignType.Voxel && (UnityEngine.Object) Singleton<World>.Instance != (UnityEngine.Object) null))
+      if (SocialManager.Instance.application == EnuApplication.Maker3D && design != null && (design.designType == EnuDesignType.Voxel && Singleton<World>.Instance != null))
         Singleton<World>.Instance.CreateBlockerImage(texture);
       else
         this.FinishLoadingTexture(texture);
@@ -551,7 +551,7 @@ public class MakerAssets : MonoBehaviour
           Texture2D texture = new Texture2D(0, 0);
           if (File.Exists(this.fileName))
             texture.LoadImage(File.ReadAllBytes(this.fileName));
-          if ((bool) ((UnityEngine.Object) texture) && texture.width > 8 && texture.height > 8)
+          if (texture && texture.width > 8 && texture.height > 8)
           {
             texture.name = "LoadTextureFromFile " + this.fileName + " size: " + (object) texture.width + "x" + (object) texture.height;
             if (this.currentInputType == FileInputType.Photo)
@@ -561,7 +561,7 @@ public class MakerAssets : MonoBehaviour
               {
                 int size = Math.Min(texture.width, texture.height);
                 Color[] pixels = texture.GetPixels((int) ((float) (texture.width - size) * 0.5f), (int) ((float) (texture.height - size) * 0.5f), size, size);
-                UnityEngine.Object.Destroy((UnityEngine.Object) texture);
+                UnityEngine.Object.Destroy(texture);
                 texture = new Texture2D(size, size, TextureFormat.RGB24, false);
                 texture.SetPixels(pixels);
                 selectedDesign.currentPhotoTexture = texture;
@@ -614,7 +614,7 @@ public class MakerAssets : MonoBehaviour
       if (this.currentInputType != FileInputType.Photo)
         return;
       PopupManager.Instance.ShowImageEditor();
-      if ((UnityEngine.Object) ImageEditor.Instance != (UnityEngine.Object) null)
+      if (ImageEditor.Instance != null)
         ImageEditor.Instance.SetTexture(tex);
       tex.name = "DesignPhoto " + this.fileName + " size: " + (object) tex.width + "x" + (object) tex.height;
     }
@@ -665,13 +665,13 @@ public class MakerAssets : MonoBehaviour
       Mesh mesh = (Mesh) null;
       foreach (Mesh mesh1 in meshArray)
       {
-        if ((UnityEngine.Object) mesh == (UnityEngine.Object) null)
+        if (mesh == null)
         {
           mesh = mesh1;
           break;
         }
       }
-      if ((UnityEngine.Object) mesh == (UnityEngine.Object) null)
+      if (mesh == null)
       {
         if (meshesToImportId != -1)
           ProductCreator.Instance.SkipCurrentDesign("StlToMesh", string.Empty);
@@ -755,7 +755,7 @@ public class MakerAssets : MonoBehaviour
         while (enumerator.MoveNext())
           stringList.Add(enumerator.Current.text);
       }
-      SocialManager.Instance.AddMesh(dataModelMesh.uniqueID, dataModelMesh.meshName, dataModelMesh.localisedDescription, dataModelMesh.cost, dataModelMesh.isPublic, dataModelMesh.isInDrawer, dataModelMesh.isInToyDesignerDrawer, dataModelMesh.isInVoxelDrawer, dataModelMesh.meshType, string.Join(",", stringList.ToArray()), dataModelMesh.DoSerializeBase(), (UnityEngine.Object) tex != (UnityEngine.Object) null ? tex.EncodeToJPG() : (byte[]) null, (UnityEngine.Object) texture2D1 != (UnityEngine.Object) null ? texture2D1.EncodeToJPG() : (byte[]) null, false, userId, beenScaled, meshesToImportId, SocialManager.Instance.gameObject);
+      SocialManager.Instance.AddMesh(dataModelMesh.uniqueID, dataModelMesh.meshName, dataModelMesh.localisedDescription, dataModelMesh.cost, dataModelMesh.isPublic, dataModelMesh.isInDrawer, dataModelMesh.isInToyDesignerDrawer, dataModelMesh.isInVoxelDrawer, dataModelMesh.meshType, string.Join(",", stringList.ToArray()), dataModelMesh.DoSerializeBase(), tex != null ? tex.EncodeToJPG() : (byte[]) null, texture2D1 != null ? texture2D1.EncodeToJPG() : (byte[]) null, false, userId, beenScaled, meshesToImportId, SocialManager.Instance.gameObject);
     }
 
     private void SvgToMesh(ref byte[] data, string[] aTags, bool bIsInDrawer)
@@ -928,7 +928,7 @@ public class MakerAssets : MonoBehaviour
       }
       else
         PopupManager.Instance.ShowInfoPopup("Load Shape Error", "Could not load the shape data.", "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
-      UnityEngine.Object.Destroy((UnityEngine.Object) GO);
+      UnityEngine.Object.Destroy(GO);
     }
 
     public IEnumerator LoadLocalDesigns()
