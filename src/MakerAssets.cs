@@ -58,7 +58,7 @@ public class MakerAssets : MonoBehaviour
       MakerAssets.PATH_TEMP_IMAGES = Application.persistentDataPath + strArray[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/TempImages/";
       MakerAssets.PATH_UI_TEXTURES = Application.persistentDataPath + strArray[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/UITextures/";
       MakerAssets.PATH_CARDS = Application.persistentDataPath + strArray[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Cards/";
-      Debug.Log((object) ("Local asset path (designs): " + MakerAssets.PATH_DESIGNS + " Screen resolution " + ((object) Screen.width) + "," + (object) Screen.height));
+      Debug.Log("Local asset path (designs): " + MakerAssets.PATH_DESIGNS + " Screen resolution " + Screen.width + "," + Screen.height);
     }
 
     private void Start()
@@ -144,11 +144,11 @@ public class MakerAssets : MonoBehaviour
         }
         catch (Exception ex)
         {
-          Debug.Log((object) ("Mesh failed to load: " + all1[index].name + " ex " + ex.Message));
+          Debug.Log("Mesh failed to load: " + all1[index].name + " ex " + ex.Message);
         }
         MeshManager.Instance.defaultMeshes.Add(data);
       }
-      Debug.Log((object) ("Deserialising default meshes took " + new TimeSpan(DateTime.Now.Ticks - ticks).TotalSeconds.ToString("N2")));
+      Debug.Log("Deserialising default meshes took " + new TimeSpan(DateTime.Now.Ticks - ticks).TotalSeconds.ToString("N2"));
       MeshManager.Instance.RemoveNonDefaultMeshes();
       if (SocialManager.Instance.application == EnuApplication.Maker3D)
       {
@@ -170,10 +170,10 @@ public class MakerAssets : MonoBehaviour
       if (ReferenceManagerStart.Instance != null)
       {
         if (MakerAssets.showTimeStamps)
-          Debug.LogWarning((object) ("Timestamp: " + new TimeSpan(DateTime.Now.Ticks - MakerAssets.ticksAtStart).TotalSeconds.ToString("N2") + " - MakerAssets->LoadLocalContent load local designs"));
+          Debug.LogWarning("Timestamp: " + new TimeSpan(DateTime.Now.Ticks - MakerAssets.ticksAtStart).TotalSeconds.ToString("N2") + " - MakerAssets->LoadLocalContent load local designs");
         this.StartCoroutine(DesignManager.Instance.LoadLocalDesigns());
         if (MakerAssets.showTimeStamps)
-          Debug.LogWarning((object) ("Timestamp: " + new TimeSpan(DateTime.Now.Ticks - MakerAssets.ticksAtStart).TotalSeconds.ToString("N2") + " - MakerAssets->LoadLocalContent load local meshes"));
+          Debug.LogWarning("Timestamp: " + new TimeSpan(DateTime.Now.Ticks - MakerAssets.ticksAtStart).TotalSeconds.ToString("N2") + " - MakerAssets->LoadLocalContent load local meshes");
         this.StartCoroutine(MeshManager.Instance.LoadLocalMeshes());
       }
     }
@@ -209,8 +209,8 @@ public class MakerAssets : MonoBehaviour
       this.fileName = inputType == FileInputType.Screenshot ? GetSnapShot.Instance.snapShotTexture.name : (inputType == FileInputType.Stl ? DesignManager.Instance.GetDesign(NotificationsManager.Instance.currentlyDisplayedInAppNotification.target_uid).title : string.Empty);
       this.loadItemInfoPopup = PopupManager.CreateLoadingIndicator(ReferenceManagerSplash.Instance.popupsCamera.gameObject);
       this.loadItemInfoPopup.GetComponent<LoadingIndicator>().SetSize(new Vector3((float) Screen.width, (float) Screen.height, 1f));
-      yield return (object) new WaitForEndOfFrame();
-      yield return (object) new WaitForEndOfFrame();
+      yield return new WaitForEndOfFrame();
+      yield return new WaitForEndOfFrame();
       if (this.currentInputType == FileInputType.Mesh)
       {
         string[] extensions = new string[2]{ "stl", "STL" };
@@ -220,7 +220,7 @@ public class MakerAssets : MonoBehaviour
       }
       else if (this.currentInputType != FileInputType.Video)
         this.OpenGallery();
-      yield return (object) null;
+      yield return null;
     }
 
     private void FileSelectedCallback(string path)
@@ -430,7 +430,7 @@ public class MakerAssets : MonoBehaviour
     {
       using (WWW www = new WWW(filePath))
       {
-        yield return (object) www;
+        yield return www;
         if (www.error != null)
         {
           if (errorDel != null)
@@ -453,10 +453,10 @@ public class MakerAssets : MonoBehaviour
     public IEnumerator SaveImageForSharing(string title)
     {
       ShapeManager.Instance.showLogo = true;
-      yield return (object) this.StartCoroutine(ShapeManager.Instance.GetSnapshotAndSave(false, false, true, true));
+      yield return this.StartCoroutine(ShapeManager.Instance.GetSnapshotAndSave(false, false, true, true));
       ShapeManager.Instance.showLogo = false;
       if (title == string.Empty)
-        title = string.Format("{0:yyyy-MM-dd_hh-mm-ss-tt}", (object) DateTime.Now);
+        title = string.Format("{0:yyyy-MM-dd_hh-mm-ss-tt}", DateTime.Now);
       string str1 = title + ".png";
       string str2 = MakerAssets.PATH_TEXTURES + str1;
       FileInfo fi = new FileInfo(str2);
@@ -466,9 +466,9 @@ public class MakerAssets : MonoBehaviour
       fs.Flush();
       fs.Write(bytes, 0, bytes.Length);
       fs.Close();
-      Debug.Log((object) ("Saved file to " + str2));
-      yield return (object) null;
-      using (AndroidJavaObject call = new AndroidJavaClass("android.os.Environment").CallStatic<AndroidJavaObject>("getExternalStoragePublicDirectory", new object[1]{ (object) "DCIM" }))
+      Debug.Log("Saved file to " + str2);
+      yield return null;
+      using (AndroidJavaObject call = new AndroidJavaClass("android.os.Environment").CallStatic<AndroidJavaObject>("getExternalStoragePublicDirectory", new object[1]{ "DCIM" }))
       {
         string path = call.Call<string>("getPath");
         if (File.Exists(str2) && Directory.Exists(path))
@@ -479,14 +479,14 @@ public class MakerAssets : MonoBehaviour
           if (File.Exists(destFileName))
             File.Delete(destFileName);
           File.Move(str2, destFileName);
-          Debug.Log((object) ("Image moved to " + path));
+          Debug.Log("Image moved to " + path);
           AndroidJavaClass androidJavaClass = new AndroidJavaClass("android.content.Intent");
           AndroidJavaObject androidJavaObject = new AndroidJavaObject("android.content.Intent", new object[0]);
-          androidJavaObject.Call<AndroidJavaObject>("setAction", new object[1]{ (object) androidJavaClass.GetStatic<string>("ACTION_MEDIA_SCANNER_SCAN_FILE") });
-          AndroidJavaObject fileObject = new AndroidJavaObject("java.io.File", new object[1]{ (object) destFileName });
-          AndroidJavaObject data = new AndroidJavaClass("android.net.Uri").CallStatic<AndroidJavaObject>("fromFile", new object[1]{ (object) fileObject });
-          androidJavaObject.Call<AndroidJavaObject>("setData", new object[1]{ (object) data });
-          MakerAssets.Activity.Call("sendBroadcast", (object) androidJavaObject);
+          androidJavaObject.Call<AndroidJavaObject>("setAction", new object[1]{ androidJavaClass.GetStatic<string>("ACTION_MEDIA_SCANNER_SCAN_FILE") });
+          AndroidJavaObject fileObject = new AndroidJavaObject("java.io.File", new object[1]{ destFileName });
+          AndroidJavaObject data = new AndroidJavaClass("android.net.Uri").CallStatic<AndroidJavaObject>("fromFile", new object[1]{ fileObject });
+          androidJavaObject.Call<AndroidJavaObject>("setData", new object[1]{ data });
+          MakerAssets.Activity.Call("sendBroadcast", androidJavaObject);
           CompleteStepsHandler.Instance.AdvanceCompleteStep();
         }
       }
@@ -553,7 +553,7 @@ public class MakerAssets : MonoBehaviour
             texture.LoadImage(File.ReadAllBytes(this.fileName));
           if (texture && texture.width > 8 && texture.height > 8)
           {
-            texture.name = "LoadTextureFromFile " + this.fileName + " size: " + (object) texture.width + "x" + (object) texture.height;
+            texture.name = "LoadTextureFromFile " + this.fileName + " size: " + texture.width + "x" + texture.height;
             if (this.currentInputType == FileInputType.Photo)
             {
               DesignInfo selectedDesign = DesignManager.Instance.selectedDesign;
@@ -616,7 +616,7 @@ public class MakerAssets : MonoBehaviour
       PopupManager.Instance.ShowImageEditor();
       if (ImageEditor.Instance != null)
         ImageEditor.Instance.SetTexture(tex);
-      tex.name = "DesignPhoto " + this.fileName + " size: " + (object) tex.width + "x" + (object) tex.height;
+      tex.name = "DesignPhoto " + this.fileName + " size: " + tex.width + "x" + tex.height;
     }
 
     private void LoadMeshFromFile(string stringData)
@@ -840,7 +840,7 @@ public class MakerAssets : MonoBehaviour
               DataModelMesh dataModelMesh = new DataModelMesh();
               dataModelMesh.isOnServer = false;
               dataModelMesh.uniqueID = SocialManager.Instance.GenerateGUID();
-              dataModelMesh.meshName = this.fileName + (object) index;
+              dataModelMesh.meshName = this.fileName + index;
               dataModelMesh.localisedName = dataModelMesh.meshName;
               dataModelMesh.isBaseDataLoaded = true;
               dataModelMesh.modificationDate = DateTime.Now;
@@ -949,7 +949,7 @@ public class MakerAssets : MonoBehaviour
         }
         catch (Exception ex)
         {
-          Debug.Log((object) ("Error reading file " + fileInfo.FullName + " exception " + ex.ToString()));
+          Debug.Log("Error reading file " + fileInfo.FullName + " exception " + ex.ToString());
         }
         if (data != null)
         {
@@ -964,7 +964,7 @@ public class MakerAssets : MonoBehaviour
             this.DeleteCanvas(designInfo);
           if (DateTime.Now.Ticks - startTime > 200000L)
           {
-            yield return (object) null;
+            yield return null;
             startTime = DateTime.Now.Ticks;
           }
         }
@@ -1000,7 +1000,7 @@ public class MakerAssets : MonoBehaviour
         savedMeshList.Add(mesh);
         if (DateTime.Now.Ticks - startTime > 200000L)
         {
-          yield return (object) null;
+          yield return null;
           startTime = DateTime.Now.Ticks;
         }
       }
@@ -1040,7 +1040,7 @@ public class MakerAssets : MonoBehaviour
         }
         catch (Exception ex)
         {
-          Debug.LogWarning((object) ex.Message);
+          Debug.LogWarning(ex.Message);
         }
         return MakerAssets._activity;
       }
@@ -1056,7 +1056,7 @@ public class MakerAssets : MonoBehaviour
       IntPtr num1 = AndroidJNI.FindClass("com.cynera.cynera.CyneRaActivity");
       IntPtr num2 = AndroidJNI.GetStaticFieldID(num1, fieldName, fieldSignature);
       string staticStringField = AndroidJNI.GetStaticStringField(num1, num2);
-      Debug.Log((object) ("class " + (object) num1 + " field id =" + (object) num2 + " uriData" + staticStringField));
+      Debug.Log("class " + num1 + " field id =" + num2 + " uriData" + staticStringField);
       return staticStringField;
     }
 
@@ -1064,14 +1064,14 @@ public class MakerAssets : MonoBehaviour
     {
       if (Application.platform != RuntimePlatform.Android || MakerAssets.Activity == null)
         return;
-      MakerAssets.Activity.Call("runOnUiThread", (object) new AndroidJavaRunnable((() => MakerAssets.Activity.Call(methodName, args))));
+      MakerAssets.Activity.Call("runOnUiThread", new AndroidJavaRunnable((() => MakerAssets.Activity.Call(methodName, args))));
     }
 
     public static AndroidJavaObject Texture2DToAndroidBitmap(Texture2D texture2D)
     {
       byte[] bytes = texture2D.EncodeToPNG();
       using (AndroidJavaClass bitmapFactory = new AndroidJavaClass("android.graphics.BitmapFactory"))
-        return bitmapFactory.CallStatic<AndroidJavaObject>("decodeByteArray", (object) bytes, (object) 0, (object) bytes.Length);
+        return bitmapFactory.CallStatic<AndroidJavaObject>("decodeByteArray", (object) bytes, 0, bytes.Length);
     }
 
     public void ReceiveImagePath(string path)
