@@ -233,7 +233,7 @@ public class MakerAssets : MonoBehaviour
           return;
         this.PickerCancelled();
         SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
-        PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle46"), instance.GetTextValue("PopupContent33"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+        PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle46"), instance.GetTextValue("PopupContent33"), instance.GetTextValue("ButtonOk"), null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
       }
       else if (this.currentInputType == FileInputType.Mesh)
       {
@@ -252,7 +252,7 @@ public class MakerAssets : MonoBehaviour
               if (fileInfo.Length > 20000000L)
               {
                 SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
-                PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle45"), instance.GetTextValue("PopupContentFileSizeError"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+                PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle45"), instance.GetTextValue("PopupContentFileSizeError"), instance.GetTextValue("ButtonOk"), null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
                 return;
               }
               FileStream fileStream = fileInfo.OpenRead();
@@ -272,10 +272,10 @@ public class MakerAssets : MonoBehaviour
           if (SocialManager.Instance.application == EnuApplication.Maker3D)
           {
             SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
-            PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle50"), instance.GetTextValue("PopupContent35"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+            PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle50"), instance.GetTextValue("PopupContent35"), instance.GetTextValue("ButtonOk"), null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
             return;
           }
-          PopupManager.Instance.ShowInfoPopup("Load Shape Error", "File is not a valid shape.", "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+          PopupManager.Instance.ShowInfoPopup("Load Shape Error", "File is not a valid shape.", "OK", null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
         }
       }
       else if (this.currentInputType == FileInputType.Pattern || this.currentInputType == FileInputType.Photo)
@@ -287,10 +287,10 @@ public class MakerAssets : MonoBehaviour
           if (SocialManager.Instance.application == EnuApplication.Maker3D)
           {
             SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
-            PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? instance.GetTextValue("PopupTitle47") : instance.GetTextValue("PopupTitle49"), instance.GetTextValue("PopupContent34"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+            PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? instance.GetTextValue("PopupTitle47") : instance.GetTextValue("PopupTitle49"), instance.GetTextValue("PopupContent34"), instance.GetTextValue("ButtonOk"), null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
           }
           else
-            PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? "Load Pattern Error" : "Load Photo Error", "File is not a valid texture.", "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+            PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? "Load Pattern Error" : "Load Photo Error", "File is not a valid texture.", "OK", null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
         }
         else
           this.ImagePickerChoseImage(path);
@@ -380,7 +380,7 @@ public class MakerAssets : MonoBehaviour
       if (!(this.loadItemInfoPopup != null))
         return;
       UnityEngine.Object.Destroy(this.loadItemInfoPopup);
-      this.loadItemInfoPopup = (GameObject) null;
+      this.loadItemInfoPopup = null;
     }
 
     public void HideFileInput()
@@ -520,10 +520,10 @@ public class MakerAssets : MonoBehaviour
         if (SocialManager.Instance.application == EnuApplication.Maker3D)
         {
           SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
-          PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? instance.GetTextValue("PopupTitle47") : instance.GetTextValue("PopupTitle49"), instance.GetTextValue("PopupContent34"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+          PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? instance.GetTextValue("PopupTitle47") : instance.GetTextValue("PopupTitle49"), instance.GetTextValue("PopupContent34"), instance.GetTextValue("ButtonOk"), null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
         }
         else
-          PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? "Load Pattern Error" : "Load Photo Error", string.IsNullOrEmpty(error) ? "File is not a valid texture." : error, "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+          PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? "Load Pattern Error" : "Load Photo Error", string.IsNullOrEmpty(error) ? "File is not a valid texture." : error, "OK", null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
       }
       else
       {
@@ -572,10 +572,10 @@ public class MakerAssets : MonoBehaviour
           else if (SocialManager.Instance.application == EnuApplication.Maker3D)
           {
             SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
-            PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? instance.GetTextValue("PopupTitle47") : instance.GetTextValue("PopupTitle49"), instance.GetTextValue("PopupContent11"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+            PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? instance.GetTextValue("PopupTitle47") : instance.GetTextValue("PopupTitle49"), instance.GetTextValue("PopupContent11"), instance.GetTextValue("ButtonOk"), null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
           }
           else
-            PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? "Load Pattern Error" : "Load Photo Error", "Unknown error has occurred.", "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+            PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? "Load Pattern Error" : "Load Photo Error", "Unknown error has occurred.", "OK", null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
         }
       }
     }
@@ -592,20 +592,20 @@ public class MakerAssets : MonoBehaviour
         else if (SocialManager.Instance.application == EnuApplication.Maker3D)
         {
           SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
-          PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? instance.GetTextValue("PopupTitle47") : instance.GetTextValue("PopupTitle49"), instance.GetTextValue("PopupContent34"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+          PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? instance.GetTextValue("PopupTitle47") : instance.GetTextValue("PopupTitle49"), instance.GetTextValue("PopupContent34"), instance.GetTextValue("ButtonOk"), null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
         }
         else
-          PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? "Load Pattern Error" : "Load Photo Error", "File is not a valid texture.", "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+          PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? "Load Pattern Error" : "Load Photo Error", "File is not a valid texture.", "OK", null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
       }
       catch (Exception)
       {
         if (SocialManager.Instance.application == EnuApplication.Maker3D)
         {
           SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
-          PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? instance.GetTextValue("PopupTitle47") : instance.GetTextValue("PopupTitle49"), instance.GetTextValue("PopupContent11"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+          PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? instance.GetTextValue("PopupTitle47") : instance.GetTextValue("PopupTitle49"), instance.GetTextValue("PopupContent11"), instance.GetTextValue("ButtonOk"), null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
         }
         else
-          PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? "Load Pattern Error" : "Load Photo Error", "Unknown error has occurred.", "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+          PopupManager.Instance.ShowInfoPopup(this.currentInputType == FileInputType.Pattern ? "Load Pattern Error" : "Load Photo Error", "Unknown error has occurred.", "OK", null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
       }
     }
 
@@ -632,10 +632,10 @@ public class MakerAssets : MonoBehaviour
         if (SocialManager.Instance.application == EnuApplication.Maker3D)
         {
           SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
-          PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle50"), string.IsNullOrEmpty(error) ? instance.GetTextValue("PopupContent35") : error, instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+          PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle50"), string.IsNullOrEmpty(error) ? instance.GetTextValue("PopupContent35") : error, instance.GetTextValue("ButtonOk"), null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
         }
         else
-          PopupManager.Instance.ShowInfoPopup("Load Shape Error", string.IsNullOrEmpty(error) ? "File is not a valid shape." : error, "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+          PopupManager.Instance.ShowInfoPopup("Load Shape Error", string.IsNullOrEmpty(error) ? "File is not a valid shape." : error, "OK", null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
       }
       else
       {
@@ -654,7 +654,7 @@ public class MakerAssets : MonoBehaviour
         string[] separator = strArray[1].Split(',');
         char[] charArray = separator[1].ToCharArray();
         byte[] bytes = Convert.FromBase64CharArray(charArray, 0, charArray.Length);
-        this.SvgToMesh(ref bytes, (string[]) null, true);
+        this.SvgToMesh(ref bytes, null, true);
       }
     }
 
@@ -662,7 +662,7 @@ public class MakerAssets : MonoBehaviour
     {
       this.fileName = Path.GetFileNameWithoutExtension(path);
       Mesh[] meshArray = STL.ImportMeshesFromData(data);
-      Mesh mesh = (Mesh) null;
+      Mesh mesh = null;
       foreach (Mesh mesh1 in meshArray)
       {
         if (mesh == null)
@@ -709,8 +709,8 @@ public class MakerAssets : MonoBehaviour
       dataModelMesh.vertices = mesh.vertices;
       dataModelMesh.isBaseDataLoaded = true;
       string str = path.Substring(path.LastIndexOf("."));
-      Texture2D tex = (Texture2D) null;
-      Texture2D texture2D1 = (Texture2D) null;
+      Texture2D tex = null;
+      Texture2D texture2D1 = null;
       if (meshesToImportId != -1)
       {
         ProductCreator.waitingOnAddMesh = true;
@@ -755,7 +755,7 @@ public class MakerAssets : MonoBehaviour
         while (enumerator.MoveNext())
           stringList.Add(enumerator.Current.text);
       }
-      SocialManager.Instance.AddMesh(dataModelMesh.uniqueID, dataModelMesh.meshName, dataModelMesh.localisedDescription, dataModelMesh.cost, dataModelMesh.isPublic, dataModelMesh.isInDrawer, dataModelMesh.isInToyDesignerDrawer, dataModelMesh.isInVoxelDrawer, dataModelMesh.meshType, string.Join(",", stringList.ToArray()), dataModelMesh.DoSerializeBase(), tex != null ? tex.EncodeToJPG() : (byte[]) null, texture2D1 != null ? texture2D1.EncodeToJPG() : (byte[]) null, false, userId, beenScaled, meshesToImportId, SocialManager.Instance.gameObject);
+      SocialManager.Instance.AddMesh(dataModelMesh.uniqueID, dataModelMesh.meshName, dataModelMesh.localisedDescription, dataModelMesh.cost, dataModelMesh.isPublic, dataModelMesh.isInDrawer, dataModelMesh.isInToyDesignerDrawer, dataModelMesh.isInVoxelDrawer, dataModelMesh.meshType, string.Join(",", stringList.ToArray()), dataModelMesh.DoSerializeBase(), tex != null ? tex.EncodeToJPG() : null, texture2D1 != null ? texture2D1.EncodeToJPG() : null, false, userId, beenScaled, meshesToImportId, SocialManager.Instance.gameObject);
     }
 
     private void SvgToMesh(ref byte[] data, string[] aTags, bool bIsInDrawer)
@@ -822,10 +822,10 @@ public class MakerAssets : MonoBehaviour
             if (SocialManager.Instance.application == EnuApplication.Maker3D)
             {
               SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
-              PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle52"), instance.GetTextValue("PopupContent37"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+              PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle52"), instance.GetTextValue("PopupContent37"), instance.GetTextValue("ButtonOk"), null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
             }
             else
-              PopupManager.Instance.ShowInfoPopup("Import New Shape", "New shape has been added to your drawer.", "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+              PopupManager.Instance.ShowInfoPopup("Import New Shape", "New shape has been added to your drawer.", "OK", null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
           }
           else
           {
@@ -914,20 +914,20 @@ public class MakerAssets : MonoBehaviour
             if (SocialManager.Instance.application == EnuApplication.Maker3D)
             {
               SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
-              PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle52"), instance.GetTextValue("PopupContent37"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+              PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle52"), instance.GetTextValue("PopupContent37"), instance.GetTextValue("ButtonOk"), null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
             }
             else
-              PopupManager.Instance.ShowInfoPopup("Import New Shape", "New shape has been added to your drawer.", "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+              PopupManager.Instance.ShowInfoPopup("Import New Shape", "New shape has been added to your drawer.", "OK", null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
           }
         }
       }
       else if (SocialManager.Instance.application == EnuApplication.Maker3D)
       {
         SmartLocalization.LanguageManager instance = SmartLocalization.LanguageManager.Instance;
-        PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle50"), instance.GetTextValue("PopupContent39"), instance.GetTextValue("ButtonOk"), (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+        PopupManager.Instance.ShowInfoPopup(instance.GetTextValue("PopupTitle50"), instance.GetTextValue("PopupContent39"), instance.GetTextValue("ButtonOk"), null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
       }
       else
-        PopupManager.Instance.ShowInfoPopup("Load Shape Error", "Could not load the shape data.", "OK", (GameObject) null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
+        PopupManager.Instance.ShowInfoPopup("Load Shape Error", "Could not load the shape data.", "OK", null, string.Empty, false, PopupType.message, string.Empty, string.Empty);
       UnityEngine.Object.Destroy(GO);
     }
 
@@ -939,7 +939,7 @@ public class MakerAssets : MonoBehaviour
       long startTime = DateTime.Now.Ticks;
       foreach (FileInfo fileInfo in files)
       {
-        byte[] data = (byte[]) null;
+        byte[] data = null;
         try
         {
           FileStream fileStream = fileInfo.OpenRead();
