@@ -208,7 +208,7 @@ public class MakerAssets : MonoBehaviour
       this.currentInputType = inputType;
       this.fileName = inputType == FileInputType.Screenshot ? GetSnapShot.Instance.snapShotTexture.name : (inputType == FileInputType.Stl ? DesignManager.Instance.GetDesign(NotificationsManager.Instance.currentlyDisplayedInAppNotification.target_uid).title : string.Empty);
       this.loadItemInfoPopup = PopupManager.CreateLoadingIndicator(ReferenceManagerSplash.Instance.popupsCamera.gameObject);
-      this.loadItemInfoPopup.GetComponent<LoadingIndicator>().SetSize(new Vector3((float) Screen.width, (float) Screen.height, 1f));
+      this.loadItemInfoPopup.GetComponent<LoadingIndicator>().SetSize(new Vector3(Screen.width, Screen.height, 1f));
       yield return new WaitForEndOfFrame();
       yield return new WaitForEndOfFrame();
       if (this.currentInputType == FileInputType.Mesh)
@@ -369,7 +369,7 @@ public class MakerAssets : MonoBehaviour
     public void ShowLoadingIndicator(bool showSpinner = true)
     {
       this.loadItemInfoPopup = PopupManager.CreateLoadingIndicator(ReferenceManagerSplash.Instance.popupsCamera.gameObject);
-      this.loadItemInfoPopup.GetComponent<LoadingIndicator>().SetSize(new Vector3((float) Screen.width, (float) Screen.height, 1f));
+      this.loadItemInfoPopup.GetComponent<LoadingIndicator>().SetSize(new Vector3(Screen.width, Screen.height, 1f));
       if (showSpinner)
         return;
       this.loadItemInfoPopup.GetComponent<LoadingIndicator>().spinner.gameObject.SetActive(false);
@@ -560,7 +560,7 @@ public class MakerAssets : MonoBehaviour
               if (selectedDesign != null)
               {
                 int size = Math.Min(texture.width, texture.height);
-                Color[] pixels = texture.GetPixels((int) ((float) (texture.width - size) * 0.5f), (int) ((float) (texture.height - size) * 0.5f), size, size);
+                Color[] pixels = texture.GetPixels((int) ((texture.width - size) * 0.5f), (int) ((texture.height - size) * 0.5f), size, size);
                 UnityEngine.Object.Destroy(texture);
                 texture = new Texture2D(size, size, TextureFormat.RGB24, false);
                 texture.SetPixels(pixels);
@@ -812,7 +812,7 @@ public class MakerAssets : MonoBehaviour
               dataModelMesh.controls[index * 2 + 1] = rageSplinePoint.outCtrl;
               dataModelMesh.natural[index] = rageSplinePoint.natural;
             }
-            RuntimeEditor.UVGeneratingAndMeshShrink(ref dataModelMesh.vertices, ref dataModelMesh.uv, (double) rageSpline.extrudeDepth > 0.0, false);
+            RuntimeEditor.UVGeneratingAndMeshShrink(ref dataModelMesh.vertices, ref dataModelMesh.uv, rageSpline.extrudeDepth > 0f, false);
             dataModelMesh.ExtractOutlinePoints();
             dataModelMesh.Save(true, true, false, false);
             if (bIsInDrawer)
@@ -829,8 +829,8 @@ public class MakerAssets : MonoBehaviour
           }
           else
           {
-            List<RageSpline> rageSplineList = new List<RageSpline>((IEnumerable<RageSpline>) componentsInChildren);
-            rageSplineList.Sort((Comparison<RageSpline>) ((g1, g2) => g2.transform.position.z.CompareTo(g1.transform.position.z)));
+            List<RageSpline> rageSplineList = new List<RageSpline>(componentsInChildren);
+            rageSplineList.Sort((g1, g2) => g2.transform.position.z.CompareTo(g1.transform.position.z));
             ShapeManager.Instance.selectedShapes.Clear();
             List<GameObject> gameObjectList = new List<GameObject>();
             Bounds[] bounds = new Bounds[componentsInChildren.Length];
@@ -867,7 +867,7 @@ public class MakerAssets : MonoBehaviour
                 dataModelMesh.controls[index2 * 2 + 1] = rageSplinePoint.outCtrl;
                 dataModelMesh.natural[index2] = rageSplinePoint.natural;
               }
-              Bounds bounds1 = RuntimeEditor.UVGeneratingAndMeshShrink(ref dataModelMesh.vertices, ref dataModelMesh.uv, (double) rageSpline.extrudeDepth > 0.0, true);
+              Bounds bounds1 = RuntimeEditor.UVGeneratingAndMeshShrink(ref dataModelMesh.vertices, ref dataModelMesh.uv, rageSpline.extrudeDepth > 0f, true);
               bounds[index] = bounds1;
               dataModelMesh.ExtractOutlinePoints();
               dataModelMesh.Save(true, true, false, false);
