@@ -257,7 +257,7 @@ public class MakerAssets : MonoBehaviour
               }
               FileStream fileStream = fileInfo.OpenRead();
               byte[] data = new byte[fileInfo.Length];
-              int num = fileStream.Read(data, 0, data.Length);
+              _ = fileStream.Read(data, 0, data.Length);
               fileStream.Close();
               this.fileName = Path.GetFileNameWithoutExtension(path);
               if (string.IsNullOrEmpty(this.fileName))
@@ -417,7 +417,7 @@ public class MakerAssets : MonoBehaviour
         this.HideLoadingIndicator();
         FileStream fileStream = fileInfo.OpenRead();
         byte[] data = new byte[fileStream.Length];
-        int num = fileStream.Read(data, 0, data.Length);
+        _ = fileStream.Read(data, 0, data.Length);
         fileStream.Close();
         if (shapePath.ToUpper().EndsWith("SVG"))
           this.SvgToMesh(ref data, aTags, bIsInDrawer);
@@ -703,7 +703,6 @@ public class MakerAssets : MonoBehaviour
       dataModelMesh.isInToyDesignerDrawer = bIsInToyDesignerDrawer;
       dataModelMesh.attachmentPoints = new Vector3[0];
       dataModelMesh.attachmentRotations = new Vector3[0];
-      Quaternion quaternion = Quaternion.Euler(0.0f, 0.0f, 0.0f);
       dataModelMesh.uv = mesh.uv;
       dataModelMesh.triangles = mesh.triangles;
       dataModelMesh.vertices = mesh.vertices;
@@ -732,7 +731,7 @@ public class MakerAssets : MonoBehaviour
         {
           FileStream fileStream = fileInfo1.OpenRead();
           byte[] data = new byte[fileStream.Length];
-          int num1 = fileStream.Read(data, 0, data.Length);
+          _ = fileStream.Read(data, 0, data.Length);
           fileStream.Close();
           tex = new Texture2D(2, 2);
           tex.LoadImage(data);
@@ -743,7 +742,7 @@ public class MakerAssets : MonoBehaviour
         {
           FileStream fileStream = fileInfo2.OpenRead();
           byte[] data = new byte[fileStream.Length];
-          int num2 = fileStream.Read(data, 0, data.Length);
+          _ = fileStream.Read(data, 0, data.Length);
           fileStream.Close();
           texture2D1 = new Texture2D(2, 2);
           texture2D1.LoadImage(data);
@@ -867,8 +866,7 @@ public class MakerAssets : MonoBehaviour
                 dataModelMesh.controls[index2 * 2 + 1] = rageSplinePoint.outCtrl;
                 dataModelMesh.natural[index2] = rageSplinePoint.natural;
               }
-              Bounds bounds1 = RuntimeEditor.UVGeneratingAndMeshShrink(ref dataModelMesh.vertices, ref dataModelMesh.uv, rageSpline.extrudeDepth > 0f, true);
-              bounds[index] = bounds1;
+              bounds[index] = RuntimeEditor.UVGeneratingAndMeshShrink(ref dataModelMesh.vertices, ref dataModelMesh.uv, rageSpline.extrudeDepth > 0f, true);
               dataModelMesh.ExtractOutlinePoints();
               dataModelMesh.Save(true, true, false, false);
               PopulateAssets.Instance.AddNewShape(dataModelMesh.uniqueID, string.Empty);
@@ -944,7 +942,7 @@ public class MakerAssets : MonoBehaviour
         {
           FileStream fileStream = fileInfo.OpenRead();
           data = new byte[fileInfo.Length];
-          int num = fileStream.Read(data, 0, data.Length);
+          _ = fileStream.Read(data, 0, data.Length);
           fileStream.Close();
         }
         catch (Exception ex)
@@ -974,7 +972,6 @@ public class MakerAssets : MonoBehaviour
 
     public void GetListOfLocalMeshesToImport(DataModel.MeshType meshType, out string[] fileNames)
     {
-      List<DataModelMesh> dataModelMeshList = new List<DataModelMesh>();
       DirectoryInfo directoryInfo = new DirectoryInfo(Application.persistentDataPath);
       FileInfo[] fileInfoArray = meshType != DataModel.MeshType.SVG ? directoryInfo.GetFiles("*.stl") : directoryInfo.GetFiles("*.svg");
       fileNames = new string[fileInfoArray.Length];
@@ -994,7 +991,7 @@ public class MakerAssets : MonoBehaviour
         FileStream reader = f.OpenRead();
         DataModelMesh mesh = new DataModelMesh();
         byte[] data = new byte[f.Length];
-        int num = reader.Read(data, 0, data.Length);
+        _ = reader.Read(data, 0, data.Length);
         reader.Close();
         mesh.DoDeserializeMetadata(data);
         savedMeshList.Add(mesh);
