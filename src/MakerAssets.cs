@@ -47,115 +47,115 @@ public class MakerAssets : MonoBehaviour
       MakerAssets.ticksAtStart = DateTime.Now.Ticks;
       MakerAssets.showTimeStamps = false;
       MakerAssets.Instance = this;
-      string[] strArray = SocialManager.Instance.m_sApplicationServerAddress.Split('.');
+      string[] serverAddressParts = SocialManager.Instance.m_sApplicationServerAddress.Split('.');
       string[] separator = new string[1]{ ":/" };
-      MakerAssets.PATH_MESHES = Application.persistentDataPath + strArray[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Meshes/";
-      MakerAssets.PATH_VIDEOS = Application.persistentDataPath + strArray[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Videos/";
-      MakerAssets.PATH_TEXTURES = Application.persistentDataPath + strArray[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Textures/";
-      MakerAssets.PATH_DESIGNS = Application.persistentDataPath + strArray[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Designs/";
-      MakerAssets.PATH_EXPORT = Application.persistentDataPath + strArray[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Export/";
-      MakerAssets.PATH_IMPORT = Application.persistentDataPath + strArray[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Import/";
-      MakerAssets.PATH_TEMP_IMAGES = Application.persistentDataPath + strArray[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/TempImages/";
-      MakerAssets.PATH_UI_TEXTURES = Application.persistentDataPath + strArray[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/UITextures/";
-      MakerAssets.PATH_CARDS = Application.persistentDataPath + strArray[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Cards/";
+      MakerAssets.PATH_MESHES = Application.persistentDataPath + serverAddressParts[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Meshes/";
+      MakerAssets.PATH_VIDEOS = Application.persistentDataPath + serverAddressParts[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Videos/";
+      MakerAssets.PATH_TEXTURES = Application.persistentDataPath + serverAddressParts[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Textures/";
+      MakerAssets.PATH_DESIGNS = Application.persistentDataPath + serverAddressParts[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Designs/";
+      MakerAssets.PATH_EXPORT = Application.persistentDataPath + serverAddressParts[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Export/";
+      MakerAssets.PATH_IMPORT = Application.persistentDataPath + serverAddressParts[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Import/";
+      MakerAssets.PATH_TEMP_IMAGES = Application.persistentDataPath + serverAddressParts[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/TempImages/";
+      MakerAssets.PATH_UI_TEXTURES = Application.persistentDataPath + serverAddressParts[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/UITextures/";
+      MakerAssets.PATH_CARDS = Application.persistentDataPath + serverAddressParts[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1] + "/Cards/";
       Debug.Log("Local asset path (designs): " + MakerAssets.PATH_DESIGNS + " Screen resolution " + Screen.width + "," + Screen.height);
     }
 
     private void Start()
     {
-      DirectoryInfo directoryInfo1 = new DirectoryInfo(MakerAssets.PATH_TEMP_IMAGES);
-      if (!directoryInfo1.Exists)
-        directoryInfo1.Create();
-      DirectoryInfo directoryInfo2 = new DirectoryInfo(MakerAssets.PATH_UI_TEXTURES);
-      if (!directoryInfo2.Exists)
-        directoryInfo2.Create();
-      DirectoryInfo directoryInfo3 = new DirectoryInfo(MakerAssets.PATH_MESHES);
-      if (!directoryInfo3.Exists)
-        directoryInfo3.Create();
-      DirectoryInfo directoryInfo4 = new DirectoryInfo(MakerAssets.PATH_VIDEOS);
-      if (!directoryInfo4.Exists)
-        directoryInfo4.Create();
-      DirectoryInfo directoryInfo5 = new DirectoryInfo(MakerAssets.PATH_TEXTURES);
-      if (!directoryInfo5.Exists)
-        directoryInfo5.Create();
-      DirectoryInfo directoryInfo6 = new DirectoryInfo(MakerAssets.PATH_DESIGNS);
-      if (!directoryInfo6.Exists)
-        directoryInfo6.Create();
-      DirectoryInfo directoryInfo7 = new DirectoryInfo(MakerAssets.PATH_EXPORT);
-      if (!directoryInfo7.Exists)
-        directoryInfo7.Create();
-      DirectoryInfo directoryInfo8 = new DirectoryInfo(MakerAssets.PATH_IMPORT);
-      if (!directoryInfo8.Exists)
-        directoryInfo8.Create();
-      DirectoryInfo directoryInfo9 = new DirectoryInfo(MakerAssets.PATH_CARDS);
-      if (!directoryInfo9.Exists)
-        directoryInfo9.Create();
+      DirectoryInfo tempImagesDirectory = new DirectoryInfo(MakerAssets.PATH_TEMP_IMAGES);
+      if (!tempImagesDirectory.Exists)
+        tempImagesDirectory.Create();
+      DirectoryInfo uiTexturesDirectory = new DirectoryInfo(MakerAssets.PATH_UI_TEXTURES);
+      if (!uiTexturesDirectory.Exists)
+        uiTexturesDirectory.Create();
+      DirectoryInfo meshesDirectory = new DirectoryInfo(MakerAssets.PATH_MESHES);
+      if (!meshesDirectory.Exists)
+        meshesDirectory.Create();
+      DirectoryInfo videosDirectory = new DirectoryInfo(MakerAssets.PATH_VIDEOS);
+      if (!videosDirectory.Exists)
+        videosDirectory.Create();
+      DirectoryInfo texturesDirectory = new DirectoryInfo(MakerAssets.PATH_TEXTURES);
+      if (!texturesDirectory.Exists)
+        texturesDirectory.Create();
+      DirectoryInfo designsDirectory = new DirectoryInfo(MakerAssets.PATH_DESIGNS);
+      if (!designsDirectory.Exists)
+        designsDirectory.Create();
+      DirectoryInfo exportDirectory = new DirectoryInfo(MakerAssets.PATH_EXPORT);
+      if (!exportDirectory.Exists)
+        exportDirectory.Create();
+      DirectoryInfo importDirectory = new DirectoryInfo(MakerAssets.PATH_IMPORT);
+      if (!importDirectory.Exists)
+        importDirectory.Create();
+      DirectoryInfo cardsDirectory = new DirectoryInfo(MakerAssets.PATH_CARDS);
+      if (!cardsDirectory.Exists)
+        cardsDirectory.Create();
       MakerAssets.SetRunSettings();
       this.LoadDefaultAssets();
     }
 
     public void LoadDefaultAssets()
     {
-      TextAsset[] all1 = Resources.LoadAll<TextAsset>("DefaultAssets/Meshes");
+      TextAsset[] meshAssets = Resources.LoadAll<TextAsset>("DefaultAssets/Meshes");
       if (SocialManager.Instance.application == EnuApplication.Maker3D)
       {
-        DataModelMesh dataModelMesh1 = new DataModelMesh();
-        dataModelMesh1.isOnServer = false;
-        dataModelMesh1.uniqueID = "103e94ee-75aa-464b-9b7e-d8bf9ea92ce1";
-        dataModelMesh1.meshName = "involutegear";
-        dataModelMesh1.isPublic = true;
-        dataModelMesh1.meshType = DataModel.MeshType.Gear;
-        dataModelMesh1.unlocked = true;
-        DataModel.DataModelTag dataModelTag1 = new DataModel.DataModelTag();
-        dataModelTag1.text = "gears";
-        dataModelTag1.userID = SocialManager.Instance.m_nUserID;
-        dataModelTag1.languageCode = SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode;
-        dataModelMesh1.tagDatas.Add(dataModelTag1);
-        dataModelMesh1.isInDrawer = false;
-        dataModelMesh1.isInToyDesignerDrawer = false;
-        dataModelMesh1.isBaseDataLoaded = true;
-        dataModelMesh1.ownerID = -1;
-        MeshManager.Instance.defaultGearMeshes.Add(dataModelMesh1);
-        DataModelMesh dataModelMesh2 = new DataModelMesh();
-        dataModelMesh2.isOnServer = false;
-        dataModelMesh2.uniqueID = "37d5f3a3-35ff-4368-a723-e77ac90311d3";
-        dataModelMesh2.meshName = "customgear";
-        dataModelMesh2.isPublic = true;
-        dataModelMesh2.meshType = DataModel.MeshType.Gear;
-        dataModelMesh2.unlocked = true;
-        DataModel.DataModelTag dataModelTag2 = new DataModel.DataModelTag();
-        dataModelTag2.text = "gears";
-        dataModelTag2.userID = SocialManager.Instance.m_nUserID;
-        dataModelTag2.languageCode = SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode;
-        dataModelMesh2.tagDatas.Add(dataModelTag2);
-        dataModelMesh2.isInDrawer = false;
-        dataModelMesh2.isInToyDesignerDrawer = false;
-        dataModelMesh2.isBaseDataLoaded = true;
-        dataModelMesh2.ownerID = -1;
-        MeshManager.Instance.defaultGearMeshes.Add(dataModelMesh2);
+        DataModelMesh involuteGearMesh = new DataModelMesh();
+        involuteGearMesh.isOnServer = false;
+        involuteGearMesh.uniqueID = "103e94ee-75aa-464b-9b7e-d8bf9ea92ce1";
+        involuteGearMesh.meshName = "involutegear";
+        involuteGearMesh.isPublic = true;
+        involuteGearMesh.meshType = DataModel.MeshType.Gear;
+        involuteGearMesh.unlocked = true;
+        DataModel.DataModelTag involuteGearTag = new DataModel.DataModelTag();
+        involuteGearTag.text = "gears";
+        involuteGearTag.userID = SocialManager.Instance.m_nUserID;
+        involuteGearTag.languageCode = SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode;
+        involuteGearMesh.tagDatas.Add(involuteGearTag);
+        involuteGearMesh.isInDrawer = false;
+        involuteGearMesh.isInToyDesignerDrawer = false;
+        involuteGearMesh.isBaseDataLoaded = true;
+        involuteGearMesh.ownerID = -1;
+        MeshManager.Instance.defaultGearMeshes.Add(involuteGearMesh);
+        DataModelMesh customGearMesh = new DataModelMesh();
+        customGearMesh.isOnServer = false;
+        customGearMesh.uniqueID = "37d5f3a3-35ff-4368-a723-e77ac90311d3";
+        customGearMesh.meshName = "customgear";
+        customGearMesh.isPublic = true;
+        customGearMesh.meshType = DataModel.MeshType.Gear;
+        customGearMesh.unlocked = true;
+        DataModel.DataModelTag customGearTag = new DataModel.DataModelTag();
+        customGearTag.text = "gears";
+        customGearTag.userID = SocialManager.Instance.m_nUserID;
+        customGearTag.languageCode = SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode;
+        customGearMesh.tagDatas.Add(customGearTag);
+        customGearMesh.isInDrawer = false;
+        customGearMesh.isInToyDesignerDrawer = false;
+        customGearMesh.isBaseDataLoaded = true;
+        customGearMesh.ownerID = -1;
+        MeshManager.Instance.defaultGearMeshes.Add(customGearMesh);
       }
       long ticks = DateTime.Now.Ticks;
-      for (int index = 0; index < all1.Length; ++index)
+      for (int index = 0; index < meshAssets.Length; ++index)
       {
-        DataModelMesh data = new DataModelMesh();
+        DataModelMesh defaultMesh = new DataModelMesh();
         try
         {
-          data.DoDeserializeMetadata(all1[index].bytes);
+          defaultMesh.DoDeserializeMetadata(meshAssets[index].bytes);
         }
         catch (Exception ex)
         {
-          Debug.Log("Mesh failed to load: " + all1[index].name + " ex " + ex.Message);
+          Debug.Log("Mesh failed to load: " + meshAssets[index].name + " ex " + ex.Message);
         }
-        MeshManager.Instance.defaultMeshes.Add(data);
+        MeshManager.Instance.defaultMeshes.Add(defaultMesh);
       }
       Debug.Log("Deserialising default meshes took " + new TimeSpan(DateTime.Now.Ticks - ticks).TotalSeconds.ToString("N2"));
       MeshManager.Instance.RemoveNonDefaultMeshes();
       if (SocialManager.Instance.application == EnuApplication.Maker3D)
       {
-        foreach (TextAsset all2 in Resources.LoadAll<TextAsset>("DefaultAssets/Designs"))
+        foreach (TextAsset designAsset in Resources.LoadAll<TextAsset>("DefaultAssets/Designs"))
         {
           DesignInfo designInfo = new DesignInfo();
-          designInfo.Deserialize(all2.bytes);
+          designInfo.Deserialize(designAsset.bytes);
           if (!(SocialManager.Instance.application != EnuApplication.Maker3D && designInfo.designType != EnuDesignType.Shaper && designInfo.designType != default(EnuDesignType)))
             this.defaultDesigns.Add(designInfo);
         }
@@ -438,11 +438,11 @@ public class MakerAssets : MonoBehaviour
         }
         else
         {
-          Texture2D texture2D = www.texture;
-          if (texture2D != null)
+          Texture2D texture = www.texture;
+          if (texture != null)
           {
-            texture2D.name = filePath;
-            del(texture2D);
+            texture.name = filePath;
+            del(texture);
           }
           else
             errorDel("null texture");
@@ -457,36 +457,36 @@ public class MakerAssets : MonoBehaviour
       ShapeManager.Instance.showLogo = false;
       if (title == string.Empty)
         title = string.Format("{0:yyyy-MM-dd_hh-mm-ss-tt}", DateTime.Now);
-      string str1 = title + ".png";
-      string str2 = MakerAssets.PATH_TEXTURES + str1;
-      FileInfo fi = new FileInfo(str2);
+      string imageFileName = title + ".png";
+      string imagePath = MakerAssets.PATH_TEXTURES + imageFileName;
+      FileInfo fi = new FileInfo(imagePath);
       FileStream fs = fi.OpenWrite();
       byte[] bytes = GetSnapShot.Instance.snapShotTexture.EncodeToPNG();
       fs.SetLength(0L);
       fs.Flush();
       fs.Write(bytes, 0, bytes.Length);
       fs.Close();
-      Debug.Log("Saved file to " + str2);
+      Debug.Log("Saved file to " + imagePath);
       yield return null;
-      using (AndroidJavaObject call = new AndroidJavaClass("android.os.Environment").CallStatic<AndroidJavaObject>("getExternalStoragePublicDirectory", new object[1]{ "DCIM" }))
+      using (AndroidJavaObject dcimDirectory = new AndroidJavaClass("android.os.Environment").CallStatic<AndroidJavaObject>("getExternalStoragePublicDirectory", new object[1]{ "DCIM" }))
       {
-        string path = call.Call<string>("getPath");
-        if (File.Exists(str2) && Directory.Exists(path))
+        string path = dcimDirectory.Call<string>("getPath");
+        if (File.Exists(imagePath) && Directory.Exists(path))
         {
           path += "/CyneRa";
           Directory.CreateDirectory(path);
-          string destFileName = path + "/" + str1;
+          string destFileName = path + "/" + imageFileName;
           if (File.Exists(destFileName))
             File.Delete(destFileName);
-          File.Move(str2, destFileName);
+          File.Move(imagePath, destFileName);
           Debug.Log("Image moved to " + path);
-          AndroidJavaClass androidJavaClass = new AndroidJavaClass("android.content.Intent");
-          AndroidJavaObject androidJavaObject = new AndroidJavaObject("android.content.Intent", new object[0]);
-          androidJavaObject.Call<AndroidJavaObject>("setAction", new object[1]{ androidJavaClass.GetStatic<string>("ACTION_MEDIA_SCANNER_SCAN_FILE") });
+          AndroidJavaClass intentClass = new AndroidJavaClass("android.content.Intent");
+          AndroidJavaObject scanIntent = new AndroidJavaObject("android.content.Intent", new object[0]);
+          scanIntent.Call<AndroidJavaObject>("setAction", new object[1]{ intentClass.GetStatic<string>("ACTION_MEDIA_SCANNER_SCAN_FILE") });
           AndroidJavaObject fileObject = new AndroidJavaObject("java.io.File", new object[1]{ destFileName });
-          AndroidJavaObject data = new AndroidJavaClass("android.net.Uri").CallStatic<AndroidJavaObject>("fromFile", new object[1]{ fileObject });
-          androidJavaObject.Call<AndroidJavaObject>("setData", new object[1]{ data });
-          MakerAssets.Activity.Call("sendBroadcast", androidJavaObject);
+          AndroidJavaObject fileUri = new AndroidJavaClass("android.net.Uri").CallStatic<AndroidJavaObject>("fromFile", new object[1]{ fileObject });
+          scanIntent.Call<AndroidJavaObject>("setData", new object[1]{ fileUri });
+          MakerAssets.Activity.Call("sendBroadcast", scanIntent);
           CompleteStepsHandler.Instance.AdvanceCompleteStep();
         }
       }
@@ -527,9 +527,9 @@ public class MakerAssets : MonoBehaviour
       }
       else
       {
-        string[] strArray = stringData.Split(new string[1]{ "?<picto>?" }, StringSplitOptions.None);
-        this.fileName = strArray[0];
-        if (strArray.Length > 1)
+        string[] nameAndData = stringData.Split(new string[1]{ "?<picto>?" }, StringSplitOptions.None);
+        this.fileName = nameAndData[0];
+        if (nameAndData.Length > 1)
         {
           if (string.IsNullOrEmpty(this.fileName))
           {
@@ -537,12 +537,12 @@ public class MakerAssets : MonoBehaviour
           }
           else
           {
-            int length = this.fileName.LastIndexOf('.');
-            if (length > 0)
-              this.fileName = this.fileName.Substring(0, length);
+            int dotIndex = this.fileName.LastIndexOf('.');
+            if (dotIndex > 0)
+              this.fileName = this.fileName.Substring(0, dotIndex);
           }
-          string[] separator = strArray[1].Split(',');
-          char[] charArray = separator[1].ToCharArray();
+          string[] dataUriParts = nameAndData[1].Split(',');
+          char[] charArray = dataUriParts[1].ToCharArray();
           byte[] bytes = Convert.FromBase64CharArray(charArray, 0, charArray.Length);
           this.LoadTextureFromByteArray(bytes);
         }
@@ -639,20 +639,20 @@ public class MakerAssets : MonoBehaviour
       }
       else
       {
-        string[] strArray = stringData.Split(new string[1]{ "?<picto>?" }, StringSplitOptions.None);
-        this.fileName = strArray[0];
+        string[] nameAndData = stringData.Split(new string[1]{ "?<picto>?" }, StringSplitOptions.None);
+        this.fileName = nameAndData[0];
         if (string.IsNullOrEmpty(this.fileName))
         {
           this.fileName = DateTime.Now.ToShortTimeString();
         }
         else
         {
-          int length = this.fileName.LastIndexOf('.');
-          if (length > 0)
-            this.fileName = this.fileName.Substring(0, length);
+          int dotIndex = this.fileName.LastIndexOf('.');
+          if (dotIndex > 0)
+            this.fileName = this.fileName.Substring(0, dotIndex);
         }
-        string[] separator = strArray[1].Split(',');
-        char[] charArray = separator[1].ToCharArray();
+        string[] dataUriParts = nameAndData[1].Split(',');
+        char[] charArray = dataUriParts[1].ToCharArray();
         byte[] bytes = Convert.FromBase64CharArray(charArray, 0, charArray.Length);
         this.SvgToMesh(ref bytes, null, true);
       }
@@ -663,11 +663,11 @@ public class MakerAssets : MonoBehaviour
       this.fileName = Path.GetFileNameWithoutExtension(path);
       Mesh[] meshArray = STL.ImportMeshesFromData(data);
       Mesh mesh = null;
-      foreach (Mesh mesh1 in meshArray)
+      foreach (Mesh importedMesh in meshArray)
       {
         if (mesh == null)
         {
-          mesh = mesh1;
+          mesh = importedMesh;
           break;
         }
       }
@@ -707,9 +707,9 @@ public class MakerAssets : MonoBehaviour
       dataModelMesh.triangles = mesh.triangles;
       dataModelMesh.vertices = mesh.vertices;
       dataModelMesh.isBaseDataLoaded = true;
-      string str = path.Substring(path.LastIndexOf("."));
-      Texture2D tex = null;
-      Texture2D texture2D1 = null;
+      string extension = path.Substring(path.LastIndexOf("."));
+      Texture2D smallImage = null;
+      Texture2D largeImage = null;
       if (meshesToImportId != -1)
       {
         ProductCreator.waitingOnAddMesh = true;
@@ -725,36 +725,36 @@ public class MakerAssets : MonoBehaviour
       }
       else
       {
-        string path1 = path.Replace(str, "_smll.png");
-        FileInfo fileInfo1 = new FileInfo(path1);
-        if (fileInfo1.Exists)
+        string smallImagePath = path.Replace(extension, "_smll.png");
+        FileInfo smallImageFile = new FileInfo(smallImagePath);
+        if (smallImageFile.Exists)
         {
-          FileStream fileStream = fileInfo1.OpenRead();
+          FileStream fileStream = smallImageFile.OpenRead();
           byte[] data = new byte[fileStream.Length];
           _ = fileStream.Read(data, 0, data.Length);
           fileStream.Close();
-          tex = new Texture2D(2, 2);
-          tex.LoadImage(data);
+          smallImage = new Texture2D(2, 2);
+          smallImage.LoadImage(data);
         }
-        string path2 = path.Replace(str, "_lrg.png");
-        FileInfo fileInfo2 = new FileInfo(path2);
-        if (fileInfo2.Exists)
+        string largeImagePath = path.Replace(extension, "_lrg.png");
+        FileInfo largeImageFile = new FileInfo(largeImagePath);
+        if (largeImageFile.Exists)
         {
-          FileStream fileStream = fileInfo2.OpenRead();
+          FileStream fileStream = largeImageFile.OpenRead();
           byte[] data = new byte[fileStream.Length];
           _ = fileStream.Read(data, 0, data.Length);
           fileStream.Close();
-          texture2D1 = new Texture2D(2, 2);
-          texture2D1.LoadImage(data);
+          largeImage = new Texture2D(2, 2);
+          largeImage.LoadImage(data);
         }
       }
-      List<string> stringList = new List<string>();
+      List<string> tagTexts = new List<string>();
       using (List<DataModel.DataModelTag>.Enumerator enumerator = dataModelMesh.tagDatas.GetEnumerator())
       {
         while (enumerator.MoveNext())
-          stringList.Add(enumerator.Current.text);
+          tagTexts.Add(enumerator.Current.text);
       }
-      SocialManager.Instance.AddMesh(dataModelMesh.uniqueID, dataModelMesh.meshName, dataModelMesh.localisedDescription, dataModelMesh.cost, dataModelMesh.isPublic, dataModelMesh.isInDrawer, dataModelMesh.isInToyDesignerDrawer, dataModelMesh.isInVoxelDrawer, dataModelMesh.meshType, string.Join(",", stringList.ToArray()), dataModelMesh.DoSerializeBase(), tex != null ? tex.EncodeToJPG() : null, texture2D1 != null ? texture2D1.EncodeToJPG() : null, false, userId, beenScaled, meshesToImportId, SocialManager.Instance.gameObject);
+      SocialManager.Instance.AddMesh(dataModelMesh.uniqueID, dataModelMesh.meshName, dataModelMesh.localisedDescription, dataModelMesh.cost, dataModelMesh.isPublic, dataModelMesh.isInDrawer, dataModelMesh.isInToyDesignerDrawer, dataModelMesh.isInVoxelDrawer, dataModelMesh.meshType, string.Join(",", tagTexts.ToArray()), dataModelMesh.DoSerializeBase(), smallImage != null ? smallImage.EncodeToJPG() : null, largeImage != null ? largeImage.EncodeToJPG() : null, false, userId, beenScaled, meshesToImportId, SocialManager.Instance.gameObject);
     }
 
     private void SvgToMesh(ref byte[] data, string[] aTags, bool bIsInDrawer)
@@ -763,14 +763,14 @@ public class MakerAssets : MonoBehaviour
       GO.transform.localScale = Vector3.one;
       RageSvgIn rageSvgIn = GO.AddComponent<RageSvgIn>();
       rageSvgIn.AntialiasWidth = 0.0f;
-      string str = Encoding.Default.GetString(data);
-      if (rageSvgIn.ImportData(ref str))
+      string svgText = Encoding.Default.GetString(data);
+      if (rageSvgIn.ImportData(ref svgText))
       {
         PopupManager.SetLayer(GO, 1);
-        RageSpline[] componentsInChildren = GO.GetComponentsInChildren<RageSpline>();
-        if (componentsInChildren.Length > 0)
+        RageSpline[] splines = GO.GetComponentsInChildren<RageSpline>();
+        if (splines.Length > 0)
         {
-          if (componentsInChildren.Length == 1)
+          if (splines.Length == 1)
           {
             DataModelMesh dataModelMesh = new DataModelMesh();
             dataModelMesh.isOnServer = false;
@@ -789,7 +789,7 @@ public class MakerAssets : MonoBehaviour
               dataModelMesh.tagDatas.Add(dataModelTag);
             }
             MeshManager.Instance.AddMeshData(dataModelMesh);
-            RageSpline rageSpline = componentsInChildren[0];
+            RageSpline rageSpline = splines[0];
             dataModelMesh.isFilled = rageSpline.GetFill() != RageSpline.Fill.none;
             dataModelMesh.vertexCount = rageSpline.GetVertexCount();
             dataModelMesh.vertices = new Vector3[rageSpline.rageMeshVerts.Length];
@@ -799,13 +799,13 @@ public class MakerAssets : MonoBehaviour
             dataModelMesh.triangles = new int[rageSpline.rageMeshTris.Length];
             for (int index = 0; index < rageSpline.rageMeshTris.Length; ++index)
               dataModelMesh.triangles[index] = rageSpline.rageMeshTris[index];
-            RageSplinePoint[] points1 = rageSpline.spline.points;
-            dataModelMesh.points = new Vector3[points1.Length];
-            dataModelMesh.controls = new Vector3[points1.Length * 2];
-            dataModelMesh.natural = new bool[points1.Length];
-            for (int index = 0; index < points1.Length; ++index)
+            RageSplinePoint[] splinePoints = rageSpline.spline.points;
+            dataModelMesh.points = new Vector3[splinePoints.Length];
+            dataModelMesh.controls = new Vector3[splinePoints.Length * 2];
+            dataModelMesh.natural = new bool[splinePoints.Length];
+            for (int index = 0; index < splinePoints.Length; ++index)
             {
-              RageSplinePoint rageSplinePoint = points1[index];
+              RageSplinePoint rageSplinePoint = splinePoints[index];
               dataModelMesh.points[index] = rageSplinePoint.point;
               dataModelMesh.controls[index * 2] = rageSplinePoint.inCtrl;
               dataModelMesh.controls[index * 2 + 1] = rageSplinePoint.outCtrl;
@@ -828,13 +828,13 @@ public class MakerAssets : MonoBehaviour
           }
           else
           {
-            List<RageSpline> rageSplineList = new List<RageSpline>(componentsInChildren);
-            rageSplineList.Sort((g1, g2) => g2.transform.position.z.CompareTo(g1.transform.position.z));
+            List<RageSpline> sortedSplines = new List<RageSpline>(splines);
+            sortedSplines.Sort((g1, g2) => g2.transform.position.z.CompareTo(g1.transform.position.z));
             ShapeManager.Instance.selectedShapes.Clear();
-            List<GameObject> gameObjectList = new List<GameObject>();
-            Bounds[] bounds = new Bounds[componentsInChildren.Length];
+            List<GameObject> shapeObjects = new List<GameObject>();
+            Bounds[] bounds = new Bounds[splines.Length];
             Vector3 defaultPos = new Vector3(100f, 100f, 0.0f);
-            for (int index = 0; index < rageSplineList.Count; ++index)
+            for (int index = 0; index < sortedSplines.Count; ++index)
             {
               DataModelMesh dataModelMesh = new DataModelMesh();
               dataModelMesh.isOnServer = false;
@@ -844,7 +844,7 @@ public class MakerAssets : MonoBehaviour
               dataModelMesh.isBaseDataLoaded = true;
               dataModelMesh.modificationDate = DateTime.Now;
               MeshManager.Instance.AddMeshData(dataModelMesh);
-              RageSpline rageSpline = rageSplineList[index];
+              RageSpline rageSpline = sortedSplines[index];
               dataModelMesh.isFilled = rageSpline.GetFill() != RageSpline.Fill.none;
               dataModelMesh.vertexCount = rageSpline.GetVertexCount();
               dataModelMesh.vertices = new Vector3[rageSpline.rageMeshVerts.Length];
@@ -852,60 +852,60 @@ public class MakerAssets : MonoBehaviour
                 dataModelMesh.vertices[vertexIndex] = rageSpline.transform.TransformPoint(rageSpline.rageMeshVerts[vertexIndex]);
               dataModelMesh.uv = new Vector2[dataModelMesh.vertices.Length];
               dataModelMesh.triangles = new int[rageSpline.rageMeshTris.Length];
-              for (int index1 = 0; index1 < rageSpline.rageMeshTris.Length; ++index1)
-                dataModelMesh.triangles[index1] = rageSpline.rageMeshTris[index1];
-              RageSplinePoint[] points2 = rageSpline.spline.points;
-              dataModelMesh.points = new Vector3[points2.Length];
-              dataModelMesh.controls = new Vector3[points2.Length * 2];
-              dataModelMesh.natural = new bool[points2.Length];
-              for (int index2 = 0; index2 < points2.Length; ++index2)
+              for (int triangleIndex = 0; triangleIndex < rageSpline.rageMeshTris.Length; ++triangleIndex)
+                dataModelMesh.triangles[triangleIndex] = rageSpline.rageMeshTris[triangleIndex];
+              RageSplinePoint[] splinePoints = rageSpline.spline.points;
+              dataModelMesh.points = new Vector3[splinePoints.Length];
+              dataModelMesh.controls = new Vector3[splinePoints.Length * 2];
+              dataModelMesh.natural = new bool[splinePoints.Length];
+              for (int pointIndex = 0; pointIndex < splinePoints.Length; ++pointIndex)
               {
-                RageSplinePoint rageSplinePoint = points2[index2];
-                dataModelMesh.points[index2] = rageSplinePoint.point;
-                dataModelMesh.controls[index2 * 2] = rageSplinePoint.inCtrl;
-                dataModelMesh.controls[index2 * 2 + 1] = rageSplinePoint.outCtrl;
-                dataModelMesh.natural[index2] = rageSplinePoint.natural;
+                RageSplinePoint rageSplinePoint = splinePoints[pointIndex];
+                dataModelMesh.points[pointIndex] = rageSplinePoint.point;
+                dataModelMesh.controls[pointIndex * 2] = rageSplinePoint.inCtrl;
+                dataModelMesh.controls[pointIndex * 2 + 1] = rageSplinePoint.outCtrl;
+                dataModelMesh.natural[pointIndex] = rageSplinePoint.natural;
               }
               bounds[index] = RuntimeEditor.UVGeneratingAndMeshShrink(ref dataModelMesh.vertices, ref dataModelMesh.uv, rageSpline.extrudeDepth > 0f, true);
               dataModelMesh.ExtractOutlinePoints();
               dataModelMesh.Save(true, true, false, false);
               PopulateAssets.Instance.AddNewShape(dataModelMesh.uniqueID, string.Empty);
               ShapeManager.Instance.AddAndSelectShape(defaultPos, dataModelMesh.uniqueID, true, false);
-              GameObject gameObject = ShapeManager.Instance.selectedShapes[0];
-              gameObjectList.Add(gameObject);
+              GameObject shapeObject = ShapeManager.Instance.selectedShapes[0];
+              shapeObjects.Add(shapeObject);
               if (dataModelMesh.isFilled)
               {
                 if (rageSpline.GetFill() == RageSpline.Fill.solid)
-                  gameObject.GetComponent<ViewShape>().SetColor("_Color", rageSpline.GetFillColor1(), 0.0f, true);
+                  shapeObject.GetComponent<ViewShape>().SetColor("_Color", rageSpline.GetFillColor1(), 0.0f, true);
                 else
                 {
-                  gameObject.GetComponent<ViewShape>().SetColor("_Color", rageSpline.GetFillColor1(), 0.0f, true);
-                  gameObject.GetComponent<ViewShape>().SetColor("_Color2", rageSpline.GetFillColor2(), 0.0f, true);
+                  shapeObject.GetComponent<ViewShape>().SetColor("_Color", rageSpline.GetFillColor1(), 0.0f, true);
+                  shapeObject.GetComponent<ViewShape>().SetColor("_Color2", rageSpline.GetFillColor2(), 0.0f, true);
                 }
               }
               else
-                gameObject.GetComponent<ViewShape>().SetColor("_Color", rageSpline.GetOutlineColor1(), 0.0f, true);
-              ShapeManager.Instance.selectedShapes.Add(gameObject);
+                shapeObject.GetComponent<ViewShape>().SetColor("_Color", rageSpline.GetOutlineColor1(), 0.0f, true);
+              ShapeManager.Instance.selectedShapes.Add(shapeObject);
             }
-            Bounds bounds2 = bounds[0];
+            Bounds totalBounds = bounds[0];
             for (int index = 1; index < bounds.Length; ++index)
-              bounds2.Encapsulate(bounds[index]);
-            float num1 = Mathf.Max(bounds2.size.x, bounds2.size.y);
-            for (int index = 0; index < gameObjectList.Count; ++index)
+              totalBounds.Encapsulate(bounds[index]);
+            float totalSize = Mathf.Max(totalBounds.size.x, totalBounds.size.y);
+            for (int index = 0; index < shapeObjects.Count; ++index)
             {
-              Bounds bounds3 = bounds[index];
-              float num2 = Mathf.Max(bounds3.size.x, bounds3.size.y);
-              float num3 = num2 / num1;
-              float x = 20f * ((bounds3.center.x - bounds2.center.x) / num1);
-              float y = 20f * (bounds3.center.y - bounds2.center.y) / num1;
-              ViewShape component = gameObjectList[index].GetComponent<ViewShape>();
-              if (!float.IsNaN(num3))
+              Bounds shapeBounds = bounds[index];
+              float shapeSize = Mathf.Max(shapeBounds.size.x, shapeBounds.size.y);
+              float scale = shapeSize / totalSize;
+              float x = 20f * ((shapeBounds.center.x - totalBounds.center.x) / totalSize);
+              float y = 20f * (shapeBounds.center.y - totalBounds.center.y) / totalSize;
+              ViewShape viewShape = shapeObjects[index].GetComponent<ViewShape>();
+              if (!float.IsNaN(scale))
               {
-                component.Scale(defaultPos, new Vector3(num3, num3, 1f), true, ShapeManager.Instance.CurrentTime);
-                component.Move(new Vector3(x, y, 0.0f) - defaultPos, ShapeManager.Instance.CurrentTime, true, true);
+                viewShape.Scale(defaultPos, new Vector3(scale, scale, 1f), true, ShapeManager.Instance.CurrentTime);
+                viewShape.Move(new Vector3(x, y, 0.0f) - defaultPos, ShapeManager.Instance.CurrentTime, true, true);
               }
               ShapeManager.Instance.selectedShapes.Clear();
-              ShapeManager.Instance.selectedShapes.Add(gameObjectList[index]);
+              ShapeManager.Instance.selectedShapes.Add(shapeObjects[index]);
               ShapeManager.Instance.ResetRaise(true);
             }
             ShapeExplorer.Instance.Close();
@@ -1008,22 +1008,22 @@ public class MakerAssets : MonoBehaviour
     {
       if (SocialManager.Instance.isImageMaker)
         return;
-      FileInfo fileInfo1 = new FileInfo(MakerAssets.PATH_DESIGNS + canvasInfo.globalUID + "_thumb.png");
-      if (fileInfo1.Exists)
-        fileInfo1.Delete();
-      FileInfo fileInfo2 = new FileInfo(MakerAssets.PATH_DESIGNS + canvasInfo.globalUID + "_thumb.jpg");
-      if (fileInfo2.Exists)
-        fileInfo2.Delete();
-      FileInfo fileInfo3 = new FileInfo(MakerAssets.PATH_DESIGNS + canvasInfo.globalUID + ".png");
-      if (fileInfo3.Exists)
-        fileInfo3.Delete();
-      FileInfo fileInfo4 = new FileInfo(MakerAssets.PATH_DESIGNS + canvasInfo.globalUID + ".jpg");
-      if (fileInfo4.Exists)
-        fileInfo4.Delete();
-      FileInfo fileInfo5 = new FileInfo(!string.IsNullOrEmpty(canvasInfo.fileName) ? canvasInfo.fileName : MakerAssets.PATH_DESIGNS + canvasInfo.globalUID + ".psv");
-      if (!fileInfo5.Exists)
+      FileInfo thumbPngFile = new FileInfo(MakerAssets.PATH_DESIGNS + canvasInfo.globalUID + "_thumb.png");
+      if (thumbPngFile.Exists)
+        thumbPngFile.Delete();
+      FileInfo thumbJpgFile = new FileInfo(MakerAssets.PATH_DESIGNS + canvasInfo.globalUID + "_thumb.jpg");
+      if (thumbJpgFile.Exists)
+        thumbJpgFile.Delete();
+      FileInfo pngFile = new FileInfo(MakerAssets.PATH_DESIGNS + canvasInfo.globalUID + ".png");
+      if (pngFile.Exists)
+        pngFile.Delete();
+      FileInfo jpgFile = new FileInfo(MakerAssets.PATH_DESIGNS + canvasInfo.globalUID + ".jpg");
+      if (jpgFile.Exists)
+        jpgFile.Delete();
+      FileInfo designFile = new FileInfo(!string.IsNullOrEmpty(canvasInfo.fileName) ? canvasInfo.fileName : MakerAssets.PATH_DESIGNS + canvasInfo.globalUID + ".psv");
+      if (!designFile.Exists)
         return;
-      fileInfo5.Delete();
+      designFile.Delete();
     }
 
     public static AndroidJavaObject Activity
@@ -1050,10 +1050,10 @@ public class MakerAssets : MonoBehaviour
 
     public static string GetStaticFieldFromAndroid(string fieldName, string fieldSignature)
     {
-      IntPtr num1 = AndroidJNI.FindClass("com.cynera.cynera.CyneRaActivity");
-      IntPtr num2 = AndroidJNI.GetStaticFieldID(num1, fieldName, fieldSignature);
-      string staticStringField = AndroidJNI.GetStaticStringField(num1, num2);
-      Debug.Log("class " + num1 + " field id =" + num2 + " uriData" + staticStringField);
+      IntPtr activityClass = AndroidJNI.FindClass("com.cynera.cynera.CyneRaActivity");
+      IntPtr fieldId = AndroidJNI.GetStaticFieldID(activityClass, fieldName, fieldSignature);
+      string staticStringField = AndroidJNI.GetStaticStringField(activityClass, fieldId);
+      Debug.Log("class " + activityClass + " field id =" + fieldId + " uriData" + staticStringField);
       return staticStringField;
     }
 
