@@ -287,10 +287,10 @@ public class DataModelMesh : DataModelMeshMetadata
 			// a DataModelTag is blanked here so the pass below does not add it twice.
 			if (dataModelMeshMetadata.tags != null)
 			{
-				int num = Array.IndexOf(dataModelMeshMetadata.tags, tagData.text);
-				if (num != -1)
+				int tagIndex = Array.IndexOf(dataModelMeshMetadata.tags, tagData.text);
+				if (tagIndex != -1)
 				{
-					dataModelMeshMetadata.tags[num] = string.Empty;
+					dataModelMeshMetadata.tags[tagIndex] = string.Empty;
 				}
 			}
 		}
@@ -321,7 +321,7 @@ public class DataModelMesh : DataModelMeshMetadata
 
 	public void DoDeserializeBase(byte[] data)
 	{
-		bool flag = true;
+		bool loaded = true;
 		DataModelMeshBase dataModelMeshBase = new DataModelMeshBase();
 		if (data != null)
 		{
@@ -336,7 +336,7 @@ public class DataModelMesh : DataModelMeshMetadata
 			dataModelMeshBase.vertices = new SerializableVector3[0];
 			dataModelMeshBase.uv = new SerializableVector2[0];
 			dataModelMeshBase.triangles = new int[0];
-			flag = false;
+			loaded = false;
 		}
 		if (meshType == MeshType.BezierClosed)
 		{
@@ -347,7 +347,7 @@ public class DataModelMesh : DataModelMeshMetadata
 			// out-control at 2i+1.
 			controls = new Vector3[dataModelMeshBase.points.Length * 2];
 			natural = dataModelMeshBase.natural;
-			float[] array = new float[dataModelMeshBase.points.Length];
+			float[] widths = new float[dataModelMeshBase.points.Length];
 			for (int i = 0; i < points.Length; i++)
 			{
 				SerializableVector3 serializableVector = dataModelMeshBase.points[i];
@@ -356,10 +356,10 @@ public class DataModelMesh : DataModelMeshMetadata
 				controls[i * 2] = new Vector3(serializableVector.x, serializableVector.y, serializableVector.z);
 				serializableVector = dataModelMeshBase.outControls[i];
 				controls[i * 2 + 1] = new Vector3(serializableVector.x, serializableVector.y, serializableVector.z);
-				// Every point gets a weight of 1 for the curve.
-				array[i] = 1f;
+				// Every point gets a width of 1 for the curve.
+				widths[i] = 1f;
 			}
-			RageCurve curve = new RageCurve(points, controls, natural, array);
+			RageCurve curve = new RageCurve(points, controls, natural, widths);
 			// Bezier shapes keep only points and controls on disk; the vertex mesh is regenerated
 			// from the curve on every load.
 			MeshManager.Instance.GenerateMeshData(curve, this);
@@ -372,10 +372,10 @@ public class DataModelMesh : DataModelMeshMetadata
 				uv = new Vector2[dataModelMeshBase.uv.Length];
 				for (int j = 0; j < dataModelMeshBase.vertices.Length; j++)
 				{
-					SerializableVector3 serializableVector2 = dataModelMeshBase.vertices[j];
-					vertices[j] = new Vector3(serializableVector2.x, serializableVector2.y, serializableVector2.z);
-					SerializableVector2 serializableVector3 = dataModelMeshBase.uv[j];
-					uv[j] = new Vector2(serializableVector3.x, serializableVector3.y);
+					SerializableVector3 serializedVertex = dataModelMeshBase.vertices[j];
+					vertices[j] = new Vector3(serializedVertex.x, serializedVertex.y, serializedVertex.z);
+					SerializableVector2 serializedUv = dataModelMeshBase.uv[j];
+					uv[j] = new Vector2(serializedUv.x, serializedUv.y);
 				}
 				triangles = dataModelMeshBase.triangles;
 				// Meshes saved with no attachment points get one at the origin with zero rotation,
@@ -393,10 +393,10 @@ public class DataModelMesh : DataModelMeshMetadata
 					attachmentRotations = new Vector3[dataModelMeshBase.attachmentRotations.Length];
 					for (int k = 0; k < dataModelMeshBase.attachmentPoints.Length; k++)
 					{
-						SerializableVector3 serializableVector4 = dataModelMeshBase.attachmentPoints[k];
-						attachmentPoints[k] = new Vector3(serializableVector4.x, serializableVector4.y, serializableVector4.z);
-						serializableVector4 = dataModelMeshBase.attachmentRotations[k];
-						attachmentRotations[k] = new Vector3(serializableVector4.x, serializableVector4.y, serializableVector4.z);
+						SerializableVector3 serializedAttachment = dataModelMeshBase.attachmentPoints[k];
+						attachmentPoints[k] = new Vector3(serializedAttachment.x, serializedAttachment.y, serializedAttachment.z);
+						serializedAttachment = dataModelMeshBase.attachmentRotations[k];
+						attachmentRotations[k] = new Vector3(serializedAttachment.x, serializedAttachment.y, serializedAttachment.z);
 					}
 				}
 				// A stored scale of 0 falls back to the default of 20.
@@ -405,14 +405,14 @@ public class DataModelMesh : DataModelMeshMetadata
 			else
 			{
 				// A PolyClosed record with no vertex array is not marked loaded.
-				flag = false;
+				loaded = false;
 			}
 		}
 		else if (meshType == MeshType.Voxel)
 		{
 			voxelData = dataModelMeshBase.voxelData;
 		}
-		if (flag)
+		if (loaded)
 		{
 			isBaseDataLoaded = true;
 		}
@@ -659,24 +659,24 @@ public class DataModelMesh : DataModelMeshMetadata
 	public void ExtractOutlineFromText(TTFText ttfText)
 	{
 		outlineFragmentsList.Clear();
-		int num2 = 0;
+		int nextIndex = 0;
 		// The last outline is excluded. Indices run on across all boundaries, so each fragment
 		// continues numbering where the previous one ended.
 		for (int j = 0; j < ttfText.outlines.Length - 1; j++)
 		{
-			TTFTextOutline.Boundary[] boundaries2 = ttfText.outlines[j].boundaries;
-			foreach (TTFTextOutline.Boundary boundary2 in boundaries2)
+			TTFTextOutline.Boundary[] boundaries = ttfText.outlines[j].boundaries;
+			foreach (TTFTextOutline.Boundary boundary in boundaries)
 			{
-				if (boundary2.Count <= 1)
+				if (boundary.Count <= 1)
 				{
 					Debug.LogWarning("Pathlogical boundary");
 				}
-				int[] array = new int[boundary2.Count];
-				for (int l = 0; l < boundary2.Count; l++)
+				int[] fragment = new int[boundary.Count];
+				for (int l = 0; l < boundary.Count; l++)
 				{
-					array[l] = num2++;
+					fragment[l] = nextIndex++;
 				}
-				outlineFragmentsList.Add(array);
+				outlineFragmentsList.Add(fragment);
 			}
 		}
 	}
@@ -707,53 +707,53 @@ public class DataModelMesh : DataModelMeshMetadata
 		// Each boundary loop is rebuilt by chaining edges forward from the first edge's start
 		// vertex, then backward from that start, removing each edge as used, until no edges
 		// remain.
-		List<MeshExtrusion.Edge> list = new List<MeshExtrusion.Edge>(MeshExtrusion.BuildManifoldEdges(vertices.Length, triangles));
-		bool flag;
-		while (list.Count > 0)
+		List<MeshExtrusion.Edge> edges = new List<MeshExtrusion.Edge>(MeshExtrusion.BuildManifoldEdges(vertices.Length, triangles));
+		bool found;
+		while (edges.Count > 0)
 		{
-			List<int> list2 = new List<int>();
-			list2.Add(list[0].vertexIndex[0]);
-			int num = list[0].vertexIndex[0];
+			List<int> outline = new List<int>();
+			outline.Add(edges[0].vertexIndex[0]);
+			int vertex = edges[0].vertexIndex[0];
 			// Breaking out after RemoveAt is required; continuing the foreach after modifying the
 			// list would throw.
 			do
 			{
-				flag = false;
-				int num2 = 0;
-				foreach (MeshExtrusion.Edge item2 in list)
+				found = false;
+				int edgeIndex = 0;
+				foreach (MeshExtrusion.Edge edge in edges)
 				{
-					if (item2.vertexIndex[0] == num)
+					if (edge.vertexIndex[0] == vertex)
 					{
-						num = item2.vertexIndex[1];
-						list2.Add(item2.vertexIndex[1]);
-						list.RemoveAt(num2);
-						flag = true;
+						vertex = edge.vertexIndex[1];
+						outline.Add(edge.vertexIndex[1]);
+						edges.RemoveAt(edgeIndex);
+						found = true;
 						break;
 					}
-					num2++;
+					edgeIndex++;
 				}
 			}
-			while (flag);
-			num = list2[0];
+			while (found);
+			vertex = outline[0];
 			do
 			{
-				flag = false;
-				int num3 = 0;
-				foreach (MeshExtrusion.Edge item3 in list)
+				found = false;
+				int edgeIndex = 0;
+				foreach (MeshExtrusion.Edge edge in edges)
 				{
-					if (item3.vertexIndex[1] == num)
+					if (edge.vertexIndex[1] == vertex)
 					{
-						num = item3.vertexIndex[0];
-						list2.Insert(0, item3.vertexIndex[0]);
-						list.RemoveAt(num3);
-						flag = true;
+						vertex = edge.vertexIndex[0];
+						outline.Insert(0, edge.vertexIndex[0]);
+						edges.RemoveAt(edgeIndex);
+						found = true;
 						break;
 					}
-					num3++;
+					edgeIndex++;
 				}
 			}
-			while (flag);
-			outlineFragmentsList.Add(list2.ToArray());
+			while (found);
+			outlineFragmentsList.Add(outline.ToArray());
 		}
 	}
 
@@ -773,25 +773,25 @@ public class DataModelMesh : DataModelMeshMetadata
 		}
 		if (saveMeta)
 		{
-			byte[] array = DoSerializeMetadata();
+			byte[] data = DoSerializeMetadata();
 			FileInfo fileInfo = new FileInfo(MakerAssets.PATH_MESHES + uniqueID + ".mshmeta");
 			FileStream fileStream = fileInfo.OpenWrite();
 			// Truncated first so a smaller record does not leave trailing bytes that would corrupt
 			// the next read.
 			fileStream.SetLength(0L);
 			fileStream.Flush();
-			fileStream.Write(array, 0, array.Length);
+			fileStream.Write(data, 0, data.Length);
 			fileStream.Close();
 		}
 		if (saveBase)
 		{
-			byte[] array2 = DoSerializeBase();
-			FileInfo fileInfo2 = new FileInfo(MakerAssets.PATH_MESHES + uniqueID + ".msh");
-			FileStream fileStream2 = fileInfo2.OpenWrite();
-			fileStream2.SetLength(0L);
-			fileStream2.Flush();
-			fileStream2.Write(array2, 0, array2.Length);
-			fileStream2.Close();
+			byte[] data = DoSerializeBase();
+			FileInfo fileInfo = new FileInfo(MakerAssets.PATH_MESHES + uniqueID + ".msh");
+			FileStream fileStream = fileInfo.OpenWrite();
+			fileStream.SetLength(0L);
+			fileStream.Flush();
+			fileStream.Write(data, 0, data.Length);
+			fileStream.Close();
 		}
 	}
 
