@@ -51,7 +51,7 @@ public class ChallengeManager : MonoBehaviour {
 	public GameObject galleryRootObject;
 	public UILabel galleryTitleLabel;
 	public BrowserItemClick[] challengePolaroids;
-	private Vector3[] _initalPolaroidLocalPositions;
+	private Vector3[] _initialPolaroidLocalPositions;
 	public Transform[] polaroidTargetTransforms;
 
 	public UILabel offlineLabel;
@@ -78,9 +78,9 @@ public class ChallengeManager : MonoBehaviour {
 	
 	void Start () {
 		UserSettings.Instance.AddTweenPathInitialPositions(challengeStarPath, new List<Vector3>(challengeStarPath.nodes));
-		_initalPolaroidLocalPositions = new Vector3[challengePolaroids.Length];
+		_initialPolaroidLocalPositions = new Vector3[challengePolaroids.Length];
 		for (int i = 0; i < challengePolaroids.Length; i++) {
-			_initalPolaroidLocalPositions[i] = challengePolaroids[i].transform.localPosition;
+			_initialPolaroidLocalPositions[i] = challengePolaroids[i].transform.localPosition;
 		}
 
 		if (!SocialManager.IsConnectedToInternet && LoginRegistationManagerNew.Instance.hasLoggedInThisSession) {
@@ -666,7 +666,7 @@ public class ChallengeManager : MonoBehaviour {
 		// Polaroids are put back at their start positions taken in Start before they animate in
 		// again, so the gallery can be reopened repeatedly.
 		for (int i = 0; i < challengePolaroids.Length; i++) {
-			challengePolaroids[i].transform.localPosition = _initalPolaroidLocalPositions[i];
+			challengePolaroids[i].transform.localPosition = _initialPolaroidLocalPositions[i];
 			challengePolaroids[i].transform.localRotation = Quaternion.identity;
 			challengePolaroids[i].Clear(true);
 		}

@@ -30,7 +30,7 @@ public class HandleSocialEvents : MonoBehaviour
     public bool isFetchingShapePackSmallImages = false;
     private float _timeoutTimer = 0;
     public bool countingForLoginTimeout = false;
-    private bool _canceledDataRetreival = false;
+    private bool _canceledDataRetrieval = false;
     public bool moreMissingMeshes;
     private List<string> groupsToShare = new List<string>();
 
@@ -462,7 +462,7 @@ public class HandleSocialEvents : MonoBehaviour
         if (goOffline)
         {
             SocialManager.Instance.SetForcedOfflineMode(true);
-            _canceledDataRetreival = true;
+            _canceledDataRetrieval = true;
             InvokeRepeating("FinishLoggingInWhenOffline", 0f, 0.5f);
             isLoggedIn = true;
         }
@@ -767,12 +767,12 @@ public class HandleSocialEvents : MonoBehaviour
             {
                 string description  = (string)aData["Description"];
                 string location     = (string)aData["Location"];
-                string accCreatDate = (string)aData["AccountCreationDate"];
+                string creationDate = (string)aData["AccountCreationDate"];
                 string userName     = aData.ContainsKey("UserName") ? (string)aData["UserName"] : UserPopup.Instance.userNameLabel.text;
 
-                DateTime dt = DateTime.Parse(accCreatDate);
+                DateTime dt = DateTime.Parse(creationDate);
                 dt = DateTime.SpecifyKind(dt, DateTimeKind.Utc).ToLocalTime();
-                accCreatDate = dt.ToString("d MMM, yyyy");
+                creationDate = dt.ToString("d MMM, yyyy");
 
                 string pictureUrl       = (string)aData["PictureUrl"];
                 int comments            = aData.ContainsKey("Comments") ? (int)aData["Comments"] : 0;

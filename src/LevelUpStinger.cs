@@ -91,8 +91,8 @@ public class LevelUpStinger : MonoBehaviour
     // Private Vars
     private Vector3 _rootObjectInitialPosition;
     private Vector3 _rewardsCoinInitialLocalPosition;
-    private Vector3 _initalRewardsCoinScale;
-    private Quaternion _handleInitialLocalRotiation;
+    private Vector3 _initialRewardsCoinScale;
+    private Quaternion _handleInitialLocalRotation;
     private float _rewardsButtonCenterInitialLocalYPosition;
     private Quaternion _pigInitialLocalRotation;
     private GameObject _shapeRewardObject;
@@ -116,7 +116,7 @@ public class LevelUpStinger : MonoBehaviour
         _rootObjectInitialPosition = rootObject.transform.position;
         _rewardsButtonCenterInitialLocalYPosition = rewardsButtonCenter.transform.localPosition.y;
         _pigInitialLocalRotation = moneyBoxObject.transform.localRotation;
-        _handleInitialLocalRotiation = rewardsHandleObject.transform.localRotation;
+        _handleInitialLocalRotation = rewardsHandleObject.transform.localRotation;
         LanguageManager.Instance.OnChangeLanguage += OnLanguageChanged;
         // Called once by hand so the right 3D title exists before any language change.
         OnLanguageChanged(LanguageManager.Instance);
@@ -654,7 +654,7 @@ public class LevelUpStinger : MonoBehaviour
         }
         ShapeExplorer.Instance.rainbowUnlockParticle.Stop();
         ShapeExplorer.Instance.rainbowUnlockParticle.gameObject.SetActive(false);
-        rewardsHandleObject.transform.localRotation = _handleInitialLocalRotiation;
+        rewardsHandleObject.transform.localRotation = _handleInitialLocalRotation;
         rewardTextBar.SetActive(false);
         rewardTextBar.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
         gumballMachine.SetActive(true);

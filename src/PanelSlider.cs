@@ -31,7 +31,7 @@ public class PanelSlider : MonoBehaviour {
 	public GameObject hideButton;
 
 	//This value is used to end slide in the correct position. It could be problem if the the position isn't a power of 2
-	private Vector3 accuratePostion = Vector3.zero;
+	private Vector3 accuratePosition = Vector3.zero;
 
     public static bool bottomPanelVisible = false;
 
@@ -120,12 +120,12 @@ public class PanelSlider : MonoBehaviour {
                     // The target is taken from the starting position before any movement, so the
                     // snap at the end always lands a fixed distance away, whatever speed the
                     // frames reach.
-                    accuratePostion = 
+                    accuratePosition = 
                         new Vector3(transform.localPosition.x, transform.localPosition.y + slideVerticalVelocity, transform.localPosition.z);
                 }
                 else //SlideOut
                 {
-                    accuratePostion = 
+                    accuratePosition = 
                         new Vector3(transform.localPosition.x, transform.localPosition.y - slideVerticalVelocity, transform.localPosition.z);
                 }
             }
@@ -138,12 +138,12 @@ public class PanelSlider : MonoBehaviour {
 
                 if (isSlideIn)
                 {
-                    accuratePostion = 
+                    accuratePosition = 
                         new Vector3(transform.localPosition.x + slideHorizontalVelocity, transform.localPosition.y, transform.localPosition.z);
                 }
                 else
                 {
-                    accuratePostion = 
+                    accuratePosition = 
                         new Vector3(transform.localPosition.x - slideHorizontalVelocity, transform.localPosition.y, transform.localPosition.z);
                 }
             }
@@ -161,8 +161,8 @@ public class PanelSlider : MonoBehaviour {
             {
                 // Swapping makes basePosition always hold the resting position of the slid-in
                 // state, so both branches below can measure the distance still to cover from it.
-                Vector3 temp = accuratePostion;
-                accuratePostion = basePosition;
+                Vector3 temp = accuratePosition;
+                accuratePosition = basePosition;
                 basePosition = temp;
             }
 
@@ -174,7 +174,7 @@ public class PanelSlider : MonoBehaviour {
                     // Slide-in here only has to return to basePosition, so its distance is the gap
                     // already covered, not the full travel.
                     slideVerticalVelocity = Mathf.Abs(basePosition.y - transform.localPosition.y);
-                    accuratePostion = new Vector3(basePosition.x, basePosition.y, basePosition.z);
+                    accuratePosition = new Vector3(basePosition.x, basePosition.y, basePosition.z);
                 }
                 else
                 {
@@ -182,7 +182,7 @@ public class PanelSlider : MonoBehaviour {
                     // For example, with a 300 high panel, a 40 high button and 100 covered, 300 -
                     // 40 - 100 = 160 remains.
                     slideVerticalVelocity = bounds.size.y - slideButtonHeight - Mathf.Abs(basePosition.y - transform.localPosition.y);
-                    accuratePostion = new Vector3(basePosition.x, basePosition.y - (bounds.size.y - slideButtonHeight), basePosition.z);
+                    accuratePosition = new Vector3(basePosition.x, basePosition.y - (bounds.size.y - slideButtonHeight), basePosition.z);
                 }
             }
             else
@@ -190,12 +190,12 @@ public class PanelSlider : MonoBehaviour {
                 if (isSlideIn)
                 {
                     slideHorizontalVelocity = Mathf.Abs(basePosition.x - transform.localPosition.x);
-                    accuratePostion = new Vector3(basePosition.x, basePosition.y, basePosition.z);
+                    accuratePosition = new Vector3(basePosition.x, basePosition.y, basePosition.z);
                 }
                 else
                 {
                     slideHorizontalVelocity = bounds.size.x - slideButtonWidth - Mathf.Abs(basePosition.x - transform.localPosition.x);
-                    accuratePostion = new Vector3(basePosition.x - (bounds.size.x - slideButtonWidth), basePosition.y, basePosition.z);
+                    accuratePosition = new Vector3(basePosition.x - (bounds.size.x - slideButtonWidth), basePosition.y, basePosition.z);
                 }
             }
         }
@@ -227,8 +227,8 @@ public class PanelSlider : MonoBehaviour {
 			slideVerticalVelocity = 0;
 
 			//Correct possible position mismatch due to the velocity of the slide
-			transform.localPosition = accuratePostion;
-			accuratePostion = Vector3.zero;
+			transform.localPosition = accuratePosition;
+			accuratePosition = Vector3.zero;
 
             // The flag only flips once the slide ends, so during a slide it still shows the
             // starting direction that the movement above uses.
@@ -268,8 +268,8 @@ public class PanelSlider : MonoBehaviour {
 			slideHorizontalVelocity = 0;
 			
 			//Correct possible position mismatch due to the velocity of the slide
-			transform.localPosition = accuratePostion;
-			accuratePostion = Vector3.zero;
+			transform.localPosition = accuratePosition;
+			accuratePosition = Vector3.zero;
 			
 			
 			isSlideIn = !isSlideIn;
