@@ -3607,9 +3607,9 @@ public class DesignManager : MonoBehaviour
         }
 
         Color color = new Color();
-        string hexColor2 = hexColor.StartsWith("#")? hexColor : "#" + hexColor;
+        string prefixedHexColor = hexColor.StartsWith("#")? hexColor : "#" + hexColor;
 
-        ColorUtility.TryParseHtmlString(hexColor2, out color);
+        ColorUtility.TryParseHtmlString(prefixedHexColor, out color);
         int colourMatch = -1;
 
         for(int i=0; i < ReferenceManagerStart.Instance.bgColorButtons.Length; i++)

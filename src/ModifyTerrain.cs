@@ -265,13 +265,13 @@ public class ModifyTerrain : MonoBehaviour
 			magnifyPreview = Instantiate(magnifyPreviewObj, Vector3.zero, Quaternion.identity) as GameObject;
 			
 
-			Material material2 = new Material(Shader.Find("Unlit/Texture"));
+			Material previewMaterial = new Material(Shader.Find("Unlit/Texture"));
 			// renderTexture is null on the CPU path. The mainTexture assignment below then
 			// replaces it with zoomedTexture.
-			material2.SetTexture("_MainTex",renderTexture);
+			previewMaterial.SetTexture("_MainTex",renderTexture);
 			
 			Transform p = magnifyPreview.transform.Find("preview");
-			p.transform.GetComponent<Renderer>().material= material2;
+			p.transform.GetComponent<Renderer>().material= previewMaterial;
 			
 			if(!usePRO){
 				p.transform.GetComponent<Renderer>().material.mainTexture = zoomedTexture;
@@ -859,13 +859,13 @@ public class ModifyTerrain : MonoBehaviour
 								Ray previousMouseRay = ReferenceManagerSplash.Instance.editorShapesCamera.ScreenPointToRay(previousPosition);
 								Plane planeOrtho = new Plane(ReferenceManagerSplash.Instance.editorShapesCamera.transform.forward, _planePosition);
 
-								float temp1 = 0;
-								float temp2 = 0;
+								float currentDistance = 0;
+								float previousDistance = 0;
 								
-								if (planeOrtho.Raycast(currentMouseRay, out temp1) && planeOrtho.Raycast(previousMouseRay, out temp2))
+								if (planeOrtho.Raycast(currentMouseRay, out currentDistance) && planeOrtho.Raycast(previousMouseRay, out previousDistance))
 								{
-									vWorldCurrent = currentMouseRay.GetPoint(temp1);
-									vWorldPrevious = previousMouseRay.GetPoint(temp2);
+									vWorldCurrent = currentMouseRay.GetPoint(currentDistance);
+									vWorldPrevious = previousMouseRay.GetPoint(previousDistance);
 									Vector3 offSet = vWorldCurrent - vWorldPrevious;
 
 									_currentRaiseLevel += Vector3.Dot(offSet, _normalFaceDirection);
@@ -927,7 +927,7 @@ public class ModifyTerrain : MonoBehaviour
 									// orient the miss particle to the surface that was hit.
 									int layerMask = 1 << LayerMask.NameToLayer("Shapes");
 
-									Ray ray2 = ReferenceManagerSplash.Instance.editorShapesCamera.ScreenPointToRay(currentMousePixels);
+									Ray shapesRay = ReferenceManagerSplash.Instance.editorShapesCamera.ScreenPointToRay(currentMousePixels);
 
 									// This is π/2 in radians, a quarter turn passed to
 									// startRotation3D.
@@ -935,7 +935,7 @@ public class ModifyTerrain : MonoBehaviour
 
 									Vector3 newRot = new Vector3(rotationFix,0,0);
 
-									if (Physics.Raycast(ray2, out hit, Mathf.Infinity, layerMask))
+									if (Physics.Raycast(shapesRay, out hit, Mathf.Infinity, layerMask))
 									{
 										Debug.DrawRay(hit.point, hit.normal * 5, Color.green, 5);
 

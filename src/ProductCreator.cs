@@ -828,20 +828,20 @@ public class ProductCreator : MonoBehaviour
 				Bounds b = viewShape.meshForDisplay.bounds;
 				float scale = (SocialManager.Instance.productCreatorType == EnuProductType.ImportedMesh) ? 1.0f : meshData.initialScale;
 				
-				Vector3 pm1 = viewShape.transform.localToWorldMatrix.MultiplyPoint(b.center + scale * new Vector3( b.extents.x,  b.extents.y,  b.extents.z));
-				Vector3 mm1 = viewShape.transform.localToWorldMatrix.MultiplyPoint(b.center + scale * new Vector3(-b.extents.x,  b.extents.y,  b.extents.z));
-				Vector3 pp1 = viewShape.transform.localToWorldMatrix.MultiplyPoint(b.center + scale * new Vector3( b.extents.x, -b.extents.y,  b.extents.z));
-				Vector3 mp1 = viewShape.transform.localToWorldMatrix.MultiplyPoint(b.center + scale * new Vector3(-b.extents.x, -b.extents.y,  b.extents.z));
+				Vector3 cornerPPP = viewShape.transform.localToWorldMatrix.MultiplyPoint(b.center + scale * new Vector3( b.extents.x,  b.extents.y,  b.extents.z));
+				Vector3 cornerMPP = viewShape.transform.localToWorldMatrix.MultiplyPoint(b.center + scale * new Vector3(-b.extents.x,  b.extents.y,  b.extents.z));
+				Vector3 cornerPMP = viewShape.transform.localToWorldMatrix.MultiplyPoint(b.center + scale * new Vector3( b.extents.x, -b.extents.y,  b.extents.z));
+				Vector3 cornerMMP = viewShape.transform.localToWorldMatrix.MultiplyPoint(b.center + scale * new Vector3(-b.extents.x, -b.extents.y,  b.extents.z));
 				
-				Vector3 pm2 = viewShape.transform.localToWorldMatrix.MultiplyPoint(b.center + scale * new Vector3( b.extents.x,  b.extents.y, -b.extents.z));
-				Vector3 mm2 = viewShape.transform.localToWorldMatrix.MultiplyPoint(b.center + scale * new Vector3(-b.extents.x,  b.extents.y, -b.extents.z));
-				Vector3 pp2 = viewShape.transform.localToWorldMatrix.MultiplyPoint(b.center + scale * new Vector3( b.extents.x, -b.extents.y, -b.extents.z));
-				Vector3 mp2 = viewShape.transform.localToWorldMatrix.MultiplyPoint(b.center + scale * new Vector3(-b.extents.x, -b.extents.y, -b.extents.z));
+				Vector3 cornerPPM = viewShape.transform.localToWorldMatrix.MultiplyPoint(b.center + scale * new Vector3( b.extents.x,  b.extents.y, -b.extents.z));
+				Vector3 cornerMPM = viewShape.transform.localToWorldMatrix.MultiplyPoint(b.center + scale * new Vector3(-b.extents.x,  b.extents.y, -b.extents.z));
+				Vector3 cornerPMM = viewShape.transform.localToWorldMatrix.MultiplyPoint(b.center + scale * new Vector3( b.extents.x, -b.extents.y, -b.extents.z));
+				Vector3 cornerMMM = viewShape.transform.localToWorldMatrix.MultiplyPoint(b.center + scale * new Vector3(-b.extents.x, -b.extents.y, -b.extents.z));
 
 				// World-space bounds of the eight corners of the mesh box. The largest side sets
 				// the field of view.
-				Vector3 max = Vector3.Max(Vector3.Max(Vector3.Max(pm1, mm1), Vector3.Max(pp2, mp2)), Vector3.Max(Vector3.Max(pp1, mp1), Vector3.Max(pm2, mm2)));
-				Vector3 min = Vector3.Min(Vector3.Min(Vector3.Min(pm1, mm1), Vector3.Min(pp2, mp2)), Vector3.Min(Vector3.Min(pp1, mp1), Vector3.Min(pm2, mm2)));
+				Vector3 max = Vector3.Max(Vector3.Max(Vector3.Max(cornerPPP, cornerMPP), Vector3.Max(cornerPMM, cornerMMM)), Vector3.Max(Vector3.Max(cornerPMP, cornerMMP), Vector3.Max(cornerPPM, cornerMPM)));
+				Vector3 min = Vector3.Min(Vector3.Min(Vector3.Min(cornerPPP, cornerMPP), Vector3.Min(cornerPMM, cornerMMM)), Vector3.Min(Vector3.Min(cornerPMP, cornerMMP), Vector3.Min(cornerPPM, cornerMPM)));
 
 				Vector3 diff = new Vector3(max.x - min.x, max.y - min.y, max.z - min.z);
 				float maxSize= Mathf.Max(Mathf.Max(diff.x, diff.y), diff.z);

@@ -20,8 +20,8 @@ public partial class ShapeManager : MonoBehaviour
 
         // The proportional scaling option is stored separately for each design type; with no
         // design open the Shaper key is used.
-        string str = "OptionScaleProportional-" + (editCanvasSaveInfo == null ? EnuDesignType.Shaper : editCanvasSaveInfo.designType);
-        PlayerPrefs.SetInt(str, opt ? 1 : 0);
+        string prefsKey = "OptionScaleProportional-" + (editCanvasSaveInfo == null ? EnuDesignType.Shaper : editCanvasSaveInfo.designType);
+        PlayerPrefs.SetInt(prefsKey, opt ? 1 : 0);
 
         if (scaleSprite != null)
         {
@@ -139,7 +139,7 @@ public partial class ShapeManager : MonoBehaviour
         if (TutorialManager.Instance.needCameraZoom || TutorialManager.Instance.inputNeeded == "cameraZoom")
             TutorialManager.Instance.cameraMovementReceived += 5;
 
-        float str = 0.5f;
+        float zoomScale = 0.5f;
 
         // A pinch value is scaled by 0.15 and then by 0.5 before it changes the field of view, so
         // ZoomIn with a zoomInStep of 10 narrows the field of view by 0.75 degrees.
@@ -156,7 +156,7 @@ public partial class ShapeManager : MonoBehaviour
             // over the editor camera.
             var camera = modelViewerEnabled ? MeshImporter.Instance.modelCamera : (captureModel ? ShapeCapture.Instance.CurrentCamera : ReferenceManagerSplash.Instance.editorShapesCamera);
             camera.gameObject.GetComponent<CameraOrbit>().StopZoom();
-            camera.fieldOfView += movementVal * str;
+            camera.fieldOfView += movementVal * zoomScale;
             // The capture camera may zoom in to 0.4 of the usual minimum; with a zoomMin of 20 it
             // stops at 8.
             camera.fieldOfView = Mathf.Clamp(camera.fieldOfView, captureModel ? 0.4f * zoomMin : zoomMin, zoomMax);

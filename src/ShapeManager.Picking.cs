@@ -168,16 +168,16 @@ public partial class ShapeManager : MonoBehaviour
 			1 << LayerMask.NameToLayer("SaveOptionLayer") | 
 				1 << LayerMask.NameToLayer("SelectFileLayer");
 
-		Ray ray2 = shapeCamera.ScreenPointToRay(currentMousePixels);
-		RaycastHit hitInfo2;
+		Ray shapeRay = shapeCamera.ScreenPointToRay(currentMousePixels);
+		RaycastHit shapeHitInfo;
 		
 		// A hit on the shape layers is ignored while the mesh importer panel is open, so the
 		// fallback below is used instead.
-		if (Physics.Raycast(ray2, out hitInfo2, Mathf.Infinity, mask) && (MeshImporter.Instance == null || !MeshImporter.Instance.panel.activeInHierarchy))
+		if (Physics.Raycast(shapeRay, out shapeHitInfo, Mathf.Infinity, mask) && (MeshImporter.Instance == null || !MeshImporter.Instance.panel.activeInHierarchy))
 		{
-			hitTransform = hitInfo2.collider.transform;
+			hitTransform = shapeHitInfo.collider.transform;
 
-			mousePositionOnCanvas = hitInfo2.point;
+			mousePositionOnCanvas = shapeHitInfo.point;
 			
 			return true;
 		}

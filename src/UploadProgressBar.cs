@@ -38,14 +38,14 @@ public class UploadProgressBar : MonoBehaviour
             {
                 // Number of dots to show, plus one so at least one appears at zero. Example: 5
                 // dots at 0.45 gives floor(2.25)+1 = 3.
-                int num = Mathf.FloorToInt(this._value * (float)this.loadingDots.Length) + 1;
+                int dotsToShow = Mathf.FloorToInt(this._value * (float)this.loadingDots.Length) + 1;
                 for (int i = 0; i < this.loadingDots.Length; i++)
                 {
                     // Only inactive dots are touched. Dots already shown are never hidden here,
                     // only by ResetBar.
                     if (!this.loadingDots[i].activeSelf)
                     {
-                        this.loadingDots[i].SetActive(i < num);
+                        this.loadingDots[i].SetActive(i < dotsToShow);
                         // Pops the dot to 1.3x, then ScaleBack on this object shrinks it back to
                         // 1.
                         iTween.ScaleTo(this.loadingDots[i], iTween.Hash(new object[]
@@ -98,9 +98,9 @@ public class UploadProgressBar : MonoBehaviour
         // either way.
         this.sliderValue = 0f;
         GameObject[] array = this.loadingDots;
-        foreach (GameObject gameObject in array)
+        foreach (GameObject dot in array)
         {
-            gameObject.SetActive(false);
+            dot.SetActive(false);
         }
     }
 }

@@ -1425,15 +1425,15 @@ public class UserSettings : MonoBehaviour
         if (categories.Count > 0)
         {
 
-            List<int> int1 = new List<int>(categories.Keys);
+            List<int> codes = new List<int>(categories.Keys);
             // The items are ordered by ascending code, and the first one becomes selected.
-            int1.Sort((int c1, int c2) =>
+            codes.Sort((int c1, int c2) =>
             {
                 return c1.CompareTo(c2);
             });
 
             List<string> items = new List<string>();
-            foreach (int code in int1)
+            foreach (int code in codes)
             {
                 items.Add(categories[code]);
             }
