@@ -296,8 +296,7 @@ public class DataModelMesh : DataModelMeshMetadata
 		}
 		if (dataModelMeshMetadata.tags != null)
 		{
-			string[] tags = dataModelMeshMetadata.tags;
-			foreach (string text in tags)
+			foreach (string text in dataModelMeshMetadata.tags)
 			{
 				// Blanked or empty legacy tags are skipped; the rest become tags with userID -1
 				// and language "en-GB".

@@ -758,7 +758,7 @@ public partial class SocialManager : MonoBehaviour
 		bool proxyEnabled = PlayerPrefs.GetInt("proxyEnabled") == 1;
 
 		_useWWW = !proxyEnabled;
-		Coroutine resultCoroutine = StartCoroutine(TestConnection(m_sApplicationServerAddress));
+		StartCoroutine(TestConnection(m_sApplicationServerAddress));
 
 		// the prc server removed their IP address so if we are using the cn server, we need to test both
 		// if the ip address works, then we can try to fall back to the regular server.
@@ -766,8 +766,8 @@ public partial class SocialManager : MonoBehaviour
 		{
 			string fallbackServerAddress = protocol + appServerAddressFallback + "/"; 
 			string fallbackHTTPServerAddress = fallbackServerAddress.Replace( "https://", "http://" );
-			Coroutine resultCoroutine2 = StartCoroutine(TestConnection(fallbackServerAddress));
-			Coroutine resultCoroutine3 = StartCoroutine(TestConnection(fallbackHTTPServerAddress));
+			StartCoroutine(TestConnection(fallbackServerAddress));
+			StartCoroutine(TestConnection(fallbackHTTPServerAddress));
 			// Three tests race here. First wait until some test has registered a URL, then keep
 			// waiting while any is outstanding and none has succeeded, so the first success ends
 			// the wait early.

@@ -97,8 +97,7 @@ public class UploadProgressBar : MonoBehaviour
         // Setting 0 only redraws dots if the last value was more than 0.1. The loop hides them all
         // either way.
         this.sliderValue = 0f;
-        GameObject[] array = this.loadingDots;
-        foreach (GameObject dot in array)
+        foreach (GameObject dot in this.loadingDots)
         {
             dot.SetActive(false);
         }

@@ -139,14 +139,9 @@ public class UserPopup : MonoBehaviour
         }
         else
         {
-            SocialManager instance = SocialManager.Instance;
-            SocialManager instance2 = SocialManager.Instance;
             // The picture URL is relative, so it is joined to the server address.
             string sURL = SocialManager.Instance.m_sApplicationServerAddress + pictureUrl;
-            Material customMaterial = null;
-            UITexture aTexture = this.avatarTexture;
-            GameObject picLoadingIndicatorGoes = this.picLoadingIndicator;
-            instance.StartCoroutine(instance2.GetUserPicture(sURL, customMaterial, aTexture, false, picLoadingIndicatorGoes));
+            SocialManager.Instance.StartCoroutine(SocialManager.Instance.GetUserPicture(sURL, null, this.avatarTexture, false, this.picLoadingIndicator));
             // The indicator is shown after the coroutine starts. The same object is passed in so
             // the download code can hide it.
             this.picLoadingIndicator.SetActive(true);
