@@ -130,13 +130,9 @@ public class DesignEditorState
         this.actionType = type;
         this.modificationTime = time;
         this.parentUID = parent_id;
-        using (List<GameObject>.Enumerator enumerator = modifiedObjects.GetEnumerator())
+        foreach (GameObject modifiedObject in modifiedObjects)
         {
-            while (enumerator.MoveNext())
-            {
-                GameObject modifiedObject = enumerator.Current;
-                this.shapeStatesList.Add(new UndoRedoState(modifiedObject));
-            }
+            this.shapeStatesList.Add(new UndoRedoState(modifiedObject));
         }
     }
     
