@@ -108,7 +108,7 @@ public partial class ShapeManager : MonoBehaviour
         // An orthographic size of exactly 4 is the normal zoom level set by ZoomCanvasToNormal and
         // ReCenterDesignToCamera, so at that level a tap zooms in and at any other level it zooms
         // back out.
-        if (ReferenceManagerSplash.Instance.editorShapesCamera.orthographicSize == 4.0f)
+        if (ReferenceManagerSplash.Instance.editorShapesCamera.orthographicSize == DEFAULT_ZOOM_FACTOR)
             ZoomIn(zoomAtTouchPosition);
         else
         {
@@ -210,7 +210,7 @@ public partial class ShapeManager : MonoBehaviour
         if (SocialManager.Instance.application != EnuApplication.Maker3D)
         {
             // Apps other than Maker3D use an orthographic camera at size 4, centred on the origin.
-            ReferenceManagerSplash.Instance.editorShapesCamera.orthographicSize = 4.0f;
+            ReferenceManagerSplash.Instance.editorShapesCamera.orthographicSize = DEFAULT_ZOOM_FACTOR;
             ReferenceManagerSplash.Instance.editorShapesCamera.transform.position = new Vector3(0, 0, 0);
         }
         else
@@ -245,7 +245,7 @@ public partial class ShapeManager : MonoBehaviour
     {
         if (SocialManager.Instance.application != EnuApplication.Maker3D)
         {
-            ReferenceManagerSplash.Instance.editorShapesCamera.orthographicSize = 4.0f;
+            ReferenceManagerSplash.Instance.editorShapesCamera.orthographicSize = DEFAULT_ZOOM_FACTOR;
             // Recentring moves the camera down 640 units so the design is visible above the bottom
             // panel.
             ReferenceManagerSplash.Instance.editorShapesCamera.transform.localPosition = new Vector3(0, -640, 0);
@@ -291,7 +291,7 @@ public partial class ShapeManager : MonoBehaviour
         }
 
         if (buttonZoomNormal)
-            buttonZoomNormal.isEnabled = ReferenceManagerSplash.Instance.editorShapesCamera.orthographicSize != 4.0f;
+            buttonZoomNormal.isEnabled = ReferenceManagerSplash.Instance.editorShapesCamera.orthographicSize != DEFAULT_ZOOM_FACTOR;
         if (buttonZoomIn)
             buttonZoomIn.isEnabled = ReferenceManagerSplash.Instance.editorShapesCamera.orthographicSize >= (1f / zoomMax);
     }
