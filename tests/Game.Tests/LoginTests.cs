@@ -64,7 +64,7 @@ namespace Game.Tests
 				first.AddCube();
 				Player.Commands.Run("key Escape", System.IO.TextWriter.Null);
 				Player.Commands.Run("key Escape", System.IO.TextWriter.Null);   // leaving saves it
-				Assert.True(first.RunUntil(() => first.Store.FindUser("demo").Challenges.TryGetValue(1, out AppServer.UserChallenge c) && c.DesignId != "" && first.Store.FindDesign(c.DesignId).Data != null), first.Show());
+				Assert.True(first.RunUntil(() => first.Store.FindUser("demo").Challenges.TryGetValue(1, out AppServer.UserChallenge c) && c.DesignId != "" && first.Store.FindDesign(c.DesignId)?.Data != null), first.Show());
 				store = first.Store;
 			}
 
