@@ -2268,24 +2268,22 @@ public class EventManager : MonoBehaviour
                 for (int i = 0; i < csgFilter.Count; i++)
                 {
                     MeshFilter[] filter = new MeshFilter[] { csgFilter[i] };
-                    // With keepFiles set, up to the first 10 characters of the mesh name are added
-                    // to the file name. The cut length is taken from the name after special
-                    // characters and spaces are removed.
-                    string meshName = ProductCreator.keepFiles ? filter[0].name.RemoveSpecialCharacters().Replace(" ", string.Empty).Substring(0, Math.Min(10, filter[0].name.RemoveSpecialCharacters().Replace(" ", string.Empty).Length)) + "_" : string.Empty;
+                    // With keepFiles set, part of the mesh name is added to the file name.
+                    string meshName = ProductCreator.keepFiles ? MeshNamePart(filter[0].name) : string.Empty;
                     string outputFile = path + Path.DirectorySeparatorChar + "add_" + i + "_" + meshName + System.DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + ".stl";
                     STL.ExportBinary(filter, outputFile);
                 }
                 for (int i = 0; i < subtractFilter.Count; i++)
                 {
                     MeshFilter[] filter = new MeshFilter[] { subtractFilter[i] };
-                    string meshName = ProductCreator.keepFiles ? filter[0].name.RemoveSpecialCharacters().Replace(" ", string.Empty).Substring(0, Math.Min(10, filter[0].name.RemoveSpecialCharacters().Replace(" ", string.Empty).Length)) + "_" : string.Empty;
+                    string meshName = ProductCreator.keepFiles ? MeshNamePart(filter[0].name) : string.Empty;
                     string outputFile = path + Path.DirectorySeparatorChar + "subtract_" + i + "_" + meshName + System.DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + ".stl";
                     STL.ExportBinary(filter, outputFile);
                 }
                 for (int i = 0; i < intersectFilter.Count; i++)
                 {
                     MeshFilter[] filter = new MeshFilter[] { intersectFilter[i] };
-                    string meshName = ProductCreator.keepFiles ? filter[0].name.RemoveSpecialCharacters().Replace(" ", string.Empty).Substring(0, Math.Min(10, filter[0].name.RemoveSpecialCharacters().Replace(" ", string.Empty).Length)) + "_" : string.Empty;
+                    string meshName = ProductCreator.keepFiles ? MeshNamePart(filter[0].name) : string.Empty;
                     string outputFile = path + Path.DirectorySeparatorChar + "intersect_" + i + "_" + meshName + System.DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + ".stl";
                     STL.ExportBinary(filter, outputFile);
                 }
@@ -2354,6 +2352,16 @@ public class EventManager : MonoBehaviour
             folder = designType == EnuDesignType.Gears ? designFolder : mergedExport;
         }
         return folder;
+    }
+
+    /// <summary>
+    /// Up to the first 10 characters of a mesh name once special characters and spaces are
+    /// removed, and an underscore.
+    /// </summary>
+    private static string MeshNamePart(string meshName)
+    {
+        string cleanName = meshName.RemoveSpecialCharacters().Replace(" ", string.Empty);
+        return cleanName.Substring(0, Math.Min(10, cleanName.Length)) + "_";
     }
 
     private static List<MeshFilter> CSGMeshFilterList(List<GameObject> gol)
