@@ -489,9 +489,7 @@ public class Competition : MonoBehaviour
 			entry_designDescriptionInput.value = currentCompetitionDetails.userSubmission.submission_description;
         }
 		else {
-			entry_designDescriptionInput.value = SmartLocalization.LanguageManager.Instance.GetTextValue("CompEnterDescription");
-            if(SmartLocalization.LanguageManager.Instance.CurrentlyLoadedCulture.languageCode == "fa-IR")
-                entry_designDescriptionInput.value = ArabicFixer.Fix(entry_designDescriptionInput.value, false, false);
+			entry_designDescriptionInput.value = GetDescriptionPrompt();
         }
 
 		var sp = designInfo.GetThumbnailSnapshot();
