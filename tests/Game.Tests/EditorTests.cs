@@ -126,7 +126,8 @@ namespace Game.Tests
 			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.shapes.Count == 1), game.Show());
 			string copy = ShapeManager.Instance.GetDesign().globalUID;
 			game.Click("buyDesignButton");
-			Assert.True(game.RunUntil(() => game.Store.FindDesign(copy) != null));
+			// The spend and the save are two requests of their own; either may land first.
+			Assert.True(game.RunUntil(() => game.Store.FindDesign(copy) != null && game.Store.FindUser("demo").Tokens != 20));
 			AppServer.Design saved = game.Store.FindDesign(copy);
 			Assert.Equal((game.Store.FindUser("demo").Id, "tower-2", 15), (saved.OwnerId, saved.ParentId, game.Store.FindUser("demo").Tokens));
 			Vector3 before = ShapeManager.Instance.shapes[0].transform.position;
