@@ -322,13 +322,15 @@ public class DesktopInputManager : MonoBehaviour
             }
         }
 
+        bool importedObjectShown = MeshImporter.Instance != null && MeshImporter.Instance.CurrentObject != null;
+
         //validate whether its ok to do mouse scroll input for zoom
         if ((ShapeManager.Instance == null || !ShapeManager.Instance.isEditorEnabled) && ImageEditor.Instance == null &&
-            (MeshImporter.Instance == null || MeshImporter.Instance.CurrentObject == null) && !ShapeCapture.Instance.rootPanel.activeSelf)
+            !importedObjectShown && !ShapeCapture.Instance.rootPanel.activeSelf)
             return;
 
         //below is zoom stuff for mouse - mouse pinch is handled in OnPinch
-        if ((MeshImporter.Instance != null && MeshImporter.Instance.CurrentObject != null) || ShapeCapture.Instance.rootPanel.activeSelf || 
+        if (importedObjectShown || ShapeCapture.Instance.rootPanel.activeSelf || 
             ReferenceManagerSplash.Instance.editorShapesCamera && ReferenceManagerSplash.Instance.editorShapesCamera.enabled || EventManager.skateboard3DCamera && EventManager.skateboard3DCamera.enabled || ImageEditor.Instance != null)
         {
             //hack - on hover on newly added shape sometimes the canvas is not colliding
@@ -352,7 +354,7 @@ public class DesktopInputManager : MonoBehaviour
                 {
                     OnPinch(-scroll * pinchStep);
                 }
-                else if ((MeshImporter.Instance != null && MeshImporter.Instance.CurrentObject != null) || ShapeCapture.Instance.rootPanel.activeSelf || ReferenceManagerSplash.Instance.editorShapesCamera.enabled) //dont really need this condition anymore
+                else if (importedObjectShown || ShapeCapture.Instance.rootPanel.activeSelf || ReferenceManagerSplash.Instance.editorShapesCamera.enabled) //dont really need this condition anymore
                 {
                     Transform canvasItem;
                     Vector3 canvasPos;

@@ -377,7 +377,7 @@ public class MakerAssets : MonoBehaviour
 
     public void HideLoadingIndicator()
     {
-      if (!(this.loadItemInfoPopup != null))
+      if (this.loadItemInfoPopup == null)
         return;
       UnityEngine.Object.Destroy(this.loadItemInfoPopup);
       this.loadItemInfoPopup = null;

@@ -403,17 +403,14 @@ public class NotificationsManager : MonoBehaviour {
 
 		inAppNotificationObject.SetActive(true);
 		
-		// Content is only refreshed and reported as shown when the selected item changed;
-		// reopening on the same id keeps the existing label. Either way the banner is tweened
-		// open again, as HideInAppNotifications left it at y-scale 0.
-		if(lastNotificationId != currentlyDisplayedInAppNotification.id) {
-			_inAppNotificationTweener.ResetToBeginning();
-			_inAppNotificationTweener.PlayForward();
+		// The banner is tweened open again, as HideInAppNotifications left it at y-scale 0.
+		_inAppNotificationTweener.ResetToBeginning();
+		_inAppNotificationTweener.PlayForward();
 
+		// Content is only refreshed and reported as shown when the selected item changed;
+		// reopening on the same id keeps the existing label.
+		if(lastNotificationId != currentlyDisplayedInAppNotification.id) {
 			UpdateCurrentNotification();
-		} else {
-			_inAppNotificationTweener.ResetToBeginning();
-			_inAppNotificationTweener.PlayForward();
 		}
 	}
 
