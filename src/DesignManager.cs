@@ -2565,9 +2565,7 @@ public class DesignManager : MonoBehaviour
         }
         else if(action == "Resume" && ShapeManager.Instance.lastEditedDesignId != string.Empty)
         {
-            // Resume looks up the challenge with selectedDesign, not the last-edited design, so
-            // selectedDesign must be set here.
-            Challenge challengeData = ChallengeManager.Instance.GetChallengeByDesignId(selectedDesign.globalUID);
+            Challenge challengeData = ChallengeManager.Instance.GetChallengeByDesignId(ShapeManager.Instance.lastEditedDesignId);
             if(challengeData != null)
             {
                 ChallengeManager.Instance.activeChallenge = challengeData;

@@ -177,6 +177,22 @@ namespace Game.Tests
 			Assert.Equal(local.shapeList.ConvertAll(s => s.GetPosition(0)), ShapeManager.Instance.dataShapes.ConvertAll(s => s.GetPosition(0)));
 		}
 
+		// The Continue button resumes the design last open in the editor, once its card is closed.
+		[Fact]
+		public void ContinueReopensTheLastDesignWithNoCardSelected()
+		{
+			using Game game = NewDesign();
+			game.AddCube();
+			string id = ShapeManager.Instance.GetDesign().globalUID;
+			Key(KeyCode.Escape);
+			Key(KeyCode.Escape);
+			Assert.True(game.RunUntil(() => !ShapeManager.Instance.isEditorEnabled));
+			game.Click("HideDesignDetailsPanel");   // the design's card is closed
+			game.Click("SwitchToEditor", "Button (Continue)");
+			Assert.True(game.RunUntil(() => ShapeManager.Instance.isEditorEnabled && ShapeManager.Instance.shapes.Count == 1), game.Show());
+			Assert.Equal(id, ShapeManager.Instance.GetDesign().globalUID);
+		}
+
 		// An empty new design is dropped when left, not saved.
 		[Fact]
 		public void AnEmptyNewDesignIsNotSaved()
