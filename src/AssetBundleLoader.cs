@@ -5,7 +5,7 @@ using UnityEngine;
 
 /// <summary>
 /// Loads hero parts. A part is the asset partName of the bundle assetKey (the slot, e.g. "hair"),
-/// looked up as "assetKey/partName". Each load ends by removing its assetKey + partName entry from
+/// looked up as "assetKey/partName". Each load ends by removing that "assetKey/partName" entry from
 /// HeroEditor.loadingParts, whether or not the asset was found.
 /// </summary>
 public class AssetBundleLoader : MonoBehaviour
@@ -52,7 +52,7 @@ public class AssetBundleLoader : MonoBehaviour
 			}
 		}
 
-		heroEditor.loadingParts.Remove(assetKey + partName);
+		heroEditor.loadingParts.Remove(assetKey + "/" + partName);
 	}
 
 	/// <summary>
@@ -89,7 +89,7 @@ public class AssetBundleLoader : MonoBehaviour
 			heroPart.UpdateTexture(KeyColours(heroPart), heroPart.presets, assetKey, existingPart);
 		}
 
-		heroEditor.loadingParts.Remove(assetKey + partName);
+		heroEditor.loadingParts.Remove(assetKey + "/" + partName);
 	}
 
 	// The key colours of a part are those its authored adjustments replace.

@@ -364,8 +364,8 @@ public class HeroEditor : MonoBehaviour
 	public void UpdateColoursOnDataModelPart(HeroPart heroPart)
     {
 		DesignInfo designInfo = DesignManager.Instance.GetUserHero();
-		// Returns when the design has no hero data; a null design falls through.
-		if ((designInfo != null) && (designInfo.heroData == null))
+		// Returns when there is no hero design or it has no hero data.
+		if ((designInfo == null) || (designInfo.heroData == null))
 		{
 			return;
 		}
@@ -649,7 +649,7 @@ public class HeroEditor : MonoBehaviour
         {
             // Picking "clear" drops any pending load marker for "clear" in this slot; it does not
             // cancel an asset load that is already running.
-            loadingParts.Remove(assetKey + partName);
+            loadingParts.Remove(assetKey + "/" + partName);
 
             if (meshType == DataModel.MeshType.HeroBackground)
             {
@@ -690,10 +690,10 @@ public class HeroEditor : MonoBehaviour
         }
         else
         {
-            // The entry is assetKey + partName, e.g. "hair" + "spiky" gives "hairspiky"; it stays
+            // The entry is the part's asset path, e.g. "hair" + "/" + "spiky" gives "hair/spiky"; it stays
             // in loadingParts until removed elsewhere, and ArePartsLoading reports true while any
             // entry remains.
-            loadingParts.Add(assetKey + partName);
+            loadingParts.Add(assetKey + "/" + partName);
             if (meshType == DataModel.MeshType.HeroBackground)
             {
                 if (_heroMat.mainTexture != null)
@@ -754,9 +754,8 @@ public class HeroEditor : MonoBehaviour
     {
         foreach (var part in loadingParts)
         {
-            // Matches by prefix, so an asset key that is the start of another slot's key would
-            // also count as loading.
-            if (part.StartsWith(assetKey))
+            // The key is matched with its "/", so "back" does not match a "background/" entry.
+            if (part.StartsWith(assetKey + "/"))
                 return true;
         }
         return false;
@@ -911,8 +910,7 @@ public class HeroEditor : MonoBehaviour
             undoData.animationFrame = data.animationFrame;
             undoData.animationName = data.animationName;
             undoData.hairColor = data.hairColor;
-            // Unlike loading, this copy assumes the part list is not null.
-            undoData.parts = new List<DataHeroPartSetup>(data.parts);
+            undoData.parts = data.parts != null ? new List<DataHeroPartSetup>(data.parts) : null;
             undoData.skinColor = data.skinColor;
 
             ShapeManager.Instance.AddToUndo(undoData);

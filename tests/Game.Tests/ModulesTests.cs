@@ -425,6 +425,8 @@ namespace Game.Tests
 			game.Launch();
 			Assert.True(game.LogIn("demo", "demo123"));
 			OpenHero(game);
+			Do("click resetButton", "wait 1");   // a new hero, with no part list yet: the reset is still kept for undo
+			Assert.True(ShapeManager.Instance.undoButton.isEnabled);
 			Do("click Head", "click partGrid#2", "wait 1");   // the crown: 5 tokens, not bought
 			Assert.True(HeroData.parts == null || HeroData.parts.Count == 0);
 			Do("click Hair", "click partGrid#2", "wait 1", "click resetButton", "wait 1");
@@ -435,14 +437,20 @@ namespace Game.Tests
 		public void ASavedHeroIsShownAtLogin()
 		{
 			using Game game = new Game();
+			// Spiky hair, the cape (the costume: a texture on the body) and wings on the back, put on while the cape loads.
+			const string wings = "4e20000a-0000-4000-8000-000000000005";
+			game.Store.Meshes.Add(new AppServer.Mesh { Id = wings, Name = "wings", Type = (int)MeshType.HeroBack, IsPublic = true, Category = "_hero" });
 			DesignInfo hero = new DesignInfo { designType = EnuDesignType.Hero, heroData = new DataModelHero() };
-			hero.heroData.parts = new System.Collections.Generic.List<DataHeroPartSetup> { new DataHeroPartSetup { meshUID = "4e20000a-0000-4000-8000-000000000001" } };
+			hero.heroData.parts = new[] { "4e20000a-0000-4000-8000-000000000001", "4e20000a-0000-4000-8000-000000000003", wings }
+				.Select(id => new DataHeroPartSetup { meshUID = id }).ToList();
 			game.Store.Designs.Add(new AppServer.Design { Id = "hero-1", OwnerId = game.Store.FindUser("demo").Id, Type = (int)EnuDesignType.Hero,
 				Data = Convert.ToBase64String(hero.HeroDataToByteArray()) });
 			game.Launch();
+			EngineHost.RegisterResource("back/wings", Resources.Load<GameObject>("hair/spiky"));
 			Assert.True(game.LogIn("demo", "demo123"));
 			Assert.True(game.RunUntil(() => HeroEditor.Instance.displayedParts[0] != null), game.Show());
 			Assert.Equal("spiky", HeroEditor.Instance.displayedParts[0].name);
+			Assert.True(game.RunUntil(() => HeroEditor.Instance.displayedParts[MeshType.HeroBack - MeshType.HeroHair] != null), game.Show());
 		}
 
 		static ViewShape[] Gears => ShapeManager.Instance.shapes.Select(g => g.GetComponent<ViewShape>()).ToArray();
