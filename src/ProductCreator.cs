@@ -487,7 +487,15 @@ public class ProductCreator : MonoBehaviour
 				UnityEngine.Debug.Log("TODO");
 				
 				string sStoredRequests = PlayerPrefs.GetString("STLExportRequests", "");
-				ExtractStoredRequests(sStoredRequests);
+				if (sStoredRequests == string.Empty)
+				{
+					// nothing is stored yet, so look again later
+					Invoke("CreateNextProduct", LOOKUP_DELAY);
+				}
+				else
+				{
+					ExtractStoredRequests(sStoredRequests);
+				}
 			}
 			else
 			{				

@@ -196,6 +196,17 @@ namespace Game.Tests
 			Assert.True(game.RunUntil(() => babylon.State == "done", 20f), babylon.State);
 			Assert.Contains("\"meshes\"", System.Text.Encoding.UTF8.GetString(game.Store.Files["babylon/" + design.Id + "/scene.babylon"]));
 		}
+			[Fact]
+		public void TheWorkerWaitsForStoredRequestsThenBuildsTheWebMeshOfTheDesignsShape()
+		{
+			using Game game = new Game();
+			game.Launch();
+			Design design = MakeDesign(game);
+			using Environ worker = StartWorker(game, "BabylonMeshFromDesign");   // nothing is stored yet
+			game.RunUntil(() => false, 1f);
+			PlayerPrefs.SetString("STLExportRequests", "r1&" + design.Id + "&0&False");
+			Assert.True(game.RunUntil(() => ProductCreator.Instance.meshesGenerated.Any(m => System.IO.File.Exists(MakerAssets.PATH_EXPORT + m.Substring(0, 2) + "/" + m + ".babylon")), 20f));
+		}
 			[Theory]
 		[InlineData(true)]
 		[InlineData(false)]
