@@ -17,7 +17,7 @@ public class DataModelSound
 
 	public bool isMutted;
 
-	public float volume;
+	public float volume = 1f;
 
 	public DataModelSound()
 	{
@@ -40,9 +40,9 @@ public class DataModelSound
 	public void Mute(bool mute)
 	{
 		this.isMutted = mute;
-		// The widget's toggle flips the current state rather than setting it, so isMutted can
-		// drift from the player if the calls are not paired.
-		string script = "var iframe = document.querySelector('#frame" + this.id + "');\nvar widget = SC.Widget(iframe);\nwidget.toggle()";
+		// Muting sets the widget's volume to 0 and unmuting puts back the last volume set, so
+		// the same call twice leaves the player as it is.
+		string script = "var iframe = document.querySelector('#frame" + this.id + "');\nvar widget = SC.Widget(iframe);\nwidget.setVolume(" + (mute ? 0f : this.volume * 100f) + ")";
 		Application.ExternalEval(script);
 	}
 
@@ -68,6 +68,7 @@ public class DataModelSound
 
 	public void SetVolume(float vol)
 	{
+		this.volume = vol;
 		// The widget takes volume 0 to 100, so 0.4 becomes setVolume(40).
 		string script = string.Concat(new object[]
 		{
