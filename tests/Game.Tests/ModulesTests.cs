@@ -330,7 +330,7 @@ namespace Game.Tests
 			Do("click ButtonFemale", "click ButtonPose");
 			Assert.Equal("bones", Controller.Instance.currentMode);
 			Do("click ButtonSliders", "click legs");
-			Assert.Contains("female figure, sliders mode (legs)", game.Show());
+			Assert.True(game.RunUntil(() => game.Show().Contains("female figure, sliders mode (legs)")), game.Show());
 
 			AppServer.Design saved = LeaveAndSave(game, id);
 			DesignInfo read = new DesignInfo();
